@@ -1,0 +1,51 @@
+namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
+{
+    using System;
+    using System.Data.Sql;
+    using System.Data.SqlClient;
+    using System.Diagnostics.CodeAnalysis;
+    using System.Security.Principal;
+
+    using Microsoft.SqlServer.Server;
+
+    using Zalmevik.DirectAudit.Common.SqlClr;
+
+    /// <summary>
+    /// Streams the name, SID and type of every member of the 'collector' database role straight to
+    /// the caller.
+    /// </summary>
+    public class CollectorAccountList : AuditDatabaseStoredProcedure<CollectorAccountList, CollectorAccountList.Input, CollectorAccountList.Output, CollectorAccountList.Variables>
+    {
+        [StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "managementdb")]
+        public static void StoredProcedure(string clientVersion)
+        {
+            CheckVersion(clientVersion);
+
+            // The join filters on the role name, so an empty role returns an empty result set
+            // rather than an error.
+            var sql = Build(@"SELECT Members.name, Members.sid, Members.type FROM sys.database_role_members 
+                        LEFT JOIN sys.database_principals AS Roles ON sys.database_role_members.role_principal_id = Roles.principal_id
+                        LEFT JOIN sys.database_principals AS Members ON sys.database_role_members.member_principal_id = Members.principal_id
+                        WHERE Roles.name = 'collector'");
+
+            using (var command = CreateCommand(sql))
+            {
+                // Only the common parameters are added, since the query takes no inputs.
+                command.Parameters.AddRange(Parameters(default(Input)));
+                SqlContext.Pipe.ExecuteAndSend(command);
+            }
+        }
+
+        public struct Output
+        {
+            [ColumnMapping]
+            public string UserName;
+
+            [ColumnMapping]
+            public byte[] Sid;
+
+            [ColumnMapping]
+            public string Type;
+        }
+    }
+}

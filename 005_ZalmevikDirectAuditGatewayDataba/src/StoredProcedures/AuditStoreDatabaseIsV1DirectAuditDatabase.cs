@@ -1,0 +1,120 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Diagnostics.CodeAnalysis;
+using System.Security.Principal;
+using Microsoft.SqlServer.Server;
+using Zalmevik.DirectAudit.Common.SqlClr;
+
+namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
+{
+    /// <summary>
+    /// Check whether a database is a V1 DirectAudit database.
+    /// </summary>
+    [Obsolete]
+    public class AuditStoreDatabaseIsV1DirectAuditDatabase :
+        GatewayStoredProcedure<AuditStoreDatabaseIsV1DirectAuditDatabase,
+        AuditStoreDatabaseIsV1DirectAuditDatabase.Input,
+        AuditStoreDatabaseIsV1DirectAuditDatabase.Output,
+        AuditStoreDatabaseIsV1DirectAuditDatabase.Variables>
+    {
+        /// <summary>
+        /// This is the actual stored procedure.
+        /// All usage checking, logging, and exception handling is wrapped around this in the case where this is a
+        /// remote procedure call. In the case where it is being called directly in T-SQL then we won't have the wrappers
+        /// implicit in remoting where all these exceptions are caught.
+        /// </summary>
+        [StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "user")]
+        public static void StoredProcedure(string server, string database, out bool result)
+        {
+            result = false;
+            try
+            {
+                // Retrieve a connection string for the audit store database.
+                string connectionString = GetAuditStoreDatabaseConnectionString(server, database);
+
+                // Connect to the audit database and check if the database is V1
+                using (SqlConnection connection = new SqlConnection(connectionString))
+                {
+                    connection.Open();
+
+                    using (SqlCommand cmd = CreateCommand(connection, "IsV1DirectAuditDatabase", true))
+                    {
+                        SqlParameter parameter = new SqlParameter("@Result", SqlDbType.Bit);
+                        parameter.Direction = ParameterDirection.Output;
+                        cmd.Parameters.Add(parameter);
+
+                        cmd.ExecuteNonQuery();
+
+                        SqlHelper.GetValue(cmd, Variables.Result, ref result);
+                    }
+                }
+            }
+            catch (SqlException x)
+            {
+                RaiseError(x);
+            }
+        }
+
+        /// <summary>
+        /// Input parameters.
+        /// </summary>
+        public struct Input
+        {
+            /// <summary>
+            /// SQL Server name.
+            /// </summary>
+            [InputMapping((int)Variables.ServerName)]
+            public string ServerName;
+
+            /// <summary>
+            /// Database name.
+            /// </summary>
+            [InputMapping((int)Variables.DatabaseName)]
+            public string DatabaseName;
+
+            /// <summary>
+            /// Constructor for Input.
+            /// </summary>
+            public Input(string server, string database)
+            {
+                ServerName = server;
+                DatabaseName = database;
+            }
+        }
+        /// <summary>
+        /// Output parameters.
+        /// </summary>
+        public struct Output
+        {
+            /// <summary>
+            /// True if the database is a V1 DirectAudit.
+            /// </summary>
+            [OutputMapping((int)Variables.Result, SqlDbType.Bit)]
+            public bool Result;
+        }
+
+        /// <summary>
+        /// Variable enumerator.
+        /// </summary>
+        public enum Variables
+        {
+            /// <summary>
+            /// SQL Server name.
+            /// </summary>
+            [Variable(Direction.Input)]
+            ServerName,
+            /// <summary>
+            /// Database name.
+            /// </summary>
+            [Variable(Direction.Input)]
+            DatabaseName,
+
+            /// <summary>
+            /// IsV1Database.
+            /// </summary>
+            [Variable(Direction.Output)]
+            Result,
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using Microsoft.SqlServer.Server;
+using System.Data;
+using Zalmevik.DirectAudit.Common.SqlClr;
+using Zalmevik.DirectAudit.GatewayDatabase.Tables;
+
+namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
+{
+    /// <summary>
+    /// This stored procedure determines if a specifies user has permissions to access audits
+    /// </summary>
+    public class IsAuditor :
+        GatewayStoredProcedure<
+            IsAuditor,
+            IsAuditor.Input,
+            IsAuditor.Output,
+            IsAuditor.Variables
+        >
+    {
+        /// <summary>
+        /// Determines if a specifies user has permissions to access audits
+        /// </summary>
+        /// <param name="clientVersion">The TSQL string representing the client's version number.  The format is "A.B" or "Major.Minor"</param>
+        /// <param name="result">the result</param>
+        [StoredProcedure(ExecuteAs = System.Security.Principal.WellKnownSidType.LocalSystemSid, ExecuteBy = "user")]
+        public static void StoredProcedure(
+            string clientVersion,
+            out bool result
+        )
+        {
+            // Reject unsupported client versions before the auditor check is made.
+            CheckVersion(clientVersion);
+            // The answer comes from the base class CanPerformAudit, with no batch of its own. The
+            // bit result maps to output position 0 because there are no inputs.
+            result = CanPerformAudit;
+        }
+        /// <summary>
+        /// The output of the stored procedure
+        /// </summary>
+        public struct Output
+        {
+            /// <summary>
+            /// the result
+            /// </summary>
+            [OutputMapping(0, SqlDbType.Bit)]
+            public bool Result;
+        }
+        /// <summary>
+        /// The variables of the procedure,
+        /// 1. an input variable such as Variables.Begin is in the input parameter list
+        /// 2. an output variable such as Variables.Min is out the output parameter list
+        /// 3. an innner variable such as Variables.Temp is not in both lists
+        /// </summary>
+        public enum Variables
+        {
+            /// <summary>
+            /// An output variable that is mapped to the return value
+            /// </summary>
+            [Variable(Direction.Output)]
+            Result
+        }
+    }
+}

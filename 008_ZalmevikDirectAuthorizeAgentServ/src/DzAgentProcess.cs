@@ -1,0 +1,493 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+using System.ComponentModel;
+using System.Text;
+using System.Security.Principal;
+using System.ServiceProcess;
+using System.Configuration.Install;
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
+using System.Reflection;
+using System.Net.Sockets;
+using Microsoft.Win32;
+using Microsoft.Win32.SafeHandles;
+using Zalmevik.Cfw;
+using Zalmevik.Cfw.Connect;
+using Zalmevik.Cfw.Crypto;
+using Zalmevik.Cfw.GPSupport;
+using Zalmevik.Cfw.NativeCode;
+using Zalmevik.Cfw.TraceSupport;
+using Zalmevik.Cfw.AuditTrail;
+using Zalmevik.Cfw.Time;
+using Zalmevik.DirectAuthorize.Common;
+using Zalmevik.DirectAuthorize.Common.Dz;
+using Zalmevik.DirectAuthorize.SElinux;
+using Zalmevik.DirectAuthorize.Session.Common;
+using Zalmevik.DirectAuthorize.Session.Service;
+using Zalmevik.DirectAuthorize.Mfa;
+using Zalmevik.DirectAudit.Common.Dz;
+using Zalmevik.DirectAuthorize.Agent.Common;
+using Newtonsoft.Json;
+
+using zInfoLevel = Zalmevik.Cfw.TraceSupport.TraceLevel;
+
+namespace Zalmevik.DirectAuthorize.Agent.Service
+{
+    /// <summary>
+    /// Record of one role request still waiting for the server, keyed to the requesting thread, the
+    /// client logon and the network session. Every field is public read/write and has no checks.
+    /// </summary>
+    public class PendingServerRequest
+    {
+        int threadId;
+        List<string> roleNames;
+        Guid clientLogonGuid;
+        Guid networkSessionId;
+
+        public int ThreadId
+        {
+            get { return this.threadId; }
+            set { this.threadId = value; }
+        }
+
+        public List<string> RequestedRoleNames
+        {
+            get
+            {
+                return this.roleNames;
+            }
+            set
+            {
+                this.roleNames = value;
+            }
+        }
+
+        /// <summary>
+        /// Guid.Empty is the default value until this is assigned. Nothing here sets it.
+        /// </summary>
+        public Guid ClientLogonGuid
+        {
+            get { return this.clientLogonGuid; }
+            set { this.clientLogonGuid = value; }
+        }
+        /// <summary>
+        /// Guid.Empty is the default value until this is assigned. Nothing here sets it.
+        /// </summary>
+        public Guid NetworkSessionId
+        {
+            get { return this.networkSessionId; }
+            set { this.networkSessionId = value; }
+        }
+
+        public override String ToString()
+        {
+            return SafeFormat.Format(
+                "(ThreadId={0}, RequestedRoleNames={1}, ClientLogonGuid={2}, NetworkSessionId={3})"
+                ,this.ThreadId
+                ,roleNames == null? "<none>": this.roleNames.ListToString()
+                ,this.ClientLogonGuid
+                ,this.NetworkSessionId
+                );
+        }
+    }
+
+    /// <summary>
+    /// Record of a started process: the thread that started it, its token details, the logon it is
+    /// based on, and whether it came from reauthentication.
+    /// </summary>
+    public class ProcessInfo
+    {
+        int threadId;
+        AccessTokenInfo accessTokenInfo;
+        Luid baseLogonId;
+        bool reauthentication;
+        public int ThreadId
+        {
+            get { return this.threadId; }
+            set { this.threadId = value; }
+        }
+
+        /// <summary>
+        /// This may be null until it is assigned. ToString guards against that, but other readers
+        /// must check it themselves.
+        /// </summary>
+        public AccessTokenInfo AccessTokenInfo
+        {
+            get { return this.accessTokenInfo; }
+            set { this.accessTokenInfo = value; }
+        }
+        public Luid BaseLogonId
+        {
+            get { return this.baseLogonId; }
+            set { this.baseLogonId = value; }
+        }
+
+        /// <summary>
+        /// False by default, so a record that never sets this counts as not started through
+        /// reauthentication.
+        /// </summary>
+        public bool Reauthentication
+        {
+            get { return reauthentication; }
+            set { reauthentication = value; }
+        }
+
+        public override String ToString()
+        {
+            return SafeFormat.Format(
+                "(ThreadId={0}, AccessTokenInfo={1}, BaseLogonId={2}, Reauthentication={3})"
+                , this.ThreadId
+                , this.AccessTokenInfo == null ? "<none>" : this.AccessTokenInfo.ToString()
+                , this.BaseLogonId
+                , this.reauthentication
+                );
+        }
+    }
+}
+namespace Zalmevik.DirectAuthorize.Agent.Service.Properties {
+    using System;
+    
+    
+    /// <summary>
+    ///   A strongly-typed resource class, for looking up localized strings, etc.
+    /// </summary>
+    // This class was auto-generated by the StronglyTypedResourceBuilder
+    // class via a tool like ResGen or Visual Studio.
+    // To add or remove a member, edit your .ResX file then rerun ResGen
+    // with the /str option, or rebuild your VS project.
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    internal class Resources {
+        
+        private static global::System.Resources.ResourceManager resourceMan;
+        
+        /// <summary>
+        /// Stays null unless Culture is set. While null, GetString looks strings up under the
+        /// calling thread's CurrentUICulture, so each message follows the culture of the thread
+        /// that reads it.
+        /// </summary>
+        private static global::System.Globalization.CultureInfo resourceCulture;
+        
+        [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
+        internal Resources() {
+        }
+        
+        /// <summary>
+        ///   Returns the cached ResourceManager instance used by this class.
+        /// </summary>
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Resources.ResourceManager ResourceManager {
+            get {
+                // Lazy creation without a lock: two threads that see null at once may each build a
+                // ResourceManager and the later write wins. This is harmless because both look up
+                // the same base name in the same assembly and give equal results.
+                if (object.ReferenceEquals(resourceMan, null)) {
+                    // The base name must match the namespace and file name of the embedded .resx.
+                    // If either is renamed and this string is not, every string property below
+                    // throws MissingManifestResourceException at its first lookup.
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Zalmevik.DirectAuthorize.Agent.Service.Properties.Resources", typeof(Resources).Assembly);
+                    resourceMan = temp;
+                }
+                return resourceMan;
+            }
+        }
+        
+        /// <summary>
+        ///   Overrides the current thread's CurrentUICulture property for all
+        ///   resource lookups using this strongly typed resource class.
+        /// </summary>
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Globalization.CultureInfo Culture {
+            get {
+                return resourceCulture;
+            }
+            // Setting this changes the culture for every lookup on every thread from then on,
+            // since the field is static. Assign null to go back to following each thread's
+            // CurrentUICulture.
+            set {
+                resourceCulture = value;
+            }
+        }
+        
+        /// <summary>
+        /// Every property below reads its string on each access and never caches it, so a change to
+        /// Culture affects the next read. A key missing from the .resx and from every fallback
+        /// culture makes GetString return null, which callers must allow for.
+        /// </summary>
+        internal static string BuiltInGroupFormat {
+            get {
+                return ResourceManager.GetString("BuiltInGroupFormat", resourceCulture);
+            }
+        }
+        
+        internal static string ComputerNotConnected {
+            get {
+                return ResourceManager.GetString("ComputerNotConnected", resourceCulture);
+            }
+        }
+        
+        internal static string ComputerNotInitialized {
+            get {
+                return ResourceManager.GetString("ComputerNotInitialized", resourceCulture);
+            }
+        }
+        
+        internal static string ComputerNotJoinedZone {
+            get {
+                return ResourceManager.GetString("ComputerNotJoinedZone", resourceCulture);
+            }
+        }
+        
+        internal static string ComputerRescueMode {
+            get {
+                return ResourceManager.GetString("ComputerRescueMode", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorApplicationFilterIncorrectForm {
+            get {
+                return ResourceManager.GetString("ErrorApplicationFilterIncorrectForm", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorApplicationFilterInvalidSyntax {
+            get {
+                return ResourceManager.GetString("ErrorApplicationFilterInvalidSyntax", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorApplicationFilterNotSupported {
+            get {
+                return ResourceManager.GetString("ErrorApplicationFilterNotSupported", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The key is spelled as it is here and must stay byte-for-byte equal to the name in the
+        /// .resx. Correcting the spelling on only one side makes the lookup return null.
+        /// </summary>
+        internal static string ErrorAssoicationNotFound {
+            get {
+                return ResourceManager.GetString("ErrorAssoicationNotFound", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorAttemptCreateDesktopNoRoles {
+            get {
+                return ResourceManager.GetString("ErrorAttemptCreateDesktopNoRoles", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorAttemptCreateDesktopNotJoinedToZone {
+            get {
+                return ResourceManager.GetString("ErrorAttemptCreateDesktopNotJoinedToZone", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorAttemptRunAsRoleNoRoles {
+            get {
+                return ResourceManager.GetString("ErrorAttemptRunAsRoleNoRoles", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorAttemptRunAsRoleNotJoinedToZone {
+            get {
+                return ResourceManager.GetString("ErrorAttemptRunAsRoleNotJoinedToZone", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorAuthenticationFailed {
+            get {
+                return ResourceManager.GetString("ErrorAuthenticationFailed", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorCreateDesktopNoRoles {
+            get {
+                return ResourceManager.GetString("ErrorCreateDesktopNoRoles", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorCreateDesktopNotJoinedToZone {
+            get {
+                return ResourceManager.GetString("ErrorCreateDesktopNotJoinedToZone", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorFindSIDFromCache {
+            get {
+                return ResourceManager.GetString("ErrorFindSIDFromCache", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorReauthentication {
+            get {
+                return ResourceManager.GetString("ErrorReauthentication", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorRetrieveSID {
+            get {
+                return ResourceManager.GetString("ErrorRetrieveSID", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// This is a separate key from ErrorRetrieveSID. Any placeholders in these strings are part
+        /// of the resource text, so callers that format them must pass as many arguments as the
+        /// text expects.
+        /// </summary>
+        internal static string ErrorRetrieveSIDWithReason {
+            get {
+                return ResourceManager.GetString("ErrorRetrieveSIDWithReason", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorRunAsRoleNoRoles {
+            get {
+                return ResourceManager.GetString("ErrorRunAsRoleNoRoles", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorRunAsRoleNotFound {
+            get {
+                return ResourceManager.GetString("ErrorRunAsRoleNotFound", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorRunAsRoleNotJoinedToZone {
+            get {
+                return ResourceManager.GetString("ErrorRunAsRoleNotJoinedToZone", resourceCulture);
+            }
+        }
+        
+        internal static string FailedSyncSPN {
+            get {
+                return ResourceManager.GetString("FailedSyncSPN", resourceCulture);
+            }
+        }
+        
+        internal static string LogonNotPermittedNotAdmin {
+            get {
+                return ResourceManager.GetString("LogonNotPermittedNotAdmin", resourceCulture);
+            }
+        }
+        
+        internal static string LogonNotPermittedNotInRole {
+            get {
+                return ResourceManager.GetString("LogonNotPermittedNotInRole", resourceCulture);
+            }
+        }
+        
+        internal static string LogonNotPermittedNotRescue {
+            get {
+                return ResourceManager.GetString("LogonNotPermittedNotRescue", resourceCulture);
+            }
+        }
+        
+        internal static string MfaFailException {
+            get {
+                return ResourceManager.GetString("MfaFailException", resourceCulture);
+            }
+        }
+        
+        internal static string MfaFailLocalSessionExpires {
+            get {
+                return ResourceManager.GetString("MfaFailLocalSessionExpires", resourceCulture);
+            }
+        }
+        
+        internal static string MfaFailPasswordReset {
+            get {
+                return ResourceManager.GetString("MfaFailPasswordReset", resourceCulture);
+            }
+        }
+        
+        internal static string MfaFailTimeout {
+            get {
+                return ResourceManager.GetString("MfaFailTimeout", resourceCulture);
+            }
+        }
+        
+        internal static string ReasonAuditUnavailable {
+            get {
+                return ResourceManager.GetString("ReasonAuditUnavailable", resourceCulture);
+            }
+        }
+        
+        internal static string ReasonInactiveRole {
+            get {
+                return ResourceManager.GetString("ReasonInactiveRole", resourceCulture);
+            }
+        }
+        
+        internal static string ReasonNotAssignedRole {
+            get {
+                return ResourceManager.GetString("ReasonNotAssignedRole", resourceCulture);
+            }
+        }
+        
+        internal static string ReasonNotLocalRole {
+            get {
+                return ResourceManager.GetString("ReasonNotLocalRole", resourceCulture);
+            }
+        }
+        
+        internal static string ReasonNotNetworkRole {
+            get {
+                return ResourceManager.GetString("ReasonNotNetworkRole", resourceCulture);
+            }
+        }
+        
+        internal static string ReasonWrongApplicationSpecified {
+            get {
+                return ResourceManager.GetString("ReasonWrongApplicationSpecified", resourceCulture);
+            }
+        }
+        
+        internal static string ReauthenticateCreateDesktopDesc {
+            get {
+                return ResourceManager.GetString("ReauthenticateCreateDesktopDesc", resourceCulture);
+            }
+        }
+        
+        internal static string RoleSelf {
+            get {
+                return ResourceManager.GetString("RoleSelf", resourceCulture);
+            }
+        }
+        
+        internal static string TrustedInstaller {
+            get {
+                return ResourceManager.GetString("TrustedInstaller", resourceCulture);
+            }
+        }
+        
+        internal static string UserNotFound {
+            get {
+                return ResourceManager.GetString("UserNotFound", resourceCulture);
+            }
+        }
+        
+        internal static string UserS4UFail {
+            get {
+                return ResourceManager.GetString("UserS4UFail", resourceCulture);
+            }
+        }
+        
+        internal static string ZoneNotFound {
+            get {
+                return ResourceManager.GetString("ZoneNotFound", resourceCulture);
+            }
+        }
+        
+        internal static string ZoneOrAncestorsNotFound {
+            get {
+                return ResourceManager.GetString("ZoneOrAncestorsNotFound", resourceCulture);
+            }
+        }
+    }
+}
