@@ -14,7 +14,7 @@ using Zalmevik.SolraFen.Util.ActiveDirectory;
 using Zalmevik.Cfw.DirectoryServices.ActiveDirectory;
 using Zalmevik.SolraFen.Interface;
 using Zalmevik.SolraFen.API.DALRIVIK50;
-using Zalmevik.SolraFen.API.Azman.Store;
+using static Zalmevik.SolraFen.API.Azman.Store;
 
 namespace Zalmevik.SolraFen.API
 {

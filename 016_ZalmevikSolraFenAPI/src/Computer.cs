@@ -6,8 +6,7 @@ using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.API.Properties;
 using Zalmevik.SolraFen.API.DALRIVIK50;
-using ActiveDs;
-using DcAuditTrail = Zalmevik.Cfw.AuditTrail.Audit;
+using Zalmevik.SolraFen.Interface;
 
 namespace Zalmevik.SolraFen.API
 {

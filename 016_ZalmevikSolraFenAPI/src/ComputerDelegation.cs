@@ -6,7 +6,6 @@ using Zalmevik.SolraFen.Interface;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
 using SchemaGuids = Zalmevik.SolraFen.Util.AD.DirectoryServices.SchemaGuids;
-using Zalmevik.SolraFen.Util.Wizards;
 
 namespace Zalmevik.SolraFen.API
 {

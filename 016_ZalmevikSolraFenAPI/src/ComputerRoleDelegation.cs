@@ -4,8 +4,8 @@ using System.Security.Principal;
 
 using Zalmevik.SolraFen.Interface;
 using Zalmevik.SolraFen.Util.AD;
-using Zalmevik.SolraFen.Util.AD.Delegation.TaskBase;
-using Zalmevik.SolraFen.Util.AD.DirectoryServices;
+using static Zalmevik.SolraFen.Util.AD.Delegation.TaskBase;
+using static Zalmevik.SolraFen.Util.AD.DirectoryServices;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.API.DALRIVIK50;
 namespace Zalmevik.SolraFen.API

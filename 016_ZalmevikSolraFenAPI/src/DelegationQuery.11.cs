@@ -7,7 +7,6 @@ namespace Zalmevik.SolraFen.API
    using Zalmevik.SolraFen.API.Dz;
    using Zalmevik.SolraFen.Util;
    using Zalmevik.SolraFen.Util.AD;
-   using Zalmevik.SolraFen.Util.AD.Dz;
    using Zalmevik.SolraFen.Util.ActiveDirectory;
    using Zalmevik.SolraFen.Interface;
 

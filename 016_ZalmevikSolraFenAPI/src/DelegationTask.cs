@@ -10,7 +10,6 @@ namespace Zalmevik.SolraFen.API
    using Zalmevik.SolraFen.Interface;
    using Zalmevik.SolraFen.Util;
    using Zalmevik.SolraFen.Util.AD;
-   using Zalmevik.SolraFen.Util.AD.Dz;
    using Zalmevik.SolraFen.Util.ActiveDirectory;
 
    /// <summary>

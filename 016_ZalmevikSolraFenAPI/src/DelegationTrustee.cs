@@ -1,8 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.DirectoryServices;
 using Zalmevik.SolraFen.Util.AD;
-using Zalmevik.SolraFen.Util.Error;
-using Zalmevik.SolraFen.Delegation;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.API.DALRIVIK50;
 namespace Zalmevik.SolraFen.API

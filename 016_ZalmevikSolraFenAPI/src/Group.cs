@@ -1,3 +1,4 @@
+using Zalmevik.SolraFen.Interface;
 namespace Zalmevik.SolraFen.API
 {
    using System;
@@ -10,7 +11,6 @@ namespace Zalmevik.SolraFen.API
    using Zalmevik.SolraFen.Interface;
    using Zalmevik.SolraFen.Util;
    using Zalmevik.SolraFen.Util.AD;
-   using Zalmevik.SolraFen.Util.AD.Dz;
 
    using ADAM = Zalmevik.SolraFen.Util.AD.AD;
    

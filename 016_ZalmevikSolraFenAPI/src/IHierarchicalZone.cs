@@ -5,6 +5,7 @@ using System.DirectoryServices;
 using System.Runtime.InteropServices;
 using Zalmevik.SolraFen.API.Import;
 
+using Zalmevik.SolraFen.Interface;
 namespace Zalmevik.SolraFen.API
 {
     /// <summary>

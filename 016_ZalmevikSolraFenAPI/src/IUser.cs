@@ -4,6 +4,7 @@ using System.DirectoryServices;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
+using Zalmevik.SolraFen.Interface;
 namespace Zalmevik.SolraFen.API
 {
     /// <summary>

@@ -10,6 +10,7 @@ using Zalmevik.SolraFen.Util.AD;
 
 using DZ = Zalmevik.SolraFen.API.Dz;
 
+using Zalmevik.SolraFen.Interface;
 namespace Zalmevik.SolraFen.API
 {
     /// <summary>

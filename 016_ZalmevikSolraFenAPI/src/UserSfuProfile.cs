@@ -9,9 +9,7 @@ using Microsoft.Win32;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.SolraFen.Util.ActiveDirectory;
-using Zalmevik.SolraFen.Util.Auditing;
-using Zalmevik.SolraFen.API.DALRIVIK50.EffectiveCache;
-using Zalmevik.DynamicRights;
+using static Zalmevik.SolraFen.API.DALRIVIK50.EffectiveCache;
 using Zalmevik.Cfw.AuditTrail;
 
 

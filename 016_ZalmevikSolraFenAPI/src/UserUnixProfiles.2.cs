@@ -6,9 +6,7 @@ using System.Net.NetworkInformation;
 
 using Zalmevik.Cfw.Core.Cookbook;
 using Zalmevik.SolraFen.API;
-using Zalmevik.SolraFen.API.Error;
 using Zalmevik.SolraFen.Util;
-using Zalmevik.SolraFen.Util.AdapterMessages;
 using Zalmevik.SolraFen.Util.AD;
 
 namespace Zalmevik.SolraFen.API

@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using Interop;
+using Zalmevik.SolraFen.Interface;
 
 namespace Zalmevik.SolraFen.API
 {

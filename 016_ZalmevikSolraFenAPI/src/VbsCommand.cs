@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Zalmevik.Management;
 
 namespace Zalmevik.SolraFen.API
 {

@@ -1,4 +1,3 @@
-using Zalmevik.Management;
 using System.Collections;
 using System.Runtime.InteropServices;
 

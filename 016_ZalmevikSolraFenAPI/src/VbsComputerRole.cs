@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 
 using Zalmevik.SolraFen.API;
 
+using Zalmevik.SolraFen.Interface;
 namespace Zalmevik.SolraFen.API
 {
     /// <summary>

@@ -2,6 +2,7 @@ using System;
 using Zalmevik.SolraFen.API;
 using Zalmevik.SolraFen.API.Import;
 
+using Zalmevik.SolraFen.Interface;
 namespace Zalmevik.SolraFen.API
 {
     /// <summary>

@@ -4,28 +4,12 @@ using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Runtime.InteropServices;
 using Zalmevik.Cfw.Core.IO;
-using Zalmevik.SolraFen.AgentConfig;
-using Zalmevik.SolraFen.AgentConfig.Settings;
-using Zalmevik.SolraFen.AgentConfig.Settings.AD;
-using Zalmevik.SolraFen.AgentConfig.Settings.Computer;
-using Zalmevik.SolraFen.AgentConfig.Settings.MFA;
-using Zalmevik.SolraFen.AgentDevices;
-using Zalmevik.SolraFen.CGP.AD;
-using Zalmevik.SolraFen.CGP.Apps;
-using Zalmevik.SolraFen.Core;
-using Zalmevik.SolraFen.Core.Data;
-using Zalmevik.SolraFen.Core.UpToDate;
-using Zalmevik.SolraFen.Core.Utils;
-using Zalmevik.SolraFen.DiscoveryService.Resources.Strings;
 using Zalmevik.SolraFen.API.Import;
-using Zalmevik.SolraFen.Licensing;
-using Zalmevik.SolraFen.Options.Res;
 using Zalmevik.SolraFen.Util.AD;
-using Zalmevik.SolraFen.Util.NIS.MIT;
 using Zalmevik.Cfw.Core.Logging;
-using Zalmevik.SolraFen.CGP;
 using System.Xml.XPath;
 
+using Zalmevik.SolraFen.Interface;
 namespace Zalmevik.SolraFen.API
 {
     [ClassInterface(ClassInterfaceType.None)]

@@ -1,3 +1,4 @@
+using Zalmevik.SolraFen.Interface;
 namespace Zalmevik.SolraFen.API
 {
     using System;

@@ -12,6 +12,7 @@ using Zalmevik.SolraFen.API.DALRIVIK50;
 using Zalmevik.SolraFen.API.Azman;
 using Zalmevik.SolraFen.API.Dz;
 
+using Zalmevik.SolraFen.Interface;
 namespace Zalmevik.SolraFen.API
 {
 	public partial class Zone : IZoneImportXml, IHierarchicalZone, IZone

@@ -8,7 +8,6 @@ using Zalmevik.SolraFen.API.DALRIVIK50;
 using Zalmevik.SolraFen.API.Dz;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
-using Zalmevik.SolraFen.Util.Dbg;
 
 namespace Zalmevik.SolraFen.API
 {

@@ -10,8 +10,6 @@ using Zalmevik.SolraFen.Interface;
 using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.SolraFen.Util.AD.Delegation;
 using Zalmevik.SolraFen.Util;
-using Zalmevik.SolraFen.API.DALRIVIK50.Delegation;
-using DcAuditTrail = Zalmevik.Cfw.AuditTrail.DirectoryServices;
 
 namespace Zalmevik.SolraFen.API
 {

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using Zalmevik.SolraFen.Interface;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
-using Zalmevik.SolraFen.API.DALRIVIK50.EffectiveCache;
+using static Zalmevik.SolraFen.API.DALRIVIK50.EffectiveCache;
 using Zalmevik.SolraFen.API.EffectiveUsers;
 using System.Collections.Generic;
 

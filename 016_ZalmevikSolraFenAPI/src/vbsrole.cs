@@ -4,7 +4,6 @@ namespace Zalmevik.SolraFen.API
 	using System.Collections;
 	using System.Security.Principal;
 	using System.Runtime.InteropServices;
-	using Zalmevik.SolraFen.Util.Ldap;
 
 	/// <summary>
 	/// Summary description for VbsRole.

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Runtime.InteropServices;
 using Zalmevik.SolraFen.API;
-using Zalmevik.SolraFen.Util.Ldap;
 
 namespace Zalmevik.SolraFen.API
 {

@@ -1,3 +1,4 @@
+using Zalmevik.SolraFen.Interface;
 namespace Zalmevik.SolraFen.API
 {
 	using System;
@@ -6,7 +7,6 @@ namespace Zalmevik.SolraFen.API
 	using System.Runtime.InteropServices;
 	using System.DirectoryServices;
 	using Zalmevik.SolraFen.API.Import;
-	using Zalmevik.SolraFen.Util.Ldap;
 
 	/// <summary>
 	/// Summary description for VbsUnix.

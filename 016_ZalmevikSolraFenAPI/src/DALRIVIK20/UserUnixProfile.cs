@@ -6,7 +6,6 @@ using System.DirectoryServices;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
 
-using DcAuditTrail = Zalmevik.Cfw.AuditTrail;
 
 namespace Zalmevik.SolraFen.API.DALRIVIK20
 {

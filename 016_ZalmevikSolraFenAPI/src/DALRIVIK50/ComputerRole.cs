@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 
 using Zalmevik.SolraFen.API;
-using Zalmevik.SolraFen.API.ADEdit;
 using Zalmevik.SolraFen.API.Azman;
 using Zalmevik.SolraFen.API.Dz;
 using Zalmevik.SolraFen.Util;
@@ -19,7 +18,6 @@ using Zalmevik.SolraFen.Interface;
 
 using DC = Zalmevik.SolraFen.API;
 using DZ = Zalmevik.SolraFen.API.Dz.Role;
-using Zalmevik.SolraFen.Util.Cli;
 using Zalmevik.Cfw.Core;
 using Zalmevik.Cfw.AuditTrail;
 using Zalmevik.Cfw.AuditTrail.Session;

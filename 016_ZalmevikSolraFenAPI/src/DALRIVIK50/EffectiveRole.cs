@@ -1,10 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Zalmevik.SolraFen.API.Da;
 using Zalmevik.SolraFen.API.Dz;
-using Zalmevik.SolraFen.SDK.Core;
-using Zalmevik.SolraFen.SDK.Core.DirectoryServices;
 using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.Cfw.Core;
 

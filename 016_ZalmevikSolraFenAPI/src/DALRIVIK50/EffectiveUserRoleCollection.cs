@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Security.AccessControl;
 using Zalmevik.SolraFen.API.Azman;
 using Zalmevik.SolraFen.API.Dz;
-using DALRIVIK = Zalmevik.SolraFen.API.DALRIVIK;
+using DALRIVIK = Zalmevik.SolraFen.API;
 using Zalmevik.SolraFen.Util.AD;
 
 namespace Zalmevik.SolraFen.API.DALRIVIK50

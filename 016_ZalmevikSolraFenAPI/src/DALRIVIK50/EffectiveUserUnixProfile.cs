@@ -3,7 +3,6 @@ using System;
 using System.DirectoryServices;
 using System.Management.Instrumentation;
 using System.Security.Principal;
-using Zalmevik.SolraFen.API.ObjectInfo;
 using Zalmevik.SolraFen.Util.AD;
 
 namespace Zalmevik.SolraFen.API.DALRIVIK50

@@ -4,7 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Zalmevik.SolraFen.API.Azman;
 using Zalmevik.SolraFen.API.Dz;
-using DALRIVIK = Zalmevik.SolraFen.API.DALRIVIK;
+using DALRIVIK = Zalmevik.SolraFen.API;
 using Zalmevik.SolraFen.Util.AD;
 
 namespace Zalmevik.SolraFen.API.DALRIVIK50

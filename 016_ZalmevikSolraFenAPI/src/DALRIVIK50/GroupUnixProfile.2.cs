@@ -9,7 +9,6 @@ using Zalmevik.SolraFen.Util.AD;
 
 using Zalmevik.SolraFen.API;
 using Zalmevik.SolraFen.Util;
-using DcAuditTrail = Zalmevik.Cfw.AuditTrail;
 using Impl = Zalmevik.SolraFen.API.DALRIVIK50;
 using Zalmevik.SolraFen.API.Properties;
 // Support the Trace in Cfw library

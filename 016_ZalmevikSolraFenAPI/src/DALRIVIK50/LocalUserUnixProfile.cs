@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.DirectoryServices;
-using Zalmevik.SolraFen.Util.Native;
 using Zalmevik.SolraFen.Util.AD;
 using System.Runtime.InteropServices;
 

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.ActiveDirectory;
-using Zalmevik.SolraFen.Util.XmlDom;
 using Zalmevik.SolraFen.API.Dz;
 
 namespace Zalmevik.SolraFen.API.DALRIVIK50

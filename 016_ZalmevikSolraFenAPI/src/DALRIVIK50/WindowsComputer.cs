@@ -10,7 +10,6 @@ using Zalmevik.SolraFen.API.Azman;
 using Zalmevik.SolraFen.API.Dz;
 using Zalmevik.SolraFen.API.EffectiveUsers;
 using Zalmevik.SolraFen.Interface;
-using DcAuditTrail;
 using DirectoryServices = Zalmevik.SolraFen.Util.AD.DirectoryServices;
 using System.Security.Principal;
 using Zalmevik.SolraFen.API.Import;
@@ -609,12 +608,12 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             }
         }
         #endregion
-        public ADSI.IADs AdsiInterface
+        public IADs AdsiInterface
         {
             get
             {
                 // Get the AD computer object's entry
-                return ADObject.NativeObject as ADSI.IADs;
+                return ADObject.NativeObject as IADs;
             }
         }
         /// <summary>
@@ -1067,7 +1066,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             throw new InvalidOperationException();
         }
 
-        IHierarchicalUser IHierarchicalZoneComputer.AddUserPartialProfile(ADSI.IADsUser user)
+        IHierarchicalUser IHierarchicalZoneComputer.AddUserPartialProfile(IADsUser user)
         {
             throw new InvalidOperationException();
         }
@@ -1092,7 +1091,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             throw new InvalidOperationException();
         }
 
-        IHierarchicalUser IHierarchicalZoneComputer.GetPrimaryUser(ADSI.IADsUser user)
+        IHierarchicalUser IHierarchicalZoneComputer.GetPrimaryUser(IADsUser user)
         {
             throw new InvalidOperationException();
         }
@@ -1112,7 +1111,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             throw new InvalidOperationException();
         }
 
-        IUserUnixProfiles IHierarchicalZoneComputer.GetSecondaryUsers(ADSI.IADsUser user)
+        IUserUnixProfiles IHierarchicalZoneComputer.GetSecondaryUsers(IADsUser user)
         {
             throw new InvalidOperationException();
         }
@@ -1132,7 +1131,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             throw new InvalidOperationException();
         }
 
-        IUserUnixProfiles IHierarchicalZoneComputer.GetUserProfiles(ADSI.IADsUser user)
+        IUserUnixProfiles IHierarchicalZoneComputer.GetUserProfiles(IADsUser user)
         {
             throw new InvalidOperationException();
         }
@@ -1196,7 +1195,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             return Dz.RoleAssignments.CreateMzUserAsgs(this, null, userDN);
         }
 
-        public IRoleAssignments GetUserRoleAssignments(ADSI.IADsUser user)
+        public IRoleAssignments GetUserRoleAssignments(IADsUser user)
         {
             if (user == null)
             {
@@ -1233,7 +1232,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             throw new InvalidOperationException();
         }
 
-        IHierarchicalGroup IHierarchicalZoneComputer.AddGroupPartialProfile(ADSI.IADsGroup group)
+        IHierarchicalGroup IHierarchicalZoneComputer.AddGroupPartialProfile(IADsGroup group)
         {
             throw new InvalidOperationException();
         }
@@ -1289,7 +1288,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             return MzRoleAssignment.Create(this, null, groupDN, TrusteeType.Group);
         }
 
-        public IMzRoleAssignment AddAccessGroup(ADSI.IADsGroup group)
+        public IMzRoleAssignment AddAccessGroup(IADsGroup group)
         {
             if (group == null)
             {
@@ -1377,7 +1376,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             return ((IHierarchicalZoneComputer)this).GetAccessGroup(role, groupDN);
         }
 
-        public IMzRoleAssignment GetAccessGroup(IRole role, ADSI.IADsGroup group)
+        public IMzRoleAssignment GetAccessGroup(IRole role, IADsGroup group)
         {
             if (role == null)
             {

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using Zalmevik.SolraFen.API.Azman;
-using Zalmevik.SolraFen.API.Azman.Store;
+using static Zalmevik.SolraFen.API.Azman.Store;
 using Trace = Zalmevik.SolraFen.Util.Trace;
 using Adsi = Zalmevik.SolraFen.Util.AD.DirectoryServices;
 

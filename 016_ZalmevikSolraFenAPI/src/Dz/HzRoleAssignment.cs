@@ -2,11 +2,11 @@ using System;
 using System.Runtime.InteropServices;
 
 using Zalmevik.SolraFen.API.Azman;
-using Zalmevik.SolraFen.API.Azman.Store;
-using Cims = Zalmevik.SolraFen.API.Dz.Cims;
+using static Zalmevik.SolraFen.API.Azman.Store;
+using Cims = Zalmevik.SolraFen.API.Cims;
 using Trace = Zalmevik.SolraFen.Util.Trace;
 using Adsi = Zalmevik.SolraFen.Util.AD.DirectoryServices;
-using ZalmevikCims = Zalmevik.SolraFen.API.Dz.Cims;
+using ZalmevikCims = Zalmevik.SolraFen.API.Cims;
 
 namespace Zalmevik.SolraFen.API.Dz
 {

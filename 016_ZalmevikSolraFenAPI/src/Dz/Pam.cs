@@ -11,7 +11,7 @@ using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.SolraFen.API.Azman;
 using Zalmevik.SolraFen.API.DALRIVIK50;
-using DistributedAdSqlAudit = Zalmevik.Cfw.AuditTrail;
+using DistributedAdSqlAudit = Zalmevik.SolraFen.API;
 
 namespace Zalmevik.SolraFen.API.Dz {
 

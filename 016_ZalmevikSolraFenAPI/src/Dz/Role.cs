@@ -12,7 +12,6 @@ using Zalmevik.SolraFen.API.Azman;
 using Zalmevik.SolraFen.API.DALRIVIK50;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
-using Zalmevik.SolraFen.Util.Console;
 
 namespace Zalmevik.SolraFen.API.Dz
 {

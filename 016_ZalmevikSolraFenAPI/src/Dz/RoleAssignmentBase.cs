@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
 using Zalmevik.SolraFen.API.Azman;
-using Zalmevik.SolraFen.API.DALRIVIK50.EffectiveCache;
+using static Zalmevik.SolraFen.API.DALRIVIK50.EffectiveCache;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.SolraFen.API.Properties;

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Zalmevik.SolraFen.API.Azman;
-using Zalmevik.SolraFen.API.Azman.Store;
+using static Zalmevik.SolraFen.API.Azman.Store;
 using Adsi = Zalmevik.SolraFen.Util.AD.DirectoryServices;
 
 namespace Zalmevik.SolraFen.API.Dz

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using Zalmevik.SolraFen.API.Azman;
 using Zalmevik.SolraFen.API.DALRIVIK50;
-using Zalmevik.SolraFen.API.Utilities;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
 

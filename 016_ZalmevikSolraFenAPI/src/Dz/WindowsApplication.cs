@@ -12,7 +12,6 @@ using Zalmevik.SolraFen.API.Azman;
 using Zalmevik.SolraFen.API.Properties;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
-using DcAuditTrail = Zalmevik.SolraFen.API.AuditTrail.Dz;
 
 namespace Zalmevik.SolraFen.API.Dz
 {

@@ -8,7 +8,6 @@ using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.SolraFen.API.Azman;
 
-using DcAuditTrail = Zalmevik.Cfw.AuditTrail.Dalrarel.SolraFen.AuditTrail;
 
 namespace Zalmevik.SolraFen.API.Dz
 {

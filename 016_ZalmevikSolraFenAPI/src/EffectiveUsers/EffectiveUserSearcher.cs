@@ -9,12 +9,10 @@ using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
 using System.IO;
 using System.Security.AccessControl;
-using Zalmevik.SolraFen.API.DirectoryStore;
 using Zalmevik.SolraFen.API.DALRIVIK50;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.SolraFen.Util.ActiveDirectory;
-using Zalmevik.SolraFen.Util.Platform;
 using Zalmevik.SolraFen.API.EffectiveUsers;
 
 namespace Zalmevik.SolraFen.API.EffectiveUsers

@@ -1,6 +1,5 @@
 using Zalmevik.SolraFen.API.Azman;
 using Zalmevik.SolraFen.API.DALRIVIK50;
-using Zalmevik.SolraFen.API.DALRIVIKLegacy;
 using Zalmevik.SolraFen.Util.AD;
 using System;
 using System.DirectoryServices;

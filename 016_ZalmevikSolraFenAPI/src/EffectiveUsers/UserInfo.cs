@@ -5,7 +5,6 @@ using System.DirectoryServices;
 using System.Linq;
 using System.Security.Principal;
 using Zalmevik.SolraFen.API.DALRIVIK50;
-using Zalmevik.SolraFen.API.Data;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
 

@@ -1,9 +1,4 @@
-using Zalmevik.SolraFen.API.ActivityLogs;
 using Zalmevik.SolraFen.API.Azman;
-using Zalmevik.SolraFen.API.EffectiveDevices;
-using Zalmevik.SolraFen.API.Events;
-using Zalmevik.SolraFen.API.Roles;
-using Zalmevik.SolraFen.Events;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.SolraFen.Util.ActiveDirectory;

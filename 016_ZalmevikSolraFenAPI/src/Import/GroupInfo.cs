@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.SolraFen.Util.Threading;
-using Zalmevik.SolraFen.API.ZoneMover;
 using Zalmevik.Cfw.Core;
 using System.Xml;
 using System.Runtime.InteropServices;

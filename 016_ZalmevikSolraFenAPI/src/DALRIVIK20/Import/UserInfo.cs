@@ -1,4 +1,3 @@
-using Zalmevik.SolraFen.API.ADEntities;
 using Zalmevik.SolraFen.API.Import;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
