@@ -1,0 +1,49 @@
+using System;
+
+namespace Zalmevik.Cfw.DirectoryServices
+{
+    /// <summary>
+    /// An account name in the form DOMAIN\user (or a plain name for a local account).
+    /// </summary>
+    [Serializable]
+    public class SamName : IEquatable<SamName>
+    {
+        public SamName(string name)
+        {
+            if (name == null) throw new ArgumentNullException("name");
+            var index = name.IndexOf('\\');
+            Domain = index < 0 ? string.Empty : name.Substring(0, index);
+            Name = index < 0 ? name : name.Substring(index + 1);
+        }
+
+        public SamName(string domain, string name)
+        {
+            Domain = domain ?? string.Empty;
+            Name = name;
+        }
+
+        public string Domain { get; private set; }
+
+        public string Name { get; private set; }
+
+        public bool Equals(SamName other)
+        {
+            return other != null && string.Equals(ToString(), other.ToString(), StringComparison.OrdinalIgnoreCase);
+        }
+
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as SamName);
+        }
+
+        public override int GetHashCode()
+        {
+            return ToString().ToUpperInvariant().GetHashCode();
+        }
+
+        public override string ToString()
+        {
+            return string.IsNullOrEmpty(Domain) ? Name : Domain + "\\" + Name;
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using System;
+
+namespace Zalmevik.DirectAuthorize.Agent.Common
+{
+    /// <summary>
+    /// The state of the authorization agent.
+    /// </summary>
+    [Serializable]
+    public enum AgentState
+    {
+        Initializing,
+        Running,
+        Provisioning,
+        Connected,
+        Centrified = Connected,
+        Disconnected,
+        ZoneUnavailable,
+        Rescue,
+        Disabled,
+        DisabledNotJoined,
+        StopPending,
+        Stopped
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+using Zalmevik.Cfw;
+using Zalmevik.Cfw.DirectoryServices;
+using Zalmevik.DirectAuthorize.Common;
+using Zalmevik.DirectAuthorize.Agent.Common.RestPost;
+using Zalmevik.DirectAuthorize.Agent.Common.RestResponses;
+
+namespace Zalmevik.DirectAuthorize.Agent.Common
+{
+    /// <summary>
+    /// Asks the agent on the pipe DirectAuthorizeUser; answered by its handler DumpCache with DumpCacheReply.
+    /// </summary>
+    [Serializable]
+    public class DumpCacheRequest : AgentMessage
+    {
+        public override string ToString()
+        {
+            return "DumpCacheRequest";
+        }
+    }
+}

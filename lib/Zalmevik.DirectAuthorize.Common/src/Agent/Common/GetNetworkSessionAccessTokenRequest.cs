@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using Zalmevik.Cfw;
+using Zalmevik.Cfw.DirectoryServices;
+using Zalmevik.DirectAuthorize.Common;
+using Zalmevik.DirectAuthorize.Agent.Common.RestPost;
+using Zalmevik.DirectAuthorize.Agent.Common.RestResponses;
+
+namespace Zalmevik.DirectAuthorize.Agent.Common
+{
+    /// <summary>
+    /// Asks the agent on the pipe DirectAuthorizeUser; answered by its handler GetNetworkSessionAccessToken with GetNetworkSessionAccessTokenReply.
+    /// </summary>
+    [Serializable]
+    public class GetNetworkSessionAccessTokenRequest : AgentMessage
+    {
+        public Guid NetworkSessionId { get; set; }
+
+        public override string ToString()
+        {
+            return SafeFormat.Format("GetNetworkSessionAccessTokenRequest(NetworkSessionId={0})", NetworkSessionId);
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using Zalmevik.Cfw;
+using Zalmevik.Cfw.DirectoryServices;
+using Zalmevik.DirectAuthorize.Common;
+
+namespace Zalmevik.DirectAuthorize.Agent.Common.RestResponses
+{
+    /// <summary>
+    /// The cloud tenant's reply to one answer of an authentication.
+    /// </summary>
+    [Serializable]
+    public class AuthenticationResponse : Response
+    {
+
+    }
+}
