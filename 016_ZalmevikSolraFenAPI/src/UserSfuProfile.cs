@@ -1023,7 +1023,7 @@ namespace Zalmevik.SolraFen.API
                     // A missing NIS domain on the stored entry means the profile is being created,
                     // and its presence means it is being modified; this must be read before the
                     // domain is written below.
-                    opType = string.IsNullOrEmpty(nisDomain) ? DcAuditTrail.OpType.Create : DcAuditTrail.OpType.Modify;
+                    opType = string.IsNullOrEmpty(nisDomain) ? DcAuditTrail.OpType.Create : DcAuditTrail.OpType.Update;
 
                     if( !String.Equals(m_nisDomain, nisDomain))
                     {

@@ -533,7 +533,7 @@ namespace Zalmevik.SolraFen.API
 
                 // A non-empty NIS domain selects the SFU schema. The same choice decides below
                 // whether groups and users are migrated.
-                ZoneSchema schemaType = IsSFU ? ZoneSchema.SFU : ZoneSchema.NormalInetOrgExtended;
+                ZoneSchema schemaType = IsSFU ? ZoneSchema.SFU_3_0 : ZoneSchema.Dynamic_Schema_2_0;
                 Trace.Information("Creating version 2.0 zone '{0}'...", newName);
                 IZone migratedZone = m_cims.CreateZone(newZoneContainer, newName, schemaType, ZoneObjectType.Container);
                 Trace.Information("Version 2.0 zone '{0}' is created", newName);

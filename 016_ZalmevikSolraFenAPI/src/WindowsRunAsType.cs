@@ -8,5 +8,7 @@ namespace Zalmevik.SolraFen.API
         Self = 0x00,
 
         User = 0x01,
+
+        Group = 0x02,
     }
 }

@@ -429,109 +429,109 @@ namespace Zalmevik.SolraFen.API
             ITask selectedTask = null;
             switch (task)
             {
-                case ZoneDelegationTasks.ADD_GROUPS_ACCESS_ZONE:
+                case ZoneDelegationTasks.AddGroups:
                     selectedTask = ZoneDelegation.GetAddGroupsTask(this); 
                     break;
-                case ZoneDelegationTasks.ADD_OR_REMOVE_NIS_NAMESPACE_ENTRIES:
+                case ZoneDelegationTasks.AddRemoveNisEntry:
                     selectedTask = ZoneDelegation.GetAddRemoveNisEntryTask(this);
                     break;
-                case ZoneDelegationTasks.ADD_USERS_ACCESS_ZONE:
+                case ZoneDelegationTasks.AddUsers:
                     selectedTask = ZoneDelegation.GetAddUsersTask(this);
                     break;
-                case ZoneDelegationTasks.ASSIGN_OPEN_COMPUTER_ROLES_TO_COMPUTERS:
+                case ZoneDelegationTasks.AddComputerRoles:
                     selectedTask = ZoneDelegation.GetAddComputerRolesTask(this);
                     break;
-                case ZoneDelegationTasks.BUILD_COMPUTERS_INTO_NIS_MAPS_AS_NIS_SERVERS:
+                case ZoneDelegationTasks.ComputersAsNisServers:
                     selectedTask = ZoneDelegation.GetComputersAsNisServersTask(this);
                     break;
-                case ZoneDelegationTasks.DELETE_ZONES:
+                case ZoneDelegationTasks.DeleteZones:
                     selectedTask = ZoneDelegation.GetDeleteZonesTask(this);
                     break;
-                case ZoneDelegationTasks.ENFORCE_ROLES_AND_RIGHTS:
+                case ZoneDelegationTasks.EnforceRolesAndRights:
                     selectedTask = ZoneDelegation.GetEnforceRolesAndRightsTask(this);
                     break;
-                case ZoneDelegationTasks.IMPORT_ZONE_SETTINGS:
+                case ZoneDelegationTasks.Import:
                     selectedTask = ZoneDelegation.GetImportTask(this);
                     break;
-                case ZoneDelegationTasks.JOIN_COMPUTERS_TO_ZONE:
+                case ZoneDelegationTasks.JoinComputers:
                     selectedTask = ZoneDelegation.GetJoinComputersTask(this);
                     break;
-                case ZoneDelegationTasks.MANAGE_ROLE_ASSIGNMENTS:
+                case ZoneDelegationTasks.ManageRoleAssignments:
                     selectedTask = ZoneDelegation.GetManageRoleAssignmentsTask(this);
                     break;
-                case ZoneDelegationTasks.MANAGE_ROLES_AND_RIGHTS:
+                case ZoneDelegationTasks.ManageRolesAndRights:
                     selectedTask = ZoneDelegation.GetManageRolesAndRightsTask(this); 
                     break;
-                case ZoneDelegationTasks.MODIFY_COMPUTER_ROLE_ASSIGNMENTS:
+                case ZoneDelegationTasks.ModifyComputerRoles:
                     selectedTask = ZoneDelegation.GetModifyComputerRolesTask(this); 
                     break;
-                case ZoneDelegationTasks.MODIFY_COMPUTER_SETTINGS:
+                case ZoneDelegationTasks.ModifyComputers:
                     selectedTask = ZoneDelegation.GetModifyComputersTask(this); 
                     break;
-                case ZoneDelegationTasks.MODIFY_GROUP_SETTINGS:
+                case ZoneDelegationTasks.ModifyGroups:
                     selectedTask = ZoneDelegation.GetModifyGroupsTask(this); 
                     break;
-                case ZoneDelegationTasks.MODIFY_NIS_NAMESPACE_ENTRIES:
+                case ZoneDelegationTasks.ModifyNisEntry:
                     selectedTask = ZoneDelegation.GetModifyNisEntryTask(this);
                     break;
-                case ZoneDelegationTasks.MODIFY_USER_SETTINGS_APPLICABLE_TO_ALL_ZONES:
+                case ZoneDelegationTasks.ModifyUsers:
                     selectedTask = ZoneDelegation.GetModifyUsersTask(this); 
                     break;
-                case ZoneDelegationTasks.MODIFY_ZONE_SETTINGS:
+                case ZoneDelegationTasks.ModifyZone:
                     selectedTask = ZoneDelegation.GetModifyZoneTask(this); 
                     break;
-                case ZoneDelegationTasks.REMOVE_COMPUTERS_FROM_ZONE:
+                case ZoneDelegationTasks.RemoveComputers:
                     selectedTask = ZoneDelegation.GetRemoveComputersTask(this);
                     break;
-                case ZoneDelegationTasks.REMOVE_GROUPS_ACCESS_ZONE:
+                case ZoneDelegationTasks.RemoveGroups:
                     selectedTask = ZoneDelegation.GetRemoveGroupsTask(this);
                     break;
-                case ZoneDelegationTasks.REMOVE_NIS_NAMESPACE_ENTRIES:
+                case ZoneDelegationTasks.RemoveNisMap:
                     selectedTask = ZoneDelegation.GetRemoveNisMapTask(this);
                     break;
-                case ZoneDelegationTasks.REMOVE_USERS_ACCESS_ZONE:
+                case ZoneDelegationTasks.RemoveUsers:
                     selectedTask = ZoneDelegation.GetRemoveUsersTask(this);
                     break;
-                case ZoneDelegationTasks.CREATE_COMPUTER_ROLE:
+                case ZoneDelegationTasks.CreateComputerZonesComputerRoles:
                     selectedTask = ZoneDelegation.GetCreateComputerZonesComputerRolesTask(this);
                     break;
-                case ZoneDelegationTasks.DELETE_COMPUTER_ROLE:
+                case ZoneDelegationTasks.RemoveComputerZonesComputerRoles:
                     selectedTask = ZoneDelegation.GetRemoveComputerZonesComputerRolesTask(this);
                     break;
-                case ZoneDelegationTasks.ADD_PROFILES_TO_COMPUTERS:
+                case ZoneDelegationTasks.AddProfilesToComputers:
                     selectedTask = ZoneDelegation.GetAddProfilesToComputersTask(this);
                     break;
-                case ZoneDelegationTasks.REMOVE_PROFILES_FROM_COMPUTERS:
+                case ZoneDelegationTasks.RemoveProfilesFromComputers:
                     selectedTask = ZoneDelegation.GetRemoveProfilesFromComputersTask(this);
                     break;
-                case ZoneDelegationTasks.MODIFY_PROFILES_ASSIGNED_TO_COMPUTER:
+                case ZoneDelegationTasks.ModifyProfilesInComputers:
                     selectedTask = ZoneDelegation.GetModifyProfilesInComputersTask(this);
                     break;
-                case ZoneDelegationTasks.MANAGE_ASSIGNMENTS_IN_COMPUTER_ROLES:
+                case ZoneDelegationTasks.ManageRoleAssignmentsInZoneComputerZonesComputerRoles:
                     selectedTask = ZoneDelegation.GetManageAssignmentsInZoneCompZonesCompRolesTask(this);
                     break;
-                case ZoneDelegationTasks.DELEGATE_MACHINE_OVERRIDE_PERMISSIONS:
+                case ZoneDelegationTasks.DelegateMachineOverridePermissions:
                     selectedTask = ZoneDelegation.GetDelegateMachineOverridePermissionsTask(this);
                     break;
-                case ZoneDelegationTasks.CREATE_NISMAP:
+                case ZoneDelegationTasks.CreateNismap:
                     selectedTask = ZoneDelegation.GetCreateNismap(this);
                     break;
-                case ZoneDelegationTasks.ADD_LOCAL_USERS_ACCESS_ZONE:
+                case ZoneDelegationTasks.AddLocalUsers:
                     selectedTask = ZoneDelegation.GetAddLocalUsersTask(this);
                     break;
-                case ZoneDelegationTasks.ADD_LOCAL_GROUPS_ACCESS_ZONE:
+                case ZoneDelegationTasks.AddLocalGroups:
                     selectedTask = ZoneDelegation.GetAddLocalGroupsTask(this);
                     break;
-                case ZoneDelegationTasks.MODIFY_LOCAL_USERS_ACCESS_ZONE:
+                case ZoneDelegationTasks.ModifyLocalUsers:
                     selectedTask = ZoneDelegation.GetModifyLocalUsersTask(this);
                     break;
-                case ZoneDelegationTasks.MODIFY_LOCAL_GROUPS_ACCESS_ZONE:
+                case ZoneDelegationTasks.ModifyLocalGroups:
                     selectedTask = ZoneDelegation.GetModifyLocalGroupsTask(this);
                     break;
-                case ZoneDelegationTasks.REMOVE_LOCAL_USERS_ACCESS_ZONE:
+                case ZoneDelegationTasks.RemoveLocalUsers:
                     selectedTask = ZoneDelegation.GetRemoveLocalUsersTask(this);
                     break;
-                case ZoneDelegationTasks.REMOVE_LOCAL_GROUPS_ACCESS_ZONE:
+                case ZoneDelegationTasks.RemoveLocalGroups:
                     selectedTask = ZoneDelegation.GetRemoveLocalGroupsTask(this);
                     break;
             }
@@ -546,109 +546,109 @@ namespace Zalmevik.SolraFen.API
             IEnumerable<SecurityIdentifier> trustees = null;
             switch (task)
             {
-                case ZoneDelegationTasks.ADD_GROUPS_ACCESS_ZONE:
+                case ZoneDelegationTasks.AddGroups:
                     trustees = zoneGetDelegation.GetTrusteeOnAddGroupsTask();
                     break;
-                case ZoneDelegationTasks.ADD_OR_REMOVE_NIS_NAMESPACE_ENTRIES:
+                case ZoneDelegationTasks.AddRemoveNisEntry:
                     trustees = zoneGetDelegation.GetTrusteeOnAddRemoveNisEntryTask();
                     break;
-                case ZoneDelegationTasks.ADD_USERS_ACCESS_ZONE:
+                case ZoneDelegationTasks.AddUsers:
                     trustees = zoneGetDelegation.GetTrusteeOnAddUsersTask();
                     break;
-                case ZoneDelegationTasks.ASSIGN_OPEN_COMPUTER_ROLES_TO_COMPUTERS:
+                case ZoneDelegationTasks.AddComputerRoles:
                     trustees = zoneGetDelegation.GetTrusteeOnAddComputerRolesTask();
                     break;
-                case ZoneDelegationTasks.BUILD_COMPUTERS_INTO_NIS_MAPS_AS_NIS_SERVERS:
+                case ZoneDelegationTasks.ComputersAsNisServers:
                     trustees = zoneGetDelegation.GetTrusteeOnComputersAsNisServersTask();
                     break;
-                case ZoneDelegationTasks.DELETE_ZONES:
+                case ZoneDelegationTasks.DeleteZones:
                     trustees = zoneGetDelegation.GetTrusteeOnDeleteZonesTask();
                     break;
-                case ZoneDelegationTasks.ENFORCE_ROLES_AND_RIGHTS:
+                case ZoneDelegationTasks.EnforceRolesAndRights:
                     trustees = zoneGetDelegation.GetTrusteeOnEnforceRolesAndRightsTask();
                     break;
-                case ZoneDelegationTasks.IMPORT_ZONE_SETTINGS:
+                case ZoneDelegationTasks.Import:
                     trustees = zoneGetDelegation.GetTrusteeOnImportTask();
                     break;
-                case ZoneDelegationTasks.JOIN_COMPUTERS_TO_ZONE:
+                case ZoneDelegationTasks.JoinComputers:
                     trustees = zoneGetDelegation.GetTrusteeOnJoinComputersTask();
                     break;
-                case ZoneDelegationTasks.MANAGE_ROLE_ASSIGNMENTS:
+                case ZoneDelegationTasks.ManageRoleAssignments:
                     trustees = zoneGetDelegation.GetTrusteeOnManageRoleAssignmentsTask();
                     break;
-                case ZoneDelegationTasks.MANAGE_ROLES_AND_RIGHTS:
+                case ZoneDelegationTasks.ManageRolesAndRights:
                     trustees = zoneGetDelegation.GetTrusteeOnManageRolesAndRightsTask();
                     break;
-                case ZoneDelegationTasks.MODIFY_COMPUTER_ROLE_ASSIGNMENTS:
+                case ZoneDelegationTasks.ModifyComputerRoles:
                     trustees = zoneGetDelegation.GetTrusteeOnModifyComputerRolesTask();
                     break;
-                case ZoneDelegationTasks.MODIFY_COMPUTER_SETTINGS:
+                case ZoneDelegationTasks.ModifyComputers:
                     trustees = zoneGetDelegation.GetTrusteeOnModifyComputersTask();
                     break;
-                case ZoneDelegationTasks.MODIFY_GROUP_SETTINGS:
+                case ZoneDelegationTasks.ModifyGroups:
                     trustees = zoneGetDelegation.GetTrusteeOnModifyGroupsTask();
                     break;
-                case ZoneDelegationTasks.MODIFY_NIS_NAMESPACE_ENTRIES:
+                case ZoneDelegationTasks.ModifyNisEntry:
                     trustees = zoneGetDelegation.GetTrusteeOnModifyNisEntryTask();
                     break;
-                case ZoneDelegationTasks.MODIFY_USER_SETTINGS_APPLICABLE_TO_ALL_ZONES:
+                case ZoneDelegationTasks.ModifyUsers:
                     trustees = zoneGetDelegation.GetTrusteeOnModifyUsersTask();
                     break;
-                case ZoneDelegationTasks.MODIFY_ZONE_SETTINGS:
+                case ZoneDelegationTasks.ModifyZone:
                     trustees = zoneGetDelegation.GetTrusteeOnModifyZoneTask();
                     break;
-                case ZoneDelegationTasks.REMOVE_COMPUTERS_FROM_ZONE:
+                case ZoneDelegationTasks.RemoveComputers:
                     trustees = zoneGetDelegation.GetTrusteeOnRemoveComputersTask();
                     break;
-                case ZoneDelegationTasks.REMOVE_GROUPS_ACCESS_ZONE:
+                case ZoneDelegationTasks.RemoveGroups:
                     trustees = zoneGetDelegation.GetTrusteeOnRemoveGroupsTask();
                     break;
-                case ZoneDelegationTasks.REMOVE_NIS_NAMESPACE_ENTRIES:
+                case ZoneDelegationTasks.RemoveNisMap:
                     trustees = zoneGetDelegation.GetTrusteeOnRemoveNisMapTask();
                     break;
-                case ZoneDelegationTasks.REMOVE_USERS_ACCESS_ZONE:
+                case ZoneDelegationTasks.RemoveUsers:
                     trustees = zoneGetDelegation.GetTrusteeOnRemoveUsersTask();
                     break;
-                case ZoneDelegationTasks.CREATE_COMPUTER_ROLE:
+                case ZoneDelegationTasks.CreateComputerZonesComputerRoles:
                     trustees = zoneGetDelegation.GetTrusteeOnCreateComputerZonesComputerRolesTask();
                     break;
-                case ZoneDelegationTasks.DELETE_COMPUTER_ROLE:
+                case ZoneDelegationTasks.RemoveComputerZonesComputerRoles:
                     trustees = zoneGetDelegation.GetTrusteeOnRemoveComputerZonesComputerRolesTask();
                     break;
-                case ZoneDelegationTasks.ADD_PROFILES_TO_COMPUTERS:
+                case ZoneDelegationTasks.AddProfilesToComputers:
                     trustees = zoneGetDelegation.GetTrusteeOnAddProfilesToComputersTask();
                     break;
-                case ZoneDelegationTasks.REMOVE_PROFILES_FROM_COMPUTERS:
+                case ZoneDelegationTasks.RemoveProfilesFromComputers:
                     trustees = zoneGetDelegation.GetTrusteeOnRemoveProfilesFromComputersTask();
                     break;
-                case ZoneDelegationTasks.MODIFY_PROFILES_ASSIGNED_TO_COMPUTER:
+                case ZoneDelegationTasks.ModifyProfilesInComputers:
                     trustees = zoneGetDelegation.GetTrusteeOnModifyProfilesInComputersTask();
                     break;
-                case ZoneDelegationTasks.MANAGE_ASSIGNMENTS_IN_COMPUTER_ROLES:
+                case ZoneDelegationTasks.ManageRoleAssignmentsInZoneComputerZonesComputerRoles:
                     trustees = zoneGetDelegation.GetTrusteeOnManageAssignmentsInZoneCompZonesCompRolesTask();
                     break;
-                case ZoneDelegationTasks.DELEGATE_MACHINE_OVERRIDE_PERMISSIONS:
+                case ZoneDelegationTasks.DelegateMachineOverridePermissions:
                     trustees = zoneGetDelegation.GetTrusteeOnDelegateMachineOverridePermissionsTask();
                     break;
-                case ZoneDelegationTasks.CREATE_NISMAP:
+                case ZoneDelegationTasks.CreateNismap:
                     trustees = zoneGetDelegation.GetTrusteeOnCreateNismapTask();
                     break;
-                case ZoneDelegationTasks.ADD_LOCAL_USERS_ACCESS_ZONE:
+                case ZoneDelegationTasks.AddLocalUsers:
                     trustees = zoneGetDelegation.GetTrusteeOnAddLocalUsersTask();
                     break;
-                case ZoneDelegationTasks.ADD_LOCAL_GROUPS_ACCESS_ZONE:
+                case ZoneDelegationTasks.AddLocalGroups:
                     trustees = zoneGetDelegation.GetTrusteeOnAddLocalGroupsTask();
                     break;
-                case ZoneDelegationTasks.MODIFY_LOCAL_USERS_ACCESS_ZONE:
+                case ZoneDelegationTasks.ModifyLocalUsers:
                     trustees = zoneGetDelegation.GetTrusteeOnModifyLocalUsersTask();
                     break;
-                case ZoneDelegationTasks.MODIFY_LOCAL_GROUPS_ACCESS_ZONE:
+                case ZoneDelegationTasks.ModifyLocalGroups:
                     trustees = zoneGetDelegation.GetTrusteeOnModifyLocalGroupsTask();
                     break;
-                case ZoneDelegationTasks.REMOVE_LOCAL_USERS_ACCESS_ZONE:
+                case ZoneDelegationTasks.RemoveLocalUsers:
                     trustees = zoneGetDelegation.GetTrusteeOnRemoveLocalUsersTask();
                     break;
-                case ZoneDelegationTasks.REMOVE_LOCAL_GROUPS_ACCESS_ZONE:
+                case ZoneDelegationTasks.RemoveLocalGroups:
                     trustees = zoneGetDelegation.GetTrusteeOnRemoveLocalGroupsTask();
                     break;
             }
@@ -662,109 +662,109 @@ namespace Zalmevik.SolraFen.API
             IEnumerable<ZoneDelegationEffectiveTrustee> effectiveTrustees = null;
             switch (task)
             {
-                case ZoneDelegationTasks.ADD_GROUPS_ACCESS_ZONE:
+                case ZoneDelegationTasks.AddGroups:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnAddGroupsTask(trustees);
                     break;
-                case ZoneDelegationTasks.ADD_OR_REMOVE_NIS_NAMESPACE_ENTRIES:
+                case ZoneDelegationTasks.AddRemoveNisEntry:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnAddRemoveNisEntryTask(trustees);
                     break;
-                case ZoneDelegationTasks.ADD_USERS_ACCESS_ZONE:
+                case ZoneDelegationTasks.AddUsers:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnAddUsersTask(trustees);
                     break;
-                case ZoneDelegationTasks.ASSIGN_OPEN_COMPUTER_ROLES_TO_COMPUTERS:
+                case ZoneDelegationTasks.AddComputerRoles:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnAddComputerRolesTask(trustees);
                     break;
-                case ZoneDelegationTasks.BUILD_COMPUTERS_INTO_NIS_MAPS_AS_NIS_SERVERS:
+                case ZoneDelegationTasks.ComputersAsNisServers:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnComputersAsNisServersTask(trustees);
                     break;
-                case ZoneDelegationTasks.DELETE_ZONES:
+                case ZoneDelegationTasks.DeleteZones:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnDeleteZonesTask(trustees);
                     break;
-                case ZoneDelegationTasks.ENFORCE_ROLES_AND_RIGHTS:
+                case ZoneDelegationTasks.EnforceRolesAndRights:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnEnforceRolesAndRightsTask(trustees);
                     break;
-                case ZoneDelegationTasks.IMPORT_ZONE_SETTINGS:
+                case ZoneDelegationTasks.Import:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnImportTask(trustees);
                     break;
-                case ZoneDelegationTasks.JOIN_COMPUTERS_TO_ZONE:
+                case ZoneDelegationTasks.JoinComputers:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnJoinComputersTask(trustees);
                     break;
-                case ZoneDelegationTasks.MANAGE_ROLE_ASSIGNMENTS:
+                case ZoneDelegationTasks.ManageRoleAssignments:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnManageRoleAssignmentsTask(trustees);
                     break;
-                case ZoneDelegationTasks.MANAGE_ROLES_AND_RIGHTS:
+                case ZoneDelegationTasks.ManageRolesAndRights:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnManageRolesAndRightsTask(trustees);
                     break;
-                case ZoneDelegationTasks.MODIFY_COMPUTER_ROLE_ASSIGNMENTS:
+                case ZoneDelegationTasks.ModifyComputerRoles:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnModifyComputerRolesTask(trustees);
                     break;
-                case ZoneDelegationTasks.MODIFY_COMPUTER_SETTINGS:
+                case ZoneDelegationTasks.ModifyComputers:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnModifyComputersTask(trustees);
                     break;
-                case ZoneDelegationTasks.MODIFY_GROUP_SETTINGS:
+                case ZoneDelegationTasks.ModifyGroups:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnModifyGroupsTask(trustees);
                     break;
-                case ZoneDelegationTasks.MODIFY_NIS_NAMESPACE_ENTRIES:
+                case ZoneDelegationTasks.ModifyNisEntry:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnModifyNisEntryTask(trustees);
                     break;
-                case ZoneDelegationTasks.MODIFY_USER_SETTINGS_APPLICABLE_TO_ALL_ZONES:
+                case ZoneDelegationTasks.ModifyUsers:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnModifyUsersTask(trustees);
                     break;
-                case ZoneDelegationTasks.MODIFY_ZONE_SETTINGS:
+                case ZoneDelegationTasks.ModifyZone:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnModifyZoneTask(trustees);
                     break;
-                case ZoneDelegationTasks.REMOVE_COMPUTERS_FROM_ZONE:
+                case ZoneDelegationTasks.RemoveComputers:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnRemoveComputersTask(trustees);
                     break;
-                case ZoneDelegationTasks.REMOVE_GROUPS_ACCESS_ZONE:
+                case ZoneDelegationTasks.RemoveGroups:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnRemoveGroupsTask(trustees);
                     break;
-                case ZoneDelegationTasks.REMOVE_NIS_NAMESPACE_ENTRIES:
+                case ZoneDelegationTasks.RemoveNisMap:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnRemoveNisMapTask(trustees);
                     break;
-                case ZoneDelegationTasks.REMOVE_USERS_ACCESS_ZONE:
+                case ZoneDelegationTasks.RemoveUsers:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnRemoveUsersTask(trustees);
                     break;
-                case ZoneDelegationTasks.CREATE_COMPUTER_ROLE:
+                case ZoneDelegationTasks.CreateComputerZonesComputerRoles:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnCreateComputerZonesComputerRolesTask(trustees);
                     break;
-                case ZoneDelegationTasks.DELETE_COMPUTER_ROLE:
+                case ZoneDelegationTasks.RemoveComputerZonesComputerRoles:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnRemoveComputerZonesComputerRolesTask(trustees);
                     break;
-                case ZoneDelegationTasks.ADD_PROFILES_TO_COMPUTERS:
+                case ZoneDelegationTasks.AddProfilesToComputers:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnAddProfilesToComputersTask(trustees);
                     break;
-                case ZoneDelegationTasks.REMOVE_PROFILES_FROM_COMPUTERS:
+                case ZoneDelegationTasks.RemoveProfilesFromComputers:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnRemoveProfilesFromComputersTask(trustees);
                     break;
-                case ZoneDelegationTasks.MODIFY_PROFILES_ASSIGNED_TO_COMPUTER:
+                case ZoneDelegationTasks.ModifyProfilesInComputers:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnModifyProfilesInComputersTask(trustees);
                     break;
-                case ZoneDelegationTasks.MANAGE_ASSIGNMENTS_IN_COMPUTER_ROLES:
+                case ZoneDelegationTasks.ManageRoleAssignmentsInZoneComputerZonesComputerRoles:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnManageAssignmentsInZoneCompZonesCompRolesTask(trustees);
                     break;
-                case ZoneDelegationTasks.DELEGATE_MACHINE_OVERRIDE_PERMISSIONS:
+                case ZoneDelegationTasks.DelegateMachineOverridePermissions:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnDelegateMachineOverridePermissionsTask(trustees);
                     break;
-                case ZoneDelegationTasks.CREATE_NISMAP:
+                case ZoneDelegationTasks.CreateNismap:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnCreateNismapTask(trustees);
                     break;
-                case ZoneDelegationTasks.ADD_LOCAL_USERS_ACCESS_ZONE:
+                case ZoneDelegationTasks.AddLocalUsers:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnAddLocalUsersTask(trustees);
                     break;
-                case ZoneDelegationTasks.ADD_LOCAL_GROUPS_ACCESS_ZONE:
+                case ZoneDelegationTasks.AddLocalGroups:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnAddLocalGroupsTask(trustees);
                     break;
-                case ZoneDelegationTasks.MODIFY_LOCAL_USERS_ACCESS_ZONE:
+                case ZoneDelegationTasks.ModifyLocalUsers:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnModifyLocalUsersTask(trustees);
                     break;
-                case ZoneDelegationTasks.MODIFY_LOCAL_GROUPS_ACCESS_ZONE:
+                case ZoneDelegationTasks.ModifyLocalGroups:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnModifyLocalGroupsTask(trustees);
                     break;
-                case ZoneDelegationTasks.REMOVE_LOCAL_USERS_ACCESS_ZONE:
+                case ZoneDelegationTasks.RemoveLocalUsers:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnRemoveLocalUsersTask(trustees);
                     break;
-                case ZoneDelegationTasks.REMOVE_LOCAL_GROUPS_ACCESS_ZONE:
+                case ZoneDelegationTasks.RemoveLocalGroups:
                     effectiveTrustees = zoneGetDelegation.GetEffectiveTrusteeOnRemoveLocalGroupsTask(trustees);
                     break;
             }

@@ -122,7 +122,7 @@ namespace Zalmevik.SolraFen.API
 		private string m_name;
 		private string m_id;
 		private Zalmevik.SolraFen.API.Azman.Store m_store;
-		private BindState m_bindState = BindState.UnBound;
+		private BindState m_bindState = BindState.None;
 
 
 		private DirectoryEntry m_computersContainer;

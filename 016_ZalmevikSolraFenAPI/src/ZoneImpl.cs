@@ -344,7 +344,7 @@ namespace Zalmevik.SolraFen.API
 
                // Set default msDS-SupportedEncryptionTypes, this is required by krb5 GSS accept context.
                // https://msdn.microsoft.com/en-us/library/cc223480.aspx
-               DirectoryEntryEx.GetProperties(computerEntry, "msDS-SupportedEncryptionTypes").Value = MSDCSupportedEncryptionTypes.Default;
+               DirectoryEntryEx.GetProperties(computerEntry, "msDS-SupportedEncryptionTypes").Value = (int)(MSDCSupportedEncryptionTypes.AES128_CTS_HMAC_SHA1_96 | MSDCSupportedEncryptionTypes.AES256_CTS_HMAC_SHA1_96);
 
                DirectoryEntryEx.CommitChanges(computerEntry);
             }

@@ -549,7 +549,7 @@ namespace Zalmevik.SolraFen.API.Azman
                 }
             }
             // Recorded before writing so the audit type is known even if the commit then fails.
-            OperationType = m_isNewObject ? DcAuditTrail.OpType.Create : DcAuditTrail.OpType.Modify;
+            OperationType = m_isNewObject ? DcAuditTrail.OpType.Create : DcAuditTrail.OpType.Update;
             if (m_isNewObject)
             {
                 // Without a scope the assignment goes in the store's container, otherwise in the

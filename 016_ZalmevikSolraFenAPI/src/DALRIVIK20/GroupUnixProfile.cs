@@ -676,7 +676,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK20
             // The operation type is fixed before anything is written. A profile with no directory
             // entry yet counts as an Add, so a new profile is still logged as Add even after its
             // entry exists.
-            DcAuditTrail.OpType opType = m_isMarkedDelete ? DcAuditTrail.OpType.Delete : GetDirectoryEntry() == null ? DcAuditTrail.OpType.Add : DcAuditTrail.OpType.Edit;
+            DcAuditTrail.OpType opType = m_isMarkedDelete ? DcAuditTrail.OpType.Delete : GetDirectoryEntry() == null ? DcAuditTrail.OpType.Create : DcAuditTrail.OpType.Update;
             try
             {
                 if (m_isMarkedDelete)

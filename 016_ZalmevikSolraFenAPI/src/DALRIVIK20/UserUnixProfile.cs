@@ -696,7 +696,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK20
 			// The operation type is fixed before any change, so a failure audit reports the
 			// intended operation even if the object's state changes part-way.
 			DcAuditTrail.OpType opType = m_isMarkedDelete ? DcAuditTrail.OpType.Delete :
-				(this.GetDirectoryEntry() == null) ? DcAuditTrail.OpType.Add : DcAuditTrail.OpType.Update;
+				(this.GetDirectoryEntry() == null) ? DcAuditTrail.OpType.Create : DcAuditTrail.OpType.Update;
 			try
 			{
 				// Mark delete

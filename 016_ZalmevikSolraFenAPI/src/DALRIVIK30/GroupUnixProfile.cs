@@ -779,7 +779,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30
             }
             // The op type is fixed before any change: Delete if marked, otherwise Create when no
             // entry is bound, otherwise Modify. The failure audit reuses this value.
-            DcAuditTrail.OpType opType = m_isMarkedDelete ? DcAuditTrail.OpType.Delete : (de == null) ? DcAuditTrail.OpType.Create : DcAuditTrail.OpType.Modify;
+            DcAuditTrail.OpType opType = m_isMarkedDelete ? DcAuditTrail.OpType.Delete : (de == null) ? DcAuditTrail.OpType.Create : DcAuditTrail.OpType.Update;
             try
             {
                 if (m_isMarkedDelete)

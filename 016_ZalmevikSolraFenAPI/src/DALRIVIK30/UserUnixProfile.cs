@@ -863,7 +863,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30
             // The operation is chosen before any change, so a failure is audited under the same
             // operation it started as: DELETE when marked, CREATE when no entry exists, else
             // MODIFY.
-            DcAuditTrail.OpType operation = m_isMarkedDelete ? DcAuditTrail.OpType.DELETE : (null == de ? DcAuditTrail.OpType.CREATE : DcAuditTrail.OpType.MODIFY);
+            DcAuditTrail.OpType operation = m_isMarkedDelete ? DcAuditTrail.OpType.Delete : (null == de ? DcAuditTrail.OpType.Create : DcAuditTrail.OpType.Update);
 
             try
             {
@@ -1115,7 +1115,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30
 
                     // Creation was already audited right after the entry was added, so only DELETE
                     // and MODIFY are logged here to avoid a second record.
-                    if (operation != DcAuditTrail.OpType.CREATE)
+                    if (operation != DcAuditTrail.OpType.Create)
                     {
                         new DcAuditTrail.ZoneUserOperation().Success(operation, Zone.FullName, Name);
                     }

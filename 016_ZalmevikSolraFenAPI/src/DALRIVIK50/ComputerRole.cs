@@ -1240,7 +1240,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             // trail.
             Validate();
 
-            DcAuditTrail.OpType type = m_isCreate?DcAuditTrail.OpType.Create:DcAuditTrail.OpType.Modify;
+            DcAuditTrail.OpType type = m_isCreate?DcAuditTrail.OpType.Create:DcAuditTrail.OpType.Update;
             try
             {
                 if (m_isCreate)

@@ -933,7 +933,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             }
             else
             {
-                schema = ZoneSchema.None;
+                schema = ZoneSchema.Unknown;
             }
 
             // RFC profiles keep each field in its own attribute. The keyword schema keeps them as
@@ -1008,7 +1008,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             }
             else
             {
-                schema = ZoneSchema.None;
+                schema = ZoneSchema.Unknown;
             }
 
             if (schema == ZoneSchema.DALRIVIK_RFC_2307_3)
@@ -1077,7 +1077,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             }
             else
             {
-                schema = ZoneSchema.None;
+                schema = ZoneSchema.Unknown;
             }
 
             if (schema == ZoneSchema.DALRIVIK_RFC_2307_3)

@@ -705,10 +705,10 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
                 // yields Unknown.
                 TrusteeType type = (string.Equals(ptypeValue, "u", StringComparison.OrdinalIgnoreCase) ? TrusteeType.User :
                     (string.Equals(ptypeValue, "g", StringComparison.OrdinalIgnoreCase) ? TrusteeType.Group : 
-                    (string.Equals(ptypeValue, "a", StringComparison.OrdinalIgnoreCase) ? TrusteeType.AnyAuthenticatedUser :
+                    (string.Equals(ptypeValue, "a", StringComparison.OrdinalIgnoreCase) ? TrusteeType.AllADUsers :
                     (string.Equals(ptypeValue, "#", StringComparison.OrdinalIgnoreCase) ? TrusteeType.LocalUser :
                     (string.Equals(ptypeValue, "%", StringComparison.OrdinalIgnoreCase) ? TrusteeType.LocalGroup :
-                    (string.Equals(ptypeValue, "x", StringComparison.OrdinalIgnoreCase) ? TrusteeType.LocalComputerGroupUser : TrusteeType.Unknown))))));
+                    (string.Equals(ptypeValue, "x", StringComparison.OrdinalIgnoreCase) ? TrusteeType.AllUnixUser : TrusteeType.Unknown))))));
                 // Assignments with an unrecognised or missing ptype are dropped without a trace
                 // warning. This also guarantees that ptypeValue is non-null and non-empty when
                 // PType is computed below.

@@ -375,28 +375,28 @@ cn.UserName, cn.Password);
             try
             {
                 // check name
-                if ((statusId < Zalmevik.SolraFen.API.Import.StatusType.Error) && (Name.Length > 64))
+                if ((statusId < Zalmevik.SolraFen.API.Import.StatusType.Conflict) && (Name.Length > 64))
                 {
                     statusId = Zalmevik.SolraFen.API.Import.StatusType.Conflict;
                     statusDescList.Add("The length of name cannot exceed 64 characters.");
                 }
 
                 // check uid
-                if ((statusId < Zalmevik.SolraFen.API.Import.StatusType.Error) && (UserId < 0))
+                if ((statusId < Zalmevik.SolraFen.API.Import.StatusType.Conflict) && (UserId < 0))
                 {
                     statusId = Zalmevik.SolraFen.API.Import.StatusType.Conflict;
                     statusDescList.Add(string.Format("Invalid UID:{0}. UID cannot be negative", UserId));
                 }
 
                 // check gid
-                if ((statusId < Zalmevik.SolraFen.API.Import.StatusType.Error) && (GroupId < 0))
+                if ((statusId < Zalmevik.SolraFen.API.Import.StatusType.Conflict) && (GroupId < 0))
                 {
                     statusId = Zalmevik.SolraFen.API.Import.StatusType.Conflict;
                     statusDescList.Add(string.Format("Invalid GID:{0}. Primary group GID cannot be negative.", GroupId));
                 }
 
                 // check name
-                if (statusId < Zalmevik.SolraFen.API.Import.StatusType.Error)
+                if (statusId < Zalmevik.SolraFen.API.Import.StatusType.Conflict)
                 {
                     bool exists = false;
                     try {
@@ -417,7 +417,7 @@ cn.UserName, cn.Password);
                 }
 
                 // Check name conflict in users container
-                if (statusId <= Zalmevik.SolraFen.API.Import.StatusType.Set)
+                if (statusId <= Zalmevik.SolraFen.API.Import.StatusType.Warning)
                 {
                     using (DirectorySearcherEx searcher = new DirectorySearcherEx(zone.GetUsersContainer()))
                     {
