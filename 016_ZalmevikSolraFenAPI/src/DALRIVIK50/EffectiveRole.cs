@@ -84,7 +84,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                 m_state = State.AsgToAll;
             } // Enumerator
 
-            public Zalmevik.SolraFen.API.Dz.IRoleAssignment Current
+            public Zalmevik.SolraFen.API.IRoleAssignment Current
             {
                 get
                 {
@@ -420,7 +420,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                 m_state = State.AsgToAll;
             }
 
-            public Zalmevik.SolraFen.API.Dz.IRoleAssignment Current
+            public Zalmevik.SolraFen.API.IRoleAssignment Current
             {
                 get
                 {
@@ -443,8 +443,8 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                     // other type yields no candidate and is skipped.
                     while (!ret && m_itrAsgToAll.MoveNext())
                     {
-                        Zalmevik.SolraFen.API.Dz.IRoleAssignment iasg =
-                            (Zalmevik.SolraFen.API.Dz.IRoleAssignment)m_itrAsgToAll.Current;
+                        Zalmevik.SolraFen.API.IRoleAssignment iasg =
+                            (Zalmevik.SolraFen.API.IRoleAssignment)m_itrAsgToAll.Current;
 
                         Zalmevik.SolraFen.API.Dz.HzRoleAssignment hz =
                             iasg as Zalmevik.SolraFen.API.Dz.HzRoleAssignment;
@@ -490,8 +490,8 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                 {
                     while (!ret && m_itrZag.MoveNext())
                     {
-                        Zalmevik.SolraFen.API.Dz.IRoleAssignment iasg =
-                            (Zalmevik.SolraFen.API.Dz.IRoleAssignment)m_itrZag.Current;
+                        Zalmevik.SolraFen.API.IRoleAssignment iasg =
+                            (Zalmevik.SolraFen.API.IRoleAssignment)m_itrZag.Current;
 
                         Zalmevik.SolraFen.API.Dz.HzRoleAssignment hz =
                             iasg as Zalmevik.SolraFen.API.Dz.HzRoleAssignment;
@@ -564,8 +564,8 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                 {
                     while (!ret && m_itrUserRoles.MoveNext())
                     {
-                        Zalmevik.SolraFen.API.Dz.IRoleAssignment iasg =
-                            (Zalmevik.SolraFen.API.Dz.IRoleAssignment)m_itrUserRoles.Current;
+                        Zalmevik.SolraFen.API.IRoleAssignment iasg =
+                            (Zalmevik.SolraFen.API.IRoleAssignment)m_itrUserRoles.Current;
 
                         // Not orphanes and not empty
                         if( iasg.TrusteeType != TrusteeType.LocalUser && !iasg.IsRoleOrphaned && !iasg.IsTrusteeOrphaned && iasg.Role != null )

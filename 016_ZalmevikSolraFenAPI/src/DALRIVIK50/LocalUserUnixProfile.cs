@@ -2018,6 +2018,15 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             }
         }
 
+        /// <summary>
+        /// A local account has no directory account whose effective roles could be resolved, so
+        /// its effective assignments are its own.
+        /// </summary>
+        public IRoleAssignments GetEffectiveUserRoleAssignments()
+        {
+            return GetUserRoleAssignments() ?? Dz.RoleAssignments.CreateEmpty();
+        }
+
 
         /// <summary>
         /// Gets the users' local role assignment (administrative right "log into a server with this local account").

@@ -4,7 +4,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50.Import
     using System.Collections.Generic;
     using System.Runtime.InteropServices;
     using System.Xml;
-    using DirectoryServices;
+    using System.DirectoryServices;
     using API.Import;
     using Util.AD;
 
