@@ -7,9 +7,7 @@ using System.Transactions;
 using Microsoft.SqlServer.Server;
 using Zalmevik.DirectAudit.Common;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.System;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
-using Zalmevik.DirectAudit.Common.Json;
 
 namespace Zalmevik.DirectAudit.GatewayDatabase
 {

@@ -4,7 +4,6 @@ using System.Security.Permissions;
 using Microsoft.SqlServer.Server;
 using System.Data.SqlTypes;
 
-using Zalmevik.DirectAudit.GatewayCommon;
 
 namespace  Zalmevik.DirectAudit.GatewayDatabase
 {

@@ -52,5 +52,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [ColumnMapping(typeof(Tables.Alert), 8)]
             public int EventID;
         }
+        public struct Input { }
+        public enum Variables { }
     }
 }

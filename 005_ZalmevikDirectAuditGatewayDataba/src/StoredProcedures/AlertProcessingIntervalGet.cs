@@ -94,5 +94,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Variable(Direction.Output)]
             Count = 2,
         }
+        public struct Input { }
     }
 }

@@ -7,7 +7,6 @@ using Microsoft.SqlServer.Server;
 
 namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 {
-    using Zalmevik.DirectAudit.Channel.Serialization;
     using Zalmevik.DirectAudit.Common.SqlClr;
     using System.Security.Principal;
     using Zalmevik.DirectAudit.GatewayDatabase.Tables;

@@ -81,6 +81,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [ColumnMapping(typeof(Tables.AuditStore), 7)]
             public bool AgentSiteAffinity;
         } // end of Output
+        public struct Input { }
+        public enum Variables { }
     }
 
     /// <summary>
@@ -128,6 +130,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [ColumnMapping(typeof(Tables.AuditStore), 6)]
             public bool IsReportingEnabled;
         } // end of Output
+        public struct Input { }
+        public enum Variables { }
     }
 
 
@@ -172,6 +176,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [ColumnMapping(typeof(Tables.AuditStore), 5)]
             public int ActiveDatabaseId;
         } // end of Output
+        public struct Input { }
+        public enum Variables { }
     }
 
     /// <summary>

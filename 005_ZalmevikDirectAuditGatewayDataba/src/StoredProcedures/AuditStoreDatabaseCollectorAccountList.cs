@@ -6,7 +6,6 @@ using System.Security.Principal;
 using Zalmevik.DirectAudit.Common.SqlClr;
 using Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures;
 using Zalmevik.DirectAudit.Common;
-using Zalmevik.DirectAudit.SqlClr;
 using System.Security;
 using System.Security.Cryptography;
 using System.Data.SqlClient;

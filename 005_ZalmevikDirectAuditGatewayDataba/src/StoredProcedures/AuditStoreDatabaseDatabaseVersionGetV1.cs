@@ -2,7 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.Security.Principal;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.Common.SqlClr.DatabaseVersion;
+using static Zalmevik.DirectAudit.Common.SqlClr.DatabaseVersion;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 
 namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures

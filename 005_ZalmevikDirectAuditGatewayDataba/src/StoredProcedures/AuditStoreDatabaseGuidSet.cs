@@ -109,5 +109,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Variable(Direction.Input)]
             Guid,
         }
+        public struct Output { }
     }
 }

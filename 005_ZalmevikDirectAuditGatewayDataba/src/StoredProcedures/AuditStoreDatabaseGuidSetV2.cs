@@ -131,5 +131,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Variable(Direction.Input)]
             AuditStoreId,
         }
+        public struct Output { }
     }
 }

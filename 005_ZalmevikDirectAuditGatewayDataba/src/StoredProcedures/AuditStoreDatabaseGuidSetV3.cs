@@ -86,5 +86,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Variable(Direction.Input)]
             AuditStoreId
         }
+        public struct Output { }
     }
 }

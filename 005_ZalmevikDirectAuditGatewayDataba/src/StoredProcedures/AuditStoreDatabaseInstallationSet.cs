@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using Microsoft.SqlServer.Server;
 using Zalmevik.DirectAudit.Common;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.Common.Interfaces;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 
 namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
@@ -116,5 +115,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 RaiseError(e);
             }
         }
+        public struct Output { }
     }
 }

@@ -110,5 +110,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
         }
 
         #endregion
+        public struct Output { }
     }
 }

@@ -5,7 +5,6 @@ using System.Security.Principal;
 using Microsoft.SqlServer.Server;
 using Zalmevik.DirectAudit.Common;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.Common.Interfaces;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 
 namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
@@ -73,5 +72,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 RaiseError(e);
             }
         }
+        public struct Output { }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Data.SqlClient;
 using System.Security.Principal;
 using System.Transactions;
-using Zalmevik.DirectAudit.Common.Prime;
 using Zalmevik.DirectAudit.Common.SqlClr;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 using Microsoft.SqlServer.Server;
@@ -17,25 +16,25 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
         /// </summary>
         public struct Output
         {
-            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Columns.Id)]
+            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Id)]
             public int Id;
 
-            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Columns.AuditStoreId)]
+            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.AuditStoreId)]
             public int AuditStoreId;
 
-            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Columns.Guid)]
+            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Guid)]
             public Guid Guid;
 
-            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Columns.Name)]
+            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Name)]
             public string Name;
 
-            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Columns.Server)]
+            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Server)]
             public string Server;
 
-            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Columns.Database)]
+            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Database)]
             public string Database;
 
-            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Columns.Type)]
+            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Type)]
             public int Type;
         }
 
@@ -65,5 +64,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 SqlContext.Pipe.ExecuteAndSend(command);
             }
         }
+        public struct Input { }
+        public enum Variables { }
     }
 }

@@ -36,7 +36,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.AuditStoreId)]
             public int AuditStoreId;
 
-            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Guid_)]
+            [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Guid)]
             public Guid Guid;
 
             [ColumnMapping(typeof(AuditStoreDatabase), (int)AuditStoreDatabase.Name)]

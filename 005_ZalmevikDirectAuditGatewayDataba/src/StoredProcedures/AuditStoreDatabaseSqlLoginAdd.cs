@@ -95,5 +95,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 			[Variable(Direction.Input)]
 			Password=2,
 		}
+	    public struct Output { }
 	}
 }

@@ -3,7 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Security.Principal;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.Common.SqlClr.SqlTrace;
+using static Zalmevik.DirectAudit.Common.SqlClr.SqlTrace;
 
 namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 {
@@ -54,6 +54,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Variable(Direction.Input)]
             DatabaseId
         }
+        public struct Output { }
     }
 
     public class AuditStoreDatabaseTraceDisable
@@ -103,6 +104,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Variable(Direction.Input)]
             DatabaseId
         }
+        public struct Output { }
     }
 
     public class AuditStoreDatabaseTraceGetStatus
@@ -310,5 +312,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 RaiseError(e);
             }
         }
+        public struct Output { }
     }
 }

@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Security.Principal;
 using System.Transactions;
-using Zalmevik.DirectAudit.Common.Prime;
 using Zalmevik.DirectAudit.Common.SqlClr;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 using Microsoft.SqlServer.Server;

@@ -39,5 +39,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [ColumnMapping(typeof(AuditStoreSite), 1)] public string Name;
             [ColumnMapping(typeof(AuditStoreSite), 2)] public int Type;
         }
+        public struct Input { }
+        public enum Variables { }
     }
 }

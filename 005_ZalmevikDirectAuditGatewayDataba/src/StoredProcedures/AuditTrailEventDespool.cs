@@ -229,5 +229,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 }
             }
         }
+        public struct Input { }
+        public struct Output { }
+        public enum Variables { }
     }
 }

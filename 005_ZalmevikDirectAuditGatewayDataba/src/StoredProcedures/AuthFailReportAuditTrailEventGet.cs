@@ -11,14 +11,9 @@ using Microsoft.SqlServer.Server;
 using System.Collections;
 using System.Transactions;
 using System.Reflection;
-using Zalmevik.DirectAudit.Common.Utility;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.GatewayDatabase.Events;
 using Zalmevik.DirectAudit.Common;
-using Zalmevik.DirectAudit.Common.Utility.SessionReplay;
-using Zalmevik.DirectAudit.GatewayDatabase.Utility;
 using Zalmevik.DirectAudit.GatewayDatabase.Query;
-using Zalmevik.DirectAudit.GatewayDatabase.Route;
 using Zalmevik.DirectAudit.GatewayDatabase;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 

@@ -41,5 +41,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             result = true;
             return;
         }
+        public struct Input { }
     }
 }

@@ -87,5 +87,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 creationTime = creationTime.ToUniversalTime();
             }
         }
+        public struct Input { }
     }
 }

@@ -82,5 +82,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 }
             }
         }
+        public struct Input { }
     }
 }

@@ -37,5 +37,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Zalmevik.DirectAudit.Common.SqlClr.Variable(Zalmevik.DirectAudit.Common.SqlClr.Direction.Output)]
             Type,
         }
+        public struct Input { }
     }
 }

@@ -38,5 +38,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Zalmevik.DirectAudit.Common.SqlClr.ColumnMapping(typeof(Zalmevik.DirectAudit.Common.SqlClr.DatabaseVersion.DatabaseVersionGetResultset), 0)]
             public string Version;
         }
+        public struct Input { }
+        public enum Variables { }
     }
 }

@@ -63,5 +63,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 RaiseError(e);
             }
         }
+        public struct Input { }
     }
 }

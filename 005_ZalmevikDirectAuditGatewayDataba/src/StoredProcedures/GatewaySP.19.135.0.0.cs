@@ -144,6 +144,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 }
             }
         }
+        public struct Input { }
     }
 
     /// <summary>
@@ -251,6 +252,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 SqlContext.Pipe.ExecuteAndSend(command);
             }
         }
+        public struct Input { }
+        public struct Output { }
+        public enum Variables { }
     }
 
     /// <summary>
@@ -289,5 +293,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 RaiseError(ex);
             }
         }
+        public struct Input { }
     }
 }

@@ -42,5 +42,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             // Read from SqlInstance.Current, so it describes the instance running this procedure.
             sid = SqlInstance.Current.ServiceAccountDomainSid;
         }
+        public struct Input { }
     }
 }

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Principal;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.GatewayDatabase.Contracts;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 using Microsoft.SqlServer.Server;
 namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures

@@ -89,5 +89,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Variable(Direction.Output)]
             AccessRight
         }
+        public struct Input { }
     }
 }

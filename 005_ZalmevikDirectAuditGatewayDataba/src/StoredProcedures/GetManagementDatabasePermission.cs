@@ -86,5 +86,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Variable(Direction.Output)]
             AccessRight
         }
+        public struct Input { }
     }
 }

@@ -334,7 +334,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             /// This is the only output column, matching the SELECT DISTINCT SessionID that every
             /// query branch returns.
             /// </summary>
-            [ColumnMapping(typeof(AuditTrailEvent), (int)AuditTrailEvent.Columns.SessionID)]
+            [ColumnMapping(typeof(AuditTrailEvent), (int)AuditTrailEvent.SessionID)]
             public Guid SessionId;
         }
 

@@ -13,9 +13,6 @@ using Microsoft.SqlServer.Server;
 
 using Zalmevik.DirectAudit.Common.SqlClr;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
-using Zalmevik.DirectAudit.GatewayDatabase.TypeConverters;
-using Zalmevik.DirectAudit.GatewayDatabase.TableValuedFunctions;
-using Zalmevik.DirectAudit.GatewayDatabase.Schema;
 #endregion
 
 namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures

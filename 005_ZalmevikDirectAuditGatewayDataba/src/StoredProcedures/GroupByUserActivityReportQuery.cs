@@ -13,7 +13,6 @@ using Zalmevik.DirectAudit.GatewayDatabase.Query.TargetTypes;
 
 using Zalmevik.DirectAudit.Common.SqlClr;
 using Zalmevik.DirectAudit.GatewayDatabase.Query;
-using QueryRun = Zalmevik.DirectAudit.GatewayDatabase.Result.GroupByUserActivityReportQueryResult;
 namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 {
    [ContainsStoredProcedure]

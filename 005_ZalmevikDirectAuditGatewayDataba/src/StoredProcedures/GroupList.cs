@@ -50,5 +50,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             }
             return;
         }
+        public struct Input { }
+        public enum Variables { }
     }
 }

@@ -76,5 +76,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 SqlContext.Pipe.ExecuteAndSend(command);
             }
         }
+        public struct Output { }
     }
 }

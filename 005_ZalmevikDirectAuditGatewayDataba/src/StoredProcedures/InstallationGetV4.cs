@@ -345,5 +345,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 }
             }
         }
+        public struct Input { }
     }
 }

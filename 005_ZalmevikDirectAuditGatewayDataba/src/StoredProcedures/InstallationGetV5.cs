@@ -300,5 +300,6 @@ WHERE  [SystemProperty].[Name]  =  'DisableDeletingOwnSession'
             [OutputMapping((int) Variables.Count, SqlDbType.Int)]
             public int Count;
         }
+        public struct Input { }
     }
 }

@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.SqlServer.Server;
 using Zalmevik.DirectAudit.Common;
-using Zalmevik.DirectAudit.Common.Identity;
 using Zalmevik.DirectAudit.Common.SqlClr;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 
@@ -12,7 +11,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 {
 	public partial class InstallationPermissionList : GatewayStoredProcedure<InstallationPermissionList, InstallationPermissionList.Input, InstallationPermissionList.Output, InstallationPermissionList.Variables>
 	{
-		[StoredProcedure(ExecuteAs = System.Security.Principal.WellKnownSidType.LocalSystemSid, ExecuteBy = Tables.Role.User)]
+		[StoredProcedure(ExecuteAs = System.Security.Principal.WellKnownSidType.LocalSystemSid, ExecuteBy = "user")]
 		public static void StoredProcedure(string clientVersion)
 		{
 			CheckVersion(clientVersion);
@@ -41,5 +40,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 			[ColumnMapping(typeof(InstallationPermission), 2)]
 			public int AccessRight;
 		}
+	    public struct Input { }
+	    public enum Variables { }
 	}
 }

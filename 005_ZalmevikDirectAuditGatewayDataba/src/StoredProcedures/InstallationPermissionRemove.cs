@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.SqlServer.Server;
 using Zalmevik.DirectAudit.Common;
-using Zalmevik.DirectAudit.Common.Identity;
 using Zalmevik.DirectAudit.Common.SqlClr;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 using SqlParameter = System.Data.SqlClient.SqlParameter;
@@ -14,7 +13,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 {
 	public class InstallationPermissionRemove : GatewayStoredProcedure<InstallationPermissionRemove,InstallationPermissionRemove.Input, InstallationPermissionRemove.Output, InstallationPermissionRemove.Variables>
 	{
-		[StoredProcedure(ExecuteAs = System.Security.Principal.WellKnownSidType.LocalSystemSid, ExecuteBy = Tables.Role.User)]
+		[StoredProcedure(ExecuteAs = System.Security.Principal.WellKnownSidType.LocalSystemSid, ExecuteBy = "user")]
 		public static void StoredProcedure(string clientVersion, byte[] trusteeSid, out int count)
 		{
 			CheckVersion(clientVersion);

@@ -5,7 +5,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
     using System.Data;
     using System.Data.SqlClient;
     using Zalmevik.DirectAudit.Common.SqlClr;
-    using Zalmevik.DirectAudit.Gateway.Common;
     using Zalmevik.DirectAudit.GatewayDatabase.Tables;
     using Microsoft.SqlServer.Server;
 

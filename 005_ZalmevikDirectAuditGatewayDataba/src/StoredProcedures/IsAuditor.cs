@@ -58,5 +58,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Variable(Direction.Output)]
             Result
         }
+        public struct Input { }
     }
 }

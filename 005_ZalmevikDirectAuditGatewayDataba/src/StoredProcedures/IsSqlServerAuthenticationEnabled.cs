@@ -39,5 +39,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 SqlHelper.GetValue(command, Variables.Result, ref result);
             }
         }
+        public struct Input { }
     }
 }

@@ -9,7 +9,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 {
 	public class LicenseAdd : GatewayStoredProcedure<LicenseAdd, LicenseAdd.Input, LicenseAdd.Output, LicenseAdd.Variables>
 	{
-		[StoredProcedure(ExecuteAs = System.Security.Principal.WellKnownSidType.LocalSystemSid, ExecuteBy = Tables.Role.User)]
+		[StoredProcedure(ExecuteAs = System.Security.Principal.WellKnownSidType.LocalSystemSid, ExecuteBy = "user")]
 		public static void StoredProcedure(string clientVersion, string licenseKey, out int count)
 		{
 			CheckVersion(clientVersion);

@@ -7,7 +7,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 {
 	public partial class LicenseList : GatewayStoredProcedure<LicenseList, LicenseList.Input, LicenseList.Output, LicenseList.Variables>
 	{
-		[StoredProcedure(ExecuteAs = System.Security.Principal.WellKnownSidType.LocalSystemSid, ExecuteBy = Tables.Role.User)]
+		[StoredProcedure(ExecuteAs = System.Security.Principal.WellKnownSidType.LocalSystemSid, ExecuteBy = "user")]
 		public static void StoredProcedure(string clientVersion)
 		{
 			CheckVersion(clientVersion);
@@ -29,5 +29,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 			[ColumnMapping(typeof(License), 0)]
 			public string LicenseKey;
 		}
+	    public struct Input { }
+	    public enum Variables { }
 	}
 }

@@ -333,6 +333,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 				SqlContext.Pipe.ExecuteAndSend(command);
 			}
 		}
+	    public struct Input { }
+	    public enum Variables { }
 	}
 	
 	#endregion

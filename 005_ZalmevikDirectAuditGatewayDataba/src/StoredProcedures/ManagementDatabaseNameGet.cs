@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Security.Principal;
 using Zalmevik.DirectAudit.Common;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.GatewayDatabase.Strings;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 using Microsoft.SqlServer.Server;
 
@@ -59,5 +58,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Variable(Direction.Output)]
             Count
         }
+        public struct Input { }
     }
 }

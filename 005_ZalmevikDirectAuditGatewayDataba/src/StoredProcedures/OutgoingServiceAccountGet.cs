@@ -62,5 +62,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 userSid = SqlInstance.Current.ServiceAccountSid;
             }
         }
+        public struct Input { }
     }
 }

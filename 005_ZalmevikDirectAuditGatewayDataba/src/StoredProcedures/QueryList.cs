@@ -116,25 +116,27 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
         {
             #region Query
 
-            [ColumnMapping(typeof(Query), Query.Id)]
+            [ColumnMapping(typeof(Tables.Query), Tables.Query.Id)]
             public int Id;
 
-            [ColumnMapping(typeof(Query), Query.OwnerSid)]
+            [ColumnMapping(typeof(Tables.Query), Tables.Query.OwnerSid)]
             public byte[] OwnerSid;
 
-            [ColumnMapping(typeof(Query), Query.Name)]
+            [ColumnMapping(typeof(Tables.Query), Tables.Query.Name)]
             public string Name;
 
-            [ColumnMapping(typeof(Query), Query.Description)]
+            [ColumnMapping(typeof(Tables.Query), Tables.Query.Description)]
             public string Description;
 
-            [ColumnMapping(typeof(Query), Query.Definition)]
+            [ColumnMapping(typeof(Tables.Query), Tables.Query.Definition)]
             public string Definition;
 
-            [ColumnMapping(typeof(Query), Query.IsPredefined)]
+            [ColumnMapping(typeof(Tables.Query), Tables.Query.IsPredefined)]
             public bool IsPredefined;
 
             #endregion
         }
+        public struct Input { }
+        public enum Variables { }
     }
 }

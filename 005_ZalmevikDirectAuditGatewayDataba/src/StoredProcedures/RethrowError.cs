@@ -46,5 +46,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 				SqlContext.Pipe.ExecuteAndSend(command);
 			}
 		}
+	    public struct Input { }
+	    public struct Output { }
+	    public enum Variables { }
 	}
 }

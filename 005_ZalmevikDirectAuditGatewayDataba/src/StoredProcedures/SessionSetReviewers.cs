@@ -92,5 +92,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Variable(Direction.Input)]
             ReviewerSids = 2,
         }
+        public struct Output { }
     }
 }

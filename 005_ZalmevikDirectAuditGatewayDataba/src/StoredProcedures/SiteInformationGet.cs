@@ -97,5 +97,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Variable(Direction.Output)]
             Count
         }
+        public struct Input { }
     }
 }

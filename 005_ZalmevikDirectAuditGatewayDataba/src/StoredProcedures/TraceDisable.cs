@@ -28,5 +28,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             // No status is returned; TraceGetStatus reports the result.
             SqlTrace.Disable();
         }
+        public struct Input { }
+        public struct Output { }
+        public enum Variables { }
     }
 }

@@ -43,5 +43,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             // Tracing uses these exclusions from this call onward.
             SqlTrace.Enable(traceOptions);
         }
+        public struct Input { }
+        public struct Output { }
+        public enum Variables { }
     }
 }

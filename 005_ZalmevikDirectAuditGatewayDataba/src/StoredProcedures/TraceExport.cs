@@ -125,5 +125,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Variable(Direction.Input)]
             HostNames
         }
+        public struct Output { }
     }
 }

@@ -41,5 +41,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [ColumnMapping(typeof(SqlTrace.TraceGetFilesResultset), 0)]
             public string TraceFile;
         }
+        public struct Input { }
+        public enum Variables { }
     }
 }

@@ -66,5 +66,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Variable(Direction.Output)]
             Enabled,
         }
+        public struct Input { }
     }
 }

@@ -215,25 +215,25 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             /// <summary>
             /// The sequence of the snapshot
             /// </summary>
-            [ColumnMapping(typeof(RawData), ColumnNames.Sequence)]
+            [ColumnMapping(typeof(RawData), RawData.Sequence)]
             public int Sequence;
             
             /// <summary>
             /// The captured time
             /// </summary>
-            [ColumnMapping(typeof(RawData), ColumnNames.CapturedTime)]
+            [ColumnMapping(typeof(RawData), RawData.CapturedTime)]
             public DateTime CapturedTime;
 
             /// <summary>
             /// The time stamp
             /// </summary>
-            [ColumnMapping(typeof(RawData), ColumnNames.TimeStamp)]
+            [ColumnMapping(typeof(RawData), RawData.TimeStamp)]
             public long TimeStamp;   
           
             /// <summary>
             /// The snapshot (terminal data)
             /// </summary>
-            [ColumnMapping(typeof(RawData), ColumnNames.TerminalData)]
+            [ColumnMapping(typeof(RawData), RawData.TerminalData)]
             public byte[] Snapshot;
         }
 

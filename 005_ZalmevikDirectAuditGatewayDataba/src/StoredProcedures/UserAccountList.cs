@@ -74,5 +74,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 	        [ColumnMapping]
 	        public string Type;
 	    }
+        public struct Input { }
+        public enum Variables { }
 	}
 }

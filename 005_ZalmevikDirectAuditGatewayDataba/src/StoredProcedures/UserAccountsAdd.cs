@@ -13,7 +13,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 {
 	public class UserAccountsAdd : GatewayStoredProcedure<UserAccountsAdd, UserAccountsAdd.Input, UserAccountsAdd.Output, UserAccountsAdd.Variables>
 	{
-		[StoredProcedure(ExecuteAs = System.Security.Principal.WellKnownSidType.LocalSystemSid, ExecuteBy = Tables.Role.User)]
+		[StoredProcedure(ExecuteAs = System.Security.Principal.WellKnownSidType.LocalSystemSid, ExecuteBy = "user")]
 		public static void StoredProcedure(string clientVersion, byte[] userBuffer, out int count)
 		{
 			CheckVersion(clientVersion);

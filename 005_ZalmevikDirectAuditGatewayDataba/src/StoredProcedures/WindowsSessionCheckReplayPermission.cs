@@ -54,5 +54,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Zalmevik.DirectAudit.Common.SqlClr.Variable(Zalmevik.DirectAudit.Common.SqlClr.Direction.Input)]
             AuditDatabaseId,
         }
+        public struct Output { }
     }
 }

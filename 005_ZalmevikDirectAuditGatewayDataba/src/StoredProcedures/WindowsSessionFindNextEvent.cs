@@ -135,43 +135,43 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
         /// </summary>
         public struct Output
         {
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_SessionId)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.SessionId)]
             public System.Guid SessionId;
 
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_SequenceNumber)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.SequenceNumber)]
             public int SequenceNumber;
 
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_SystemTime)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.SystemTime)]
             public long SystemTime;
 
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_TimeStamp)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.TimeStamp)]
             public long TimeStamp;
 
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_Event)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.Event)]
             public int Event;
 
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_Pid)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.Pid)]
             public int Pid;
 
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_WindowId)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.WindowId)]
             public long WindowId;
 
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_Module)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.Module)]
             public string Module;
 
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_Text)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.Text)]
             public string Text;
 
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_X)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.X)]
             public int X;
 
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_Y)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.Y)]
             public int Y;
 
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_Width)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.Width)]
             public int Width;
 
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_Height)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.Height)]
             public int Height;
         }
 

@@ -113,20 +113,20 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             /// System clock time when this frame set's header was written.
             /// This field is used for time rate measurement in video playing.
             /// </summary>
-            [ColumnMapping(typeof(WashData), (int)WashData.Column.SystemTime)]
+            [ColumnMapping(typeof(WashData), (int)WashData.SystemTime)]
             public long SystemTime;
 
             /// <summary>
             /// Marshalled time stamp based on a per second tick counter
             /// of when this frame set's header was written
             /// </summary>
-            [ColumnMapping(typeof(WashData), (int)WashData.Column.TimeStamp)]
+            [ColumnMapping(typeof(WashData), (int)WashData.TimeStamp)]
             public long TimeStamp;
 
             /// <summary>
             /// The frame data
             /// </summary>
-            [ColumnMapping(typeof(WashData), (int)WashData.Column.Data)]
+            [ColumnMapping(typeof(WashData), (int)WashData.Data)]
             public System.Data.SqlTypes.SqlBytes Data;
         }
 

@@ -111,16 +111,16 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
         /// </summary>
         public struct Output
         {
-            [ColumnMapping(typeof(WashData), (int)WashData.Column.SystemTime)]
+            [ColumnMapping(typeof(WashData), (int)WashData.SystemTime)]
             public long SystemTime;
 
-            [ColumnMapping(typeof(WashData), (int)WashData.Column.TimeStamp)]
+            [ColumnMapping(typeof(WashData), (int)WashData.TimeStamp)]
             public long TimeStamp;
 
-            [ColumnMapping(typeof(WashData), (int)WashData.Column.Data)]
+            [ColumnMapping(typeof(WashData), (int)WashData.Data)]
             public System.Data.SqlTypes.SqlBytes Data;
 
-            [ColumnMapping(typeof(DesktopInfo), (int)DesktopInfo.Column.DesktopName)]
+            [ColumnMapping(typeof(DesktopInfo), (int)DesktopInfo.DesktopName)]
             public string DeskTopName;
         }
     }

@@ -7,7 +7,6 @@ using System.Data.SqlTypes;
 using Zalmevik.DirectAudit.Common;
 using Zalmevik.DirectAudit.Common.SqlClr;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
-using Zalmevik.DirectAudit.CommonLib.Models;
 
 namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 {

@@ -88,7 +88,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
         /// </summary>
         public struct Output
         {
-            [ColumnMapping(typeof(Status), (int)Status.M_State)]
+            [ColumnMapping(typeof(Status), (int)Status.State)]
             public SessionStatus State;
         }
 

@@ -119,13 +119,13 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
         /// </summary>
         public struct Output
         {
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_SystemTime)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.SystemTime)]
             public long SystemTime;
 
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_TimeStamp)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.TimeStamp)]
             public long TimeStamp;
 
-            [ColumnMapping(typeof(WashEvent), (int)WashEvent.M_Event)]
+            [ColumnMapping(typeof(WashEvent), (int)WashEvent.Event)]
             public WashEventType Event;
         }
 

@@ -14,7 +14,6 @@ using System.Diagnostics;
 using System.Resources;
 using System.Security.AccessControl;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.Common.SqlClrCommon;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using System.Net.Sockets;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using Microsoft.SqlServer.Server;
-using Zalmevik.DirectAudit.Common.Interface;
 using Zalmevik.DirectAudit.Common.SqlClr;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 using Zalmevik.DirectAudit.GatewayDatabase.Query.Predicates;

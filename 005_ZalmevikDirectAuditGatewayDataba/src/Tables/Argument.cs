@@ -12,7 +12,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Tables
 		/// <summary>
 		/// SessionId references Session.SessionID, which ties each argument to one session.
 		/// </summary>
-		[Column(SqlDbType.UniqueIdentifier, false, false, typeof(Session), (int)Session.SessionID)]
+		[Column(SqlDbType.UniqueIdentifier, false, false, typeof(Session), (int)Session.SessionId)]
 		SessionId,
 		[Column(SqlDbType.NVarChar, 128, false)]
 		Arg,

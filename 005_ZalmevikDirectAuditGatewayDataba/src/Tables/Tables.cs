@@ -144,7 +144,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Tables
         /// The type and member passed here tie this column to Session.SessionId, so renaming or
         /// retyping that member in Session also affects this column.
         /// </summary>
-        [Column( SqlDbType.UniqueIdentifier, false, false, typeof( Session ), Session.SessionId )]
+        [Column( SqlDbType.UniqueIdentifier, false, false, typeof( Session ), (int)Session.SessionId )]
         SessionId,
 
         [Column( SqlDbType.VarBinary, 85 )]

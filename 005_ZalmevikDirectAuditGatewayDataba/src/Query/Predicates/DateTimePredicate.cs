@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Text.RegularExpressions;
-using Zalmevik.DirectAudit.GatewayDatabase.Parser.GeneratedParser;
 
 using Zalmevik.DirectAudit.Common;
-using Zalmevik.DirectAudit.Common.Shared;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.GatewayDatabase.Query.Relations;
 using Zalmevik.DirectAudit.GatewayDatabase.Query.TargetTypes;
-using Zalmevik.DirectAudit.GatewayDatabase.SystemLog;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 
 namespace Zalmevik.DirectAudit.GatewayDatabase.Query.Predicates

@@ -1,6 +1,4 @@
 using System;
-using Zalmevik.DirectAudit.Common.Instrumentation;
-using Zalmevik.DirectAudit.Common.QQL;
 using Zalmevik.DirectAudit.Common.SqlClr;
 using Zalmevik.DirectAudit.GatewayDatabase.Query.TargetTypes;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;

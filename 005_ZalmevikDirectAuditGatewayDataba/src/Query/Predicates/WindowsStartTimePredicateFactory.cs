@@ -1,6 +1,5 @@
 using System;
 
-using Zalmevik.DirectAudit.GatewayDatabase.Query.Relations;
 using Zalmevik.DirectAudit.GatewayDatabase.Query.TargetTypes;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 
