@@ -1,3 +1,4 @@
+using Zalmevik.DirectAudit.GatewayDatabase.Query.TargetTypes;
 namespace Zalmevik.DirectAudit.GatewayDatabase.Query.Predicates
 {
     /// <summary>
