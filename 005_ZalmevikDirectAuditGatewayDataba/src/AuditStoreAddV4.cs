@@ -80,11 +80,11 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
 
           SqlContext.Pipe.ExecuteAndSend(cmd);
 
-          SqlHelper.GetValue(cmd, Variables.Count, out count);
+          SqlHelper.GetValue(cmd, Variables.Count, ref count);
           // Id is read only when a row was inserted, and otherwise stays 0.
           if ( count > 0 )
           {
-            SqlHelper.GetValue(cmd, Variables.Id, out id);
+            SqlHelper.GetValue(cmd, Variables.Id, ref id);
           }
         }
       }

@@ -62,17 +62,17 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
 
           SqlContext.Pipe.ExecuteAndSend(cmd);
 
-          SqlHelper.GetValue(cmd, Variables.Count, out count);
+          SqlHelper.GetValue(cmd, Variables.Count, ref count);
           
           // The other outputs are read only when a row matched. Otherwise the defaults set above
           // are kept.
           if (count > 0)
           {
-            SqlHelper.GetValue(cmd, Variables.Guid, out guid);
-            SqlHelper.GetValue(cmd, Variables.Name, out name);
-            SqlHelper.GetValue(cmd, Variables.TrustedAgentEnabled, out trustedAgentEnabled);
-            SqlHelper.GetValue(cmd, Variables.TrustedCollectorEnabled, out trustedCollectorEnabled);
-            SqlHelper.GetValue(cmd, Variables.ActiveDatabaseId, out activeDatabaseId);
+            SqlHelper.GetValue(cmd, Variables.Guid, ref guid);
+            SqlHelper.GetValue(cmd, Variables.Name, ref name);
+            SqlHelper.GetValue(cmd, Variables.TrustedAgentEnabled, ref trustedAgentEnabled);
+            SqlHelper.GetValue(cmd, Variables.TrustedCollectorEnabled, ref trustedCollectorEnabled);
+            SqlHelper.GetValue(cmd, Variables.ActiveDatabaseId, ref activeDatabaseId);
           }
         }
       }

@@ -50,7 +50,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
           SqlContext.Pipe.ExecuteAndSend(cmd);
 
           exists = false;
-          SqlHelper.GetValue(cmd, Variables.Exists, out exists);
+          SqlHelper.GetValue(cmd, Variables.Exists, ref exists);
 
         }
       }

@@ -112,7 +112,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
 
               SqlContext.Pipe.ExecuteAndSend(cmd);
 
-              SqlHelper.GetValue(cmd, Variables.Count, out count);
+              SqlHelper.GetValue(cmd, Variables.Count, ref count);
             }
 
             // This is reached only if the batch did not throw. If the scope is disposed without

@@ -8,6 +8,12 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
 	{
 		AccessDenied						= 127,
 		InvalidManagerRemove				= 128,
+		InvalidDatabaseOwnerRemove			= 129,
+		AuditStoreRemove					= 130,
+		AuditStoreDatabaseNotCreated		= 131,
+		AuditStoreDatabaseRemove			= 132,
+		Critical							= 133,
+		InvalidData							= 134,
 		IncompatibleMajorNewerAuditStoreVersion = 121,
 		IncompatibleMajorOlderAuditStoreVersion	= 120,
         IncompatibleMinorOlderAuditStoreVersion = 119,

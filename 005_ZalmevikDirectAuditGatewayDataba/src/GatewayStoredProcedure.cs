@@ -693,9 +693,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
         [SuppressMessage("Microsoft.Design", "CA1030:UseEventsWhereAppropriate")]
         protected static void RaiseUnauthorizedException(string msg)
         {
-            // ErrorState.Unauthorized is the state the client maps back to a permission failure,
+            // ErrorState.AccessDenied is the state the client maps back to a permission failure,
             // so keep it distinct from the generic states.
-            RaiseError(ErrorState.Unauthorized, msg);
+            RaiseError(ErrorState.AccessDenied, msg);
         }
 
         [SuppressMessage("Microsoft.Design", "CA1030:UseEventsWhereAppropriate")]

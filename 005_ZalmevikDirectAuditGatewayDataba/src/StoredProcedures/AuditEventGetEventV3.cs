@@ -8,6 +8,7 @@ using Microsoft.SqlServer.Server;
 namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 {
     using Zalmevik.DirectAudit.Common.SqlClr;
+    using AccessRight = Zalmevik.DirectAudit.GatewayDatabase.AccessRight;
     using System.Security.Principal;
     using Zalmevik.DirectAudit.GatewayDatabase.Tables;
     using Zalmevik.DirectAudit.GatewayDatabase.Query.Predicates;

@@ -13,6 +13,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
     using System.Text;
 
     using Zalmevik.DirectAudit.Common.SqlClr;
+    using AccessRight = Zalmevik.DirectAudit.GatewayDatabase.AccessRight;
 
     using Microsoft.SqlServer.Server;
 

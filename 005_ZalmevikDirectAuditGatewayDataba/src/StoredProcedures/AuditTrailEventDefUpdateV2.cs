@@ -7,6 +7,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
     using System.Security.Principal;
 
     using Zalmevik.DirectAudit.Common.SqlClr;
+    using AccessRight = Zalmevik.DirectAudit.GatewayDatabase.AccessRight;
 
     using Microsoft.SqlServer.Server;
 

@@ -42,7 +42,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             // query to.
             if (auditStoreID == 0)
             {
-                RaiseError(ErrorState.NoAuditStore, "Cannot find any configured Audit Store database for this installation.");
+                RaiseError(ErrorState.NoAuditStoreFound, "Cannot find any configured Audit Store database for this installation.");
             }
 
             try

@@ -9,6 +9,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
     using System.Security.Principal;
     using Zalmevik.DirectAudit.Common;
     using Zalmevik.DirectAudit.Common.SqlClr;
+    using AccessRight = Zalmevik.DirectAudit.GatewayDatabase.AccessRight;
     using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 
     /// <summary>

@@ -67,11 +67,11 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                     DefineReferenceTableColumn(Variables.Server, ManagementDatabase.Server).
                     DefineReferenceTableColumn(Variables.Database, ManagementDatabase.Database));
                 SqlContext.Pipe.ExecuteAndSend(command);
-                SqlHelper.GetValue(command, Variables.Count, out count);
+                SqlHelper.GetValue(command, Variables.Count, ref count);
                 if (count > 0)
                 {
                     // Id is read only after count confirms the insert produced a row.
-                    SqlHelper.GetValue(command, Variables.Id, out id);
+                    SqlHelper.GetValue(command, Variables.Id, ref id);
                 }
             }
 

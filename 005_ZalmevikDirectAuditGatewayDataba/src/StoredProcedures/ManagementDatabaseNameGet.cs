@@ -31,10 +31,10 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 // output parameter, no need to pass any value here.
                 command.Parameters.AddRange(Parameters(new Input()));
                 SqlContext.Pipe.ExecuteAndSend(command);
-                SqlHelper.GetValue(command, Variables.Count, out count);
+                SqlHelper.GetValue(command, Variables.Count, ref count);
                 if (count > 0)
                 {
-                    SqlHelper.GetValue(command, Variables.Name, out displayName);
+                    SqlHelper.GetValue(command, Variables.Name, ref displayName);
                 }
             }
         }

@@ -39,7 +39,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 // Count is read back from its output parameter after the command runs. The
                 // last-update time is refreshed only when count is above zero, so a write that
                 // affected nothing leaves it untouched.
-                SqlHelper.GetValue(command, Variables.Count, out count);
+                SqlHelper.GetValue(command, Variables.Count, ref count);
                 if (count > 0)
                 {
                     SetInstallationLastUpdate();

@@ -79,10 +79,10 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                     DefineReferenceTableColumn(Variables.Database, ManagementDatabase.Database));
                 SqlContext.Pipe.ExecuteAndSend(command);
                 // Id is read only after count shows that a row was inserted or found.
-                SqlHelper.GetValue(command, Variables.Count, out count);
+                SqlHelper.GetValue(command, Variables.Count, ref count);
                 if (count > 0)
                 {
-                    SqlHelper.GetValue(command, Variables.Id, out id);
+                    SqlHelper.GetValue(command, Variables.Id, ref id);
                 }
             }
 

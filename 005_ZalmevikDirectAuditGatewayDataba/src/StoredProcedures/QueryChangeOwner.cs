@@ -60,7 +60,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 
 				SqlContext.Pipe.ExecuteAndSend(cmd);
 				
-				SqlHelper.GetValue(cmd, Variables.Count, out count);
+				SqlHelper.GetValue(cmd, Variables.Count, ref count);
 			}
 
 		}

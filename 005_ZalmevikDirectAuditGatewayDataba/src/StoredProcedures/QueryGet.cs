@@ -62,17 +62,17 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 
 				SqlContext.Pipe.ExecuteAndSend(cmd);
 				
-				SqlHelper.GetValue(cmd, Variables.Count, out count);
+				SqlHelper.GetValue(cmd, Variables.Count, ref count);
 
 				// Outputs are read back only when a row matched; otherwise the empty defaults set
 				// above are returned.
 				if (count.Equals(1))
 				{
-					SqlHelper.GetValue(cmd, Variables.OwnerSid, out ownerSid);
-					SqlHelper.GetValue(cmd, Variables.Name, out name);
-					SqlHelper.GetValue(cmd, Variables.Description, out description);
-					SqlHelper.GetValue(cmd, Variables.Definition, out definition);
-					SqlHelper.GetValue(cmd, Variables.IsPredefined, out isPredefined);									
+					SqlHelper.GetValue(cmd, Variables.OwnerSid, ref ownerSid);
+					SqlHelper.GetValue(cmd, Variables.Name, ref name);
+					SqlHelper.GetValue(cmd, Variables.Description, ref description);
+					SqlHelper.GetValue(cmd, Variables.Definition, ref definition);
+					SqlHelper.GetValue(cmd, Variables.IsPredefined, ref isPredefined);									
 				}						
 			}
 			// Permission is checked after the read because the predefined flag decides whether an

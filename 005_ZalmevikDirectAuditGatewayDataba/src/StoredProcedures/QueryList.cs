@@ -59,24 +59,24 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 {
                     // Both spellings of the deletion marker are excluded, with and without spaces
                     // around the equals sign, because definitions may contain either form.
-                    sqlCommand = Build("SELECT", AllColumns, "FROM", typeof(Query), "WHERE", Query.Definition, "NOT LIKE", @"'%review=ToBeDeleted%'", "AND", Query.Definition, "NOT LIKE", @" '%review = ToBeDeleted%'", "AND", Query.Definition, "NOT LIKE", predicateShowScopeQuery);
+                    sqlCommand = Build("SELECT", AllColumns, "FROM", typeof(Tables.Query), "WHERE", Tables.Query.Definition, "NOT LIKE", @"'%review=ToBeDeleted%'", "AND", Tables.Query.Definition, "NOT LIKE", @" '%review = ToBeDeleted%'", "AND", Tables.Query.Definition, "NOT LIKE", predicateShowScopeQuery);
                 }
                 else
                 {
-                    string queryDataTable = ToSql(typeof(Query));
+                    string queryDataTable = ToSql(typeof(Tables.Query));
                     string queryPermissionDataTable = ToSql(typeof(QueryPermission));
 
                     // The first half of the union returns owned and predefined queries. The second
                     // half returns queries granted through a permission row. UNION also removes a
                     // query that matches both halves.
                     sqlCommand = Build("SELECT", AllColumns, "FROM", queryDataTable, "Where",
-                        "(", Query.OwnerSid, "=", UserSid, "OR", Query.IsPredefined, "= 1", ")",
-                        "AND", Query.Definition, "NOT LIKE", @"'%review=ToBeDeleted%'", "AND", Query.Definition, "NOT LIKE", @" '%review = ToBeDeleted%'", "AND", Query.Definition, "NOT LIKE", predicateShowScopeQuery,
+                        "(", Tables.Query.OwnerSid, "=", UserSid, "OR", Tables.Query.IsPredefined, "= 1", ")",
+                        "AND", Tables.Query.Definition, "NOT LIKE", @"'%review=ToBeDeleted%'", "AND", Tables.Query.Definition, "NOT LIKE", @" '%review = ToBeDeleted%'", "AND", Tables.Query.Definition, "NOT LIKE", predicateShowScopeQuery,
                         @"UNION ", "SELECT", AllColumns, "FROM", queryDataTable,
                         "INNER JOIN", queryPermissionDataTable, "ON",
-                        Query.Id, "=", QueryPermission.QueryId, "AND",
+                        Tables.Query.Id, "=", QueryPermission.QueryId, "AND",
                         QueryPermission.TrusteeSid, @"IN (", LoginToken, @") AND", QueryPermission.AccessRight, @"|", 2.ToString(), "=", QueryPermission.AccessRight,
-                        "Where", Query.Definition, "NOT LIKE", @"'%review=ToBeDeleted%'", "AND", Query.Definition, "NOT LIKE", @"'%review = ToBeDeleted%'", "AND", Query.Definition, "NOT LIKE", predicateShowScopeQuery, "Order by", Query.Id
+                        "Where", Tables.Query.Definition, "NOT LIKE", @"'%review=ToBeDeleted%'", "AND", Tables.Query.Definition, "NOT LIKE", @"'%review = ToBeDeleted%'", "AND", Tables.Query.Definition, "NOT LIKE", predicateShowScopeQuery, "Order by", Tables.Query.Id
                         );
                 }
             }
@@ -84,23 +84,23 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             {
                 if (CanManageQuery)
                 {
-                    sqlCommand = Build("SELECT", AllColumns, "FROM", typeof(Query));
+                    sqlCommand = Build("SELECT", AllColumns, "FROM", typeof(Tables.Query));
                 }
                 else
                 {
-                    string queryDataTable = ToSql(typeof(Query));
+                    string queryDataTable = ToSql(typeof(Tables.Query));
                     string queryPermissionDataTable = ToSql(typeof(QueryPermission));
 
                     // This is the same union without the deletion and scope-query filters. Here
                     // the OR needs no parentheses, because nothing is ANDed after it in the first
                     // half.
                     sqlCommand = Build("SELECT", AllColumns, "FROM", queryDataTable, "Where",
-                        Query.OwnerSid, "=", UserSid, "OR", Query.IsPredefined, "= 1", @"UNION ",
+                        Tables.Query.OwnerSid, "=", UserSid, "OR", Tables.Query.IsPredefined, "= 1", @"UNION ",
                         "SELECT", AllColumns, "FROM", queryDataTable,
                         "INNER JOIN", queryPermissionDataTable, "ON",
-                        Query.Id, "=", QueryPermission.QueryId, "AND",
+                        Tables.Query.Id, "=", QueryPermission.QueryId, "AND",
                         QueryPermission.TrusteeSid, @"IN (", LoginToken, @") AND", QueryPermission.AccessRight, @"|", 2.ToString(), "=", QueryPermission.AccessRight,
-                        "Order by", Query.Id
+                        "Order by", Tables.Query.Id
                         );
                 }
             }

@@ -87,7 +87,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 // Output parameter values are read after ExecuteAndSend returns.
                 SqlContext.Pipe.ExecuteAndSend(command);
 
-                SqlHelper.GetValue(command, Variables.Exists, out exists);
+                SqlHelper.GetValue(command, Variables.Exists, ref exists);
             }
         }
     }

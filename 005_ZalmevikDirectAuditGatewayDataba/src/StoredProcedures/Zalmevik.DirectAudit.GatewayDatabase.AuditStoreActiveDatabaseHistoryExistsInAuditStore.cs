@@ -107,7 +107,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 // the caller. Output parameter values are read afterwards.
                 SqlContext.Pipe.ExecuteAndSend(command);
 
-                SqlHelper.GetValue(command, Variables.Exists, out exists);
+                SqlHelper.GetValue(command, Variables.Exists, ref exists);
             }
         }
     }

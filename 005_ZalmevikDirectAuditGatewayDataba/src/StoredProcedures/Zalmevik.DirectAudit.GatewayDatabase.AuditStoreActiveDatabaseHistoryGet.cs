@@ -147,13 +147,13 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 
                 // Count is @@ROWCOUNT of the assigning SELECT, which is the number of history rows
                 // matching both the Guid and the store id.
-                SqlHelper.GetValue(command, Variables.Count, out count);
+                SqlHelper.GetValue(command, Variables.Count, ref count);
                 // With zero rows, the SELECT assigns nothing, so the variables are not read and
                 // the defaults stay.
                 if (count > 0)
                 {
-                    SqlHelper.GetValue(command, Variables.ActiveStartTime, out activeStartTime);
-                    SqlHelper.GetValue(command, Variables.ActiveEndTime, out activeEndTime);
+                    SqlHelper.GetValue(command, Variables.ActiveStartTime, ref activeStartTime);
+                    SqlHelper.GetValue(command, Variables.ActiveEndTime, ref activeEndTime);
                 }
             }
         }

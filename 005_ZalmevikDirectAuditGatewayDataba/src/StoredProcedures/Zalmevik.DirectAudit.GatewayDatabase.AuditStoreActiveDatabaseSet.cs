@@ -105,7 +105,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                     // @@ROWCOUNT is captured in the same batch right after the UPDATE; a statement
                     // placed between them would change it.
                     command.ExecuteNonQuery();
-                    SqlHelper.GetValue(command, Variables.Count, out count);
+                    SqlHelper.GetValue(command, Variables.Count, ref count);
                 }
 
                 // History is written only when the audit store row exists. The store id and Guid

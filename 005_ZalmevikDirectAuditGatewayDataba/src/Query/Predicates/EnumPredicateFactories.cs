@@ -37,7 +37,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.Predicates
         {
             // Both the Windows and Unix state factories parse against the same State enum, so the
             // accepted words are identical for both platforms.
-            get { return typeof(Predicates.State); }
+            get { return typeof(GatewayDatabase.State); }
         }
 
         /// <summary>
@@ -80,7 +80,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.Predicates
         /// <value>The target enum type.</value>
         public override Type TargetEnum
         {
-            get { return typeof(Predicates.State); }
+            get { return typeof(GatewayDatabase.State); }
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.Predicates
         /// <value>The target enum type.</value>
         public override Type TargetEnum
         {
-            get { return typeof(Predicates.SessionStatus); }
+            get { return typeof(GatewayDatabase.SessionStatus); }
         }
 
         /// <summary>
@@ -179,7 +179,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.Predicates
         /// <value>The target enum type.</value>
         public override Type TargetEnum
         {
-            get { return typeof(Predicates.SessionStatus); }
+            get { return typeof(GatewayDatabase.SessionStatus); }
         }
 
         /// <summary>

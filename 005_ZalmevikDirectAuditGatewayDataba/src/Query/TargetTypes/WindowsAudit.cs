@@ -225,9 +225,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.TargetTypes
                 {
                     columnsList.Add(SqlHelper.Build(AuditStoreId, "AS", string.Format("[{0}]", Session.AuditStoreId.ToString())));
                 }
-                else if (column.Equals(AuditStore.Id))
+                else if (column.Equals(Tables.AuditStore.Id))
                 {
-                    columnsList.Add(SqlHelper.Build(AuditStoreId, "AS", string.Format("[{0}]", AuditStore.Id.ToString())));
+                    columnsList.Add(SqlHelper.Build(AuditStoreId, "AS", string.Format("[{0}]", Tables.AuditStore.Id.ToString())));
                 }
                 else if (column.Equals(Session.AuditStoreName))
                 {

@@ -129,6 +129,21 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
             return new SqlParameter(parameterName, dbType, size) { Direction = ParameterDirection.Output };
         }
 
+        protected static SqlParameter OutputParameter(string parameterName, SqlDbType dbType)
+        {
+            return OutputParameter(parameterName, dbType, 0);
+        }
+
+        /// <summary>
+        /// SQL keywords for Build and ToSql.
+        /// </summary>
+        protected const string SELECT = "SELECT";
+        protected const string FROM = "FROM";
+        protected const string WHERE = "WHERE";
+        protected const string AND = "AND";
+        protected const string ORDER_BY = "ORDER BY";
+        protected const string EQUALS = "=";
+
         protected static string Build(params object[] values)
         {
             string result = SqlHelper.Build(values);
