@@ -5,6 +5,7 @@ using System.Resources;
 using System.Reflection;
 using System.Text;
 using System.Security.Principal;
+using Zalmevik.DirectAudit.Common.SqlClr;
 
 namespace Zalmevik.DirectAudit.AuditDatabase
 {

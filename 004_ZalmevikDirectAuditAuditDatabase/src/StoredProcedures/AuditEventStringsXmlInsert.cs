@@ -183,9 +183,9 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
         /// </summary>
         public struct Input
         {
-            [InputMapping(InputParameters.ID)]
+            [InputMapping(Variables.ID)]
             public Int32 ID;
-            [InputMapping(InputParameters.FormatStrings)]
+            [InputMapping(Variables.FormatStrings)]
             public String FormatStrings;
             
             public Input(Int32 id, String eventFormatStrings)
@@ -202,7 +202,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
         /// </summary>
         public struct Output
         {
-            [OutputMapping(OutputParameters.Status, SqlDbType.SmallInt)]
+            [OutputMapping(Variables.Status, SqlDbType.SmallInt)]
             public Int16 Status;
         }
 

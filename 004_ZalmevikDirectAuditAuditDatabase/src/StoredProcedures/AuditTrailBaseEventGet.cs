@@ -6,7 +6,6 @@ using System.Security.Principal;
 using System.Text;
 using Microsoft.SqlServer.Server;
 using Zalmevik.DirectAudit.AuditDatabase.Tables;
-using Zalmevik.DirectAudit.Common.Database.SpecificSchema;
 using Zalmevik.DirectAudit.Common.SqlClr;
 
 namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures

@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Security.Principal;
 using Microsoft.SqlServer.Server;
 using Zalmevik.DirectAudit.AuditDatabase.Tables;
-using Zalmevik.DirectAudit.Common.Database.SpecificSchema;
 using Zalmevik.DirectAudit.Common.SqlClr;
 
 namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures

@@ -79,7 +79,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
                 // Build a SQL query which will insert the event's data and retrieve the unique id for the event that we
                 // just signed so that we can track it.
                 string insertQuery = string.Format(
-                    @" INSERT INTO " + AuditTrailEvent.Table +
+                    @" INSERT INTO " + AuditDatabaseTables.AuditTrailEvent +
                     @" (" +
                     @"   " + AuditTrailEvent.Id +
                     @" , " + AuditTrailEvent.EventTime +
@@ -150,7 +150,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
                  * parameters coming in is the parameter string seperated by 
                  * commas. The parameters must be interepted according to the 
                  * type specified by the event type. */
-                    insertQuery = @" INSERT INTO " + AuditTrailEventParameterValues.Table +
+                    insertQuery = @" INSERT INTO " + AuditDatabaseTables.AuditTrailEventParameterValues +
                            @" ( " +
                            @"   " + AuditTrailEventParameterValues.EventInstanceId +
                            @" , " + AuditTrailEventParameterValues.ParameterPosition +

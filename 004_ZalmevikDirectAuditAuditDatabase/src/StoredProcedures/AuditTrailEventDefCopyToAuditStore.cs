@@ -18,6 +18,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 {
     public partial class AuditTrailEventDefCopyToAuditStore : AuditDatabaseStoredProcedure<AuditTrailEventDefCopyToAuditStore, AuditTrailEventDefCopyToAuditStore.Input, AuditTrailEventDefCopyToAuditStore.Output, AuditTrailEventDefCopyToAuditStore.Variables>
     {
+        public struct Output { }
         /// <summary>
         /// Only success and SQL-failure values are used below. Any other failure is raised as an
         /// exception.
@@ -356,27 +357,27 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
         public struct Input
         {
             /// AuditTrailProductData to be copied.
-            [InputMapping(InputParameters.AuditTrailProductData)]
+            [InputMapping(Variables.AuditTrailProductData)]
             public Byte[] AuditTrailProductData;
 
             /// AuditTrailCategoryData to be copied.
-            [InputMapping(InputParameters.AuditTrailCategoryData)]
+            [InputMapping(Variables.AuditTrailCategoryData)]
             public Byte[] AuditTrailCategoryData;
 
             /// AuditTrailBaseEventData to be copied.
-            [InputMapping(InputParameters.AuditTrailBaseEventData)]
+            [InputMapping(Variables.AuditTrailBaseEventData)]
             public Byte[] AuditTrailBaseEventData;
 
             /// AuditTrailParameterData to be copied.
-            [InputMapping(InputParameters.AuditTrailParameterData)]
+            [InputMapping(Variables.AuditTrailParameterData)]
             public Byte[] AuditTrailParameterData;
 
             /// AuditTrailEventStringsData to be copied.
-            [InputMapping(InputParameters.AuditTrailEventStringsData)]
+            [InputMapping(Variables.AuditTrailEventStringsData)]
             public Byte[] AuditTrailEventStringsData;
 
             /// AuditTrailLookupEventGroupData to be copied.
-            [InputMapping(InputParameters.AuditTrailLookupEventGroupData)]
+            [InputMapping(Variables.AuditTrailLookupEventGroupData)]
             public Byte[] AuditTrailLookupEventGroupData;
         }
 

@@ -222,31 +222,31 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 
         public struct Input
         {
-            [InputMapping(InputParameters.ProductName)]
+            [InputMapping(Variables.ProductName)]
             public String ProductName;
-            [InputMapping(InputParameters.ProductVendor)]
+            [InputMapping(Variables.ProductVendor)]
             public String ProductVendor;
-            [InputMapping(InputParameters.ProductVersion)]
+            [InputMapping(Variables.ProductVersion)]
             public String ProductVersion;
-            [InputMapping(InputParameters.Category)]
+            [InputMapping(Variables.Category)]
             public String Category;
-            [InputMapping(InputParameters.EventID)]
+            [InputMapping(Variables.EventID)]
             public Int32 EventID;
-            [InputMapping(InputParameters.EventName)]
+            [InputMapping(Variables.EventName)]
             public String EventName;
-            [InputMapping(InputParameters.Level)]
+            [InputMapping(Variables.Level)]
             public Int16 Level;
-            [InputMapping(InputParameters.ParameterCount)]
+            [InputMapping(Variables.ParameterCount)]
             public Int16 ParameterCount;
-            [InputMapping(InputParameters.EventFormatStrings)]
+            [InputMapping(Variables.EventFormatStrings)]
             public String EventFormatStrings;
-            [InputMapping(InputParameters.EventParameters)]
+            [InputMapping(Variables.EventParameters)]
             public String EventParameters;
-            [InputMapping(InputParameters.Result)]
+            [InputMapping(Variables.Result)]
             public Int32 Result;
-            [InputMapping(InputParameters.Type)]
+            [InputMapping(Variables.Type)]
             public Int32 Type;            
-            [InputMapping(InputParameters.HasRole)]
+            [InputMapping(Variables.HasRole)]
             public bool HasRole;
             
             public Input(  String productName,
@@ -282,7 +282,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 
         public struct Output
         {
-            [OutputMapping(OutputParameters.Status, SqlDbType.SmallInt)]
+            [OutputMapping(Variables.Status, SqlDbType.SmallInt)]
             public Int16 Status;
         }
 

@@ -9,6 +9,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// The message is returned as a nvarchar(max).
     public partial class AuditTrailFormat : AuditDatabaseStoredProcedure<AuditTrailFormat, AuditTrailFormat.Input, AuditTrailFormat.Output, AuditTrailFormat.Variables>
     {
+        public struct Output { }
 
         #region Stored Procedure
         [StoredProcedure(ExecuteAs=System.Security.Principal.WellKnownSidType.LocalSystemSid,
@@ -58,7 +59,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
         public struct Input
         {
             /// AuditTrailFormat string - Contains token placeholders, {0} corresponding to Parameter[0], {1} Parameter[1]
-            [InputMapping(InputParameters.FormatString)]
+            [InputMapping(Variables.FormatString)]
             public String FormatString;
 
             /// AuditTrailParameters string - Semi-colon separated list, where the parameter value starts with paramType
@@ -71,7 +72,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
             ///                  =>          "test";"abc;123\=gh\r\n\k";"\;\term";"";"";" "
             ///    I: Integer    - <paramValue> is an int32
             ///            e.g. "I 123;"  => 123
-            [InputMapping(InputParameters.ParameterString)]
+            [InputMapping(Variables.ParameterString)]
             public String ParameterString;
 
             public Input(String formatString, String parameterString)

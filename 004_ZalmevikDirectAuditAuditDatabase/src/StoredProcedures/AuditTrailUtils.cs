@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using Microsoft.SqlServer.Server;
 using System.Security.Principal;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.Common.Database.SpecificSchema;
 using Zalmevik.DirectAudit.AuditDatabase.Tables;
 
 namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures

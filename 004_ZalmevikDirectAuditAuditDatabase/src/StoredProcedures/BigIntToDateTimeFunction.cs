@@ -10,6 +10,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 		AuditDatabaseStoredProcedure
 		<BigIntToDateTimeFunction, BigIntToDateTimeFunction.Input, BigIntToDateTimeFunction.Output, BigIntToDateTimeFunction.Variables>
 	{
+		public struct Output { }
 		#region Stored Procedure
 
 		[StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "managementdb", AsFunction = true, ReturnType = "DateTime")]

@@ -16,6 +16,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class CollectorAccountList : AuditDatabaseStoredProcedure<CollectorAccountList, CollectorAccountList.Input, CollectorAccountList.Output, CollectorAccountList.Variables>
     {
+        public struct Input { } public enum Variables { }
         [StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "managementdb")]
         public static void StoredProcedure(string clientVersion)
         {

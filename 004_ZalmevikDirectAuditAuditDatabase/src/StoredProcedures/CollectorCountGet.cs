@@ -20,6 +20,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     [Obsolete("19.92.0.0")]
     public class CollectorCountGet : AuditDatabaseStoredProcedure<CollectorCountGet, CollectorCountGet.Input, CollectorCountGet.Output, CollectorCountGet.Variables>
     {
+        public struct Input { }
         [StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "managementdb")]
         public static void StoredProcedure(string clientVersion, out int connectedCount, out int disconnectedCount)
         {

@@ -13,6 +13,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     [Obsolete("19.39.0.0")]
     public class CollectorList : AuditDatabaseStoredProcedure<CollectorList, CollectorList.Input, CollectorList.Output, CollectorList.Variables>
     {
+        public struct Input { } public enum Variables { }
         public struct Output
         {
             [ColumnMapping(typeof(Collector), 0)]

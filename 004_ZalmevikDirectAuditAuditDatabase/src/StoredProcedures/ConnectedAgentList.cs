@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Security.Principal;
 using Microsoft.SqlServer.Server;
 using Zalmevik.DirectAudit.AuditDatabase.Tables;
-using Zalmevik.DirectAudit.Common.Database.SpecificSchema;
 using Zalmevik.DirectAudit.Common.SqlClr;
 
 namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
@@ -68,7 +67,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
             /// Each row maps to the AgentSid column of the Agent table by field index, so the
             /// SELECT list must keep that column.
             /// </summary>
-            [ColumnMapping(typeof (Agent), (int) (Agent.Field.AgentSid))]
+            [ColumnMapping(typeof (Agent), (int) (Agent.AgentSid))]
             public Byte[] AgentSid;
         }
 

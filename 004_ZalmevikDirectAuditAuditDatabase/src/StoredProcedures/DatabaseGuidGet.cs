@@ -12,6 +12,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class DatabaseGuidGet : AuditDatabaseStoredProcedure<DatabaseGuidGet, DatabaseGuidGet.Input, DatabaseGuidGet.Output, DatabaseGuidGet.Variables>
     {
+        public struct Input { }
         public enum Variables
         {
             [Variable(Direction.Output)]

@@ -12,6 +12,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class DatabaseGuidSet : AuditDatabaseStoredProcedure<DatabaseGuidSet, DatabaseGuidSet.Input, DatabaseGuidSet.Output, DatabaseGuidSet.Variables>
     {
+        public struct Output { }
         public enum Variables
         {
             [Variable(Direction.Input)]

@@ -12,6 +12,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class DatabaseInstallationGet : AuditDatabaseStoredProcedure<DatabaseInstallationGet, DatabaseInstallationGet.Input, DatabaseInstallationGet.Output, DatabaseInstallationGet.Variables>
     {
+        public struct Input { }
         public enum Variables
         {
             [Variable(Direction.Output)]

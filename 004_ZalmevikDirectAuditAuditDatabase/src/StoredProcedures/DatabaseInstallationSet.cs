@@ -11,6 +11,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class DatabaseInstallationSet : AuditDatabaseStoredProcedure<DatabaseInstallationSet, DatabaseInstallationSet.Input, DatabaseInstallationSet.Output, DatabaseInstallationSet.Variables>
     {
+        public struct Output { }
         public enum Variables
         {
             [Variable(Direction.Input)]

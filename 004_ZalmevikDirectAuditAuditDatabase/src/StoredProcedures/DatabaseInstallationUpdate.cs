@@ -11,6 +11,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class DatabaseInstallationUpdate : AuditDatabaseStoredProcedure<DatabaseInstallationUpdate, DatabaseInstallationUpdate.Input, DatabaseInstallationUpdate.Output, DatabaseInstallationUpdate.Variables>
     {
+        public struct Output { }
         public enum Variables
         {
             [Variable(Direction.Input)]

@@ -11,6 +11,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class DatabaseOwnerGet : AuditDatabaseStoredProcedure<DatabaseOwnerGet, DatabaseOwnerGet.Input, DatabaseOwnerGet.Output, DatabaseOwnerGet.Variables>
     {
+        public struct Input { }
         public enum Variables
         {
             [Variable(Direction.Output)]

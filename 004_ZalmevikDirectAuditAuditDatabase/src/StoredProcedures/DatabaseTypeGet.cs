@@ -11,12 +11,13 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class DatabaseTypeGet : AuditDatabaseStoredProcedure<DatabaseTypeGet, DatabaseTypeGet.Input, DatabaseTypeGet.Output, DatabaseTypeGet.Variables>
     {
+        public struct Input { }
         [StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "managementdb,setup_user")]
         public static void StoredProcedure(out int type)
         {
             // The value is the integer form of the enum. Renumbering the enum would change what
             // callers receive.
-            type = (int)DatabaseType.MsSqlServer;
+            type = (int)DatabaseType.Audit;
         }
 
         public struct Output

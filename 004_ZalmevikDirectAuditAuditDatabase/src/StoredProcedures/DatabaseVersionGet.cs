@@ -12,6 +12,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class DatabaseVersionGet : AuditDatabaseStoredProcedure<DatabaseVersionGet, DatabaseVersionGet.Input, DatabaseVersionGet.Output, DatabaseVersionGet.Variables>
     {
+        public struct Input { } public enum Variables { }
         [StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "collector,managementdb,setup_user", DoNotRegister = true)]
         public static void StoredProcedure()
         {
@@ -27,7 +28,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 
         public struct Output
         {
-            [ColumnMapping(typeof(DatabaseVersion.DatabaseVersionGetResultset), (int)DatabaseVersion.DatabaseVersionGetResultset.Columns.Version)]
+            [ColumnMapping(typeof(DatabaseVersion.DatabaseVersionGetResultset), (int)DatabaseVersion.DatabaseVersionGetResultset.Version)]
             public string Version;
         }
     }

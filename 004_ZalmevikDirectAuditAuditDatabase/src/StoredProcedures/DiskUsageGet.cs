@@ -15,6 +15,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 		AuditDatabaseStoredProcedure
 		<DiskUsageGet, DiskUsageGet.Input, DiskUsageGet.Output, DiskUsageGet.Variables>
 	{
+		public struct Input { }
 		#region Stored Procedure
 
 		[StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "managementdb")]

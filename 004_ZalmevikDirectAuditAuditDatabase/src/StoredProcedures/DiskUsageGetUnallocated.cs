@@ -16,6 +16,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 		AuditDatabaseStoredProcedure
 		<DiskUsageGetUnallocated, DiskUsageGetUnallocated.Input, DiskUsageGetUnallocated.Output, DiskUsageGetUnallocated.Variables>
 	{
+		public struct Input { }
 		#region Stored Procedure
 
 		[StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "managementdb")]

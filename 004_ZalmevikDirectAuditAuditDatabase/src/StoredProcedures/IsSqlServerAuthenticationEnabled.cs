@@ -13,6 +13,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     public class IsSqlServerAuthenticationEnabled :
         AuditDatabaseStoredProcedure<IsSqlServerAuthenticationEnabled, IsSqlServerAuthenticationEnabled.Input, IsSqlServerAuthenticationEnabled.Output, IsSqlServerAuthenticationEnabled.Variables>
     {
+        public struct Input { }
         public struct Output
         {
             [OutputMapping(Variables.Result, System.Data.SqlDbType.Bit)]

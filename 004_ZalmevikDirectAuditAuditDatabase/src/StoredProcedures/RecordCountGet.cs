@@ -16,6 +16,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 		AuditDatabaseStoredProcedure
 		<RecordCountGet, RecordCountGet.Input, RecordCountGet.Output, RecordCountGet.Variables>
 	{
+		public struct Input { }
 		#region Stored Procedure
 
 		[StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "managementdb")]

@@ -14,6 +14,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 	public class RethrowError :
 		AuditDatabaseStoredProcedure<RethrowError, RethrowError.Input, RethrowError.Output, RethrowError.Variables>
 	{
+	    public struct Input { } public struct Output { } public enum Variables { }
 		#region Stored Procedure
 
 		[StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "managementdb")]

@@ -16,6 +16,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 		AuditDatabaseStoredProcedure
 		<ServiceAccountDomainSidGet, ServiceAccountDomainSidGet.Input, ServiceAccountDomainSidGet.Output, ServiceAccountDomainSidGet.Variables>
 	{
+		public struct Input { }
 		#region Stored Procedure
 
 		[StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "managementdb")]

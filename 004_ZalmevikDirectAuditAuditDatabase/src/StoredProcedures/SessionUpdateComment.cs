@@ -51,7 +51,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 							InputParameter("@Comment", typeof(String), comment),
 							OutputParameter("@Count", SqlDbType.Int)
 						},
-						Variables.Comment));
+						Variables.Comment, Tables.SessionDetail.Comment));
 
 				SqlContext.Pipe.ExecuteAndSend(command);
 				SqlHelper.GetValue(command, Variables.Count, ref count);

@@ -10,6 +10,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class SqlInstanceGetRequiredSPNs : AuditDatabaseStoredProcedure<SqlInstanceGetRequiredSPNs, SqlInstanceGetRequiredSPNs.Input, SqlInstanceGetRequiredSPNs.Output, SqlInstanceGetRequiredSPNs.Variables>
     {
+        public struct Input { } public enum Variables { }
         [StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "managementdb,setup_user")]
         public static void StoredProcedure(string clientVersion)
         {

@@ -13,6 +13,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     public class SqlLoginAdd :
         AuditDatabaseStoredProcedure<SqlLoginAdd, SqlLoginAdd.Input, SqlLoginAdd.Output, SqlLoginAdd.Variables>
     {
+        public struct Output { }
         public struct Input
         {
             [InputMapping((int)Variables.Login)]

@@ -10,6 +10,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class SqlLoginList : AuditDatabaseStoredProcedure<SqlLoginList, SqlLoginList.Input, SqlLoginList.Output, SqlLoginList.Variables>
     {
+        public struct Input { } public enum Variables { }
         public struct Output
         {
             [ColumnMapping]

@@ -14,6 +14,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     public partial class IsDatabaseOwner :
         AuditDatabaseStoredProcedure<IsDatabaseOwner, IsDatabaseOwner.Input, IsDatabaseOwner.Output, IsDatabaseOwner.Variables>
     {
+        public struct Input { }
         /// <remarks>
         /// Since "IS_MEMBER" keyword may return null, make the stored procedure run under
         /// "LocalSystem" account so that IS_MEMBER(db_owner) always returns 1.

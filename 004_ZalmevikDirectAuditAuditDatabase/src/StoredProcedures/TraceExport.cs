@@ -14,6 +14,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     public class TraceExport:
         AuditDatabaseStoredProcedure<TraceExport, TraceExport.Input, TraceExport.Output, TraceExport.Variables>
     {
+        public struct Output { }
         public struct Input
         {
             [InputMapping((int)Variables.TraceFile)]

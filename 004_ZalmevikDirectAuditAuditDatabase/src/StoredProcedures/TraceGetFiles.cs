@@ -10,6 +10,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     public class TraceGetFiles:
         AuditDatabaseStoredProcedure<TraceGetFiles, TraceGetFiles.Input, TraceGetFiles.Output, TraceGetFiles.Variables>
     {
+        public struct Input { } public enum Variables { }
         public struct Output
         {
             /// <summary>

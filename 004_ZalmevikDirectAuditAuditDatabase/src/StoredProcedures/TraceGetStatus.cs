@@ -12,6 +12,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     public class TraceGetStatus:
         AuditDatabaseStoredProcedure<TraceGetStatus, TraceGetStatus.Input, TraceGetStatus.Output, TraceGetStatus.Variables>
     {
+        public struct Input { }
         public struct Output
         {
             [OutputMapping(Variables.TraceId, System.Data.SqlDbType.Int)]

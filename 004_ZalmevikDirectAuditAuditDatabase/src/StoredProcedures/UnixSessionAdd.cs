@@ -10,6 +10,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 {
     public partial class UnixSessionAdd : AuditDatabaseStoredProcedure<UnixSessionAdd, UnixSessionAdd.Input, UnixSessionAdd.Output, UnixSessionAdd.Variables>
     {
+        public struct Output { }
         #region Input and output schema declarations
         /// <summary>
         /// One entry per procedure input. Input fields refer back to these through InputMapping,

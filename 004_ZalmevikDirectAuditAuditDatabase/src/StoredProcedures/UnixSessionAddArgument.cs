@@ -11,6 +11,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 {
     public partial class UnixSessionAddArgument : AuditDatabaseStoredProcedure<UnixSessionAddArgument, UnixSessionAddArgument.Input, UnixSessionAddArgument.Output, UnixSessionAddArgument.Variables>
     {
+        public struct Output { }
         #region Input and output schema declarations
         public enum Variables
         {

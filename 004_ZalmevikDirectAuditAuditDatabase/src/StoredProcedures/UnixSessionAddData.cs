@@ -12,6 +12,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class UnixSessionAddData : AuditDatabaseStoredProcedure<UnixSessionAddData, UnixSessionAddData.Input, UnixSessionAddData.Output, UnixSessionAddData.Variables>
     {
+        public struct Output { }
         public struct Input
         {
             [InputMapping(MapValue = (int)Variables.SessionId)]

@@ -7,6 +7,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 {
     public partial class UnixSessionAddEvent : AuditDatabaseStoredProcedure<UnixSessionAddEvent, UnixSessionAddEvent.Input, UnixSessionAddEvent.Output, UnixSessionAddEvent.Variables>
     {
+        public struct Output { }
         /// <summary>
         /// Runs under the local system account and may only be invoked by the collector role, so
         /// callers need no direct rights on the Command table.

@@ -12,6 +12,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class UnixSessionAddSnapshot : AuditDatabaseStoredProcedure<UnixSessionAddSnapshot, UnixSessionAddSnapshot.Input, UnixSessionAddSnapshot.Output, UnixSessionAddSnapshot.Variables>
     {
+        public struct Output { }
         public struct Input
         {
             [InputMapping(MapValue = (int)Variables.SessionId)]

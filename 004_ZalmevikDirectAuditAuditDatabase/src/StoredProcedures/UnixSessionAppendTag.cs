@@ -8,6 +8,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 {
     public partial class UnixSessionAppendTag : AuditDatabaseStoredProcedure<UnixSessionAppendTag, UnixSessionAppendTag.Input, UnixSessionAppendTag.Output, UnixSessionAppendTag.Variables>
     {
+        public struct Output { }
         /// <summary>
         /// Runs as local system and may only be called by the collector, like the other session
         /// procedures.
@@ -21,8 +22,8 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
             // The .WRITE form with a NULL offset appends the tag to the end of the existing value
             // instead of replacing it; only the row with sequence 0, the first raw data row of the
             // session, carries tags.
-            string sql = " UPDATE " + Tables.RawData.TableName + " WITH (ROWLOCK)"
-                       + " SET " + Tables.RawData.Tag.Name + ".WRITE( " + Variables.Tag.ArgumentName() + ", NULL, 0)"
+            string sql = " UPDATE " + AuditDatabaseTables.RawData + " WITH (ROWLOCK)"
+                       + " SET " + Tables.RawData.Tag.ToString() + ".WRITE( " + Variables.Tag.ArgumentName() + ", NULL, 0)"
                        + " WHERE " + Tables.RawData.SessionId.ColumnName() + " = " + Variables.SessionId.ArgumentName()
                          + " AND " + Tables.RawData.Sequence.ColumnName() + " = " +  String.Format(" {0} ", initialSequence);
 

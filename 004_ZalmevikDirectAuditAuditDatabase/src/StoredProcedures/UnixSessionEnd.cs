@@ -9,6 +9,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 {
     public partial class UnixSessionEnd : AuditDatabaseStoredProcedure<UnixSessionEnd, UnixSessionEnd.Input, UnixSessionEnd.Output, UnixSessionEnd.Variables>
     {
+        public struct Output { }
         [StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "collector")]
         public static void StoredProcedure(string clientVersion, Guid sessionId, DateTime endTime)
         {
@@ -17,7 +18,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
             int rowsAffected = 0;
             // @@ROWCOUNT is read in the same batch straight after the UPDATE, before any other
             // statement can reset it.
-            string sql = "UPDATE " + Tables.Session.TableName + " WITH (ROWLOCK)"
+            string sql = "UPDATE " + AuditDatabaseTables.Session + " WITH (ROWLOCK)"
                            + " SET " + Tables.Session.EndTime.ColumnName() + " = " + Variables.EndTime.ArgumentName() + ","
                            + " " + Tables.Session.State.ColumnName() + " = " + ((int)SessionState.Completed).ToString("D") + ""
                        + " WHERE " + Tables.Session.SessionId.ColumnName() + " = " + Variables.SessionId.ArgumentName() + " "

@@ -15,7 +15,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
             CheckVersion(clientVersion);
             // IF EXISTS stops at the first match, and the ELSE branch ensures @Exists is always
             // assigned, never left NULL.
-            string sql = "IF EXISTS(SELECT" + " 1 FROM " + Tables.Session.TableName
+            string sql = "IF EXISTS(SELECT" + " 1 FROM " + AuditDatabaseTables.Session
                        + " WHERE " + Tables.Session.SessionId.ColumnName() + " = " + Variables.SessionId.ArgumentName() + " )"
                        + " SET " + Variables.Exists.ArgumentName() + " = 1"
                        + " ELSE"

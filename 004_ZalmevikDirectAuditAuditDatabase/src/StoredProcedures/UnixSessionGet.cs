@@ -16,7 +16,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
             // NOLOCK reads may see uncommitted session rows; an unknown id sends an empty result
             // set to the caller instead of an error.
             string sql = String.Format("SELECT" + " {0} , {1} , {2}"
-                       + " FROM " + Tables.Session.TableName + " WITH(NOLOCK)"
+                       + " FROM " + AuditDatabaseTables.Session + " WITH(NOLOCK)"
                        + " WHERE " + Tables.Session.SessionId.ColumnName() + " = " + Variables.SessionId.ArgumentName() + " ",
                        Tables.Session.UserName.ColumnName(),
                        Tables.Session.StartTime.ColumnName(),

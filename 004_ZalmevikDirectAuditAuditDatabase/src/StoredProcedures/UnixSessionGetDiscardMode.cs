@@ -45,7 +45,7 @@ using(SqlCommand sqlCommand = CreateCommand(sqlText)) { sqlCommand.Parameters.Ad
             /// <summary>
             /// This is nullable because the row may be missing or the column may hold NULL.
             /// </summary>
-            [ColumnMapping(typeof(Session), (int)Session.Columns.DiscardMode)]
+            [ColumnMapping(typeof(Session), (int)Session.DiscardMode)]
             public bool? DiscardMode;
         }
         public enum Variables

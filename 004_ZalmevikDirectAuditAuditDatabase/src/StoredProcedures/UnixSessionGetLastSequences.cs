@@ -21,16 +21,16 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
             string sql = " SELECT TOP 1 " + Variables.Sequence.ArgumentName() + " = " + Tables.RawData.Sequence.ColumnName() + " , "
                                             + Variables.DataCapturedTime.ArgumentName() + " = " + Tables.RawData.CapturedTime.ColumnName() + " , " 
                                             + Variables.DataTimeStamp.ArgumentName() + " = " + Tables.RawData.TimeStamp.ColumnName() + " "
-                       + " FROM " + Tables.RawData.TableName + " WITH(NOLOCK)"
+                       + " FROM " + AuditDatabaseTables.RawData + " WITH(NOLOCK)"
                        + " WHERE " + Tables.RawData.SessionId.ColumnName() + " = " + Variables.SessionId.ArgumentName() + " "
                        + " ORDER BY " + Tables.RawData.Sequence.ColumnName() + " DESC"
                        + " SELECT TOP 1 " + Variables.SnapshotSequence.ArgumentName() + " = " + Tables.Snapshot.Sequence.ColumnName() + " , "
                                           + Variables.SnapshotData.ArgumentName() + " = " + Tables.Snapshot.TerminalData.ColumnName() + " "
-                       + " FROM " + Tables.Snapshot.TableName + " WITH(NOLOCK)"
+                       + " FROM " + AuditDatabaseTables.Snapshot + " WITH(NOLOCK)"
                        + " WHERE " + Tables.Snapshot.SessionId.ColumnName() + " = " + Variables.SessionId.ArgumentName() + " "
                        + " ORDER BY " + Tables.Snapshot.Sequence.ColumnName() + " DESC"
                        + " SELECT " + Variables.CommandSequence.ArgumentName() + " = ISNULL(MAX( " + Tables.Command.Sequence.ColumnName() + " ), 0)"
-                       + " FROM " + Tables.Command.TableName + " WITH(NOLOCK)"
+                       + " FROM " + AuditDatabaseTables.Command + " WITH(NOLOCK)"
                        + " WHERE " + Tables.Command.SessionId.ColumnName() + " = " + Variables.SessionId.ArgumentName() + " ";
 
             using (SqlCommand command = CreateCommand(sql))

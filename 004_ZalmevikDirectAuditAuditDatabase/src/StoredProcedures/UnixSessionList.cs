@@ -11,6 +11,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 {
     public partial class UnixSessionList : AuditDatabaseStoredProcedure<UnixSessionList, UnixSessionList.Input, UnixSessionList.Output, UnixSessionList.Variables>
     {
+        public struct Input { } public enum Variables { }
         #region Input and output schema declarations
         /// <summary>
         /// Row shape of the result set; each field is tied to a Session column through its
@@ -18,38 +19,38 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
         /// </summary>
         public struct Output
         {
-            [ColumnMapping(typeof(Session), (int)Session.Columns.SessionId)]
+            [ColumnMapping(typeof(Session), (int)Session.SessionId)]
             public Guid SessionId;
-            [ColumnMapping(typeof(Session), (int)Session.Columns.MachineName)]
+            [ColumnMapping(typeof(Session), (int)Session.MachineName)]
             public String MachineName;
-            [ColumnMapping(typeof(Session), (int)Session.Columns.MachineAddress)]
+            [ColumnMapping(typeof(Session), (int)Session.MachineAddress)]
             public Int64 MachineAddress;
-            [ColumnMapping(typeof(Session), (int)Session.Columns.MachinePrincipal)]
+            [ColumnMapping(typeof(Session), (int)Session.MachinePrincipal)]
             public String MachinePrincipal;
-            [ColumnMapping(typeof(Session), (int)Session.Columns.StartTime)]
+            [ColumnMapping(typeof(Session), (int)Session.StartTime)]
             public DateTime StartTime;
-            [ColumnMapping(typeof(Session), (int)Session.Columns.UserName)]
+            [ColumnMapping(typeof(Session), (int)Session.UserName)]
             public String UserName;
-            [ColumnMapping(typeof(Session), (int)Session.Columns.UnixName)]
+            [ColumnMapping(typeof(Session), (int)Session.UnixName)]
             public String UnixName;
-            [ColumnMapping(typeof(Session), (int)Session.Columns.DisplayName)]
+            [ColumnMapping(typeof(Session), (int)Session.DisplayName)]
             public String DisplayName;
-            [ColumnMapping(typeof(Session), (int)Session.Columns.IsAdUser)]
+            [ColumnMapping(typeof(Session), (int)Session.IsAdUser)]
             public Boolean IsAdUser;
-            [ColumnMapping(typeof(Session), (int)Session.Columns.AdUserSid)]
+            [ColumnMapping(typeof(Session), (int)Session.AdUserSid)]
             public Byte[] AdUserSid;
-            [ColumnMapping(typeof(Session), (int)Session.Columns.Tty)]
+            [ColumnMapping(typeof(Session), (int)Session.Tty)]
             public String Tty;
-            [ColumnMapping(typeof(Session), (int)Session.Columns.ClientName)]
+            [ColumnMapping(typeof(Session), (int)Session.ClientName)]
             public String ClientName;
-            [ColumnMapping(typeof(Session), (int)Session.Columns.ClientAddress)]
+            [ColumnMapping(typeof(Session), (int)Session.ClientAddress)]
             public Int64 ClientAddress;
-            [ColumnMapping(typeof(Session), (int)Session.Columns.State)]
+            [ColumnMapping(typeof(Session), (int)Session.State)]
             public SessionState State;
             /// <summary>
             /// Nullable because UnixSessionAdd writes NULL here when the caller passes no end time.
             /// </summary>
-            [ColumnMapping(typeof(Session), (int)Session.Columns.EndTime)]
+            [ColumnMapping(typeof(Session), (int)Session.EndTime)]
             public DateTime? EndTime;
         }
         #endregion Input and output schema declarations

@@ -20,7 +20,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
             // NOLOCK means sessions changing state concurrently may appear or be missing in the
             // list.
             string sql = " SELECT " + Tables.Session.SessionId.ColumnName() + ""
-                       + " FROM " + Tables.Session.TableName + " WITH(NOLOCK)"
+                       + " FROM " + AuditDatabaseTables.Session + " WITH(NOLOCK)"
                        + " WHERE " + Tables.Session.State.ColumnName() + " = " + Variables.State.ArgumentName() + ""
                          + " AND " + Tables.Session.MachinePrincipal.ColumnName() + " = " + Variables.MachinePrincipal.ArgumentName() + " ";
 

@@ -12,6 +12,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     // </summary>
     public partial class UnixSessionSetClientName : AuditDatabaseStoredProcedure<UnixSessionSetClientName, UnixSessionSetClientName.Input, UnixSessionSetClientName.Output, UnixSessionSetClientName.Variables>
     {
+        public struct Output { }
         #region StoredProcedure Code
 
         // <summary>

@@ -12,6 +12,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class UnixSessionSetDiscardMode : AuditDatabaseStoredProcedure<UnixSessionSetDiscardMode, UnixSessionSetDiscardMode.Input, UnixSessionSetDiscardMode.Output, UnixSessionSetDiscardMode.Variables>
     {
+        public struct Output { }
         [StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "collector")]
         public static void StoredProcedure(string clientVersion, Guid sessionId, bool discardMode)
         {

@@ -12,6 +12,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     // </summary>
     public partial class UnixSessionSetInProgress : AuditDatabaseStoredProcedure<UnixSessionSetInProgress, UnixSessionSetInProgress.Input, UnixSessionSetInProgress.Output, UnixSessionSetInProgress.Variables>
     {
+        public struct Output { }
         #region StoredProcedure Code
 
         // <summary>

@@ -13,6 +13,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class UnixSessionSetTerminated : AuditDatabaseStoredProcedure<UnixSessionSetTerminated, UnixSessionSetTerminated.Input, UnixSessionSetTerminated.Output, UnixSessionSetTerminated.Variables>
     {
+        public struct Output { }
         [StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "collector")]
         public static void StoredProcedure(string clientVersion, Guid sessionId, string machinePrincipal, string tty, DateTime endTime)
         {

@@ -12,6 +12,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class UnixSessionSetUserName : AuditDatabaseStoredProcedure<UnixSessionSetUserName, UnixSessionSetUserName.Input, UnixSessionSetUserName.Output, UnixSessionSetUserName.Variables>
     {
+        public struct Output { }
         [StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "collector")]
         public static void StoredProcedure(string clientVersion, Guid sessionId, string userName)
         {

@@ -125,6 +125,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public partial class SessionSetReviewers : AuditDatabaseStoredProcedure<SessionSetReviewers, SessionSetReviewers.Input, SessionSetReviewers.Output, SessionSetReviewers.Variables>
     {
+        public struct Output { }
         #region Types
 
         /// <summary>

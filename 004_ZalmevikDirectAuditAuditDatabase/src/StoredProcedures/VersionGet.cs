@@ -10,6 +10,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class VersionGet : AuditDatabaseStoredProcedure<VersionGet, VersionGet.Input, VersionGet.Output, VersionGet.Variables>
     {
+        public struct Input { }
         [SqlProcedure(Name = "VersionGet")]
         [StoredProcedure(ExecuteAs= System.Security.Principal.WellKnownSidType.LocalSystemSid, ExecuteBy = "managementdb,setup_user")]
         public static void StoredProcedure(string clientVersion, out string version)

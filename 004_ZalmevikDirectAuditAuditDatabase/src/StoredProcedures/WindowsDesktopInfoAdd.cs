@@ -15,6 +15,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class WindowsDesktopInfoAdd : AuditDatabaseStoredProcedure<WindowsDesktopInfoAdd, WindowsDesktopInfoAdd.Input, WindowsDesktopInfoAdd.Output, WindowsDesktopInfoAdd.Variables>
     {
+        public struct Output { }
         /// <summary>
         /// All three are inputs; nothing is returned to the caller.
         /// </summary>

@@ -14,6 +14,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class WindowsSessionAdd : AuditDatabaseStoredProcedure<WindowsSessionAdd, WindowsSessionAdd.Input, WindowsSessionAdd.Output, WindowsSessionAdd.Variables>
 	{
+        public struct Output { }
         /// <summary>
         /// Field order matches the InputMapping indexes, which in turn follow the Variables enum;
         /// reordering one without the others misaligns the mapping.

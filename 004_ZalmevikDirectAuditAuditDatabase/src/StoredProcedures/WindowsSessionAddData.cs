@@ -13,6 +13,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     [Obsolete("19.35.0.0")]
     public class WindowsSessionAddData : AuditDatabaseStoredProcedure<WindowsSessionAddData, WindowsSessionAddData.Input, WindowsSessionAddData.Output, WindowsSessionAddData.Variables>
     {
+        public struct Output { }
         public struct Input
         {
             [InputMapping(0)]

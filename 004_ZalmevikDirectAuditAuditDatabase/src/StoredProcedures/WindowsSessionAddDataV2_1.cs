@@ -12,6 +12,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class WindowsSessionAddDataV2_1 : AuditDatabaseStoredProcedure<WindowsSessionAddDataV2_1, WindowsSessionAddDataV2_1.Input, WindowsSessionAddDataV2_1.Output, WindowsSessionAddDataV2_1.Variables>
     	{
+        public struct Output { }
         public struct Input
         {
             [InputMapping(0)]

@@ -13,6 +13,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 	[Obsolete("19.35.0.0")]
 	public class WindowsSessionAddEvent : AuditDatabaseStoredProcedure<WindowsSessionAddEvent, WindowsSessionAddEvent.Input, WindowsSessionAddEvent.Output, WindowsSessionAddEvent.Variables>
 	{
+	    public struct Output { }
 		[StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid, ExecuteBy = "collector")]
 		public static void StoredProcedure(string clientVersion, Guid sessionId, int sequenceNumber, long systemTime, long timeStamp, short eventType, int pid, long windowId, String module, String text, int x, int y, int width, int height)
 		{

@@ -14,6 +14,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class WindowsSessionEnd : AuditDatabaseStoredProcedure<WindowsSessionEnd, WindowsSessionEnd.Input, WindowsSessionEnd.Output, WindowsSessionEnd.Variables>
     {
+        public struct Output { }
         /// <summary>
         /// Only inputs appear here, because the procedure returns nothing and reports a missing row
         /// by raising an error.

@@ -15,6 +15,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class WindowsSessionSetClientName : AuditDatabaseStoredProcedure<WindowsSessionSetClientName, WindowsSessionSetClientName.Input, WindowsSessionSetClientName.Output, WindowsSessionSetClientName.Variables>
     {
+        public struct Output { }
         /// <summary>
         /// SessionId comes first and ClientName second, which must match InputMapping 0 and 1.
         /// </summary>

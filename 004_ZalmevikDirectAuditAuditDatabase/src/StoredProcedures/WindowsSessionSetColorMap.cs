@@ -15,6 +15,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class WindowsSessionSetColorMap : AuditDatabaseStoredProcedure<WindowsSessionSetColorMap, WindowsSessionSetColorMap.Input, WindowsSessionSetColorMap.Output, WindowsSessionSetColorMap.Variables>
     {
+        public struct Output { }
         /// <summary>
         /// SessionId comes first and ColorMap second, which must match InputMapping 0 and 1 and the
         /// procedure's argument order.

@@ -15,6 +15,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class WindowsSessionSetPixelFormat : AuditDatabaseStoredProcedure<WindowsSessionSetPixelFormat, WindowsSessionSetPixelFormat.Input, WindowsSessionSetPixelFormat.Output, WindowsSessionSetPixelFormat.Variables>
     {
+        public struct Output { }
         /// <summary>
         /// SessionId comes first and PixelFormat second, matching InputMapping 0 and 1.
         /// </summary>

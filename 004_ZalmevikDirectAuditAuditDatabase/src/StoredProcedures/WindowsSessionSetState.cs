@@ -16,6 +16,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
     /// </summary>
     public class WindowsSessionSetState : AuditDatabaseStoredProcedure<WindowsSessionSetState, WindowsSessionSetState.Input, WindowsSessionSetState.Output, WindowsSessionSetState.Variables>
     {
+        public struct Output { }
         /// <summary>
         /// SessionId comes first and State second, matching InputMapping 0 and 1.
         /// </summary>

@@ -10,7 +10,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
     [AttributeUsage(AttributeTargets.Enum)]
     public class UniqueConstraintAttribute : Attribute
     {
-        public UniqueConstraintAttribute(int[] columns)
+        public UniqueConstraintAttribute(params int[] columns)
         {
             m_columns = columns;
         }
@@ -32,7 +32,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
     [AttributeUsage(AttributeTargets.Enum)]
     public class PrimaryConstraintAttribute : Attribute
     {
-        public PrimaryConstraintAttribute(int[] columns)
+        public PrimaryConstraintAttribute(params int[] columns)
         {
             m_columns = columns;
         }
@@ -54,7 +54,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
     [AttributeUsage(AttributeTargets.Enum, AllowMultiple = true)]
     public class IndexAttribute : Attribute
     {
-        public IndexAttribute(int[] columns)
+        public IndexAttribute(params int[] columns)
         {
             m_columns = columns;
         }
@@ -360,9 +360,30 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
     [AttributeUsage(AttributeTargets.Field)]
     public class InputMappingAttribute : Attribute
     {
-        public InputMappingAttribute(int variable)
+        public InputMappingAttribute(int order)
         {
-            m_variable = variable;
+            m_variable = order;
+        }
+
+        /// <summary>
+        /// For callers that set MapValue by name.
+        /// </summary>
+        public InputMappingAttribute()
+        {
+        }
+
+        /// <summary>
+        /// For callers that give the variable as ordinal: by name.
+        /// </summary>
+        public InputMappingAttribute(long ordinal) : this((int)ordinal)
+        {
+        }
+
+        /// <summary>
+        /// For callers that give the Variables enum constant itself.
+        /// </summary>
+        public InputMappingAttribute(object variable) : this(Convert.ToInt32(variable))
+        {
         }
 
         public int Variable
@@ -373,16 +394,42 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
             }
         }
 
+        public int MapValue
+        {
+            get
+            {
+                return m_variable;
+            }
+            set
+            {
+                m_variable = value;
+            }
+        }
+
         int m_variable;
     }
 
     [AttributeUsage(AttributeTargets.Field)]
     public class OutputMappingAttribute : Attribute
     {
-        public OutputMappingAttribute(int variable, SqlDbType dbType)
+        public OutputMappingAttribute(int order, SqlDbType type)
         {
-            m_variable = variable;
-            m_dbType = dbType;
+            m_variable = order;
+            m_dbType = type;
+        }
+
+        /// <summary>
+        /// For callers that name the arguments ordinal: and dataType:.
+        /// </summary>
+        public OutputMappingAttribute(long ordinal, SqlDbType dataType) : this((int)ordinal, dataType)
+        {
+        }
+
+        /// <summary>
+        /// For callers that give the Variables enum constant itself.
+        /// </summary>
+        public OutputMappingAttribute(object variable, SqlDbType dbType) : this(Convert.ToInt32(variable), dbType)
+        {
         }
 
         public OutputMappingAttribute(int variable, SqlDbType dbType, int size)
@@ -390,6 +437,13 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
             m_variable = variable;
             m_dbType = dbType;
             m_size = size;
+        }
+
+        /// <summary>
+        /// For callers that give the Variables enum constant and a size.
+        /// </summary>
+        public OutputMappingAttribute(object variable, SqlDbType dbType, int size) : this(Convert.ToInt32(variable), dbType, size)
+        {
         }
 
         public int Variable
@@ -444,6 +498,13 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
         {
             m_table = table;
             m_column = column;
+        }
+
+        /// <summary>
+        /// For callers that give the column enum constant itself.
+        /// </summary>
+        public ColumnMappingAttribute(Type table, object column) : this(table, Convert.ToInt32(column))
+        {
         }
 
         /// <summary>
@@ -601,7 +662,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
     [AttributeUsage(AttributeTargets.Enum)]
     public class FullTextColumnAttribute : Attribute
     {
-        public FullTextColumnAttribute(int[] columns)
+        public FullTextColumnAttribute(params int[] columns)
         {
             m_columns = columns;
         }

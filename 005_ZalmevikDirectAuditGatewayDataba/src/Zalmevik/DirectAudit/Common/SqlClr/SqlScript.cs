@@ -1240,7 +1240,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
             }
             else if (valueType == SqlDbType.VarBinary)
             {
-                definition = Zalmevik.DirectAudit.Common.SqlHelper.BytesToHexString((byte[])value);
+                definition = Zalmevik.DirectAudit.Common.SqlClr.SqlHelper.BytesToHexString((byte[])value);
             }
             else if (valueType == SqlDbType.NVarChar || valueType == SqlDbType.UniqueIdentifier || valueType == SqlDbType.DateTime)
             {
