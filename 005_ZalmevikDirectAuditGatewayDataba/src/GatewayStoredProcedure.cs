@@ -119,6 +119,11 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
             return permissions.GetAuditStoreDatabaseConnectionStringById(auditStoreDatabaseId);
         }
 
+        protected static string GetAuditStoreDatabaseConnectionString(string server, string database)
+        {
+            return GetAuditStoreDatabaseConnectionString(server, database, null);
+        }
+
         protected static string GetAuditStoreDatabaseConnectionString(string server, string database, string additionalConnectionParameters)
         {
             var permissions = new AccessRight();
@@ -941,9 +946,14 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
             return BuildSetSystemProperty(item, value, countVariable, false);
         }
 
-        protected static string BuildSetSystemProperty(SystemPropertyItem item, object value, object countVariable, bool encrypted)
+        protected static string BuildSetSystemProperty(SystemPropertyItem item, object value)
         {
-            return BuildSetSystemProperty(item, SystemProperty.Value, value,countVariable, encrypted);
+            return BuildSetSystemProperty(item, value, null);
+        }
+
+        protected static string BuildSetSystemProperty(SystemPropertyItem item, object value, object init, bool encrypt)
+        {
+            return BuildSetSystemProperty(item, SystemProperty.Value, value,init, encrypt);
         }
 
         protected static string BuildSetSystemProperty(SystemPropertyItem item, SystemProperty valueType, object value, object countVariable, bool encrypted)
@@ -986,9 +996,14 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
             return BuildGetSystemProperty(item, valueType, valueVariable, countVariable, false);
         }
 
-        protected static string BuildGetSystemProperty(SystemPropertyItem item, object valueVariable, object countVariable, bool encrypted)
+        protected static string BuildGetSystemProperty(SystemPropertyItem item, object valueVariable)
         {
-            return BuildGetSystemProperty(item, SystemProperty.Value, valueVariable, countVariable, encrypted);
+            return BuildGetSystemProperty(item, valueVariable, null);
+        }
+
+        protected static string BuildGetSystemProperty(SystemPropertyItem item, object valueVariable, object init, bool encrypt)
+        {
+            return BuildGetSystemProperty(item, SystemProperty.Value, valueVariable, init, encrypt);
         }
 
         protected static string BuildGetSystemProperty(SystemPropertyItem item, SystemProperty valueType, object valueVariable, object countVariable, bool encrypted)

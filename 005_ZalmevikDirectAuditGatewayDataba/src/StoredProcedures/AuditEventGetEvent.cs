@@ -343,18 +343,18 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             List<int> eventIds = null;
 
             //get EventId list for specified 'eventType', 'eventRoles', 'eventLevel'
-            foreach (AuditEventLookupEventCategoryAndId.Output record in AuditEventLookupEventCategoryAndId.RunSql(
+            foreach (AuditEventLookupEventCategoryAndId.Output lookup in AuditEventLookupEventCategoryAndId.RunSql(
                 new AuditEventLookupEventCategoryAndId.Input(eventType, eventRoles, eventLevel, auditDatabaseId)))
             {
-                if (!dictCategoryEventIds.ContainsKey(record.Category))
+                if (!dictCategoryEventIds.ContainsKey(lookup.Category))
                 {
                     eventIds = new List<int>();
-                    eventIds.Add(record.EventId);
-                    dictCategoryEventIds.Add(record.Category, eventIds);
+                    eventIds.Add(lookup.EventId);
+                    dictCategoryEventIds.Add(lookup.Category, eventIds);
                 }
                 else
                 {
-                    dictCategoryEventIds[record.Category].Add(record.EventId);
+                    dictCategoryEventIds[lookup.Category].Add(lookup.EventId);
                 }
             }
 

@@ -142,16 +142,16 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                     );
                 SqlContext.Pipe.ExecuteAndSend(cmd);
 
-                SqlHelper.GetValue<int>(cmd, Variables.Count, out count);
+                SqlHelper.GetValue<int>(cmd, Variables.Count, ref count);
                 if (count > 0)
                 {
-                    SqlHelper.GetValue<int>(cmd, Variables.AuditStoreId, out auditStoreId);
-                    SqlHelper.GetValue<Guid>(cmd, Variables.Guid, out guid);
-                    SqlHelper.GetValue<string>(cmd, Variables.Server, out server);
-                    SqlHelper.GetValue<string>(cmd, Variables.Database, out database);
-                    SqlHelper.GetValue<string>(cmd, Variables.Name, out name);
-                    SqlHelper.GetValue<int>(cmd, Variables.Type, out type);
-                    SqlHelper.GetValue<string>(cmd, Variables.AdditionalConnectionParameters, out additionalConnectionParameters);
+                    SqlHelper.GetValue<int>(cmd, Variables.AuditStoreId, ref auditStoreId);
+                    SqlHelper.GetValue<Guid>(cmd, Variables.Guid, ref guid);
+                    SqlHelper.GetValue<string>(cmd, Variables.Server, ref server);
+                    SqlHelper.GetValue<string>(cmd, Variables.Database, ref database);
+                    SqlHelper.GetValue<string>(cmd, Variables.Name, ref name);
+                    SqlHelper.GetValue<int>(cmd, Variables.Type, ref type);
+                    SqlHelper.GetValue<string>(cmd, Variables.AdditionalConnectionParameters, ref additionalConnectionParameters);
                 }
             }
         }

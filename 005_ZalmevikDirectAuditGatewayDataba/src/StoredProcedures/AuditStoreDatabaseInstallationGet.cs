@@ -65,7 +65,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 
                         cmd.ExecuteNonQuery();
 
-                        SqlHelper.GetValue<string>(cmd, Variables.InstallationName, out installationName);
+                        SqlHelper.GetValue<string>(cmd, Variables.InstallationName, ref installationName);
 
                     }
                 }

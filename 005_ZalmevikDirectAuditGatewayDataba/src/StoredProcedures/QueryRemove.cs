@@ -44,8 +44,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             // error raised.
             string sqlCommand = Build(
                 "DELETE FROM",
-                typeof(Query),
-                "WHERE", Query.Id, "=", Variables.Id, @";",
+                typeof(Tables.Query),
+                "WHERE", Tables.Query.Id, "=", Variables.Id, @";",
                 "SET", Variables.Count, @"=@@ROWCOUNT"
                 );
 

@@ -43,12 +43,12 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             // clears that column rather than leaving it unchanged. Ownership and predefined status
             // are never changed here.
             string sqlCommand = Build(
-                "UPDATE", typeof(Query), "SET",
-                List(ToSql(Query.Definition, "=", Variables.Definition),
-                ToSql(Query.Name, "=", Variables.Name),
-                ToSql(Query.Description, "=", Variables.Description)
+                "UPDATE", typeof(Tables.Query), "SET",
+                List(ToSql(Tables.Query.Definition, "=", Variables.Definition),
+                ToSql(Tables.Query.Name, "=", Variables.Name),
+                ToSql(Tables.Query.Description, "=", Variables.Description)
                 ),
-                "WHERE", Query.Id, "=", Variables.Id, @";",
+                "WHERE", Tables.Query.Id, "=", Variables.Id, @";",
                 "SET", Variables.Count, @"=@@ROWCOUNT;"
                 );
 
@@ -57,9 +57,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 command.Parameters.AddRange
                 (
 	                Parameters(new Input(id, name, description, definition))
-                    .DefineReferenceTableColumn(Variables.Name, Query.Name)
-                    .DefineReferenceTableColumn(Variables.Description, Query.Description)
-                    .DefineReferenceTableColumn(Variables.Definition, Query.Definition)
+                    .DefineReferenceTableColumn(Variables.Name, Tables.Query.Name)
+                    .DefineReferenceTableColumn(Variables.Description, Tables.Query.Description)
+                    .DefineReferenceTableColumn(Variables.Definition, Tables.Query.Definition)
                 );
 
                 // When the id matches no row, the update affects nothing and count returns 0.

@@ -105,7 +105,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 					@"BEGIN CATCH END CATCH",
 					
 					@"BEGIN TRY",
-					@"EXEC sp_addrolemember '" + Role.User + @"', [" + quoted + @"]",
+					@"EXEC sp_addrolemember 'user', [" + quoted + @"]",
 					@"SET", Variables.Count, @"=", Variables.Count, @"+@@ROWCOUNT",
 					@"END TRY",
 					@"BEGIN CATCH END CATCH"));

@@ -39,16 +39,16 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 
 			bool adminExists = false;
 			/// verify site administrator exists
-			string cmdText = StoredProcedure.Build(
+			string cmdText = SqlHelper.Build(
 				"SELECT 1 FROM", typeof(AuditStoreAdministrator),
 				"WHERE", AuditStoreAdministrator.AuditStoreId, "=", Variables.AuditStoreId);
 			
 			using (SqlConnection connection = new SqlConnection("context connection=true"))
 			{
 				connection.Open();
-				using (SqlCommand command = StoredProcedure.CreateCommand(connection, cmdText))
+				using (SqlCommand command = CreateCommand(connection, cmdText))
 				{
-					command.Parameters.AddRange(StoredProcedure.Parameters(new Input(auditStoreId, trusteeSid)));
+					command.Parameters.AddRange(Parameters(new Input(auditStoreId, trusteeSid)));
 					using (SqlDataReader reader = command.ExecuteReader(CommandBehavior.SingleRow))
 					{
 						adminExists = reader.Read();
@@ -82,24 +82,24 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 			// Keeps one row per store: insert when the store has no administrator, otherwise
 			// replace its trustee SID. @@ROWCOUNT gives 1 for either branch when a row was
 			// written.
-			cmdText = StoredProcedure.Build(
+			cmdText = SqlHelper.Build(
 				"IF NOT EXISTS (SELECT 1 FROM", typeof(AuditStoreAdministrator),
 				"WHERE", AuditStoreAdministrator.AuditStoreId, "=", Variables.AuditStoreId, ")", "BEGIN",
-					"INSERT INTO", typeof(AuditStoreAdministrator), "(", StoredProcedure.List(new object[] {
-						AuditStoreAdministrator.AuditStoreId, AuditStoreAdministrator.TrusteeSid }), ") VALUES (", StoredProcedure.List(new object[] {
+					"INSERT INTO", typeof(AuditStoreAdministrator), "(", SqlHelper.List(new object[] {
+						AuditStoreAdministrator.AuditStoreId, AuditStoreAdministrator.TrusteeSid }), ") VALUES (", SqlHelper.List(new object[] {
 						Variables.AuditStoreId, Variables.TrusteeSid}), ")",
 				"END ELSE BEGIN UPDATE", typeof(AuditStoreAdministrator),
 					"SET", AuditStoreAdministrator.TrusteeSid, "=", Variables.TrusteeSid,
 					"WHERE", AuditStoreAdministrator.AuditStoreId, "=", Variables.AuditStoreId,
 				"END", ";SET", Variables.Count, "=@@ROWCOUNT");
 
-			using (SqlCommand command = StoredProcedure.CreateCommand(cmdText))
+			using (SqlCommand command = CreateCommand(cmdText))
 			{
-                command.Parameters.AddRange(StoredProcedure.Parameters(new Input(auditStoreId, trusteeSid)));
+                command.Parameters.AddRange(Parameters(new Input(auditStoreId, trusteeSid)));
 				SqlContext.Pipe.ExecuteAndSend(command);
 				// Count is read from the output variable only after ExecuteAndSend has run the
 				// batch.
-				SqlHelper.GetValue<int>(command, Variables.Count, out count);
+				SqlHelper.GetValue<int>(command, Variables.Count, ref count);
 			}
 		}
 

@@ -235,7 +235,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 
                     foreach (AuditStoreSiteGetAll.Output auditStoreSite in auditStoreSiteList)
                     {
-                        if (auditStoreSite.Type != (int)AuditStoreTypeEnum.IP)
+                        if (auditStoreSite.Type != (int)SiteType.Subnet)
                         {
                             break;
                         }
@@ -261,7 +261,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 
                     foreach (AuditStoreSiteGetAll.Output auditStoreSite in auditStoreSiteList)
                     {
-                        if (auditStoreSite.Type != (int)AuditStoreTypeEnum.Site)
+                        if (auditStoreSite.Type != (int)SiteType.ADSite)
                         {
                             continue;
                         }

@@ -77,7 +77,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                     {
                         connection.Open();
 
-                        using (SqlCommand command = StoredProcedure.CreateCommand(connection, sprocName, true))
+                        using (SqlCommand command = CreateCommand(connection, sprocName, true))
                         {
                             command.Parameters.Add(new SqlParameter("@EventTime", eventTime));
                             command.Parameters.Add(new SqlParameter("@Machine", machine));
@@ -100,8 +100,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                             command.ExecuteNonQuery();
                             // Status and Count are whatever the remote procedure set, so any
                             // remote status reaches the spool check below.
-                            SqlHelper.GetValue<int>(command, Variables.Status, out status);
-                            SqlHelper.GetValue<int>(command, Variables.Count, out count);
+                            SqlHelper.GetValue<int>(command, Variables.Status, ref status);
+                            SqlHelper.GetValue<int>(command, Variables.Count, ref count);
                         }
                     }
                 }
@@ -118,15 +118,15 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             if (status != status_Success && status != status_ParametersMismatch)
             {
                 // Spool the stored event until connecting to database is available.
-                string commandText = StoredProcedure.Build(
+                string commandText = SqlHelper.Build(
                     "INSERT INTO ", typeof(AuditTrailSpoolEvents), "(",
-                        StoredProcedure.List(
+                        SqlHelper.List(
                             AuditTrailSpoolEvents.EventTime, AuditTrailSpoolEvents.Machine,
                             AuditTrailSpoolEvents.Username, AuditTrailSpoolEvents.UserSid,
                             AuditTrailSpoolEvents.SessionID, AuditTrailSpoolEvents.Product,
                             AuditTrailSpoolEvents.Category, AuditTrailSpoolEvents.EventID,
                             AuditTrailSpoolEvents.Parameters, AuditTrailSpoolEvents.ProcessSessionId), ") VALUES (",
-                        StoredProcedure.List(
+                        SqlHelper.List(
                             Variables.EventTime, Variables.Machine,
                             Variables.Username, Variables.UserSid, Variables.SessionID,
                             Variables.Product, Variables.Category, Variables.EventID, Variables.ParameterString,
@@ -135,7 +135,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 
                 try
                 {
-                    using (SqlCommand command = StoredProcedure.CreateCommand(commandText))
+                    using (SqlCommand command = CreateCommand(commandText))
                     {
                         command.Parameters.Add(new SqlParameter("@EventTime", eventTime));
                         command.Parameters.Add(new SqlParameter("@Machine", machine));
@@ -152,7 +152,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                         SqlParameter outputCountParam = sqlParameter;
                         command.Parameters.Add(outputCountParam);
                         SqlContext.Pipe.ExecuteAndSend(command);
-                        SqlHelper.GetValue<int>(command, Variables.Count, out count);
+                        SqlHelper.GetValue<int>(command, Variables.Count, ref count);
                         // Status becomes -6 only when exactly one row was spooled. Otherwise the
                         // earlier failure status stays.
                         if (count == 1)

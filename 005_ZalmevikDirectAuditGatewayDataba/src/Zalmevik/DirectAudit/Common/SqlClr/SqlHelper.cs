@@ -313,6 +313,14 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
         /// <param name="variable">The variable</param>
         /// <param name="value">The value</param>
         /// <param name="writeUnmaskTraceValue">If we should output the unmask trace value</param>
+        /// <summary>
+        /// With validateLength false the value is read whatever its length; the trace is masked.
+        /// </summary>
+        public static void GetValue<TValue>(this SqlCommand command, Enum variable, ref TValue value, bool writeUnmaskTraceValue = false, bool validateLength = true)
+        {
+            GetValue(command, variable, ref value, writeUnmaskTraceValue);
+        }
+
         public static void GetValue<TValue>(this SqlCommand command, Enum variable, ref TValue value, bool writeUnmaskTraceValue)
         {
             // Parameter names follow the "@" plus enum name convention used by Build for

@@ -114,6 +114,14 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
             }
         }
 
+        /// <summary>
+        /// For procedures whose Input struct has no fields.
+        /// </summary>
+        protected static SqlParameter[] Parameters()
+        {
+            return Parameters(new TInput());
+        }
+
         protected static SqlParameter InputParameter(string parameterName, Type valueType, object value)
         {
             SqlParameter parameter = new SqlParameter(parameterName, value);
