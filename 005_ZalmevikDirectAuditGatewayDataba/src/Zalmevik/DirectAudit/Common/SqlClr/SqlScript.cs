@@ -1268,8 +1268,8 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
         }
 
         /// <summary>
-        /// Builds the catalogue load from the embedded AuditTrailEvents.xml. Audit databases write
-        /// to the *Copy tables and other types write to the base tables. Reporting throws
+        /// Builds the catalogue load from the embedded AuditTrailEvents.xml. Management databases write
+        /// to the *Copy tables and audit databases to the base tables. Reporting throws
         /// NotSupportedException.
         /// </summary>
         public static string GenerateAuditTrailScripts(InternalDatabaseType databaseType)
@@ -1280,7 +1280,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
                 throw new System.NotSupportedException();
             }
 
-            string copyString = (databaseType == InternalDatabaseType.Audit) ? "Copy" : string.Empty;
+            string copyString = (databaseType == InternalDatabaseType.Management) ? "Copy" : string.Empty;
             StringBuilder sql = new StringBuilder();
 
             AuditTrailEventMessage auditTrailEventMessage = null;
