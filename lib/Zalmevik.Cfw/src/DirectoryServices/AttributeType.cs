@@ -1,0 +1,32 @@
+namespace Zalmevik.Cfw.DirectoryServices
+{
+    /// <summary>
+    /// A directory attribute by its LDAP name; multi-valued ones always read as arrays.
+    /// </summary>
+    public sealed class AttributeType
+    {
+        public static readonly AttributeType CanonicalName = new AttributeType("canonicalName", false);
+        public static readonly AttributeType DistinguishedName = new AttributeType("distinguishedName", false);
+        public static readonly AttributeType Keywords = new AttributeType("keywords", true);
+        public static readonly AttributeType ObjectCategory = new AttributeType("objectCategory", false);
+        public static readonly AttributeType ObjectGuid = new AttributeType("objectGUID", false);
+        public static readonly AttributeType SamAccountName = new AttributeType("sAMAccountName", false);
+        public static readonly AttributeType ServiceBindingInformation = new AttributeType("serviceBindingInformation", true);
+        public static readonly AttributeType Url = new AttributeType("url", true);
+
+        private AttributeType(string attributeName, bool isMultiValued)
+        {
+            AttributeName = attributeName;
+            IsMultiValued = isMultiValued;
+        }
+
+        public string AttributeName { get; private set; }
+
+        public bool IsMultiValued { get; private set; }
+
+        public override string ToString()
+        {
+            return AttributeName;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Zalmevik.DirectAudit.Common.Dz
+{
+    public class UpdateAuditStateReply : WdadMessage
+    {
+    }
+}

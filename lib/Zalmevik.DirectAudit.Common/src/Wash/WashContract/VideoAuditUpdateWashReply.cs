@@ -1,0 +1,6 @@
+namespace Zalmevik.DirectAudit.Wash.WashContract
+{
+    public class VideoAuditUpdateWashReply : WashSessionMessage
+    {
+    }
+}
