@@ -15,7 +15,6 @@ using System.Security.Cryptography;
 using System.Resources;
 using System.Security.AccessControl;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.Common.SqlClrCommon;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using System.Net;
@@ -236,7 +235,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 
                     foreach (AuditStoreSiteGetAll.Output auditStoreSite in auditStoreSiteList)
                     {
-                        if (auditStoreSite.Type != (int)AuditStoreTypeEnum.IP)
+                        if (auditStoreSite.Type != (int)SiteType.Subnet)
                         {
                             break;
                         }
@@ -262,7 +261,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 
                     foreach (AuditStoreSiteGetAll.Output auditStoreSite in auditStoreSiteList)
                     {
-                        if (auditStoreSite.Type != (int)AuditStoreTypeEnum.Site)
+                        if (auditStoreSite.Type != (int)SiteType.ADSite)
                         {
                             continue;
                         }

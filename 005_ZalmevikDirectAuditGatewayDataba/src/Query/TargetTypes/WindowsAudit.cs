@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
-using Zalmevik.DirectAudit.typesafe.SqlUtil;
 using Zalmevik.DirectAudit.Common;
 using Zalmevik.DirectAudit.Common.SqlClr;
 using Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures;
@@ -226,9 +225,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.TargetTypes
                 {
                     columnsList.Add(SqlHelper.Build(AuditStoreId, "AS", string.Format("[{0}]", Session.AuditStoreId.ToString())));
                 }
-                else if (column.Equals(AuditStore.Id))
+                else if (column.Equals(Tables.AuditStore.Id))
                 {
-                    columnsList.Add(SqlHelper.Build(AuditStoreId, "AS", string.Format("[{0}]", AuditStore.Id.ToString())));
+                    columnsList.Add(SqlHelper.Build(AuditStoreId, "AS", string.Format("[{0}]", Tables.AuditStore.Id.ToString())));
                 }
                 else if (column.Equals(Session.AuditStoreName))
                 {

@@ -114,6 +114,14 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
             }
         }
 
+        /// <summary>
+        /// For procedures whose Input struct has no fields.
+        /// </summary>
+        protected static SqlParameter[] Parameters()
+        {
+            return Parameters(new TInput());
+        }
+
         protected static SqlParameter InputParameter(string parameterName, Type valueType, object value)
         {
             SqlParameter parameter = new SqlParameter(parameterName, value);
@@ -128,6 +136,21 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
         {
             return new SqlParameter(parameterName, dbType, size) { Direction = ParameterDirection.Output };
         }
+
+        protected static SqlParameter OutputParameter(string parameterName, SqlDbType dbType)
+        {
+            return OutputParameter(parameterName, dbType, 0);
+        }
+
+        /// <summary>
+        /// SQL keywords for Build and ToSql.
+        /// </summary>
+        protected const string SELECT = "SELECT";
+        protected const string FROM = "FROM";
+        protected const string WHERE = "WHERE";
+        protected const string AND = "AND";
+        protected const string ORDER_BY = "ORDER BY";
+        protected const string EQUALS = "=";
 
         protected static string Build(params object[] values)
         {
