@@ -472,7 +472,7 @@ namespace Zalmevik.SolraFen.Util
                     {
                         // A message box would block a server thread, so it is shown only outside
                         // ASP.NET.
-                        MessageBox.Show(Res.ERROR_EMPTY_LOG_FILE_PATH, String.Format("{0} Support Log", Zalmevik.SolraFen.Util.Branding.Resources.CompanyName), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        System.Windows.Forms.MessageBox.Show(Res.ERROR_EMPTY_LOG_FILE_PATH, String.Format("{0} Support Log", Zalmevik.SolraFen.Util.Branding.Resources.CompanyName), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
                 }
             }
@@ -482,7 +482,7 @@ namespace Zalmevik.SolraFen.Util
                 //Do not show the error message in ASP .NET platform.
                 if (HttpContext.Current == null)
                 {
-                    MessageBox.Show(String.Format("Cannot open or create log file '{0}', the support log will not be saved.\nReason: {1}", normalPath, ex.Message), String.Format("{0} Support Log", Zalmevik.SolraFen.Util.Branding.Resources.CompanyName), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    System.Windows.Forms.MessageBox.Show(String.Format("Cannot open or create log file '{0}', the support log will not be saved.\nReason: {1}", normalPath, ex.Message), String.Format("{0} Support Log", Zalmevik.SolraFen.Util.Branding.Resources.CompanyName), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
             catch (UnauthorizedAccessException ex)
@@ -491,7 +491,7 @@ namespace Zalmevik.SolraFen.Util
                 //Do not show the error message in ASP .NET platform.
                 if (HttpContext.Current == null)
                 {
-                    MessageBox.Show(String.Format("Insufficient access rights to open or create log file '{0}', the support log will not be saved.\nReason: {1}", normalPath, ex.Message), String.Format("{0} Support Log", Zalmevik.SolraFen.Util.Branding.Resources.CompanyName), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    System.Windows.Forms.MessageBox.Show(String.Format("Insufficient access rights to open or create log file '{0}', the support log will not be saved.\nReason: {1}", normalPath, ex.Message), String.Format("{0} Support Log", Zalmevik.SolraFen.Util.Branding.Resources.CompanyName), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
             catch (ArgumentException ex)
@@ -500,7 +500,7 @@ namespace Zalmevik.SolraFen.Util
                 //Do not show the error message in ASP .NET platform.
                 if (HttpContext.Current == null)
                 {
-                    MessageBox.Show(String.Format("Illegal charaters in the folder path '{0}', the support log will not be saved.\nReason: {1}", normalPath, ex.Message), String.Format("{0} Support Log", Zalmevik.SolraFen.Util.Branding.Resources.CompanyName), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    System.Windows.Forms.MessageBox.Show(String.Format("Illegal charaters in the folder path '{0}', the support log will not be saved.\nReason: {1}", normalPath, ex.Message), String.Format("{0} Support Log", Zalmevik.SolraFen.Util.Branding.Resources.CompanyName), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
         }

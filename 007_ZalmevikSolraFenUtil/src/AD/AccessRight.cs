@@ -916,7 +916,7 @@ namespace Zalmevik.SolraFen.Util.AD
                 throw new ArgumentException("AccessRight argument are not matching");
             if (m_rights.Count != m_scopes.Count)
                 throw new ArgumentException("AccessRight argument are not matching");
-            if (m_scopes.Count != m_scopes.Count)
+            if (m_objectTypes.Count != m_inheritedObjectTypes.Count)
                 throw new ArgumentException("AccessRight argument are not matching");
         }
         #endregion Additional for debuging

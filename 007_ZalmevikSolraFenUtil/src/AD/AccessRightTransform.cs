@@ -192,8 +192,14 @@ namespace Zalmevik.SolraFen.Util.AD
               System.Runtime.Serialization.StreamingContext context)
                 : base(info, context)
             {
-                // The mode is written into info while deserializing, so m_mode itself is not
-                // restored from the stream.
+                m_mode = (AccessMode)info.GetValue("accessMode", typeof(AccessMode));
+            }
+
+            public override void GetObjectData(
+              System.Runtime.Serialization.SerializationInfo info,
+              System.Runtime.Serialization.StreamingContext context)
+            {
+                base.GetObjectData(info, context);
                 info.AddValue("accessMode", m_mode);
             }
 
@@ -231,8 +237,14 @@ namespace Zalmevik.SolraFen.Util.AD
               System.Runtime.Serialization.StreamingContext context)
                 : base(info, context)
             {
-                // The right is written into info while deserializing, so m_right itself is not
-                // restored from the stream.
+                m_right = (AccessMask)info.GetValue("accessRight", typeof(AccessMask));
+            }
+
+            public override void GetObjectData(
+              System.Runtime.Serialization.SerializationInfo info,
+              System.Runtime.Serialization.StreamingContext context)
+            {
+                base.GetObjectData(info, context);
                 info.AddValue("accessRight", m_right);
             }
 

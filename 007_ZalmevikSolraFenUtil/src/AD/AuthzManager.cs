@@ -5,8 +5,6 @@ using System.DirectoryServices;
 using System.Diagnostics;
 using System.Security.Principal;
 #region Zalmevik using
-using Zalmevik.SolraFen.Util.IPAddr;
-using Zalmevik.SolraFen.Util.Config;
 #endregion
 namespace Zalmevik.SolraFen.Util.AD
 {

@@ -2,8 +2,6 @@ using System;
 using System.Text;
 using System.DirectoryServices.ActiveDirectory;
 #region Zalmevik using
-using Zalmevik.SolraFen.Util.IPAddr;
-using Zalmevik.SolraFen.Util.Config;
 #endregion
 
 namespace Zalmevik.SolraFen.Util.AD

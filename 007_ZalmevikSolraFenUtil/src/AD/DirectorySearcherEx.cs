@@ -386,7 +386,7 @@ namespace Zalmevik.SolraFen.Util.AD
             }
             else if (m_dc != null || m_forest != null)
             {
-                Credential searchRootCred = null;
+                ActiveDirectory.Credential searchRootCred = null;
                 DomainController searchRootGc = null;
                 if (m_dc != null)
                 {

@@ -4,6 +4,8 @@ using Zalmevik.SolraFen.Util.AD;
 
 namespace Zalmevik.SolraFen.Util.ActiveDirectory
 {
+    using DirectoryServices = Zalmevik.SolraFen.Util.AD.DirectoryServices;
+
 
     /// <summary>
     /// A domain in the context of Active Directory (AD).

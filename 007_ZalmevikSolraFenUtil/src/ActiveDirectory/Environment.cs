@@ -8,6 +8,8 @@ using Zalmevik.SolraFen.Util.AD;
 
 namespace Zalmevik.SolraFen.Util.ActiveDirectory
 {
+    using DirectoryServices = Zalmevik.SolraFen.Util.AD.DirectoryServices;
+
     /// <summary>
     /// Holds one view of the directory: a topology cache of forests, domains and domain
     /// controllers, the credentials that passed a test, and a SID-to-domain-name map. Public and

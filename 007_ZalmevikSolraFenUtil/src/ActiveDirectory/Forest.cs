@@ -4,6 +4,8 @@ using Zalmevik.SolraFen.Util.AD;
 
 namespace Zalmevik.SolraFen.Util.ActiveDirectory
 {
+    using DirectoryServices = Zalmevik.SolraFen.Util.AD.DirectoryServices;
+
     public class Forest
     {
         private readonly object m_lock = new object();

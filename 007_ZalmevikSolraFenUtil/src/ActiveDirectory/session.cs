@@ -8,6 +8,8 @@ using System.Runtime.InteropServices;
 
 namespace Zalmevik.SolraFen.Util.ActiveDirectory
 {
+    using DirectoryServices = Zalmevik.SolraFen.Util.AD.DirectoryServices;
+
     /// <summary>
     /// Holds one connection context: a default DC and credential, a DC cache keyed by target name,
     /// and a record of targets that failed as unreachable. Public members take m_lock, and Monitor

@@ -379,5 +379,23 @@ namespace Zalmevik.SolraFen.Util.Properties {
                 return ResourceManager.GetString("UNKNOWN_THREAD_ERROR", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to the sample SQL Server connection string.
+        /// </summary>
+        internal static string sampleConnectionString {
+            get {
+                return ResourceManager.GetString("sampleConnectionString", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to the sample XML text.
+        /// </summary>
+        internal static string sampleXMLString {
+            get {
+                return ResourceManager.GetString("sampleXMLString", resourceCulture);
+            }
+        }
     }
 }

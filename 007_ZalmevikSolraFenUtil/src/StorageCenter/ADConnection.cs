@@ -6,6 +6,8 @@ using Zalmevik.SolraFen.Util.AD;
 
 namespace Zalmevik.SolraFen.Util.StorageCenter
 {
+    using DirectoryServices = Zalmevik.SolraFen.Util.AD.DirectoryServices;
+
     public class ADConnection : Connection, IConnection, IDisposable, ICloneable
     {
         #region constructor

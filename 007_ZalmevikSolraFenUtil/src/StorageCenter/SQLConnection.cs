@@ -166,7 +166,7 @@ namespace Zalmevik.SolraFen.Util.StorageCenter
 
         private void Open()
         {
-            buildConnection();
+            m_sqlcn = new SqlConnection(buildConnection().ConnectionString);
             try
             {
                 m_sqlcn.Open();

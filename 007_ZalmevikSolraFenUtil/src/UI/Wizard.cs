@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using System.ComponentModel;
-using Zalmevik.SolraFen.Util.Help;
 
 namespace Zalmevik.SolraFen.Util.UI
 {

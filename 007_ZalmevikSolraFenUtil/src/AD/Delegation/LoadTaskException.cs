@@ -36,12 +36,17 @@ namespace Zalmevik.SolraFen.Util.AD.Delegation
         }
 
         /// <summary>
-        /// Deserialization constructor. It writes into info instead of reading from it, and
-        /// m_adsPath is still null at this point.
+        /// Deserialization constructor.
         /// </summary>
         protected LoadTaskException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
+            m_adsPath = info.GetString("Path");
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
             info.AddValue("Path", m_adsPath);
         }
         #endregion

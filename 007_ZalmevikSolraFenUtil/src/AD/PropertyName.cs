@@ -1,0 +1,17 @@
+using System;
+
+namespace Zalmevik.SolraFen.Util.AD
+{
+    /// <summary>
+    /// LDAP attribute names used by the tool. SchemaIdGuid resolves the names registered in
+    /// AdSchemaHelper; any other name yields Guid.Empty.
+    /// </summary>
+    public static class PropertyName
+    {
+        public static Guid SchemaIdGuid(string propertyName)
+        {
+            AdSchemaHelper.ValidatePropertyName(propertyName);
+            return AdSchemaHelper.GetPropertyGuid(propertyName);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Zalmevik.SolraFen.Interface
+{
+    /// <summary>
+    /// A task UI with a stable identifier.
+    /// </summary>
+    public interface ITaskUI2 : ITaskUI
+    {
+        string TaskID { get; }
+    }
+}
