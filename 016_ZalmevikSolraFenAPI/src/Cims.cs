@@ -1680,7 +1680,7 @@ namespace Zalmevik.SolraFen.API
 			// Scoped to the given DC only, with no GC fallback, so an identifier elsewhere in the
 			// forest is not found.
 			DirectorySearcherEx searcher = new DirectorySearcherEx(domainController, UserName, Password);
-			searcher.Target = DirectorySearcherEx.TargetType.DomainController;
+			searcher.Target = DirectorySearcherEx.TargetType.DC;
             searcher.SearchFilter = SearchFilter.And(
                 SearchFilter.EqualityMatch(OBJECT_CATEGORY, ZONE_CONTAINER_IDENTIFIER_CLASS),
                 SearchFilter.EqualityMatch(OBJECT_CLASS, ZONE_CONTAINER_IDENTIFIER_CLASS),
@@ -1721,7 +1721,7 @@ namespace Zalmevik.SolraFen.API
 
 			// Search in the local domain controller first.
 			DirectorySearcherEx searcher = new DirectorySearcherEx(Server, UserName, Password);
-			searcher.Target = DirectorySearcherEx.TargetType.DomainController;
+			searcher.Target = DirectorySearcherEx.TargetType.DC;
 			searcher.PropertiesToLoad.Add("description"); // #23484 : add description to allow client to filter the desired license
             searcher.SearchFilter = SearchFilter.And(
                       SearchFilter.EqualityMatch(OBJECT_CATEGORY, ZONE_CONTAINER_IDENTIFIER_CLASS),
@@ -1739,7 +1739,7 @@ namespace Zalmevik.SolraFen.API
 			}
 
 			// Travel to GC if needed
-			searcher.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+			searcher.Target = DirectorySearcherEx.TargetType.GC;
 			searcher.Gc = m_gc;
 
 			SearchResultCollection guidResults = null;
@@ -2474,7 +2474,7 @@ namespace Zalmevik.SolraFen.API
 
 				try
 				{
-					AclUIAdapter.SetPermission(GetConnection(), licenseContainer.Path, "S-1-5-11", AccessMask.GENERIC_READ, AccessMode.Granted, InheritFlags.CHILDREN);
+					AclUIAdapter.SetPermission(GetConnection(), licenseContainer.Path, "S-1-5-11", AccessMask.Generic_Read, AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly));
 				}
                 catch (ApplicationException ex)
                 {
@@ -2763,8 +2763,8 @@ namespace Zalmevik.SolraFen.API
 			try
 			{
 				AclUIAdapter.SetPermission(GetConnection(), zone.Path,
-					"S-1-5-11", AccessMask.READ_PROPERTY, AccessMode.Granted,
-                    SchemaGuids.USN_CHANGE, InheritFlags.CHILDREN | InheritFlags.INHERIT_ONLY, Guid.Empty);
+					"S-1-5-11", AccessMask.Property_Read, AccessMode.Allow,
+                    SchemaGuids.USN_CHANGE, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly) | InheritFlags.InheritOnly, Guid.Empty);
 			}
 			catch (ApplicationException ex)
 			{
@@ -2853,13 +2853,13 @@ namespace Zalmevik.SolraFen.API
                        string.Format("{0}:{1}", "sfudomain", sfuDomain))
                   );
 
-                searcher.Target = DirectorySearcherEx.TargetType.DomainController;
+                searcher.Target = DirectorySearcherEx.TargetType.DC;
                 result = searcher.FindOne();
                 if (result == null)
                 {
                     try
                     {
-                        searcher.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+                        searcher.Target = DirectorySearcherEx.TargetType.GC;
                         searcher.Gc = m_gc;
                         result = searcher.FindOne();
                     }
@@ -3284,7 +3284,7 @@ namespace Zalmevik.SolraFen.API
                             SearchFilter.EqualityMatch(containerInstance, cimsDataType),
                             SearchFilter.EqualityMatch("keywords", string.Format("{0}:{1}", "parentLink", CimsDataObject.GetDirectoryObjectIdentifier(computerEntry)))
                             );
-                        searcher.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+                        searcher.Target = DirectorySearcherEx.TargetType.GC;
                         searcher.Gc = m_gc;
                         using (SearchResultCollection gcResultCollection = searcher.FindAll())
                         {
@@ -3375,7 +3375,7 @@ namespace Zalmevik.SolraFen.API
             {
                 SearchResultCollection domainsResult = null;
                 DirectorySearcherEx domainsSearcher = new DirectorySearcherEx(cims.Server, cims.UserName, cims.Password);
-                domainsSearcher.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+                domainsSearcher.Target = DirectorySearcherEx.TargetType.GC;
 				domainsSearcher.SearchFilter = SearchFilter.EqualityMatch(OBJECT_CATEGORY, "domain");
                 domainsSearcher.Gc = cims.Gc;
                 try
@@ -3385,7 +3385,7 @@ namespace Zalmevik.SolraFen.API
                 catch (NoGcException)
                 {
                     Trace.Warning("No available GC server for '{0}', search DC only.", cims.Server);
-                    domainsSearcher.Target = DirectorySearcherEx.TargetType.DomainController;
+                    domainsSearcher.Target = DirectorySearcherEx.TargetType.DC;
                     domainsResult = domainsSearcher.FindAll();
                 }
                 return domainsResult;
@@ -3860,7 +3860,7 @@ namespace Zalmevik.SolraFen.API
 			try
 			{
 				searcher = new DirectorySearcherEx(Server, UserName, Password);
-				searcher.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+				searcher.Target = DirectorySearcherEx.TargetType.GC;
 				searcher.SearchScope = SearchScope.Subtree;
 				searcher.SearchFilter = SearchFilter.Or(
                     HierarchicalComputers.GetScpSearchFilter(),
@@ -3876,7 +3876,7 @@ namespace Zalmevik.SolraFen.API
 				catch (NoGcException)
 				{
 					Trace.Verbose("No GC, get computer scp from DC...");
-					searcher.Target = DirectorySearcherEx.TargetType.DomainController;
+					searcher.Target = DirectorySearcherEx.TargetType.DC;
 					results = searcher.FindAll();
 				}
 
@@ -3964,7 +3964,7 @@ namespace Zalmevik.SolraFen.API
 			try
 			{
 				searcher = new DirectorySearcherEx(Server, UserName, Password);
-				searcher.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+				searcher.Target = DirectorySearcherEx.TargetType.GC;
 				searcher.SearchScope = SearchScope.Subtree;
 				searcher.SearchFilter = HierarchicalComputers.GetComputerZoneSearchFilter();
 				searcher.PropertiesToLoad.AddRange(HierarchicalZoneComputer.COMP_ZONE_REQUIRED_ATTRIBUTES);
@@ -3976,7 +3976,7 @@ namespace Zalmevik.SolraFen.API
 				catch (NoGcException)
 				{
 					Trace.Verbose("No GC, get computer zones from DC...");
-					searcher.Target = DirectorySearcherEx.TargetType.DomainController;
+					searcher.Target = DirectorySearcherEx.TargetType.DC;
 					results = searcher.FindAll();
 				}
 

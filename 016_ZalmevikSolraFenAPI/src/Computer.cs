@@ -165,7 +165,7 @@ namespace Zalmevik.SolraFen.API
                         searcher.SearchFilter = SearchFilter.And(
                                                 SearchFilter.EqualityMatch("displayName", CURRENT_VERSION_STRING),
                                                 SearchFilter.EqualityMatch("keywords", string.Format("{0}:{1}", "parentLink", CimsDataObject.GetDirectoryObjectIdentifier(entry))));
-                        searcher.Target = DirectorySearcherEx.TargetType.WindowsDomainController;
+                        searcher.Target = DirectorySearcherEx.TargetType.DC;
 
                         using (SearchResultCollection results = searcher.FindAll())
                         {
@@ -187,7 +187,7 @@ namespace Zalmevik.SolraFen.API
                         {
                             // Fails to bind DC. Try to bind GC
                             Trace.Information("Computer ctor searching gc {0} for profiles", m_cims.Server);
-                            searcher.Target = DirectorySearcherEx.TargetType.WindowsGlobalCatalog;
+                            searcher.Target = DirectorySearcherEx.TargetType.GC;
                             searcher.Gc = m_cims.Gc;
                             try
                             {
@@ -1075,13 +1075,13 @@ namespace Zalmevik.SolraFen.API
                     {
                         try
                         {
-                            searcher.Target = DirectorySearcherEx.TargetType.WindowsGlobalCatalog;
+                            searcher.Target = DirectorySearcherEx.TargetType.GC;
                             searcher.Gc = new Gc(cims.Server, cims.UserName, cims.Password);
                             computer = GetComputer(searcher, cims, compEntry, ref isDispose);
                         }
                         catch (NoGcException)
                         {
-                            searcher.Target = DirectorySearcherEx.TargetType.WindowsDomainController;
+                            searcher.Target = DirectorySearcherEx.TargetType.DC;
                             searcher.Gc = null;
                             computer = GetComputer(searcher, cims, compEntry, ref isDispose);
                         }

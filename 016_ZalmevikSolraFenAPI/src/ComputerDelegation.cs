@@ -31,15 +31,15 @@ namespace Zalmevik.SolraFen.API
             // the same binding as the zone itself.
             var task = new DelegationTask(computer.Zone.Cims.GetConnection());
             //Top level object Add serviceConnectionPoint
-            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.CreateChild, AccessMode.Grant,
-                InheritFlags.ContainerAndSubObj, SchemaGuids.SERVICE_CONNECTION_POINT);
+            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.Object_Create, AccessMode.Allow,
+                InheritFlags.ContainerInherit, SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(permission);
 
 
             // This grant names no object class, so it covers child types beyond service connection
             // points as well.
-            permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.CreateOrDeleteChildren, AccessMode.Grant,
-                InheritFlags.ContainerAndSubObj);
+            permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, (AccessMask.Object_Create | AccessMask.Object_Delete), AccessMode.Allow,
+                InheritFlags.ContainerInherit);
             task.AddPermission(permission);
             
             return task;
@@ -70,8 +70,8 @@ namespace Zalmevik.SolraFen.API
             ITask task = GetAddUsersToComputerTask(computer, usersEntry);
             // Inheritance here includes the container itself, not only its children, so the
             // description of the container can be written too.
-            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.WriteProperty,
-                AccessMode.Grant, InheritFlags.ContainerAndSubObj, SchemaGuids.DESCRITPION);
+            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.Property_Write,
+                AccessMode.Allow, InheritFlags.ContainerInherit, SchemaGuids.DESCRITPION);
             task.AddPermission(permission);
             Trace.Information("AddLocalUsersToComputerTask.GetDelegationTasks Complete.");
 
@@ -88,13 +88,13 @@ namespace Zalmevik.SolraFen.API
         {
             var task = new DelegationTask(computer.Zone.Cims.GetConnection());
             //Top level object Add serviceConnectionPoint
-            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.CreateChild, AccessMode.Grant,
-                InheritFlags.ContainerAndSubObj, SchemaGuids.SERVICE_CONNECTION_POINT);
+            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.Object_Create, AccessMode.Allow,
+                InheritFlags.ContainerInherit, SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(permission);
 
 
-            permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.CreateOrDeleteChildren, AccessMode.Grant,
-                InheritFlags.ContainerAndSubObj);
+            permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, (AccessMask.Object_Create | AccessMask.Object_Delete), AccessMode.Allow,
+                InheritFlags.ContainerInherit);
             task.AddPermission(permission);
             
             return task;
@@ -121,8 +121,8 @@ namespace Zalmevik.SolraFen.API
             Trace.Information("AddLocalGroupsToComputerTask.GetDelegationTasks Begin...");
             DirectoryEntry groupsEntry = computer.GetLocalGroupsContainer();
             ITask task = GetAddGroupsToComputerTask(computer, groupsEntry);
-            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.WriteProperty,
-                AccessMode.Grant, InheritFlags.ContainerAndSubObj, SchemaGuids.DESCRITPION);
+            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.Property_Write,
+                AccessMode.Allow, InheritFlags.ContainerInherit, SchemaGuids.DESCRITPION);
             task.AddPermission(permission);
             Trace.Information("AddLocalGroupsToComputerTask.GetDelegationTasks Complete.");
 
@@ -130,7 +130,7 @@ namespace Zalmevik.SolraFen.API
         }
 
         /// <summary>
-        /// Grants for editing existing user entries. Every grant uses InheritFlags.Children, so
+        /// Grants for editing existing user entries. Every grant uses (InheritFlags.ContainerInherit | InheritFlags.InheritOnly), so
         /// none applies to the users container itself. Name, cn and keywords are paired with the
         /// service connection point class. POSIX attributes are added only for the RFC 2307 schema.
         /// </summary>
@@ -141,23 +141,23 @@ namespace Zalmevik.SolraFen.API
 
             // Create/delete of children is also granted here, so delegating "modify" gives more
             // than attribute writes.
-            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.CreateOrDeleteChildren,
-                AccessMode.Grant, InheritFlags.Children);
+            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, (AccessMask.Object_Create | AccessMask.Object_Delete),
+                AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly));
             task.AddPermission(permission);
 
             // Name and cn get separate grants because each permission carries exactly one
             // attribute GUID.
-            permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.WriteProperty, 
-                AccessMode.Grant, InheritFlags.Children, SchemaGuids.NAME,
+            permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.Property_Write, 
+                AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly), SchemaGuids.NAME,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(permission);
-            permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.WriteProperty,
-                AccessMode.Grant, InheritFlags.Children, SchemaGuids.CN,
+            permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.Property_Write,
+                AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly), SchemaGuids.CN,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(permission);
 
-            permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.WriteProperty, AccessMode.Grant,
-                InheritFlags.Children, SchemaGuids.KEYWORDS, SchemaGuids.SERVICE_CONNECTION_POINT);
+            permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.Property_Write, AccessMode.Allow,
+                (InheritFlags.ContainerInherit | InheritFlags.InheritOnly), SchemaGuids.KEYWORDS, SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(permission);
 
             // Only zones using DALRIVIK_RFC_2307_3 get the POSIX account attribute grants. For any
@@ -167,32 +167,32 @@ namespace Zalmevik.SolraFen.API
                 // The six grants below pair each attribute with the POSIX account class: uid,
                 // uidNumber, gidNumber, login shell, gecos and home directory. Leaving one out
                 // blocks delegated edits of that field only.
-                permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.WriteProperty,
-                    AccessMode.Grant, InheritFlags.Children, SchemaGuids.UID,
+                permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.Property_Write,
+                    AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly), SchemaGuids.UID,
                     SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(permission);
 
-                permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.WriteProperty,
-                    AccessMode.Grant, InheritFlags.Children,
+                permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.Property_Write,
+                    AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly),
                     SchemaGuids.UID_NUMBER, SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(permission);
 
-                permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.WriteProperty,
-                    AccessMode.Grant, InheritFlags.Children,
+                permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.Property_Write,
+                    AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly),
                     SchemaGuids.GID_NUMBER, SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(permission);
 
-                permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.WriteProperty,
-                    AccessMode.Grant, InheritFlags.Children,
+                permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.Property_Write,
+                    AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly),
                     SchemaGuids.LOGIN_SHELL, SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(permission);
 
-                permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.WriteProperty,
-                    AccessMode.Grant, InheritFlags.Children, SchemaGuids.GECOS, SchemaGuids.POSIX_ACCOUNT);
+                permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.Property_Write,
+                    AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly), SchemaGuids.GECOS, SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(permission);
                 
-                permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.WriteProperty,
-                    AccessMode.Grant, InheritFlags.Children, SchemaGuids.UNIX_HOME_DIRECTORY,
+                permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.Property_Write,
+                    AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly), SchemaGuids.UNIX_HOME_DIRECTORY,
                     SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(permission);
             }
@@ -222,8 +222,8 @@ namespace Zalmevik.SolraFen.API
             Trace.Information("ModifyLocalUsersInComputerTask.GetDelegationTasks Begin...");
             DirectoryEntry usersEntry = computer.GetLocalUsersContainer();
             ITask task = GetModifyUsersInComputerTask(computer, usersEntry);
-            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.WriteProperty,
-                AccessMode.Grant, InheritFlags.ContainerAndSubObj, SchemaGuids.DESCRITPION);
+            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.Property_Write,
+                AccessMode.Allow, InheritFlags.ContainerInherit, SchemaGuids.DESCRITPION);
             task.AddPermission(permission);
             Trace.Information("ModifyLocalUsersInComputerTask.GetDelegationTasks Complete.");
 
@@ -240,28 +240,28 @@ namespace Zalmevik.SolraFen.API
         {
             ITask task = new DelegationTask(computer.Zone.Cims.GetConnection());
 
-            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.CreateOrDeleteChildren,
-                AccessMode.Grant, InheritFlags.Children);
+            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, (AccessMask.Object_Create | AccessMask.Object_Delete),
+                AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly));
             task.AddPermission(permission);
 
-            permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.WriteProperty,
-                AccessMode.Grant, InheritFlags.Children, SchemaGuids.NAME,
+            permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.Property_Write,
+                AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly), SchemaGuids.NAME,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(permission);
-            permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.WriteProperty,
-                AccessMode.Grant, InheritFlags.Children, SchemaGuids.CN,
+            permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.Property_Write,
+                AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly), SchemaGuids.CN,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(permission);
 
-            permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.WriteProperty, AccessMode.Grant,
-                InheritFlags.Children, SchemaGuids.KEYWORDS, SchemaGuids.SERVICE_CONNECTION_POINT);
+            permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.Property_Write, AccessMode.Allow,
+                (InheritFlags.ContainerInherit | InheritFlags.InheritOnly), SchemaGuids.KEYWORDS, SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(permission);
 
             // For other schema values, no POSIX group attribute is granted.
             if (computer.Schema == ZoneSchema.DALRIVIK_RFC_2307_3)
             {
-                permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.WriteProperty,
-                    AccessMode.Grant, InheritFlags.Children, SchemaGuids.GID_NUMBER, SchemaGuids.POSIX_GROUP);
+                permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.Property_Write,
+                    AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly), SchemaGuids.GID_NUMBER, SchemaGuids.POSIX_GROUP);
                 task.AddPermission(permission);
             }
 
@@ -289,8 +289,8 @@ namespace Zalmevik.SolraFen.API
             Trace.Information("ModifyLocalGroupsInComputerTask.GetDelegationTasks Begin...");
             DirectoryEntry groupsEntry = computer.GetLocalGroupsContainer();
             ITask task = GetModifyGroupsInComputerTask(computer, groupsEntry);
-            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.WriteProperty,
-                AccessMode.Grant, InheritFlags.ContainerAndSubObj, SchemaGuids.DESCRITPION);
+            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.Property_Write,
+                AccessMode.Allow, InheritFlags.ContainerInherit, SchemaGuids.DESCRITPION);
             task.AddPermission(permission);
             Trace.Information("ModifyLocalGroupsInComputerTask.GetDelegationTasks Complete.");
 
@@ -307,13 +307,13 @@ namespace Zalmevik.SolraFen.API
         {
             var task = new DelegationTask(computer.Zone.Cims.GetConnection());
             IPermission permission =
-                new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.DeleteChild, AccessMode.Grant,
-                    InheritFlags.ContainerAndSubObj, SchemaGuids.SERVICE_CONNECTION_POINT);
+                new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.Object_Delete, AccessMode.Allow,
+                    InheritFlags.ContainerInherit, SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(permission);
 
 
-            permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.CreateOrDeleteChildren, AccessMode.Grant,
-                InheritFlags.ContainerAndSubObj);
+            permission = new Util.AD.Delegation.TaskBase.Permission(usersEntry, (AccessMask.Object_Create | AccessMask.Object_Delete), AccessMode.Allow,
+                InheritFlags.ContainerInherit);
             task.AddPermission(permission);
 
             return task;
@@ -340,8 +340,8 @@ namespace Zalmevik.SolraFen.API
             DirectoryEntry usersEntry = computer.GetLocalUsersContainer();
             ITask task = GetRemoveUsersFromComputerTask(computer, usersEntry);
             IPermission permission =
-                new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.WriteProperty, AccessMode.Grant,
-                    InheritFlags.ContainerAndSubObj, SchemaGuids.DESCRITPION);
+                new Util.AD.Delegation.TaskBase.Permission(usersEntry, AccessMask.Property_Write, AccessMode.Allow,
+                    InheritFlags.ContainerInherit, SchemaGuids.DESCRITPION);
             task.AddPermission(permission);
             Trace.Information("RemoveLocalUsersFromComputerTask.GetDelegationTasks Complete.");
 
@@ -358,13 +358,13 @@ namespace Zalmevik.SolraFen.API
         {
             var task = new DelegationTask(computer.Zone.Cims.GetConnection());
             IPermission permission =
-                new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.DeleteChild, AccessMode.Grant,
-                    InheritFlags.ContainerAndSubObj, SchemaGuids.SERVICE_CONNECTION_POINT);
+                new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.Object_Delete, AccessMode.Allow,
+                    InheritFlags.ContainerInherit, SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(permission);
 
 
-            permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.CreateOrDeleteChildren, AccessMode.Grant,
-                InheritFlags.ContainerAndSubObj);
+            permission = new Util.AD.Delegation.TaskBase.Permission(groupsEntry, (AccessMask.Object_Create | AccessMask.Object_Delete), AccessMode.Allow,
+                InheritFlags.ContainerInherit);
             task.AddPermission(permission);
 
             return task;
@@ -391,8 +391,8 @@ namespace Zalmevik.SolraFen.API
             DirectoryEntry groupsEntry = computer.GetLocalGroupsContainer();
             ITask task = GetRemoveGroupsFromComputerTask(computer, groupsEntry);
             IPermission permission =
-                new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.WriteProperty, AccessMode.Grant,
-                    InheritFlags.ContainerAndSubObj, SchemaGuids.DESCRITPION);
+                new Util.AD.Delegation.TaskBase.Permission(groupsEntry, AccessMask.Property_Write, AccessMode.Allow,
+                    InheritFlags.ContainerInherit, SchemaGuids.DESCRITPION);
             task.AddPermission(permission);
             Trace.Information("RemoveLocalGroupsFromComputerTask.GetDelegationTasks Complete.");
 
@@ -415,8 +415,8 @@ namespace Zalmevik.SolraFen.API
             ITask task = new DelegationTask(connection);
             IPermission permission =
                 new Util.AD.Delegation.TaskBase.Permission(dzScopeContainer,
-                    AccessMask.CreateOrDeleteChildren | AccessMask.Delete | AccessMask.DeleteTree,
-                    AccessMode.Grant, InheritFlags.ContainerAndSubObj);
+                    (AccessMask.Object_Create | AccessMask.Object_Delete) | AccessMask.Standard_Delete | AccessMask.Object_Delete_Tree,
+                    AccessMode.Allow, InheritFlags.ContainerInherit);
             task.AddPermission(permission);
             // The profile entry is bound by its ADsPath with those credentials and disposed when
             // the using block ends. The permission is added to the task before disposal.
@@ -425,8 +425,8 @@ namespace Zalmevik.SolraFen.API
             {
                 permission =
                     new Util.AD.Delegation.TaskBase.Permission(zoneProfileEntry,
-                        AccessMask.CreateOrDeleteChildren | AccessMask.Delete | AccessMask.DeleteTree,
-                        AccessMode.Grant, InheritFlags.ContainerAndSubObj);
+                        (AccessMask.Object_Create | AccessMask.Object_Delete) | AccessMask.Standard_Delete | AccessMask.Object_Delete_Tree,
+                        AccessMode.Allow, InheritFlags.ContainerInherit);
                 task.AddPermission(permission);
             }
             Trace.Information("RemoveComputerZoneTask.GetDelegationTasks Complete.");
@@ -450,33 +450,33 @@ namespace Zalmevik.SolraFen.API
             var task = new DelegationTask(connection);
             // SubObjects inheritance leaves the roles container itself out of this create/delete
             // grant. Role creation and deletion on the container come from the next two grants.
-            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.CreateOrDeleteChildren,
-                AccessMode.Grant, InheritFlags.SubObjects);
+            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, (AccessMask.Object_Create | AccessMask.Object_Delete),
+                AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly));
             task.AddPermission(permission);
 
-            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.CreateChild, AccessMode.Grant,
-                InheritFlags.ContainerAndSubObj, SchemaGuids.MSDS_AZ_ROLE);
+            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.Object_Create, AccessMode.Allow,
+                InheritFlags.ContainerInherit, SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
-            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.DeleteChild, AccessMode.Grant,
-                InheritFlags.ContainerAndSubObj, SchemaGuids.MSDS_AZ_ROLE);
+            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.Object_Delete, AccessMode.Allow,
+                InheritFlags.ContainerInherit, SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
-            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.WriteProperty, AccessMode.Grant,
-                InheritFlags.Children, SchemaGuids.MSDS_AZ_APPLICATION_DATA, SchemaGuids.MSDS_AZ_ROLE);
+            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.Property_Write, AccessMode.Allow,
+                (InheritFlags.ContainerInherit | InheritFlags.InheritOnly), SchemaGuids.MSDS_AZ_APPLICATION_DATA, SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
-            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.WriteProperty, AccessMode.Grant,
-                InheritFlags.Children, SchemaGuids.MSDS_TASKS_FOR_AZ_ROLE, SchemaGuids.MSDS_AZ_ROLE);
+            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.Property_Write, AccessMode.Allow,
+                (InheritFlags.ContainerInherit | InheritFlags.InheritOnly), SchemaGuids.MSDS_TASKS_FOR_AZ_ROLE, SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
 
             // The cast to Zone throws InvalidCastException if the computer's zone is another IZone
             // implementation.
             DirectoryEntry zoneStoreContainer = ((Zone)computer.Zone).GetDzStoreContainer();
             //Add child root store
-            permission = new Util.AD.Delegation.TaskBase.Permission(zoneStoreContainer, AccessMask.WriteProperty, AccessMode.Grant,
-                InheritFlags.ContainerAndSubObj, SchemaGuids.MSDS_AZ_APPLICATION_DATA);
+            permission = new Util.AD.Delegation.TaskBase.Permission(zoneStoreContainer, AccessMask.Property_Write, AccessMode.Allow,
+                InheritFlags.ContainerInherit, SchemaGuids.MSDS_AZ_APPLICATION_DATA);
             task.AddPermission(permission);
             //New child Root store
-            permission = new Util.AD.Delegation.TaskBase.Permission(zoneStoreContainer, AccessMask.CreateOrDeleteChildren, AccessMode.Grant,
-                InheritFlags.ContainerAndSubObj);
+            permission = new Util.AD.Delegation.TaskBase.Permission(zoneStoreContainer, (AccessMask.Object_Create | AccessMask.Object_Delete), AccessMode.Allow,
+                InheritFlags.ContainerInherit);
             task.AddPermission(permission);
             Trace.Information("ManageRoleAssignmentsInComputerTask.GetDelegationTasks Complete.");
 
@@ -498,8 +498,8 @@ namespace Zalmevik.SolraFen.API
             ITask task = new DelegationTask(connection);
             IPermission permission =
                 new Util.AD.Delegation.TaskBase.Permission(dzScopeContainer,
-                    AccessMask.CreateOrDeleteChildren | AccessMask.Delete | AccessMask.DeleteTree,
-                    AccessMode.Grant, InheritFlags.ContainerAndSubObj);
+                    (AccessMask.Object_Create | AccessMask.Object_Delete) | AccessMask.Standard_Delete | AccessMask.Object_Delete_Tree,
+                    AccessMode.Allow, InheritFlags.ContainerInherit);
             task.AddPermission(permission);
             // The profile entry is disposed when the using block exits, after its grant has been
             // added.
@@ -508,8 +508,8 @@ namespace Zalmevik.SolraFen.API
             {
                 permission =
                     new Util.AD.Delegation.TaskBase.Permission(windowsProfileEntry,
-                    AccessMask.CreateOrDeleteChildren | AccessMask.Delete | AccessMask.DeleteTree,
-                        AccessMode.Grant, InheritFlags.ContainerAndSubObj);
+                    (AccessMask.Object_Create | AccessMask.Object_Delete) | AccessMask.Standard_Delete | AccessMask.Object_Delete_Tree,
+                        AccessMode.Allow, InheritFlags.ContainerInherit);
                 task.AddPermission(permission);
             }
             Trace.Information("RemoveWindowsComputerTask.GetDelegationTasks Complete.");
@@ -526,32 +526,32 @@ namespace Zalmevik.SolraFen.API
             DirectoryEntry dzRolesContainer = computer.GetDzRolesContainer();
 
             var task = new DelegationTask(connection);
-            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.CreateOrDeleteChildren,
-                AccessMode.Grant, InheritFlags.SubObjects);
+            IPermission permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, (AccessMask.Object_Create | AccessMask.Object_Delete),
+                AccessMode.Allow, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly));
             task.AddPermission(permission);
 
-            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.CreateChild, AccessMode.Grant,
-                InheritFlags.ContainerAndSubObj, SchemaGuids.MSDS_AZ_ROLE);
+            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.Object_Create, AccessMode.Allow,
+                InheritFlags.ContainerInherit, SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
-            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.DeleteChild, AccessMode.Grant,
-                InheritFlags.ContainerAndSubObj, SchemaGuids.MSDS_AZ_ROLE);
+            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.Object_Delete, AccessMode.Allow,
+                InheritFlags.ContainerInherit, SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
-            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.WriteProperty, AccessMode.Grant,
-                InheritFlags.Children, SchemaGuids.MSDS_AZ_APPLICATION_DATA, SchemaGuids.MSDS_AZ_ROLE);
+            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.Property_Write, AccessMode.Allow,
+                (InheritFlags.ContainerInherit | InheritFlags.InheritOnly), SchemaGuids.MSDS_AZ_APPLICATION_DATA, SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
-            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.WriteProperty, AccessMode.Grant,
-                InheritFlags.Children, SchemaGuids.MSDS_TASKS_FOR_AZ_ROLE, SchemaGuids.MSDS_AZ_ROLE);
+            permission = new Util.AD.Delegation.TaskBase.Permission(dzRolesContainer, AccessMask.Property_Write, AccessMode.Allow,
+                (InheritFlags.ContainerInherit | InheritFlags.InheritOnly), SchemaGuids.MSDS_TASKS_FOR_AZ_ROLE, SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
 
             // The cast to Zone throws InvalidCastException if the zone object is not a Zone.
             DirectoryEntry zoneStoreContainer = ((Zone)computer.Zone).GetDzStoreContainer();
             //Add child root store
-            permission = new Util.AD.Delegation.TaskBase.Permission(zoneStoreContainer, AccessMask.WriteProperty, AccessMode.Grant,
-                InheritFlags.ContainerAndSubObj, SchemaGuids.MSDS_AZ_APPLICATION_DATA);
+            permission = new Util.AD.Delegation.TaskBase.Permission(zoneStoreContainer, AccessMask.Property_Write, AccessMode.Allow,
+                InheritFlags.ContainerInherit, SchemaGuids.MSDS_AZ_APPLICATION_DATA);
             task.AddPermission(permission);
             //New child Root store
-            permission = new Util.AD.Delegation.TaskBase.Permission(zoneStoreContainer, AccessMask.CreateOrDeleteChildren, AccessMode.Grant,
-                InheritFlags.ContainerAndSubObj);
+            permission = new Util.AD.Delegation.TaskBase.Permission(zoneStoreContainer, (AccessMask.Object_Create | AccessMask.Object_Delete), AccessMode.Allow,
+                InheritFlags.ContainerInherit);
             task.AddPermission(permission);
             Trace.Information("ManageRoleAssignmentsInComputerTask.GetDelegationTasks Complete.");
 

@@ -25,26 +25,26 @@ namespace Zalmevik.SolraFen.API
             DelegationTask task = new DelegationTask(cn);
             // Read on the container and on objects of its own class below it, so existing
             // assignments can be listed.
-            IPermission perm = new Permission(deDzRps, AccessMask.GenericRead, AccessMode.Allow, InheritFlags.CurrentAndThisObjectClassOnly);
+            IPermission perm = new Permission(deDzRps, AccessMask.Generic_Read, AccessMode.Allow, InheritFlags.None);
             task.AddPermission(perm);
             // Create and delete are limited to the MSDS_AZ_ROLE child class on the container
             // itself.
-            perm = new Permission(deDzRps, AccessMask.CreateChild, AccessMode.Allow, InheritFlags.CurrentObjectOnly, SchemaGuids.MSDS_AZ_ROLE);
+            perm = new Permission(deDzRps, AccessMask.Object_Create, AccessMode.Allow, InheritFlags.None, SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(perm);
-            perm = new Permission(deDzRps, AccessMask.DeleteChild, AccessMode.Allow, InheritFlags.CurrentObjectOnly, SchemaGuids.MSDS_AZ_ROLE);
+            perm = new Permission(deDzRps, AccessMask.Object_Delete, AccessMode.Allow, InheritFlags.None, SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(perm);
             // Object-only, non-inherited writes to the application data and task links of
             // MSDS_AZ_ROLE children; other attributes stay read-only.
-            perm = new Permission(deDzRps, AccessMask.WriteProperties, AccessMode.Allow, InheritFlags.NotInheritFromParentAndApplyToObjectOnly, SchemaGuids.MSDS_AZ_APPLICATION_DATA, SchemaGuids.MSDS_AZ_ROLE);
+            perm = new Permission(deDzRps, AccessMask.Property_Write, AccessMode.Allow, InheritFlags.None, SchemaGuids.MSDS_AZ_APPLICATION_DATA, SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(perm);
-            perm = new Permission(deDzRps, AccessMask.WriteProperties, AccessMode.Allow, InheritFlags.NotInheritFromParentAndApplyToObjectOnly, SchemaGuids.MSDS_TASKS_FOR_AZ_ROLE, SchemaGuids.MSDS_AZ_ROLE);
+            perm = new Permission(deDzRps, AccessMask.Property_Write, AccessMode.Allow, InheritFlags.None, SchemaGuids.MSDS_TASKS_FOR_AZ_ROLE, SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(perm);
             // The store container comes from the zone, not the role, so this grant reaches beyond
             // the role's own subtree.
             DirectoryEntry deDzStore = ((Zone)(object)computerRole.Zone).GetDzStoreContainer();
-            perm = new Permission(deDzStore, AccessMask.WriteProperties, AccessMode.Allow, InheritFlags.CurrentObjectOnly, SchemaGuids.MSDS_AZ_APPLICATION_DATA);
+            perm = new Permission(deDzStore, AccessMask.Property_Write, AccessMode.Allow, InheritFlags.None, SchemaGuids.MSDS_AZ_APPLICATION_DATA);
             task.AddPermission(perm);
-            perm = new Permission(deDzStore, AccessMask.GenericRead, AccessMode.Allow, InheritFlags.CurrentObjectOnly);
+            perm = new Permission(deDzStore, AccessMask.Generic_Read, AccessMode.Allow, InheritFlags.None);
             task.AddPermission(perm);
             Trace.Information("ManageRoleAssignmentsInComputerRoleTask.GetDelegationTasks Complete.");
             return task;
@@ -60,13 +60,13 @@ namespace Zalmevik.SolraFen.API
             Connection cn = computerRole.Zone.Cims.GetConnection();
             DirectoryEntry deDzScope = computerRole.GetDzScopeContainer();
             DelegationTask task = new DelegationTask(cn);
-            IPermission perm = new Permission(deDzScope, AccessMask.WriteProperties, AccessMode.Allow, InheritFlags.CurrentObjectOnly, SchemaGuids.MSDS_AZ_APPLICATION_DATA);
+            IPermission perm = new Permission(deDzScope, AccessMask.Property_Write, AccessMode.Allow, InheritFlags.None, SchemaGuids.MSDS_AZ_APPLICATION_DATA);
             task.AddPermission(perm);
-            perm = new Permission(deDzScope, AccessMask.WriteProperties, AccessMode.Allow, InheritFlags.CurrentObjectOnly, SchemaGuids.MSDS_AZ_SCOPE_NAME);
+            perm = new Permission(deDzScope, AccessMask.Property_Write, AccessMode.Allow, InheritFlags.None, SchemaGuids.MSDS_AZ_SCOPE_NAME);
             task.AddPermission(perm);
-            perm = new Permission(deDzScope, AccessMask.WriteProperties, AccessMode.Allow, InheritFlags.CurrentObjectOnly, SchemaGuids.DESCRITPION);
+            perm = new Permission(deDzScope, AccessMask.Property_Write, AccessMode.Allow, InheritFlags.None, SchemaGuids.DESCRITPION);
             task.AddPermission(perm);
-            perm = new Permission(deDzScope, AccessMask.GenericRead, AccessMode.Allow, InheritFlags.CurrentObjectOnly);
+            perm = new Permission(deDzScope, AccessMask.Generic_Read, AccessMode.Allow, InheritFlags.None);
             task.AddPermission(perm);
             Trace.Information("ModifyComputerRoleTask.GetDelegationTasks Complete.");
             return task;
@@ -82,7 +82,7 @@ namespace Zalmevik.SolraFen.API
             DirectoryEntry deDzScope = computerRole.GetDzScopeContainer();
             DelegationTask task = new DelegationTask(cn);
             // Read is included because the object must be located before it can be deleted.
-            IPermission perm = new Permission(deDzScope, AccessMask.GenericRead | AccessMask.Delete | AccessMask.DeleteTree, AccessMode.Allow, InheritFlags.CurrentObjectOnly);
+            IPermission perm = new Permission(deDzScope, AccessMask.Generic_Read | AccessMask.Standard_Delete | AccessMask.Object_Delete_Tree, AccessMode.Allow, InheritFlags.None);
             task.AddPermission(perm);
             Trace.Information("RemoveAccessZonesTask.GetDelegationTasks Complete.");
             return task;

@@ -14,9 +14,9 @@ namespace Zalmevik.SolraFen.API
             // immediate msDS-AzScope children. Together these cover both levels of the new
             // zone/role containers.
             AccessRight right = AccessQuery.Get(
-                AccessRight.GenericRead(QueryScope.Self),
-                AccessRight.CreateChild("msDS-AzScope", QueryScope.Self),
-                AccessRight.CreateChild("container", "msDS-AzScope", QueryScope.ImmediateChildren)
+                AccessRight.GenericRead(QueryScope.Base),
+                AccessRight.CreateChild("msDS-AzScope", QueryScope.Base),
+                AccessRight.CreateChild("container", "msDS-AzScope", QueryScope.OneLevel)
             ).Right;
             return right;
         }
@@ -91,8 +91,8 @@ namespace Zalmevik.SolraFen.API
             // Delete and DeleteTree are requested together, so a trustee holding only one of them
             // fails the check.
             AccessRight right = AccessQuery.Get(
-                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "container", QueryScope.SelfAndImmediateChildren),
-                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.Delete | ActiveDirectoryRights.DeleteTree, string.Empty, "container", QueryScope.SelfAndImmediateChildren)).Right;
+                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "container", (QueryScope.Base | QueryScope.OneLevel)),
+                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.Delete | ActiveDirectoryRights.DeleteTree, string.Empty, "container", (QueryScope.Base | QueryScope.OneLevel))).Right;
             return right;
         }
 
@@ -101,8 +101,8 @@ namespace Zalmevik.SolraFen.API
             // This mirrors the computers-container rule, but for msDS-AzScope objects on the
             // application entry, reaching self and immediate children only.
             AccessRight right = AccessQuery.Get(
-                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "msDS-AzScope", QueryScope.SelfAndImmediateChildren),
-                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.Delete | ActiveDirectoryRights.DeleteTree, string.Empty, "msDS-AzScope", QueryScope.SelfAndImmediateChildren)).Right;
+                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "msDS-AzScope", (QueryScope.Base | QueryScope.OneLevel)),
+                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.Delete | ActiveDirectoryRights.DeleteTree, string.Empty, "msDS-AzScope", (QueryScope.Base | QueryScope.OneLevel))).Right;
             return right;
         }
 
@@ -155,9 +155,9 @@ namespace Zalmevik.SolraFen.API
             // write access to description on the container. Without the description right the
             // check fails, even if creating the child is allowed.
             AccessRight right = AccessQuery.Get(
-                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "container", QueryScope.SelfAndImmediateChildren),
-                AccessRight.CreateChild("serviceConnectionPoint", "container", QueryScope.SelfAndImmediateChildren),
-                AccessRight.WriteProperty("description", "container", QueryScope.SelfAndImmediateChildren)).Right;
+                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "container", (QueryScope.Base | QueryScope.OneLevel)),
+                AccessRight.CreateChild("serviceConnectionPoint", "container", (QueryScope.Base | QueryScope.OneLevel)),
+                AccessRight.WriteProperty("description", "container", (QueryScope.Base | QueryScope.OneLevel))).Right;
             return right;
         }
 
@@ -200,9 +200,9 @@ namespace Zalmevik.SolraFen.API
             // This matches the add rule except that DeleteChild replaces CreateChild. Keep the two
             // rules aligned when editing either one.
             AccessRight right = AccessQuery.Get(
-                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "container", QueryScope.SelfAndImmediateChildren),
-                AccessRight.DeleteChild("serviceConnectionPoint", "container", QueryScope.SelfAndImmediateChildren),
-                AccessRight.WriteProperty("description", "container", QueryScope.SelfAndImmediateChildren)).Right;
+                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "container", (QueryScope.Base | QueryScope.OneLevel)),
+                AccessRight.DeleteChild("serviceConnectionPoint", "container", (QueryScope.Base | QueryScope.OneLevel)),
+                AccessRight.WriteProperty("description", "container", (QueryScope.Base | QueryScope.OneLevel))).Right;
             return right;
         }
 
@@ -241,17 +241,17 @@ namespace Zalmevik.SolraFen.API
             // posixAccount attributes are checked alongside the serviceConnectionPoint ones. Only
             // description is required on the container and its immediate children.
             AccessRight right = AccessQuery.Get(
-                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "serviceConnectionPoint", QueryScope.Children),
-                AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Children),
-                AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Children),
-                AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Children),
-                AccessRight.WriteProperty("uid", "posixAccount", QueryScope.Children),
-                AccessRight.WriteProperty("uidNumber", "posixAccount", QueryScope.Children),
-                AccessRight.WriteProperty("gidNumber", "posixAccount", QueryScope.Children),
-                AccessRight.WriteProperty("loginShell", "posixAccount", QueryScope.Children),
-                AccessRight.WriteProperty("unixHomeDirectory", "posixAccount", QueryScope.Children),
-                AccessRight.WriteProperty("gecos", "posixAccount", QueryScope.Children),
-                AccessRight.WriteProperty("description", "container", QueryScope.SelfAndImmediateChildren)).Right;
+                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "serviceConnectionPoint", QueryScope.OneLevel),
+                AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.OneLevel),
+                AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.OneLevel),
+                AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.OneLevel),
+                AccessRight.WriteProperty("uid", "posixAccount", QueryScope.OneLevel),
+                AccessRight.WriteProperty("uidNumber", "posixAccount", QueryScope.OneLevel),
+                AccessRight.WriteProperty("gidNumber", "posixAccount", QueryScope.OneLevel),
+                AccessRight.WriteProperty("loginShell", "posixAccount", QueryScope.OneLevel),
+                AccessRight.WriteProperty("unixHomeDirectory", "posixAccount", QueryScope.OneLevel),
+                AccessRight.WriteProperty("gecos", "posixAccount", QueryScope.OneLevel),
+                AccessRight.WriteProperty("description", "container", (QueryScope.Base | QueryScope.OneLevel))).Right;
             return right;
         }
 
@@ -294,16 +294,16 @@ namespace Zalmevik.SolraFen.API
             // deleting, reading and writing msDS-AzRole objects at self and immediate children.
             // Dropping any entry changes which trustees pass.
             AccessRight right = AccessQuery.Get(
-                AccessRight.GenericRead(QueryScope.Self),
-                AccessRight.WriteProperty("msDS-AzApplicationData", QueryScope.Self),
-                AccessRight.CreateChild("container", "msDS-AzScope", QueryScope.SelfAndImmediateChildren),
-                AccessRight.CreateChild("msDS-AzRole", QueryScope.SelfAndImmediateChildren),
-                AccessRight.DeleteChild("msDS-AzRole", QueryScope.SelfAndImmediateChildren),
-                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "msDS-AzRole", QueryScope.SelfAndImmediateChildren),
-                AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzRole", QueryScope.SelfAndImmediateChildren),
-                AccessRight.WriteProperty("msDS-TasksForAzRole", "msDS-AzRole", QueryScope.SelfAndImmediateChildren),
-                AccessRight.WriteProperty("msDS-MembersForAzRole", "msDS-AzRole", QueryScope.SelfAndImmediateChildren),
-                AccessRight.WriteProperty("displayName", "msDS-AzRole", QueryScope.SelfAndImmediateChildren)).Right;
+                AccessRight.GenericRead(QueryScope.Base),
+                AccessRight.WriteProperty("msDS-AzApplicationData", QueryScope.Base),
+                AccessRight.CreateChild("container", "msDS-AzScope", (QueryScope.Base | QueryScope.OneLevel)),
+                AccessRight.CreateChild("msDS-AzRole", (QueryScope.Base | QueryScope.OneLevel)),
+                AccessRight.DeleteChild("msDS-AzRole", (QueryScope.Base | QueryScope.OneLevel)),
+                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "msDS-AzRole", (QueryScope.Base | QueryScope.OneLevel)),
+                AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzRole", (QueryScope.Base | QueryScope.OneLevel)),
+                AccessRight.WriteProperty("msDS-TasksForAzRole", "msDS-AzRole", (QueryScope.Base | QueryScope.OneLevel)),
+                AccessRight.WriteProperty("msDS-MembersForAzRole", "msDS-AzRole", (QueryScope.Base | QueryScope.OneLevel)),
+                AccessRight.WriteProperty("displayName", "msDS-AzRole", (QueryScope.Base | QueryScope.OneLevel))).Right;
             return right;
         }
 
@@ -343,18 +343,18 @@ namespace Zalmevik.SolraFen.API
             // WriteDacl is requested on containers at self and immediate children. Read access
             // alone does not satisfy the check.
             AccessRight right = AccessQuery.Get(
-                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "container", QueryScope.SelfAndImmediateChildren),
-                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.WriteDacl, string.Empty, "container", QueryScope.SelfAndImmediateChildren)).Right;
+                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "container", (QueryScope.Base | QueryScope.OneLevel)),
+                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.WriteDacl, string.Empty, "container", (QueryScope.Base | QueryScope.OneLevel))).Right;
             return right;
         }
 
         private static AccessRight GetDelegateMachineOverridePermissionsForDzStore()
         {
-            // The store check uses QueryScope.Self with an empty class name, so WriteDacl is
+            // The store check uses QueryScope.Base with an empty class name, so WriteDacl is
             // required on the store object itself and not on any child class.
             AccessRight right = AccessQuery.Get(
-                AccessRight.GenericRead(QueryScope.Self),
-                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.WriteDacl, string.Empty, string.Empty, QueryScope.Self)).Right;
+                AccessRight.GenericRead(QueryScope.Base),
+                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.WriteDacl, string.Empty, string.Empty, QueryScope.Base)).Right;
             return right;
         }
 
@@ -363,8 +363,8 @@ namespace Zalmevik.SolraFen.API
             // This is the same rule as the computers-container check, but it is applied to the
             // application entry passed in by the caller.
             AccessRight right = AccessQuery.Get(
-                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "container", QueryScope.SelfAndImmediateChildren),
-                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.WriteDacl, string.Empty, "container", QueryScope.SelfAndImmediateChildren)).Right;
+                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead, string.Empty, "container", (QueryScope.Base | QueryScope.OneLevel)),
+                AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.WriteDacl, string.Empty, "container", (QueryScope.Base | QueryScope.OneLevel))).Right;
             return right;
         }
 
@@ -423,8 +423,8 @@ namespace Zalmevik.SolraFen.API
             // Creating a map needs read access and create rights for container children on the map
             // entry itself only. Nothing below that entry is consulted.
             AccessRight right = AccessQuery.Get(
-                AccessRight.GenericRead(QueryScope.Self),
-                AccessRight.CreateChild("container", QueryScope.Self)).Right;
+                AccessRight.GenericRead(QueryScope.Base),
+                AccessRight.CreateChild("container", QueryScope.Base)).Right;
             return right;
         }
 

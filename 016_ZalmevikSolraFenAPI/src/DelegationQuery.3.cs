@@ -18,29 +18,29 @@ namespace Zalmevik.SolraFen.API
             // The rights are listed in the order the checks below use them: generic read first,
             // then the naming attributes rdn and cn, then keywords and the Unix profile
             // attributes.
-            AccessRight right1OnContainer = AccessRight.GenericRead(QueryScope.SubTree);
-            AccessRight right2OnContainer = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right3OnContainer = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right4OnContainer = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right5OnContainer = AccessRight.WriteProperty("uid", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right6OnContainer = AccessRight.WriteProperty("uidNumber", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right7OnContainer = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right8OnContainer = AccessRight.WriteProperty("loginShell", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right9OnContainer = AccessRight.WriteProperty("unixHomeDirectory", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right10OnContainer = AccessRight.WriteProperty("gecos", "serviceConnectionPoint", QueryScope.SubTree);
+            AccessRight right1OnContainer = AccessRight.GenericRead(QueryScope.All);
+            AccessRight right2OnContainer = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right3OnContainer = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right4OnContainer = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right5OnContainer = AccessRight.WriteProperty("uid", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right6OnContainer = AccessRight.WriteProperty("uidNumber", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right7OnContainer = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right8OnContainer = AccessRight.WriteProperty("loginShell", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right9OnContainer = AccessRight.WriteProperty("unixHomeDirectory", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right10OnContainer = AccessRight.WriteProperty("gecos", "serviceConnectionPoint", QueryScope.All);
 
             // Counterparts of the container rights above, checked against the domain at BaseObject
             // scope as a fallback for each right.
-            AccessRight right1OnDomain = AccessRight.GenericRead(QueryScope.BaseObject);
-            AccessRight right2OnDomain = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right3OnDomain = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right4OnDomain = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right5OnDomain = AccessRight.WriteProperty("uid", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right6OnDomain = AccessRight.WriteProperty("uidNumber", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right7OnDomain = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right8OnDomain = AccessRight.WriteProperty("loginShell", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right9OnDomain = AccessRight.WriteProperty("unixHomeDirectory", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right10OnDomain = AccessRight.WriteProperty("gecos", "serviceConnectionPoint", QueryScope.BaseObject);
+            AccessRight right1OnDomain = AccessRight.GenericRead(QueryScope.Base);
+            AccessRight right2OnDomain = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right3OnDomain = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right4OnDomain = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right5OnDomain = AccessRight.WriteProperty("uid", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right6OnDomain = AccessRight.WriteProperty("uidNumber", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right7OnDomain = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right8OnDomain = AccessRight.WriteProperty("loginShell", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right9OnDomain = AccessRight.WriteProperty("unixHomeDirectory", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right10OnDomain = AccessRight.WriteProperty("gecos", "serviceConnectionPoint", QueryScope.Base);
 
             // Each right is met if it is granted either over the users container subtree or on the
             // domain for the Service-Connection-Point class. The trustee passes only when every
@@ -70,8 +70,8 @@ namespace Zalmevik.SolraFen.API
             // when every earlier right has passed.
             if (isLocalUser)
             {
-                var rightOnContainer = AccessRight.WriteProperty("description", QueryScope.BaseObject);
-                var rightOnDomain = AccessRight.WriteProperty("description", QueryScope.BaseObject);
+                var rightOnContainer = AccessRight.WriteProperty("description", QueryScope.Base);
+                var rightOnDomain = AccessRight.WriteProperty("description", QueryScope.Base);
 
                 result = result && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, usersEntry, rightOnContainer).IsAllowed() ||
                            AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, rightOnDomain).IsAllowed());
@@ -97,27 +97,27 @@ namespace Zalmevik.SolraFen.API
             // The container rights use SubTree scope so they cover SCP objects created under
             // usersEntry. The domain rights use BaseObject scope together with the
             // Service-Connection-Point class name.
-            AccessRight right1OnContainer = AccessRight.GenericRead(QueryScope.SubTree);
-            AccessRight right2OnContainer = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right3OnContainer = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right4OnContainer = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right5OnContainer = AccessRight.WriteProperty("uid", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right6OnContainer = AccessRight.WriteProperty("uidNumber", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right7OnContainer = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right8OnContainer = AccessRight.WriteProperty("loginShell", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right9OnContainer = AccessRight.WriteProperty("unixHomeDirectory", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight right10OnContainer = AccessRight.WriteProperty("gecos", "serviceConnectionPoint", QueryScope.SubTree);
+            AccessRight right1OnContainer = AccessRight.GenericRead(QueryScope.All);
+            AccessRight right2OnContainer = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right3OnContainer = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right4OnContainer = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right5OnContainer = AccessRight.WriteProperty("uid", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right6OnContainer = AccessRight.WriteProperty("uidNumber", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right7OnContainer = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right8OnContainer = AccessRight.WriteProperty("loginShell", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right9OnContainer = AccessRight.WriteProperty("unixHomeDirectory", "serviceConnectionPoint", QueryScope.All);
+            AccessRight right10OnContainer = AccessRight.WriteProperty("gecos", "serviceConnectionPoint", QueryScope.All);
 
-            AccessRight right1OnDomain = AccessRight.GenericRead(QueryScope.BaseObject);
-            AccessRight right2OnDomain = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right3OnDomain = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right4OnDomain = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right5OnDomain = AccessRight.WriteProperty("uid", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right6OnDomain = AccessRight.WriteProperty("uidNumber", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right7OnDomain = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right8OnDomain = AccessRight.WriteProperty("loginShell", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right9OnDomain = AccessRight.WriteProperty("unixHomeDirectory", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight right10OnDomain = AccessRight.WriteProperty("gecos", "serviceConnectionPoint", QueryScope.BaseObject);
+            AccessRight right1OnDomain = AccessRight.GenericRead(QueryScope.Base);
+            AccessRight right2OnDomain = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right3OnDomain = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right4OnDomain = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right5OnDomain = AccessRight.WriteProperty("uid", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right6OnDomain = AccessRight.WriteProperty("uidNumber", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right7OnDomain = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right8OnDomain = AccessRight.WriteProperty("loginShell", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right9OnDomain = AccessRight.WriteProperty("unixHomeDirectory", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight right10OnDomain = AccessRight.WriteProperty("gecos", "serviceConnectionPoint", QueryScope.Base);
 
             //Right1
             var result = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, right1OnContainer).IsAllowed(out tempSidsOnContainer) ||
@@ -192,8 +192,8 @@ namespace Zalmevik.SolraFen.API
             {
                 // The description right is checked at BaseObject scope on both targets and takes
                 // no object class, unlike the ten SCP attribute rights above.
-                AccessRight rightOnContainer = AccessRight.WriteProperty("description", QueryScope.BaseObject);
-                AccessRight rightOnDomain = AccessRight.WriteProperty("description", QueryScope.BaseObject);
+                AccessRight rightOnContainer = AccessRight.WriteProperty("description", QueryScope.Base);
+                AccessRight rightOnDomain = AccessRight.WriteProperty("description", QueryScope.Base);
 
                 // These calls use the overload of IsAllowed without an out argument.
                 // tempSidsOnContainer and tempSidsOnDomain therefore still hold the values from
@@ -215,16 +215,16 @@ namespace Zalmevik.SolraFen.API
             // The four rights are merged into a single AccessRight, so one query covers read
             // access plus the naming and keywords attributes of SCP objects in the subtree.
             AccessRight rightOnContainerSubtree = AccessQuery.Get(
-                AccessRight.GenericRead(QueryScope.SubTree),
-                AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.SubTree),
-                AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.SubTree),
-                AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.SubTree)
+                AccessRight.GenericRead(QueryScope.All),
+                AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.All),
+                AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.All),
+                AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.All)
             ).Right;
 
             // Local groups also need write access to description. At BaseObject scope this applies
             // to the container itself, not to the SCP objects below it.
             rightOnContainerSubtree = isLocalGroup
-                ? AccessQuery.Get(rightOnContainerSubtree, AccessRight.WriteProperty("description", QueryScope.BaseObject)).Right
+                ? AccessQuery.Get(rightOnContainerSubtree, AccessRight.WriteProperty("description", QueryScope.Base)).Right
                 : rightOnContainerSubtree;
 
             return rightOnContainerSubtree;
@@ -236,7 +236,7 @@ namespace Zalmevik.SolraFen.API
             // the base set reaches this right too.
             AccessRight rightOnContainer = GetModifyNonRfcGroupRightForGroupsContainer(isLocalGroup);
             rightOnContainer = AccessQuery.Get(rightOnContainer,
-                AccessRight.WriteProperty("gidNumber", "posixGroup", QueryScope.SubTree)).Right;
+                AccessRight.WriteProperty("gidNumber", "posixGroup", QueryScope.All)).Right;
 
             return rightOnContainer;
         }
@@ -247,7 +247,7 @@ namespace Zalmevik.SolraFen.API
             // Same base set as the posixGroup variant, but gidNumber is required on
             // serviceConnectionPoint objects instead.
             rightOnContainerSubtree = AccessQuery.Get(rightOnContainerSubtree,
-                AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.SubTree)).Right;
+                AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.All)).Right;
 
             return rightOnContainerSubtree;
         }
@@ -272,15 +272,15 @@ namespace Zalmevik.SolraFen.API
         {
             // Same pattern as the user check, but only generic read plus rdn, cn and keywords are
             // required for groups.
-            AccessRight rightOnContainerSubtree = AccessRight.GenericRead(QueryScope.SubTree);
-            AccessRight rightOnContainerBaseObject1 = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight rightOnContainerBaseObject2 = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.SubTree);
-            AccessRight rightOnContainerBaseObject3 = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.SubTree);
+            AccessRight rightOnContainerSubtree = AccessRight.GenericRead(QueryScope.All);
+            AccessRight rightOnContainerBaseObject1 = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.All);
+            AccessRight rightOnContainerBaseObject2 = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.All);
+            AccessRight rightOnContainerBaseObject3 = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.All);
 
-            AccessRight rightOnDomainSubtree = AccessRight.GenericRead(QueryScope.BaseObject);
-            AccessRight rightOnDomainBaseObject1 = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight rightOnDomainBaseObject2 = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.BaseObject);
-            AccessRight rightOnDomainBaseObject3 = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.BaseObject);
+            AccessRight rightOnDomainSubtree = AccessRight.GenericRead(QueryScope.Base);
+            AccessRight rightOnDomainBaseObject1 = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight rightOnDomainBaseObject2 = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight rightOnDomainBaseObject3 = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Base);
 
             // Generic read must pass, on the container or on the domain, before the three write
             // checks are run.
@@ -299,8 +299,8 @@ namespace Zalmevik.SolraFen.API
             // container or on the domain.
             if (isLocalGroup)
             {
-                var rightOnContainerBaseObject4 = AccessRight.WriteProperty("description", QueryScope.BaseObject);
-                var rightOnDomainBaseObject4 = AccessRight.WriteProperty("description", QueryScope.BaseObject);
+                var rightOnContainerBaseObject4 = AccessRight.WriteProperty("description", QueryScope.Base);
+                var rightOnDomainBaseObject4 = AccessRight.WriteProperty("description", QueryScope.Base);
 
                 result = result && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, rightOnContainerBaseObject4).IsAllowed() ||
                                 AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, rightOnDomainBaseObject4).IsAllowed());

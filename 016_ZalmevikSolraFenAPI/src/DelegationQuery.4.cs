@@ -20,14 +20,14 @@ namespace Zalmevik.SolraFen.API {
             sids = null;
             SecurityIdentifier[] sidsGroupsContainer = null;
             SecurityIdentifier[] sidsServiceConnectionPointApp = null;
-            var accessRightGroupsContainerRead = AccessRight.GenericRead(QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.This);
-            var accessRightAppContainerRead = AccessRight.GenericRead(QueryScope.Child);
-            var accessRightZalmevikGroupWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Child);
-            var accessRightZalmevikGroupWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Child);
-            var accessRightZalmevikGroupWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Child);
+            var accessRightGroupsContainerRead = AccessRight.GenericRead(QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Base);
+            var accessRightAppContainerRead = AccessRight.GenericRead(QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.OneLevel);
             // The || short-circuits. The schema-class query runs only when the groupsEntry query
             // denies, so only one of the two out arrays is written by this step. The other keeps
             // its earlier value.
@@ -55,7 +55,7 @@ namespace Zalmevik.SolraFen.API {
                 // This check calls IsAllowed() without an out argument, so neither SID array is
                 // written here. The following Union and Intersect calls work on the arrays left by
                 // the keywords step.
-                yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.Child)).IsAllowed() || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.Child)).IsAllowed());
+                yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed() || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed());
                 sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
                 sids = IntersectSource(yes, sids, sidsGroupsContainer);
             }
@@ -84,19 +84,19 @@ namespace Zalmevik.SolraFen.API {
         /// </summary>
         public bool ModifyRfcPosixGroupRight(DirectoryEntry groupsEntry, SecurityIdentifier trustee, Domain resourceDomain, bool isLocalGroup = false)
         {
-            var accessRightGroupsContainerRead = AccessRight.GenericRead(QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.This);
+            var accessRightGroupsContainerRead = AccessRight.GenericRead(QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Base);
             // gidNumber is checked against the posixGroup class, while rdn, cn and keywords stay
             // on serviceConnectionPoint. Changing this class name would make the posix and SCP
             // variants identical.
-            var accessRightServiceConnectionPointAppWriteGidNumber = AccessRight.WriteProperty("gidNumber", "posixGroup", QueryScope.This);
-            var accessRightAppContainerRead = AccessRight.GenericRead(QueryScope.Child);
-            var accessRightZalmevikGroupWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Child);
-            var accessRightZalmevikGroupWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Child);
-            var accessRightZalmevikGroupWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Child);
-            var accessRightZalmevikGroupWriteGidNumber = AccessRight.WriteProperty("gidNumber", "posixGroup", QueryScope.Child);
+            var accessRightServiceConnectionPointAppWriteGidNumber = AccessRight.WriteProperty("gidNumber", "posixGroup", QueryScope.Base);
+            var accessRightAppContainerRead = AccessRight.GenericRead(QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteGidNumber = AccessRight.WriteProperty("gidNumber", "posixGroup", QueryScope.OneLevel);
             // Each right is granted either on groupsEntry itself (This scope) or through the
             // schema class in resourceDomain (Child scope). Either source is enough for a step.
             var yes = AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed();
@@ -110,7 +110,7 @@ namespace Zalmevik.SolraFen.API {
             // Local groups additionally need write access to description on child objects.
             if (isLocalGroup)
             {
-                yes = yes && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.Child)).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.Child)).IsAllowed());
+                yes = yes && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed());
             }
             return yes;
         }
@@ -126,16 +126,16 @@ namespace Zalmevik.SolraFen.API {
             sids = null;
             SecurityIdentifier[] sidsGroupsContainer = null;
             SecurityIdentifier[] sidsServiceConnectionPointApp = null;
-            var accessRightGroupsContainerRead = AccessRight.GenericRead(QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteGidNumber = AccessRight.WriteProperty("gidNumber", "posixGroup", QueryScope.This);
-            var accessRightAppContainerRead = AccessRight.GenericRead(QueryScope.Child);
-            var accessRightZalmevikGroupWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Child);
-            var accessRightZalmevikGroupWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Child);
-            var accessRightZalmevikGroupWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Child);
-            var accessRightZalmevikGroupWriteGidNumber = AccessRight.WriteProperty("gidNumber", "posixGroup", QueryScope.Child);
+            var accessRightGroupsContainerRead = AccessRight.GenericRead(QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteGidNumber = AccessRight.WriteProperty("gidNumber", "posixGroup", QueryScope.Base);
+            var accessRightAppContainerRead = AccessRight.GenericRead(QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteGidNumber = AccessRight.WriteProperty("gidNumber", "posixGroup", QueryScope.OneLevel);
             // Only the source that actually ran writes its out array. When the container grants
             // the right, the schema-class array keeps its previous value.
             var yes = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed(out sidsServiceConnectionPointApp);
@@ -159,7 +159,7 @@ namespace Zalmevik.SolraFen.API {
             {
                 // Neither array is refreshed by this description step, because IsAllowed() is
                 // called without an out argument.
-                yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.Child)).IsAllowed() || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.Child)).IsAllowed());
+                yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed() || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed());
                 sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
                 sids = IntersectSource(yes, sids, sidsGroupsContainer);
             }
@@ -182,18 +182,18 @@ namespace Zalmevik.SolraFen.API {
         /// </summary>
         public bool ModifyRfcScpGroupRight(DirectoryEntry groupsEntry, SecurityIdentifier trustee, Domain resourceDomain, bool isLocalGroup = false)
         {
-            var accessRightGroupsContainerRead = AccessRight.GenericRead(QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.This);
+            var accessRightGroupsContainerRead = AccessRight.GenericRead(QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Base);
             // gidNumber is checked as a serviceConnectionPoint attribute here. The posix variant
             // checks it on posixGroup.
-            var accessRightServiceConnectionPointAppWriteGidNumber = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.This);
-            var accessRightAppContainerRead = AccessRight.GenericRead(QueryScope.Child);
-            var accessRightZalmevikGroupWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Child);
-            var accessRightZalmevikGroupWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Child);
-            var accessRightZalmevikGroupWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Child);
-            var accessRightZalmevikGroupWriteGidNumber = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.Child);
+            var accessRightServiceConnectionPointAppWriteGidNumber = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.Base);
+            var accessRightAppContainerRead = AccessRight.GenericRead(QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteGidNumber = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.OneLevel);
             // The same ordered chain applies here: the container read comes first, then rdn, cn,
             // keywords and gidNumber. Each step has an OR fallback to the schema class, and once a
             // step fails, no later queries run.
@@ -206,7 +206,7 @@ namespace Zalmevik.SolraFen.API {
             yes = yes && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteGidNumber).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteGidNumber).IsAllowed());
             if (isLocalGroup)
             {
-                yes = yes && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.Child)).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.Child)).IsAllowed());
+                yes = yes && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed());
             }
             return yes;
         }
@@ -221,16 +221,16 @@ namespace Zalmevik.SolraFen.API {
             sids = null;
             SecurityIdentifier[] sidsGroupsContainer = null;
             SecurityIdentifier[] sidsServiceConnectionPointApp = null;
-            var accessRightGroupsContainerRead = AccessRight.GenericRead(QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.This);
-            var accessRightServiceConnectionPointAppWriteGidNumber = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.This);
-            var accessRightAppContainerRead = AccessRight.GenericRead(QueryScope.Child);
-            var accessRightZalmevikGroupWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Child);
-            var accessRightZalmevikGroupWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Child);
-            var accessRightZalmevikGroupWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Child);
-            var accessRightZalmevikGroupWriteGidNumber = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.Child);
+            var accessRightGroupsContainerRead = AccessRight.GenericRead(QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Base);
+            var accessRightServiceConnectionPointAppWriteGidNumber = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.Base);
+            var accessRightAppContainerRead = AccessRight.GenericRead(QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.OneLevel);
+            var accessRightZalmevikGroupWriteGidNumber = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.OneLevel);
             // The first step must run before any && step. It seeds yes and the first SID arrays
             // that the later Union and Intersect calls build on.
             var yes = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed(out sidsServiceConnectionPointApp);
@@ -254,7 +254,7 @@ namespace Zalmevik.SolraFen.API {
             {
                 // This description step runs only for local groups. It does not write either SID
                 // array.
-                yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.Child)).IsAllowed() || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.Child)).IsAllowed());
+                yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed() || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed());
                 sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
                 sids = IntersectSource(yes, sids, sidsGroupsContainer);
             }

@@ -21,11 +21,11 @@ namespace Zalmevik.SolraFen.API
             // The combined right uses ObjectOnly scope throughout, matching the container half of
             // ModifyComputerRight rather than its SubtreeOnly domain half.
             return AccessQuery.Get(
-                AccessRight.GenericRead(QueryScope.ObjectOnly),
-                AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.ObjectOnly),
-                AccessRight.WriteProperty("displayName", "serviceConnectionPoint", QueryScope.ObjectOnly),
-                AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.ObjectOnly),
-                AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.ObjectOnly))
+                AccessRight.GenericRead(QueryScope.Base),
+                AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Base),
+                AccessRight.WriteProperty("displayName", "serviceConnectionPoint", QueryScope.Base),
+                AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Base),
+                AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Base))
                 .Right;
         }
 
@@ -51,20 +51,20 @@ namespace Zalmevik.SolraFen.API
             Domain resourceDomain)
         {
             // from domain targetEntry(Computers Container).
-            AccessRight readProperty = AccessRight.GenericRead(QueryScope.ObjectOnly);
+            AccessRight readProperty = AccessRight.GenericRead(QueryScope.Base);
             // The write rights are checked on the container itself with ObjectOnly scope. The
             // SubtreeOnly copies below are used against the domain-wide defaults.
-            AccessRight writeRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.ObjectOnly);
-            AccessRight writeCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.ObjectOnly);
-            AccessRight writeKeywodrs = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.ObjectOnly);
-            AccessRight writeDisplayName = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", QueryScope.ObjectOnly);
+            AccessRight writeRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight writeCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight writeKeywodrs = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight writeDisplayName = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", QueryScope.Base);
 
             // from domain controller all scope.
-            AccessRight readPropertyCtrl = AccessRight.GenericRead(QueryScope.SubtreeOnly);
-            AccessRight writeRdnCtrl = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.SubtreeOnly);
-            AccessRight writeCnCtrl = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.SubtreeOnly);
-            AccessRight writeKeywodrsCtrl = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.SubtreeOnly);
-            AccessRight writeDisplayNameCtrl = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", QueryScope.SubtreeOnly);
+            AccessRight readPropertyCtrl = AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeRdnCtrl = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeCnCtrl = AccessRight.WriteProperty("cn", "serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeKeywodrsCtrl = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeDisplayNameCtrl = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
 
             // Check direct delegation, then the controls from domain controller.
             return (AuthzManager.BuildQuery(m_accessCheckCache, trustee, computersEntry, new[] { readProperty }).IsAllowed() ||
@@ -95,18 +95,18 @@ namespace Zalmevik.SolraFen.API
             SecurityIdentifier[] sidsFromDC = null;
 
             // from domain targetEntry(Computers Container). property and control.
-            AccessRight readProperty = AccessRight.GenericRead(QueryScope.ObjectOnly);
-            AccessRight writeRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.ObjectOnly);
-            AccessRight writeCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.ObjectOnly);
-            AccessRight keywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.ObjectOnly);
-            AccessRight displayName = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", QueryScope.ObjectOnly);
+            AccessRight readProperty = AccessRight.GenericRead(QueryScope.Base);
+            AccessRight writeRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight writeCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight keywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight displayName = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", QueryScope.Base);
 
             // from domain controller all scope. property and control.
-            AccessRight readPropertyCtrl = AccessRight.GenericRead(QueryScope.SubtreeOnly);
-            AccessRight writeRdnCtrl = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.SubtreeOnly);
-            AccessRight writeCnCtrl = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.SubtreeOnly);
-            AccessRight keywordsCtrl = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.SubtreeOnly);
-            AccessRight displayNameCtrl = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", QueryScope.SubtreeOnly);
+            AccessRight readPropertyCtrl = AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeRdnCtrl = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeCnCtrl = AccessRight.WriteProperty("cn", "serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight keywordsCtrl = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight displayNameCtrl = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
 
             // Check User, then the controls from domain controller.
             bool isReadAllowed = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, computersEntry, new[] { readProperty }).IsAllowed(out sidsFromCnt) ||
@@ -151,10 +151,10 @@ namespace Zalmevik.SolraFen.API
             // Unlike the computer token-group check, these rights use SubtreeOnly scope and are
             // checked on the scope entry alone.
             AccessRight modifyCompRolesRight = AccessQuery.Get(
-                AccessRight.GenericRead(QueryScope.SubtreeOnly),
-                AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.SubtreeOnly),
-                AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.SubtreeOnly),
-                AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.SubtreeOnly))
+                AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree)),
+                AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", (QueryScope.OneLevel | QueryScope.Subtree)),
+                AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", (QueryScope.OneLevel | QueryScope.Subtree)),
+                AccessRight.WriteProperty("description", "msDS-AzScope", (QueryScope.OneLevel | QueryScope.Subtree)))
                 .Right;
 
             // One query covers all four rights at once.
@@ -172,18 +172,18 @@ namespace Zalmevik.SolraFen.API
             Domain resourceDomain)
         {
             // from domain targetEntry(AZ Scope Container).
-            AccessRight readProperty = AccessRight.GenericRead(QueryScope.ObjectOnly);
+            AccessRight readProperty = AccessRight.GenericRead(QueryScope.Base);
             // These are the container-side rights for the scope entry, at ObjectOnly scope. Their
             // SubtreeOnly counterparts are checked against the domain default.
-            AccessRight writeMsDsAppData = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.ObjectOnly);
-            AccessRight writeMsDsScopeName = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.ObjectOnly);
-            AccessRight writeDesc = AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.ObjectOnly);
+            AccessRight writeMsDsAppData = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.Base);
+            AccessRight writeMsDsScopeName = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.Base);
+            AccessRight writeDesc = AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.Base);
 
             // from domain controller all scope.
-            AccessRight readPropertyCtrl = AccessRight.GenericRead(QueryScope.SubtreeOnly);
-            AccessRight writeMsDsAppDataCtrl = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.SubtreeOnly);
-            AccessRight writeMsDsScopeNameCtrl = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.SubtreeOnly);
-            AccessRight writeDescCtrl = AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.SubtreeOnly);
+            AccessRight readPropertyCtrl = AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeMsDsAppDataCtrl = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeMsDsScopeNameCtrl = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeDescCtrl = AccessRight.WriteProperty("description", "msDS-AzScope", (QueryScope.OneLevel | QueryScope.Subtree));
 
             // Check direct delegation, then the controls from domain controller.
             return (AuthzManager.BuildQuery(m_accessCheckCache, trustee, dzScopeEntry, new[] { readProperty }).IsAllowed() ||
@@ -211,16 +211,16 @@ namespace Zalmevik.SolraFen.API
             SecurityIdentifier[] sidsFromCnt;
             SecurityIdentifier[] sidsFromDC = null;
             // from domain targetEntry(AZ Scope Container). property and Control.
-            AccessRight readProperty = AccessRight.GenericRead(QueryScope.ObjectOnly);
-            AccessRight writeMsDsAppData = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.ObjectOnly);
-            AccessRight writeMsDsScopeName = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.ObjectOnly);
-            AccessRight writeDescription = AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.ObjectOnly);
+            AccessRight readProperty = AccessRight.GenericRead(QueryScope.Base);
+            AccessRight writeMsDsAppData = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.Base);
+            AccessRight writeMsDsScopeName = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.Base);
+            AccessRight writeDescription = AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.Base);
 
             // from domain controller all scope. property and control.
-            AccessRight readPropertyCtrl = AccessRight.GenericRead(QueryScope.SubtreeOnly);
-            AccessRight writeMsDsAppDataCtrl = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.SubtreeOnly);
-            AccessRight writeMsDsScopeNameCtrl = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.SubtreeOnly);
-            AccessRight writeDescriptionCtrl = AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.SubtreeOnly);
+            AccessRight readPropertyCtrl = AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeMsDsAppDataCtrl = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeMsDsScopeNameCtrl = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeDescriptionCtrl = AccessRight.WriteProperty("description", "msDS-AzScope", (QueryScope.OneLevel | QueryScope.Subtree));
 
             // Check User, then the controls from domain controller.
             bool isReadAllowed = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, dzScopeEntry, new[] { readProperty }).IsAllowed(out sidsFromCnt) ||
@@ -257,13 +257,13 @@ namespace Zalmevik.SolraFen.API
             // Read and delete-child of serviceConnectionPoint objects are both required at
             // SubtreeOnly scope.
             AccessRight right = AccessQuery.Get(
-                AccessRight.GenericRead(QueryScope.SubtreeOnly),
-                AccessRight.DeleteChild("serviceConnectionPoint",QueryScope.SubtreeOnly)).Right;
+                AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree)),
+                AccessRight.DeleteChild("serviceConnectionPoint",(QueryScope.OneLevel | QueryScope.Subtree))).Right;
             // For a local user, write description is merged into the same combined right, so all
             // three must hold together.
             right = isLocalUser? AccessQuery.Get(
                 right,
-                AccessRight.WriteProperty("description", QueryScope.SubtreeOnly)).Right: right;
+                AccessRight.WriteProperty("description", (QueryScope.OneLevel | QueryScope.Subtree))).Right: right;
 
             return right;
         }
@@ -290,11 +290,11 @@ namespace Zalmevik.SolraFen.API
             Domain resourceDomain,
             bool isLocalUser = false)
         {
-            AccessRight readProperty = AccessRight.GenericRead(QueryScope.SubtreeOnly);
-            AccessRight deleteChild = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.SubtreeOnly);
+            AccessRight readProperty = AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight deleteChild = AccessRight.DeleteChild("serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
 
             // for domain controller.
-            AccessRight deleteChildCtrl = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.SubtreeOnly);
+            AccessRight deleteChildCtrl = AccessRight.DeleteChild("serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
 
             // Check direct delegation.
             // From inherit from DC if it is.
@@ -309,7 +309,7 @@ namespace Zalmevik.SolraFen.API
             {
                 // Write description carries no object class, unlike the serviceConnectionPoint
                 // writes in the modify checks.
-                AccessRight editDescription = AccessRight.WriteProperty("description", QueryScope.SubtreeOnly);
+                AccessRight editDescription = AccessRight.WriteProperty("description", (QueryScope.OneLevel | QueryScope.Subtree));
 
                 isReadAllowed = isReadAllowed && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, usersEntry, new[] { editDescription }).IsAllowed() ||
                     AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new[] { editDescription }).IsAllowed());
@@ -331,8 +331,8 @@ namespace Zalmevik.SolraFen.API
             sids = null;
             SecurityIdentifier[] sidsFromCnt = null;
             SecurityIdentifier[] sidsFromDC = null;
-            AccessRight readProperty = AccessRight.GenericRead(QueryScope.SubtreeOnly);
-            AccessRight deleteChild = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.SubtreeOnly);
+            AccessRight readProperty = AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight deleteChild = AccessRight.DeleteChild("serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
 
             // Check User, then the controls from domain controller.
             bool isReadAllowed = (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, new[] { readProperty }).IsAllowed(out sidsFromCnt) ||
@@ -351,7 +351,7 @@ namespace Zalmevik.SolraFen.API
             // depends on just read and delete-child.
             if (isLocalUser)
             {
-                AccessRight editDescription = AccessRight.WriteProperty("description", QueryScope.SubtreeOnly);
+                AccessRight editDescription = AccessRight.WriteProperty("description", (QueryScope.OneLevel | QueryScope.Subtree));
                 // This step calls IsAllowed() without an out argument, so sidsFromCnt and
                 // sidsFromDC still hold the values from the delete-child step when they are folded
                 // below.
@@ -371,11 +371,11 @@ namespace Zalmevik.SolraFen.API
             // The structure matches the user removal right: read plus delete-child, with write
             // description added only for local groups.
             AccessRight right = AccessQuery.Get(
-                AccessRight.GenericRead(QueryScope.SubtreeOnly),
-                AccessRight.DeleteChild("serviceConnectionPoint",QueryScope.SubtreeOnly)).Right;
+                AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree)),
+                AccessRight.DeleteChild("serviceConnectionPoint",(QueryScope.OneLevel | QueryScope.Subtree))).Right;
             right = isLocalGroup ? AccessQuery.Get(
                 right,
-                AccessRight.WriteProperty("description",QueryScope.SubtreeOnly)).Right : right;
+                AccessRight.WriteProperty("description",(QueryScope.OneLevel | QueryScope.Subtree))).Right : right;
 
             return right;
         }

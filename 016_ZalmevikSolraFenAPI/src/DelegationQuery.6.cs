@@ -22,17 +22,17 @@ namespace Zalmevik.SolraFen.API
         /// <returns>A boolean to indicate if the trustee has the right in the forest</returns>
         public bool RemoveGroupRight(DirectoryEntry groupsEntry, SecurityIdentifier trustee, Domain resourceDomain, bool isLocalGroup = false)
         {
-            // Every right here is scoped to QueryScope.Children, so it is checked against the
+            // Every right here is scoped to QueryScope.OneLevel, so it is checked against the
             // objects below groupsEntry rather than against groupsEntry itself.
-            AccessRight getPropertyRight = AccessRight.GenericRead(QueryScope.Children);
+            AccessRight getPropertyRight = AccessRight.GenericRead(QueryScope.OneLevel);
             // removeChildRight is checked on groupsEntry and removeObjectRight against the
             // Service-Connection-Point class in resourceDomain, so either grant can satisfy the
             // delete step.
-            AccessRight removeChildRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.Children);
-            AccessRight removeObjectRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.Children);
+            AccessRight removeChildRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.OneLevel);
+            AccessRight removeObjectRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.OneLevel);
 
             // for local group only
-            AccessRight writeDescPropertyRight = AccessRight.WriteProperty("description", QueryScope.Children);
+            AccessRight writeDescPropertyRight = AccessRight.WriteProperty("description", QueryScope.OneLevel);
 
             // check if trustee has recursive right on child objects and read permission to container
             bool getPropertyResult =
@@ -114,12 +114,12 @@ namespace Zalmevik.SolraFen.API
 
             // The rights match RemoveGroupRight, so the effective and the SID-based checks ask the
             // same questions and should agree for the same trustee.
-            AccessRight getPropertyRight = AccessRight.GenericRead(QueryScope.Children);
-            AccessRight removeChildRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.Children);
-            AccessRight removeObjectRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.Children);
+            AccessRight getPropertyRight = AccessRight.GenericRead(QueryScope.OneLevel);
+            AccessRight removeChildRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.OneLevel);
+            AccessRight removeObjectRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.OneLevel);
 
             // for local group only
-            AccessRight writeDescPropertyRight = AccessRight.WriteProperty("description", QueryScope.Children);
+            AccessRight writeDescPropertyRight = AccessRight.WriteProperty("description", QueryScope.OneLevel);
 
             // check if trustee has recursive right on child objects and read permission to container
             bool getPropertyResult =
@@ -209,8 +209,8 @@ namespace Zalmevik.SolraFen.API
         {
             // The read and delete parts are merged into one AccessRight, so a single query must
             // grant both together on the same object.
-            AccessRight removeChildRight = AccessRight.GenericRead(QueryScope.Children);
-            AccessRight removeObjectRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.Children);
+            AccessRight removeChildRight = AccessRight.GenericRead(QueryScope.OneLevel);
+            AccessRight removeObjectRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.OneLevel);
             // AccessQuery.Get combines the listed rights; the token-group methods below depend on
             // this one combined right instead of two separate queries.
             return AccessQuery.Get(new[] { removeChildRight, removeObjectRight }).Right;
@@ -246,11 +246,11 @@ namespace Zalmevik.SolraFen.API
         public bool RemoveComputerRight(DirectoryEntry computersEntry, SecurityIdentifier trustee, Domain resourceDomain)
         {
             // remove computer requires both the delete and read properties access.
-            AccessRight getPropertyRight = AccessRight.GenericRead(QueryScope.Children);
+            AccessRight getPropertyRight = AccessRight.GenericRead(QueryScope.OneLevel);
             // This right is checked on computersEntry and the one below on the
             // Service-Connection-Point class, so either location can grant the delete step.
-            AccessRight removeObjectRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.Children);
-            AccessRight removeChildRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.Children);
+            AccessRight removeObjectRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.OneLevel);
+            AccessRight removeChildRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.OneLevel);
 
             // Read is evaluated first; if neither location grants it, && skips all delete queries.
             // Example: read on the class plus delete on computersEntry returns true.
@@ -299,11 +299,11 @@ namespace Zalmevik.SolraFen.API
             SecurityIdentifier[] sidsForRemoveObject = null;
 
             // remove computer requires both the delete and read properties access.
-            AccessRight getPropertyRight = AccessRight.GenericRead(QueryScope.Children);
+            AccessRight getPropertyRight = AccessRight.GenericRead(QueryScope.OneLevel);
             // Same pair of rights as RemoveComputerRight, so both forms check the same thing for
             // the same trustee.
-            AccessRight removeObjectRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.Children);
-            AccessRight removeChildRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.Children);
+            AccessRight removeObjectRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.OneLevel);
+            AccessRight removeChildRight = AccessRight.DeleteChild("serviceConnectionPoint", QueryScope.OneLevel);
 
             // || short-circuits: when computersEntry grants read, the class query is skipped and
             // sidsForRemoveObject stays null.
@@ -359,14 +359,14 @@ namespace Zalmevik.SolraFen.API
         {
             // Read and delete are combined into one right, so the same object must grant both at
             // once.
-            AccessRight readPropActionRight = AccessRight.GenericRead(QueryScope.Children);
+            AccessRight readPropActionRight = AccessRight.GenericRead(QueryScope.OneLevel);
             // The Delete and DeleteTree flags are OR'd into one custom action on child objects;
             // the two empty strings are passed to DoCustomActionOnClass as they stand.
             AccessRight removeActionRight = AccessRight.DoCustomActionOnClass(
                 ActiveDirectoryRights.Delete | ActiveDirectoryRights.DeleteTree,
                 string.Empty,
                 string.Empty,
-                QueryScope.Children);
+                QueryScope.OneLevel);
             // The combined right is built again on each call, so the token-group, SID-based and
             // effective forms always ask for the same bits.
             return AccessQuery.Get(new[] { readPropActionRight, removeActionRight }).Right;
@@ -436,12 +436,12 @@ namespace Zalmevik.SolraFen.API
         {
             // The variable name says zone, but it holds the read part of the Windows computer
             // right.
-            AccessRight removeZoneRight = AccessRight.GenericRead(QueryScope.Children);
+            AccessRight removeZoneRight = AccessRight.GenericRead(QueryScope.OneLevel);
             AccessRight deleteObjectRight = AccessRight.DoCustomActionOnClass(
                 ActiveDirectoryRights.Delete | ActiveDirectoryRights.DeleteTree,
                 string.Empty,
                 string.Empty,
-                QueryScope.Children);
+                QueryScope.OneLevel);
             // Built from the same parts as the zone rights, so a trustee who passes one of these
             // combined checks on an object asks for the same bits on the others.
             return AccessQuery.Get(new[] { removeZoneRight, deleteObjectRight }).Right;
@@ -508,12 +508,12 @@ namespace Zalmevik.SolraFen.API
         private static AccessRight GetRemoveZoneRightForZone()
         {
             // Again the read part, despite the name; the delete part follows.
-            AccessRight removeZoneRight = AccessRight.GenericRead(QueryScope.Children);
+            AccessRight removeZoneRight = AccessRight.GenericRead(QueryScope.OneLevel);
             AccessRight deleteObjectRight = AccessRight.DoCustomActionOnClass(
                 ActiveDirectoryRights.Delete | ActiveDirectoryRights.DeleteTree,
                 string.Empty,
                 string.Empty,
-                QueryScope.Children);
+                QueryScope.OneLevel);
             // Read and Delete with DeleteTree must all be granted together on the children of the
             // checked object.
             return AccessQuery.Get(new[] { removeZoneRight, deleteObjectRight }).Right;
@@ -582,10 +582,10 @@ namespace Zalmevik.SolraFen.API
         {
             // Read is required alongside create, so a trustee able to create but not read below
             // the container is refused.
-            AccessRight getPropertyRight = AccessRight.GenericRead(QueryScope.Children);
+            AccessRight getPropertyRight = AccessRight.GenericRead(QueryScope.OneLevel);
             // Creating serviceConnectionPoint children is the join requirement here, scoped to
-            // QueryScope.Children.
-            AccessRight createChildRight = AccessRight.CreateChild("serviceConnectionPoint", QueryScope.Children);
+            // QueryScope.OneLevel.
+            AccessRight createChildRight = AccessRight.CreateChild("serviceConnectionPoint", QueryScope.OneLevel);
 
             // Both parts go into one right, so they must be granted together on the same
             // container.
@@ -643,16 +643,16 @@ namespace Zalmevik.SolraFen.API
         /// <returns>The combined access right.</returns>
         private static AccessRight GetImportRightForScpContainer()
         {
-            // Here scope is QueryScope.Object, so the rights apply to the checked object itself,
+            // Here scope is QueryScope.Base, so the rights apply to the checked object itself,
             // not its children.
-            AccessRight getPropertyRight = AccessRight.GenericRead(QueryScope.Object);
+            AccessRight getPropertyRight = AccessRight.GenericRead(QueryScope.Base);
             // Each WriteProperty names both the attribute and the serviceConnectionPoint class it
             // applies to.
-            AccessRight writeKeywordsPropertyRight = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Object);
-            AccessRight writeCnPropertyRight = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Object);
-            AccessRight writeRdnPropertyRight = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Object);
-            AccessRight writeDispPropertyRight = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", QueryScope.Object);
-            AccessRight writeManByPropertyRight = AccessRight.WriteProperty("managedBy", "serviceConnectionPoint", QueryScope.Object);
+            AccessRight writeKeywordsPropertyRight = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight writeCnPropertyRight = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight writeRdnPropertyRight = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight writeDispPropertyRight = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight writeManByPropertyRight = AccessRight.WriteProperty("managedBy", "serviceConnectionPoint", QueryScope.Base);
 
             // All six rights are merged, so the token-group import check passes only if one object
             // grants read and every listed write together.
@@ -691,22 +691,22 @@ namespace Zalmevik.SolraFen.API
         public bool ImportRight(DirectoryEntry scpContainerEntry, SecurityIdentifier trustee, Domain resourceDomain)
         {
             // These Object-scope rights are checked on scpContainerEntry itself.
-            AccessRight getPropertyRight = AccessRight.GenericRead(QueryScope.Object);
-            AccessRight writeRdnPropertyRight = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Object);
-            AccessRight writeCnPropertyRight = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Object);
-            AccessRight writeKeywordsPropertyRight = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Object);
-            AccessRight writeDispPropertyRight = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", QueryScope.Object);
-            AccessRight writeManByPropertyRight = AccessRight.WriteProperty("managedBy", "serviceConnectionPoint", QueryScope.Object);
+            AccessRight getPropertyRight = AccessRight.GenericRead(QueryScope.Base);
+            AccessRight writeRdnPropertyRight = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight writeCnPropertyRight = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight writeKeywordsPropertyRight = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight writeDispPropertyRight = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", QueryScope.Base);
+            AccessRight writeManByPropertyRight = AccessRight.WriteProperty("managedBy", "serviceConnectionPoint", QueryScope.Base);
 
             // The Children-scope copies are only used against the Service-Connection-Point class
             // in resourceDomain, each as the fallback for its Object-scope partner.
-            AccessRight writeRdnPropertyRightContainer = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Children);
-            AccessRight writeCnPropertyRightContainer = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Children);
-            AccessRight writeKeywordsPropertyRightContainer = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Children);
-            AccessRight writeDispPropertyRightContainer = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", QueryScope.Children);
+            AccessRight writeRdnPropertyRightContainer = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.OneLevel);
+            AccessRight writeCnPropertyRightContainer = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.OneLevel);
+            AccessRight writeKeywordsPropertyRightContainer = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.OneLevel);
+            AccessRight writeDispPropertyRightContainer = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", QueryScope.OneLevel);
             // The same five attributes as in GetImportRightForScpContainer, but here each is
             // checked as a separate step instead of one combined right.
-            AccessRight writeManByPropertyRightContainer = AccessRight.WriteProperty("managedBy", "serviceConnectionPoint", QueryScope.Children);
+            AccessRight writeManByPropertyRightContainer = AccessRight.WriteProperty("managedBy", "serviceConnectionPoint", QueryScope.OneLevel);
 
             // check if trustee has recursive right on child objects and read permission to container
             return

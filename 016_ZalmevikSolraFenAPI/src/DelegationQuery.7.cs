@@ -6,7 +6,6 @@ using System.DirectoryServices;
 using Zalmevik.Cfw.DirectoryServices;
 using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.SolraFen.Util.ActiveDirectory;
-using Zalmevik.Cfw.AuditTrail;
 #endregion
 
 namespace Zalmevik.SolraFen.API
@@ -40,11 +39,11 @@ namespace Zalmevik.SolraFen.API
 
             // SubObjectsOnly rights are the ones passed to the class-based query against
             // resourceDomain, rather than the container entry.
-            AccessRight writeRdn2 = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.SubObjectsOnly);
-            AccessRight writeCn2 = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.SubObjectsOnly);
-            AccessRight writeKeyword2 = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.SubObjectsOnly);
-            AccessRight writeDispName2 = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", QueryScope.SubObjectsOnly);
-            AccessRight writeManagedBy2 = AccessRight.WriteProperty("managedBy", "serviceConnectionPoint", QueryScope.SubObjectsOnly);
+            AccessRight writeRdn2 = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeCn2 = AccessRight.WriteProperty("cn", "serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeKeyword2 = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeDispName2 = AccessRight.WriteProperty("displayName", "serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight writeManagedBy2 = AccessRight.WriteProperty("managedBy", "serviceConnectionPoint", (QueryScope.OneLevel | QueryScope.Subtree));
 
             // Read all SCP object
             bool isHaveReadRight = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, scpContainerEntry,
@@ -129,8 +128,8 @@ namespace Zalmevik.SolraFen.API
         private static AccessRight GetComputerAsNisServerRightForNisGroup()
         {
             return AccessQuery.Get(new AccessRight[]{
-				AccessRight.GenericRead(QueryScope.SubObjectsOnly),
-				AccessRight.WriteProperty("member", QueryScope.SubObjectsOnly)
+				AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree)),
+				AccessRight.WriteProperty("member", (QueryScope.OneLevel | QueryScope.Subtree))
 			}).Right;
         }
 
@@ -180,8 +179,8 @@ namespace Zalmevik.SolraFen.API
         private static AccessRight GetEnforceRolesAndRightsRightForZone()
         {
             return AccessQuery.Get(new AccessRight[]{
-				AccessRight.GenericRead(QueryScope.SubObjectsOnly),
-				AccessRight.CreateChild(ClassType.AzAdminManager.Name, QueryScope.SubObjectsOnly)
+				AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree)),
+				AccessRight.CreateChild(ClassType.AzAdminManager.Name, (QueryScope.OneLevel | QueryScope.Subtree))
 			}).Right;
         }
 
@@ -226,10 +225,10 @@ namespace Zalmevik.SolraFen.API
         private static AccessRight GetManageRoleAssignmentsRightForRoleContainer()
         {
             return AccessQuery.Get(new AccessRight[]{
-				AccessRight.GenericRead(QueryScope.SubObjectsOnly),
+				AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree)),
 				AccessRight.GenericRead(QueryScope.Base),
-				AccessRight.CreateChild("msDS-AzRole", QueryScope.SubObjectsOnly),
-				AccessRight.DeleteChild("msDS-AzRole", QueryScope.SubObjectsOnly)
+				AccessRight.CreateChild("msDS-AzRole", (QueryScope.OneLevel | QueryScope.Subtree)),
+				AccessRight.DeleteChild("msDS-AzRole", (QueryScope.OneLevel | QueryScope.Subtree))
 			}).Right;
         }
 
@@ -251,14 +250,14 @@ namespace Zalmevik.SolraFen.API
             // Only read on children and create-child are combined here. The remaining rights are
             // tested separately below, so each can be satisfied by either source.
             AccessRight right = AccessQuery.Get(new AccessRight[]{
-				AccessRight.GenericRead(QueryScope.SubObjectsOnly),
-				AccessRight.CreateChild("msDS-AzRole", QueryScope.SubObjectsOnly)
+				AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree)),
+				AccessRight.CreateChild("msDS-AzRole", (QueryScope.OneLevel | QueryScope.Subtree))
 			}).Right;
-            AccessRight dnGenericReadRight = AccessRight.GenericRead(QueryScope.SubObjectsOnly);
-            AccessRight dnDeleteChildRight = AccessRight.DeleteChild("msDS-AzRole", QueryScope.SubObjectsOnly);
+            AccessRight dnGenericReadRight = AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight dnDeleteChildRight = AccessRight.DeleteChild("msDS-AzRole", (QueryScope.OneLevel | QueryScope.Subtree));
 
-			AccessRight guidGenericReadRight = AccessRight.GenericRead(QueryScope.SubObjectsOnly);
-            AccessRight guidDeleteChildRight = AccessRight.DeleteChild("msDS-AzRole", QueryScope.SubObjectsOnly);
+			AccessRight guidGenericReadRight = AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight guidDeleteChildRight = AccessRight.DeleteChild("msDS-AzRole", (QueryScope.OneLevel | QueryScope.Subtree));
 
             // The && and || short-circuit, so later directory queries are skipped once a needed
             // step fails or its first source already grants it.
@@ -282,16 +281,16 @@ namespace Zalmevik.SolraFen.API
             SecurityIdentifier[] sidsContainer = null, sidsResourceDomain = null;
 
             AccessRight right = AccessQuery.Get(new AccessRight[]{
-				AccessRight.GenericRead(QueryScope.SubObjectsOnly),
-				AccessRight.CreateChild("msDS-AzRole", QueryScope.SubObjectsOnly)
+				AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree)),
+				AccessRight.CreateChild("msDS-AzRole", (QueryScope.OneLevel | QueryScope.Subtree))
 			}).Right;
             // This read check on the container uses Base scope. The class fallback on the next
             // line uses SubObjectsOnly.
             AccessRight dnGenericReadRight = AccessRight.GenericRead(QueryScope.Base);
-            AccessRight dnDeleteChildRight = AccessRight.DeleteChild("msDS-AzRole", QueryScope.SubObjectsOnly);
+            AccessRight dnDeleteChildRight = AccessRight.DeleteChild("msDS-AzRole", (QueryScope.OneLevel | QueryScope.Subtree));
 
-            AccessRight guidGenericReadRight = AccessRight.GenericRead(QueryScope.SubObjectsOnly);
-            AccessRight guidDeleteChildRight = AccessRight.DeleteChild("msDS-AzRole", QueryScope.SubObjectsOnly);
+            AccessRight guidGenericReadRight = AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight guidDeleteChildRight = AccessRight.DeleteChild("msDS-AzRole", (QueryScope.OneLevel | QueryScope.Subtree));
 
             bool b = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, roleContainerEntry,
                 new AccessRight[] { right })
@@ -331,8 +330,8 @@ namespace Zalmevik.SolraFen.API
         private static AccessRight GetDzUpdateTimeRight()
         {
             return AccessQuery.Get(new AccessRight[]{
-				AccessRight.GenericRead(QueryScope.SubObjectsOnly),
-				AccessRight.WriteProperty("msDS-AzApplicationData", QueryScope.SubObjectsOnly)
+				AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree)),
+				AccessRight.WriteProperty("msDS-AzApplicationData", (QueryScope.OneLevel | QueryScope.Subtree))
 			}).Right;
         }
 
@@ -377,10 +376,10 @@ namespace Zalmevik.SolraFen.API
         private static AccessRight GetManageRolesRightForTaskContainer()
         {
             return AccessQuery.Get(new AccessRight[]{
-				AccessRight.GenericRead(QueryScope.SubObjectsOnly),
+				AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree)),
 				AccessRight.GenericRead(QueryScope.Base),
-				AccessRight.CreateChild("msDS-AzTask", QueryScope.SubObjectsOnly),
-				AccessRight.DeleteChild("msDS-AzTask", QueryScope.SubObjectsOnly),
+				AccessRight.CreateChild("msDS-AzTask", (QueryScope.OneLevel | QueryScope.Subtree)),
+				AccessRight.DeleteChild("msDS-AzTask", (QueryScope.OneLevel | QueryScope.Subtree)),
 				AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzTask", QueryScope.Base),
 				AccessRight.WriteProperty("rdn", "msDS-AzTask", QueryScope.Base),
 				AccessRight.WriteProperty("description", "msDS-AzTask", QueryScope.Base)
@@ -393,10 +392,10 @@ namespace Zalmevik.SolraFen.API
         private static AccessRight GetManageRightsRightForOpContainer()
         {
             return AccessQuery.Get(new AccessRight[]{
-				AccessRight.GenericRead(QueryScope.SubObjectsOnly),
+				AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree)),
 				AccessRight.GenericRead(QueryScope.Base),
-				AccessRight.CreateChild("msDS-AzOperation", QueryScope.SubObjectsOnly),
-				AccessRight.DeleteChild("msDS-AzOperation", QueryScope.SubObjectsOnly),
+				AccessRight.CreateChild("msDS-AzOperation", (QueryScope.OneLevel | QueryScope.Subtree)),
+				AccessRight.DeleteChild("msDS-AzOperation", (QueryScope.OneLevel | QueryScope.Subtree)),
 				AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzOperation", QueryScope.Base),
 				AccessRight.WriteProperty("rdn", "msDS-AzOperation", QueryScope.Base),
 				AccessRight.WriteProperty("description", "msDS-AzOperation", QueryScope.Base)
@@ -423,24 +422,24 @@ namespace Zalmevik.SolraFen.API
         public bool ManageRolesRight(DirectoryEntry taskContainerEntry, SecurityIdentifier trustee, Domain resourceDomain)
         {
             AccessRight right = AccessQuery.Get(new AccessRight[]{
-				AccessRight.GenericRead(QueryScope.SubObjectsOnly),
-				AccessRight.CreateChild("msDS-AzTask", QueryScope.SubObjectsOnly)
+				AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree)),
+				AccessRight.CreateChild("msDS-AzTask", (QueryScope.OneLevel | QueryScope.Subtree))
 			}).Right;
             // The dn* rights use Base scope where they target the container, except delete-child,
             // which is SubObjectsOnly.
             AccessRight dnGenericReadRight = AccessRight.GenericRead(QueryScope.Base);
-            AccessRight dnDeleteChildRight = AccessRight.DeleteChild("msDS-AzTask", QueryScope.SubObjectsOnly);
+            AccessRight dnDeleteChildRight = AccessRight.DeleteChild("msDS-AzTask", (QueryScope.OneLevel | QueryScope.Subtree));
             AccessRight dnAzRoleRight = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzTask", QueryScope.Base);
             AccessRight dnCommandRight = AccessRight.WriteProperty("rdn", "msDS-AzTask", QueryScope.Base);
             AccessRight dnDescriptionRight = AccessRight.WriteProperty("description", "msDS-AzTask", QueryScope.Base);
 
             // The guid* rights are all SubObjectsOnly and are only ever passed to the class-based
             // query.
-            AccessRight guidGenericReadRight = AccessRight.GenericRead(QueryScope.SubObjectsOnly);
-            AccessRight guidDeleteChildRight = AccessRight.DeleteChild("msDS-AzTask", QueryScope.SubObjectsOnly);
-            AccessRight guidAzRoleRight = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzTask", QueryScope.SubObjectsOnly);
-            AccessRight guidCommandRight = AccessRight.WriteProperty("rdn", "msDS-AzTask", QueryScope.SubObjectsOnly);
-            AccessRight guidDescriptionRight = AccessRight.WriteProperty("description", "msDS-AzTask", QueryScope.SubObjectsOnly);
+            AccessRight guidGenericReadRight = AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight guidDeleteChildRight = AccessRight.DeleteChild("msDS-AzTask", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight guidAzRoleRight = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzTask", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight guidCommandRight = AccessRight.WriteProperty("rdn", "msDS-AzTask", (QueryScope.OneLevel | QueryScope.Subtree));
+            AccessRight guidDescriptionRight = AccessRight.WriteProperty("description", "msDS-AzTask", (QueryScope.OneLevel | QueryScope.Subtree));
 
             // Evaluated left to right, stopping at the first failed step. A trustee lacking the
             // combined right causes no further queries.

@@ -22,17 +22,17 @@ namespace Zalmevik.SolraFen.API
             // The first right is required on the container alone, with no class fallback. It joins
             // read and create-child for msDS-AzTask into one right, so both must be granted
             // together.
-            AccessRight right1 = AccessQuery.Get(AccessRight.GenericRead(QueryScope.Attribute), AccessRight.CreateChild("msDS-AzTask", QueryScope.Attribute)).Right;
+            AccessRight right1 = AccessQuery.Get(AccessRight.GenericRead(QueryScope.Base), AccessRight.CreateChild("msDS-AzTask", QueryScope.Base)).Right;
             AccessRight right2 = AccessRight.GenericRead(QueryScope.Subtree);
-            AccessRight right3 = AccessRight.DeleteChild("msDS-AzTask", QueryScope.Attribute);
+            AccessRight right3 = AccessRight.DeleteChild("msDS-AzTask", QueryScope.Base);
             AccessRight right4 = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzTask", QueryScope.Subtree);
             AccessRight right5 = AccessRight.WriteProperty("rdn", "msDS-AzTask", QueryScope.Subtree);
             AccessRight right6 = AccessRight.WriteProperty("description", "msDS-AzTask", QueryScope.Subtree);
-            AccessRight right7 = AccessRight.GenericRead(QueryScope.Attribute);
-            AccessRight right8 = AccessRight.DeleteChild("msDS-AzTask", QueryScope.Attribute);
-            AccessRight right9 = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzTask", QueryScope.Attribute);
-            AccessRight right10 = AccessRight.WriteProperty("rdn", "msDS-AzTask", QueryScope.Attribute);
-            AccessRight right11 = AccessRight.WriteProperty("description", "msDS-AzTask", QueryScope.Attribute);
+            AccessRight right7 = AccessRight.GenericRead(QueryScope.Base);
+            AccessRight right8 = AccessRight.DeleteChild("msDS-AzTask", QueryScope.Base);
+            AccessRight right9 = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzTask", QueryScope.Base);
+            AccessRight right10 = AccessRight.WriteProperty("rdn", "msDS-AzTask", QueryScope.Base);
+            AccessRight right11 = AccessRight.WriteProperty("description", "msDS-AzTask", QueryScope.Base);
 
             // This must run first. Every later step is joined with && and is skipped once it
             // fails.
@@ -126,17 +126,17 @@ namespace Zalmevik.SolraFen.API
         /// </summary>
         public bool ManageRightsRight(DirectoryEntry opContainerEntry, SecurityIdentifier trustee, Domain resourceDomain)
         {
-            AccessRight right1 = AccessQuery.Get(AccessRight.GenericRead(QueryScope.Attribute), AccessRight.CreateChild("msDS-AzOperation", QueryScope.Attribute)).Right;
+            AccessRight right1 = AccessQuery.Get(AccessRight.GenericRead(QueryScope.Base), AccessRight.CreateChild("msDS-AzOperation", QueryScope.Base)).Right;
             AccessRight right2 = AccessRight.GenericRead(QueryScope.Subtree);
-            AccessRight right3 = AccessRight.DeleteChild("msDS-AzOperation", QueryScope.Attribute);
+            AccessRight right3 = AccessRight.DeleteChild("msDS-AzOperation", QueryScope.Base);
             AccessRight right4 = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzOperation", QueryScope.Subtree);
             AccessRight right5 = AccessRight.WriteProperty("rdn", "msDS-AzOperation", QueryScope.Subtree);
             AccessRight right6 = AccessRight.WriteProperty("description", "msDS-AzOperation", QueryScope.Subtree);
-            AccessRight right7 = AccessRight.GenericRead(QueryScope.Attribute);
-            AccessRight right8 = AccessRight.DeleteChild("msDS-AzOperation", QueryScope.Attribute);
-            AccessRight right9 = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzOperation", QueryScope.Attribute);
-            AccessRight right10 = AccessRight.WriteProperty("rdn", "msDS-AzOperation", QueryScope.Attribute);
-            AccessRight right11 = AccessRight.WriteProperty("description", "msDS-AzOperation", QueryScope.Attribute);
+            AccessRight right7 = AccessRight.GenericRead(QueryScope.Base);
+            AccessRight right8 = AccessRight.DeleteChild("msDS-AzOperation", QueryScope.Base);
+            AccessRight right9 = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzOperation", QueryScope.Base);
+            AccessRight right10 = AccessRight.WriteProperty("rdn", "msDS-AzOperation", QueryScope.Base);
+            AccessRight right11 = AccessRight.WriteProperty("description", "msDS-AzOperation", QueryScope.Base);
             // The result is a single short-circuit chain. Create-child on the container is
             // required, and each later pair passes if the container or the ms-DS-Az-Operation
             // class grants it.
@@ -187,17 +187,17 @@ namespace Zalmevik.SolraFen.API
             SecurityIdentifier[] configSids = null;
             SecurityIdentifier[] resourceSids = null;
 
-            AccessRight right1 = AccessQuery.Get(AccessRight.GenericRead(QueryScope.Attribute), AccessRight.CreateChild("msDS-AzOperation", QueryScope.Attribute)).Right;
+            AccessRight right1 = AccessQuery.Get(AccessRight.GenericRead(QueryScope.Base), AccessRight.CreateChild("msDS-AzOperation", QueryScope.Base)).Right;
             AccessRight right2 = AccessRight.GenericRead(QueryScope.Subtree);
-            AccessRight right3 = AccessRight.DeleteChild("msDS-AzOperation", QueryScope.Attribute);
+            AccessRight right3 = AccessRight.DeleteChild("msDS-AzOperation", QueryScope.Base);
             AccessRight right4 = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzOperation", QueryScope.Subtree);
             AccessRight right5 = AccessRight.WriteProperty("rdn", "msDS-AzOperation", QueryScope.Subtree);
             AccessRight right6 = AccessRight.WriteProperty("description", "msDS-AzOperation", QueryScope.Subtree);
-            AccessRight right7 = AccessRight.GenericRead(QueryScope.Attribute);
-            AccessRight right8 = AccessRight.DeleteChild("msDS-AzOperation", QueryScope.Attribute);
-            AccessRight right9 = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzOperation", QueryScope.Attribute);
-            AccessRight right10 = AccessRight.WriteProperty("rdn", "msDS-AzOperation", QueryScope.Attribute);
-            AccessRight right11 = AccessRight.WriteProperty("description", "msDS-AzOperation", QueryScope.Attribute);
+            AccessRight right7 = AccessRight.GenericRead(QueryScope.Base);
+            AccessRight right8 = AccessRight.DeleteChild("msDS-AzOperation", QueryScope.Base);
+            AccessRight right9 = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzOperation", QueryScope.Base);
+            AccessRight right10 = AccessRight.WriteProperty("rdn", "msDS-AzOperation", QueryScope.Base);
+            AccessRight right11 = AccessRight.WriteProperty("description", "msDS-AzOperation", QueryScope.Base);
 
             bool canManage = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, opContainerEntry, new AccessRight[]
             {
@@ -271,7 +271,7 @@ namespace Zalmevik.SolraFen.API
         {
             // Create-child here names both classStore and container, which AddRemoveNisEntryRight
             // checks as right2.
-            AccessRight right = AccessQuery.Get(AccessRight.GenericRead(QueryScope.SubtreeConfig), AccessRight.CreateChild("classStore", "container", QueryScope.SubtreeConfig), AccessRight.ReadProperty("rdn", "classStore", QueryScope.SubtreeConfig), AccessRight.WriteProperty("rdn", "classStore", QueryScope.SubtreeConfig), AccessRight.ReadProperty("cn", "classStore", QueryScope.SubtreeConfig), AccessRight.WriteProperty("cn", "classStore", QueryScope.SubtreeConfig)).Right;
+            AccessRight right = AccessQuery.Get(AccessRight.GenericRead(QueryScope.All), AccessRight.CreateChild("classStore", "container", QueryScope.All), AccessRight.ReadProperty("rdn", "classStore", QueryScope.All), AccessRight.WriteProperty("rdn", "classStore", QueryScope.All), AccessRight.ReadProperty("cn", "classStore", QueryScope.All), AccessRight.WriteProperty("cn", "classStore", QueryScope.All)).Right;
 
             return AuthzManager.BuildQuery(conn, trustee, nismapsEntry, new AccessRight[]
             {
@@ -286,19 +286,19 @@ namespace Zalmevik.SolraFen.API
         /// </summary>
         public bool AddRemoveNisEntryRight(DirectoryEntry nismapsEntry, SecurityIdentifier trustee, Domain resourceDomain)
         {
-            AccessRight right1 = AccessRight.GenericRead(QueryScope.SubtreeConfig);
-            AccessRight right2 = AccessRight.CreateChild("classStore", "container", QueryScope.SubtreeConfig);
-            AccessRight right3 = AccessRight.ReadProperty("rdn", "classStore", QueryScope.SubtreeConfig);
-            AccessRight right4 = AccessRight.WriteProperty("rdn", "classStore", QueryScope.SubtreeConfig);
-            AccessRight right5 = AccessRight.ReadProperty("cn", "classStore", QueryScope.SubtreeConfig);
-            AccessRight right6 = AccessRight.WriteProperty("cn", "classStore", QueryScope.SubtreeConfig);
+            AccessRight right1 = AccessRight.GenericRead(QueryScope.All);
+            AccessRight right2 = AccessRight.CreateChild("classStore", "container", QueryScope.All);
+            AccessRight right3 = AccessRight.ReadProperty("rdn", "classStore", QueryScope.All);
+            AccessRight right4 = AccessRight.WriteProperty("rdn", "classStore", QueryScope.All);
+            AccessRight right5 = AccessRight.ReadProperty("cn", "classStore", QueryScope.All);
+            AccessRight right6 = AccessRight.WriteProperty("cn", "classStore", QueryScope.All);
             // right7 to right11 are the Attribute-scope class fallbacks for right1 and right3 to
             // right6. right2 has no fallback.
-            AccessRight right7 = AccessRight.GenericRead(QueryScope.Attribute);
-            AccessRight right8 = AccessRight.ReadProperty("rdn", "classStore", QueryScope.Attribute);
-            AccessRight right9 = AccessRight.WriteProperty("rdn", "classStore", QueryScope.Attribute);
-            AccessRight right10 = AccessRight.ReadProperty("cn", "classStore", QueryScope.Attribute);
-            AccessRight right11 = AccessRight.WriteProperty("cn", "classStore", QueryScope.Attribute);
+            AccessRight right7 = AccessRight.GenericRead(QueryScope.Base);
+            AccessRight right8 = AccessRight.ReadProperty("rdn", "classStore", QueryScope.Base);
+            AccessRight right9 = AccessRight.WriteProperty("rdn", "classStore", QueryScope.Base);
+            AccessRight right10 = AccessRight.ReadProperty("cn", "classStore", QueryScope.Base);
+            AccessRight right11 = AccessRight.WriteProperty("cn", "classStore", QueryScope.Base);
             // Read is checked first here, unlike the role and rights checks, which start with
             // create-child. Because of short-circuit evaluation, nothing else is queried once read
             // is denied on both the entry and the class.

@@ -36,10 +36,10 @@ namespace Zalmevik.SolraFen.API
             // AccessQuery.Get combines the listed rights into one right that is allowed only when
             // every part is granted: read on the container and creation of serviceConnectionPoint
             // children.
-            AccessRight right = AccessQuery.Get(new AccessRight[]{AccessRight.GenericRead(QueryScope.Self),
-				AccessRight.CreateChild("serviceConnectionPoint", QueryScope.Self)}).Right;
+            AccessRight right = AccessQuery.Get(new AccessRight[]{AccessRight.GenericRead(QueryScope.Base),
+				AccessRight.CreateChild("serviceConnectionPoint", QueryScope.Base)}).Right;
             // if isLocalUser is true, should check if the user is allowed to write to description for itself.
-            right = isLocalUser ? AccessQuery.Get(new AccessRight[]{right, AccessRight.WriteProperty("description", QueryScope.Self)}).Right : right;
+            right = isLocalUser ? AccessQuery.Get(new AccessRight[]{right, AccessRight.WriteProperty("description", QueryScope.Base)}).Right : right;
             return right;
 		}
 
@@ -97,11 +97,11 @@ namespace Zalmevik.SolraFen.API
 		{
 			// Same combined right as for users: read plus creating serviceConnectionPoint
 			// children, with description write added for a local group.
-			AccessRight right = AccessQuery.Get(new AccessRight[] { AccessRight.GenericRead(QueryScope.Self),
-                    AccessRight.CreateChild("serviceConnectionPoint", QueryScope.Self)
+			AccessRight right = AccessQuery.Get(new AccessRight[] { AccessRight.GenericRead(QueryScope.Base),
+                    AccessRight.CreateChild("serviceConnectionPoint", QueryScope.Base)
 																	  }).Right;
 			right = isLocalGroup ? AccessQuery.Get(new AccessRight[] { right,
-                    AccessRight.WriteProperty("description", QueryScope.Self)
+                    AccessRight.WriteProperty("description", QueryScope.Base)
 																	}).Right : right;
 			return right;
 		}
@@ -150,8 +150,8 @@ namespace Zalmevik.SolraFen.API
 		{
             // Adding roles to an application requires read on it and the right to create
             // msDS-AzScope children.
-            return AccessQuery.Get(new AccessRight[] { AccessRight.GenericRead(QueryScope.Self),
-				AccessRight.CreateChild("msDS-AzScope", QueryScope.Self)}).Right;
+            return AccessQuery.Get(new AccessRight[] { AccessRight.GenericRead(QueryScope.Base),
+				AccessRight.CreateChild("msDS-AzScope", QueryScope.Base)}).Right;
 		}
 
 		/// <summary>
@@ -194,7 +194,7 @@ namespace Zalmevik.SolraFen.API
 		{
 			// Only write access to msDS-AzApplicationData on msDS-AzAdminManager objects is
 			// required for a store; no read right is included.
-			return AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzAdminManager", QueryScope.Self);
+			return AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzAdminManager", QueryScope.Base);
 		}
 
         /// <summary>
@@ -241,10 +241,10 @@ namespace Zalmevik.SolraFen.API
 		{
             // Modifying a zone requires read plus write to rdn, description and cn on the zone
             // itself; all four must be granted.
-            return AccessQuery.Get(new AccessRight[]{AccessRight.GenericRead(QueryScope.Self),
-                                                    AccessRight.WriteProperty("rdn",QueryScope.Self),
-                                                    AccessRight.WriteProperty("description",QueryScope.Self),
-                                                    AccessRight.WriteProperty("cn",QueryScope.Self),
+            return AccessQuery.Get(new AccessRight[]{AccessRight.GenericRead(QueryScope.Base),
+                                                    AccessRight.WriteProperty("rdn",QueryScope.Base),
+                                                    AccessRight.WriteProperty("description",QueryScope.Base),
+                                                    AccessRight.WriteProperty("cn",QueryScope.Base),
                                                 }).Right;
         }
 
@@ -298,7 +298,7 @@ namespace Zalmevik.SolraFen.API
 													AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Subtree),
 													AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Subtree) }).Right;
             // if isLocalUser is true, should check if the user is allowed to write to description for itself.
-            right = isLocalUser ? AccessQuery.Get(new AccessRight[]{right, AccessRight.WriteProperty("description", QueryScope.Self)}).Right : right;
+            right = isLocalUser ? AccessQuery.Get(new AccessRight[]{right, AccessRight.WriteProperty("description", QueryScope.Base)}).Right : right;
             return right;
 		}
 
@@ -363,13 +363,13 @@ namespace Zalmevik.SolraFen.API
             // Each right is built in two forms: Subtree scope against the users container and Self
             // scope against the Service-Connection-Point class.
             AccessRight readNotMine = AccessRight.GenericRead(QueryScope.Subtree);
-            AccessRight readSelf = AccessRight.GenericRead(QueryScope.Self);
+            AccessRight readSelf = AccessRight.GenericRead(QueryScope.Base);
             AccessRight writeNotMineRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Subtree);
-            AccessRight writeSelfRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Self);
+            AccessRight writeSelfRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Base);
             AccessRight writeNotMineCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Subtree);
-            AccessRight writeSelfCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Self);
+            AccessRight writeSelfCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Base);
             AccessRight writeNotMinekeyword = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Subtree);
-            AccessRight writeSelfkeyword = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Self);
+            AccessRight writeSelfkeyword = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Base);
 
             // Each required right passes if it is granted either on the users container over its
             // subtree or on the Service-Connection-Point class in the resource domain for the
@@ -387,8 +387,8 @@ namespace Zalmevik.SolraFen.API
             // if isLocalUser is true, should check if the user is allowed to write to description for itself.
             if (isLocalUser)
             {
-                bFinalRet = bFinalRet && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, usersEntry, new AccessRight[] { AccessRight.WriteProperty("description", QueryScope.Self) }).IsAllowed() ||
-                               AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new AccessRight[] { AccessRight.WriteProperty("description", QueryScope.Self) }).IsAllowed());
+                bFinalRet = bFinalRet && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, usersEntry, new AccessRight[] { AccessRight.WriteProperty("description", QueryScope.Base) }).IsAllowed() ||
+                               AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new AccessRight[] { AccessRight.WriteProperty("description", QueryScope.Base) }).IsAllowed());
             }
             // True only if read, rdn, cn and keywords writes, and for a local user description
             // write, are each granted by one of the two sources.
@@ -417,10 +417,10 @@ namespace Zalmevik.SolraFen.API
 			AccessRight writeNotMineCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Subtree);
 			AccessRight writeNotMinekeyword = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Subtree);
 
-			AccessRight readSelf = AccessRight.GenericRead(QueryScope.Self);
-			AccessRight writeSelfRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Self);
-			AccessRight writeSelfCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Self);
-			AccessRight writeSelfkeyword = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Self);
+			AccessRight readSelf = AccessRight.GenericRead(QueryScope.Base);
+			AccessRight writeSelfRdn = AccessRight.WriteProperty("rdn", "serviceConnectionPoint", QueryScope.Base);
+			AccessRight writeSelfCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.Base);
+			AccessRight writeSelfkeyword = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.Base);
 
             bool isBasicRightsOk;
 
@@ -464,8 +464,8 @@ namespace Zalmevik.SolraFen.API
                 // These queries call IsAllowed without an out argument, so usersSids and
                 // resourceSids are not refreshed and the union below reuses the sets from the
                 // keywords step.
-                isBasicRightsOk = isBasicRightsOk && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, new AccessRight[] { AccessRight.WriteProperty("description", QueryScope.Self) }).IsAllowed()
-                                                              || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new AccessRight[] { AccessRight.WriteProperty("description", QueryScope.Self) }).IsAllowed());
+                isBasicRightsOk = isBasicRightsOk && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, new AccessRight[] { AccessRight.WriteProperty("description", QueryScope.Base) }).IsAllowed()
+                                                              || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new AccessRight[] { AccessRight.WriteProperty("description", QueryScope.Base) }).IsAllowed());
                 usersSids = UnionSource(isBasicRightsOk, usersSids, resourceSids);
                 sids = IntersectSource(isBasicRightsOk, sids, usersSids);
             }

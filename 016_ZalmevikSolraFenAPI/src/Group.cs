@@ -12,7 +12,6 @@ namespace Zalmevik.SolraFen.API
    using Zalmevik.SolraFen.Util;
    using Zalmevik.SolraFen.Util.AD;
 
-   using ADAM = Zalmevik.SolraFen.Util.AD.AD;
    
    /// <summary>
    /// The group class

@@ -304,7 +304,7 @@ namespace Zalmevik.SolraFen.API
                 SearchFilter.Present(ATTRIBUTE_40_NAME));
             using (var ds = new DirectorySearcherEx(sfuDomain, zone.Cims.UserName, zone.Cims.Password))
             {
-                ds.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+                ds.Target = DirectorySearcherEx.TargetType.GC;
                 // Only attribute names come back from this search. The profile is built from a
                 // full DirectoryEntry instead of the partial result.
                 ds.PropertyNamesOnly = true;
@@ -341,7 +341,7 @@ namespace Zalmevik.SolraFen.API
             ISearchFilter sfu40Filter = SearchFilter.EqualityMatch(ATTRIBUTE_40_NAME, name);
             using (var ds = new DirectorySearcherEx(sfuDomain, zone.Cims.UserName, zone.Cims.Password))
             {
-                ds.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+                ds.Target = DirectorySearcherEx.TargetType.GC;
                 // The required attributes are loaded so the SearchResult constructor can read the
                 // name, GID and domain without binding.
                 ds.PropertiesToLoad.AddRange(RequiredAttributes);

@@ -105,7 +105,7 @@ namespace Zalmevik.SolraFen.API
                 // SFU zones keep NIS data on the group objects themselves, so the search goes to
                 // the global catalog of the SFU domain and matches groups by NIS domain.
                 searcher = new Util.AD.DirectorySearcherEx(m_cims.GetDcOnDomain(zone.SFUDomain), m_cims.UserName, m_cims.Password);
-                searcher.Target = Util.AD.DirectorySearcherEx.TargetType.GlobalCatalog;
+                searcher.Target = Util.AD.DirectorySearcherEx.TargetType.GC;
                 searcher.PropertiesToLoad.AddRange(GroupSfuProfile.RequiredAttributes);
                 searcher.SearchScope = SearchScope.Subtree;
                 searcher.SearchFilter = Util.AD.SearchFilter.And(

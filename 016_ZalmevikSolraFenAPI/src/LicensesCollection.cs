@@ -322,7 +322,7 @@ namespace Zalmevik.SolraFen.API
             {
                 searcher = new DirectorySearcherEx(cims.Server, cims.UserName, cims.Password);
                 searcher.Gc = cims.Gc;
-                searcher.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+                searcher.Target = DirectorySearcherEx.TargetType.GC;
                 searcher.SearchFilter = filter;
                 searcher.PropertiesToLoad.Clear();
                 searcher.PropertiesToLoad.AddRange(COMPUTER_SCP_ATTRIBUTES);
@@ -456,7 +456,7 @@ namespace Zalmevik.SolraFen.API
             try
             {
                 dc = new DirectorySearcherEx(cims.Server, cims.UserName, cims.Password);
-                dc.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+                dc.Target = DirectorySearcherEx.TargetType.GC;
                 dc.SearchFilter = SearchFilter.EqualityMatch("objectCategory", "domain");
                 dc.PropertiesToLoad.Clear();
                 dc.Gc = cims.Gc;
@@ -468,7 +468,7 @@ namespace Zalmevik.SolraFen.API
                 {
                     Trace.Warning("No available GC server for '{0}', search DC only.", cims.Server);
                     // no GC available, do dc only mode
-                    dc.Target = DirectorySearcherEx.TargetType.DomainController;
+                    dc.Target = DirectorySearcherEx.TargetType.DC;
                     dcResults = dc.FindAll();
                 }
 
@@ -501,7 +501,7 @@ namespace Zalmevik.SolraFen.API
                             dcSearch = new DirectorySearcherEx(dirDc);
                             dcSearch.UserName = cims.UserName;
                             dcSearch.Password = cims.Password;
-                            dcSearch.Target = DirectorySearcherEx.TargetType.DomainController;
+                            dcSearch.Target = DirectorySearcherEx.TargetType.DC;
                             dcSearch.SearchFilter = SearchFilter.EqualityMatch("objectCategory", "computer");
                             dcSearch.PropertiesToLoad.Clear();
                             dcSearch.PropertiesToLoad.AddRange(COMPUTER_ATTRIBUTES);

@@ -232,7 +232,7 @@ namespace Zalmevik.SolraFen.API
 
                         //\ search zones
                         searcher = new DirectorySearcherEx(cims.Server, cims.UserName, cims.Password);
-                        searcher.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+                        searcher.Target = DirectorySearcherEx.TargetType.GC;
                         searcher.SearchFilter = SearchFilter.And(
                             m_cims.GetZoneSearchFilter(),
                             SearchFilter.EqualityMatch(ADOBJECT_ATTRIBUTE_DATA, String.Format("{0}:{1}", "license", ID)));
@@ -308,7 +308,7 @@ namespace Zalmevik.SolraFen.API
                     searcher = new DirectorySearcherEx(de);
                     searcher.UserName = cims.UserName;
                     searcher.Password = cims.Password;
-                    searcher.Target = DirectorySearcherEx.TargetType.LdapServer;
+                    searcher.Target = DirectorySearcherEx.TargetType.DC;
                     searcher.SearchFilter = scpSearchFilter;
                     searcher.SearchScope = System.DirectoryServices.SearchScope.OneLevel;
                     searcher.PropertiesToLoad.Clear();
@@ -436,7 +436,7 @@ namespace Zalmevik.SolraFen.API
         {
             SearchResultCollection r = null;
             var searcher = new DirectorySearcherEx(cims.Server, cims.UserName, cims.Password);
-            searcher.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+            searcher.Target = DirectorySearcherEx.TargetType.GC;
             searcher.SearchFilter = SearchFilter.EqualityMatch("objectCategory", "domain");
             searcher.PropertiesToLoad.Clear();
             searcher.Gc = cims.Gc;
@@ -447,7 +447,7 @@ namespace Zalmevik.SolraFen.API
             catch (NoGcException)
             {
                 Trace.Warning("No available GC server for '{0}', search DC only.", cims.Server);
-                searcher.Target = DirectorySearcherEx.TargetType.DomainController;
+                searcher.Target = DirectorySearcherEx.TargetType.DC;
                 r = searcher.FindAll();
             }
             try
@@ -487,7 +487,7 @@ namespace Zalmevik.SolraFen.API
                                 computerSearcher = new DirectorySearcherEx(domainEntry);
                                 computerSearcher.UserName = cims.UserName;
                                 computerSearcher.Password = cims.Password;
-                                computerSearcher.Target = DirectorySearcherEx.TargetType.DomainController;
+                                computerSearcher.Target = DirectorySearcherEx.TargetType.DC;
                                 computerSearcher.SearchFilter = SearchFilter.EqualityMatch("objectCategory", "computer");
                                 computerSearcher.PropertiesToLoad.Clear();
                                 computerSearcher.PropertiesToLoad.AddRange(new[] { "LastLogonTimeStamp", "objectSid" });

@@ -10,7 +10,6 @@ using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.SolraFen.Util.ActiveDirectory;
 using static Zalmevik.SolraFen.API.DALRIVIK50.EffectiveCache;
-using Zalmevik.Cfw.AuditTrail;
 
 
 namespace Zalmevik.SolraFen.API
@@ -372,7 +371,7 @@ namespace Zalmevik.SolraFen.API
                         new DirectorySearcherEx(dn, zone.Cims.UserName, zone.Cims.Password))
             {
                 //We are searching for the AD user using Attribute(s)..Hence set target type as AD user
-                searcher.Target = Zalmevik.SolraFen.Util.AD.DirectorySearcherEx.TargetType.User;
+                searcher.Target = Zalmevik.SolraFen.Util.AD.DirectorySearcherEx.TargetType.DC;
                 // Retrieve the property(s) to see that a Unix object is enabled.
                 searcher.PropertyNamesOnly = true;
                 searcher.SearchScope = System.DirectoryServices.SearchScope.Subtree;

@@ -4,7 +4,6 @@ using System.DirectoryServices;
 using System.Runtime.InteropServices;
 using System.Net.NetworkInformation;
 
-using Zalmevik.Cfw.Core.Cookbook;
 using Zalmevik.SolraFen.API;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;

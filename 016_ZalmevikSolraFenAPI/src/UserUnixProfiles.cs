@@ -139,7 +139,7 @@ namespace Zalmevik.SolraFen.API
             if (zone.IsSFU)
             {
                 searcher = new DirectorySearcherEx(m_cims.GetDcOnDomain(zone.SFUDomain), m_cims.UserName, m_cims.Password);
-                searcher.Target = DirectorySearcherEx.TargetType.GlobalCatalogServer;
+                searcher.Target = DirectorySearcherEx.TargetType.GC;
                 searcher.PropertiesToLoad.AddRange(UserSfuProfile.RequiredAttributes);
                 searcher.SearchScope = SearchScope.Subtree;
                 searcher.SearchFilter = SearchFilter.And(SearchFilter.EqualityMatch("objectCategory", "user"), SearchFilter.EqualityMatch("objectClass", "user"), SearchFilter.EqualityMatch("msSFU30NisDomain", zone.NISDomain));

@@ -3,10 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Runtime.InteropServices;
-using Zalmevik.Cfw.Core.IO;
 using Zalmevik.SolraFen.API.Import;
 using Zalmevik.SolraFen.Util.AD;
-using Zalmevik.Cfw.Core.Logging;
 using System.Xml.XPath;
 
 using Zalmevik.SolraFen.Interface;

@@ -304,7 +304,7 @@ namespace Zalmevik.SolraFen.API
 
                     string[] propertyNames = { DESCRIPTION, DISPLAY_NAME};
                     DirectorySearcherEx dse = new DirectorySearcherEx(m_cims.Server, m_cims.UserName, m_cims.Password);
-                    dse.Target = DirectorySearcherEx.TargetType.DirectoryServer;
+                    dse.Target = DirectorySearcherEx.TargetType.DC;
                     dse.SearchFilter = SearchFilter.And(
                         SearchFilter.EqualityMatch(Version1Data.OBJECT_CATEGORY, Version1Data.CLASS_STORE),
                         SearchFilter.EqualityMatch(Version1Data.OBJECT_CLASS, Version1Data.CLASS_STORE),
@@ -341,7 +341,7 @@ namespace Zalmevik.SolraFen.API
 
                     string[] propertyNames = { DESCRIPTION, DISPLAY_NAME };
                     DirectorySearcherEx dse = new DirectorySearcherEx(m_cims.Server, m_cims.UserName, m_cims.Password);
-                    dse.Target = DirectorySearcherEx.TargetType.DirectoryServer;
+                    dse.Target = DirectorySearcherEx.TargetType.DC;
                     dse.SearchFilter = SearchFilter.And(
                         SearchFilter.EqualityMatch(Version1Data.OBJECT_CATEGORY, Version1Data.CLASS_STORE),
                         SearchFilter.EqualityMatch(Version1Data.OBJECT_CLASS, Version1Data.CLASS_STORE),
@@ -378,7 +378,7 @@ namespace Zalmevik.SolraFen.API
 
                     string[] propertyNames = { DESCRIPTION, DISPLAY_NAME };
                     DirectorySearcherEx dse = new DirectorySearcherEx(m_cims.Server, m_cims.UserName, m_cims.Password);
-                    dse.Target = DirectorySearcherEx.TargetType.DirectoryServer;
+                    dse.Target = DirectorySearcherEx.TargetType.DC;
                     dse.SearchFilter = SearchFilter.And(
                         SearchFilter.EqualityMatch(Version1Data.OBJECT_CATEGORY, Version1Data.CLASS_STORE),
                         SearchFilter.EqualityMatch(Version1Data.OBJECT_CLASS, Version1Data.CLASS_STORE),

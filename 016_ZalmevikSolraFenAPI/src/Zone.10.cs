@@ -148,7 +148,7 @@ namespace Zalmevik.SolraFen.API
                         {
                             ds = new DirectorySearcherEx(dcPath, cims.UserName, cims.Password);
                             ds.SearchFilter = searchFilter;
-                            ds.Target = DirectorySearcherEx.TargetType.DirectoryServer;
+                            ds.Target = DirectorySearcherEx.TargetType.DC;
                             ds.SearchScope = SearchScope.Subtree;
                             ds.PropertiesToLoad.AddRange(ats);
                             rc = ds.FindAll();
@@ -201,7 +201,7 @@ namespace Zalmevik.SolraFen.API
                         {
                             ds = new DirectorySearcherEx(cims.Server, cims.UserName, cims.Password);
                             ds.SearchFilter = searchFilter;
-                            ds.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+                            ds.Target = DirectorySearcherEx.TargetType.GC;
                             ds.SearchScope = SearchScope.Subtree;
                             // The GC setting is copied from cims so that the search targets the
                             // same global catalog configuration.

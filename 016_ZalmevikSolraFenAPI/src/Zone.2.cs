@@ -26,16 +26,16 @@ namespace Zalmevik.SolraFen.API
         {
             // Get write permission for owner.
             AclUIAdapter.SetPermission(this.Cims.GetConnection(), groupEntry.Path,
-                AccessMask.Write,
-                AccessMode.Grant,
-                InheritFlags.ChildObjectsOnly);
+                AccessMask.Generic_Write,
+                AccessMode.Allow,
+                (InheritFlags.ContainerInherit | InheritFlags.InheritOnly));
 
             // Get read/write member and allow add/remove self as member for owner
             AclUIAdapter.SetPermission(this.Cims.GetConnection(), groupEntry.Path,
-                AccessMask.ReadProperty | AccessMask.WriteProperty,
-                AccessMode.Grant,
+                AccessMask.Property_Read | AccessMask.Property_Write,
+                AccessMode.Allow,
                 SchemaGuids.MEMBER,
-                InheritFlags.ThisObjectOnly,
+                InheritFlags.None,
                 Guid.Empty);
         }
 
@@ -613,7 +613,7 @@ namespace Zalmevik.SolraFen.API
                             deSearcher = new DirectorySearcherEx(m_cims.Server,
                                 m_cims.UserName,
                                 m_cims.Password);
-                            deSearcher.Target = DirectorySearcherEx.TargetType.LDAP;
+                            deSearcher.Target = DirectorySearcherEx.TargetType.DC;
                             deSearcher.SearchFilter = SearchFilter.EqualityMatch("objectGuid", guidZone.ToByteArray());
                             deSearcher.Gc = m_cims.Gc;
 

@@ -510,13 +510,13 @@ namespace Zalmevik.SolraFen.API
                     SearchResult searchResult = null;
 
                     DirectorySearcherEx searcher = new DirectorySearcherEx(m_cims.Server, m_cims.UserName, m_cims.Password);
-                    searcher.Target = DirectorySearcherEx.TargetType.Default;
+                    searcher.Target = DirectorySearcherEx.TargetType.SearchRoot;
                     searcher.SearchFilter = SearchFilter.EqualityMatch("objectGuid", licenseGuid.ToByteArray());
                     searchResult = searcher.FindOne();
 
                     if (searchResult == null)
                     {
-                        searcher.Target = DirectorySearcherEx.TargetType.Gc;
+                        searcher.Target = DirectorySearcherEx.TargetType.GC;
                         searcher.Gc = m_cims.Gc;
                         try
                         {

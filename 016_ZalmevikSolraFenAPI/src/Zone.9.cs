@@ -46,7 +46,7 @@ namespace Zalmevik.SolraFen.API
                 securableObject: dzRolesContainer,
                 accessMask: (AccessMask)unchecked(0x80000000),          // EXTENDED_WRITE
                 accessMode: AccessMode.Allow,
-                inheritFlags: InheritFlags.Container | InheritFlags.InheritOnlyAce);
+                inheritFlags: InheritFlags.ContainerInherit | InheritFlags.InheritOnly);
             task.AddPermission(perm);
 
             // CreateChild and DeleteChild are each limited to the role object type. The trustee
@@ -74,7 +74,7 @@ namespace Zalmevik.SolraFen.API
                 securableObject: dzRolesContainer,
                 accessMask: (AccessMask)0x00000020,                     // WriteProperty
                 accessMode: AccessMode.Allow,
-                inheritFlags: InheritFlags.Container | InheritFlags.InheritOnlyAce,
+                inheritFlags: InheritFlags.ContainerInherit | InheritFlags.InheritOnly,
                 objectType: DirectoryServices.SchemaGuids.MSDS_AZ_APPLICATION_DATA,       // application data
                 inheritedObjectType: DirectoryServices.SchemaGuids.MSDS_AZ_ROLE);              // role
             task.AddPermission(perm);

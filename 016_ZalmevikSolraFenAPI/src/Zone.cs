@@ -437,33 +437,33 @@ namespace Zalmevik.SolraFen.API
 			DirectoryEntry ade = GetDirectoryEntry();
 
 			// Give owner full control to zone and all its children object
-			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.FULL_CONTROL, AccessMode.Grant, InheritFlags.ApplyToAll);
+			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.Generic_All, AccessMode.Allow, InheritFlags.ContainerInherit);
 
 			// Allow owner to create and modify containers and groups under zone
-			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.CREATE_CHILD, AccessMode.Grant, SchemaGuids.CONTAINER_CLASS, InheritFlags.ApplyToAll, Guid.Empty);
-			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.CREATE_CHILD, AccessMode.Grant, SchemaGuids.GROUP_CLASS, InheritFlags.ApplyToAll, Guid.Empty);
+			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.Object_Create, AccessMode.Allow, SchemaGuids.CONTAINER_CLASS, InheritFlags.ContainerInherit, Guid.Empty);
+			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.Object_Create, AccessMode.Allow, SchemaGuids.GROUP_CLASS, InheritFlags.ContainerInherit, Guid.Empty);
 
 			// Modify properties
-			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.WRITE_PROPERTY, AccessMode.Grant, SchemaGuids.DESCRITPION, InheritFlags.ApplyToOwnOnly, Guid.Empty);
-			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.WRITE_PROPERTY, AccessMode.Grant, SchemaGuids.DISPLAY_NAME, InheritFlags.ApplyToOwnOnly, Guid.Empty);
-			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.WRITE_PROPERTY, AccessMode.Grant, SchemaGuids.NAME, InheritFlags.ApplyToOwnOnly, Guid.Empty);
-			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.WRITE_PROPERTY, AccessMode.Grant, SchemaGuids.CN, InheritFlags.ApplyToOwnOnly, Guid.Empty);	
+			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.Property_Write, AccessMode.Allow, SchemaGuids.DESCRITPION, InheritFlags.None, Guid.Empty);
+			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.Property_Write, AccessMode.Allow, SchemaGuids.DISPLAY_NAME, InheritFlags.None, Guid.Empty);
+			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.Property_Write, AccessMode.Allow, SchemaGuids.NAME, InheritFlags.None, Guid.Empty);
+			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.Property_Write, AccessMode.Allow, SchemaGuids.CN, InheritFlags.None, Guid.Empty);	
 			
 			// Create zone objects
-			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.CREATE_CHILD | AccessMask.DELETE_CHILD, AccessMode.Grant, SchemaGuids.SERVICE_CONNECTION_POINT, InheritFlags.ApplyToAll, Guid.Empty);
+			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.Object_Create | AccessMask.Object_Delete, AccessMode.Allow, SchemaGuids.SERVICE_CONNECTION_POINT, InheritFlags.ContainerInherit, Guid.Empty);
 
 			// Allow owner to delete the zone and its subtree
-			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.DELETE | AccessMask.DELETE_TREE, AccessMode.Grant, InheritFlags.ApplyToOwnOnly);
+			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.Standard_Delete | AccessMask.Object_Delete_Tree, AccessMode.Allow, InheritFlags.None);
 
 			// Allow owner to write DirectAuthorize information
-			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.CREATE_CHILD, AccessMode.Grant, DirectoryServices.SchemaGuids.MSDS_AZ_ADMIN_MANAGER, InheritFlags.ApplyToAll, Guid.Empty);
+			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.Object_Create, AccessMode.Allow, DirectoryServices.SchemaGuids.MSDS_AZ_ADMIN_MANAGER, InheritFlags.ContainerInherit, Guid.Empty);
 			// The last argument limits this grant to scope objects created under application
 			// objects, while the other DirectAuthorize classes can be created anywhere below the
 			// zone.
-			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.CREATE_CHILD, AccessMode.Grant, DirectoryServices.SchemaGuids.MSDS_AZ_SCOPE, InheritFlags.ApplyToAll, DirectoryServices.SchemaGuids.MSDS_AZ_APPLICATION);
-			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.CREATE_CHILD, AccessMode.Grant, DirectoryServices.SchemaGuids.MSDS_AZ_OPERATION, InheritFlags.ApplyToAll, Guid.Empty);
-			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.CREATE_CHILD, AccessMode.Grant, DirectoryServices.SchemaGuids.MSDS_AZ_ROLE, InheritFlags.ApplyToAll, Guid.Empty);
-			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.CREATE_CHILD, AccessMode.Grant, DirectoryServices.SchemaGuids.MSDS_AZ_TASK, InheritFlags.ApplyToAll, Guid.Empty);
+			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.Object_Create, AccessMode.Allow, DirectoryServices.SchemaGuids.MSDS_AZ_SCOPE, InheritFlags.ContainerInherit, DirectoryServices.SchemaGuids.MSDS_AZ_APPLICATION);
+			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.Object_Create, AccessMode.Allow, DirectoryServices.SchemaGuids.MSDS_AZ_OPERATION, InheritFlags.ContainerInherit, Guid.Empty);
+			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.Object_Create, AccessMode.Allow, DirectoryServices.SchemaGuids.MSDS_AZ_ROLE, InheritFlags.ContainerInherit, Guid.Empty);
+			AclUIAdapter.SetPermission(this.Cims.GetConnection(), ade.Path, AccessMask.Object_Create, AccessMode.Allow, DirectoryServices.SchemaGuids.MSDS_AZ_TASK, InheritFlags.ContainerInherit, Guid.Empty);
 		}
 
 		#endregion

@@ -161,9 +161,9 @@ namespace Zalmevik.SolraFen.API
             // in the container.
             Permission permission = new Permission(
                 container,
-                AccessMask.CREATE_CHILD,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Object_Create,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(permission);
 
@@ -171,9 +171,9 @@ namespace Zalmevik.SolraFen.API
             // already holds.
             permission = new Permission(
                 container,
-                AccessMask.READ | AccessMask.LIST_CONTENTS,
-                AccessMode.GRANT,
-                InheritFlags.ONCE);
+                AccessMask.Generic_Read | AccessMask.Object_List,
+                AccessMode.Allow,
+                InheritFlags.None);
             task.AddPermission(permission);
 
             return task;
@@ -202,9 +202,9 @@ namespace Zalmevik.SolraFen.API
             // it targets the container's description.
             Permission descriptionPermission = new Permission(
                 localUsersEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.DESCRITPION
                 );
             task.AddPermission(descriptionPermission);
@@ -230,9 +230,9 @@ namespace Zalmevik.SolraFen.API
             ITask task = GetCreateScpTask(zone, localGroupsEntry);
             Permission descriptionPermission = new Permission(
                     localGroupsEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.ONCE,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.None,
                     SchemaGuids.DESCRITPION
                     );
             task.AddPermission(descriptionPermission);
@@ -260,9 +260,9 @@ namespace Zalmevik.SolraFen.API
 
                 Permission permission = new Permission(
                     appEntry,
-                    AccessMask.READ | AccessMask.LIST_CONTENTS,
-                    AccessMode.GRANT,
-                    InheritFlags.ONCE,
+                    AccessMask.Generic_Read | AccessMask.Object_List,
+                    AccessMode.Allow,
+                    InheritFlags.None,
                     SchemaGuids.MSDS_AZ_SCOPE);
                 task.AddPermission(permission);
 
@@ -270,17 +270,17 @@ namespace Zalmevik.SolraFen.API
                 // container.
                 permission = new Permission(
                     appEntry,
-                    AccessMask.CREATE_CHILD,
-                    AccessMode.GRANT,
-                    InheritFlags.ONCE);
+                    AccessMask.Object_Create,
+                    AccessMode.Allow,
+                    InheritFlags.None);
                 task.AddPermission(permission);
 
                 // Write on the store is limited to its application data attribute.
                 permission = new Permission(
                     storeEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.ONCE,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.None,
                     SchemaGuids.MSDS_AZ_APPLICATION_DATA);
                 task.AddPermission(permission);
             }
@@ -303,25 +303,25 @@ namespace Zalmevik.SolraFen.API
 
             Permission modifyDescription = new Permission(
             zoneEntry,
-            AccessMask.WRITE_PROPERTY,
-            AccessMode.GRANT,
-            InheritFlags.ONCE,
+            AccessMask.Property_Write,
+            AccessMode.Allow,
+            InheritFlags.None,
             SchemaGuids.DESCRITPION);
             task.AddPermission(modifyDescription);
 
             modifyDescription = new Permission(
                 zoneEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.NAME);
             task.AddPermission(modifyDescription);
 
             modifyDescription = new Permission(
                 zoneEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.CN);
             task.AddPermission(modifyDescription);
 
@@ -329,9 +329,9 @@ namespace Zalmevik.SolraFen.API
             // changes, all with ONCE.
             Permission modifyGroup = new Permission(
                 zoneEntry,
-                AccessMask.DELETE | AccessMask.READ_PROPERTY | AccessMask.WRITE_PROPERTY | AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.ONCE);
+                AccessMask.Standard_Delete | AccessMask.Property_Read | AccessMask.Property_Write | AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.None);
             task.AddPermission(modifyGroup);
             return task;
         }
@@ -355,34 +355,34 @@ namespace Zalmevik.SolraFen.API
             // descendants.
             Permission deletePermision = new Permission(
                 usersEntry,
-                AccessMask.DELETE | AccessMask.READ_PROPERTY | AccessMask.WRITE_PROPERTY | AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT);
+                AccessMask.Standard_Delete | AccessMask.Property_Read | AccessMask.Property_Write | AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit);
             task.AddPermission(deletePermision);
 
             // Attribute writes narrowed to service connection point objects: name, cn and
             // keywords.
             Permission modifyScp = new Permission(
                 usersEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.NAME,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(modifyScp);
             modifyScp = new Permission(
                 usersEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.CN,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(modifyScp);
             modifyScp = new Permission(
                 usersEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.KEYWORDS,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(modifyScp);
@@ -423,49 +423,49 @@ namespace Zalmevik.SolraFen.API
                 // uid, uid number, gid number, login shell, gecos and home directory.
                 modifyScp = new Permission(
                     usersEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.UID,
                     SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(modifyScp);
                 modifyScp = new Permission(
                     usersEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.UID_NUMBER,
                     SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(modifyScp);
                 modifyScp = new Permission(
                     usersEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.GID_NUMBER,
                     SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(modifyScp);
                 modifyScp = new Permission(
                     usersEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.LOGIN_SHELL,
                     SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(modifyScp);
                 modifyScp = new Permission(
                     usersEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.GECOS,
                     SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(modifyScp);
                 modifyScp = new Permission(
                     usersEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.UNIX_HOME_DIRECTORY,
                     SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(modifyScp);
@@ -486,9 +486,9 @@ namespace Zalmevik.SolraFen.API
             ITask task = GetModifyUsersTask(zone, localUsersEntry);
             Permission descriptionPermission = new Permission(
                                     localUsersEntry,
-                                    AccessMask.WRITE_PROPERTY,
-                                    AccessMode.GRANT,
-                                    InheritFlags.ONCE,
+                                    AccessMask.Property_Write,
+                                    AccessMode.Allow,
+                                    InheritFlags.None,
                                     SchemaGuids.DESCRITPION
                                     );
             task.AddPermission(descriptionPermission);
@@ -512,32 +512,32 @@ namespace Zalmevik.SolraFen.API
 
             Permission deletePermision = new Permission(
                 groupsEntry,
-                AccessMask.DELETE | AccessMask.READ_PROPERTY | AccessMask.WRITE_PROPERTY | AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT);
+                AccessMask.Standard_Delete | AccessMask.Property_Read | AccessMask.Property_Write | AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit);
             task.AddPermission(deletePermision);
 
             Permission modifyScp = new Permission(
                 groupsEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.NAME,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(modifyScp);
             modifyScp = new Permission(
                 groupsEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.CN,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(modifyScp);
             modifyScp = new Permission(
                 groupsEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.KEYWORDS,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(modifyScp);
@@ -550,9 +550,9 @@ namespace Zalmevik.SolraFen.API
                 // modify extended POSIX attributes
                 modifyScp = new Permission(
                     groupsEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.GID_NUMBER,
                     SchemaGuids.POSIX_GROUP);
                 task.AddPermission(modifyScp);
@@ -572,9 +572,9 @@ namespace Zalmevik.SolraFen.API
             ITask task = GetModifyGroupsTask(zone, localGroupsEntry);
             Permission descriptionPermission = new Permission(
                     localGroupsEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.ONCE,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.None,
                     SchemaGuids.DESCRITPION
                     );
             task.AddPermission(descriptionPermission);
@@ -595,41 +595,41 @@ namespace Zalmevik.SolraFen.API
 
             Permission deletePermision = new Permission(
                 computersEntry,
-                AccessMask.DELETE | AccessMask.READ_PROPERTY | AccessMask.WRITE_PROPERTY | AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT);
+                AccessMask.Standard_Delete | AccessMask.Property_Read | AccessMask.Property_Write | AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit);
             task.AddPermission(deletePermision);
 
             Permission modifyScp = new Permission(
                 computersEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.KEYWORDS,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(modifyScp);
 
             modifyScp = new Permission(
                 computersEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.DISPLAY_NAME,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(modifyScp);
             modifyScp = new Permission(
                 computersEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.CN,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(modifyScp);
             modifyScp = new Permission(
                 computersEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.NAME,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(modifyScp);
@@ -638,9 +638,9 @@ namespace Zalmevik.SolraFen.API
             {
                 modifyScp = new Permission(
                     computersEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.DESCRITPION,
                     SchemaGuids.CONTAINER_CLASS);
                 task.AddPermission(modifyScp);
@@ -664,35 +664,35 @@ namespace Zalmevik.SolraFen.API
 
             Permission deletePermision = new Permission(
                 appEntry,
-                AccessMask.DELETE | AccessMask.READ_PROPERTY | AccessMask.WRITE_PROPERTY | AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT);
+                AccessMask.Standard_Delete | AccessMask.Property_Read | AccessMask.Property_Write | AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit);
             task.AddPermission(deletePermision);
 
             // Scope objects get writes of application data, scope name and description.
             Permission modifyScp = new Permission(
                 appEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.MSDS_AZ_APPLICATION_DATA,
                 SchemaGuids.MSDS_AZ_SCOPE);
             task.AddPermission(modifyScp);
 
             modifyScp = new Permission(
                 appEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.MSDS_AZ_SCOPE_NAME,
                 SchemaGuids.MSDS_AZ_SCOPE);
             task.AddPermission(modifyScp);
 
             modifyScp = new Permission(
                 appEntry,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.DESCRITPION,
                 SchemaGuids.MSDS_AZ_SCOPE);
             task.AddPermission(modifyScp);
@@ -713,9 +713,9 @@ namespace Zalmevik.SolraFen.API
             // DELETE is narrowed by the service connection point object type.
             Permission removeScp = new Permission(
                 container,
-                AccessMask.DELETE,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Standard_Delete,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(removeScp);
 
@@ -723,9 +723,9 @@ namespace Zalmevik.SolraFen.API
             // type also covers the container entry itself.
             Permission removeChild = new Permission(
                 container,
-                AccessMask.DELETE_CHILD | AccessMask.DELETE,
-                AccessMode.GRANT,
-                InheritFlags.ONCE);
+                AccessMask.Object_Delete | AccessMask.Standard_Delete,
+                AccessMode.Allow,
+                InheritFlags.None);
             task.AddPermission(removeChild);
 
             return task;
@@ -747,9 +747,9 @@ namespace Zalmevik.SolraFen.API
             ITask task = GetRemoveScpTask(zone, localUsersEntry);
             Permission descriptionPermission = new Permission(
                                     localUsersEntry,
-                                    AccessMask.WRITE_PROPERTY,
-                                    AccessMode.GRANT,
-                                    InheritFlags.ONCE,
+                                    AccessMask.Property_Write,
+                                    AccessMode.Allow,
+                                    InheritFlags.None,
                                     SchemaGuids.DESCRITPION
                                     );
             task.AddPermission(descriptionPermission);
@@ -770,9 +770,9 @@ namespace Zalmevik.SolraFen.API
             ITask task = GetRemoveScpTask(zone, localGroupsEntry);
             Permission descriptionPermission = new Permission(
                                     localGroupsEntry,
-                                    AccessMask.WRITE_PROPERTY,
-                                    AccessMode.GRANT,
-                                    InheritFlags.ONCE,
+                                    AccessMask.Property_Write,
+                                    AccessMode.Allow,
+                                    InheritFlags.None,
                                     SchemaGuids.DESCRITPION
                                     );
             task.AddPermission(descriptionPermission);
@@ -788,17 +788,17 @@ namespace Zalmevik.SolraFen.API
 
             Permission removeScp = new Permission(
                 computersEntry,
-                AccessMask.DELETE,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Standard_Delete,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(removeScp);
 
             Permission removeChild = new Permission(
                 computersEntry,
-                AccessMask.DELETE_CHILD | AccessMask.DELETE,
-                AccessMode.GRANT,
-                InheritFlags.ONCE);
+                AccessMask.Object_Delete | AccessMask.Standard_Delete,
+                AccessMode.Allow,
+                InheritFlags.None);
             task.AddPermission(removeChild);
             return task;
         }
@@ -816,9 +816,9 @@ namespace Zalmevik.SolraFen.API
 
             Permission removeTree = new Permission(
                 deleteEntry,
-                AccessMask.READ | AccessMask.DELETE_CHILD | AccessMask.DELETE,
-                AccessMode.GRANT,
-                InheritFlags.ONCE);
+                AccessMask.Generic_Read | AccessMask.Object_Delete | AccessMask.Standard_Delete,
+                AccessMode.Allow,
+                InheritFlags.None);
 
             task.AddPermission(removeTree);
 
@@ -839,17 +839,17 @@ namespace Zalmevik.SolraFen.API
 
             Permission joinMachinePermision = new Permission(
                 computersEntry,
-                AccessMask.CREATE_CHILD,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Object_Create,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(joinMachinePermision);
 
             Permission joinContainerPermision = new Permission(
                 computersEntry,
-                AccessMask.READ | AccessMask.LIST_CONTENTS,
-                AccessMode.GRANT,
-                InheritFlags.ONCE);
+                AccessMask.Generic_Read | AccessMask.Object_List,
+                AccessMode.Allow,
+                InheritFlags.None);
             task.AddPermission(joinContainerPermision);
 
             return task;
@@ -873,56 +873,56 @@ namespace Zalmevik.SolraFen.API
 
                 Permission permission = new Permission(
                     entry,
-                    AccessMask.DELETE | AccessMask.READ_PROPERTY | AccessMask.WRITE_PROPERTY | AccessMask.WRITE_DACL,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT);
+                    AccessMask.Standard_Delete | AccessMask.Property_Read | AccessMask.Property_Write | AccessMask.Standard_Dac,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit);
                 task.AddPermission(permission);
                 // Creation uses ONCE, while the attribute writes before and after it are
                 // CONTAINER_INHERIT.
                 permission = new Permission(
                     entry,
-                    AccessMask.CREATE_CHILD,
-                    AccessMode.GRANT,
-                    InheritFlags.ONCE,
+                    AccessMask.Object_Create,
+                    AccessMode.Allow,
+                    InheritFlags.None,
                     SchemaGuids.SERVICE_CONNECTION_POINT);
                 task.AddPermission(permission);
                 permission = new Permission(
                     entry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.KEYWORDS,
                     SchemaGuids.SERVICE_CONNECTION_POINT);
                 task.AddPermission(permission);
                 permission = new Permission(
                     entry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.CN,
                     SchemaGuids.SERVICE_CONNECTION_POINT);
                 task.AddPermission(permission);
                 permission = new Permission(
                     entry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.NAME,
                     SchemaGuids.SERVICE_CONNECTION_POINT);
                 task.AddPermission(permission);
                 permission = new Permission(
                     entry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.DISPLAY_NAME,
                     SchemaGuids.SERVICE_CONNECTION_POINT);
                 task.AddPermission(permission);
                 permission = new Permission(
                     entry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.MANAGED_BY,
                     SchemaGuids.SERVICE_CONNECTION_POINT);
                 task.AddPermission(permission);
@@ -936,58 +936,58 @@ namespace Zalmevik.SolraFen.API
                 Trace.Information("ModifyUsersTask.GetDelegationTasks setting extended permissions");
                 Permission permission = new Permission(
                     usersEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.UID,
                     SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(permission);
                 permission = new Permission(
                     usersEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.UID_NUMBER,
                     SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(permission);
                 permission = new Permission(
                     usersEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.GID_NUMBER,
                     SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(permission);
                 permission = new Permission(
                     usersEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.LOGIN_SHELL,
                     SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(permission);
                 permission = new Permission(
                     usersEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.GECOS,
                     SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(permission);
                 permission = new Permission(
                     usersEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.UNIX_HOME_DIRECTORY,
                     SchemaGuids.POSIX_ACCOUNT);
                 task.AddPermission(permission);
 
                 permission = new Permission(
                     groupsEntry,
-                    AccessMask.WRITE_PROPERTY,
-                    AccessMode.GRANT,
-                    InheritFlags.CONTAINER_INHERIT,
+                    AccessMask.Property_Write,
+                    AccessMode.Allow,
+                    InheritFlags.ContainerInherit,
                     SchemaGuids.GID_NUMBER,
                     SchemaGuids.POSIX_GROUP);
                 task.AddPermission(permission);
@@ -1026,18 +1026,18 @@ namespace Zalmevik.SolraFen.API
 
             Permission permision = new Permission(
                 groupNisServers,
-                AccessMask.DELETE | AccessMask.READ_PROPERTY | AccessMask.WRITE_PROPERTY | AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.ONCE);
+                AccessMask.Standard_Delete | AccessMask.Property_Read | AccessMask.Property_Write | AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.None);
             task.AddPermission(permision);
 
             // The member attribute write is what lets computers be added to or removed from the
             // group.
             permision = new Permission(
                 groupNisServers,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.MEMBER);
             task.AddPermission(permision);
 
@@ -1064,16 +1064,16 @@ namespace Zalmevik.SolraFen.API
 
             Permission permission = new Permission(
                 zoneEntry,
-                AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.ONCE);
+                AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.None);
             task.AddPermission(permission);
 
             permission = new Permission(
                 zoneEntry,
-                AccessMask.LIST_CONTENTS,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Object_List,
+                AccessMode.Allow,
+                InheritFlags.None,
                 AZ_ADMIN_MANAGER_GUID);
             task.AddPermission(permission);
 
@@ -1095,61 +1095,61 @@ namespace Zalmevik.SolraFen.API
             // come from the last grant below.
             Permission permission = new Permission(
                 dzStoreContainer,
-                AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.DESCENDENTS_ONLY);
+                AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                (InheritFlags.ContainerInherit | InheritFlags.InheritOnly));
             task.AddPermission(permission);
 
             // Listing and child deletion are narrowed to MSDS_AZ_ROLE, followed by inherited
             // writes of that class's application data, tasks, members and display name.
             permission = new Permission(
                 dzStoreContainer,
-                AccessMask.LIST_CONTENTS,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Object_List,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
 
             permission = new Permission(
                 dzStoreContainer,
-                AccessMask.DELETE_CHILD,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Object_Delete,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
 
             permission = new Permission(
                 dzStoreContainer,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.MSDS_AZ_APPLICATION_DATA,
                 SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
 
             permission = new Permission(
                 dzStoreContainer,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.MSDS_TASKS_FOR_AZ_ROLE,
                 SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
 
             permission = new Permission(
                 dzStoreContainer,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.MSDS_MEMBERS_FOR_AZ_ROLE,
                 SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
 
             permission = new Permission(
                 dzStoreContainer,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.DISPLAY_NAME,
                 SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
@@ -1158,18 +1158,18 @@ namespace Zalmevik.SolraFen.API
             // above.
             permission = new Permission(
                 dzStoreContainer,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.MSDS_AZ_APPLICATION_DATA);
             task.AddPermission(permission);
 
             // Delete, read, write and DACL changes on the store entry itself, with ONCE.
             permission = new Permission(
                 dzStoreContainer,
-                AccessMask.DELETE | AccessMask.READ_PROPERTY | AccessMask.WRITE_PROPERTY | AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.ONCE);
+                AccessMask.Standard_Delete | AccessMask.Property_Read | AccessMask.Property_Write | AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.None);
             task.AddPermission(permission);
             return task;
         }
@@ -1193,60 +1193,60 @@ namespace Zalmevik.SolraFen.API
 
             Permission permission = new Permission(
                 task_container,
-                AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.DESCENDENTS_ONLY);
+                AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                (InheritFlags.ContainerInherit | InheritFlags.InheritOnly));
             task.AddPermission(permission);
 
             permission = new Permission(
                 task_container,
-                AccessMask.LIST_CONTENTS,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Object_List,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.MSDS_AZ_TASK);
             task.AddPermission(permission);
 
             permission = new Permission(
                 task_container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.MSDS_AZ_APPLICATION_DATA,
                 SchemaGuids.MSDS_AZ_TASK);
             task.AddPermission(permission);
 
             permission = new Permission(
                 task_container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.NAME,
                 SchemaGuids.MSDS_AZ_TASK);
             task.AddPermission(permission);
 
             permission = new Permission(
                 task_container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.CN,
                 SchemaGuids.MSDS_AZ_TASK);
             task.AddPermission(permission);
 
             permission = new Permission(
                 task_container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.DESCRITPION,
                 SchemaGuids.MSDS_AZ_TASK);
             task.AddPermission(permission);
 
             permission = new Permission(
                 task_container,
-                AccessMask.DELETE_CHILD,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Object_Delete,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.MSDS_AZ_TASK);
             task.AddPermission(permission);
 
@@ -1254,9 +1254,9 @@ namespace Zalmevik.SolraFen.API
             // Only tasks get this grant, which lets the operations linked to a task be changed.
             permission = new Permission(
                 task_container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.MSDS_AZ_OPERATION_FOR_AZ_TASK,
                 SchemaGuids.MSDS_AZ_TASK);
             task.AddPermission(permission);
@@ -1264,60 +1264,60 @@ namespace Zalmevik.SolraFen.API
             DirectoryEntry operations_container = zone.GetDzOperationsContainer();
             permission = new Permission(
                 operations_container,
-                AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.DESCENDENTS_ONLY);
+                AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                (InheritFlags.ContainerInherit | InheritFlags.InheritOnly));
             task.AddPermission(permission);
 
             permission = new Permission(
                 operations_container,
-                AccessMask.LIST_CONTENTS,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Object_List,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.MSDS_AZ_OPERATION);
             task.AddPermission(permission);
 
             permission = new Permission(
                 operations_container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.MSDS_AZ_APPLICATION_DATA,
                 SchemaGuids.MSDS_AZ_OPERATION);
             task.AddPermission(permission);
 
             permission = new Permission(
                 operations_container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.NAME,
                 SchemaGuids.MSDS_AZ_OPERATION);
             task.AddPermission(permission);
 
             permission = new Permission(
                 operations_container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.CN,
                 SchemaGuids.MSDS_AZ_OPERATION);
             task.AddPermission(permission);
 
             permission = new Permission(
                 operations_container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.DESCRITPION,
                 SchemaGuids.MSDS_AZ_OPERATION);
             task.AddPermission(permission);
 
             permission = new Permission(
                 operations_container,
-                AccessMask.DELETE_CHILD,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Object_Delete,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.MSDS_AZ_OPERATION);
             task.AddPermission(permission);
 
@@ -1326,17 +1326,17 @@ namespace Zalmevik.SolraFen.API
 
             permission = new Permission(
                 store_container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.MSDS_AZ_APPLICATION_DATA);
             task.AddPermission(permission);
 
             permission = new Permission(
                 store_container,
-                AccessMask.DELETE | AccessMask.READ_PROPERTY | AccessMask.WRITE_PROPERTY | AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.ONCE);
+                AccessMask.Standard_Delete | AccessMask.Property_Read | AccessMask.Property_Write | AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.None);
             task.AddPermission(permission);
             return task;
         }
@@ -1356,18 +1356,18 @@ namespace Zalmevik.SolraFen.API
 
             Permission permission = new Permission(
                 nisStore,
-                AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT);
+                AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit);
             task.AddPermission(permission);
 
             // Creation is narrowed to CLASS_STORE children and inherited by container-class
             // objects.
             permission = new Permission(
                 nisStore,
-                AccessMask.CREATE_CHILD,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Object_Create,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.CLASS_STORE,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
@@ -1375,18 +1375,18 @@ namespace Zalmevik.SolraFen.API
             // Read and write of name and cn on CLASS_STORE objects.
             permission = new Permission(
                 nisStore,
-                AccessMask.READ_PROPERTY | AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Read | AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.NAME,
                 SchemaGuids.CLASS_STORE);
             task.AddPermission(permission);
 
             permission = new Permission(
                 nisStore,
-                AccessMask.READ_PROPERTY | AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Read | AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.CN,
                 SchemaGuids.CLASS_STORE);
             task.AddPermission(permission);
@@ -1406,34 +1406,34 @@ namespace Zalmevik.SolraFen.API
 
             Permission permission = new Permission(
                 nisStore,
-                AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT);
+                AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit);
             task.AddPermission(permission);
 
             permission = new Permission(
                 nisStore,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.DESCRITPION,
                 SchemaGuids.CLASS_STORE);
             task.AddPermission(permission);
 
             permission = new Permission(
                 nisStore,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.ADMIN_DESCRITPION,
                 SchemaGuids.CLASS_STORE);
             task.AddPermission(permission);
 
             permission = new Permission(
                 nisStore,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.WWW_HOMEPAGE,
                 SchemaGuids.CLASS_STORE);
             task.AddPermission(permission);
@@ -1452,18 +1452,18 @@ namespace Zalmevik.SolraFen.API
 
             Permission permission = new Permission(
                 nisStore,
-                AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT);
+                AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit);
             task.AddPermission(permission);
 
             // With Guid.Empty as the object type, the delete rights are not narrowed to a child
             // class. They apply to container-class descendants.
             permission = new Permission(
                 nisStore,
-                AccessMask.DELETE_CHILD | AccessMask.DELETE,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Object_Delete | AccessMask.Standard_Delete,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 Guid.Empty,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
@@ -1491,42 +1491,42 @@ namespace Zalmevik.SolraFen.API
             // that follow extend into container-class descendants.
             permission = new Permission(
                 container,
-                AccessMask.CREATE_CHILD,
-                AccessMode.GRANT,
-                InheritFlags.ONCE);
+                AccessMask.Object_Create,
+                AccessMode.Allow,
+                InheritFlags.None);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.READ | AccessMask.LIST_CONTENTS,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Generic_Read | AccessMask.Object_List,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.CREATE_CHILD,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Object_Create,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 Guid.Empty,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.READ,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Generic_Read,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.CONTAINER_CLASS,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 Guid.Empty,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
@@ -1535,41 +1535,41 @@ namespace Zalmevik.SolraFen.API
             // Write of the store's own application data.
             permission = new Permission(
                 storeContainer,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.MSDS_AZ_APPLICATION_DATA);
             task.AddPermission(permission);
 
             DirectoryEntry roleContainer = zone.GetDzApplicationContainer();
             permission = new Permission(
                 roleContainer,
-                AccessMask.CREATE_CHILD,
-                AccessMode.GRANT,
-                InheritFlags.ONCE);
+                AccessMask.Object_Create,
+                AccessMode.Allow,
+                InheritFlags.None);
             task.AddPermission(permission);
 
             permission = new Permission(
                 roleContainer,
-                AccessMask.READ | AccessMask.LIST_CONTENTS,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Generic_Read | AccessMask.Object_List,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.MSDS_AZ_SCOPE);
             task.AddPermission(permission);
 
             permission = new Permission(
                 roleContainer,
-                AccessMask.READ,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Generic_Read,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.CONTAINER_CLASS,
                 SchemaGuids.MSDS_AZ_SCOPE);
             task.AddPermission(permission);
 
             // OwnerRightPermission grants are added last, on both the computers and application
             // containers, and are inherited.
-            task.AddPermission(new OwnerRightPermission(container, AccessMask.STANDARD_WRITE_OWNER, AccessMode.GRANT, InheritFlags.CONTAINER_INHERIT));
-            task.AddPermission(new OwnerRightPermission(roleContainer, AccessMask.STANDARD_WRITE_OWNER, AccessMode.GRANT, InheritFlags.CONTAINER_INHERIT));
+            task.AddPermission(new OwnerRightPermission(container, AccessMask.Standard_Write_Owner, AccessMode.Allow, InheritFlags.ContainerInherit));
+            task.AddPermission(new OwnerRightPermission(roleContainer, AccessMask.Standard_Write_Owner, AccessMode.Allow, InheritFlags.ContainerInherit));
             return task;
 
         }
@@ -1589,18 +1589,18 @@ namespace Zalmevik.SolraFen.API
 
             Permission permission = new Permission(
                 zone.GetComputersContainer(),
-                AccessMask.READ | AccessMask.DELETE_CHILD | AccessMask.DELETE,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Generic_Read | AccessMask.Object_Delete | AccessMask.Standard_Delete,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 Guid.Empty,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
 
             permission = new Permission(
                 zone.GetDzApplicationContainer(),
-                AccessMask.READ | AccessMask.DELETE_CHILD | AccessMask.DELETE,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Generic_Read | AccessMask.Object_Delete | AccessMask.Standard_Delete,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 Guid.Empty,
                 SchemaGuids.MSDS_AZ_SCOPE);
             task.AddPermission(permission);
@@ -1627,32 +1627,32 @@ namespace Zalmevik.SolraFen.API
 
             permission = new Permission(
                 container,
-                AccessMask.CREATE_CHILD,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Object_Create,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 Guid.Empty,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.DESCRITPION,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.READ,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Generic_Read,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.SERVICE_CONNECTION_POINT,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
 
-            task.AddPermission(new OwnerRightPermission(container, AccessMask.STANDARD_WRITE_OWNER, AccessMode.GRANT, InheritFlags.CONTAINER_INHERIT));
+            task.AddPermission(new OwnerRightPermission(container, AccessMask.Standard_Write_Owner, AccessMode.Allow, InheritFlags.ContainerInherit));
             return task;
 
         }
@@ -1672,27 +1672,27 @@ namespace Zalmevik.SolraFen.API
             DirectoryEntry container = zone.GetComputersContainer();
             Permission permission = new Permission(
                 container,
-                AccessMask.CREATE_CHILD,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Object_Create,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 Guid.Empty,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.DESCRITPION,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.DELETE_CHILD,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Object_Delete,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.SERVICE_CONNECTION_POINT,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
@@ -1714,9 +1714,9 @@ namespace Zalmevik.SolraFen.API
             DirectoryEntry container = zone.GetComputersContainer();
             Permission permission = new Permission(
                 container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.DESCRITPION,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
@@ -1724,99 +1724,99 @@ namespace Zalmevik.SolraFen.API
             // DELETE on service connection point descendants, with no object type.
             permission = new Permission(
                 container,
-                AccessMask.DELETE,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Standard_Delete,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 Guid.Empty,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.NAME,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.CN,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.KEYWORDS,
                 SchemaGuids.SERVICE_CONNECTION_POINT);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.UID,
                 SchemaGuids.POSIX_ACCOUNT);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.UID_NUMBER,
                 SchemaGuids.POSIX_ACCOUNT);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.GID_NUMBER,
                 SchemaGuids.POSIX_ACCOUNT);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.LOGIN_SHELL,
                 SchemaGuids.POSIX_ACCOUNT);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.GECOS,
                 SchemaGuids.POSIX_ACCOUNT);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.UNIX_HOME_DIRECTORY,
                 SchemaGuids.POSIX_ACCOUNT);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.GID_NUMBER,
                 SchemaGuids.POSIX_GROUP);
             task.AddPermission(permission);
@@ -1838,33 +1838,33 @@ namespace Zalmevik.SolraFen.API
             DirectoryEntry storeContainer = zone.GetDzStoreContainer();
             Permission permission = new Permission(
                 storeContainer,
-                AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.ONCE);
+                AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.None);
             task.AddPermission(permission);
 
             permission = new Permission(
                 storeContainer,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.MSDS_AZ_APPLICATION_DATA);
             task.AddPermission(permission);
 
             permission = new Permission(
                 storeContainer,
-                AccessMask.READ,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Generic_Read,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.CONTAINER_CLASS,
                 SchemaGuids.MSDS_AZ_SCOPE);
             task.AddPermission(permission);
 
             permission = new Permission(
                 storeContainer,
-                AccessMask.LIST_CONTENTS | AccessMask.READ_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Object_List | AccessMask.Property_Read,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
 
@@ -1872,52 +1872,52 @@ namespace Zalmevik.SolraFen.API
             // descendants.
             permission = new Permission(
                 storeContainer,
-                AccessMask.DELETE_CHILD,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Object_Delete,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 Guid.Empty,
                 SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
 
             permission = new Permission(
                 storeContainer,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.MSDS_AZ_APPLICATION_DATA,
                 SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
 
             permission = new Permission(
                 storeContainer,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.MSDS_TASKS_FOR_AZ_ROLE,
                 SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
 
             permission = new Permission(
                 storeContainer,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.MSDS_MEMBERS_FOR_AZ_ROLE,
                 SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
 
             permission = new Permission(
                 storeContainer,
-                AccessMask.WRITE_PROPERTY,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Property_Write,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 SchemaGuids.DISPLAY_NAME,
                 SchemaGuids.MSDS_AZ_ROLE);
             task.AddPermission(permission);
 
             
             // The owner-right grant is added last and is inherited by everything below the store.
-            task.AddPermission(new OwnerRightPermission(storeContainer, AccessMask.STANDARD_WRITE_OWNER, AccessMode.GRANT, InheritFlags.CONTAINER_INHERIT));
+            task.AddPermission(new OwnerRightPermission(storeContainer, AccessMask.Standard_Write_Owner, AccessMode.Allow, InheritFlags.ContainerInherit));
 
             return task;
         }
@@ -1939,9 +1939,9 @@ namespace Zalmevik.SolraFen.API
             DirectoryEntry computerContainer = zone.GetComputersContainer();
             permission = new Permission(
                 computerContainer,
-                AccessMask.WRITE_OWNER | AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Standard_Write_Owner | AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 Guid.Empty,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
@@ -1949,16 +1949,16 @@ namespace Zalmevik.SolraFen.API
             DirectoryEntry dzStoreContainer = zone.GetDzStoreContainer();
             permission = new Permission(
                 dzStoreContainer,
-                AccessMask.WRITE_OWNER | AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.ONCE);
+                AccessMask.Standard_Write_Owner | AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.None);
             task.AddPermission(permission);
 
             DirectoryEntry dzAppContainer = zone.GetDzApplicationContainer();
             permission = new Permission(
                 dzAppContainer,
-                AccessMask.WRITE_OWNER | AccessMask.WRITE_DACL,
-                AccessMode.GRANT, InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Standard_Write_Owner | AccessMask.Standard_Dac,
+                AccessMode.Allow, InheritFlags.ContainerInherit,
                 Guid.Empty,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
@@ -1966,9 +1966,9 @@ namespace Zalmevik.SolraFen.API
 
             permission = new Permission(
                 dzAppContainer,
-                AccessMask.WRITE_OWNER | AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.CONTAINER_INHERIT,
+                AccessMask.Standard_Write_Owner | AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.ContainerInherit,
                 Guid.Empty,
                 SchemaGuids.MSDS_AZ_SCOPE);
             task.AddPermission(permission);
@@ -1988,21 +1988,21 @@ namespace Zalmevik.SolraFen.API
 
             permission = new Permission(
                 container,
-                AccessMask.WRITE_DACL,
-                AccessMode.GRANT,
-                InheritFlags.ONCE);
+                AccessMask.Standard_Dac,
+                AccessMode.Allow,
+                InheritFlags.None);
             task.AddPermission(permission);
 
             permission = new Permission(
                 container,
-                AccessMask.READ,
-                AccessMode.GRANT,
-                InheritFlags.ONCE,
+                AccessMask.Generic_Read,
+                AccessMode.Allow,
+                InheritFlags.None,
                 SchemaGuids.CONTAINER_CLASS);
             task.AddPermission(permission);
 
 
-            task.AddPermission(new OwnerRightPermission(container, AccessMask.STANDARD_WRITE_OWNER, AccessMode.GRANT, InheritFlags.CONTAINER_INHERIT));
+            task.AddPermission(new OwnerRightPermission(container, AccessMask.Standard_Write_Owner, AccessMode.Allow, InheritFlags.ContainerInherit));
             return task;
 
         }

@@ -85,9 +85,9 @@ namespace Zalmevik.SolraFen.API
             DelegationTask tskProfile = new DelegationTask(conn);
             tskProfile.Description = TASK_MODIFY_COMPUTERS_DESC;
             TaskBase.Permission permission = new TaskBase.Permission(profileEntry,
-               AccessMask.GenericAll, // write all properties
-               AccessMode.Grant,
-               InheritFlags.Inherit // inherited by child objects
+               AccessMask.Generic_All, // write all properties
+               AccessMode.Allow,
+               InheritFlags.ContainerInherit // inherited by child objects
 
               );
             tskProfile.AddPermission(permission);
@@ -98,9 +98,9 @@ namespace Zalmevik.SolraFen.API
             tskProfile1.Description = TASK_MODIFY_COMPUTERS_DESC;
 
             permission = new TaskBase.Permission(profileEntry,
-               AccessMask.GenericAll, // write all properties
-               AccessMode.Grant,
-               InheritFlags.Inherit // inherited by child objects
+               AccessMask.Generic_All, // write all properties
+               AccessMode.Allow,
+               InheritFlags.ContainerInherit // inherited by child objects
 
               );
             tskProfile1.AddPermission(permission);
@@ -108,18 +108,18 @@ namespace Zalmevik.SolraFen.API
             //allow the "writeproperty" access for keywords
             permission = new TaskBase.Permission(
                profileEntry,
-               AccessMask.WriteProperty, // write a property
-               AccessMode.Grant,
-               InheritFlags.Inherit, // inherited by child objects
+               AccessMask.Property_Write, // write a property
+               AccessMode.Allow,
+               InheritFlags.ContainerInherit, // inherited by child objects
                DirectoryServices.SchemaGuids.KEYWORDS
                               );
             tskProfile1.AddPermission(permission);
 
             permission = new TaskBase.Permission(
                profileEntry,
-               AccessMask.WriteProperty, // write a property
-               AccessMode.Grant,
-               InheritFlags.Inherit, // inherited by child objects
+               AccessMask.Property_Write, // write a property
+               AccessMode.Allow,
+               InheritFlags.ContainerInherit, // inherited by child objects
                DirectoryServices.SchemaGuids.DISPLAY_NAME
               );
             tskProfile1.AddPermission(permission);
@@ -132,45 +132,45 @@ namespace Zalmevik.SolraFen.API
             
             permission = new TaskBase.Permission(
               cnEntry,
-              AccessMask.ReadProperty | AccessMask.WriteProperty,
-              AccessMode.Grant,
-              InheritFlags.Inherit,
+              AccessMask.Property_Read | AccessMask.Property_Write,
+              AccessMode.Allow,
+              InheritFlags.ContainerInherit,
               DirectoryServices.SchemaGuids.OPERATING_SYSTEM
               );
             tskSelf.AddPermission(permission);
             
             permission = new TaskBase.Permission(
                cnEntry,
-               AccessMask.ReadProperty | AccessMask.WriteProperty,
-               AccessMode.Grant,
-               InheritFlags.Inherit,
+               AccessMask.Property_Read | AccessMask.Property_Write,
+               AccessMode.Allow,
+               InheritFlags.ContainerInherit,
                DirectoryServices.SchemaGuids.OPERATING_SYSTEM_HOTFIX
               );
             tskSelf.AddPermission(permission);
 
             permission = new TaskBase.Permission(
                cnEntry,
-               AccessMask.ReadProperty | AccessMask.WriteProperty,
-               AccessMode.Grant,
-               InheritFlags.Inherit,
+               AccessMask.Property_Read | AccessMask.Property_Write,
+               AccessMode.Allow,
+               InheritFlags.ContainerInherit,
                DirectoryServices.SchemaGuids.OPERATING_SYSTEM_SERVICE_PACK
               );
             tskSelf.AddPermission(permission);
 
             permission = new TaskBase.Permission(
                cnEntry,
-               AccessMask.ReadProperty | AccessMask.WriteProperty,
-               AccessMode.Grant,
-               InheritFlags.Inherit,
+               AccessMask.Property_Read | AccessMask.Property_Write,
+               AccessMode.Allow,
+               InheritFlags.ContainerInherit,
                DirectoryServices.SchemaGuids.OPERATING_SYSTEM_VERSION
               );
             tskSelf.AddPermission(permission);
 
             permission = new TaskBase.Permission(
                cnEntry,
-               AccessMask.ExtendedRight,
-               AccessMode.Grant,
-               InheritFlags.Inherit,
+               AccessMask.Right_All,
+               AccessMode.Allow,
+               InheritFlags.ContainerInherit,
                DirectoryServices.SchemaGuids.RESET_PASSWORD
               );
             tskSelf.AddPermission(permission);
@@ -184,27 +184,27 @@ namespace Zalmevik.SolraFen.API
             
             permission = new TaskBase.Permission(
                cnEntry,
-               AccessMask.ExtendedRight,
-               AccessMode.Grant,
-               InheritFlags.Inherit,
+               AccessMask.Right_All,
+               AccessMode.Allow,
+               InheritFlags.ContainerInherit,
                DirectoryServices.SchemaGuids.RESET_PASSWORD
               );
             tskTrustee.AddPermission(permission);
 
             permission = new TaskBase.Permission(
                cnEntry,
-               AccessMask.ReadProperty | AccessMask.WriteProperty,
-               AccessMode.Grant,
-               InheritFlags.Inherit,
+               AccessMask.Property_Read | AccessMask.Property_Write,
+               AccessMode.Allow,
+               InheritFlags.ContainerInherit,
                DirectoryServices.SchemaGuids.USER_ACCOUNT_CONTROL
               );
             tskTrustee.AddPermission(permission);
 
             permission = new TaskBase.Permission(
                cnEntry,
-               AccessMask.ReadProperty | AccessMask.WriteProperty,
-               AccessMode.Grant,
-               InheritFlags.Inherit,
+               AccessMask.Property_Read | AccessMask.Property_Write,
+               AccessMode.Allow,
+               InheritFlags.ContainerInherit,
                DirectoryServices.SchemaGuids.SERVICE_PRINCIPAL_NAME
               );
 
@@ -212,9 +212,9 @@ namespace Zalmevik.SolraFen.API
 
             permission = new TaskBase.Permission(
                cnEntry,
-               AccessMask.Self,
-               AccessMode.Grant,
-               InheritFlags.Inherit,
+               AccessMask.Property_Self,
+               AccessMode.Allow,
+               InheritFlags.ContainerInherit,
                DirectoryServices.SchemaGuids.DNS_HOST_NAME
               );
             tskTrustee.AddPermission(permission);
@@ -421,42 +421,42 @@ namespace Zalmevik.SolraFen.API
          tsk.Description = TASK_MODIFY_COMPUTERS_DESC;
          TaskBase.Permission permission = new TaskBase.Permission(
            usersContainer,
-           AccessMask.GenericAll, // full control
-           AccessMode.Grant,
-           InheritFlags.Inherit // inherited by child objects
+           AccessMask.Generic_All, // full control
+           AccessMode.Allow,
+           InheritFlags.ContainerInherit // inherited by child objects
          );
          tsk.AddPermission(permission);
 
          permission = new TaskBase.Permission(
            usersContainer,
-           AccessMask.GenericAll, // full control
-           AccessMode.Grant,
+           AccessMask.Generic_All, // full control
+           AccessMode.Allow,
            InheritFlags.ContainerInherit  // applies to only CHILD objects
          );
          tsk.AddPermission(permission);
 
          permission = new TaskBase.Permission(
             usersContainer,
-            AccessMask.CreateChild, // Creat a SCP object
-            AccessMode.Grant,
-            InheritFlags.Inherit, // inherited by child objects
+            AccessMask.Object_Create, // Creat a SCP object
+            AccessMode.Allow,
+            InheritFlags.ContainerInherit, // inherited by child objects
             DirectoryServices.SchemaGuids.SERVICE_CONNECTION_POINT
            );
          tsk.AddPermission(permission);
 
          permission = new TaskBase.Permission(
             usersContainer,
-            AccessMask.DeleteChild, // delete a SCP object
-            AccessMode.Grant,
-            InheritFlags.Inherit, // inherited by child objects
+            AccessMask.Object_Delete, // delete a SCP object
+            AccessMode.Allow,
+            InheritFlags.ContainerInherit, // inherited by child objects
             DirectoryServices.SchemaGuids.SERVICE_CONNECTION_POINT
            );
          tsk.AddPermission(permission);
 
          permission = new TaskBase.Permission(
             usersContainer,
-            AccessMask.WriteProperty, // write a property
-            AccessMode.Grant,
+            AccessMask.Property_Write, // write a property
+            AccessMode.Allow,
             InheritFlags.ContainerInherit, // inherited by child objects
             DirectoryServices.SchemaGuids.NAME,
             DirectoryServices.SchemaGuids.SERVICE_CONNECTION_POINT
@@ -465,8 +465,8 @@ namespace Zalmevik.SolraFen.API
 
          permission = new TaskBase.Permission(
             usersContainer,
-            AccessMask.WriteProperty, // write a property
-            AccessMode.Grant,
+            AccessMask.Property_Write, // write a property
+            AccessMode.Allow,
             InheritFlags.ContainerInherit, // inherited by child objects
             DirectoryServices.SchemaGuids.CN,
             DirectoryServices.SchemaGuids.SERVICE_CONNECTION_POINT
@@ -475,8 +475,8 @@ namespace Zalmevik.SolraFen.API
 
          permission = new TaskBase.Permission(
             usersContainer,
-            AccessMask.WriteProperty, // write a property
-            AccessMode.Grant,
+            AccessMask.Property_Write, // write a property
+            AccessMode.Allow,
             InheritFlags.ContainerInherit, // inherited by child objects
             DirectoryServices.SchemaGuids.KEYWORDS,
             DirectoryServices.SchemaGuids.SERVICE_CONNECTION_POINT
@@ -489,8 +489,8 @@ namespace Zalmevik.SolraFen.API
             //POSIX requirements are user ID, primary group, GID, login shell, GECOS field, and UNIX home directory.
             permission = new TaskBase.Permission(
             usersContainer,
-            AccessMask.WriteProperty, // write a property
-            AccessMode.Grant,
+            AccessMask.Property_Write, // write a property
+            AccessMode.Allow,
             InheritFlags.ContainerInherit, // inherited by child objects
             DirectoryServices.SchemaGuids.UID,
             DirectoryServices.SchemaGuids.POSIX_ACCOUNT
@@ -499,8 +499,8 @@ namespace Zalmevik.SolraFen.API
 
             permission = new TaskBase.Permission(
                usersContainer,
-               AccessMask.WriteProperty, // write a property
-               AccessMode.Grant,
+               AccessMask.Property_Write, // write a property
+               AccessMode.Allow,
                InheritFlags.ContainerInherit, // inherited by child objects
                DirectoryServices.SchemaGuids.UID_NUMBER,
                DirectoryServices.SchemaGuids.POSIX_ACCOUNT
@@ -509,8 +509,8 @@ namespace Zalmevik.SolraFen.API
 
             permission = new TaskBase.Permission(
                usersContainer,
-               AccessMask.WriteProperty, // write a property
-               AccessMode.Grant,
+               AccessMask.Property_Write, // write a property
+               AccessMode.Allow,
                InheritFlags.ContainerInherit, // inherited by child objects
                DirectoryServices.SchemaGuids.GID_NUMBER,
                DirectoryServices.SchemaGuids.POSIX_ACCOUNT
@@ -519,8 +519,8 @@ namespace Zalmevik.SolraFen.API
 
             permission = new TaskBase.Permission(
                usersContainer,
-               AccessMask.WriteProperty, // write a property
-               AccessMode.Grant,
+               AccessMask.Property_Write, // write a property
+               AccessMode.Allow,
                InheritFlags.ContainerInherit, // inherited by child objects
                DirectoryServices.SchemaGuids.LOGIN_SHELL,
                DirectoryServices.SchemaGuids.POSIX_ACCOUNT
@@ -529,8 +529,8 @@ namespace Zalmevik.SolraFen.API
 
             permission = new TaskBase.Permission(
                usersContainer,
-               AccessMask.WriteProperty, // write a property
-               AccessMode.Grant,
+               AccessMask.Property_Write, // write a property
+               AccessMode.Allow,
                InheritFlags.ContainerInherit, // inherited by child objects
                DirectoryServices.SchemaGuids.GECOS,
                DirectoryServices.SchemaGuids.POSIX_ACCOUNT
@@ -539,8 +539,8 @@ namespace Zalmevik.SolraFen.API
 
             permission = new TaskBase.Permission(
                usersContainer,
-               AccessMask.WriteProperty, // write a property
-               AccessMode.Grant,
+               AccessMask.Property_Write, // write a property
+               AccessMode.Allow,
                InheritFlags.ContainerInherit, // inherited by child objects
                DirectoryServices.SchemaGuids.UNIX_HOME_DIRECTORY,
                DirectoryServices.SchemaGuids.POSIX_ACCOUNT
@@ -562,42 +562,42 @@ namespace Zalmevik.SolraFen.API
 
          TaskBase.Permission permission = new TaskBase.Permission(
            groupsContainer,
-           AccessMask.GenericAll, // full control
-           AccessMode.Grant,
-           InheritFlags.Inherit // inherited by child objects
+           AccessMask.Generic_All, // full control
+           AccessMode.Allow,
+           InheritFlags.ContainerInherit // inherited by child objects
          );
          tsk.AddPermission(permission);
 
          permission = new TaskBase.Permission(
            groupsContainer,
-           AccessMask.GenericAll, // full control
-           AccessMode.Grant,
+           AccessMask.Generic_All, // full control
+           AccessMode.Allow,
            InheritFlags.ContainerInherit  // applies to only CHILD objects
          );
          tsk.AddPermission(permission);
 
          permission = new TaskBase.Permission(
             groupsContainer,
-            AccessMask.CreateChild, // Creat a SCP object
-            AccessMode.Grant,
-            InheritFlags.Inherit, // inherited by child objects
+            AccessMask.Object_Create, // Creat a SCP object
+            AccessMode.Allow,
+            InheritFlags.ContainerInherit, // inherited by child objects
             DirectoryServices.SchemaGuids.SERVICE_CONNECTION_POINT
            );
          tsk.AddPermission(permission);
 
          permission = new TaskBase.Permission(
             groupsContainer,
-            AccessMask.DeleteChild, // delete a SCP object
-            AccessMode.Grant,
-            InheritFlags.Inherit, // inherited by child objects
+            AccessMask.Object_Delete, // delete a SCP object
+            AccessMode.Allow,
+            InheritFlags.ContainerInherit, // inherited by child objects
             DirectoryServices.SchemaGuids.SERVICE_CONNECTION_POINT
            );
          tsk.AddPermission(permission);
 
          permission = new TaskBase.Permission(
            groupsContainer,
-           AccessMask.WriteProperty, // write a property
-           AccessMode.Grant,
+           AccessMask.Property_Write, // write a property
+           AccessMode.Allow,
            InheritFlags.ContainerInherit, // inherited by child objects
            DirectoryServices.SchemaGuids.NAME,
            DirectoryServices.SchemaGuids.SERVICE_CONNECTION_POINT
@@ -606,8 +606,8 @@ namespace Zalmevik.SolraFen.API
 
          permission = new TaskBase.Permission(
             groupsContainer,
-            AccessMask.WriteProperty, // write a property
-            AccessMode.Grant,
+            AccessMask.Property_Write, // write a property
+            AccessMode.Allow,
             InheritFlags.ContainerInherit, // inherited by child objects
             DirectoryServices.SchemaGuids.CN,
             DirectoryServices.SchemaGuids.SERVICE_CONNECTION_POINT
@@ -616,8 +616,8 @@ namespace Zalmevik.SolraFen.API
 
          permission = new TaskBase.Permission(
             groupsContainer,
-            AccessMask.WriteProperty, // write a property
-            AccessMode.Grant,
+            AccessMask.Property_Write, // write a property
+            AccessMode.Allow,
             InheritFlags.ContainerInherit, // inherited by child objects
             DirectoryServices.SchemaGuids.KEYWORDS,
             DirectoryServices.SchemaGuids.SERVICE_CONNECTION_POINT
@@ -629,8 +629,8 @@ namespace Zalmevik.SolraFen.API
             // Delegate permission to RFC2307 attributes under the same container
             permission = new TaskBase.Permission(
                groupsContainer,
-               AccessMask.WriteProperty, // write a property
-               AccessMode.Grant,
+               AccessMask.Property_Write, // write a property
+               AccessMode.Allow,
                InheritFlags.ContainerInherit, // inherited by child objects
                DirectoryServices.SchemaGuids.GID_NUMBER,
                DirectoryServices.SchemaGuids.POSIX_GROUP);

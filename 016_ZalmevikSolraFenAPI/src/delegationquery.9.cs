@@ -24,21 +24,21 @@ namespace Zalmevik.SolraFen.API
             // Rights ending in 1, or with no number, are checked on nismapsEntry itself with
             // Object scope. The Children-scoped rights further down are checked against the
             // Class-Store schema class instead.
-            AccessRight nismapContainerGenericReadRight1 = AccessRight.GenericRead(QueryScope.Object);
+            AccessRight nismapContainerGenericReadRight1 = AccessRight.GenericRead(QueryScope.Base);
             // CreateChild is the only right with no class-level alternative. The container itself
             // must grant it.
-            AccessRight createChildRight = AccessRight.CreateChild("classStore", "container", QueryScope.Object);
-            AccessRight readNisMapRdnRight1 = AccessRight.ReadProperty("rdn", "classStore", QueryScope.Object);
-            AccessRight writeNisMapRdnRight = AccessRight.WriteProperty("rdn", "classStore", QueryScope.Object);
-            AccessRight readNisMapCnRight = AccessRight.ReadProperty("cn", "classStore", QueryScope.Object);
-            AccessRight writeNisMapCnRight = AccessRight.WriteProperty("cn", "classStore", QueryScope.Object);
+            AccessRight createChildRight = AccessRight.CreateChild("classStore", "container", QueryScope.Base);
+            AccessRight readNisMapRdnRight1 = AccessRight.ReadProperty("rdn", "classStore", QueryScope.Base);
+            AccessRight writeNisMapRdnRight = AccessRight.WriteProperty("rdn", "classStore", QueryScope.Base);
+            AccessRight readNisMapCnRight = AccessRight.ReadProperty("cn", "classStore", QueryScope.Base);
+            AccessRight writeNisMapCnRight = AccessRight.WriteProperty("cn", "classStore", QueryScope.Base);
             // This read right is what the Class-Store class check falls back on when nismapsEntry
             // does not grant GenericRead on the object.
-            AccessRight classStoreGenericReadRight = AccessRight.GenericRead(QueryScope.Children);
-            AccessRight readNisMapRdnRight2 = AccessRight.ReadProperty("rdn", "classStore", QueryScope.Children);
-            AccessRight writeNisMapRdnRight2 = AccessRight.WriteProperty("rdn", "classStore", QueryScope.Children);
-            AccessRight readNisMapCnRight2 = AccessRight.ReadProperty("cn", "classStore", QueryScope.Children);
-            AccessRight writeNisMapCnRight2 = AccessRight.WriteProperty("cn", "classStore", QueryScope.Children);
+            AccessRight classStoreGenericReadRight = AccessRight.GenericRead(QueryScope.OneLevel);
+            AccessRight readNisMapRdnRight2 = AccessRight.ReadProperty("rdn", "classStore", QueryScope.OneLevel);
+            AccessRight writeNisMapRdnRight2 = AccessRight.WriteProperty("rdn", "classStore", QueryScope.OneLevel);
+            AccessRight readNisMapCnRight2 = AccessRight.ReadProperty("cn", "classStore", QueryScope.OneLevel);
+            AccessRight writeNisMapCnRight2 = AccessRight.WriteProperty("cn", "classStore", QueryScope.OneLevel);
 
             // check nismap CreateChild right
             bool addRight = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, nismapsEntry,
@@ -121,10 +121,10 @@ namespace Zalmevik.SolraFen.API
         public static bool ModifyNisEntryRightByTokenGroup(Connection conn, DirectoryEntry nismapsEntry, DirectoryEntry trustee)
         {
             AccessRight right = AccessQuery.Get(new AccessRight[]{
-                   AccessRight.GenericRead(QueryScope.Object),
-                   AccessRight.WriteProperty("description", "classStore", QueryScope.Object),
-                   AccessRight.WriteProperty("adminDescription", "classStore", QueryScope.Object),
-                   AccessRight.WriteProperty("wWWHomePage", "classStore", QueryScope.Object)
+                   AccessRight.GenericRead(QueryScope.Base),
+                   AccessRight.WriteProperty("description", "classStore", QueryScope.Base),
+                   AccessRight.WriteProperty("adminDescription", "classStore", QueryScope.Base),
+                   AccessRight.WriteProperty("wWWHomePage", "classStore", QueryScope.Base)
             }).Right;
 
             return AuthzManager.BuildQuery(conn, trustee,
@@ -140,14 +140,14 @@ namespace Zalmevik.SolraFen.API
         public bool ModifyNisEntryRight(DirectoryEntry nismapsEntry, SecurityIdentifier trustee, Domain resourceDomain)
         {
             // modify name by access rights
-            AccessRight generalReadRight1 = AccessRight.GenericRead(QueryScope.Object);
-            AccessRight writeDescriptionRight1 = AccessRight.WriteProperty("description", "classStore", QueryScope.Object);
-            AccessRight writeAdminDescriptionRight1 = AccessRight.WriteProperty("adminDescription", "classStore", QueryScope.Object);
-            AccessRight writeWebsiteRight1 = AccessRight.WriteProperty("wWWHomePage", "classStore", QueryScope.Object);
-            AccessRight generalReadRight2 = AccessRight.GenericRead(QueryScope.Children);
-            AccessRight writeDescriptionRight2 = AccessRight.WriteProperty("description", "classStore", QueryScope.Children);
-            AccessRight writeAdminDescriptionRight2 = AccessRight.WriteProperty("adminDescription", "classStore", QueryScope.Children);
-            AccessRight writeWebsiteRight2 = AccessRight.WriteProperty("wWWHomePage", "classStore", QueryScope.Children);
+            AccessRight generalReadRight1 = AccessRight.GenericRead(QueryScope.Base);
+            AccessRight writeDescriptionRight1 = AccessRight.WriteProperty("description", "classStore", QueryScope.Base);
+            AccessRight writeAdminDescriptionRight1 = AccessRight.WriteProperty("adminDescription", "classStore", QueryScope.Base);
+            AccessRight writeWebsiteRight1 = AccessRight.WriteProperty("wWWHomePage", "classStore", QueryScope.Base);
+            AccessRight generalReadRight2 = AccessRight.GenericRead(QueryScope.OneLevel);
+            AccessRight writeDescriptionRight2 = AccessRight.WriteProperty("description", "classStore", QueryScope.OneLevel);
+            AccessRight writeAdminDescriptionRight2 = AccessRight.WriteProperty("adminDescription", "classStore", QueryScope.OneLevel);
+            AccessRight writeWebsiteRight2 = AccessRight.WriteProperty("wWWHomePage", "classStore", QueryScope.OneLevel);
 
             // check Container generic read right and class store generic read right
             return (AuthzManager.BuildQuery(m_accessCheckCache, trustee, nismapsEntry,
@@ -190,15 +190,15 @@ namespace Zalmevik.SolraFen.API
             SecurityIdentifier[] sids_2 = null;
 
             // modify name by access rights
-            AccessRight generalReadRight1 = AccessRight.GenericRead(QueryScope.Object);
-            AccessRight writeDescriptionRight1 = AccessRight.WriteProperty("description", "classStore", QueryScope.Object);
-            AccessRight writeAdminDescriptionRight1 = AccessRight.WriteProperty("adminDescription", "classStore", QueryScope.Object);
-            AccessRight writeWebsiteRight1 = AccessRight.WriteProperty("wWWHomePage", "classStore", QueryScope.Object);
+            AccessRight generalReadRight1 = AccessRight.GenericRead(QueryScope.Base);
+            AccessRight writeDescriptionRight1 = AccessRight.WriteProperty("description", "classStore", QueryScope.Base);
+            AccessRight writeAdminDescriptionRight1 = AccessRight.WriteProperty("adminDescription", "classStore", QueryScope.Base);
+            AccessRight writeWebsiteRight1 = AccessRight.WriteProperty("wWWHomePage", "classStore", QueryScope.Base);
 
-            AccessRight generalReadRight2 = AccessRight.GenericRead(QueryScope.Children);
-            AccessRight writeDescriptionRight2 = AccessRight.WriteProperty("description", "classStore", QueryScope.Children);
-            AccessRight writeAdminDescriptionRight2 = AccessRight.WriteProperty("adminDescription", "classStore", QueryScope.Children);
-            AccessRight writeWebsiteRight2 = AccessRight.WriteProperty("wWWHomePage", "classStore", QueryScope.Children);
+            AccessRight generalReadRight2 = AccessRight.GenericRead(QueryScope.OneLevel);
+            AccessRight writeDescriptionRight2 = AccessRight.WriteProperty("description", "classStore", QueryScope.OneLevel);
+            AccessRight writeAdminDescriptionRight2 = AccessRight.WriteProperty("adminDescription", "classStore", QueryScope.OneLevel);
+            AccessRight writeWebsiteRight2 = AccessRight.WriteProperty("wWWHomePage", "classStore", QueryScope.OneLevel);
 
             // check Container generic read right and class store generic read right
             bool modifyRight = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, nismapsEntry,
@@ -247,9 +247,9 @@ namespace Zalmevik.SolraFen.API
         static AccessRight GetRemoveNisMapRightForNismapContainer()
         {
             return AccessQuery.Get(new AccessRight[]{
-                   AccessRight.GenericRead(QueryScope.Object),
+                   AccessRight.GenericRead(QueryScope.Base),
                    AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.Delete | ActiveDirectoryRights.DeleteTree,
-                       string.Empty, "container", QueryScope.Object)
+                       string.Empty, "container", QueryScope.Base)
             }).Right;
         }
 
@@ -291,10 +291,10 @@ namespace Zalmevik.SolraFen.API
         static AccessRight GetModifyComputerRoleRightForDzApplication()
         {
             return AccessQuery.Get(new AccessRight[]{
-                   AccessRight.GenericRead(QueryScope.BaseObject),
-                   AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.BaseObject),   
-                   AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.BaseObject),   
-                   AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.BaseObject)   
+                   AccessRight.GenericRead(QueryScope.Base),
+                   AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.Base),   
+                   AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.Base),   
+                   AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.Base)   
             }).Right;
         }
 
@@ -316,14 +316,14 @@ namespace Zalmevik.SolraFen.API
         public bool ModifyComputerRoleRight(DirectoryEntry dzAppEntry, SecurityIdentifier trustee, Domain resourceDomain)
         {
             // modify role globally right
-            AccessRight roleGeneralReadRightBase = AccessRight.GenericRead(QueryScope.Children);
-            AccessRight roleAppDataWriteRightBase = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.Children);
-            AccessRight roleNameWriteRightBase = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.Children);
-            AccessRight roleDescriptionWriteRightBase = AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.Children);
+            AccessRight roleGeneralReadRightBase = AccessRight.GenericRead(QueryScope.OneLevel);
+            AccessRight roleAppDataWriteRightBase = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.OneLevel);
+            AccessRight roleNameWriteRightBase = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.OneLevel);
+            AccessRight roleDescriptionWriteRightBase = AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.OneLevel);
             // modify role related class store rights
-            AccessRight classStoreRoleAppDataWriteRight = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.Children);
-            AccessRight classStoreRoleNameWriteRight = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.Children);
-            AccessRight classStoreRoleDescriptionWriteRight = AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.Children);
+            AccessRight classStoreRoleAppDataWriteRight = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.OneLevel);
+            AccessRight classStoreRoleNameWriteRight = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.OneLevel);
+            AccessRight classStoreRoleDescriptionWriteRight = AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.OneLevel);
 
             // check Role general read right and role generic read right
             return (AuthzManager.BuildQuery(m_accessCheckCache, trustee, dzAppEntry, new AccessRight[] { roleGeneralReadRightBase }).IsAllowed()||
@@ -356,14 +356,14 @@ namespace Zalmevik.SolraFen.API
             SecurityIdentifier[] sids_2 = null;
 
             // modify role globally right
-            AccessRight roleGeneralReadRightBase = AccessRight.GenericRead(QueryScope.Children);
-            AccessRight roleAppDataWriteRightBase = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.Children);
-            AccessRight roleNameWriteRightBase = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.Children);
-            AccessRight roleDescriptionWriteRightBase = AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.Children);
+            AccessRight roleGeneralReadRightBase = AccessRight.GenericRead(QueryScope.OneLevel);
+            AccessRight roleAppDataWriteRightBase = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.OneLevel);
+            AccessRight roleNameWriteRightBase = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.OneLevel);
+            AccessRight roleDescriptionWriteRightBase = AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.OneLevel);
             // modify role related class store rights
-            AccessRight classStoreRoleAppDataWriteRight = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.Children);
-            AccessRight classStoreRoleNameWriteRight = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.Children);
-            AccessRight classStoreRoleDescriptionWriteRight = AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.Children);
+            AccessRight classStoreRoleAppDataWriteRight = AccessRight.WriteProperty("msDS-AzApplicationData", "msDS-AzScope", QueryScope.OneLevel);
+            AccessRight classStoreRoleNameWriteRight = AccessRight.WriteProperty("msDS-AzScopeName", "msDS-AzScope", QueryScope.OneLevel);
+            AccessRight classStoreRoleDescriptionWriteRight = AccessRight.WriteProperty("description", "msDS-AzScope", QueryScope.OneLevel);
 
             // check Role general read right and role generic read right
             bool modifyRight =
@@ -411,9 +411,9 @@ namespace Zalmevik.SolraFen.API
         static AccessRight GetRemoveComputerRoleRight()
         {
             return AccessQuery.Get(new AccessRight[]{
-                   AccessRight.GenericRead(QueryScope.Children),
+                   AccessRight.GenericRead(QueryScope.OneLevel),
                    AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.Delete|ActiveDirectoryRights.DeleteTree,
-                       string.Empty, string.Empty, QueryScope.Children) 
+                       string.Empty, string.Empty, QueryScope.OneLevel) 
             }).Right;
         }
 
@@ -453,17 +453,17 @@ namespace Zalmevik.SolraFen.API
         {
             return AccessQuery.Get(new AccessRight[] {
                     // Common check
-                   AccessRight.GenericRead(QueryScope.Children),
+                   AccessRight.GenericRead(QueryScope.OneLevel),
 
                    // Create Roles Right
-                   AccessRight.CreateChild("container", QueryScope.Children),
+                   AccessRight.CreateChild("container", QueryScope.OneLevel),
                    AccessRight.DoCustomActionOnClass(ActiveDirectoryRights.GenericRead,
-                       string.Empty, "container", QueryScope.Object),
+                       string.Empty, "container", QueryScope.Base),
 
                    // Create Computers Roles Right
-                   AccessRight.CreateChild("container", "container", QueryScope.Descendants),
+                   AccessRight.CreateChild("container", "container", (QueryScope.OneLevel | QueryScope.Subtree)),
                    AccessRight.DoCustomActionOnProperty(ActiveDirectoryRights.WriteProperty,
-                       string.Empty, "container", QueryScope.Descendants)
+                       string.Empty, "container", (QueryScope.OneLevel | QueryScope.Subtree))
                    }).Right;
         }
 
@@ -473,7 +473,7 @@ namespace Zalmevik.SolraFen.API
         /// </summary>
         static AccessRight GetCreateCompZonesCompRolesForDzStore()
         {
-            return AccessRight.WriteProperty("msDS-AzApplicationData", QueryScope.Children);
+            return AccessRight.WriteProperty("msDS-AzApplicationData", QueryScope.OneLevel);
         }
     }
 }

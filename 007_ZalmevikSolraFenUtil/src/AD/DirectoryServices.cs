@@ -381,5 +381,72 @@ namespace Zalmevik.SolraFen.Util.AD
         [DllImport("netapi32.dll")]
         public static extern int NetApiBufferFree(IntPtr buffer);
         #endregion
+        #region Nested types used by the API
+        /// <summary>
+        /// A domain as a SID lookup resolves it: its DNS name and its domain SID.
+        /// </summary>
+        public class TrustedDomain
+        {
+            public TrustedDomain(string dnsDomainName, string sid)
+            {
+                DnsDomainName = dnsDomainName;
+                Sid = sid;
+            }
+
+            public string DnsDomainName { get; private set; }
+
+            public string Sid { get; private set; }
+        }
+
+        /// <summary>
+        /// The schemaIDGUIDs of the directory classes and attributes that delegation grants name, and
+        /// the rightsGuid of the reset-password extended right. Attributes known to AdSchemaHelper are
+        /// taken from its table; the others are the values the directory schema publishes.
+        /// </summary>
+        public static class SchemaGuids
+        {
+            public static readonly Guid ADMIN_DESCRITPION = AdSchemaHelper.GetPropertyGuid("adminDescription");
+            public static readonly Guid CN = AdSchemaHelper.GetPropertyGuid("cn");
+            public static readonly Guid DESCRITPION = AdSchemaHelper.GetPropertyGuid("description");
+            public static readonly Guid DISPLAY_NAME = AdSchemaHelper.GetPropertyGuid("displayName");
+            public static readonly Guid DNS_HOST_NAME = AdSchemaHelper.GetPropertyGuid("dNSHostName");
+            public static readonly Guid GECOS = AdSchemaHelper.GetPropertyGuid("gecos");
+            public static readonly Guid GID_NUMBER = AdSchemaHelper.GetPropertyGuid("gidNumber");
+            public static readonly Guid KEYWORDS = AdSchemaHelper.GetPropertyGuid("keywords");
+            public static readonly Guid LOGIN_SHELL = AdSchemaHelper.GetPropertyGuid("loginShell");
+            public static readonly Guid MANAGED_BY = AdSchemaHelper.GetPropertyGuid("managedBy");
+            public static readonly Guid MEMBER = AdSchemaHelper.GetPropertyGuid("member");
+            public static readonly Guid MSDS_AZ_APPLICATION_DATA = AdSchemaHelper.GetPropertyGuid("msDS-AzApplicationData");
+            public static readonly Guid MSDS_AZ_SCOPE_NAME = AdSchemaHelper.GetPropertyGuid("msDS-AzScopeName");
+            public static readonly Guid NAME = AdSchemaHelper.GetPropertyGuid("rdn");
+            public static readonly Guid OPERATING_SYSTEM = AdSchemaHelper.GetPropertyGuid("operatingSystem");
+            public static readonly Guid OPERATING_SYSTEM_HOTFIX = AdSchemaHelper.GetPropertyGuid("operatingSystemHotfix");
+            public static readonly Guid OPERATING_SYSTEM_SERVICE_PACK = AdSchemaHelper.GetPropertyGuid("operatingSystemServicePack");
+            public static readonly Guid OPERATING_SYSTEM_VERSION = AdSchemaHelper.GetPropertyGuid("operatingSystemVersion");
+            public static readonly Guid SERVICE_PRINCIPAL_NAME = AdSchemaHelper.GetPropertyGuid("servicePrincipalName");
+            public static readonly Guid UID = AdSchemaHelper.GetPropertyGuid("uid");
+            public static readonly Guid UID_NUMBER = AdSchemaHelper.GetPropertyGuid("uidNumber");
+            public static readonly Guid UNIX_HOME_DIRECTORY = AdSchemaHelper.GetPropertyGuid("unixHomeDirectory");
+            public static readonly Guid USER_ACCOUNT_CONTROL = AdSchemaHelper.GetPropertyGuid("userAccountControl");
+            public static readonly Guid WWW_HOMEPAGE = AdSchemaHelper.GetPropertyGuid("wWWHomePage");
+            public static readonly Guid CLASS_STORE = new Guid("bf967a84-0de6-11d0-a285-00aa003049e2"); // classStore
+            public static readonly Guid CONTAINER_CLASS = new Guid("bf967a8b-0de6-11d0-a285-00aa003049e2"); // container
+            public static readonly Guid GROUP_CLASS = new Guid("bf967a9c-0de6-11d0-a285-00aa003049e2"); // group
+            public static readonly Guid SERVICE_CONNECTION_POINT = new Guid("28630ec1-41d5-11d1-a9c1-0000f80367c1"); // serviceConnectionPoint
+            public static readonly Guid POSIX_ACCOUNT = new Guid("ad44bb41-67d5-4d88-b575-7b20674e76d8"); // posixAccount
+            public static readonly Guid POSIX_GROUP = new Guid("2a9350b8-062c-4ed0-9903-dde10d06deba"); // posixGroup
+            public static readonly Guid MSDS_AZ_ADMIN_MANAGER = new Guid("cfee1051-5f28-4bae-a863-5d0cc18a8ed1"); // msDS-AzAdminManager
+            public static readonly Guid MSDS_AZ_APPLICATION = new Guid("ddf8de9b-cba5-4e12-842e-28d8b66f75ec"); // msDS-AzApplication
+            public static readonly Guid MSDS_AZ_OPERATION = new Guid("860abe37-9a9b-4fa4-b3d2-b8ace5df9ec5"); // msDS-AzOperation
+            public static readonly Guid MSDS_AZ_ROLE = new Guid("8213eac9-9d55-44dc-925c-e9a52b927644"); // msDS-AzRole
+            public static readonly Guid MSDS_AZ_SCOPE = new Guid("4feae054-ce55-47bb-860e-5b12063a51de"); // msDS-AzScope
+            public static readonly Guid MSDS_AZ_TASK = new Guid("1ed3a473-9b1b-418a-bfa0-3a37b95a5306"); // msDS-AzTask
+            public static readonly Guid MSDS_OPERATION_FOR_AZ_TASK = new Guid("1aacb436-2e9d-44a9-9298-ce4debeb6ebf"); // msDS-OperationsForAzTask
+            public static readonly Guid MSDS_TASKS_FOR_AZ_ROLE = new Guid("35319082-8c4a-4646-9386-c2949d49894d"); // msDS-TasksForAzRole
+            public static readonly Guid MSDS_MEMBERS_FOR_AZ_ROLE = new Guid("cbf7e6cd-85a4-4314-8939-8bfe80597835"); // msDS-MembersForAzRole
+            public static readonly Guid USN_CHANGE = new Guid("bf967a1f-0de6-11d0-a285-00aa003049e2"); // uSNChanged
+            public static readonly Guid RESET_PASSWORD = new Guid("00299570-246d-11d0-a768-00aa006e0529"); // the User-Force-Change-Password extended right
+        }
+        #endregion
     }
 }

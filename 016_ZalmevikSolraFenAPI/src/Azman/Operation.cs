@@ -3,7 +3,6 @@ namespace Zalmevik.SolraFen.API.Azman
     using Zalmevik.SolraFen.API;
     using Zalmevik.SolraFen.Util;
     using Zalmevik.SolraFen.Util.AD;
-    using Zalmevik.Cfw.AuditTrail;
     using System;
     using System.Collections.Generic;
     using System.DirectoryServices;
@@ -309,7 +308,7 @@ namespace Zalmevik.SolraFen.API.Azman
             string str = strArray[1];
             using (DirectorySearcherEx searcher = new DirectorySearcherEx(this.m_store.Cims.Server, this.m_store.Cims.UserName, this.m_store.Cims.Password))
             {
-                searcher.Target = DirectorySearcherEx.TargetType.GLOBAL_CATALOG;
+                searcher.Target = DirectorySearcherEx.TargetType.GC;
                 searcher.SearchFilter = SearchFilter.EqualityMatch("objectGUID", guid.ToByteArray());
                 searcher.PropertiesToLoad.AddRange(REQUIRED_ATTRIBUTES);
                 result = searcher.FindOne();

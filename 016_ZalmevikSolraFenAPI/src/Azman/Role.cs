@@ -633,7 +633,7 @@ namespace Zalmevik.SolraFen.API.Azman
 				string text = array[1];
 				using (DirectorySearcherEx directorySearcherEx = new DirectorySearcherEx(this.m_store.Cims.Server, this.m_store.Cims.UserName, this.m_store.Cims.Password))
 				{
-					directorySearcherEx.Target = DirectorySearcherEx.TargetType.ForestGlobalCatalog;
+					directorySearcherEx.Target = DirectorySearcherEx.TargetType.GC;
 					directorySearcherEx.SearchFilter = SearchFilter.EqualityMatch("objectGUID", value.ToByteArray());
 					((DirectorySearcher)directorySearcherEx).PropertiesToLoad.AddRange(Role.REQUIRED_ATTRIBUTES);
 					result = directorySearcherEx.FindOne();

@@ -11,7 +11,6 @@ using Zalmevik.SolraFen.API.EffectiveUsers;
 
 namespace Zalmevik.SolraFen.API.Azman
 {
-    using static Zalmevik.SolraFen.Util.AuditTrailHelperClass;
 
     internal class RoleAssignment
     {
@@ -735,7 +734,7 @@ namespace Zalmevik.SolraFen.API.Azman
             {
                 // The search spans the whole forest by objectGUID; the domain part of the
                 // reference is parsed but not used in the search.
-                searcher.Target = DirectorySearcherEx.TargetType.Forest;
+                searcher.Target = DirectorySearcherEx.TargetType.GC;
                 searcher.SearchFilter = SearchFilter.EqualityMatch(ATTRIBUTE_GUID, guid.ToByteArray());
                 searcher.PropertiesToLoad.AddRange(REQUIRED_ATTRIBUTES);
                 result = searcher.FindOne();

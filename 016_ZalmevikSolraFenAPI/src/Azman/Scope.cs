@@ -443,7 +443,7 @@ namespace Zalmevik.SolraFen.API.Azman
             // Get target store
             using (DirectorySearcherEx searcher = new DirectorySearcherEx(m_store.Cims.Server, m_store.Cims.UserName, m_store.Cims.Password))
             {
-                searcher.Target = DirectorySearcherEx.TargetType.AD;
+                searcher.Target = DirectorySearcherEx.TargetType.DC;
                 // The lookup goes by objectGUID, so it still finds the scope after a rename or
                 // move; the domain token is parsed but not used in the search.
                 searcher.SearchFilter = SearchFilter.EqualityMatch(ATTRIBUTE_GUID, guid.ToByteArray());

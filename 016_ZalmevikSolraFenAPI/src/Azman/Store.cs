@@ -6,11 +6,12 @@ using System.Security.Principal;
 using System.Text;
 using Zalmevik.SolraFen.Util.AD;
 using ADServices = Zalmevik.SolraFen.Util.AD.DirectoryServices;
-using Cfw = Zalmevik.Cfw.DirectoryServices;
 using Trace = Zalmevik.SolraFen.Util.Trace;
 
 namespace Zalmevik.SolraFen.API.Azman
 {
+    using Cfw = Zalmevik.Cfw.DirectoryServices;
+
     internal class Store
     {
         internal const string DZ_VERSION_STRING_PREFIX = "$CimsDZContainerVersion";
@@ -301,7 +302,7 @@ namespace Zalmevik.SolraFen.API.Azman
                 Guid appGuid = new Guid(parts[0]);
                 using (DirectorySearcherEx searcher = new DirectorySearcherEx(m_cims.Server, m_cims.UserName, m_cims.Password))
                 {
-                    searcher.Target = DirectorySearcherEx.TargetType.DomainController;
+                    searcher.Target = DirectorySearcherEx.TargetType.DC;
                     searcher.SearchFilter = SearchFilter.EqualityMatch(AZAPP_ATTRIBUTE_GUID, appGuid.ToByteArray());
                     searcher.PropertiesToLoad.AddRange(AZAPP_REQUIRED_ATTRIBUTES);
                     appResult = searcher.FindOne();
@@ -515,7 +516,7 @@ namespace Zalmevik.SolraFen.API.Azman
                     catch (NoGcException)
                     {
                         Trace.Information("ScopeFilter.FindAll: no GC, search DC instead");
-                        searcher.Target = DirectorySearcherEx.TargetType.DomainController;
+                        searcher.Target = DirectorySearcherEx.TargetType.DC;
                         results = searcher.FindAll();
                     }
                     using (results)
@@ -588,7 +589,7 @@ namespace Zalmevik.SolraFen.API.Azman
                 else if (m_store == null)
                 {
                     searcher = new DirectorySearcherEx(m_cims.Server, m_cims.UserName, m_cims.Password);
-                    searcher.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+                    searcher.Target = DirectorySearcherEx.TargetType.GC;
                     searcher.SearchScope = SearchScope.Subtree;
                     searcher.SearchFilter = GetFilter();
                     searcher.PropertiesToLoad.AddRange(Scope.REQUIRED_ATTRIBUTES);
@@ -1641,7 +1642,7 @@ namespace Zalmevik.SolraFen.API.Azman
                 string fspDn = null;
                 using (DirectorySearcherEx searcher = new DirectorySearcherEx(m_cims.Server, m_cims.UserName, m_cims.Password))
                 {
-                    searcher.Target = DirectorySearcherEx.TargetType.DomainController;
+                    searcher.Target = DirectorySearcherEx.TargetType.DC;
                     searcher.SearchScope = SearchScope.Subtree;
                     searcher.SearchFilter = SearchFilter.And(new ISearchFilter[] { SearchFilter.EqualityMatch("objectSid", ADServices.GetBinarySid(sid)), SearchFilter.EqualityMatch("objectClass", "foreignSecurityPrincipal") });
                     SearchResult result = searcher.FindOne();

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Runtime.InteropServices;
 
-using Zalmevik.Cfw.AuditTrail;
 using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.SolraFen.Util;
 

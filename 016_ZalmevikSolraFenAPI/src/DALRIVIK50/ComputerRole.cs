@@ -19,8 +19,6 @@ using Zalmevik.SolraFen.Interface;
 using DC = Zalmevik.SolraFen.API;
 using DZ = Zalmevik.SolraFen.API.Dz.Role;
 using Zalmevik.Cfw.Core;
-using Zalmevik.Cfw.AuditTrail;
-using Zalmevik.Cfw.AuditTrail.Session;
 
 namespace Zalmevik.SolraFen.API.DALRIVIK50
 {
@@ -380,7 +378,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                         SearchFilter.EqualityMatch("objectClass", ATTR_GROUP),
                         SearchFilter.EqualityMatch("sAMAccountName", m_group.Sam));
                     deSearcher.SearchScope = SearchScope.Subtree;
-                    deSearcher.Target = DirectorySearcherEx.TargetType.Enterprise;
+                    deSearcher.Target = DirectorySearcherEx.TargetType.GC;
 
                     SearchResult sr = deSearcher.FindOne();
                     // The returned DirectoryEntry belongs to the caller. The searcher itself is

@@ -56,7 +56,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             var dcName = zone.Cims.GetDcOnDomain(zone.SFUDomain);
             using (var searcher = new DirectorySearcherEx(dcName, zone.Cims.UserName, zone.Cims.Password))
             {
-                searcher.Target = DirectorySearcherEx.TargetType.Unique;
+                searcher.Target = DirectorySearcherEx.TargetType.DC;
                 searcher.PropertiesToLoad.AddRange(UserSfuProfile.RequiredAttributes);
                 searcher.SearchScope = System.DirectoryServices.SearchScope.Subtree;
                 searcher.SearchFilter = SearchFilter.And(

@@ -229,7 +229,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                             searcher.SearchFilter = SearchFilter.And(
                                 SearchFilter.EqualityMatch(ADOBJECT_ATTRIBUTE_SCHEMA_VERSION, CURRENT_VERSION_STRING),
                                 SearchFilter.EqualityMatch(ADOBJECT_ATTRIBUTE_DATA, string.Format("{0}:{1}", ATTRIBUTE_PARENTLINK, CimsDataObject.GetDirectoryObjectIdentifier(computer))));
-                            searcher.Target = DirectorySearcherEx.TargetType.AdObject;
+                            searcher.Target = DirectorySearcherEx.TargetType.DC;
                             using (SearchResultCollection results = searcher.FindAll())
                             {
                                 if (results.Count == 1)
@@ -249,7 +249,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                             if (m_dataObject == null)
                             {
                                 Trace.Information("Computer ctor searching gc {0} for profiles", m_cims.Server);
-                                searcher.Target = DirectorySearcherEx.TargetType.CommaeraObject;
+                                searcher.Target = DirectorySearcherEx.TargetType.GC;
                                 searcher.Gc = m_cims.Gc;
                                 try
                                 {
@@ -4279,7 +4279,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             string server = cims.GetDcOnDomain(domain);
 
             SearchResult result = null;
-            foreach (SearchResult item in DirectoryServices.GetComputersByDnsHostName(server, cims.UserName, cims.Password, DirectorySearcherEx.TargetType.AdObject, dnsName, false, null))
+            foreach (SearchResult item in DirectoryServices.GetComputersByDnsHostName(server, cims.UserName, cims.Password, DirectorySearcherEx.TargetType.DC, dnsName, false, null))
             {
                 result = item;
                 //for better performance, return the first one only.
@@ -4440,57 +4440,57 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
 
             // Grant GenericAll Permission to creator
             AclUIAdapter.SetPermission(cims.GetConnection(), zoneEntry.Path,
-                Zalmevik.SolraFen.Interface.AccessMask.GENERIC_ALL,
-                Zalmevik.SolraFen.Interface.AccessMode.ALLOW,
-                Zalmevik.SolraFen.Interface.InheritFlags.OBJECT_INHERIT);
+                Zalmevik.SolraFen.Interface.AccessMask.Generic_All,
+                Zalmevik.SolraFen.Interface.AccessMode.Allow,
+                Zalmevik.SolraFen.Interface.InheritFlags.ObjectInherit);
             // Grant CREATE_CHILD - Allows the creation of child Computer zone objects
             AclUIAdapter.SetPermission(cims.GetConnection(), zoneEntry.Path,
-                Zalmevik.SolraFen.Interface.AccessMask.DS_CREATE_CHILD,
-                Zalmevik.SolraFen.Interface.AccessMode.ALLOW,
+                Zalmevik.SolraFen.Interface.AccessMask.Object_Create,
+                Zalmevik.SolraFen.Interface.AccessMode.Allow,
                 Zalmevik.SolraFen.Interface.SchemaGuids.CONTAINER_CLASS,
-                Zalmevik.SolraFen.Interface.InheritFlags.OBJECT_INHERIT,
+                Zalmevik.SolraFen.Interface.InheritFlags.ObjectInherit,
                 Guid.Empty);
             AclUIAdapter.SetPermission(cims.GetConnection(), zoneEntry.Path,
-                Zalmevik.SolraFen.Interface.AccessMask.DS_WRITE_PROPERTY,
-                Zalmevik.SolraFen.Interface.AccessMode.ALLOW,
+                Zalmevik.SolraFen.Interface.AccessMask.Property_Write,
+                Zalmevik.SolraFen.Interface.AccessMode.Allow,
                 Zalmevik.SolraFen.Interface.SchemaGuids.DESCRITPION,
-                Zalmevik.SolraFen.Interface.InheritFlags.CONTAINER_INHERIT,
+                Zalmevik.SolraFen.Interface.InheritFlags.ContainerInherit,
                 Guid.Empty);
             // Grant Write Permissions for creator. These properties are being set to the object on creation.
             AclUIAdapter.SetPermission(cims.GetConnection(), zoneEntry.Path,
-                Zalmevik.SolraFen.Interface.AccessMask.DS_WRITE_PROPERTY,
-                Zalmevik.SolraFen.Interface.AccessMode.ALLOW,
+                Zalmevik.SolraFen.Interface.AccessMask.Property_Write,
+                Zalmevik.SolraFen.Interface.AccessMode.Allow,
                 Zalmevik.SolraFen.Interface.SchemaGuids.DISPLAY_NAME,
-                Zalmevik.SolraFen.Interface.InheritFlags.CONTAINER_INHERIT,
+                Zalmevik.SolraFen.Interface.InheritFlags.ContainerInherit,
                 Guid.Empty);
             AclUIAdapter.SetPermission(cims.GetConnection(), zoneEntry.Path,
-                Zalmevik.SolraFen.Interface.AccessMask.DS_WRITE_PROPERTY,
-                Zalmevik.SolraFen.Interface.AccessMode.ALLOW,
+                Zalmevik.SolraFen.Interface.AccessMask.Property_Write,
+                Zalmevik.SolraFen.Interface.AccessMode.Allow,
                 Zalmevik.SolraFen.Interface.SchemaGuids.NAME,
-                Zalmevik.SolraFen.Interface.InheritFlags.CONTAINER_INHERIT,
+                Zalmevik.SolraFen.Interface.InheritFlags.ContainerInherit,
                 Guid.Empty);
             AclUIAdapter.SetPermission(cims.GetConnection(), zoneEntry.Path,
-                Zalmevik.SolraFen.Interface.AccessMask.DS_WRITE_PROPERTY,
-                Zalmevik.SolraFen.Interface.AccessMode.ALLOW,
+                Zalmevik.SolraFen.Interface.AccessMask.Property_Write,
+                Zalmevik.SolraFen.Interface.AccessMode.Allow,
                 Zalmevik.SolraFen.Interface.SchemaGuids.CN,
-                Zalmevik.SolraFen.Interface.InheritFlags.CONTAINER_INHERIT,
+                Zalmevik.SolraFen.Interface.InheritFlags.ContainerInherit,
                 Guid.Empty);
 
             // Grant Permissions for Service Connection Point
             // Grant Create_Child and Delete_Child - Allows the creation of SCP with a zoneMode of one of Express, Workstation, or Zoned.
             AclUIAdapter.SetPermission(cims.GetConnection(), zoneEntry.Path,
-                Zalmevik.SolraFen.Interface.AccessMask.DS_CREATE_CHILD | Zalmevik.SolraFen.Interface.AccessMask.DS_DELETE_CHILD,
-                Zalmevik.SolraFen.Interface.AccessMode.ALLOW,
+                Zalmevik.SolraFen.Interface.AccessMask.Object_Create | Zalmevik.SolraFen.Interface.AccessMask.Object_Delete,
+                Zalmevik.SolraFen.Interface.AccessMode.Allow,
                 Zalmevik.SolraFen.Interface.SchemaGuids.SERVICE_CONNECTION_POINT,
-                Zalmevik.SolraFen.Interface.InheritFlags.OBJECT_INHERIT,
+                Zalmevik.SolraFen.Interface.InheritFlags.ObjectInherit,
                 Guid.Empty);
             // Grant ReadProp & ListChildren:
             // - Allows the list of scope container under SCP. Under all mode, either ReadProp or ListChildren may apply.
             // - Allows agent to execute checkscope (e.g. Suggest database) during join/checking process in inherit from zone mode, in which SCP has not been created and GenericRead is not applicable.
             AclUIAdapter.SetPermission(cims.GetConnection(), zoneEntry.Path,
-                Zalmevik.SolraFen.Interface.AccessMask.LIST_CHILDREN | Zalmevik.SolraFen.Interface.AccessMask.DS_READ_PROPERTY,
-                Zalmevik.SolraFen.Interface.AccessMode.ALLOW,
-                Zalmevik.SolraFen.Interface.InheritFlags.CONTAINER_INHERIT);
+                Zalmevik.SolraFen.Interface.AccessMask.Object_List | Zalmevik.SolraFen.Interface.AccessMask.Property_Read,
+                Zalmevik.SolraFen.Interface.AccessMode.Allow,
+                Zalmevik.SolraFen.Interface.InheritFlags.ContainerInherit);
         }
 
         #endregion

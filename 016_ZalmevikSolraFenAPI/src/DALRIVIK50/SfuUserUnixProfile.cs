@@ -765,7 +765,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                 // The global catalog is searched so that users in any domain of the forest are
                 // found. Only property names are requested because the profile is rebuilt from a
                 // full DirectoryEntry below.
-                deSearch.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+                deSearch.Target = DirectorySearcherEx.TargetType.GC;
                 deSearch.PropertyNamesOnly = true;
                 deSearch.SearchScope = SearchScope.Subtree;
                 // Both objectCategory and objectClass are matched, which restricts results to user

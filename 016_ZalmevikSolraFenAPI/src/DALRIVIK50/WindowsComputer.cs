@@ -113,7 +113,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                                         CimsDataObject.GetDirectoryObjectIdentifier(de)))
                             );
 
-                    searcher.Target = DirectorySearcherEx.TargetType.Profiles;
+                    searcher.Target = DirectorySearcherEx.TargetType.DC;
 
                     using (SearchResultCollection results = searcher.FindAll())
                     {
@@ -146,7 +146,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
 
                         // The same filter and attributes are reused; only the target and GC are
                         // switched, so a profile held in another domain can still be found.
-                        searcher.Target = DirectorySearcherEx.TargetType.Candidates;
+                        searcher.Target = DirectorySearcherEx.TargetType.GC;
                         searcher.Gc = m_cims.Gc;
 
                         try

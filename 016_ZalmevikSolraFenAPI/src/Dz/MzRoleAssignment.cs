@@ -217,7 +217,7 @@ namespace Zalmevik.SolraFen.API.Dz
 							m_assignment.Store.Cims.Server,
 							m_assignment.Store.Cims.UserName,
 							m_assignment.Store.Cims.Password,
-							Zalmevik.SolraFen.Util.AD.DirectorySearcherEx.TargetType.AD_DALRIVIK_COMPUTER,
+							Zalmevik.SolraFen.Util.AD.DirectorySearcherEx.TargetType.GC,
 							dns);
 
 						bool first = true;
@@ -246,7 +246,7 @@ namespace Zalmevik.SolraFen.API.Dz
 								m_assignment.Store.Cims.Server,
 								m_assignment.Store.Cims.UserName,
 								m_assignment.Store.Cims.Password,
-								Zalmevik.SolraFen.Util.AD.DirectorySearcherEx.TargetType.AD_COMPUTER,
+								Zalmevik.SolraFen.Util.AD.DirectorySearcherEx.TargetType.GC,
 								dns);
 
 							first = true;

@@ -223,7 +223,7 @@ namespace Zalmevik.SolraFen.API.Searcher
                         Domain domain = m_session.GetDomain(hzone.SFUDomain);
                         searcher = new DirectorySearcherEx(m_session, domain);
                         searcher.PropertiesToLoad.AddRange(GroupSfuProfile.REQUIRED_ATTRIBUTES);
-                        searcher.Target = DirectorySearcherEx.TargetType.ShortNameToDomain;
+                        searcher.Target = DirectorySearcherEx.TargetType.DC;
                         searcher.SearchScope = SearchScope.Subtree;
                         
                         adsearch.ISearchFilter searchFilter = adsearch.SearchFilter.And(

@@ -215,7 +215,7 @@ namespace Zalmevik.SolraFen.API.Searcher
 
                         searcher = new DirectorySearcherEx(m_session, sfuDomain);
                         searcher.PropertiesToLoad.AddRange(UserSfuProfile.REQUIRED_ATTRIBUTES);
-                        searcher.Target = DirectorySearcherEx.TargetType.DefaultNamingContext;
+                        searcher.Target = DirectorySearcherEx.TargetType.DC;
                         searcher.SearchScope = SearchScope.Subtree;
 
                         // SFU zones hold the Unix attributes on the user objects themselves. The

@@ -92,7 +92,7 @@ namespace Zalmevik.SolraFen.API.Searcher
             SearchResultCollection findResults = null;
             using (var searcher = new DirectorySearcherEx(m_session, m_session.DefaultDomainController.Forest))
             {
-                searcher.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+                searcher.Target = DirectorySearcherEx.TargetType.GC;
                 searcher.SearchFilter = SearchFilter.EqualityMatch("objectCategory", "domain");
                 try
                 {
@@ -101,7 +101,7 @@ namespace Zalmevik.SolraFen.API.Searcher
                 catch (NoGcException)
                 {
                     Trace.Warning("No available GC server, search DC only.");
-                    searcher.Target = DirectorySearcherEx.TargetType.DomainController;
+                    searcher.Target = DirectorySearcherEx.TargetType.DC;
                     findResults = searcher.FindAll();
                 }
             }
@@ -133,7 +133,7 @@ namespace Zalmevik.SolraFen.API.Searcher
             Domain domainZone = m_session.GetDomain(domainName);
             var searcher = new DirectorySearcherEx(m_session, domainZone);
             searcher.SearchScope = SearchScope.Subtree;
-            searcher.Target = DirectorySearcherEx.TargetType.DomainController;
+            searcher.Target = DirectorySearcherEx.TargetType.DC;
             searcher.PropertiesToLoad.AddRange(GetPropertiesToLoad());
             searcher.SearchFilter = SearchFilter.And(GetFilter().ToArray());
 

@@ -245,7 +245,7 @@ namespace Zalmevik.SolraFen.API.Searcher
                 catch (NoGcException)
                 {
                     Trace.Warning("No available GC server, search DC only.");
-                    collector.Target = DirectorySearcherEx.TargetType.AnyDC;
+                    collector.Target = DirectorySearcherEx.TargetType.DC;
                     results = collector.FindAll();
                 }
             }
@@ -274,7 +274,7 @@ namespace Zalmevik.SolraFen.API.Searcher
             Domain domain = m_session.GetDomain(domainName);
             var searcher = new DirectorySearcherEx(m_session, domain);
             searcher.SearchScope = SearchScope.Subtree;
-            searcher.Target = DirectorySearcherEx.TargetType.AnyDC;
+            searcher.Target = DirectorySearcherEx.TargetType.DC;
             foreach (string propertyName in CimsDataObject.REQUIRED_ATTRIBUTES)
             {
                 propertyNames.Add(propertyName);

@@ -138,6 +138,18 @@ namespace Zalmevik.SolraFen.Util.AD.Delegation
             Guid m_objectTypeGuid;
             Guid m_inheritObjectTypeGuid;
         };
+
+        /// <summary>
+        /// A permission granted to whoever owns the target object (the OWNER RIGHTS trustee) rather
+        /// than to the task's trustees.
+        /// </summary>
+        public class OwnerRightPermission : Permission
+        {
+            public OwnerRightPermission(DirectoryEntry targetObject, AccessMask accessMask, AccessMode accessMode, InheritFlags inheritFlags) :
+                base(targetObject, accessMask, accessMode, inheritFlags)
+            {
+            }
+        }
         #endregion
 
         #region Properties
