@@ -1616,7 +1616,7 @@ namespace Zalmevik.SolraFen.API
 			else if (schema == ZoneSchema.Dynamic_Schema_5_0)
 			{
 				// Forest level min. 2003
-				if (DirectoryServices.GetDomainFunctionality(GetConnection()) >= FunctionalLeveles.Windows2003)
+				if (DirectoryServices.GetDomainFunctionality(GetConnection()) >= DomainFunctionality.Windows2003)
 				{
 					rfc2307Creatable = true;
 				}
@@ -1637,7 +1637,7 @@ namespace Zalmevik.SolraFen.API
 				// 2003.
 				if ((schema == ZoneSchema.SFU_3_0_V5) &&
 					(rfc2307Creatable == true) &&
-					(DirectoryServices.GetDomainFunctionality(GetConnection()) < FunctionalLeveles.Windows2003))
+					(DirectoryServices.GetDomainFunctionality(GetConnection()) < DomainFunctionality.Windows2003))
 				{
 					rfc2307Creatable = false;
 				}

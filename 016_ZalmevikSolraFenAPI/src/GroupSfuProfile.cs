@@ -771,7 +771,7 @@ namespace Zalmevik.SolraFen.API
                     if (DirectoryServices.GetDirectoryEntry(InternalDirectoryEntry.Parent, cn) != null)
                     {
                         // Duplicate group object name
-                        throw new Util.DirectoryServices.AlreadyExistsException(string.Format(Properties.Resources.SfuZoneDuplicatedProfileName, m_name));
+                        throw new Util.AlreadyExistsException(string.Format(Properties.Resources.SfuZoneDuplicatedProfileName, m_name));
                     }
                 }
             }
@@ -848,7 +848,7 @@ namespace Zalmevik.SolraFen.API
                         {
                             // The object already exists (0x80071392)
                             if (e.ErrorCode == unchecked((int)0x80071392))
-                                throw new Util.DirectoryServices.AlreadyExistsException(
+                                throw new Util.AlreadyExistsException(
                                     string.Format(Properties.Resources.SfuZoneDuplicatedProfileName, m_name), e);
                             throw;
                         }

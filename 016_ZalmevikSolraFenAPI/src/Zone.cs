@@ -747,7 +747,7 @@ namespace Zalmevik.SolraFen.API
 			bool isUnder = true;
 			Zalmevik.SolraFen.Util.AD.Connection conn = this.Cims.GetConnection();
 			DirectoryEntry zoneDe = GetDirectoryEntry();
-			if (DirectoryServices.IsChildOfWellknownContainer(DirectoryServices.WellKnownGuidType.SYSTEM_CONTAINER, zoneDe, conn))
+			if (DirectoryServices.IsChildOfWellknownContainer(DirectoryServices.WellKnownGuidType.SystemsContainer, zoneDe, conn))
 			{
 				Zalmevik.SolraFen.Util.Trace.Warning("Zone '{0}' is under System container", FullName);
 			}

@@ -84,7 +84,7 @@ namespace Zalmevik.SolraFen.API
             // This method is an iterator, so nothing below runs, not even this trace line, until
             // the caller starts enumerating. Abandoning the enumeration early skips the "Complete"
             // trace.
-            API.Trace.Information("GetTrustee.AddUsersTask Begin...");
+            Util.Trace.Information("GetTrustee.AddUsersTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of users container
@@ -111,7 +111,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.AddUsersTask Complete.");
+            Util.Trace.Information("GetTrustee.AddUsersTask Complete.");
             yield break;
         }
 
@@ -121,7 +121,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to add local user to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnAddLocalUsersTask()
         {
-            API.Trace.Information("GetTrustee.AddLocalUsersTask Begin...");
+            Util.Trace.Information("GetTrustee.AddLocalUsersTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of local users container
@@ -143,7 +143,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.AddLocalUsersTask Complete.");
+            Util.Trace.Information("GetTrustee.AddLocalUsersTask Complete.");
             yield break;
         }
 
@@ -153,7 +153,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to add group to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnAddGroupsTask()
         {
-            API.Trace.Information("GetTrustee.AddGroupsTask Begin...");
+            Util.Trace.Information("GetTrustee.AddGroupsTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of groups container
@@ -175,7 +175,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.AddGroupsTask Complete.");
+            Util.Trace.Information("GetTrustee.AddGroupsTask Complete.");
             yield break;
         }
 
@@ -185,7 +185,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to add local group to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnAddLocalGroupsTask()
         {
-            API.Trace.Information("GetTrustee.AddLocalGroupsTask Begin...");
+            Util.Trace.Information("GetTrustee.AddLocalGroupsTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of local groups container
@@ -207,7 +207,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.AddLocalGroupsTask Complete.");
+            Util.Trace.Information("GetTrustee.AddLocalGroupsTask Complete.");
             yield break;
         }
 
@@ -217,7 +217,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees having right to add computerRoles. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnAddComputerRolesTask()
         {
-            API.Trace.Information("GetTrustee.AddComputerRoles Begin...");
+            Util.Trace.Information("GetTrustee.AddComputerRoles Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // Adding computer roles needs rights on two containers, so candidates are gathered
@@ -243,7 +243,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.AddComputerRoles Complete.");
+            Util.Trace.Information("GetTrustee.AddComputerRoles Complete.");
             yield break;
         }
         #endregion
@@ -255,7 +255,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnModifyZoneTask()
         {
-            API.Trace.Information("GetTrustee.ModifyZoneTask Begin...");
+            Util.Trace.Information("GetTrustee.ModifyZoneTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of zone
@@ -277,7 +277,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.ModifyZoneTask Complete.");
+            Util.Trace.Information("GetTrustee.ModifyZoneTask Complete.");
             yield break;
         }
         #endregion
@@ -289,7 +289,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify user to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnModifyUsersTask()
         {
-            API.Trace.Information("GetTrustee.ModifyUsersTask Begin...");
+            Util.Trace.Information("GetTrustee.ModifyUsersTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of users container
@@ -338,7 +338,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.ModifyUsersTask Complete.");
+            Util.Trace.Information("GetTrustee.ModifyUsersTask Complete.");
             yield break;
         }
 
@@ -348,7 +348,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify local user to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnModifyLocalUsersTask()
         {
-            API.Trace.Information("GetTrustee.ModifyLocalUsersTask Begin...");
+            Util.Trace.Information("GetTrustee.ModifyLocalUsersTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of local users container
@@ -395,7 +395,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.ModifyLocalUsersTask Complete.");
+            Util.Trace.Information("GetTrustee.ModifyLocalUsersTask Complete.");
             yield break;
         }
         #endregion
@@ -407,7 +407,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify group to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnModifyGroupsTask()
         {
-            API.Trace.Information("GetTrustee.ModifyGroupsTask Begin...");
+            Util.Trace.Information("GetTrustee.ModifyGroupsTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of groups container
@@ -452,7 +452,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.ModifyGroupsTask Complete.");
+            Util.Trace.Information("GetTrustee.ModifyGroupsTask Complete.");
             yield break;
         }
 
@@ -462,7 +462,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify local group to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnModifyLocalGroupsTask()
         {
-            API.Trace.Information("GetTrustee.ModifyLocalGroupsTask Begin...");
+            Util.Trace.Information("GetTrustee.ModifyLocalGroupsTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of local groups container
@@ -506,7 +506,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.ModifyLocalGroupsTask Complete.");
+            Util.Trace.Information("GetTrustee.ModifyLocalGroupsTask Complete.");
             yield break;
         }
         #endregion
@@ -518,7 +518,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify computer to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnModifyComputersTask()
         {
-            API.Trace.Information("GetTrustee.ModifyComputersTask Begin...");
+            Util.Trace.Information("GetTrustee.ModifyComputersTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of computer container
@@ -544,7 +544,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.ModifyComputersTask Complete.");
+            Util.Trace.Information("GetTrustee.ModifyComputersTask Complete.");
             yield break;
         }
         #endregion
@@ -556,7 +556,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify hosts to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnModifyComputerRolesTask()
         {
-            API.Trace.Information("GetTrustee.ModifyComputerRolesTask Begin...");
+            Util.Trace.Information("GetTrustee.ModifyComputerRolesTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of application container.
@@ -582,7 +582,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.ModifyComputerRolesTask Complete.");
+            Util.Trace.Information("GetTrustee.ModifyComputerRolesTask Complete.");
             yield break;
         }
         #endregion
@@ -594,7 +594,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to remove user to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnRemoveUsersTask()
         {
-            API.Trace.Information("GetTrustee.RemoveUsersTask Begin...");
+            Util.Trace.Information("GetTrustee.RemoveUsersTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of users container.
@@ -619,7 +619,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.RemoveUsersTask Complete.");
+            Util.Trace.Information("GetTrustee.RemoveUsersTask Complete.");
             yield break;
         }
 
@@ -629,7 +629,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to remove local user to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnRemoveLocalUsersTask()
         {
-            API.Trace.Information("GetTrustee.RemoveLocalUsersTask Begin...");
+            Util.Trace.Information("GetTrustee.RemoveLocalUsersTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of local users container.
@@ -655,7 +655,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.RemoveLocalUsersTask Complete.");
+            Util.Trace.Information("GetTrustee.RemoveLocalUsersTask Complete.");
             yield break;
         }
         #endregion
@@ -667,7 +667,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to remove group to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnRemoveGroupsTask()
         {
-            API.Trace.Information("GetTrustee.RemoveGroupsTask Begin...");
+            Util.Trace.Information("GetTrustee.RemoveGroupsTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of groups container.
@@ -693,7 +693,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.RemoveGroupsTask Complete.");
+            Util.Trace.Information("GetTrustee.RemoveGroupsTask Complete.");
             yield break;
         }
 
@@ -703,7 +703,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to remove local group to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnRemoveLocalGroupsTask()
         {
-            API.Trace.Information("GetTrustee.RemoveLocalGroupsTask Begin...");
+            Util.Trace.Information("GetTrustee.RemoveLocalGroupsTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of local groups container.
@@ -729,7 +729,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.RemoveLocalGroupsTask Complete.");
+            Util.Trace.Information("GetTrustee.RemoveLocalGroupsTask Complete.");
             yield break;
         }
         #endregion
@@ -741,7 +741,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to remove computer to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnRemoveComputersTask()
         {
-            API.Trace.Information("GetTrustee.RemoveComputerTask Begin...");
+            Util.Trace.Information("GetTrustee.RemoveComputerTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of computers container.
@@ -767,7 +767,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.RemoveComputerTask Complete.");
+            Util.Trace.Information("GetTrustee.RemoveComputerTask Complete.");
             yield break;
         }
         #endregion
@@ -779,7 +779,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to delete current zone </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnDeleteZonesTask()
         {
-            API.Trace.Information("GetTrustee.DeletemZonesTask Begin...");
+            Util.Trace.Information("GetTrustee.DeletemZonesTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of current zone.
@@ -802,7 +802,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.DeletemZonesTask Complete.");
+            Util.Trace.Information("GetTrustee.DeletemZonesTask Complete.");
             yield break;
         }
         #endregion
@@ -814,7 +814,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to join computers to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnJoinComputersTask()
         {
-            API.Trace.Information("GetTrustee.JoinComputerTask Begin...");
+            Util.Trace.Information("GetTrustee.JoinComputerTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of computer container
@@ -836,7 +836,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.JoinComputerTask Complete.");
+            Util.Trace.Information("GetTrustee.JoinComputerTask Complete.");
             yield break;
         }
         #endregion
@@ -848,7 +848,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to import users and groups into current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnImportTask()
         {
-            API.Trace.Information("GetTrustee.ImportTask Begin...");
+            Util.Trace.Information("GetTrustee.ImportTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             DirectoryEntry usersEntry = m_zone.GetUsersContainer();
@@ -874,7 +874,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.ImportTask Complete.");
+            Util.Trace.Information("GetTrustee.ImportTask Complete.");
             yield break;
         }
         #endregion
@@ -886,7 +886,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to set CAN servers. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnComputersAsNisServersTask()
         {
-            API.Trace.Information("GetTrustee.ComputerAsNisServerTask Begin...");
+            Util.Trace.Information("GetTrustee.ComputerAsNisServerTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // nisGroupEntry may be null if nis extension is not installed.
@@ -913,7 +913,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.ComputerAsNisServerTask Complete.");
+            Util.Trace.Information("GetTrustee.ComputerAsNisServerTask Complete.");
             yield break;
         }
         #endregion
@@ -925,7 +925,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to enforce roles and rights in current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnEnforceRolesAndRightsTask()
         {
-            API.Trace.Information("GetTrustee.EnforceRolesAndRights Begin...");
+            Util.Trace.Information("GetTrustee.EnforceRolesAndRights Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of zone
@@ -948,7 +948,7 @@ namespace Zalmevik.SolraFen.API
                 }
             }
 
-            API.Trace.Information("GetTrustee.EnforceRolesAndRights Complete.");
+            Util.Trace.Information("GetTrustee.EnforceRolesAndRights Complete.");
             yield break;
         }
         #endregion
@@ -960,7 +960,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to manage role assignments in current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnManageRoleAssignmentsTask()
         {
-            API.Trace.Information("GetTrustee.ManageRoleAssignmentsTask Begin...");
+            Util.Trace.Information("GetTrustee.ManageRoleAssignmentsTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             // refresh cache to load ntSecurityDescriptor of role container
@@ -988,7 +988,7 @@ namespace Zalmevik.SolraFen.API
                 }
             }
 
-            API.Trace.Information("GetTrustee.ManageRoleAssignmentsTask Complete.");
+            Util.Trace.Information("GetTrustee.ManageRoleAssignmentsTask Complete.");
             yield break;
         }
         #endregion
@@ -1000,7 +1000,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to manage roles and rights in current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnManageRolesAndRightsTask()
         {
-            API.Trace.Information("GetTrustee.ManageRoleAndRightTask Begin...");
+            Util.Trace.Information("GetTrustee.ManageRoleAndRightTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             //preparation
@@ -1032,7 +1032,7 @@ namespace Zalmevik.SolraFen.API
                 }
             }
 
-            API.Trace.Information("GetTrustee.ManageRoleAndRightTask Complete.");
+            Util.Trace.Information("GetTrustee.ManageRoleAndRightTask Complete.");
             yield break;
         }
         #endregion
@@ -1044,7 +1044,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to add NIS entry to current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnAddRemoveNisEntryTask()
         {
-            API.Trace.Information("GetTrustee.AddRemoveNisEntryTask Begin...");
+            Util.Trace.Information("GetTrustee.AddRemoveNisEntryTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             DirectoryEntry zone = m_zone.GetDirectoryEntry();
@@ -1079,7 +1079,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.AddRemoveNisEntryTask Done");
+            Util.Trace.Information("GetTrustee.AddRemoveNisEntryTask Done");
             yield break;
         }
         #endregion
@@ -1091,7 +1091,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify NIS entry in current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnModifyNisEntryTask()
         {
-            API.Trace.Information("GetTrustee.ModifyNisEntryTask Begin...");
+            Util.Trace.Information("GetTrustee.ModifyNisEntryTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             DirectoryEntry zone = m_zone.GetDirectoryEntry();
@@ -1123,7 +1123,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.ModifyNisEntryTask Done");
+            Util.Trace.Information("GetTrustee.ModifyNisEntryTask Done");
             yield break;
         }
         #endregion
@@ -1135,7 +1135,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to remove NIS map from current zone. </returns>
         public IEnumerable<SecurityIdentifier> GetTrusteeOnRemoveNisMapTask()
         {
-            API.Trace.Information("GetTrustee.RemoveNisMapTask Begin...");
+            Util.Trace.Information("GetTrustee.RemoveNisMapTask Begin...");
             List<SecurityIdentifier> cachedSidList = new List<SecurityIdentifier>();
 
             DirectoryEntry zone = m_zone.GetDirectoryEntry();
@@ -1163,7 +1163,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetTrustee.RemoveNisMapTask Done");
+            Util.Trace.Information("GetTrustee.RemoveNisMapTask Done");
             yield break;
         }
         #endregion
@@ -1492,7 +1492,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which finally have right to add user to current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnAddUsersTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.AddUserssTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.AddUserssTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of users container
             DirectoryEntry usersEntry = m_zone.GetUsersContainer();
@@ -1507,7 +1507,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.AddUsers };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.AddUserssTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.AddUserssTask Complete.");
             yield break;
         }
 
@@ -1517,7 +1517,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to add local user to current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnAddLocalUsersTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.AddLocalUsersTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.AddLocalUsersTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of local users container
             DirectoryEntry usersEntry = m_zone.GetLocalUsersContainer();
@@ -1532,7 +1532,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.AddLocalUsers };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.AddLocalUsersTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.AddLocalUsersTask Complete.");
             yield break;
         }
 
@@ -1542,7 +1542,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to add group to current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnAddGroupsTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.AddGroupsTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.AddGroupsTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of groups container
             DirectoryEntry groupsEntry = m_zone.GetGroupsContainer();
@@ -1557,7 +1557,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.AddGroups };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.AddGroupsTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.AddGroupsTask Complete.");
             yield break;
         }
 
@@ -1567,7 +1567,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to add local group to current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnAddLocalGroupsTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.AddLocalGroupsTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.AddLocalGroupsTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of local groups container
             DirectoryEntry groupsEntry = m_zone.GetLocalGroupsContainer();
@@ -1582,7 +1582,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.AddLocalGroups };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.AddLocalGroupsTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.AddLocalGroupsTask Complete.");
             yield break;
         }
 
@@ -1592,7 +1592,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to add computerRoles or host to current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnAddComputerRolesTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.AddComputerRoles Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.AddComputerRoles Begin...");
             //refresh cache to load ntsecurityDescriptor of containers.
             DirectoryEntry taskContainer = m_zone.GetDzApplicationContainer();
             DirectoryEntry storeContainer = m_zone.GetDzStoreContainer();
@@ -1610,7 +1610,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.AddComputerRoles };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.AddComputerRoles Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.AddComputerRoles Complete.");
             yield break;
         }
 
@@ -1620,7 +1620,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify current zone.</returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnModifyZoneTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.Modifym_zoneTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.Modifym_zoneTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of zone
             DirectoryEntry zoneEntry = m_zone.GetDirectoryEntry();
@@ -1635,7 +1635,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.ModifyZone };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.Modifym_zoneTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.Modifym_zoneTask Complete.");
             yield break;
         }
 
@@ -1645,7 +1645,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify users to current zone.</returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnModifyUsersTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.ModifyUsersTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.ModifyUsersTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of users container
             DirectoryEntry usersEntry = m_zone.GetUsersContainer();
@@ -1679,7 +1679,7 @@ namespace Zalmevik.SolraFen.API
                 }
             }
 
-            API.Trace.Information("GetEffectiveTrustee.ModifyUsersTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.ModifyUsersTask Complete.");
             yield break;
         }
 
@@ -1689,7 +1689,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify local users to current zone.</returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnModifyLocalUsersTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.ModifyLocalUsersTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.ModifyLocalUsersTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of local users container
             DirectoryEntry usersEntry = m_zone.GetLocalUsersContainer();
@@ -1723,7 +1723,7 @@ namespace Zalmevik.SolraFen.API
                 }
             }
 
-            API.Trace.Information("GetEffectiveTrustee.ModifyLocalUsersTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.ModifyLocalUsersTask Complete.");
             yield break;
         }
 
@@ -1733,7 +1733,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify group to current zone.</returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnModifyGroupsTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.ModifyGroupsTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.ModifyGroupsTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of groups container
             DirectoryEntry groupsEntry = m_zone.GetGroupsContainer();
@@ -1767,7 +1767,7 @@ namespace Zalmevik.SolraFen.API
                 }
             }
 
-            API.Trace.Information("GetEffectiveTrustee.ModifyGroupsTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.ModifyGroupsTask Complete.");
             yield break;
         }
 
@@ -1777,7 +1777,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify local group to current zone.</returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnModifyLocalGroupsTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.ModifyLocalGroupsTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.ModifyLocalGroupsTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of local groups container
             DirectoryEntry groupsEntry = m_zone.GetLocalGroupsContainer();
@@ -1811,7 +1811,7 @@ namespace Zalmevik.SolraFen.API
                 }
             }
 
-            API.Trace.Information("GetEffectiveTrustee.ModifyLocalGroupsTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.ModifyLocalGroupsTask Complete.");
             yield break;
         }
 
@@ -1821,7 +1821,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify computer to current zone.</returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnModifyComputersTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.ModifyComputersTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.ModifyComputersTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of computer container
             DirectoryEntry computersEntry = m_zone.GetComputersContainer();
@@ -1836,7 +1836,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.ModifyComputers };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.ModifyComputersTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.ModifyComputersTask Complete.");
             yield break;
         }
 
@@ -1846,7 +1846,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify hosts to current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnModifyComputerRolesTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.ModifyComputerRolesTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.ModifyComputerRolesTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of app container.
             DirectoryEntry appContainer = m_zone.GetDzApplicationContainer();
@@ -1861,7 +1861,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.ModifyComputerRoles };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.ModifyComputerRolesTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.ModifyComputerRolesTask Complete.");
             yield break;
         }
 
@@ -1871,7 +1871,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to remove users to current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnRemoveUsersTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.RemoveUsersTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.RemoveUsersTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of users container
             DirectoryEntry usersEntry = m_zone.GetUsersContainer();
@@ -1886,7 +1886,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.RemoveUsers };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.RemoveUsersTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.RemoveUsersTask Complete.");
             yield break;
         }
 
@@ -1896,7 +1896,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to remove local user to current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnRemoveLocalUsersTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.RemoveLocalUsersTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.RemoveLocalUsersTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of local users container
             DirectoryEntry usersEntry = m_zone.GetLocalUsersContainer();
@@ -1911,7 +1911,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.RemoveLocalUsers };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.RemoveLocalUsersTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.RemoveLocalUsersTask Complete.");
             yield break;
         }
 
@@ -1921,7 +1921,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to remove group to current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnRemoveGroupsTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.RemoveGroupsTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.RemoveGroupsTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of groups container
             DirectoryEntry groupsEntry = m_zone.GetGroupsContainer();
@@ -1936,7 +1936,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.RemoveGroups };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.RemoveGroupsTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.RemoveGroupsTask Complete.");
             yield break;
         }
 
@@ -1946,7 +1946,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to remove local group to current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnRemoveLocalGroupsTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.RemoveLocalGroupsTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.RemoveLocalGroupsTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of local groups container
             DirectoryEntry groupsEntry = m_zone.GetLocalGroupsContainer();
@@ -1961,7 +1961,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.RemoveLocalGroups };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.RemoveLocalGroupsTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.RemoveLocalGroupsTask Complete.");
             yield break;
         }
 
@@ -1971,7 +1971,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to remove computer to current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnRemoveComputersTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.RemoveComputerTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.RemoveComputerTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of computer container
             DirectoryEntry computersEntry = m_zone.GetComputersContainer();
@@ -1986,7 +1986,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.RemoveComputers };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.RemoveComputerTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.RemoveComputerTask Complete.");
             yield break;
         }
 
@@ -1996,7 +1996,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to delete current zone </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnDeleteZonesTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.DeletemZonesTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.DeletemZonesTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of zone
             DirectoryEntry zoneEntry = m_zone.GetDirectoryEntry();
@@ -2010,7 +2010,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.DeleteZones };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.DeletemZonesTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.DeletemZonesTask Complete.");
             yield break;
         }
 
@@ -2020,7 +2020,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to join computers to current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnJoinComputersTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.JoinComputerTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.JoinComputerTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of computer container
             DirectoryEntry computersEntry = m_zone.GetComputersContainer();
@@ -2035,7 +2035,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.JoinComputers };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.JoinComputerTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.JoinComputerTask Complete.");
             yield break;
         }
 
@@ -2045,7 +2045,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to import users and groups into current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnImportTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.ImportTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.ImportTask Begin...");
 
             DirectoryEntry usersEntry = m_zone.GetUsersContainer();
             DirectoryEntry groupsEntry = m_zone.GetGroupsContainer();
@@ -2064,7 +2064,7 @@ namespace Zalmevik.SolraFen.API
                     yield return new ZoneDelegationEffectiveTrustee() { TrusteeEntry = trustee, Source = source, ZoneTask = ZoneDelegationTasks.Import };
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.ImportTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.ImportTask Complete.");
             yield break;
         }
 
@@ -2074,7 +2074,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to set CAN servers. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnComputersAsNisServersTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.ComputerAsNisServerTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.ComputerAsNisServerTask Begin...");
 
             // nisGroupEntry may be null if nis extension is not installed.
             DirectoryEntry nisGroupEntry = m_zone.GetNisServersGroup();
@@ -2093,7 +2093,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.ComputerAsNisServerTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.ComputerAsNisServerTask Complete.");
             yield break;
         }
 
@@ -2103,7 +2103,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to enforce roles and rights in current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnEnforceRolesAndRightsTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.EnforceRolesAndRights Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.EnforceRolesAndRights Begin...");
 
             // refresh cache to load ntSecurityDescriptor of zone
             DirectoryEntry zoneEntry = m_zone.GetDirectoryEntry();
@@ -2119,7 +2119,7 @@ namespace Zalmevik.SolraFen.API
                 }
             }
 
-            API.Trace.Information("GetEffectiveTrustee.EnforceRolesAndRights Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.EnforceRolesAndRights Complete.");
             yield break;
         }
 
@@ -2129,7 +2129,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to manage role assignments in current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnManageRoleAssignmentsTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.ManageRoleAssignmentsTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.ManageRoleAssignmentsTask Begin...");
 
             // refresh cache to load ntSecurityDescriptor of role container
             DirectoryEntry roleContainer = m_zone.GetDzRolesContainer();
@@ -2148,7 +2148,7 @@ namespace Zalmevik.SolraFen.API
                 }
             }
 
-            API.Trace.Information("GetEffectiveTrustee.ManageRoleAssignmentsTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.ManageRoleAssignmentsTask Complete.");
             yield break;
         }
 
@@ -2158,7 +2158,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to manage roles and rights in current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnManageRolesAndRightsTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.ManageRoleAndRightTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.ManageRoleAndRightTask Begin...");
 
             //preparation, we need: 1. write access on task container, 2. write access on operation container 3. write access on store container.
             DirectoryEntry taskContainer = m_zone.GetDzTasksContainer();
@@ -2181,7 +2181,7 @@ namespace Zalmevik.SolraFen.API
                 }
             }
 
-            API.Trace.Information("GetEffectiveTrustee.ManageRoleAndRightTask Complete.");
+            Util.Trace.Information("GetEffectiveTrustee.ManageRoleAndRightTask Complete.");
             yield break;
         }
 
@@ -2191,7 +2191,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to add NIS entry to current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnAddRemoveNisEntryTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.AddRemoveNisEntryTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.AddRemoveNisEntryTask Begin...");
 
             DirectoryEntry zone = m_zone.GetDirectoryEntry();
             // This may create the NIS map container. A null return ends the sequence with no
@@ -2214,7 +2214,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.AddRemoveNisEntryTask Done");
+            Util.Trace.Information("GetEffectiveTrustee.AddRemoveNisEntryTask Done");
             yield break;
         }
 
@@ -2224,7 +2224,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to modify NIS entry in current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnModifyNisEntryTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.ModifyNisEntryTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.ModifyNisEntryTask Begin...");
 
             DirectoryEntry zone = m_zone.GetDirectoryEntry();
             DirectoryEntry storeEntry = GetStoreDirectoryEntry(zone);
@@ -2245,7 +2245,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.ModifyNisEntryTask Done");
+            Util.Trace.Information("GetEffectiveTrustee.ModifyNisEntryTask Done");
             yield break;
         }
 
@@ -2255,7 +2255,7 @@ namespace Zalmevik.SolraFen.API
         /// <returns>Collection of trustees which have right to remove NIS map from current zone. </returns>
         public IEnumerable<ZoneDelegationEffectiveTrustee> GetEffectiveTrusteeOnRemoveNisMapTask(DirectoryEntry[] trustees)
         {
-            API.Trace.Information("GetEffectiveTrustee.RemoveNisMapTask Begin...");
+            Util.Trace.Information("GetEffectiveTrustee.RemoveNisMapTask Begin...");
 
             DirectoryEntry zone = m_zone.GetDirectoryEntry();
             DirectoryEntry storeEntry = GetStoreDirectoryEntry(zone);
@@ -2276,7 +2276,7 @@ namespace Zalmevik.SolraFen.API
                     }
                 }
             }
-            API.Trace.Information("GetEffectiveTrustee.RemoveNisMapTask Done");
+            Util.Trace.Information("GetEffectiveTrustee.RemoveNisMapTask Done");
             yield break;
         }
 
@@ -3302,19 +3302,19 @@ namespace Zalmevik.SolraFen.API
                 catch (DirectoryServicesCOMException e1)
                 {
                     string ldapPath = DirectoryServices.GetCanonicalNameFromLdapPath(zone.Path);
-                    API.Trace.Error(string.Format("Insufficient access rights to create NIS map container in zone {0}.", ldapPath), e1);
+                    Util.Trace.Error(string.Format("Insufficient access rights to create NIS map container in zone {0}.", ldapPath), e1);
                     result = null;
                 }
                 catch (COMException e3)
                 {
                     string ldapPath = DirectoryServices.GetCanonicalNameFromLdapPath(zone.Path);
-                    API.Trace.Error(string.Format("Insufficient access rights to create NIS map container in zone {0}.", ldapPath), e3);
+                    Util.Trace.Error(string.Format("Insufficient access rights to create NIS map container in zone {0}.", ldapPath), e3);
                     result = null;
                 }
                 catch (UnauthorizedAccessException e2)
                 {
                     string ldapPath = DirectoryServices.GetCanonicalNameFromLdapPath(zone.Path);
-                    API.Trace.Error(string.Format("Insufficient access rights to create NIS map container in zone {0}.", ldapPath), e2);
+                    Util.Trace.Error(string.Format("Insufficient access rights to create NIS map container in zone {0}.", ldapPath), e2);
                     result = null;
                 }
             }

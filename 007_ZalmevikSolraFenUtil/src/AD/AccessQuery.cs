@@ -381,6 +381,44 @@ namespace Zalmevik.SolraFen.Util.AD
         }
 
         /// <summary>
+        /// Specify the security descriptor to be queried, for an object that does not exist yet.
+        /// </summary>
+        internal AccessQuery OnSecurity(ActiveDirectorySecurity security)
+        {
+            List<ActiveDirectoryAccessRule> aces = new List<ActiveDirectoryAccessRule>();
+            foreach (AuthorizationRule rule in security.GetAccessRules(true, true, typeof(SecurityIdentifier)))
+            {
+                if (rule is ActiveDirectoryAccessRule)
+                    aces.Add((ActiveDirectoryAccessRule)rule);
+            }
+            SetAce(aces.ToArray());
+            return this;
+        }
+
+        /// <summary>
+        /// Like IsAllowed; sids names the queried principals whose allow entries take part in the
+        /// check, and is empty when the right is denied.
+        /// </summary>
+        public virtual bool IsAllowed(out SecurityIdentifier[] sids)
+        {
+            bool allowed = IsAllowed();
+            List<SecurityIdentifier> sources = new List<SecurityIdentifier>();
+            if (allowed && m_aces != null && m_sids != null)
+            {
+                foreach (SecurityIdentifier sid in m_sids)
+                {
+                    if (Array.Exists(GetEffectiveAces(m_aces, m_selfSid, new SecurityIdentifier[] { sid }, m_right.Scopes),
+                        ace => ace.AccessControlType == AccessControlType.Allow))
+                    {
+                        sources.Add(sid);
+                    }
+                }
+            }
+            sids = sources.ToArray();
+            return allowed;
+        }
+
+        /// <summary>
         /// If no object be set, it means that we can have everything.
         /// </summary>
         /// <returns>true if all rights are granted to all sids;fase otherwise</returns>

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Text;
 using System.DirectoryServices;
 using System.Diagnostics;
+using System.Security.AccessControl;
 using System.Security.Principal;
+using Zalmevik.SolraFen.Util.ActiveDirectory;
 #region Zalmevik using
 #endregion
 namespace Zalmevik.SolraFen.Util.AD
@@ -294,6 +296,120 @@ namespace Zalmevik.SolraFen.Util.AD
             // resource.
             return new AccessQuery().ForPrincipals(tokenGroups).OnObject(resourceEntry).SetAccessRight(rights);
         }
+
+        #region Queries the API builds
+        // The trustee may be given as its directory entry (its token groups are read from it) or
+        // as a SID (the account is found by SID on the resource's server). The cache keeps the
+        // token groups of each trustee for the queries that follow. An effective query is the
+        // same check; its IsAllowed(out sids) names the SIDs of the token that grant the right.
+
+        static public AccessQuery BuildQuery(Connection conn, SecurityIdentifier trustee, DirectoryEntry resourceEntry, params AccessRight[] rights)
+        {
+            return BuildQuery(new AccessCheckCache(), trustee, resourceEntry, rights);
+        }
+
+        static public AccessQuery BuildQuery(AccessCheckCache cache, DirectoryEntry trustee, DirectoryEntry resourceEntry, params AccessRight[] rights)
+        {
+            return new AccessQuery().ForPrincipals(GetTokenGroups(cache, trustee, resourceEntry)).OnObject(resourceEntry).SetAccessRight(rights);
+        }
+
+        static public AccessQuery BuildQuery(AccessCheckCache cache, SecurityIdentifier trustee, DirectoryEntry resourceEntry, params AccessRight[] rights)
+        {
+            return new AccessQuery().ForPrincipals(GetTokenGroups(cache, trustee, resourceEntry)).OnObject(resourceEntry).SetAccessRight(rights);
+        }
+
+        /// <summary>
+        /// The check against an object of a schema class not created yet: the default security
+        /// descriptor of the class in the resource domain, where the trustee will be the creator.
+        /// </summary>
+        static public AccessQuery BuildQuery(AccessCheckCache cache, DirectoryEntry trustee, string className, Session session, Domain resourceDomain, params AccessRight[] rights)
+        {
+            using (DirectoryEntry schemaClass = GetSchemaClass(session, resourceDomain, className))
+            {
+                return BuildClassQuery(GetTokenGroups(cache, trustee, schemaClass), schemaClass, rights);
+            }
+        }
+
+        static public AccessQuery BuildQuery(AccessCheckCache cache, SecurityIdentifier trustee, string className, Session session, Domain resourceDomain, params AccessRight[] rights)
+        {
+            using (DirectoryEntry schemaClass = GetSchemaClass(session, resourceDomain, className))
+            {
+                return BuildClassQuery(GetTokenGroups(cache, trustee, schemaClass), schemaClass, rights);
+            }
+        }
+
+        static public AccessQuery BuildEffectiveQuery(AccessCheckCache cache, DirectoryEntry trustee, DirectoryEntry resourceEntry, params AccessRight[] rights)
+        {
+            return BuildQuery(cache, trustee, resourceEntry, rights);
+        }
+
+        static public AccessQuery BuildEffectiveQuery(AccessCheckCache cache, SecurityIdentifier trustee, DirectoryEntry resourceEntry, params AccessRight[] rights)
+        {
+            return BuildQuery(cache, trustee, resourceEntry, rights);
+        }
+
+        static public AccessQuery BuildEffectiveQuery(AccessCheckCache cache, DirectoryEntry trustee, string className, Session session, Domain resourceDomain, params AccessRight[] rights)
+        {
+            return BuildQuery(cache, trustee, className, session, resourceDomain, rights);
+        }
+
+        static public AccessQuery BuildEffectiveQuery(AccessCheckCache cache, SecurityIdentifier trustee, string className, Session session, Domain resourceDomain, params AccessRight[] rights)
+        {
+            return BuildQuery(cache, trustee, className, session, resourceDomain, rights);
+        }
+
+        static SecurityIdentifier[] GetTokenGroups(AccessCheckCache cache, DirectoryEntry trustee, DirectoryEntry resourceEntry)
+        {
+            SecurityIdentifier[] tokenGroups;
+            if (!cache.TryGetTokenGroups(trustee.Path, out tokenGroups))
+            {
+                tokenGroups = GetTokenGroups(new Connection(DirectoryServices.GetServer(trustee), trustee.Username, null), trustee, resourceEntry);
+                cache.SetTokenGroups(trustee.Path, tokenGroups);
+            }
+            return tokenGroups;
+        }
+
+        static SecurityIdentifier[] GetTokenGroups(AccessCheckCache cache, SecurityIdentifier trustee, DirectoryEntry resourceEntry)
+        {
+            SecurityIdentifier[] tokenGroups;
+            if (!cache.TryGetTokenGroups(trustee.Value, out tokenGroups))
+            {
+                string server = DirectoryServices.GetServer(resourceEntry);
+                string path = "LDAP://" + (string.IsNullOrEmpty(server) ? "" : server + "/") + "<SID=" + trustee.Value + ">";
+                using (DirectoryEntry trusteeEntry = DirectoryServices.GetDirectoryEntry(path, resourceEntry.Username, null))
+                {
+                    tokenGroups = GetTokenGroups(new Connection(server, resourceEntry.Username, null), trusteeEntry, resourceEntry);
+                }
+                cache.SetTokenGroups(trustee.Value, tokenGroups);
+            }
+            return tokenGroups;
+        }
+
+        static DirectoryEntry GetSchemaClass(Session session, Domain resourceDomain, string className)
+        {
+            string schemaNamingContext;
+            using (DirectoryEntry rootDse = session.GetDirectoryEntry(resourceDomain.Name, "RootDSE", null))
+            {
+                schemaNamingContext = (string)DirectoryEntryEx.GetProperties(rootDse, "schemaNamingContext").Value;
+            }
+            return session.GetDirectoryEntry(resourceDomain.Name, "CN=" + className + "," + schemaNamingContext, new string[] { "defaultSecurityDescriptor" });
+        }
+
+        /// <summary>
+        /// Creator-owner entries of the default descriptor apply to the trustee, who creates the
+        /// object.
+        /// </summary>
+        static AccessQuery BuildClassQuery(SecurityIdentifier[] tokenGroups, DirectoryEntry schemaClass, AccessRight[] rights)
+        {
+            ActiveDirectorySecurity security = new ActiveDirectorySecurity();
+            security.SetSecurityDescriptorSddlForm((string)DirectoryEntryEx.GetProperties(schemaClass, "defaultSecurityDescriptor").Value);
+            List<SecurityIdentifier> principals = new List<SecurityIdentifier>(tokenGroups);
+            principals.Add(new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null));
+            AccessQuery query = new AccessQuery().ForPrincipals(principals.ToArray()).SetAccessRight(rights);
+            query.OnSecurity(security);
+            return query;
+        }
+        #endregion
 
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Runtime.InteropServices;
@@ -381,6 +382,465 @@ namespace Zalmevik.SolraFen.Util.AD
         [DllImport("netapi32.dll")]
         public static extern int NetApiBufferFree(IntPtr buffer);
         #endregion
+        #region Helpers the API calls
+        /// <summary>
+        /// The first component of a DN or LDAP path, e.g. "CN=a\,b" of "CN=a\,b,DC=corp".
+        /// </summary>
+        public static string GetFirstDNAttribute(string dn)
+        {
+            string[] parts = SplitDN(ToDN(dn)).ToArray();
+            return parts.Length > 0 ? parts[0] : string.Empty;
+        }
+
+        /// <summary>
+        /// The DN of the parent of a DN or LDAP path; empty for a top component.
+        /// </summary>
+        public static string GetParentDN(string dn)
+        {
+            string[] parts = SplitDN(ToDN(dn)).ToArray();
+            return string.Join(",", parts, Math.Min(1, parts.Length), Math.Max(0, parts.Length - 1));
+        }
+
+        /// <summary>
+        /// The value of one DN component, unescaped: "CN=a\,b" gives "a,b".
+        /// </summary>
+        public static string GetValueFromDNComponent(string component)
+        {
+            int eq = component.IndexOf('=');
+            return UnescapeDNValue(eq < 0 ? component : component.Substring(eq + 1));
+        }
+
+        public static string GetNameFromCN(string cn)
+        {
+            return GetValueFromDNComponent(cn);
+        }
+
+        public static string GetCNFromName(string name)
+        {
+            return "CN=" + EscapeDNValue(name);
+        }
+
+        public static string GetOUFromName(string name)
+        {
+            return "OU=" + EscapeDNValue(name);
+        }
+
+        /// <summary>
+        /// A DN or LDAP path as a reader writes it: the path prefix dropped and escapes removed.
+        /// </summary>
+        public static string DecodeFromDN(string dn)
+        {
+            return UnescapeDNValue(ToDN(dn));
+        }
+
+        /// <summary>
+        /// The DNS domain of a canonical name: "corp.example.com/Zones/z" gives "corp.example.com".
+        /// </summary>
+        public static string GetDomainNameFromCanonicalName(string canonicalName)
+        {
+            int slash = canonicalName.IndexOf('/');
+            return slash < 0 ? canonicalName : canonicalName.Substring(0, slash);
+        }
+
+        /// <summary>
+        /// A computer's sAMAccountName: its first DNS label, at most 15 characters, upper case,
+        /// with "$" appended.
+        /// </summary>
+        public static string GetSamAccountName(string computerName)
+        {
+            string name = computerName.Split('.')[0];
+            if (name.Length > 15)
+                name = name.Substring(0, 15);
+            return name.ToUpperInvariant() + "$";
+        }
+
+        public static string GetStringSid(byte[] sid)
+        {
+            return new SecurityIdentifier(sid, 0).ToString();
+        }
+
+        public static byte[] GetBinarySid(string sid)
+        {
+            SecurityIdentifier identifier = new SecurityIdentifier(sid);
+            byte[] bytes = new byte[identifier.BinaryLength];
+            identifier.GetBinaryForm(bytes, 0);
+            return bytes;
+        }
+
+        /// <summary>
+        /// An integer attribute read as unsigned (UID and GID numbers are stored as signed 32-bit
+        /// values); null when the attribute is not set.
+        /// </summary>
+        public static long? GetUIntFromProperty(this DirectoryEntry entry, string propertyName)
+        {
+            return ToUnsigned(DirectoryEntryEx.GetProperties(entry, propertyName));
+        }
+
+        public static long? GetUIntFromProperty(this SearchResult result, string propertyName)
+        {
+            return ToUnsigned(DirectoryEntryEx.GetProperties(result, propertyName));
+        }
+
+        public static long GetUnsignedNumberFromIntProperty(ICollection values, long defaultValue)
+        {
+            return ToUnsigned(values) ?? defaultValue;
+        }
+
+        /// <summary>
+        /// The multiple values of an attribute as strings.
+        /// </summary>
+        public static string[] GetAttributeMultiValues(this DirectoryEntry entry, string propertyName)
+        {
+            List<string> values = new List<string>();
+            foreach (object value in DirectoryEntryEx.GetProperties(entry, propertyName))
+                values.Add(Convert.ToString(value));
+            return values.ToArray();
+        }
+
+        /// <summary>
+        /// The first number at or above value that lies in none of the ranges ("0-99", "1000").
+        /// </summary>
+        public static long GetValueOutOfNumberRange(string[] ranges, long value)
+        {
+            bool moved = true;
+            while (moved)
+            {
+                moved = false;
+                foreach (string range in ranges ?? new string[0])
+                {
+                    string[] bounds = range.Split('-');
+                    long low, high;
+                    if (!long.TryParse(bounds[0].Trim(), out low))
+                        continue;
+                    if (bounds.Length < 2 || !long.TryParse(bounds[1].Trim(), out high))
+                        high = low;
+                    if (value >= low && value <= high)
+                    {
+                        value = high + 1;
+                        moved = true;
+                    }
+                }
+            }
+            return value;
+        }
+
+        /// <summary>
+        /// The SIDs an account held before (sIDHistory), as strings.
+        /// </summary>
+        public static List<string> GetListHistorySid(DirectoryEntry entry)
+        {
+            List<string> sids = new List<string>();
+            foreach (object value in DirectoryEntryEx.GetProperties(entry, "sIDHistory"))
+            {
+                byte[] sid = value as byte[];
+                sids.Add(sid != null ? GetStringSid(sid) : Convert.ToString(value));
+            }
+            return sids;
+        }
+
+        public static bool IsBuiltInGroup(this DirectoryEntry entry)
+        {
+            const int BUILTIN_LOCAL_GROUP = 0x1;
+            object groupType = DirectoryEntryEx.GetProperties(entry, "groupType").Value;
+            return groupType != null && (Convert.ToInt32(groupType) & BUILTIN_LOCAL_GROUP) != 0;
+        }
+        #endregion
+
+        #region Directory operations the API calls
+        public static DirectoryEntry GetDirectoryEntry(string path, string username, string password, params string[] propertiesToLoad)
+        {
+            DirectoryEntry entry = GetDirectoryEntry(path, username, password);
+            if (propertiesToLoad != null && propertiesToLoad.Length > 0)
+                DirectoryEntryEx.RefreshCache(entry, propertiesToLoad);
+            return entry;
+        }
+
+        public static DirectoryEntry GetRootDSE(string server, string username, string password)
+        {
+            return GetDirectoryEntry(string.IsNullOrEmpty(server) ? "LDAP://RootDSE" : "LDAP://" + server + "/RootDSE", username, password);
+        }
+
+        /// <summary>
+        /// A new entry on the same object with the same credentials, found again through its
+        /// parent, which shares them.
+        /// </summary>
+        public static DirectoryEntry CopyDirectoryEntry(DirectoryEntry entry)
+        {
+            using (DirectoryEntry parent = entry.Parent)
+            {
+                return parent.Children.Find(GetFirstDNAttribute(entry.Path));
+            }
+        }
+
+        public static DirectoryEntry GetDirectoryEntryFromCanonicalName(Connection conn, string canonicalName)
+        {
+            string[] names = canonicalName.Split('/');
+            string dn = string.Join(",", Array.ConvertAll(names[0].Split('.'), label => "DC=" + label));
+            DirectoryEntry entry = GetDirectoryEntry(GetLdapPathFromDN(conn.Server, dn), conn.UserName, conn.Password);
+            for (int i = 1; i < names.Length && names[i].Length > 0; i++)
+            {
+                using (DirectorySearcher searcher = new DirectorySearcher(entry, "(name=" + SearchFilter.EncodeFilterValue(names[i]) + ")", new string[] { "distinguishedName" }, SearchScope.OneLevel))
+                {
+                    SearchResult result = searcher.FindOne();
+                    if (result == null)
+                        throw new ApplicationException(string.Format("'{0}' is not found in the directory.", canonicalName));
+                    entry.Dispose();
+                    entry = GetDirectoryEntry(GetLdapPathFromDN(conn.Server, (string)result.Properties["distinguishedName"][0]), conn.UserName, conn.Password);
+                }
+            }
+            return entry;
+        }
+
+        public static bool IsDirectoryObjectNameInUse(DirectoryEntry container, string name)
+        {
+            using (DirectorySearcher searcher = new DirectorySearcher(container, "(name=" + SearchFilter.EncodeFilterValue(name) + ")", new string[] { "name" }, SearchScope.OneLevel))
+            {
+                return searcher.FindOne() != null;
+            }
+        }
+
+        public static void RemoveDirectoryEntry(DirectoryEntry entry)
+        {
+            DirectoryEntryEx.Remove(entry);
+        }
+
+        public static void DeleteTree(DirectoryEntry entry)
+        {
+            DirectoryEntryEx.DeleteTree(entry);
+        }
+
+        /// <summary>
+        /// Moves an object under a new parent and binds it again at its new place.
+        /// </summary>
+        public static DirectoryEntry MoveDirectoryEntry(DirectoryEntry entry, DirectoryEntry newParent, string username, string password)
+        {
+            string rdn = GetFirstDNAttribute(entry.Path);
+            entry.MoveTo(newParent);
+            return GetDirectoryEntry(GetLdapPathFromDN(GetServer(newParent), rdn + "," + GetDNFromLdapPath(newParent.Path)), username, password);
+        }
+
+        public static void AddMember(DirectoryEntry group, DirectoryEntry member, Connection conn)
+        {
+            DirectoryEntryEx.GetProperties(group, "member").Add(GetDNFromLdapPath(member.Path));
+            DirectoryEntryEx.CommitChanges(group);
+        }
+
+        /// <summary>
+        /// Creates a security group: sAMAccountName and cn as given.
+        /// </summary>
+        public static DirectoryEntry CreateGroup(string samAccountName, string name, DirectoryEntry parent, Connection conn)
+        {
+            DirectoryEntry group = parent.Children.Add(GetCNFromName(name), "group");
+            DirectoryEntryEx.GetProperties(group, "sAMAccountName").Value = samAccountName;
+            DirectoryEntryEx.CommitChanges(group);
+            return group;
+        }
+
+        /// <summary>
+        /// Creates a computer account in a container, as a workstation trust account.
+        /// </summary>
+        public static DirectoryEntry CreateComputer(string computerName, string samAccountName, string containerDn, Connection conn)
+        {
+            const int WORKSTATION_TRUST_ACCOUNT = 0x1000;
+            const int PASSWD_NOTREQD = 0x20;
+            using (DirectoryEntry container = GetDirectoryEntry(GetLdapPathFromDN(conn.Server, containerDn), conn.UserName, conn.Password))
+            {
+                DirectoryEntry computer = container.Children.Add(GetCNFromName(computerName.Split('.')[0]), "computer");
+                DirectoryEntryEx.GetProperties(computer, "sAMAccountName").Value = samAccountName;
+                DirectoryEntryEx.GetProperties(computer, "userAccountControl").Value = WORKSTATION_TRUST_ACCOUNT | PASSWD_NOTREQD;
+                DirectoryEntryEx.CommitChanges(computer);
+                return computer;
+            }
+        }
+
+        /// <summary>
+        /// The computer objects whose dNSHostName is the name given, searched on the server's
+        /// domain controller or in the global catalog.
+        /// </summary>
+        public static IEnumerable<SearchResult> GetComputersByDnsHostName(string server, string username, string password, DirectorySearcherEx.TargetType target, string dnsHostName, bool includeScps = false, string[] propertiesToLoad = null)
+        {
+            List<SearchResult> found = new List<SearchResult>();
+            using (DirectorySearcherEx searcher = new DirectorySearcherEx(server, username, password))
+            {
+                searcher.Target = target;
+                ISearchFilter filter = SearchFilter.And(SearchFilter.EqualityMatch("objectCategory", "computer"), SearchFilter.EqualityMatch("dNSHostName", dnsHostName));
+                if (includeScps)
+                    filter = SearchFilter.Or(filter, SearchFilter.And(SearchFilter.EqualityMatch("objectCategory", "serviceConnectionPoint"), SearchFilter.EqualityMatch("serviceDNSName", dnsHostName)));
+                searcher.SearchFilter = filter;
+                if (propertiesToLoad != null)
+                    searcher.PropertiesToLoad.AddRange(propertiesToLoad);
+                using (SearchResultCollection results = searcher.FindAll())
+                {
+                    foreach (SearchResult result in results)
+                        found.Add(result);
+                }
+            }
+            return found;
+        }
+
+        /// <summary>
+        /// The DNS names of the domains of a forest, read from the partitions of its configuration.
+        /// </summary>
+        public static string[] GetDomains(string forest, string username, string password)
+        {
+            List<string> domains = new List<string>();
+            using (DirectoryEntry rootDse = GetRootDSE(forest, username, password))
+            {
+                string configuration = (string)DirectoryEntryEx.GetProperties(rootDse, "configurationNamingContext").Value;
+                using (DirectoryEntry partitions = GetDirectoryEntry(GetLdapPathFromDN(forest, "CN=Partitions," + configuration), username, password))
+                using (DirectorySearcher searcher = new DirectorySearcher(partitions, "(&(objectClass=crossRef)(systemFlags:1.2.840.113556.1.4.803:=2))", new string[] { "dnsRoot" }, SearchScope.OneLevel))
+                using (SearchResultCollection results = searcher.FindAll())
+                {
+                    foreach (SearchResult result in results)
+                        domains.Add((string)result.Properties["dnsRoot"][0]);
+                }
+            }
+            return domains.ToArray();
+        }
+
+        public static DomainFunctionality GetDomainFunctionality(Connection conn)
+        {
+            using (DirectoryEntry rootDse = conn.GetRootDse())
+            {
+                return (DomainFunctionality)Convert.ToInt32(DirectoryEntryEx.GetProperties(rootDse, "domainFunctionality").Value);
+            }
+        }
+
+        /// <summary>
+        /// Whether the two objects (or the directories behind two servers) lie in different forests.
+        /// </summary>
+        public static bool IsOnDifferentForest(DirectoryEntry first, DirectoryEntry second, Connection conn)
+        {
+            return IsOnDifferentForest(GetServer(first), conn, GetServer(second), conn);
+        }
+
+        public static bool IsOnDifferentForest(string firstServer, Connection firstConn, string secondServer, Connection secondConn)
+        {
+            return !string.Equals(GetForestRoot(firstServer, firstConn), GetForestRoot(secondServer, secondConn), StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static bool IsDcReadonly(string server, string username, string password)
+        {
+            using (DirectoryEntry rootDse = GetRootDSE(server, username, password))
+            {
+                string dsa = (string)DirectoryEntryEx.GetProperties(rootDse, "dsServiceName").Value;
+                using (DirectoryEntry settings = GetDirectoryEntry(GetLdapPathFromDN(server, dsa), username, password))
+                {
+                    string category = Convert.ToString(DirectoryEntryEx.GetProperties(settings, "objectCategory").Value);
+                    return category.StartsWith("CN=NTDS-DSA-RO,", StringComparison.OrdinalIgnoreCase);
+                }
+            }
+        }
+
+        public static bool IsDirectoryEntryOnRodc(DirectoryEntry entry, string username, string password)
+        {
+            return IsDirectoryEntryOnRodc(entry.Path, username, password);
+        }
+
+        public static bool IsDirectoryEntryOnRodc(string path, string username, string password)
+        {
+            return IsDcReadonly(GetServer(path), username, password);
+        }
+
+        /// <summary>
+        /// Refuses a write through a read-only domain controller.
+        /// </summary>
+        public static void ValidateWriteOperation(DirectoryEntry entry, string username, string password)
+        {
+            if (IsDirectoryEntryOnRodc(entry, username, password))
+                throw new ApplicationException(string.Format("'{0}' is bound to a read-only domain controller and cannot be changed.", entry.Path));
+        }
+
+        /// <summary>
+        /// Whether an object lies below the well-known container of its domain.
+        /// </summary>
+        public static bool IsChildOfWellknownContainer(WellKnownGuidType type, DirectoryEntry entry, Connection conn)
+        {
+            string dn = GetDNFromLdapPath(entry.Path);
+            using (DirectoryEntry rootDse = conn.GetRootDse())
+            {
+                string domain = (string)DirectoryEntryEx.GetProperties(rootDse, "defaultNamingContext").Value;
+                string guid = type == WellKnownGuidType.SystemsContainer ? "AB1D30F3768811D1ADED00C04FD8D5CD" : string.Empty;
+                using (DirectoryEntry container = GetDirectoryEntry(GetLdapPathFromDN(conn.Server, "<WKGUID=" + guid + "," + domain + ">"), conn.UserName, conn.Password))
+                {
+                    string containerDn = (string)DirectoryEntryEx.GetProperties(container, "distinguishedName").Value;
+                    return dn.EndsWith("," + containerDn, StringComparison.OrdinalIgnoreCase);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The sAMAccountName of the account with the SID, looked up on the server.
+        /// </summary>
+        public static string GetAccountNameFromSid(string sid, string server)
+        {
+            using (DirectoryEntry entry = GetDirectoryEntry("LDAP://" + (string.IsNullOrEmpty(server) ? "" : server + "/") + "<SID=" + sid + ">", null, null))
+            {
+                return Convert.ToString(DirectoryEntryEx.GetProperties(entry, "sAMAccountName").Value);
+            }
+        }
+
+        /// <summary>
+        /// The well-known containers the API checks for.
+        /// </summary>
+        public enum WellKnownGuidType
+        {
+            SystemsContainer
+        }
+
+        private static string GetForestRoot(string server, Connection conn)
+        {
+            using (DirectoryEntry rootDse = GetRootDSE(server, conn.UserName, conn.Password))
+            {
+                return (string)DirectoryEntryEx.GetProperties(rootDse, "rootDomainNamingContext").Value;
+            }
+        }
+
+        private static long? ToUnsigned(ICollection values)
+        {
+            if (values == null)
+                return null;
+            foreach (object value in values)
+            {
+                if (value == null)
+                    continue;
+                return (long)unchecked((uint)Convert.ToInt32(value));
+            }
+            return null;
+        }
+
+        private static string ToDN(string dnOrPath)
+        {
+            return dnOrPath.StartsWith("LDAP://", StringComparison.OrdinalIgnoreCase) || dnOrPath.StartsWith("GC://", StringComparison.OrdinalIgnoreCase)
+                ? GetDNFromLdapPath(dnOrPath) : dnOrPath;
+        }
+
+        private static string EscapeDNValue(string value)
+        {
+            StringBuilder escaped = new StringBuilder();
+            for (int i = 0; i < value.Length; i++)
+            {
+                char c = value[i];
+                if (",+\"\\<>;=/".IndexOf(c) >= 0 || (c == '#' && i == 0) || (c == ' ' && (i == 0 || i == value.Length - 1)))
+                    escaped.Append('\\');
+                escaped.Append(c);
+            }
+            return escaped.ToString();
+        }
+
+        private static string UnescapeDNValue(string value)
+        {
+            StringBuilder plain = new StringBuilder();
+            for (int i = 0; i < value.Length; i++)
+            {
+                if (value[i] == '\\' && i + 1 < value.Length)
+                    i++;
+                plain.Append(value[i]);
+            }
+            return plain.ToString();
+        }
+        #endregion
+
         #region Nested types used by the API
         /// <summary>
         /// A domain as a SID lookup resolves it: its DNS name and its domain SID.

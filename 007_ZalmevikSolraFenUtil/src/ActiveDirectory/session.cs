@@ -640,6 +640,30 @@ namespace Zalmevik.SolraFen.Util.ActiveDirectory
             }
         }
 
+        public DirectoryEntry GetDirectoryEntry(string dn)
+        {
+            return GetDirectoryEntry(dn, (string[])null);
+        }
+
+        /// <summary>
+        /// Like GetDirectoryEntry; a directory error gives false, and the entry null, instead of
+        /// an exception.
+        /// </summary>
+        public bool TryGetDirectoryEntry(string dn, string[] propertiesToLoad, out DirectoryEntry entry)
+        {
+            try
+            {
+                entry = GetDirectoryEntry(dn, propertiesToLoad);
+                return true;
+            }
+            catch (Exception e) when (e is COMException || e is System.DirectoryServices.ActiveDirectory.ActiveDirectoryObjectNotFoundException || e is System.DirectoryServices.ActiveDirectory.ActiveDirectoryServerDownException || e is ApplicationException)
+            {
+                Trace.Warning("Failed to bind {0}: {1}", dn, e.Message);
+                entry = null;
+                return false;
+            }
+        }
+
         /// <summary>
         /// Get DirectoryEntryEx for writing.
         /// </summary>

@@ -739,7 +739,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK20
 									// just after it is created.
 									Trace.Warning("Failed to add user to group", ae);
 								}
-								catch (Zalmevik.SolraFen.Util.DirectoryServices.UnwillingProcessRequestException ue)
+								catch (Zalmevik.SolraFen.Util.UnwillingProcessRequestException ue)
 								{
 									// This exception is not expected if there is no bug there.
 									// But just in case some other callers try to use this transaction

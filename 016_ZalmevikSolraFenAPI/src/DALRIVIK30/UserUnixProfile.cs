@@ -1101,7 +1101,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30
                                 // Now Exception has been traslated, so Trace and continue
                                 Trace.Warning("Failed to add user to group", ex);
                             }
-                            catch (Zalmevik.SolraFen.Util.DirectoryServices.UnwillingProcessRequestException ex)
+                            catch (Zalmevik.SolraFen.Util.UnwillingProcessRequestException ex)
                             {
                                 // Joining a zone in another domain of the same forest may be refused
                                 Trace.Warning("Failed to add user to group", ex);

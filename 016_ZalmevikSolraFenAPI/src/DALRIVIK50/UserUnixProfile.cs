@@ -2254,7 +2254,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                                 {
                                     Util.Trace.Warning("Failed to add user to group", e);
                                 }
-                                catch (Zalmevik.SolraFen.Util.DirectoryServices.UnwillingProcessRequestException e)
+                                catch (Zalmevik.SolraFen.Util.UnwillingProcessRequestException e)
                                 {
                                     Util.Trace.Warning("Failed to add user to group", e);
                                 }

@@ -164,7 +164,7 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
 					{
 						foreach (var result in resolver.CollectResults())
 						{
-							if (result.ResultType == ResultType.Found)
+							if (result.ResultType == ResultType.Success)
 							{
 								userInfo = UserInfo.Create(result.Result);
 								if (userInfo == null)
@@ -196,7 +196,7 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
 			{
 				foreach (var result in resolver.CollectResults())
 				{
-					if (result.ResultType == ResultType.Found)
+					if (result.ResultType == ResultType.Success)
 					{
 						var userInfo = UserInfo.Create(result.Result);
 						if (userInfo == null)

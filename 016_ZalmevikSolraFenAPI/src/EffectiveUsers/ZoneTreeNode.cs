@@ -402,7 +402,7 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
                     {
                         foreach (var result in sidResolve.CollectResults())
                         {
-                            if (result.ResultType == ResultType.Result)
+                            if (result.ResultType == ResultType.Success)
                             {
                                 adComp = ComputerInfo.Create(result.Result);
                                 if (adComp == null)
@@ -438,7 +438,7 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
             {
                 foreach (var result in sidResolve.CollectResults())
                 {
-                    if (result.ResultType == ResultType.Result)
+                    if (result.ResultType == ResultType.Success)
                     {
                         var adComp = ComputerInfo.Create(result.Result);
                         if (adComp == null)

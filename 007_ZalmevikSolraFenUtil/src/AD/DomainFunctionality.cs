@@ -1,0 +1,17 @@
+namespace Zalmevik.SolraFen.Util.AD
+{
+    /// <summary>
+    /// The functional level of a domain, as its RootDSE domainFunctionality gives it.
+    /// </summary>
+    public enum DomainFunctionality
+    {
+        Windows2000 = 0,
+        Windows2003Interim = 1,
+        Windows2003 = 2,
+        Windows2008 = 3,
+        Windows2008R2 = 4,
+        Windows2012 = 5,
+        Windows2012R2 = 6,
+        Windows2016 = 7,
+    }
+}
