@@ -14,6 +14,7 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures {
     public class ReportingDatabaseIsEmpty :
         ReportingStoredProcedure<ReportingDatabaseIsEmpty, ReportingDatabaseIsEmpty.Input, ReportingDatabaseIsEmpty.Output,
             ReportingDatabaseIsEmpty.Variables> {
+        public struct Input { }
 
         #region Enums
 
@@ -65,6 +66,7 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures {
         ReportingStoredProcedure
             <ServiceAccountDomainSidGet, ServiceAccountDomainSidGet.Input, ServiceAccountDomainSidGet.Output,
                 ServiceAccountDomainSidGet.Variables> {
+        public struct Input { }
 
         #region Enums
 

@@ -9,6 +9,7 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
     /// </summary>
     public partial class AuditServerScopeList : ReportingStoredProcedure<AuditServerScopeList, AuditServerScopeList.Input, AuditServerScopeList.Output, AuditServerScopeList.Variables>
     {
+        public struct Input { } public enum Variables { }
         /// <summary>
         /// On condition that the client version is correct, return a list of audit server scopes.
         /// </summary>

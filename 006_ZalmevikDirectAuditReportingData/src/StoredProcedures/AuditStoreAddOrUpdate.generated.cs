@@ -1,3 +1,4 @@
+using Zalmevik.DirectAudit.Common.SqlClr;
 namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
 {
 	/// <summary>

@@ -12,6 +12,7 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
 
     public partial class AuditStoreScopeList : ReportingStoredProcedure<AuditStoreScopeList, AuditStoreScopeList.Input, AuditStoreScopeList.Output, AuditStoreScopeList.Variables>
     {
+        public struct Input { } public enum Variables { }
         /// <summary>
         /// Returns every scope row of every audit store, unfiltered, straight to the caller;
         /// callers such as AuditStoreScopeSet filter by store themselves.

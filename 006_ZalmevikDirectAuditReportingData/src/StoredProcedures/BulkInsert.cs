@@ -15,6 +15,7 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
     /// </summary>
     public partial class BulkInsert : ReportingStoredProcedure<BulkInsert, BulkInsert.Input, BulkInsert.Output, BulkInsert.Variables>
     {
+        public struct Output { }
         /// <summary>
         /// Encapsulated input variables of the stored procedure
         /// </summary>

@@ -11,6 +11,7 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
     /// </summary>
     public class DatabaseTypeGet : ReportingStoredProcedure<DatabaseTypeGet, DatabaseTypeGet.Input, DatabaseTypeGet.Output, DatabaseTypeGet.Variables>
     {
+        public struct Input { }
         [StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid)]
         public static void StoredProcedure(out int type)
         {

@@ -12,6 +12,7 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
     /// </summary>
     public class DatabaseVersionGet : ReportingStoredProcedure<DatabaseVersionGet, DatabaseVersionGet.Input, DatabaseVersionGet.Output, DatabaseVersionGet.Variables>
     {
+        public struct Input { } public enum Variables { }
         [StoredProcedure(ExecuteBy = "reportingengine", ExecuteAs = WellKnownSidType.LocalSystemSid)]
         public static void StoredProcedure()
         {

@@ -8,6 +8,7 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
 {
     public partial class InstallationIdGet : ReportingStoredProcedure<InstallationIdGet, InstallationIdGet.Input, InstallationIdGet.Output, InstallationIdGet.Variables>
     {
+        public struct Input { }
         /// <summary>
         /// Reads the installation id saved by InstallationIdSet and returns Guid.Empty when it has
         /// not been set.

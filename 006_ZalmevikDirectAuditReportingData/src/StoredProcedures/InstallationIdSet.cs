@@ -7,6 +7,7 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
 {
     public partial class InstallationIdSet : ReportingStoredProcedure<InstallationIdSet, InstallationIdSet.Input, InstallationIdSet.Output, InstallationIdSet.Variables>
     {
+        public struct Output { }
         /// <summary>
         /// Writes the installation id only once; when the property already exists the call leaves
         /// it untouched and reports nothing.

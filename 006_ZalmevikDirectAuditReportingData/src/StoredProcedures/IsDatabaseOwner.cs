@@ -10,6 +10,7 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
     /// </summary>
     public class IsDatabaseOwner : ReportingStoredProcedure<IsDatabaseOwner, IsDatabaseOwner.Input, IsDatabaseOwner.Output, IsDatabaseOwner.Variables>
     {
+        public struct Input { }
         [SqlProcedure(Name="IsDatabaseOwner")]
         [StoredProcedure(ExecuteAs = WellKnownSidType.LocalSystemSid)]
         public static void StoredProcedure(string clientVersion, out bool result)

@@ -11,6 +11,7 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
     /// </summary>
     public partial class IsSqlServerAuthenticationEnabled : ReportingStoredProcedure<IsSqlServerAuthenticationEnabled, IsSqlServerAuthenticationEnabled.Input, IsSqlServerAuthenticationEnabled.Output, IsSqlServerAuthenticationEnabled.Variables>
     {
+        public struct Input { }
         /// <summary>
         /// On condition that the client version is correct, return whether the server accepts SQL Server authentication.
         /// </summary>

@@ -9,6 +9,7 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
     /// </summary>
     public partial class ReportingEngineList : ReportingStoredProcedure<ReportingEngineList, ReportingEngineList.Input, ReportingEngineList.Output, ReportingEngineList.Variables>
     {
+        public struct Input { } public enum Variables { }
         /// <summary>
         /// On condition that the client version is correct, return the database owner and a list of reportingengine members 
         /// </summary>

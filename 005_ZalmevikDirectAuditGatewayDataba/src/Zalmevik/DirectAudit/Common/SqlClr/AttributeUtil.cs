@@ -252,6 +252,20 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
             m_foreignKey = foreignKey;
         }
 
+        /// <summary>
+        /// For callers that name their arguments (size:, isNullable:, isIdentity:, foreignKeyTable:,
+        /// foreignKeyColumn:); a size of 0 means the column has no length.
+        /// </summary>
+        public ColumnAttribute(SqlDbType type, long size = 0, bool isNullable = false, bool isIdentity = false, Type foreignKeyTable = null, int foreignKeyColumn = 0)
+        {
+            m_type = type;
+            m_maxLength = size == 0 ? (int?)null : (int)size;
+            m_isNullable = isNullable;
+            m_isIdentity = isIdentity;
+            m_foreignTable = foreignKeyTable;
+            m_foreignKey = foreignKeyColumn;
+        }
+
         public SqlDbType Type
         {
             get
