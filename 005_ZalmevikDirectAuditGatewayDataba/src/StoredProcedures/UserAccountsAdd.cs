@@ -13,7 +13,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 {
 	public class UserAccountsAdd : GatewayStoredProcedure<UserAccountsAdd, UserAccountsAdd.Input, UserAccountsAdd.Output, UserAccountsAdd.Variables>
 	{
-		[StoredProcedure(ExecuteAs = System.Security.Principal.WellKnownSidType.LocalSystemSid, ExecuteBy = Tables.Role.User)]
+		[StoredProcedure(ExecuteAs = System.Security.Principal.WellKnownSidType.LocalSystemSid, ExecuteBy = "user")]
 		public static void StoredProcedure(string clientVersion, byte[] userBuffer, out int count)
 		{
 			CheckVersion(clientVersion);
@@ -105,7 +105,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 					@"BEGIN CATCH END CATCH",
 					
 					@"BEGIN TRY",
-					@"EXEC sp_addrolemember '" + Role.User + @"', [" + quoted + @"]",
+					@"EXEC sp_addrolemember 'user', [" + quoted + @"]",
 					@"SET", Variables.Count, @"=", Variables.Count, @"+@@ROWCOUNT",
 					@"END TRY",
 					@"BEGIN CATCH END CATCH"));

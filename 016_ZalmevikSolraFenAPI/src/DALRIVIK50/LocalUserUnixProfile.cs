@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.DirectoryServices;
-using Zalmevik.SolraFen.Util.Native;
 using Zalmevik.SolraFen.Util.AD;
 using System.Runtime.InteropServices;
 
@@ -2017,6 +2016,15 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             {
                 return Dz.RoleAssignments.CreateMzLocalUserAsgs((HierarchicalZoneComputer)InternalComputer, this.GetLocalUserAssignee());
             }
+        }
+
+        /// <summary>
+        /// A local account has no directory account whose effective roles could be resolved, so
+        /// its effective assignments are its own.
+        /// </summary>
+        public IRoleAssignments GetEffectiveUserRoleAssignments()
+        {
+            return GetUserRoleAssignments() ?? Dz.RoleAssignments.CreateEmpty();
         }
 
 
