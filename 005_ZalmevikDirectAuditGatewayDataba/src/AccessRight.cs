@@ -1120,8 +1120,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
         /// <param name="callerType">Type of the caller.</param>
         /// <param name="isAuditEvent">if set to <c>true</c> [is audit event].</param>
         /// <param name="applyGroupCriteria">if set to <c>true</c> [apply group criteria].</param>
+        /// <param name="isJoinable">false when the caller's FROM list has no SessionReviewer, so the reviewer clause is left out.</param>
         /// <returns> System.String.</returns>
-        public string GetAuditTrailsWhereClause(int auditDatabaseId, AuditTrailRight auditRight, Type callerType, bool isAuditEvent, bool applyGroupCriteria)
+        public string GetAuditTrailsWhereClause(int auditDatabaseId, AuditTrailRight auditRight, Type callerType, bool isAuditEvent = false, bool applyGroupCriteria = true, bool isJoinable = true)
         {
             string result = string.Empty;
             List<string> whereClauseList = new List<string>();
@@ -1250,7 +1251,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
                 }
             }
 
-            if (!string.IsNullOrEmpty(sessionReviewer))
+            if (!string.IsNullOrEmpty(sessionReviewer) && isJoinable)
             {
                 // The outer parentheses let callers append the clause after AND. For example, the
                 // result is "((A) OR (B))", or with reviewers "(((A) OR (B)) OR

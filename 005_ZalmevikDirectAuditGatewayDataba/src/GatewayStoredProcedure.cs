@@ -119,6 +119,14 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
             return permissions.GetAuditStoreDatabaseConnectionStringById(auditStoreDatabaseId);
         }
 
+        /// <summary>
+        /// A connection to the master database of the server.
+        /// </summary>
+        protected static string GetAuditStoreDatabaseConnectionString(string server)
+        {
+            return GetAuditStoreDatabaseConnectionString(server, "master");
+        }
+
         protected static string GetAuditStoreDatabaseConnectionString(string server, string database)
         {
             return GetAuditStoreDatabaseConnectionString(server, database, null);
@@ -889,6 +897,11 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
         ///<param name="buffer">The object to deserialize</param>
         ///<param name="permittedClasses">Classes that are permitted to be deserialized</param>
         ///<returns>The deserialized object</returns>
+        protected static object DeserializeBuffer(byte[] buffer, params string[] permittedClasses)
+        {
+            return DeserializeBuffer(buffer, (IEnumerable<string>)permittedClasses);
+        }
+
         protected static object DeserializeBuffer(byte[] buffer, IEnumerable<string> permittedClasses)
         {
             // The binder rejects any type whose full name is not in permittedClasses. A null or

@@ -45,7 +45,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             CheckVersion(clientVersion);
 
             // Check caller permissions
-            var accessRight = new Common.DataAccess.AccessRight(@"context connection=true");
+            var accessRight = new GatewayDatabase.AccessRight(@"context connection=true");
             // Either right is enough; access is refused only when the caller has neither.
             if (!accessRight.CanPerformAudit && !accessRight.CanManageAuditRole)
             {

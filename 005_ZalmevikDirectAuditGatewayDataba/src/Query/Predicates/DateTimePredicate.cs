@@ -786,9 +786,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.Predicates
                     // RangeItem                    D                  E
                     // node.Value           A               B                 C
                     {
-                        // An item overlapping on the left extends the interval being added. That
-                        // wider interval has already been added to the list and is not updated.
-                        rangeItem = new RangeItem(node.Value.Start, rangeItem.End);
+                        // An item overlapping on the left extends the interval being added, which
+                        // heads the new list.
+                        rangeItem = newList.First.Value = new RangeItem(node.Value.Start, rangeItem.End);
                     }
                     else
                     {

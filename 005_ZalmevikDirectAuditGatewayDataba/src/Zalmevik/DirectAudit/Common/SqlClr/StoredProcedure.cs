@@ -151,6 +151,11 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
         protected const string AND = "AND";
         protected const string ORDER_BY = "ORDER BY";
         protected const string EQUALS = "=";
+        protected const string Select = "SELECT";
+        protected const string From = "FROM";
+        protected const string Where = "WHERE";
+        protected const string Set = "SET";
+        protected const string Values = "VALUES";
 
         protected static string Build(params object[] values)
         {
