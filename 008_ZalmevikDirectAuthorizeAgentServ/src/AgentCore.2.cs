@@ -5,7 +5,6 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using Zalmevik.Cfw;
-using Zalmevik.Cfw.AuditTrail;
 using Zalmevik.Cfw.DirectoryServices;
 using Zalmevik.DirectAuthorize.Agent.Common;
 using Zalmevik.DirectAuthorize.Agent.Service.Properties;

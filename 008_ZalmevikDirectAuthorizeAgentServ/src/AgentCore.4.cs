@@ -9,17 +9,13 @@ using System.ServiceProcess;
 using System.Runtime.InteropServices;
 using Zalmevik.Cfw;
 using Zalmevik.Cfw.DirectoryServices;
-using Zalmevik.Cfw.Win32;
 using Zalmevik.DirectAuthorize.Agent.Common;
 using Zalmevik.DirectAuthorize.Agent.Common.RestResponses;
 using Zalmevik.DirectAuthorize.Common;
 using Zalmevik.DirectAuthorize.Mfa;
 using Zalmevik.DirectAuthorize.Session.Common;
-using Zalmevik.DirectAuditW;
 using Zalmevik.DirectAudit.Common.Dz;
 using Zalmevik.DirectAuthorize.Agent.Service.Properties;
-using Zalmevik.DirectAuditW.WPDefine;
-using Zalmevik.DirectAuditW.Auditing;
 
 namespace Zalmevik.DirectAuthorize.Agent.Service
 {

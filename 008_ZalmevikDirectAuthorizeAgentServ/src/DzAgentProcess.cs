@@ -14,24 +14,13 @@ using System.Net.Sockets;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using Zalmevik.Cfw;
-using Zalmevik.Cfw.Connect;
-using Zalmevik.Cfw.Crypto;
-using Zalmevik.Cfw.GPSupport;
-using Zalmevik.Cfw.NativeCode;
-using Zalmevik.Cfw.TraceSupport;
-using Zalmevik.Cfw.AuditTrail;
-using Zalmevik.Cfw.Time;
 using Zalmevik.DirectAuthorize.Common;
-using Zalmevik.DirectAuthorize.Common.Dz;
-using Zalmevik.DirectAuthorize.SElinux;
 using Zalmevik.DirectAuthorize.Session.Common;
-using Zalmevik.DirectAuthorize.Session.Service;
 using Zalmevik.DirectAuthorize.Mfa;
 using Zalmevik.DirectAudit.Common.Dz;
 using Zalmevik.DirectAuthorize.Agent.Common;
 using Newtonsoft.Json;
 
-using zInfoLevel = Zalmevik.Cfw.TraceSupport.TraceLevel;
 
 namespace Zalmevik.DirectAuthorize.Agent.Service
 {

@@ -95,7 +95,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service {
 
                 /// <remarks>This method exists for compatibility with the UI</remarks>
                 public Right GetRight( string rightHandle ) {
-                        if ( rightHandle == null ) new ArgumentNullException( "rightHandle" );
+                        if ( rightHandle == null ) throw new ArgumentNullException( "rightHandle" );
                         var rightReference = new RightReference( rightHandle );
                         var zoneNode = GetZoneNode( rightReference.ZoneName );
 
@@ -455,6 +455,23 @@ namespace Zalmevik.DirectAuthorize.Agent.Service {
                         }
 
                         return roleAssignments;
+                }
+
+                /// <summary>
+                /// Finds the assignees of a zone by their handles (the upn of their assignments)
+                /// </summary>
+                public IEnumerable<Result<string, Assignee>> GetAssignees( string zoneHandle, IEnumerable<string> assigneeHandles ) {
+                        var assignments = GetAllAssignments( zoneHandle );
+                        var results = new List<Result<string, Assignee>>();
+                        foreach ( var assigneeHandle in assigneeHandles ) {
+                                var assignment = assignments.FirstOrDefault( a => a.AssigneeHandle == assigneeHandle );
+                                if ( assignment == null ) {
+                                        results.Add( new Result<string, Assignee> { Key = assigneeHandle, Exception = new Exception( SafeFormat.Format( "Assignee '{0}' not found", assigneeHandle ) ) } );
+                                } else {
+                                        results.Add( new Result<string, Assignee> { Key = assigneeHandle, Value = new Assignee { AssigneeHandle = assigneeHandle, Sid = assignment.Sid, IsGroup = assignment.SidIsGroup } } );
+                                }
+                        }
+                        return results;
                 }
 
 		/// <summary>

@@ -8,9 +8,18 @@ namespace Zalmevik.Cfw
     /// its string form.
     /// </summary>
     [Serializable]
-    public class SerializableSid : IEquatable<SerializableSid>
+    public class SerializableSid : Serializable, IEquatable<SerializableSid>
     {
-        private readonly string m_sid;
+        private string m_sid;
+
+        public SerializableSid()
+        {
+        }
+
+        public SerializableSid(string sid)
+        {
+            m_sid = sid;
+        }
 
         public SerializableSid(SecurityIdentifier sid)
         {

@@ -6,8 +6,12 @@ namespace Zalmevik.Cfw.DirectoryServices
     /// An account name in the form DOMAIN\user (or a plain name for a local account).
     /// </summary>
     [Serializable]
-    public class SamName : IEquatable<SamName>
+    public class SamName : Serializable, IEquatable<SamName>
     {
+        public SamName()
+        {
+        }
+
         public SamName(string name)
         {
             if (name == null) throw new ArgumentNullException("name");

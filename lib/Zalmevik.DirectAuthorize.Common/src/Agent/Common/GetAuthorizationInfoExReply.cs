@@ -18,7 +18,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
 
         public AuthorizationRoleInfo RoleInfo { get; set; }
 
-        public List<SessionAuditInfo> Sessions { get; set; }
+        public List<AuthorizationSession> Sessions { get; set; }
 
         public string Version { get; set; }
 

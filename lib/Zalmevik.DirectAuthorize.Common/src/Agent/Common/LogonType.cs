@@ -3,8 +3,8 @@ using System;
 namespace Zalmevik.DirectAuthorize.Agent.Common
 {
     /// <summary>
-    /// The kinds of logon a role permits or a session has. Physical is console or remote
-    /// (interactive) logon; a per-kind value of None means the logon is denied.
+    /// The kinds of logon a role permits or a session has: console (physical) and remote
+    /// (network) logon. A per-kind value of None means that logon is denied.
     /// </summary>
     [Serializable]
     [Flags]
@@ -18,7 +18,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
         Remote = 2,
         RemoteLogon = Remote,
         RemoteInteractive = Remote,
-        Physical = Console | Remote,
-        Network = 4
+        Physical = Console,
+        Network = Remote
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Principal;
 using Zalmevik.Cfw;
 using Zalmevik.Cfw.DirectoryServices;
 using Zalmevik.DirectAuthorize.Common;
@@ -7,11 +8,25 @@ using Zalmevik.DirectAuthorize.Common;
 namespace Zalmevik.DirectAuthorize.Agent.Common
 {
     /// <summary>
-    /// A role as the clients see it: name, zone and description.
+    /// A role as the clients list it: its name and zone.
     /// </summary>
     [Serializable]
     public class Role
     {
+        public string Name { get; set; }
 
+        public string ZoneDn { get; set; }
+
+        public string Description { get; set; }
+
+        public string ZoneName
+        {
+            get { return RoleReference.GetZoneName(ZoneDn); }
+        }
+
+        public override string ToString()
+        {
+            return SafeFormat.Format("{0}/{1}", Name, ZoneName);
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Principal;
 using Zalmevik.Cfw;
 using Zalmevik.Cfw.DirectoryServices;
 using Zalmevik.DirectAuthorize.Common;
@@ -7,11 +8,11 @@ using Zalmevik.DirectAuthorize.Common;
 namespace Zalmevik.DirectAuthorize.Agent.Common.RestResponses
 {
     /// <summary>
-    /// The cloud tenant's reply to one answer of an authentication.
+    /// The reply to one answer of an authentication.
     /// </summary>
     [Serializable]
     public class AuthenticationResponse : Response
     {
-
+        public AuthenticationResult Result { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Principal;
 using Zalmevik.Cfw;
 using Zalmevik.Cfw.DirectoryServices;
 using Zalmevik.DirectAuthorize.Common;
@@ -7,11 +8,11 @@ using Zalmevik.DirectAuthorize.Common;
 namespace Zalmevik.DirectAuthorize.Agent.Common.RestResponses
 {
     /// <summary>
-    /// A plain reply of the cloud tenant: success or failure and its message.
+    /// A plain reply of the cloud tenant.
     /// </summary>
     [Serializable]
     public class CallResponse : Response
     {
-
+        public CallResult Result { get; set; }
     }
 }

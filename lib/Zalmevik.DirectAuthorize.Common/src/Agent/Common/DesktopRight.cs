@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Principal;
 using Zalmevik.Cfw;
 using Zalmevik.Cfw.DirectoryServices;
 using Zalmevik.DirectAuthorize.Common;
@@ -7,10 +8,10 @@ using Zalmevik.DirectAuthorize.Common;
 namespace Zalmevik.DirectAuthorize.Agent.Common
 {
     /// <summary>
-    /// A user session and whether it is audited.
+    /// A right to create a privileged desktop under the role.
     /// </summary>
     [Serializable]
-    public class SessionAuditInfo
+    public class DesktopRight : Right
     {
 
     }

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace Zalmevik.Cfw
+{
+    /// <summary>
+    /// DOC
+    /// </summary>
+    public class ExtendedFileInfo
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+
+namespace Zalmevik.Cfw
+{
+    /// <summary>
+    /// DOC
+    /// </summary>
+    [Serializable]
+    public class RegistryWatcher
+    {
+    }
+}

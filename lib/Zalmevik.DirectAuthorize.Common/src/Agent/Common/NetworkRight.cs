@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Principal;
+using Zalmevik.Cfw;
+using Zalmevik.Cfw.DirectoryServices;
+using Zalmevik.DirectAuthorize.Common;
+
+namespace Zalmevik.DirectAuthorize.Agent.Common
+{
+    /// <summary>
+    /// A right to access network resources under the role.
+    /// </summary>
+    [Serializable]
+    public class NetworkRight : Right
+    {
+
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Principal;
+using Zalmevik.Cfw;
+using Zalmevik.Cfw.DirectoryServices;
+using Zalmevik.DirectAuthorize.Common;
+
+namespace Zalmevik.DirectAuthorize.Agent.Common.RestResponses
+{
+    /// <summary>
+    /// The tenant's reply to a certificate request.
+    /// </summary>
+    [Serializable]
+    public class IssueCertResponse : Response
+    {
+        public string Result { get; set; }
+    }
+}
