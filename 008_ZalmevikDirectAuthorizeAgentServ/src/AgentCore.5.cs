@@ -356,7 +356,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                         // We are connected to our zone domains.
                         //
                         CurrentZoneCanonicalName = zoneHierarchy.Last().Name;
-                        Zone = zoneComputerScp.ToString();
+                        AgentSettings.Zone = zoneComputerScp.ToString();
                         //
                         // If we were able to load new zone assignments, update our role provider with the
                         // new assignments.

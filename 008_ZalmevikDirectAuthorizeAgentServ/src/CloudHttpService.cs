@@ -222,9 +222,9 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
 			{
 				var connectors = connectorOverride.Split(',');
 				ConnectorStatus = new List<ConnectorStatus>();
-				foreach (var connector in connectors)
+				foreach (var connectorUrl in connectors)
 				{
-					ConnectorStatus.Add(new ConnectorStatus(GetConnector(new Uri(tenantOverride), new Uri(connector))));
+					ConnectorStatus.Add(new ConnectorStatus(GetConnector(new Uri(tenantOverride), new Uri(connectorUrl))));
 				}
 
 				Log.Verbose("Use connector override value: '{0}'", connectorOverride);

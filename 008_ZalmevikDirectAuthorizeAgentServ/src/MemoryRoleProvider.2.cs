@@ -381,7 +381,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                 var sids = GetUserSids(userSid, AgentSettings.CacheExpiration, true);
                 // Get all active local user roles for the client. Get the roles only
                 // Including the ones whose names can be resolved.
-                var roles = GetActiveLocalUserRoles(zoneAssignments, sids);
+                var roles = GetActiveLocalUserRoles(zoneAssignments, sids, ServerAudit.IsAuditingAvailable());
                 foreach (var roleReference in roleReferences)
                 {
                     // If the client roles contains the role reference we are interested in,
@@ -462,7 +462,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             // Get all local roles
             var sids = GetUserSids(userSid, AgentSettings.CacheExpiration, true);
             // Only roles that grant local access are considered for application rights.
-            var localRoles = GetActiveLocalUserRoles(zoneAssignments, sids, isAuditingAvailable, localAccessOnly: true).Values;
+            var localRoles = GetActiveLocalUserRoles(zoneAssignments, sids, isAuditingAvailable).Values;
 
             ApplicationHelper.GetAssociateCommand(application, arguments, out var associateExe, out var associatePath);
             var matchingRoles = GetMatchingRoles(localRoles, application, arguments, associateExe, associatePath);
@@ -516,7 +516,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
 
             // Get all local roles
             var sids = GetUserSids(userSid, AgentSettings.CacheExpiration, true);
-            var localRoles = GetActiveLocalUserRoles(zoneAssignments, sids, isAuditingAvailable, localAccessOnly: true).Values;
+            var localRoles = GetActiveLocalUserRoles(zoneAssignments, sids, isAuditingAvailable).Values;
 
             foreach (var role in localRoles)
             {

@@ -114,7 +114,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             //Store the connectors in the in-memory cache
             lock (m_zoneMutex)
             {
-                string tenant = GetZoneTenant(currentHierarchy);
+                Uri tenant = GetZoneTenant(currentHierarchy);
                 // Connectors are compared by tenant rather than by the whole hierarchy, so a zone
                 // change within the same tenant still keeps the freshly loaded connector list.
                 if (tenant != GetZoneTenant(m_zoneHierarchy))

@@ -75,7 +75,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
 
                 // The right matches if any one candidate property set passes. If the helper
                 // returns no sets, no right matches, not even one without a filter.
-                return possibleProperties.Values.Any(p => IsApplicationMatch(
+                return possibleProperties.Values.Any(p => MemoryRoleProvider.IsApplicationMatch(
                     application, arguments, associateApplication, associateArguments, p, right));
             }
 

@@ -129,7 +129,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             }
 
             // Add the desktops
-            string[] desktopNames = m_dzSessionClient.GetDesktops();
+            List<string> desktopNames = m_dzSessionClient.GetDesktops();
             foreach (string desktopName in desktopNames)
             {
                 // A duplicate name from the client makes Add throw ArgumentException, which fails

@@ -1,13 +1,17 @@
 using System;
-using System.Collections.Generic;
 
 namespace Zalmevik.Cfw
 {
     /// <summary>
-    /// DOC
+    /// The outcome of looking up one key: its value, or the exception that stood in its way.
     /// </summary>
     [Serializable]
     public class Result<TKey, TValue>
     {
+        public TKey Key { get; set; }
+
+        public TValue Value { get; set; }
+
+        public Exception Exception { get; set; }
     }
 }

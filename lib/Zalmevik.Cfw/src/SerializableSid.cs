@@ -8,7 +8,7 @@ namespace Zalmevik.Cfw
     /// its string form.
     /// </summary>
     [Serializable]
-    public class SerializableSid : Serializable, IEquatable<SerializableSid>
+    public class SerializableSid : Serializable, IEquatable<SerializableSid>, IComparable<SerializableSid>
     {
         private string m_sid;
 
@@ -44,6 +44,21 @@ namespace Zalmevik.Cfw
         public override int GetHashCode()
         {
             return m_sid == null ? 0 : m_sid.ToUpperInvariant().GetHashCode();
+        }
+
+        public int CompareTo(SerializableSid other)
+        {
+            return string.Compare(m_sid, other == null ? null : other.m_sid, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static implicit operator SerializableSid(SecurityIdentifier sid)
+        {
+            return sid == null ? null : new SerializableSid(sid);
+        }
+
+        public static explicit operator SecurityIdentifier(SerializableSid sid)
+        {
+            return sid == null ? null : sid.Value;
         }
 
         public override string ToString()

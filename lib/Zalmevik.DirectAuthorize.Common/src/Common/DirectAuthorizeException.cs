@@ -1,13 +1,23 @@
 using System;
-using System.Collections.Generic;
 
 namespace Zalmevik.DirectAuthorize.Common
 {
     /// <summary>
-    /// DOC
+    /// An error of the authorization agent whose message is meant for the user.
     /// </summary>
     [Serializable]
-    public class DirectAuthorizeException
+    public class DirectAuthorizeException : Exception
     {
+        public DirectAuthorizeException()
+        {
+        }
+
+        public DirectAuthorizeException(string message) : base(message)
+        {
+        }
+
+        public DirectAuthorizeException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
     }
 }

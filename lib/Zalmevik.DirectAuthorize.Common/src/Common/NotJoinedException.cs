@@ -1,13 +1,23 @@
 using System;
-using System.Collections.Generic;
 
 namespace Zalmevik.DirectAuthorize.Common
 {
     /// <summary>
-    /// DOC
+    /// Thrown when the computer is not joined to a zone.
     /// </summary>
     [Serializable]
-    public class NotJoinedException
+    public class NotJoinedException : Exception
     {
+        public NotJoinedException()
+        {
+        }
+
+        public NotJoinedException(string message) : base(message)
+        {
+        }
+
+        public NotJoinedException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
     }
 }

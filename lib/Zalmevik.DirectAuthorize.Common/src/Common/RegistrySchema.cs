@@ -1,12 +1,13 @@
-using System;
-using System.Collections.Generic;
-
 namespace Zalmevik.DirectAuthorize.Common
 {
     /// <summary>
-    /// DOC
+    /// The registry keys of the authorization agent and its tools.
     /// </summary>
     public static class RegistrySchema
     {
+        public static class Agent
+        {
+            public const string AGENT_REG_KEY = @"Software\Zalmevik\DirectAuthorize\Agent";
+        }
     }
 }

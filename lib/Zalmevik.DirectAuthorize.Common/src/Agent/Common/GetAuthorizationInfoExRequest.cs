@@ -14,7 +14,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     [Serializable]
     public class GetAuthorizationInfoExRequest : AgentMessage
     {
-        public string SamName { get; set; }
+        public SamName SamName { get; set; }
 
         public override string ToString()
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Principal;
 using Zalmevik.Cfw;
 using Zalmevik.Cfw.DirectoryServices;
 using Zalmevik.DirectAuthorize.Common;
@@ -7,11 +8,13 @@ using Zalmevik.DirectAuthorize.Common;
 namespace Zalmevik.DirectAuthorize.Agent.Common
 {
     /// <summary>
-    /// A recent logon that the agent remembers.
+    /// A user that logged on recently, and when.
     /// </summary>
     [Serializable]
     public class RecentLogonInfo
     {
+        public SerializableSid Sid { get; set; }
 
+        public DateTime? LastLogon { get; set; }
     }
 }

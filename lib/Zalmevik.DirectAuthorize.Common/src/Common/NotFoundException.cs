@@ -1,0 +1,23 @@
+using System;
+
+namespace Zalmevik.DirectAuthorize.Common
+{
+    /// <summary>
+    /// Thrown when an object asked for does not exist.
+    /// </summary>
+    [Serializable]
+    public class NotFoundException : Exception
+    {
+        public NotFoundException()
+        {
+        }
+
+        public NotFoundException(string message) : base(message)
+        {
+        }
+
+        public NotFoundException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}
