@@ -8,9 +8,7 @@ using System.Transactions;
 using Microsoft.SqlServer.Server;
 using Zalmevik.DirectAudit.Common;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.System;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
-using Zalmevik.DirectAudit.Common.Json;
 
 namespace Zalmevik.DirectAudit.GatewayDatabase
 {
@@ -114,7 +112,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
 
               SqlContext.Pipe.ExecuteAndSend(cmd);
 
-              SqlHelper.GetValue(cmd, Variables.Count, out count);
+              SqlHelper.GetValue(cmd, Variables.Count, ref count);
             }
 
             // This is reached only if the batch did not throw. If the scope is disposed without

@@ -9,6 +9,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
     using System.Security.Principal;
     using Zalmevik.DirectAudit.Common;
     using Zalmevik.DirectAudit.Common.SqlClr;
+    using AccessRight = Zalmevik.DirectAudit.GatewayDatabase.AccessRight;
     using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 
     /// <summary>
@@ -144,6 +145,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 }
             }
         }
+        public struct Input { }
     }
 
     /// <summary>
@@ -251,6 +253,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 SqlContext.Pipe.ExecuteAndSend(command);
             }
         }
+        public struct Input { }
+        public struct Output { }
+        public enum Variables { }
     }
 
     /// <summary>
@@ -289,5 +294,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 RaiseError(ex);
             }
         }
+        public struct Input { }
     }
 }

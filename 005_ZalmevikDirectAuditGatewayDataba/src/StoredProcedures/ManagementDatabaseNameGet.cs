@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Security.Principal;
 using Zalmevik.DirectAudit.Common;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.GatewayDatabase.Strings;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 using Microsoft.SqlServer.Server;
 
@@ -32,10 +31,10 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 // output parameter, no need to pass any value here.
                 command.Parameters.AddRange(Parameters(new Input()));
                 SqlContext.Pipe.ExecuteAndSend(command);
-                SqlHelper.GetValue(command, Variables.Count, out count);
+                SqlHelper.GetValue(command, Variables.Count, ref count);
                 if (count > 0)
                 {
-                    SqlHelper.GetValue(command, Variables.Name, out displayName);
+                    SqlHelper.GetValue(command, Variables.Name, ref displayName);
                 }
             }
         }
@@ -59,5 +58,6 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [Variable(Direction.Output)]
             Count
         }
+        public struct Input { }
     }
 }

@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Security.Principal;
 using Zalmevik.DirectAudit.Common;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.GatewayDatabase.Strings;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
 using Microsoft.SqlServer.Server;
 
@@ -40,7 +39,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 // Count is read back from its output parameter after the command runs. The
                 // last-update time is refreshed only when count is above zero, so a write that
                 // affected nothing leaves it untouched.
-                SqlHelper.GetValue(command, Variables.Count, out count);
+                SqlHelper.GetValue(command, Variables.Count, ref count);
                 if (count > 0)
                 {
                     SetInstallationLastUpdate();
