@@ -15,10 +15,7 @@ using System.Threading;
 using Zalmevik.Cfw;
 using Zalmevik.Cfw.DirectoryServices;
 using Zalmevik.Cfw.DirectoryServices.ActiveDirectory;
-using Zalmevik.Cfw.NativeCode;
-using Zalmevik.Data;
 using Zalmevik.DirectAuthorize.Agent.Common;
-using Zalmevik.DirectAuthorize.Agent.Mfa;
 using Zalmevik.DirectAuthorize.Agent.Service.Properties;
 using Zalmevik.DirectAuthorize.Common;
 using Zalmevik.DirectAuthorize.Mfa;
@@ -359,7 +356,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                         // We are connected to our zone domains.
                         //
                         CurrentZoneCanonicalName = zoneHierarchy.Last().Name;
-                        Zone = zoneComputerScp.ToString();
+                        AgentSettings.Zone = zoneComputerScp.ToString();
                         //
                         // If we were able to load new zone assignments, update our role provider with the
                         // new assignments.
