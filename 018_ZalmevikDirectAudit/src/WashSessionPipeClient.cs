@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using Zalmevik.Cfw;
 using Zalmevik.Cfw.Core;
 using Zalmevik.DirectAudit.Common.Logic;
+using Zalmevik.DirectAudit.Wash.WashContract;
 
 
 namespace Zalmevik.DirectAudit

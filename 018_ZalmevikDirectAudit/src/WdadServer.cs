@@ -12,14 +12,11 @@ using System.IO.Pipes;
 using System.Security;
 using System.Security.Permissions;
 using Zalmevik.Cfw;
-using Zalmevik.Cfw.AuditTrail;
-using Zalmevik.Cfw.Vegas.Client;
 using Zalmevik.Cfw.Vegas.Common;
 using Zalmevik.DirectAudit.AuditDatabase;
 using Zalmevik.DirectAudit.Common;
 using Zalmevik.DirectAudit.Common.Dz;
 using Zalmevik.DirectAudit.Common.Logic;
-using Zalmevik.Cfw.NativeCode;
 using Zalmevik.DirectAudit.Wash.WashContract;
 
 namespace Zalmevik.DirectAudit

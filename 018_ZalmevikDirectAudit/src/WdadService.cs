@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.ServiceProcess;
 using Zalmevik.Cfw;
 using Zalmevik.DirectAudit.Common.Logic;
+using Zalmevik.DirectAudit.Wash.WashContract;
 
 namespace Zalmevik.DirectAudit
 {
