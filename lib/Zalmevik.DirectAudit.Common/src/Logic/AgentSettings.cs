@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Win32;
 using Zalmevik.Cfw;
+using Zalmevik.Cfw.DirectoryServices;
 using Zalmevik.Cfw.Vegas.Common;
 using Zalmevik.DirectAudit.AuditDatabase;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Zalmevik.Cfw;
 using Zalmevik.Cfw.DirectoryServices;
-using Zalmevik.Cfw.Vegas.Common;
 
 namespace Zalmevik.DirectAudit.Common.Logic.Api.AD
 {
