@@ -1,11 +1,12 @@
 using System;
 
-namespace Zalmevik.Cfw.Vegas.Common
+namespace Zalmevik.Cfw.DirectoryServices
 {
     /// <summary>
     /// A directory object's GUID with the domain it lives in, written "domain/guid" (the domain
     /// may be absent: "guid").
     /// </summary>
+    [Serializable]
     public class AdGuid
     {
         public AdGuid(string text)
