@@ -41,9 +41,12 @@ namespace Zalmevik.SolraFen.Util.AD
         {
             get
             {
-                if (m_attributeSetTable == null)
+                lock (g_lock)
                 {
-                    Bind();
+                    if (m_attributeSetTable == null)
+                    {
+                        Bind();
+                    }
                 }
                 return m_attributeSetTable;
             }
@@ -53,9 +56,12 @@ namespace Zalmevik.SolraFen.Util.AD
         {
             get
             {
-                if (m_objectTypeTable == null)
+                lock (g_lock)
                 {
-                    Bind();
+                    if (m_objectTypeTable == null)
+                    {
+                        Bind();
+                    }
                 }
                 return m_objectTypeTable;
             }

@@ -10,7 +10,6 @@ namespace Zalmevik.SolraFen.Util.AD
     {
         public static Guid SchemaIdGuid(string propertyName)
         {
-            AdSchemaHelper.ValidatePropertyName(propertyName);
             return AdSchemaHelper.GetPropertyGuid(propertyName);
         }
     }
