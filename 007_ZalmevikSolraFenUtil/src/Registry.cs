@@ -64,6 +64,7 @@ namespace Zalmevik.SolraFen.Util
 
         private const string ENABLE_GROUP_MEMBERSHIP_ASSOCIATION = "EnableGroupMembershipAssociation";
         private const string SEARCH_COMPUTER_USING_CN = "SearchComputerUsingCn";
+        private const string EXACT_MATCH_ONLY = "ExactMatchOnly";
         private const string OPEN_ZONE_BATCH_SIZE = "OpenZoneBatchSize";
 
         // Registry value listing the trusts to ignore
@@ -330,6 +331,32 @@ namespace Zalmevik.SolraFen.Util
                 }
 
                 return search;
+            }
+        }
+
+        /// <summary>
+        /// Gets whether an import candidate must match exactly (by name only); any positive DWORD
+        /// means true.
+        /// </summary>
+        public static bool IsExactMatchOnly
+        {
+            get
+            {
+                bool exact = false;
+                try
+                {
+                    RegistryKey rootKey = Registry.GetRootRegistryKey(false);
+                    if (rootKey != null)
+                    {
+                        exact = (int)rootKey.GetValue(EXACT_MATCH_ONLY, 0) > 0;
+                    }
+                }
+                catch (System.Security.SecurityException e)
+                {
+                    Zalmevik.SolraFen.Util.Trace.Warning("Failed to retrieve the registry for value ExactMatchOnly", e);
+                }
+
+                return exact;
             }
         }
 

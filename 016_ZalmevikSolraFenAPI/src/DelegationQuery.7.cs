@@ -140,7 +140,7 @@ namespace Zalmevik.SolraFen.API
         public static bool ComputerAsNisServerRightByTokenGroup(Connection conn, DirectoryEntry nisGroupEntry, DirectoryEntry trustee)
         {
             AccessRight right = GetComputerAsNisServerRightForNisGroup();
-            AccessRights accessRights = AuthzManager.BuildQuery(conn, trustee,
+            AccessQuery accessRights = AuthzManager.BuildQuery(conn, trustee,
                 nisGroupEntry, new AccessRight[] { right });
             return accessRights.IsAllowed();
         }
@@ -151,7 +151,7 @@ namespace Zalmevik.SolraFen.API
         public bool ComputerAsNisServerRight(DirectoryEntry nisGroupEntry, SecurityIdentifier trustee)
         {
             AccessRight right = GetComputerAsNisServerRightForNisGroup();
-            AccessRights accessRights = AuthzManager.BuildQuery(m_accessCheckCache, trustee, 
+            AccessQuery accessRights = AuthzManager.BuildQuery(m_accessCheckCache, trustee, 
                 nisGroupEntry, new AccessRight[] { right });
             return accessRights.IsAllowed();
         }
@@ -163,7 +163,7 @@ namespace Zalmevik.SolraFen.API
         public bool ComputerAsNisServerEffectiveRight(DirectoryEntry nisGroupEntry, DirectoryEntry trustee, out SecurityIdentifier[] sids)
         {
             AccessRight right = GetComputerAsNisServerRightForNisGroup();
-            AccessRights accessRights = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee,
+            AccessQuery accessRights = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee,
                 nisGroupEntry, new AccessRight[] { right });
             return accessRights.IsAllowed(out sids);
         }
@@ -190,7 +190,7 @@ namespace Zalmevik.SolraFen.API
         public static bool EnforceRolesAndRightsRightByTokenGroup(Connection conn, DirectoryEntry zoneEntry, DirectoryEntry trustee)
         {
             AccessRight right = GetEnforceRolesAndRightsRightForZone();
-            AccessRights accessRights = AuthzManager.BuildQuery(conn, trustee,
+            AccessQuery accessRights = AuthzManager.BuildQuery(conn, trustee,
                 zoneEntry, new AccessRight[] { right });
             return accessRights.IsAllowed();
         }
@@ -198,7 +198,7 @@ namespace Zalmevik.SolraFen.API
         public bool EnforceRolesAndRightsRight(DirectoryEntry zoneEntry, SecurityIdentifier trustee)
         {
             AccessRight right = GetEnforceRolesAndRightsRightForZone();
-            AccessRights accessRights = AuthzManager.BuildQuery(m_accessCheckCache, trustee,
+            AccessQuery accessRights = AuthzManager.BuildQuery(m_accessCheckCache, trustee,
                 zoneEntry, new AccessRight[] { right });
             return accessRights.IsAllowed();
         }
@@ -209,7 +209,7 @@ namespace Zalmevik.SolraFen.API
         public bool EnforceRolesAndRightsEffectiveRight(DirectoryEntry zoneEntry, DirectoryEntry trustee, out SecurityIdentifier[] sids)
         {
             AccessRight right = GetEnforceRolesAndRightsRightForZone();
-            AccessRights accessRights = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee,
+            AccessQuery accessRights = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee,
                 zoneEntry, new AccessRight[] { right });
             return accessRights.IsAllowed(out sids);
         }
@@ -235,7 +235,7 @@ namespace Zalmevik.SolraFen.API
         public static bool ManageRoleAssignmentsRightByTokenGroup(Connection conn, DirectoryEntry roleContainerEntry, DirectoryEntry trustee)
         {
             AccessRight right = GetManageRoleAssignmentsRightForRoleContainer();
-            AccessRights accessRights = AuthzManager.BuildQuery(conn, trustee,
+            AccessQuery accessRights = AuthzManager.BuildQuery(conn, trustee,
                 roleContainerEntry, new AccessRight[] { right });
             return accessRights.IsAllowed();
         }
@@ -341,7 +341,7 @@ namespace Zalmevik.SolraFen.API
         public static bool DzUpdateTimeRightByTokenGroup(Connection conn, DirectoryEntry dzStoreEntry, DirectoryEntry trustee)
         {
             AccessRight right = GetDzUpdateTimeRight();
-            AccessRights accessRights = AuthzManager.BuildQuery(conn, trustee,
+            AccessQuery accessRights = AuthzManager.BuildQuery(conn, trustee,
                 dzStoreEntry, new AccessRight[] { right });
             return accessRights.IsAllowed();
         }
@@ -349,7 +349,7 @@ namespace Zalmevik.SolraFen.API
         public bool DzUpdateTimeRight(DirectoryEntry dzStoreEntry, SecurityIdentifier trustee)
         {
             AccessRight right = GetDzUpdateTimeRight();
-            AccessRights accessRights = AuthzManager.BuildQuery(m_accessCheckCache, trustee,
+            AccessQuery accessRights = AuthzManager.BuildQuery(m_accessCheckCache, trustee,
                 dzStoreEntry, new AccessRight[] { right });
             return accessRights.IsAllowed();
         }
@@ -360,7 +360,7 @@ namespace Zalmevik.SolraFen.API
         public bool DzUpdateTimeEffectiveRight(DirectoryEntry dzStoreEntry, DirectoryEntry trustee, out SecurityIdentifier[] sids)
         {
             AccessRight right = GetDzUpdateTimeRight();
-            AccessRights accessRights = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee,
+            AccessQuery accessRights = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee,
                 dzStoreEntry, new AccessRight[] { right });
             return accessRights.IsAllowed(out sids);
         }
@@ -409,7 +409,7 @@ namespace Zalmevik.SolraFen.API
         public static bool ManageRolesRightByTokenGroup(Connection conn, DirectoryEntry taskContainerEntry, DirectoryEntry trustee)
         {
             AccessRight right = GetManageRolesRightForTaskContainer();
-            AccessRights accessRights = AuthzManager.BuildQuery(conn, trustee, 
+            AccessQuery accessRights = AuthzManager.BuildQuery(conn, trustee, 
                 taskContainerEntry, new AccessRight[] { right });
             return accessRights.IsAllowed();
         }

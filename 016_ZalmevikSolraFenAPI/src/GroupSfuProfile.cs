@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.SolraFen.Util.DirectoryServices;
+using SearchFilter = Zalmevik.SolraFen.Util.AD.SearchFilter;
 using Zalmevik.SolraFen;
 using Zalmevik.SolraFen.API.Import;
 

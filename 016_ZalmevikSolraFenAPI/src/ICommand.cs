@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace Zalmevik.SolraFen.API
@@ -23,5 +24,6 @@ namespace Zalmevik.SolraFen.API
         bool DisablePathTraverse { get; set; }
         string UMask { get; set; }
         int Weight { get; set; }
+        Guid Guid { get; }
     }
 }

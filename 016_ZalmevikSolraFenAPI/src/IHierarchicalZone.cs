@@ -203,6 +203,8 @@ namespace Zalmevik.SolraFen.API
 
         ICommand CreateCommand();
         ICommands GetCommands();
+        [ComVisible(false)]
+        DirectoryEntry GetDzStoreContainer();
         ICommand GetCommand(string name);
         ICommand GetCommand(Guid id);
 

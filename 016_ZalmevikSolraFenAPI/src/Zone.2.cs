@@ -1,4 +1,5 @@
 using Zalmevik.SolraFen.Interface;
+using SchemaGuids = Zalmevik.SolraFen.Util.AD.DirectoryServices.SchemaGuids;
 namespace Zalmevik.SolraFen.API
 {
     using System;

@@ -27,7 +27,7 @@ namespace Zalmevik.SolraFen.API
             DirectoryEntry dzRolesContainer = mz.GetDzRolesContainer();
 
             // create computer task
-            Zalmevik.SolraFen.Util.AD.Delegation.DelegationTask task = new Zalmevik.SolraFen.Util.AD.Delegation.DelegationTask(conn)
+            Zalmevik.SolraFen.API.DelegationTask task = new Zalmevik.SolraFen.API.DelegationTask(conn)
             {
                 Description = TASK_MODIFY_COMPUTERS_DESC
             };
@@ -37,14 +37,14 @@ namespace Zalmevik.SolraFen.API
             // containers. Dropping either removes extended-write on that level.
             var perm = new Zalmevik.SolraFen.Util.AD.Delegation.TaskBase.Permission(
                 securableObject: dzRolesContainer,
-                accessMask: (AccessMask)unchecked(0x80000000),          // EXTENDED_WRITE
+                accessMask: unchecked((AccessMask)0x80000000),          // EXTENDED_WRITE
                 accessMode: AccessMode.Allow,
                 inheritFlags: InheritFlags.None);
             task.AddPermission(perm);
 
             perm = new Zalmevik.SolraFen.Util.AD.Delegation.TaskBase.Permission(
                 securableObject: dzRolesContainer,
-                accessMask: (AccessMask)unchecked(0x80000000),          // EXTENDED_WRITE
+                accessMask: unchecked((AccessMask)0x80000000),          // EXTENDED_WRITE
                 accessMode: AccessMode.Allow,
                 inheritFlags: InheritFlags.ContainerInherit | InheritFlags.InheritOnly);
             task.AddPermission(perm);
@@ -97,14 +97,14 @@ namespace Zalmevik.SolraFen.API
             DirectoryEntry dzStore = ((Zone)mz.Zone).GetDzStoreContainer();
 
             // create computer task
-            Zalmevik.SolraFen.Util.AD.Delegation.DelegationTask task = new Zalmevik.SolraFen.Util.AD.Delegation.DelegationTask(conn)
+            Zalmevik.SolraFen.API.DelegationTask task = new Zalmevik.SolraFen.API.DelegationTask(conn)
             {
                 Description = TASK_MODIFY_COMPUTERS_DESC
             };
 
             var perm = new Zalmevik.SolraFen.Util.AD.Delegation.TaskBase.Permission(
                 securableObject: dzStore,
-                accessMask: (AccessMask)unchecked(0x80000000),          // EXTENDED_WRITE
+                accessMask: unchecked((AccessMask)0x80000000),          // EXTENDED_WRITE
                 accessMode: AccessMode.Allow,
                 inheritFlags: InheritFlags.None);
             task.AddPermission(perm);
@@ -221,7 +221,7 @@ namespace Zalmevik.SolraFen.API
             var trustee = DirectoryServices.GetStringSid(computerEntry);
 
             // create computer task
-            Zalmevik.SolraFen.Util.AD.Delegation.DelegationTask task = new Zalmevik.SolraFen.Util.AD.Delegation.DelegationTask(conn)
+            Zalmevik.SolraFen.API.DelegationTask task = new Zalmevik.SolraFen.API.DelegationTask(conn)
                 {Description = TASK_MODIFY_COMPUTERS_DESC};
 
             Zalmevik.SolraFen.Util.AD.Delegation.TaskBase.Permission perm;

@@ -9,6 +9,7 @@ using static Zalmevik.SolraFen.API.DALRIVIK50.EffectiveCache;
 using Zalmevik.SolraFen.API.EffectiveUsers;
 using System.Collections.Generic;
 
+using SchemaGuids = Zalmevik.SolraFen.Util.AD.DirectoryServices.SchemaGuids;
 namespace Zalmevik.SolraFen.API
 {
 	/// <summary>

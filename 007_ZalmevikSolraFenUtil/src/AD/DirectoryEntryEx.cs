@@ -131,7 +131,7 @@ namespace Zalmevik.SolraFen.Util.AD
             Trace.Verbose("Directory Access: RefreshCache on Entry '{0}' [Time: {1} (ms)].", de.Path, deltaTime.TotalMilliseconds.ToString());
         }
 
-        public static void RefreshCache(DirectoryEntry de, string[] propertyNames)
+        public static void RefreshCache(DirectoryEntry de, params string[] propertyNames)
         {
             DateTime beginTime = DateTime.Now;
 

@@ -5,6 +5,7 @@ using System.DirectoryServices;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
+using Zalmevik.SolraFen.Interface;
 
 namespace Zalmevik.SolraFen.Util.AD
 {
@@ -487,13 +488,13 @@ namespace Zalmevik.SolraFen.Util.AD
         }
 
         /// <summary>
-        /// The multiple values of an attribute as strings.
+        /// The multiple values of an attribute, as the type they are stored in.
         /// </summary>
-        public static string[] GetAttributeMultiValues(this DirectoryEntry entry, string propertyName)
+        public static T[] GetAttributeMultiValues<T>(this DirectoryEntry entry, string propertyName)
         {
-            List<string> values = new List<string>();
+            List<T> values = new List<T>();
             foreach (object value in DirectoryEntryEx.GetProperties(entry, propertyName))
-                values.Add(Convert.ToString(value));
+                values.Add((T)value);
             return values.ToArray();
         }
 
@@ -553,6 +554,24 @@ namespace Zalmevik.SolraFen.Util.AD
             if (propertiesToLoad != null && propertiesToLoad.Length > 0)
                 DirectoryEntryEx.RefreshCache(entry, propertiesToLoad);
             return entry;
+        }
+
+        public static string GetLdapPathFromDN(Connection conn, string dn)
+        {
+            return GetLdapPathFromDN(conn.Server, dn);
+        }
+
+        /// <summary>
+        /// A child of an entry, bound with the entry's credentials: rdn is its first DN component.
+        /// </summary>
+        public static DirectoryEntry GetDirectoryEntry(DirectoryEntry parent, string rdn)
+        {
+            return parent.Children.Find(rdn);
+        }
+
+        public static DirectoryEntry GetDirectoryEntryNoBind(IADs adsObject)
+        {
+            return GetDirectoryEntryNoBind(adsObject.ADsPath);
         }
 
         public static DirectoryEntry GetRootDSE(string server, string username, string password)

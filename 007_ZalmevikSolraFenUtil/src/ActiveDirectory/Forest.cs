@@ -33,6 +33,14 @@ namespace Zalmevik.SolraFen.Util.ActiveDirectory
         public int Functionality { get; private set; }
 
         /// <summary>
+        /// Forest functional levels, as forestFunctionality gives them.
+        /// </summary>
+        public static class FFL
+        {
+            public const int FFL_WIN2003 = 2;
+        }
+
+        /// <summary>
         /// Builds a forest from the RootDSE entry. Each naming context must be non-empty and
         /// forestFunctionality must parse as an int, otherwise an ApplicationException is thrown;
         /// COM failures while reading are wrapped in one as well.

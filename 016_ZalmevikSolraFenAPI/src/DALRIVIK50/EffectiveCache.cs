@@ -306,7 +306,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             else
             {
                 zags = new List<IRoleAssignment>();
-                foreach (var zag in az.GetAccessGroups())
+                foreach (IRoleAssignment zag in az.GetAccessGroups())
                 {
                     zags.Add(zag);
                     yield return zag;
@@ -336,7 +336,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             else
             {
                 asgs = new List<IRoleAssignment>();
-                foreach (var asg in az.GetUsers())
+                foreach (IRoleAssignment asg in az.GetUsers())
                 {
                     asgs.Add(asg);
                     yield return asg;
@@ -378,7 +378,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                     var filter = cf.Store.GetAssignmentFilter().InScope(cf)
                         .AssignedToPrincipals(new TrusteeType[] { TrusteeType.AllADUsers });
                     var asgs = RoleAssignments.Create(filter);
-                    foreach (var asg in asgs)
+                    foreach (IRoleAssignment asg in asgs)
                     {
                         asgsCache.Add(asg);
                         yield return asg;
@@ -406,7 +406,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             else
             {
                 var zones = new List<IComputerRole>();
-                foreach (var az in hz.GetComputerRoles())
+                foreach (IComputerRole az in hz.GetComputerRoles())
                 {
                     zones.Add(az);
                     yield return az;
@@ -898,7 +898,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                 var asgs = new List<IRoleAssignment>();
                 // Every assignment is kept even though only all-users ones are yielded, because
                 // the cache is shared with the user and group readers.
-                foreach (var asg in hz.GetRoleAssignments())
+                foreach (IRoleAssignment asg in hz.GetRoleAssignments())
                 {
                     asgs.Add(asg);
                     if (asg.TrusteeType == API.TrusteeType.AllADUsers)
@@ -939,7 +939,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             else
             {
                 var cachedAsgs = new List<IRoleAssignment>();
-                foreach (var asg in hz.GetRoleAssignments())
+                foreach (IRoleAssignment asg in hz.GetRoleAssignments())
                 {
                     cachedAsgs.Add(asg);
                     if (asg.TrusteeType == API.TrusteeType.User)
@@ -974,7 +974,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             else
             {
                 var cachedAsgs = new List<IRoleAssignment>();
-                foreach (var asg in hz.GetRoleAssignments())
+                foreach (IRoleAssignment asg in hz.GetRoleAssignments())
                 {
                     cachedAsgs.Add(asg);
                     if (asg.TrusteeType == API.TrusteeType.User && userDn.Equals(asg.TrusteeDn, StringComparison.OrdinalIgnoreCase))
@@ -1009,7 +1009,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             else
             {
                 var asgs = new List<IRoleAssignment>();
-                foreach (var asg in hz.GetRoleAssignments())
+                foreach (IRoleAssignment asg in hz.GetRoleAssignments())
                 {
                     asgs.Add(asg);
                     if (asg.TrusteeType == API.TrusteeType.Group)
@@ -1046,7 +1046,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             else
             {
                 var cachedAsgs = new List<IRoleAssignment>();
-                foreach (var asg in mz.GetRoleAssignments())
+                foreach (IRoleAssignment asg in mz.GetRoleAssignments())
                 {
                     cachedAsgs.Add(asg);
                     if (asg.TrusteeType == API.TrusteeType.AllADUsers)
@@ -1085,7 +1085,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             else
             {
                 var cachedAsgs = new List<IRoleAssignment>();
-                foreach (var asg in mz.GetRoleAssignments())
+                foreach (IRoleAssignment asg in mz.GetRoleAssignments())
                 {
                     cachedAsgs.Add(asg);
                     if (asg.TrusteeType == API.TrusteeType.User)
@@ -1120,7 +1120,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             else
             {
                 var cachedAsgs = new List<IRoleAssignment>();
-                foreach (var asg in mz.GetRoleAssignments())
+                foreach (IRoleAssignment asg in mz.GetRoleAssignments())
                 {
                     cachedAsgs.Add(asg);
                     if (asg.TrusteeType == API.TrusteeType.User && userDn.Equals(asg.TrusteeDn, StringComparison.OrdinalIgnoreCase))
@@ -1155,7 +1155,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                 // All assignments are kept so the other computer readers can be answered from the
                 // same cache.
                 var asgs = new List<IRoleAssignment>();
-                foreach (var asg in mz.GetRoleAssignments())
+                foreach (IRoleAssignment asg in mz.GetRoleAssignments())
                 {
                     asgs.Add(asg);
                     if (asg.TrusteeType == API.TrusteeType.Group)

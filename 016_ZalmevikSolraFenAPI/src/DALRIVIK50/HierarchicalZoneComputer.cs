@@ -4447,32 +4447,32 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             AclUIAdapter.SetPermission(cims.GetConnection(), zoneEntry.Path,
                 Zalmevik.SolraFen.Interface.AccessMask.Object_Create,
                 Zalmevik.SolraFen.Interface.AccessMode.Allow,
-                Zalmevik.SolraFen.Interface.SchemaGuids.CONTAINER_CLASS,
+                Zalmevik.SolraFen.Util.AD.DirectoryServices.SchemaGuids.CONTAINER_CLASS,
                 Zalmevik.SolraFen.Interface.InheritFlags.ObjectInherit,
                 Guid.Empty);
             AclUIAdapter.SetPermission(cims.GetConnection(), zoneEntry.Path,
                 Zalmevik.SolraFen.Interface.AccessMask.Property_Write,
                 Zalmevik.SolraFen.Interface.AccessMode.Allow,
-                Zalmevik.SolraFen.Interface.SchemaGuids.DESCRITPION,
+                Zalmevik.SolraFen.Util.AD.DirectoryServices.SchemaGuids.DESCRITPION,
                 Zalmevik.SolraFen.Interface.InheritFlags.ContainerInherit,
                 Guid.Empty);
             // Grant Write Permissions for creator. These properties are being set to the object on creation.
             AclUIAdapter.SetPermission(cims.GetConnection(), zoneEntry.Path,
                 Zalmevik.SolraFen.Interface.AccessMask.Property_Write,
                 Zalmevik.SolraFen.Interface.AccessMode.Allow,
-                Zalmevik.SolraFen.Interface.SchemaGuids.DISPLAY_NAME,
+                Zalmevik.SolraFen.Util.AD.DirectoryServices.SchemaGuids.DISPLAY_NAME,
                 Zalmevik.SolraFen.Interface.InheritFlags.ContainerInherit,
                 Guid.Empty);
             AclUIAdapter.SetPermission(cims.GetConnection(), zoneEntry.Path,
                 Zalmevik.SolraFen.Interface.AccessMask.Property_Write,
                 Zalmevik.SolraFen.Interface.AccessMode.Allow,
-                Zalmevik.SolraFen.Interface.SchemaGuids.NAME,
+                Zalmevik.SolraFen.Util.AD.DirectoryServices.SchemaGuids.NAME,
                 Zalmevik.SolraFen.Interface.InheritFlags.ContainerInherit,
                 Guid.Empty);
             AclUIAdapter.SetPermission(cims.GetConnection(), zoneEntry.Path,
                 Zalmevik.SolraFen.Interface.AccessMask.Property_Write,
                 Zalmevik.SolraFen.Interface.AccessMode.Allow,
-                Zalmevik.SolraFen.Interface.SchemaGuids.CN,
+                Zalmevik.SolraFen.Util.AD.DirectoryServices.SchemaGuids.CN,
                 Zalmevik.SolraFen.Interface.InheritFlags.ContainerInherit,
                 Guid.Empty);
 
@@ -4481,7 +4481,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             AclUIAdapter.SetPermission(cims.GetConnection(), zoneEntry.Path,
                 Zalmevik.SolraFen.Interface.AccessMask.Object_Create | Zalmevik.SolraFen.Interface.AccessMask.Object_Delete,
                 Zalmevik.SolraFen.Interface.AccessMode.Allow,
-                Zalmevik.SolraFen.Interface.SchemaGuids.SERVICE_CONNECTION_POINT,
+                Zalmevik.SolraFen.Util.AD.DirectoryServices.SchemaGuids.SERVICE_CONNECTION_POINT,
                 Zalmevik.SolraFen.Interface.InheritFlags.ObjectInherit,
                 Guid.Empty);
             // Grant ReadProp & ListChildren:

@@ -990,7 +990,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
 
                 if (de == null)
                 {
-                    DirectoryEntry groups = (computer != null) ? computer.GetLocalGroupsContainer() : m_zone.GetLocalGroupsContainer();
+                    DirectoryEntry groups = (computer != null) ? ((HierarchicalZoneComputer)computer).GetLocalGroupsContainer() : m_zone.GetLocalGroupsContainer();
                     //no need to escape initial hashes or spaces since root dse is not allowed to be the parent
                     //there is no possibility of an initial space (leading zones are not allowed)
                     //first hash is included so need to escape initial ones after the first one

@@ -4,6 +4,7 @@ using System;
 using Zalmevik.SolraFen.Util.AD;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.DirectoryServices;
+using SearchFilter = Zalmevik.SolraFen.Util.AD.SearchFilter;
 using Zalmevik.SolraFen.API.Properties;
 
 namespace Zalmevik.SolraFen.API.DALRIVIK50

@@ -11,6 +11,7 @@ using Zalmevik.SolraFen.API.Dz;
 using Zalmevik.SolraFen.API.EffectiveUsers;
 using Zalmevik.SolraFen.Interface;
 using DirectoryServices = Zalmevik.SolraFen.Util.AD.DirectoryServices;
+using static Zalmevik.SolraFen.API.DcAuditTrail;
 using System.Security.Principal;
 using Zalmevik.SolraFen.API.Import;
 

@@ -26,27 +26,27 @@ namespace Zalmevik.SolraFen.Util.AD.Delegation
             /// <summary>
             /// Leaves both the object type and the inherit object type as Guid.Empty.
             /// </summary>
-            public Permission(DirectoryEntry targetObject, AccessMask accessMask, AccessMode accessMode, InheritFlags inheritFlags) :
-                this(targetObject, accessMask, accessMode, inheritFlags, Guid.Empty)
+            public Permission(DirectoryEntry securableObject, AccessMask accessMask, AccessMode accessMode, InheritFlags inheritFlags) :
+                this(securableObject, accessMask, accessMode, inheritFlags, Guid.Empty)
             {
             }
 
             /// <summary>
             /// Leaves the inherit object type as Guid.Empty.
             /// </summary>
-            public Permission(DirectoryEntry targetObject, AccessMask accessMask, AccessMode accessMode, InheritFlags inheritFlags, Guid objectTypeGuid) :
-                this(targetObject, accessMask, accessMode, inheritFlags, objectTypeGuid, Guid.Empty)
+            public Permission(DirectoryEntry securableObject, AccessMask accessMask, AccessMode accessMode, InheritFlags inheritFlags, Guid objectType) :
+                this(securableObject, accessMask, accessMode, inheritFlags, objectType, Guid.Empty)
             {
             }
 
-            public Permission(DirectoryEntry targetObject, AccessMask accessMask, AccessMode accessMode, InheritFlags inheritFlags, Guid objectTypeGuid, Guid inheritObjectTypeGuid)
+            public Permission(DirectoryEntry securableObject, AccessMask accessMask, AccessMode accessMode, InheritFlags inheritFlags, Guid objectType, Guid inheritedObjectType)
             {
-                m_targetObject = targetObject;
+                m_targetObject = securableObject;
                 m_accessMask = accessMask;
                 m_accessMode = accessMode;
                 m_inheritFlags = inheritFlags;
-                m_objectTypeGuid = objectTypeGuid;
-                m_inheritObjectTypeGuid = inheritObjectTypeGuid;
+                m_objectTypeGuid = objectType;
+                m_inheritObjectTypeGuid = inheritedObjectType;
             }
 
             public DirectoryEntry TargetObject
@@ -145,8 +145,8 @@ namespace Zalmevik.SolraFen.Util.AD.Delegation
         /// </summary>
         public class OwnerRightPermission : Permission
         {
-            public OwnerRightPermission(DirectoryEntry targetObject, AccessMask accessMask, AccessMode accessMode, InheritFlags inheritFlags) :
-                base(targetObject, accessMask, accessMode, inheritFlags)
+            public OwnerRightPermission(DirectoryEntry securableObject, AccessMask accessMask, AccessMode accessMode, InheritFlags inheritFlags) :
+                base(securableObject, accessMask, accessMode, inheritFlags)
             {
             }
         }

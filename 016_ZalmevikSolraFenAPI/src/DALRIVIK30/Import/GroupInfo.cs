@@ -78,7 +78,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
             GroupInfo grpInfo = new GroupInfo(cims, zone);
             grpInfo.m_importSource = source;
             grpInfo.m_importTime = timestamp;
-            grpInfo.m_members = new Import.GroupMembers(null);
+            grpInfo.m_members = new API.Import.GroupMembers(null);
             return grpInfo;
         }
 
@@ -95,23 +95,23 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
 
             // Only the exact marker "$CimsGroupVersion3" counts as imported; a pending object
             // carries "$CimsPendingGroupVersion3" and is read from its keywords instead.
-            grpInfo.m_isImported = string.Equals(Import.ObjectInfoBase.GetStringFromProperty(DirectoryEntryEx.GetProperties(result, "displayName"), null), "$CimsGroupVersion3");
+            grpInfo.m_isImported = string.Equals(API.Import.ObjectInfoBase.GetStringFromProperty(DirectoryEntryEx.GetProperties(result, "displayName"), null), "$CimsGroupVersion3");
             CimsData cimsData = new CimsData(DirectoryEntryEx.GetProperties(result, "keywords"));
             // An imported group's name is its cn, because ImportObject renames the object and
             // clears the "name" keyword.
             grpInfo.m_name = grpInfo.IsImported
-                ? Import.ObjectInfoBase.GetStringFromProperty(DirectoryEntryEx.GetProperties(result, "cn"), null)
-                : Import.ObjectInfoBase.GetStringFromProperty(cimsData["name"], null);
+                ? API.Import.ObjectInfoBase.GetStringFromProperty(DirectoryEntryEx.GetProperties(result, "cn"), null)
+                : API.Import.ObjectInfoBase.GetStringFromProperty(cimsData["name"], null);
             // The -1 default stands for a missing gidNumber, which the negative-GID check in
             // GetStatus later flags as a conflict.
-            grpInfo.m_gid = Import.ObjectInfoBase.GetUnsignedIntFromProperty(DirectoryEntryEx.GetProperties(result, "gidNumber"), -1);
-             grpInfo.m_members = new Import.GroupMembers(cimsData["member"]);
-            grpInfo.m_importSource = Import.ObjectInfoBase.GetStringFromProperty(cimsData["src"], null);
+            grpInfo.m_gid = API.Import.ObjectInfoBase.GetUnsignedIntFromProperty(DirectoryEntryEx.GetProperties(result, "gidNumber"), -1);
+             grpInfo.m_members = new API.Import.GroupMembers(cimsData["member"]);
+            grpInfo.m_importSource = API.Import.ObjectInfoBase.GetStringFromProperty(cimsData["src"], null);
             // A missing timestamp leaves m_importTime at its default instead of stopping the whole
             // retrieval.
             try
             {
-                grpInfo.m_importTime = Import.ObjectInfoBase.GetDateTimeFromProperty(cimsData["ts"], DateTime.MinValue);
+                grpInfo.m_importTime = API.Import.ObjectInfoBase.GetDateTimeFromProperty(cimsData["ts"], DateTime.MinValue);
             }
             catch(ApplicationException ex)
             {
@@ -122,7 +122,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
             {
                 // After import the candidate is recorded only as a "parentLink" identifier, so its
                 // DN has to be resolved again; an unresolvable link leaves the candidate DN null.
-                string parentLink = Import.ObjectInfoBase.GetStringFromProperty(cimsData["parentLink"], null);
+                string parentLink = API.Import.ObjectInfoBase.GetStringFromProperty(cimsData["parentLink"], null);
                 if ( !string.IsNullOrEmpty(parentLink) )
                 {
                     DirectoryEntry candidate = CimsDataObject.GetDirectoryEntryFromIdentifier(parentLink, cims);            
@@ -131,10 +131,10 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
             }
             else
             {
-                grpInfo.m_candidateDN = Import.ObjectInfoBase.GetStringFromProperty(cimsData["candidate"], null);
+                grpInfo.m_candidateDN = API.Import.ObjectInfoBase.GetStringFromProperty(cimsData["candidate"], null);
             }
-            grpInfo.m_statusId = Import.ObjectInfoBase.GetIntFromProperty(cimsData["statusId"], 0);
-            grpInfo.m_statusDesc = Import.ObjectInfoBase.GetStringFromProperty(cimsData["status"], null);
+            grpInfo.m_statusId = API.Import.ObjectInfoBase.GetIntFromProperty(cimsData["statusId"], 0);
+            grpInfo.m_statusDesc = API.Import.ObjectInfoBase.GetStringFromProperty(cimsData["status"], null);
             return grpInfo;
         }
 
@@ -209,7 +209,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
                 // throws NullReferenceException.
                 members.Add(memberNode.InnerText.ToString() + memberNode.Attributes["CandidateDN"].Value.ToString());
             }
-            grpInfo.m_members = new Import.GroupMembers(members);
+            grpInfo.m_members = new API.Import.GroupMembers(members);
             // Keeping the XML path marks this instance as loaded from a pending XML file;
             // UpdateObject then leaves the stored candidate untouched.
             grpInfo.m_pendingXmlFilePath = isStorePendingXml ? storePendingXmlPath : null;
@@ -406,7 +406,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
             return candidateDN;
         }
 
-        protected override string FindMemberCandidateDN(Import.IGroupMember member)
+        protected override string FindMemberCandidateDN(API.Import.IGroupMember member)
         {
             // Members are matched only by their UNIX name in this zone; a member without a user
             // profile there gets a null candidate DN.
@@ -424,10 +424,10 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
         /// by the comparisons. Each check runs only while the current status is still low enough
         /// for it to matter, so a Conflict skips all later Warning checks.
         /// </summary>
-        protected override void GetStatus(Zone zone, DirectoryEntry searchRoot, out Import.StatusType status, out string statusDesc)
+        protected override void GetStatus(Zone zone, DirectoryEntry searchRoot, out API.Import.StatusType status, out string statusDesc)
         {
             // return "Ready" if no conflicts, or "Warning" if a candidate with the same Name already exists or "Conflict" otherwise
-            Import.StatusType currentStatus = Import.StatusType.Unknown;
+            API.Import.StatusType currentStatus = API.Import.StatusType.Unknown;
             List<string> messages = new List<string>();
             try
             {
@@ -436,21 +436,21 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
                 if (!this.IsImported)
                 {
                     // check if the group name exceed 64 characters
-                    if (Import.StatusType.Conflict > currentStatus && Name.Length > 64)
+                    if (API.Import.StatusType.Conflict > currentStatus && Name.Length > 64)
                     {
-                        currentStatus = Import.StatusType.Conflict;
+                        currentStatus = API.Import.StatusType.Conflict;
                         messages.Add("The length of name cannot exceed 64 characters.");
                     }
 
                     // check if GID is negative
-                    if (Import.StatusType.Conflict > currentStatus && this.GroupId < 0)
+                    if (API.Import.StatusType.Conflict > currentStatus && this.GroupId < 0)
                     { 
-                        currentStatus = Import.StatusType.Conflict;
+                        currentStatus = API.Import.StatusType.Conflict;
                         messages.Add(string.Format("Invalid GID:{0}. GID cannot be negative", this.GroupId));
                     }
 
                     // check if there is an AD group with the same Name
-                    if (Import.StatusType.Conflict > currentStatus)
+                    if (API.Import.StatusType.Conflict > currentStatus)
                     {
                         bool exist = false;
                         try
@@ -467,13 +467,13 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
                         }
                         if (exist)
                         {
-                            currentStatus = Import.StatusType.Conflict;
+                            currentStatus = API.Import.StatusType.Conflict;
                             messages.Add(string.Format("There is another AD Group with the Name:'{0}' in this Zone.", Name));
                         }
                     }
 
                     // check if there is an object with the same common name
-                    if (Import.StatusType.Conflict >= currentStatus)
+                    if (API.Import.StatusType.Conflict >= currentStatus)
                     {
                         using (DirectorySearcherEx searcher = new DirectorySearcherEx(zone.GetGroupsContainer()))
                         {
@@ -494,14 +494,14 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
                             }
                             if (match)
                             {
-                                currentStatus = Import.StatusType.Conflict;
+                                currentStatus = API.Import.StatusType.Conflict;
                                 messages.Add("There is another object using the same common name.");
                             }
                         }
                     }
 
                     // check if there is an AD group with the same gid
-                    if (Import.StatusType.Warning >= currentStatus)
+                    if (API.Import.StatusType.Warning >= currentStatus)
                     {
                         bool exist = false;
                         try
@@ -517,29 +517,29 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
                         }
                         if (exist)
                         {
-                            currentStatus = Import.StatusType.Warning;
+                            currentStatus = API.Import.StatusType.Warning;
                             messages.Add(string.Format("Group with GID:{0} already exists in Active Directory.", GroupId));
                         }
                     }
 
                     //check if candidate has unix profile
-                    if (Import.StatusType.Conflict >= currentStatus && null != CandidateDN && CandidateDN.Length>0 && this.IsCandidateOnZone(zone))
+                    if (API.Import.StatusType.Conflict >= currentStatus && null != CandidateDN && CandidateDN.Length>0 && this.IsCandidateOnZone(zone))
                     {
-                        currentStatus = Import.StatusType.Conflict;
+                        currentStatus = API.Import.StatusType.Conflict;
                         messages.Add("The candidate already has a Unix profile on this zone.");
                     }
                     //check if there is any candidate found
-                    else if ( Import.StatusType.Warning >= currentStatus)
+                    else if ( API.Import.StatusType.Warning >= currentStatus)
                     {
                         if (null == CandidateDN || CandidateDN.Length<=0)
                         {
-                            currentStatus = Import.StatusType.Warning;
+                            currentStatus = API.Import.StatusType.Warning;
                             messages.Add("No import candidate found.");
                         }
                     }                   
 
                      // check if there is a pending imported group with the same gid
-                    if (Import.StatusType.Warning >= currentStatus)
+                    if (API.Import.StatusType.Warning >= currentStatus)
                     {
                         using (DirectorySearcherEx searcher = new DirectorySearcherEx(zone.GetDirectoryEntry()))
                         {
@@ -560,14 +560,14 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
                             }
                             if (match)
                             {
-                                currentStatus = Import.StatusType.Warning;
+                                currentStatus = API.Import.StatusType.Warning;
                                 messages.Add("There is another pending imported group using the same GID.");
                             }
                         }
                     }
 
                     // check if there is a pending imported group with the same group name
-                    if (Import.StatusType.Warning >= currentStatus)
+                    if (API.Import.StatusType.Warning >= currentStatus)
                     {
                         using (DirectorySearcherEx searcher = new DirectorySearcherEx(zone.GetDirectoryEntry()))
                         {
@@ -588,23 +588,23 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
                             }
                             if (match)
                             {
-                                currentStatus = Import.StatusType.Warning;
+                                currentStatus = API.Import.StatusType.Warning;
                                 messages.Add("There is another pending imported group using the same group name.");
                             }
                         }
                     }
                 }
 
-                if (Import.StatusType.Warning >= currentStatus)
+                if (API.Import.StatusType.Warning >= currentStatus)
                 {                  
                     // check if all group members can be associated
-                    foreach (Import.IGroupMember member in this.Members)
+                    foreach (API.Import.IGroupMember member in this.Members)
                     {
                         // Every member without a candidate DN adds its own message, so the
                         // description can list several members.
                         if (null == member.CandidateDN || member.CandidateDN.Length <= 0)
                         {
-                            currentStatus = Import.StatusType.Warning;
+                            currentStatus = API.Import.StatusType.Warning;
                             messages.Add(string.Format("Group member:'{0}' cannot be associated.", member.Name));
                         }
                     }
@@ -622,7 +622,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
                 // The finally block always assigns both out values; with no check raising the
                 // status, the result is Ready with "Ready to import.". Several messages are joined
                 // by newlines.
-                status = Import.StatusType.Unknown != currentStatus ? currentStatus : Import.StatusType.Ready;
+                status = API.Import.StatusType.Unknown != currentStatus ? currentStatus : API.Import.StatusType.Ready;
                 statusDesc = 0 == messages.Count ? "Ready to import." : string.Join("\n", messages.ToArray());
             }
         }
@@ -647,7 +647,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
         protected override void UpdateObject(DirectoryEntry de, bool isDirty)
         {
             // update designated properties
-            Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "gidNumber"), (int)this.GroupId, ref isDirty);
+            API.Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "gidNumber"), (int)this.GroupId, ref isDirty);
             
             CimsData cimsData = new CimsData(DirectoryEntryEx.GetProperties(de, "keywords"));
             cimsData["name"].Value = this.Name;
@@ -660,7 +660,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
                 cimsData["candidate"].Value = this.CandidateDN;
             }
             cimsData["statusId"].Value = this.StatusId.ToString();
-            Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "keywords"), cimsData.GetData(), ref isDirty);
+            API.Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "keywords"), cimsData.GetData(), ref isDirty);
             // Update Keywords attribute to get the identity of the object which may be used when disaster recovery happens when updating status
             if (isDirty && DirectoryServices.GetDirectoryEntry(de.Path, m_cims.UserName, m_cims.Password) != null)    // Object may not Exist if imported from Command Line
             {
@@ -677,7 +677,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
             // re-gather the data because we need the latest data when update field
             cimsData = new CimsData(DirectoryEntryEx.GetProperties(de, "keywords"));
             cimsData["status"].Value = this.StatusDescription;
-            Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "keywords"), cimsData.GetData(), ref isDirty);
+            API.Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "keywords"), cimsData.GetData(), ref isDirty);
             try
             {
                 if(isDirty)
@@ -697,7 +697,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
                     Trace.Warning("Failed to update status message: " + this.StatusDescription, ex);
                     bool isStatusDirty = false;
                     cimsData["status"].Clear();
-                    Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "keywords"), cimsData.GetData(), ref isStatusDirty);
+                    API.Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "keywords"), cimsData.GetData(), ref isStatusDirty);
                 }
                 else
                 {
@@ -714,8 +714,8 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
             // group members are stored in keywords attribute in a lot of property bags with the format "name:value"
             CimsData cimsData = new CimsData(DirectoryEntryEx.GetProperties(de, "keywords"));
             // Duplicate member entries are removed before saving.
-            cimsData["member"].Value = Import.ObjectInfoBase.GetUniqueStringSet(m_members.GetData());
-            Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "keywords"), cimsData.GetData(), ref isDirty);
+            cimsData["member"].Value = API.Import.ObjectInfoBase.GetUniqueStringSet(m_members.GetData());
+            API.Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "keywords"), cimsData.GetData(), ref isDirty);
             try
             {
                 if (isDirty)
@@ -729,7 +729,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
                 if (ex.ErrorCode == unchecked((int)0x80072024))
                 {
                     // DirectoryServicesCOMException (0x80072024): The administrative limit for this request was exceeded.
-                    throw new Import.GroupMemberFullException(string.Format("Failed to update group members of '{0}'", m_name), ex);
+                    throw new API.Import.GroupMemberFullException(string.Format("Failed to update group members of '{0}'", m_name), ex);
                 }
                 else
                 {
@@ -752,7 +752,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
             }
 
             // SET_DISPLAYNAME: "Import" finally
-            Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "displayName"), "$CimsGroupVersion3", ref isDirty);
+            API.Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "displayName"), "$CimsGroupVersion3", ref isDirty);
 
             // clear designated properties
             CimsData cimsData = new CimsData(DirectoryEntryEx.GetProperties(de, "keywords"));
@@ -779,7 +779,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
             // Computed before the commit; managedBy can only point at an object in the same
             // forest.
             bool needToSetManagedBy = !DirectoryServices.IsOnDifferentForest(de, candidateDE, m_cims.GetConnection());
-            Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "keywords"), cimsData.GetData(), ref isDirty);
+            API.Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "keywords"), cimsData.GetData(), ref isDirty);
             if (isDirty)
             {
                 DirectoryEntryEx.CommitChanges(de);
@@ -789,7 +789,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
             if (needToSetManagedBy && (m_zone.Schema == ZoneSchema.DALRIVIK_RFC_2307))
             {
                 string candidateDn = DirectoryEntryEx.GetProperties(candidateDE, "distinguishedName").Value as string;
-                Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "managedBy"), candidateDn, ref isDirty);
+                API.Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "managedBy"), candidateDn, ref isDirty);
                 if (isDirty)
                 {
                     try
@@ -830,7 +830,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
             
             // clear Members at last because once cleared, we can not read the cimsData any more
             cimsData["member"].Clear();
-            Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "keywords"), cimsData.GetData(), ref isDirty);
+            API.Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "keywords"), cimsData.GetData(), ref isDirty);
             if (isDirty)
             {
                 DirectoryEntryEx.CommitChanges(de);
@@ -840,7 +840,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
         public override string[] GetMembers()
         {
             // Returns members without duplicates, matching what UpdateObjectMembers stores.
-            return Import.ObjectInfoBase.GetUniqueStringSet(m_members.GetData());
+            return API.Import.ObjectInfoBase.GetUniqueStringSet(m_members.GetData());
         }
         #endregion
     }
