@@ -12,6 +12,12 @@ namespace Zalmevik.Cfw.DirectoryServices
 
         public static readonly ClassType User = new ClassType("user");
 
+        public static readonly ClassType Group = new ClassType("group");
+
+        public static readonly ClassType Computer = new ClassType("computer");
+
+        public static readonly ClassType AzAdminManager = new ClassType("msDS-AzAdminManager");
+
         private readonly string m_ldapName;
 
         public ClassType(string ldapName)

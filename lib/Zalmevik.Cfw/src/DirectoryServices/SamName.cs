@@ -1,4 +1,6 @@
 using System;
+using System.DirectoryServices;
+using System.Security.Principal;
 
 namespace Zalmevik.Cfw.DirectoryServices
 {
@@ -43,6 +45,31 @@ namespace Zalmevik.Cfw.DirectoryServices
         public override int GetHashCode()
         {
             return ToString().ToUpperInvariant().GetHashCode();
+        }
+
+        /// <summary>
+        /// The userPrincipalName the directory holds for the account with the SID; empty when it
+        /// has none.
+        /// </summary>
+        public string ToUpn(SecurityIdentifier sid)
+        {
+            using (DirectoryEntry entry = new DirectoryEntry("LDAP://<SID=" + sid.Value + ">"))
+            {
+                entry.RefreshCache(new[] { "userPrincipalName" });
+                return entry.Properties["userPrincipalName"].Value as string ?? string.Empty;
+            }
+        }
+
+        /// <summary>
+        /// The implicit UPN of the account: its name at the DNS name of the domain that holds it.
+        /// </summary>
+        public string ToImplicitUpn(SecurityIdentifier sid)
+        {
+            using (DirectoryEntry entry = new DirectoryEntry("LDAP://<SID=" + sid.Value + ">"))
+            {
+                entry.RefreshCache(new[] { "distinguishedName" });
+                return Name + "@" + DistinguishedName.Get((string)entry.Properties["distinguishedName"].Value).DomainName;
+            }
         }
 
         public override string ToString()

@@ -12,6 +12,9 @@ namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
     {
         private readonly string m_domainName;
         private List<string> m_searchRoots;
+        private string[] m_ignoredTrusts = new string[0];
+        private string m_username;
+        private string m_password;
 
         private ADForest(string domainName)
         {
@@ -26,6 +29,58 @@ namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
             return new ADForest(domainName ?? SystemInfo.GetDomainName());
         }
 
+        /// <summary>
+        /// The forest of a domain or server; the domains named in ignoredTrusts are left out of its
+        /// searches.
+        /// </summary>
+        public static ADForest CreateInstance(string domainName, string[] ignoredTrusts)
+        {
+            ADForest forest = CreateInstance(domainName);
+            forest.m_ignoredTrusts = ignoredTrusts ?? new string[0];
+            return forest;
+        }
+
+        public static ADForest CreateInstance(string[] ignoredTrusts)
+        {
+            return CreateInstance((string)null, ignoredTrusts);
+        }
+
+        public static ADForest CreateInstance(Configuration configuration, string[] ignoredTrusts)
+        {
+            return CreateInstance(configuration.DomainName, ignoredTrusts);
+        }
+
+        /// <summary>
+        /// Connects with the credentials given; they are used for every later bind.
+        /// </summary>
+        public void Connect(string username, string password)
+        {
+            m_username = username;
+            m_password = password;
+            Connect();
+        }
+
+        /// <summary>
+        /// The object with the DN, bound on its domain; null when it does not exist.
+        /// </summary>
+        public DirectoryObject GetDirectoryObject(DistinguishedName dn)
+        {
+            string domain = dn.DomainName;
+            DirectoryEntry entry = new DirectoryEntry("LDAP://" + (domain.Length > 0 ? domain : m_domainName) + "/" + dn, m_username, m_password);
+            try
+            {
+                entry.RefreshCache(new[] { "distinguishedName", "objectClass", "objectSid" });
+                return new DirectoryObject(entry, this);
+            }
+            catch (System.Runtime.InteropServices.COMException e)
+            {
+                entry.Dispose();
+                if (e.ErrorCode == ServerNotOperationalException.ErrorCode)
+                    throw new ServerNotOperationalException(e.Message, e);
+                return null;
+            }
+        }
+
         public void Connect()
         {
             if (string.IsNullOrEmpty(m_domainName))
@@ -33,15 +88,19 @@ namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
                 throw new ZalmevikException("This machine is not joined to a domain");
             }
             List<string> roots = new List<string>();
-            using (DirectoryEntry rootDse = new DirectoryEntry("LDAP://" + m_domainName + "/RootDSE"))
+            using (DirectoryEntry rootDse = new DirectoryEntry("LDAP://" + m_domainName + "/RootDSE", m_username, m_password))
             {
                 string configuration = (string)rootDse.Properties["configurationNamingContext"].Value;
-                using (DirectoryEntry partitions = new DirectoryEntry("LDAP://" + m_domainName + "/CN=Partitions," + configuration))
+                using (DirectoryEntry partitions = new DirectoryEntry("LDAP://" + m_domainName + "/CN=Partitions," + configuration, m_username, m_password))
                 using (DirectorySearcher searcher = new DirectorySearcher(partitions, "(&(objectClass=crossRef)(systemFlags:1.2.840.113556.1.4.803:=2))", new[] { "nCName", "dnsRoot" }, SearchScope.OneLevel))
                 using (SearchResultCollection results = searcher.FindAll())
                 {
                     foreach (SearchResult result in results)
                     {
+                        if (Array.Exists(m_ignoredTrusts, d => string.Equals(d, (string)result.Properties["dnsRoot"][0], StringComparison.OrdinalIgnoreCase)))
+                        {
+                            continue;
+                        }
                         roots.Add("LDAP://" + result.Properties["dnsRoot"][0] + "/" + result.Properties["nCName"][0]);
                     }
                 }
