@@ -433,6 +433,19 @@ namespace Zalmevik.SolraFen.Util
 
         const int LIMIT_UNIX_USER_NAME_SIZE = 64;
 
+        /// <summary>
+        /// With checkSamAccountNameLength the text is an account name, of which only the first 20
+        /// characters (the most an account name holds) are used.
+        /// </summary>
+        public static string GetUnixUserName(string text, bool isTruncateUnixName, bool checkSamAccountNameLength)
+        {
+            if (checkSamAccountNameLength && text != null && text.Length > 20)
+            {
+                text = text.Substring(0, 20);
+            }
+            return GetUnixUserName(text, isTruncateUnixName);
+        }
+
         public static string GetUnixUserName(string text, bool isTruncateUnixName)
         {
 			// An empty result, not null, is returned for null or empty input and for input with no

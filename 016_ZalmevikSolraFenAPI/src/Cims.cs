@@ -2982,7 +2982,7 @@ namespace Zalmevik.SolraFen.API
             // supposed to force the operation, otherwise we'll throw an exception
             using (DirectorySearcherEx searcher = new DirectorySearcherEx(zone.GetComputersContainer()))
             {
-                searcher.SearchFilter = Zalmevik.SolraFen.API.Cims.Computers.GetSearchFilterByComputer(computerEntry);
+                searcher.SearchFilter = Zalmevik.SolraFen.API.Computers.GetSearchFilterByComputer(computerEntry);
                 searcher.SearchScope = SearchScope.OneLevel;
                 SearchResult identifier = searcher.FindOne();
                 if (identifier != null)
@@ -3352,7 +3352,7 @@ namespace Zalmevik.SolraFen.API
             return new Computers(this, zoneMode);
         }
 
-        internal class Computers : IComputers
+        private class Computers : IComputers
         {
             ComputerZoneMode m_zoneMode;
             Cims m_cims;
@@ -3400,26 +3400,6 @@ namespace Zalmevik.SolraFen.API
                 searcher.PropertyNamesOnly = false;
                 searcher.CacheResults = false;
                 return searcher;
-            }
-
-            /// <summary>
-            /// Version-2 computer profiles: service connection points marked with the version-2
-            /// computer string.
-            /// </summary>
-            internal static ISearchFilter GetSearchFilter()
-            {
-                return SearchFilter.And(
-                    SearchFilter.EqualityMatch(OBJECT_CATEGORY, "serviceConnectionPoint"),
-                    SearchFilter.EqualityMatch("objectClass", "serviceConnectionPoint"),
-                    SearchFilter.EqualityMatch("displayName", Computer.CURRENT_VERSION_STRING));
-            }
-
-            /// <summary>
-            /// The version-2 profile of a computer, which names the computer in managedBy.
-            /// </summary>
-            internal static ISearchFilter GetSearchFilterByComputer(DirectoryEntry computer)
-            {
-                return SearchFilter.And(GetSearchFilter(), SearchFilter.EqualityMatch("managedBy", DirectoryServices.GetDNFromLdapPath(computer.Path)));
             }
 
             internal ISearchFilter GetSearcherFilter()

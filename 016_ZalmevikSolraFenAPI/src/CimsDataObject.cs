@@ -761,7 +761,7 @@ namespace Zalmevik.SolraFen.API
                 DirectoryEntry owner = entry.Parent;
                 try
                 {
-                    entry.Remove();
+                    DirectoryEntryEx.Remove(entry);
                 }
                 catch (UnauthorizedAccessException ex)
                 {

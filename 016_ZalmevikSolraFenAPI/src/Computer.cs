@@ -1108,7 +1108,7 @@ namespace Zalmevik.SolraFen.API
         private static IComputer GetComputer(DirectorySearcherEx searcher, Cims cims, DirectoryEntry compEntry, ref bool isDispose)
         {
             IComputer computer = null;
-            ISearchFilter compFilter = Cims.Computers.GetSearchFilterByComputer(compEntry);
+            ISearchFilter compFilter = Computers.GetSearchFilterByComputer(compEntry);
             ISearchFilter hierarFilter = HierarchicalComputers.GetSearchFilterByComputer(compEntry);
             ISearchFilter winCompFilter = WindowsComputers.GetSearchFilterByComputer(compEntry);
 

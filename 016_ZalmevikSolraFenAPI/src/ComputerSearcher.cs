@@ -191,7 +191,7 @@ namespace Zalmevik.SolraFen.API
                 else if (!string.IsNullOrEmpty(m_zoneForest))
                 {
                     // If the forest has no credential of its own, the session default is used.
-                    Credential forestCredent = m_session.GetCredential(m_zoneForest);
+                    Util.ActiveDirectory.Credential forestCredent = m_session.GetCredential(m_zoneForest);
                     if(forestCredent == null)
                         forestCredent = m_session.DefaultCredential;
 
@@ -256,7 +256,7 @@ namespace Zalmevik.SolraFen.API
                 // the same parent with the same computer name.
                 var computersCache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 var cmpScpSearcher = new DirectorySearcherEx(m_session, m_session.DefaultDomainController.Forest);
-                var cmpScpFilter = Cims.Computers.GetSearchFilterByComputer(m_compEntry);
+                var cmpScpFilter = Computers.GetSearchFilterByComputer(m_compEntry);
                 var cmpScpFilter3 = API.DALRIVIK50.HierarchicalComputers.GetSearchFilterByComputer(m_compEntry);
                 var windowsFilter = API.DALRIVIK50.WindowsComputers.GetSearchFilterByComputer(m_compEntry);
 
@@ -519,7 +519,7 @@ namespace Zalmevik.SolraFen.API
                         // A non-hierarchical zone uses the version-2 filter, with the name
                         // condition ANDed in only when a name was set.
                         searcher.SearchScope = SearchScope.OneLevel;
-                        filter = Cims.Computers.GetSearchFilter();
+                        filter = Computers.GetSearchFilter();
                         if (!string.IsNullOrEmpty(m_name))
                         {
                             filter = SearchFilter.And(filter, GetNameFilter(false));

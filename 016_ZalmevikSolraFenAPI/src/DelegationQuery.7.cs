@@ -173,14 +173,14 @@ namespace Zalmevik.SolraFen.API
 
         /// <summary>
         /// Requires read access on child objects and the right to create the child class
-        /// ClassType.AzAdminManager.Name. Both are combined into one right and checked together
+        /// ClassType.AzAdminManager.ToString(). Both are combined into one right and checked together
         /// against the zone entry.
         /// </summary>
         private static AccessRight GetEnforceRolesAndRightsRightForZone()
         {
             return AccessQuery.Get(new AccessRight[]{
 				AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree)),
-				AccessRight.CreateChild(ClassType.AzAdminManager.Name, (QueryScope.OneLevel | QueryScope.Subtree))
+				AccessRight.CreateChild(ClassType.AzAdminManager.ToString(), (QueryScope.OneLevel | QueryScope.Subtree))
 			}).Right;
         }
 

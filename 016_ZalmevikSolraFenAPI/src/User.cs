@@ -356,7 +356,7 @@ namespace Zalmevik.SolraFen.API
             {
                 string nisDomain = zone.NISDomain;
                 profile = zone.IsHierarchical ? new DALRIVIK50.SfuUserUnixProfile(m_cims, GetDirectoryEntry(), nisDomain, zone)
-                    : (UserUnixProfile)new UserSfuProfile(m_cims, GetDirectoryEntry(), nisDomain, zone);
+                    : (IUserUnixProfile)new UserSfuProfile(m_cims, GetDirectoryEntry(), nisDomain, zone);
             }
             else if (ZoneSchema.Dynamic_Schema_2_0 == zone.Schema || ZoneSchema.Dynamic_Schema_3_0 == zone.Schema)
             {
@@ -818,7 +818,7 @@ namespace Zalmevik.SolraFen.API
             }
 
             // get connection to a particular forest
-            Credential cred = m_cims.Session.GetCredential(forest);
+            Util.ActiveDirectory.Credential cred = m_cims.Session.GetCredential(forest);
             Connection conn = (cred != null) ? cred.ToConnection(forest) : m_cims.Session.DefaultCredential.ToConnection(forest);
                 
             // get domains

@@ -229,7 +229,7 @@ namespace Zalmevik.SolraFen.API
             // of the profile get nothing.
             perm = new Zalmevik.SolraFen.Util.AD.Delegation.TaskBase.Permission(
                 securableObject: scp,
-                accessMask: (AccessMask) unchecked(0x80000000),          // EXTENDED_WRITE
+                accessMask: unchecked((AccessMask)0x80000000),          // EXTENDED_WRITE
                 accessMode: AccessMode.Allow,
                 inheritFlags: InheritFlags.None);
             task.AddPermission(perm);

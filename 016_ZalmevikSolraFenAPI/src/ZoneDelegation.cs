@@ -1257,7 +1257,7 @@ namespace Zalmevik.SolraFen.API
                 AccessMask.Property_Write,
                 AccessMode.Allow,
                 InheritFlags.ContainerInherit,
-                SchemaGuids.MSDS_AZ_OPERATION_FOR_AZ_TASK,
+                SchemaGuids.MSDS_OPERATION_FOR_AZ_TASK,
                 SchemaGuids.MSDS_AZ_TASK);
             task.AddPermission(permission);
 

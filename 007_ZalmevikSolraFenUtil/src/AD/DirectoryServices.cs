@@ -50,7 +50,7 @@ namespace Zalmevik.SolraFen.Util.AD
         /// The DN part of an LDAP or GC path: "LDAP://dc1/CN=x,DC=y" and "LDAP://CN=x,DC=y" both give
         /// "CN=x,DC=y".
         /// </summary>
-        public static string GetDNFromLdapPath(string path)
+        public static string GetDNFromLdapPath(this string path)
         {
             if (string.IsNullOrEmpty(path))
             {
@@ -95,7 +95,7 @@ namespace Zalmevik.SolraFen.Util.AD
             return string.Join(".", labels.ToArray());
         }
 
-        public static string GetDomainNameFromLdapPath(string path)
+        public static string GetDomainNameFromLdapPath(this string path)
         {
             return GetDomainNameFromDN(GetDNFromLdapPath(path));
         }
@@ -731,6 +731,11 @@ namespace Zalmevik.SolraFen.Util.AD
         public static bool IsOnDifferentForest(DirectoryEntry first, DirectoryEntry second, Connection conn)
         {
             return IsOnDifferentForest(GetServer(first), conn, GetServer(second), conn);
+        }
+
+        public static bool IsOnDifferentForest(string firstServer, string secondServer, Connection conn)
+        {
+            return IsOnDifferentForest(firstServer, conn, secondServer, conn);
         }
 
         public static bool IsOnDifferentForest(string firstServer, Connection firstConn, string secondServer, Connection secondConn)

@@ -25,6 +25,11 @@ namespace Zalmevik.SolraFen.Util.ActiveDirectory
         /// </summary>
         public bool IsGlobalCatalog { get; private set; }
 
+        /// <summary>
+        /// A read-only domain controller, which announces the partial-secrets capability.
+        /// </summary>
+        public bool IsReadOnly { get; private set; }
+
         public Environment Environment { get; private set; }
 
         internal static DomainController Create(Environment env, Domain domain, DirectoryEntry rootDseEntry)
@@ -35,6 +40,7 @@ namespace Zalmevik.SolraFen.Util.ActiveDirectory
                 Name = GetName(rootDseEntry),
                 Domain = domain,
                 IsGlobalCatalog = string.Equals(gcReady, "TRUE", StringComparison.OrdinalIgnoreCase),
+                IsReadOnly = rootDseEntry.GetProperties("supportedCapabilities").Contains("1.2.840.113556.1.4.1920"),
                 Environment = env
             };
             Trace.Information("Loaded domain controller {0} information from {1}", dc.Name, rootDseEntry.Path);

@@ -857,6 +857,11 @@ namespace Zalmevik.SolraFen.API.Azman
                 return this;
             }
 
+            public AssignmentFilter AssignedToPrincipals(params TrusteeType[] trusteeTypes)
+            {
+                return AssignedToPrincipals((ICollection<TrusteeType>)trusteeTypes);
+            }
+
             public AssignmentFilter AssignedToPrincipals(ICollection<TrusteeType> trusteeTypes)
             {
                 m_trusteeTypes.AddRange(trusteeTypes);

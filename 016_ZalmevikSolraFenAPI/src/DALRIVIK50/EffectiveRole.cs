@@ -23,6 +23,15 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
         private readonly string m_userDn;
         private bool? m_isEmpty;
 
+        internal EffectiveHzUserRolesCollection(IHierarchicalZone zone, string userDn, EffectiveCache cache)
+            : base(cache)
+        {
+            m_cims = zone.Cims;
+            m_hz = zone;
+            m_userDn = userDn;
+        }
+
+
         #region internal
         internal override Cims Cims
         {
@@ -321,6 +330,16 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
         private readonly string m_userDn;
         private readonly string m_machineDn;
         private bool? m_isEmpty;
+
+        internal EffectiveMzUserRolesCollection(IHierarchicalZoneComputer computer, string userDn, EffectiveCache cache)
+            : base(cache)
+        {
+            m_cims = computer.Cims;
+            m_mz = computer;
+            m_userDn = userDn;
+            m_machineDn = DirectoryServices.GetDNFromLdapPath(computer.ADsPath);
+        }
+
 
         #region internal
         internal override Cims Cims

@@ -3432,7 +3432,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
         /// <returns>An enumerable collection of user UNIX profiles</returns>
         public IUserUnixProfiles GetEffectiveUserUnixProfiles()
         {
-            return new EffectiveUserProfileCollection(this.CacheSession.Cache ?? new EffectiveCache(Cims), this);
+            return new EffectiveUserProfileCollection(CacheSession.Cache ?? new EffectiveCache(Cims), this);
         }
 
         /// <summary>

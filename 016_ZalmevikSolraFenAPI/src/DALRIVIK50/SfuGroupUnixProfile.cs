@@ -454,7 +454,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                 // Check the SFU name
                 if (this.Version == SfuVersion.SFU_40)
                 {
-                    PropertyValue sfuName = this.InternalDirectoryEntry.GetProperties(ATTRIBUTE_40_NAME);
+                    PropertyValueCollection sfuName = this.InternalDirectoryEntry.GetProperties(ATTRIBUTE_40_NAME);
                     // The comparison ignores case, so changing only the capitalisation of the name
                     // never reaches the built-in or CN checks below.
                     if (String.Compare(sfuName.Value as string, this.Name, true) != 0)
@@ -463,7 +463,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                         // outright, and the error reports its Windows name.
                         if (this.InternalDirectoryEntry.IsBuiltInGroup())
                         {
-                            PropertyValue winName = this.InternalDirectoryEntry.GetProperties(ATTRIBUTE_NAME);
+                            PropertyValueCollection winName = this.InternalDirectoryEntry.GetProperties(ATTRIBUTE_NAME);
                             throw new ApplicationException(String.Format("Unable to add the system built-in group '{0}' to this SFU zone because the name is not allowed.", winName.Value));
                         }
 

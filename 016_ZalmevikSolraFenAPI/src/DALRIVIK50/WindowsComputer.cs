@@ -1591,7 +1591,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                 ra = (from IRoleAssignment i
                       in Dz.RoleAssignments.Create(scope.Store.GetAssignmentFilter()
                                                     .InScope(scope)
-                                                    .AssignedToRole(((Role)role).InternalRole)
+                                                    .AssignedToRole(((Dz.Role)role).InternalRole)
                                                     .AssignedToPrincipal(TrusteeType.AllUnixUser)
                                                 )
                       select i
@@ -1614,7 +1614,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                 ra = (from IRoleAssignment i
                       in Dz.RoleAssignments.Create(scope.Store.GetAssignmentFilter()
                                                     .InScope(scope)
-                                                    .AssignedToRole(((Role)role).InternalRole)
+                                                    .AssignedToRole(((Dz.Role)role).InternalRole)
                                                     .AssignedToPrincipal(TrusteeType.AllADUsers)
                                                 )
                       select i

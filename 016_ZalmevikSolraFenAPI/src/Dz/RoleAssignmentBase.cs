@@ -55,7 +55,7 @@ namespace Zalmevik.SolraFen.API.Dz
             if( !string.IsNullOrEmpty( m_assignment.TrusteeDn ) )
             {
                 bool hitCache = false;
-                EffectiveCache cache = CacheSession.Cache;
+                DALRIVIK50.EffectiveCache cache = CacheSession.Cache;
                 if( cache != null )
                 {
                     hitCache = cache.TryGetTrustee( m_assignment.TrusteeDn, out adObject );
@@ -596,7 +596,7 @@ namespace Zalmevik.SolraFen.API.Dz
             {
                 string roleName = Dz.Role.GetDisplayName(e.Object.Name);
                 string message = string.Format("Cannot find the assigned role {0}/{1}. It may be deleted already.",
-                    roleName, e.Object.Store.Zone.FullName );                    
+                    roleName, e.Object.Zone.FullName );                    
                 this.ReportToEventsViewerFailed(message);
                 throw new ApplicationException(message, e);
             }
@@ -668,7 +668,7 @@ namespace Zalmevik.SolraFen.API.Dz
             catch (ObjectNotFoundException<Role> e)
             {
                 string message = string.Format("Cannot find the assigned role {0}/{1}. It may be deleted already.",
-                    Dz.Role.GetDisplayName(e.Object.Name), e.Object.Store.Zone.Name);
+                    Dz.Role.GetDisplayName(e.Object.Name), e.Object.Zone.Name);
                 throw new ApplicationException(message, e);
             }
             catch (ObjectNotFoundException<Store> e)

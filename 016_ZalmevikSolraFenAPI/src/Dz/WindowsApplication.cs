@@ -159,7 +159,7 @@ namespace Zalmevik.SolraFen.API.Dz
                 return this;
             }
 
-            public Filter InRole(Role role)
+            public Filter InRole(Azman.Role role)
             {
                 Role = role;
                 return this;
@@ -214,7 +214,7 @@ namespace Zalmevik.SolraFen.API.Dz
                     if (roleEntry == null)
                     {
                         // A role that cannot be found throws instead of producing an empty list.
-                        throw new ObjectNotFoundException<Role>(Role);
+                        throw new ObjectNotFoundException<Azman.Role>(Role);
                     }
 
                     Cache cache = new Cache(m_store);

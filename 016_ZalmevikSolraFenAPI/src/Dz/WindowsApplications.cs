@@ -121,7 +121,7 @@ namespace Zalmevik.SolraFen.API.Dz
             {
                 // The role name is passed through Role.GetDisplayName and shown with its zone, so
                 // a role paired with the wrong zone is reported by name.
-                throw new ApplicationException(string.Format(Resources.ErrorWindowsApplicationCannotFindRoleInZone, Role.GetDisplayName(onfe.Object.Name), onfe.Object.Store.Zone.Name), onfe);
+                throw new ApplicationException(string.Format(Resources.ErrorWindowsApplicationCannotFindRoleInZone, Role.GetDisplayName(onfe.Object.Name), onfe.Object.Zone.Name), onfe);
             }
             catch (ObjectNotFoundException<Store> onfe2)
             {

@@ -813,6 +813,11 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
 
         }
 
+        public void CacheDzObjects(DzObjectType types)
+        {
+            CacheDzObjects(types, null, null);
+        }
+
         /// <summary>
         /// <para>Caches the rights, roles, computer scopes, computer roles and role assignments
         /// of the given types in the Zone.</para>

@@ -152,9 +152,9 @@ namespace Zalmevik.SolraFen.API.Searcher
             if (!string.IsNullOrEmpty(nisDomain))
             {
                 Zone z = !string.IsNullOrEmpty(m_zoneDomain)
-                    ? Zalmevik.SolraFen.API.Searcher.ZoneSearcher.Create(m_session).NisDomainEquals(nisDomain).InDomain(m_zoneDomain)
+                    ? Zalmevik.SolraFen.API.ZoneSearcher.Create(m_session).NisDomainEquals(nisDomain).InDomain(m_zoneDomain)
                               .FindOne()
-                    : Zalmevik.SolraFen.API.Searcher.ZoneSearcher.Create(m_session).NisDomainEquals(nisDomain)
+                    : Zalmevik.SolraFen.API.ZoneSearcher.Create(m_session).NisDomainEquals(nisDomain)
                               .FindOne();
                 if (z != null)
                 {
@@ -555,7 +555,7 @@ namespace Zalmevik.SolraFen.API.Searcher
                 {
                     // The forest's own credential is used when the session has one; otherwise the
                     // default credential is used.
-                    Credential credential = m_session.GetCredential(m_zoneForest);
+                    Util.ActiveDirectory.Credential credential = m_session.GetCredential(m_zoneForest);
                     if (credential == null)
                     {
                         credential = m_session.DefaultCredential;

@@ -651,15 +651,15 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
             
             CimsData cimsData = new CimsData(DirectoryEntryEx.GetProperties(de, "keywords"));
             cimsData["name"].Value = this.Name;
-            cimsData["src"].Value = this.ImportSource;
-            cimsData["ts"].Value = this.ImportTime.ToString();
+            cimsData["src"].Value = this.Source;
+            cimsData["ts"].Value = this.TimeStamp.ToString();
             // Pending groups loaded from XML keep whatever candidate is already stored in the
             // directory.
             if (m_pendingXmlFilePath == null || m_pendingXmlFilePath.Length == 0)
             {
                 cimsData["candidate"].Value = this.CandidateDN;
             }
-            cimsData["statusId"].Value = this.StatusId.ToString();
+            cimsData["statusId"].Value = this.m_statusId.ToString();
             API.Import.ObjectInfoBase.SetProperty(DirectoryEntryEx.GetProperties(de, "keywords"), cimsData.GetData(), ref isDirty);
             // Update Keywords attribute to get the identity of the object which may be used when disaster recovery happens when updating status
             if (isDirty && DirectoryServices.GetDirectoryEntry(de.Path, m_cims.UserName, m_cims.Password) != null)    // Object may not Exist if imported from Command Line

@@ -61,12 +61,25 @@ namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
         }
 
         /// <summary>
+        /// The account with the SID, bound through the domain of the forest; null when none has it.
+        /// </summary>
+        public DirectoryObject GetDirectoryObject(System.Security.Principal.SecurityIdentifier sid)
+        {
+            return Bind("LDAP://" + m_domainName + "/<SID=" + sid.Value + ">");
+        }
+
+        /// <summary>
         /// The object with the DN, bound on its domain; null when it does not exist.
         /// </summary>
         public DirectoryObject GetDirectoryObject(DistinguishedName dn)
         {
             string domain = dn.DomainName;
-            DirectoryEntry entry = new DirectoryEntry("LDAP://" + (domain.Length > 0 ? domain : m_domainName) + "/" + dn, m_username, m_password);
+            return Bind("LDAP://" + (domain.Length > 0 ? domain : m_domainName) + "/" + dn);
+        }
+
+        private DirectoryObject Bind(string path)
+        {
+            DirectoryEntry entry = new DirectoryEntry(path, m_username, m_password);
             try
             {
                 entry.RefreshCache(new[] { "distinguishedName", "objectClass", "objectSid" });
