@@ -82,7 +82,7 @@ namespace Zalmevik.DirectAudit.Common.Logic
 
         public static AgentState CurrentState
         {
-            get { return (AgentState)Read("CurrentState", (int)AgentState.Unknown); }
+            get { return (AgentState)(int)Read("CurrentState", (int)AgentState.Unknown); }
             set { Write("CurrentState", (int)value); }
         }
 
