@@ -56,7 +56,10 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.Predicates
             foreach (Type type in typeof(PredicateFactory).Assembly.GetTypes())
             {
                 PredicateKeywordAttribute attribute = (PredicateKeywordAttribute)Attribute.GetCustomAttribute(type, typeof(PredicateKeywordAttribute));
-                if (attribute != null && attribute.TargetType == targetType && !type.IsAbstract)
+                // A factory of the Secondary namespace serves its keyword only where no primary one does.
+                bool secondary = type.Namespace.EndsWith(".Secondary", StringComparison.Ordinal);
+                if (attribute != null && attribute.TargetType == targetType && !type.IsAbstract &&
+                    !(secondary && factories.ContainsKey(attribute.Keyword) && !factories[attribute.Keyword].GetType().Namespace.EndsWith(".Secondary", StringComparison.Ordinal)))
                 {
                     factories[attribute.Keyword] = (PredicateFactory)Activator.CreateInstance(type, true);
                 }
