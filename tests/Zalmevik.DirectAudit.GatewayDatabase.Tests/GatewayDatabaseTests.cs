@@ -45,6 +45,15 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Tests
                 Assert.True(type.GetMethod(name.Groups[2].Value, BindingFlags.Public | BindingFlags.Static) != null, name.Value);
             }
             Assert.Contains(names.Cast<Match>(), m => m.Groups[1].Value.EndsWith(".QueryRun"));
+            HashSet<string> bound = new HashSet<string>(names.Cast<Match>().Select(m => m.Groups[1].Value + "." + m.Groups[2].Value));
+            foreach (Type type in Gateway.GetTypes())
+            {
+                foreach (MethodInfo method in type.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly))
+                {
+                    var procedure = (Common.SqlClr.StoredProcedureAttribute)Attribute.GetCustomAttribute(method, typeof(Common.SqlClr.StoredProcedureAttribute));
+                    Assert.True(procedure == null || procedure.DoNotRegister || bound.Contains(type.FullName + "." + method.Name), type.FullName);
+                }
+            }
         }
 
         [Fact]
