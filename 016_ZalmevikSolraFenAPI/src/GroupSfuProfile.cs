@@ -304,7 +304,7 @@ namespace Zalmevik.SolraFen.API
                 SearchFilter.Present(ATTRIBUTE_40_NAME));
             using (var ds = new DirectorySearcherEx(sfuDomain, zone.Cims.UserName, zone.Cims.Password))
             {
-                ds.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+                ds.Target = DirectorySearcherEx.TargetType.GC;
                 // Only attribute names come back from this search. The profile is built from a
                 // full DirectoryEntry instead of the partial result.
                 ds.PropertyNamesOnly = true;
@@ -341,7 +341,7 @@ namespace Zalmevik.SolraFen.API
             ISearchFilter sfu40Filter = SearchFilter.EqualityMatch(ATTRIBUTE_40_NAME, name);
             using (var ds = new DirectorySearcherEx(sfuDomain, zone.Cims.UserName, zone.Cims.Password))
             {
-                ds.Target = DirectorySearcherEx.TargetType.GlobalCatalog;
+                ds.Target = DirectorySearcherEx.TargetType.GC;
                 // The required attributes are loaded so the SearchResult constructor can read the
                 // name, GID and domain without binding.
                 ds.PropertiesToLoad.AddRange(RequiredAttributes);
@@ -771,7 +771,7 @@ namespace Zalmevik.SolraFen.API
                     if (DirectoryServices.GetDirectoryEntry(InternalDirectoryEntry.Parent, cn) != null)
                     {
                         // Duplicate group object name
-                        throw new Util.DirectoryServices.AlreadyExistsException(string.Format(Properties.Resources.SfuZoneDuplicatedProfileName, m_name));
+                        throw new Util.AlreadyExistsException(string.Format(Properties.Resources.SfuZoneDuplicatedProfileName, m_name));
                     }
                 }
             }
@@ -848,7 +848,7 @@ namespace Zalmevik.SolraFen.API
                         {
                             // The object already exists (0x80071392)
                             if (e.ErrorCode == unchecked((int)0x80071392))
-                                throw new Util.DirectoryServices.AlreadyExistsException(
+                                throw new Util.AlreadyExistsException(
                                     string.Format(Properties.Resources.SfuZoneDuplicatedProfileName, m_name), e);
                             throw;
                         }
