@@ -1,0 +1,16 @@
+using System;
+using Zalmevik.Cfw.DirectoryServices;
+using Zalmevik.DirectAuthorize.Agent.Common;
+
+namespace Zalmevik.DirectAuthorize.Agent.Client
+{
+    /// <summary>
+    /// Heads the logon sessions of a user: how many follow.
+    /// </summary>
+    public class AuditSessionCountDisplayInfo
+    {
+        public SamName SamName { get; set; }
+
+        public int Count { get; set; }
+    }
+}
