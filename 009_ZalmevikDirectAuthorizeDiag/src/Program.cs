@@ -16,20 +16,20 @@ namespace Zalmevik.DirectAuthorize.Diag
             // written to the console.
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
-            string serverPath, serverVersion, jitRoles, policyModules;
+            string version, computer, joinedDomain, zoneCanonicalName;
             AgentState state;
-            DateTime? lastRetryTime;
+            DateTime currentUtcTime;
             List<LogonInfoDiagnostics> logonInfo;
             List<SessionDiagnostics> sessions;
             BindingDiagnostics bindingInfo;
-            int policyBundleVersion;
+            TimeSpan refreshDeviation;
             MfaDiagnostics mfaInfo;
 
             try
             {
                 // All eleven values arrive together from one call; if it throws, none are usable,
                 // so nothing partial is printed.
-                Client.GetDiagnostics(out serverPath, out serverVersion, out jitRoles, out policyModules, out state, out lastRetryTime, out logonInfo, out sessions, out bindingInfo, out policyBundleVersion, out mfaInfo);
+                Client.GetDiagnostics(out version, out computer, out joinedDomain, out zoneCanonicalName, out state, out currentUtcTime, out logonInfo, out sessions, out bindingInfo, out refreshDeviation, out mfaInfo);
             }
             catch (Exception ex)
             {
@@ -43,7 +43,7 @@ namespace Zalmevik.DirectAuthorize.Diag
             // failure.
             try
             {
-                new DisplayDiagnostics(Console.Out).Display(serverPath, serverVersion, jitRoles, policyModules, state, lastRetryTime, logonInfo, sessions, bindingInfo, policyBundleVersion, mfaInfo);
+                new DisplayDiagnostics(Console.Out).Display(version, computer, joinedDomain, zoneCanonicalName, state, currentUtcTime, logonInfo, sessions, bindingInfo, refreshDeviation, mfaInfo);
             }
             catch (Exception ex)
             {

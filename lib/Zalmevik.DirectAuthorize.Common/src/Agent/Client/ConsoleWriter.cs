@@ -46,10 +46,12 @@ namespace Zalmevik.DirectAuthorize.Agent.Client
         public static string GetLogonType(LogonType logonType)
         {
             var types = new List<string>();
-            if ((logonType & LogonType.Physical) != LogonType.None)
+            if ((logonType & LogonType.Console) != LogonType.None)
                 types.Add("Console");
-            if ((logonType & LogonType.Network) != LogonType.None)
+            if ((logonType & LogonType.Remote) != LogonType.None)
                 types.Add("Remote");
+            if ((logonType & LogonType.Network) != LogonType.None)
+                types.Add("Network");
             return types.Count == 0 ? None : string.Join(", ", types);
         }
 

@@ -22,7 +22,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Client
             m_output = new ConsoleWriter(writer, 80, 3);
         }
 
-        public void Display(string version, string computer, string joinedDomain, string zoneCanonicalName, AgentState state, DateTime currentUtcTime, List<LogonInfoDiagnostics> logonInfo, List<SessionDiagnostics> sessions, BindingDiagnostics bindingInfo, int refreshDeviation, MfaDiagnostics mfaInfo)
+        public void Display(string version, string computer, string joinedDomain, string zoneCanonicalName, AgentState state, DateTime currentUtcTime, List<LogonInfoDiagnostics> logonInfo, List<SessionDiagnostics> sessions, BindingDiagnostics bindingInfo, TimeSpan refreshDeviation, MfaDiagnostics mfaInfo)
         {
             m_output.WriteLine("General Information:");
             Value(1, "Product", version);

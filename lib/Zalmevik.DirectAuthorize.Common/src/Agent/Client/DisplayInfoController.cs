@@ -49,10 +49,10 @@ namespace Zalmevik.DirectAuthorize.Agent.Client
             Report(cancellationToken, new LoginDisplayInfo
             {
                 SamName = reply.SamName,
-                ConsoleLoginType = roleInfo.PermittedLogonTypes & LogonType.Physical,
+                ConsoleLoginType = roleInfo.PermittedLogonTypes & LogonType.Console,
                 ConsoleAuditRequested = roleInfo.ConsoleAuditRequested,
                 ConsoleAuditRequired = roleInfo.ConsoleAuditRequired,
-                RemoteLoginType = roleInfo.PermittedLogonTypes & LogonType.Network,
+                RemoteLoginType = roleInfo.PermittedLogonTypes & LogonType.Remote,
                 RemoteAuditRequested = roleInfo.RemoteAuditRequested,
                 RemoteAuditRequired = roleInfo.RemoteAuditRequired
             });
