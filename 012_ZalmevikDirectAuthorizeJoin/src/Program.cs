@@ -118,9 +118,7 @@ namespace Zalmevik.DirectAuthorize.Join {
                }
             }
          } catch (Exception ex) {
-            // Only placeholder {1} is used, so the zone name passed as {0} never appears; the
-            // message shows just the exception text.
-            Error("Failed to join to the zone.\nReason: {1}", g_zone, ex.Message);
+            Error("Failed to join to the zone {0}.\nReason: {1}", g_zone, ex.Message);
          }
 
          // Runs after a caught join failure too, since the catch does not rethrow.

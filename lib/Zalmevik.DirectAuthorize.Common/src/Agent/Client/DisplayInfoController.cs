@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Zalmevik.Cfw.DirectoryServices;
 using Zalmevik.DirectAuthorize.Agent.Common;
+using Zalmevik.DirectAuthorize.Common;
 
 namespace Zalmevik.DirectAuthorize.Agent.Client
 {
@@ -37,11 +38,10 @@ namespace Zalmevik.DirectAuthorize.Agent.Client
             Report(cancellationToken, new EffectiveRoleCountDisplayInfo { SamName = reply.SamName, Count = effectiveRoles.Count });
             foreach (var role in effectiveRoles)
             {
-                var assignment = assignments.FirstOrDefault(a => a.RoleHandle == role.RoleHandle);
                 Report(cancellationToken, new EffectiveRoleDisplayInfo
                 {
-                    RoleReference = Convert.ToString(role.RoleReference),
-                    ZoneDistinguishedName = assignment == null ? null : assignment.ZoneCanonicalName,
+                    RoleReference = GetShortName(role.RoleReference),
+                    ZoneDistinguishedName = role.RoleReference == null ? null : role.RoleReference.ZoneDn,
                     IsActive = role.IsActive
                 });
             }
@@ -62,7 +62,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Client
             {
                 Report(cancellationToken, new RoleAssignmentDisplayInfo
                 {
-                    RoleReference = Convert.ToString(assignment.RoleReference),
+                    RoleReference = GetShortName(assignment.RoleReference),
                     CanonicalName = assignment.CanonicalName,
                     IsActive = assignment.IsActive,
                     SamName = assignment.SamName == null ? null : assignment.SamName.ToString(),
@@ -83,14 +83,13 @@ namespace Zalmevik.DirectAuthorize.Agent.Client
             Report(cancellationToken, new RoleDefinitionCountDisplayInfo { Count = roles.Count });
             foreach (var role in roles)
             {
-                var assignment = assignments.FirstOrDefault(a => Convert.ToString(a.RoleReference) == Convert.ToString(role.RoleReference));
                 Report(cancellationToken, new RoleDefinitionDisplayInfo
                 {
-                    RoleReference = Convert.ToString(role.RoleReference),
+                    RoleReference = GetShortName(role.RoleReference),
                     CanonicalName = role.CanonicalName,
                     IsActive = role.IsActive,
                     Description = role.Description,
-                    ZoneDistinguishedName = assignment == null ? null : assignment.ZoneCanonicalName,
+                    ZoneDistinguishedName = role.RoleReference == null ? null : role.RoleReference.ZoneDn,
                     LoginType = role.LogonType,
                     AuditRequested = role.AuditRequested,
                     AuditRequired = role.AuditRequired,
@@ -195,6 +194,11 @@ namespace Zalmevik.DirectAuthorize.Agent.Client
                 ShowRequireAdministrator = criteria.RequireAdministrator,
                 RequireAdministrator = criteria.RequireAdministrator
             };
+        }
+
+        private static string GetShortName(RoleReference roleReference)
+        {
+            return roleReference == null ? null : roleReference.ToShortString();
         }
 
         private void Report(ICancellationToken cancellationToken, object info)
