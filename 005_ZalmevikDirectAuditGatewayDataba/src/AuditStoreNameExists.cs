@@ -7,9 +7,7 @@ using System.Transactions;
 using Microsoft.SqlServer.Server;
 using Zalmevik.DirectAudit.Common;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.System;
 using Zalmevik.DirectAudit.GatewayDatabase.Tables;
-using Zalmevik.DirectAudit.Common.Json;
 
 namespace Zalmevik.DirectAudit.GatewayDatabase
 {
@@ -52,7 +50,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
           SqlContext.Pipe.ExecuteAndSend(cmd);
 
           exists = false;
-          SqlHelper.GetValue(cmd, Variables.Exists, out exists);
+          SqlHelper.GetValue(cmd, Variables.Exists, ref exists);
 
         }
       }

@@ -13,7 +13,6 @@ using System.Security.Cryptography;
 using System.Resources;
 using System.Security.AccessControl;
 using Zalmevik.DirectAudit.Common.SqlClr;
-using Zalmevik.DirectAudit.Common.SqlClrCommon;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using System.Net.Sockets;
@@ -78,7 +77,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                     {
                         connection.Open();
 
-                        using (SqlCommand command = StoredProcedure.CreateCommand(connection, sprocName, true))
+                        using (SqlCommand command = CreateCommand(connection, sprocName, true))
                         {
                             command.Parameters.Add(new SqlParameter("@EventTime", eventTime));
                             command.Parameters.Add(new SqlParameter("@Machine", machine));
@@ -101,8 +100,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                             command.ExecuteNonQuery();
                             // Status and Count are whatever the remote procedure set, so any
                             // remote status reaches the spool check below.
-                            SqlHelper.GetValue<int>(command, Variables.Status, out status);
-                            SqlHelper.GetValue<int>(command, Variables.Count, out count);
+                            SqlHelper.GetValue<int>(command, Variables.Status, ref status);
+                            SqlHelper.GetValue<int>(command, Variables.Count, ref count);
                         }
                     }
                 }
@@ -119,15 +118,15 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             if (status != status_Success && status != status_ParametersMismatch)
             {
                 // Spool the stored event until connecting to database is available.
-                string commandText = StoredProcedure.Build(
+                string commandText = SqlHelper.Build(
                     "INSERT INTO ", typeof(AuditTrailSpoolEvents), "(",
-                        StoredProcedure.List(
+                        SqlHelper.List(
                             AuditTrailSpoolEvents.EventTime, AuditTrailSpoolEvents.Machine,
                             AuditTrailSpoolEvents.Username, AuditTrailSpoolEvents.UserSid,
                             AuditTrailSpoolEvents.SessionID, AuditTrailSpoolEvents.Product,
                             AuditTrailSpoolEvents.Category, AuditTrailSpoolEvents.EventID,
                             AuditTrailSpoolEvents.Parameters, AuditTrailSpoolEvents.ProcessSessionId), ") VALUES (",
-                        StoredProcedure.List(
+                        SqlHelper.List(
                             Variables.EventTime, Variables.Machine,
                             Variables.Username, Variables.UserSid, Variables.SessionID,
                             Variables.Product, Variables.Category, Variables.EventID, Variables.ParameterString,
@@ -136,7 +135,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 
                 try
                 {
-                    using (SqlCommand command = StoredProcedure.CreateCommand(commandText))
+                    using (SqlCommand command = CreateCommand(commandText))
                     {
                         command.Parameters.Add(new SqlParameter("@EventTime", eventTime));
                         command.Parameters.Add(new SqlParameter("@Machine", machine));
@@ -153,7 +152,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                         SqlParameter outputCountParam = sqlParameter;
                         command.Parameters.Add(outputCountParam);
                         SqlContext.Pipe.ExecuteAndSend(command);
-                        SqlHelper.GetValue<int>(command, Variables.Count, out count);
+                        SqlHelper.GetValue<int>(command, Variables.Count, ref count);
                         // Status becomes -6 only when exactly one row was spooled. Otherwise the
                         // earlier failure status stays.
                         if (count == 1)
