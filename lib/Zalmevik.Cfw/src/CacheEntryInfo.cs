@@ -16,6 +16,20 @@ namespace Zalmevik.Cfw
 
         public DateTime LastAccessed { get; set; }
 
+        public bool HasValue
+        {
+            get { return Value != null; }
+        }
+
+        public TimeSpan Age
+        {
+            get { return DateTime.UtcNow - LastUpdated; }
+        }
+
+        public bool WriteLocked { get; set; }
+
+        public Error Error { get; set; }
+
         public override string ToString()
         {
             return SafeFormat.Format("(Key={0}, Value={1}, LastUpdated={2}, LastAccessed={3})", Key, Value, LastUpdated, LastAccessed);

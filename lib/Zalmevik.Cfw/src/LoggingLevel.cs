@@ -16,5 +16,7 @@ namespace Zalmevik.Cfw
         LogTrace = 16,
         LogVerbose = 32,
         LogAll = LogFatal | LogError | LogWarning | LogInfo | LogTrace | LogVerbose,
+        Verbose = LogAll,
+        FULL = LogAll,
     }
 }

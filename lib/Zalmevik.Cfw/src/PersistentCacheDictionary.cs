@@ -141,7 +141,7 @@ namespace Zalmevik.Cfw
         {
             lock (m_mutex)
             {
-                return m_entries.Select(e => new CacheEntryInfo<TValue> { Key = e.Key, Value = e.Value.Value, LastUpdated = e.Value.LastUpdated, LastAccessed = e.Value.LastAccessed }).ToList();
+                return m_entries.Select(e => new CacheEntryInfo<TValue> { Key = e.Key, Value = e.Value.Value, LastUpdated = e.Value.LastUpdated, LastAccessed = e.Value.LastAccessed, Error = e.Value.Exception == null ? null : new Error(e.Value.Exception.Message, e.Value.Exception.ToString()) }).ToList();
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.DirectoryServices;
 
@@ -21,6 +22,11 @@ namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
         /// <summary>
         /// The forest of the named domain; null names the domain this machine is joined to.
         /// </summary>
+        /// <summary>
+        /// DNS names of the domains left out of the forest's search roots.
+        /// </summary>
+        public static string[] IgnoredDomains { get; set; }
+
         public static ADForest CreateInstance(string domainName)
         {
             return new ADForest(domainName ?? SystemInfo.GetDomainName());
@@ -42,6 +48,8 @@ namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
                 {
                     foreach (SearchResult result in results)
                     {
+                        if (IgnoredDomains != null && IgnoredDomains.Contains((string)result.Properties["dnsRoot"][0], StringComparer.OrdinalIgnoreCase))
+                            continue;
                         roots.Add("LDAP://" + result.Properties["dnsRoot"][0] + "/" + result.Properties["nCName"][0]);
                     }
                 }

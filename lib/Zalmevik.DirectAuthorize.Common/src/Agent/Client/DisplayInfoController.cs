@@ -95,7 +95,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Client
                     AuditRequired = role.AuditRequired,
                     RescueRight = role.RescueRight,
                     MfaRequired = role.MfaRequired,
-                    AvailableHours = role.AvailableHours
+                    AvailableHours = role.AvailableHours == null ? null : role.AvailableHours.ToString()
                 });
 
                 var rights = role.Rights ?? new List<AuthorizationRight>();

@@ -29,6 +29,6 @@ namespace Zalmevik.DirectAuthorize.Agent.Client
 
         public bool MfaRequired { get; set; }
 
-        public TimeMap AvailableHours { get; set; }
+        public string AvailableHours { get; set; }
     }
 }

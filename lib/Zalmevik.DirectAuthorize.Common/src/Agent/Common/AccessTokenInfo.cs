@@ -27,6 +27,8 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
 
         public byte[] DefaultDacl { get; set; }
 
+        public int SessionId { get; set; }
+
         public AccessTokenInfo()
         {
             GroupSids = new List<SidAndAttributes>();

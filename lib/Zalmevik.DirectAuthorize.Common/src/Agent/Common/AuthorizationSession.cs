@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Zalmevik.DirectAuthorize.Agent.Common
 {
@@ -8,5 +9,8 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     [Serializable]
     public class AuthorizationSession
     {
+        public int SessionId { get; set; }
+
+        public List<AuthorizationDesktop> Desktops { get; set; }
     }
 }

@@ -12,6 +12,6 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     [Serializable]
     public class BindingDiagnostics
     {
-
+        public List<ForestDiagnostics> ForestDiagnostics { get; set; }
     }
 }

@@ -49,8 +49,8 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
                 using (scp)
                 {
                     scp.RefreshCache(new[] { "objectGUID" });
-                    AgentSettings.ComputerScp = new AdGuid(GetDomainName(zone), Property(scp, "objectGUID"));
-                    AgentSettings.Zone = new AdGuid(GetDomainName(zone), Property(zone, "objectGUID")).ToString();
+                    AgentSettings.ComputerScp = new AdGuid(GetDomainName(zone) + "/" + Property(scp, "objectGUID")).ToString();
+                    AgentSettings.Zone = new AdGuid(GetDomainName(zone) + "/" + Property(zone, "objectGUID")).ToString();
                 }
             }
 

@@ -30,7 +30,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
         public static void Write(string format, params object[] args)
         {
             string message = SafeFormat.Format(format, args);
-            Log.Info(message);
+            Log.Information(message);
             try
             {
                 if (g_eventLog != null)

@@ -9,6 +9,8 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     public enum ElevatedAccountType
     {
         SelfAccount,
-        ServiceAccount
+        ServiceAccount,
+        Self = SelfAccount,
+        Service = ServiceAccount
     }
 }

@@ -11,6 +11,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
         Unknown,
         SID,
         LocalUser,
-        LocalGroup
+        LocalGroup,
+        Effective = SID
     }
 }

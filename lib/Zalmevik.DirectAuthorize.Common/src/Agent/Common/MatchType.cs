@@ -16,6 +16,14 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
         BeginWithMatch,
         EndWithMatch,
         GreaterOrEqual,
-        LessOrEqual
+        LessOrEqual,
+        Equals = CaseInsensitiveEqual,
+        EqualsCase = CaseSensitiveEqual,
+        Contains = CaseInsensitiveWildcard,
+        ContainsCase = CaseSensitiveWildcard,
+        StartsWith = BeginWithMatch,
+        EndsWith = EndWithMatch,
+        EarlierOrEqual = LessOrEqual,
+        LaterOrEqual = GreaterOrEqual
     }
 }

@@ -10,6 +10,9 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     {
         Zone,
         ComputerRole,
-        HostFqdn
+        HostFqdn,
+        ZoneScope = Zone,
+        HostScope = HostFqdn,
+        HostRoleScope = ComputerRole
     }
 }
