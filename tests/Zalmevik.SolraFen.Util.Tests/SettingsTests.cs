@@ -9,6 +9,7 @@ namespace Zalmevik.SolraFen.Util.Tests
     /// <summary>
     /// Trace, Registry and Paths on Mono's file-backed registry (HKLM needs root).
     /// </summary>
+    [Collection("Registry")]
     public class SettingsTests
     {
         const string ROOT = @"SOFTWARE\Zalmevik\CIMS";

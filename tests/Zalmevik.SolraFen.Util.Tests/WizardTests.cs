@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 using Zalmevik.SolraFen.Util.UI;
@@ -6,8 +7,10 @@ using Zalmevik.SolraFen.Util.UI;
 namespace Zalmevik.SolraFen.Util.Tests
 {
     /// <summary>
-    /// Opens the wizard on an X display (xvfb-run in CI).
+    /// Opens the wizard and the warning dialog on an X display (xvfb-run in CI). Shares the
+    /// user registry key with SettingsTests, so the two do not run at once.
     /// </summary>
+    [Collection("Registry")]
     public class WizardTests
     {
         class TestWizard : Wizard
@@ -49,6 +52,41 @@ namespace Zalmevik.SolraFen.Util.Tests
                 Assert.Same(first, wizard.CurrentWizardPage);
                 Assert.Equal(new[] { "first", "last", "first" }, active);
                 wizard.Close();
+            }
+        }
+
+        [Fact]
+        public void UnixNameWarningAsksUntilTheUserSuppressesIt()
+        {
+            const string ROOT = @"SOFTWARE\Zalmevik\CIMS";
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(ROOT))
+            {
+                key.DeleteValue("SuppressTruncateWarning", false);
+            }
+
+            // The warning opens; the user ticks "do not show again" and answers No.
+            Timer answer = new Timer() { Interval = 200 };
+            answer.Tick += (s, e) =>
+            {
+                WarningWithCheckBox box = Application.OpenForms.OfType<WarningWithCheckBox>().FirstOrDefault();
+                if (box != null)
+                {
+                    answer.Stop();
+                    box.Controls.OfType<CheckBox>().Single().Checked = true;
+                    box.DialogResult = DialogResult.No;
+                }
+            };
+            answer.Start();
+            Assert.False(Validation.ConfirmValidUnixName("Bob", false));
+            answer.Dispose();
+
+            // Suppressed now: no dialog, the name passes.
+            Assert.True(Validation.ConfirmValidUnixName("Bob", false));
+            Assert.True(Validation.ConfirmValidUnixName("bob", false));
+            using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ROOT, true))
+            {
+                Assert.Equal(1, key.GetValue("SuppressTruncateWarning"));
+                key.DeleteValue("SuppressTruncateWarning");
             }
         }
     }
