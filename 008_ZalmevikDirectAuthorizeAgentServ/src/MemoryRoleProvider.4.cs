@@ -477,6 +477,12 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             RefreshConnectorsInternal();
         }
 
+        public void CheckForUpdates()
+        {
+            ThrowIfDisposed();
+            RefreshLocalInfoInternal(TimeSpan.Zero);
+        }
+
         /// <summary>
         /// Refresh information in the cache for the specified users and role definitions.
         /// Previously cached information will not be refreshed or replaced unless it's cache date is older than the maximum age.

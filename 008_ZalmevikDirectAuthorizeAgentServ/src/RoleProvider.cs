@@ -280,6 +280,11 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
         void RefreshCloudInfo();
 
         /// <summary>
+        /// Check the zone for updated authorization data now.
+        /// </summary>
+        void CheckForUpdates();
+
+        /// <summary>
         /// Refresh cache.
         /// </summary>
         /// <param name="userSids">User sids to refresh</param>

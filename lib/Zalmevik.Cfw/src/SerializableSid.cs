@@ -56,7 +56,7 @@ namespace Zalmevik.Cfw
             return sid == null ? null : new SerializableSid(sid);
         }
 
-        public static explicit operator SecurityIdentifier(SerializableSid sid)
+        public static implicit operator SecurityIdentifier(SerializableSid sid)
         {
             return sid == null ? null : sid.Value;
         }

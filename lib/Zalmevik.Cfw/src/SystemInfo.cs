@@ -14,5 +14,14 @@ namespace Zalmevik.Cfw
         {
             return IPGlobalProperties.GetIPGlobalProperties().DomainName ?? string.Empty;
         }
+
+        /// <summary>
+        /// The directory site of this computer; null when it is in none.
+        /// </summary>
+        public static string GetSiteName()
+        {
+            var site = DirectoryServices.AdSite.GetCurrent();
+            return site == null ? null : site.Name;
+        }
     }
 }

@@ -25,6 +25,7 @@ namespace Zalmevik.Cfw.DirectoryServices
         public static readonly AttributeType ServiceBindingInformation = new AttributeType("serviceBindingInformation", true);
         public static readonly AttributeType TokenGroups = new AttributeType("tokenGroups", true);
         public static readonly AttributeType TokenGroupsNoGcAcceptable = new AttributeType("tokenGroupsNoGCAcceptable", true);
+        public static readonly AttributeType UserPrincipalName = new AttributeType("userPrincipalName", false);
         public static readonly AttributeType Url = new AttributeType("url", true);
 
         private AttributeType(string attributeName, bool isMultiValued)

@@ -12,6 +12,8 @@ namespace Zalmevik.Cfw.DirectoryServices
 
         public static readonly ClassType User = new ClassType("user");
 
+        public static readonly ClassType Scp = new ClassType("serviceConnectionPoint");
+
         private readonly string m_ldapName;
 
         public ClassType(string ldapName)

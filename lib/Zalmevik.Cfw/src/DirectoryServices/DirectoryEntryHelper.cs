@@ -1,12 +1,15 @@
-using System;
-using System.Collections.Generic;
+using System.DirectoryServices;
 
 namespace Zalmevik.Cfw.DirectoryServices
 {
     /// <summary>
-    /// DOC
+    /// Binds directory entries.
     /// </summary>
     public static class DirectoryEntryHelper
     {
+        public static DirectoryEntry GetDirectoryEntry(string path, string userName, string password, AuthenticationTypes authenticationTypes)
+        {
+            return new DirectoryEntry(path, userName, password, authenticationTypes);
+        }
     }
 }

@@ -1,15 +1,30 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.DirectoryServices;
 
 namespace Zalmevik.Cfw.DirectoryServices
 {
     /// <summary>
-    /// One directory object found by a search, with the attributes the search loaded.
+    /// An object of the directory with the attribute values that were loaded for it. Changed
+    /// values are written back by Commit.
     /// </summary>
-    public class DirectoryObject
+    public class DirectoryObject : IDisposable
     {
         private readonly IDictionary m_values;
+        private readonly Dictionary<string, ADValueCollection> m_loaded = new Dictionary<string, ADValueCollection>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// The page size of the searches Find runs.
+        /// </summary>
+        public static int LdapPageSize { get; set; } = 500;
+
+        /// <summary>
+        /// Whether using a disposed object throws ObjectDisposedException.
+        /// </summary>
+        public static bool ThrowIfDirectoryObjectDisposed { get; set; }
+
+        private bool m_disposed;
 
         public DirectoryObject(string path, IDictionary values)
         {
@@ -21,55 +36,31 @@ namespace Zalmevik.Cfw.DirectoryServices
         {
         }
 
-        /// <summary>
-        /// The LDAP path the object was read from.
-        /// </summary>
+        internal DirectoryObject(DirectoryEntry entry) : this(entry.Path, ToDictionary(entry))
+        {
+        }
+
         public string Path { get; private set; }
 
-        public string DN
+        public DistinguishedName DN
         {
             get
             {
-                string dn = Properties[AttributeType.DistinguishedName] as string;
-                return dn ?? Path.Substring(Path.IndexOf('/', "LDAP://".Length) + 1);
+                string dn = (string)Properties[AttributeType.DistinguishedName];
+                return DistinguishedName.Get(dn ?? Path.Substring(Path.IndexOf('/', "LDAP://".Length) + 1));
             }
         }
 
-        /// <summary>
-        /// "example.com/Computers/host" for "CN=host,CN=Computers,DC=example,DC=com".
-        /// </summary>
         public string CanonicalName
         {
-            get
-            {
-                string[] parts = DN.Split(',');
-                string domain = string.Empty;
-                string path = string.Empty;
-                foreach (string part in parts)
-                {
-                    string value = part.Substring(part.IndexOf('=') + 1);
-                    if (part.StartsWith("DC=", StringComparison.OrdinalIgnoreCase))
-                    {
-                        domain += (domain.Length == 0 ? string.Empty : ".") + value;
-                    }
-                    else
-                    {
-                        path = "/" + value + path;
-                    }
-                }
-                return domain + path;
-            }
+            get { return DN.CanonicalName; }
         }
 
-        /// <summary>
-        /// The object's container, read with no attributes loaded but its name.
-        /// </summary>
         public DirectoryObject Parent
         {
             get
             {
-                string dn = DN;
-                string parentDn = dn.Substring(dn.IndexOf(',') + 1);
+                string parentDn = DN.ParentDN;
                 string server = Path.Substring("LDAP://".Length, Path.IndexOf('/', "LDAP://".Length) - "LDAP://".Length);
                 Hashtable values = new Hashtable(StringComparer.OrdinalIgnoreCase);
                 values[AttributeType.DistinguishedName.AttributeName] = new object[] { parentDn };
@@ -77,44 +68,134 @@ namespace Zalmevik.Cfw.DirectoryServices
             }
         }
 
-        public PropertyValues Properties
+        public Guid ObjectGuid
         {
-            get { return new PropertyValues(m_values); }
+            get
+            {
+                var value = Properties[AttributeType.ObjectGuid];
+                return value.Count == 0 ? Guid.Empty : value[0] is byte[] ? new Guid((byte[])value[0]) : new Guid(value[0].ToString());
+            }
         }
 
         /// <summary>
-        /// An attribute's value: null when absent, an array for a multi-valued attribute (string[]
-        /// for text), else the single value.
+        /// The most specific object class (the last value of objectClass).
         /// </summary>
+        public ClassType ClassType
+        {
+            get
+            {
+                var classes = Properties[AttributeType.ObjectClass];
+                return classes.Count == 0 ? null : new ClassType(classes[classes.Count - 1].ToString());
+            }
+        }
+
+        /// <summary>
+        /// Whether the current user may write the attribute (allowedAttributesEffective).
+        /// </summary>
+        public bool CanWrite(AttributeType attribute)
+        {
+            using (var entry = new DirectoryEntry(Path))
+            {
+                entry.RefreshCache(new[] { "allowedAttributesEffective" });
+                return entry.Properties["allowedAttributesEffective"].Contains(attribute.AttributeName);
+            }
+        }
+
+        public PropertyValues Properties
+        {
+            get
+            {
+                if (m_disposed && ThrowIfDirectoryObjectDisposed)
+                    throw new ObjectDisposedException(Path);
+                return new PropertyValues(m_values, m_loaded);
+            }
+        }
+
+        /// <summary>
+        /// Searches below this object.
+        /// </summary>
+        public IDirectoryObjectCollection Find(SearchScope scope, SearchFilter filter, bool loadAll, params AttributeType[] attributes)
+        {
+            var found = new List<DirectoryObject>();
+            using (var entry = new DirectoryEntry(Path))
+            using (var searcher = new DirectorySearcher(entry, filter.ToString()) { PageSize = LdapPageSize, SearchScope = (System.DirectoryServices.SearchScope)scope })
+            {
+                searcher.PropertiesToLoad.Add(AttributeType.DistinguishedName.AttributeName);
+                searcher.PropertiesToLoad.Add(AttributeType.ObjectClass.AttributeName);
+                foreach (var attribute in attributes)
+                    searcher.PropertiesToLoad.Add(attribute.AttributeName);
+                using (var results = searcher.FindAll())
+                {
+                    foreach (SearchResult result in results)
+                        found.Add(new DirectoryObject(result));
+                }
+            }
+            return new DirectoryObjectCollection(found);
+        }
+
+        /// <summary>
+        /// Writes the values changed through Properties[...].Set to the directory.
+        /// </summary>
+        public void Commit()
+        {
+            using (var entry = new DirectoryEntry(Path))
+            {
+                foreach (var changed in m_loaded)
+                {
+                    if (!changed.Value.IsChanged) continue;
+                    entry.Properties[changed.Key].Clear();
+                    foreach (var value in changed.Value)
+                        entry.Properties[changed.Key].Add(value);
+                }
+                entry.CommitChanges();
+            }
+        }
+
+        public void Dispose()
+        {
+            m_disposed = true;
+        }
+
+        private static IDictionary ToDictionary(DirectoryEntry entry)
+        {
+            var values = new Hashtable(StringComparer.OrdinalIgnoreCase);
+            foreach (PropertyValueCollection property in entry.Properties)
+            {
+                var items = new object[property.Count];
+                property.CopyTo(items, 0);
+                values[property.PropertyName] = items;
+            }
+            return values;
+        }
+
         public class PropertyValues
         {
             private readonly IDictionary m_values;
+            private readonly Dictionary<string, ADValueCollection> m_loaded;
 
-            internal PropertyValues(IDictionary values)
+            internal PropertyValues(IDictionary values, Dictionary<string, ADValueCollection> loaded)
             {
                 m_values = values;
+                m_loaded = loaded;
             }
 
-            public object this[AttributeType attribute]
+            public bool ContainsKey(AttributeType attribute)
+            {
+                return m_values.Contains(attribute.AttributeName) || m_values.Contains(attribute.AttributeName.ToLowerInvariant());
+            }
+
+            public ADValueCollection this[AttributeType attribute]
             {
                 get
                 {
+                    ADValueCollection loaded;
+                    if (m_loaded.TryGetValue(attribute.AttributeName, out loaded))
+                        return loaded;
                     ICollection values = m_values[attribute.AttributeName.ToLowerInvariant()] as ICollection ?? m_values[attribute.AttributeName] as ICollection;
-                    if (values == null || values.Count == 0)
-                    {
-                        return attribute.IsMultiValued ? new string[0] : null;
-                    }
-                    object[] items = new object[values.Count];
-                    values.CopyTo(items, 0);
-                    if (!attribute.IsMultiValued)
-                    {
-                        return items[0];
-                    }
-                    if (Array.TrueForAll(items, item => item is string))
-                    {
-                        return Array.ConvertAll(items, item => (string)item);
-                    }
-                    return items;
+                    object[] items = new object[values == null ? 0 : values.Count];
+                    if (values != null)
+                        values.CopyTo(items, 0);
+                    return m_loaded[attribute.AttributeName] = new ADValueCollection(items);
                 }
             }
         }

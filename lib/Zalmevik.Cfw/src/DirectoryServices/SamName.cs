@@ -1,4 +1,5 @@
 using System;
+using System.Security.Principal;
 
 namespace Zalmevik.Cfw.DirectoryServices
 {
@@ -29,6 +30,40 @@ namespace Zalmevik.Cfw.DirectoryServices
         public string Domain { get; private set; }
 
         public string Name { get; private set; }
+
+        /// <summary>
+        /// The account name without its domain.
+        /// </summary>
+        public string User
+        {
+            get { return Name; }
+        }
+
+        /// <summary>
+        /// The user principal name of the account (its SID given for the lookup), or the implicit
+        /// name@domain when the directory has none.
+        /// </summary>
+        public string ToUpn(SecurityIdentifier sid)
+        {
+            return NameFormats.TranslateName(ToString(), NameFormats.ExtendedNameFormat.NT4, NameFormats.ExtendedNameFormat.UserPrincipal) ?? ToImplicitUpn(sid);
+        }
+
+        /// <summary>
+        /// name@domain.
+        /// </summary>
+        public string ToImplicitUpn(SecurityIdentifier sid)
+        {
+            return string.IsNullOrEmpty(Domain) ? Name : Name + "@" + Domain;
+        }
+
+        /// <summary>
+        /// DOMAIN\name as the SID resolves, or this name in UPN form when it does not.
+        /// </summary>
+        public string ToUpnSam(SecurityIdentifier sid)
+        {
+            var name = NameFormats.GetAccountName(sid);
+            return string.IsNullOrEmpty(name) ? ToImplicitUpn(sid) : name;
+        }
 
         public bool Equals(SamName other)
         {

@@ -28,6 +28,24 @@ namespace Zalmevik.Cfw.DirectoryServices
             return new SearchFilter("(&" + string.Concat(Array.ConvertAll(filters, f => f.m_text)) + ")");
         }
 
+        public static SearchFilter Or(params SearchFilter[] filters)
+        {
+            return new SearchFilter("(|" + string.Concat(Array.ConvertAll(filters, f => f.m_text)) + ")");
+        }
+
+        public static SearchFilter IsClass(ClassType classType)
+        {
+            return new SearchFilter("(objectClass=" + classType + ")");
+        }
+
+        /// <summary>
+        /// The attribute has a value containing the text.
+        /// </summary>
+        public static SearchFilter Contains(AttributeType attribute, string value)
+        {
+            return new SearchFilter("(" + attribute.AttributeName + "=*" + Escape(value) + "*)");
+        }
+
         private static string Escape(object value)
         {
             StringBuilder text = new StringBuilder();

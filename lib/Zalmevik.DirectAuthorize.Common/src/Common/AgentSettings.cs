@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Security.Principal;
 using Microsoft.Win32;
 using Zalmevik.Cfw;
+using Zalmevik.Cfw.DirectoryServices;
 using Zalmevik.DirectAuthorize.Agent.Common;
 
 namespace Zalmevik.DirectAuthorize.Common
@@ -221,16 +223,24 @@ namespace Zalmevik.DirectAuthorize.Common
             set { Set("ComputerSam", value); }
         }
 
-        public static string ComputerSid
+        public static SecurityIdentifier ComputerSid
         {
-            get { return Get<string>("ComputerSid", null); }
-            set { Set("ComputerSid", value); }
+            get
+            {
+                var sid = Get<string>("ComputerSid", null);
+                return sid == null ? null : new SecurityIdentifier(sid);
+            }
+            set { Set("ComputerSid", value == null ? null : value.Value); }
         }
 
-        public static string ComputerScp
+        public static AdGuid ComputerScp
         {
-            get { return Get<string>("ComputerScp", null); }
-            set { Set("ComputerScp", value); }
+            get
+            {
+                var scp = Get<string>("ComputerScp", null);
+                return string.IsNullOrEmpty(scp) ? null : new AdGuid(scp);
+            }
+            set { Set("ComputerScp", value == null ? null : value.ToString()); }
         }
 
         public static string Version
@@ -238,6 +248,22 @@ namespace Zalmevik.DirectAuthorize.Common
             get { return Get<string>("Version", null); }
             set { Set("Version", value); }
         }
+
+        public static bool DisableCloudProxy
+        {
+            get { return Get<bool>("DisableCloudProxy", false); }
+        }
+
+        public static TimeSpan ConnectorPersistentTimeout
+        {
+            get { return Get<TimeSpan>("ConnectorPersistentTimeout", TimeSpan.FromHours(1)); }
+        }
+
+        public static TimeSpan InvalidConnectorTimeout
+        {
+            get { return Get<TimeSpan>("InvalidConnectorTimeout", TimeSpan.FromMinutes(10)); }
+        }
+
 
         private static T Get<T>(string name, T defaultValue)
         {

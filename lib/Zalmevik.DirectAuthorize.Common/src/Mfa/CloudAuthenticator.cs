@@ -1,13 +1,13 @@
-using System;
-using System.Collections.Generic;
-
 namespace Zalmevik.DirectAuthorize.Mfa
 {
     /// <summary>
-    /// DOC
+    /// Multi-factor authentication against the cloud tenant.
     /// </summary>
-    [Serializable]
     public class CloudAuthenticator
     {
+        /// <summary>
+        /// The reason audited when the tenant gives none.
+        /// </summary>
+        public const string DEFAULT_ERROR_MSG = "Multi-factor authentication failed";
     }
 }

@@ -1,12 +1,17 @@
-using System;
-using System.Collections.Generic;
+using System.Net;
+using System.Security.Principal;
 
 namespace Zalmevik.DirectAuthorize.Mfa
 {
     /// <summary>
-    /// DOC
+    /// A user who authenticates to the cloud tenant: UPN, SID and the tenant's session cookies.
     /// </summary>
     public interface ICisUser
     {
+        string Upn { get; }
+
+        SecurityIdentifier Sid { get; }
+
+        CookieCollection Cookies { get; set; }
     }
 }

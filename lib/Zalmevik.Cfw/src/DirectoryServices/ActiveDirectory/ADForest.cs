@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
+using System.Linq;
 
 namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
 {
@@ -21,6 +22,29 @@ namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
         /// <summary>
         /// The forest of the named domain; null names the domain this machine is joined to.
         /// </summary>
+        /// <summary>
+        /// The page size of the searches Find runs.
+        /// </summary>
+        public static int LdapPageSize { get; set; } = 500;
+
+        /// <summary>
+        /// Domains (DNS names) that are never searched.
+        /// </summary>
+        public static string[] IgnoredDomains { get; set; } = new string[0];
+
+        /// <summary>
+        /// True when this computer is joined to a domain.
+        /// </summary>
+        public static bool IsJoined()
+        {
+            return !string.IsNullOrEmpty(SystemInfo.GetDomainName());
+        }
+
+        public static ADForest CreateInstance()
+        {
+            return CreateInstance(null);
+        }
+
         public static ADForest CreateInstance(string domainName)
         {
             return new ADForest(domainName ?? SystemInfo.GetDomainName());
@@ -37,7 +61,7 @@ namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
             {
                 string configuration = (string)rootDse.Properties["configurationNamingContext"].Value;
                 using (DirectoryEntry partitions = new DirectoryEntry("LDAP://" + m_domainName + "/CN=Partitions," + configuration))
-                using (DirectorySearcher searcher = new DirectorySearcher(partitions, "(&(objectClass=crossRef)(systemFlags:1.2.840.113556.1.4.803:=2))", new[] { "nCName", "dnsRoot" }, SearchScope.OneLevel))
+                using (DirectorySearcher searcher = new DirectorySearcher(partitions, "(&(objectClass=crossRef)(systemFlags:1.2.840.113556.1.4.803:=2))", new[] { "nCName", "dnsRoot" }, System.DirectoryServices.SearchScope.OneLevel))
                 using (SearchResultCollection results = searcher.FindAll())
                 {
                     foreach (SearchResult result in results)
@@ -67,6 +91,69 @@ namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
         public string DomainName
         {
             get { return m_domainName; }
+        }
+
+        /// <summary>
+        /// The global catalog server the forest's searches use, when one was chosen.
+        /// </summary>
+        public string DefaultGlobalCatalog { get; set; }
+
+        /// <summary>
+        /// The domain controller this forest is reached through.
+        /// </summary>
+        public string ServerHostName
+        {
+            get
+            {
+                using (var rootDse = new DirectoryEntry("LDAP://" + m_domainName + "/RootDSE"))
+                    return (string)rootDse.Properties["dnsHostName"].Value;
+            }
+        }
+
+        /// <summary>
+        /// The domains of the forest (the ignored ones left out).
+        /// </summary>
+        public ADDomainCollection Domains
+        {
+            get
+            {
+                return new ADDomainCollection(SearchRoots
+                    .Select(root => new ADDomain(root.Substring("LDAP://".Length, root.IndexOf('/', "LDAP://".Length) - "LDAP://".Length)))
+                    .Where(domain => !IgnoredDomains.Contains(domain.Name, StringComparer.OrdinalIgnoreCase)));
+            }
+        }
+
+        /// <summary>
+        /// The forests this forest trusts.
+        /// </summary>
+        public IEnumerable<ADForestTrustRelation> TrustRelations
+        {
+            get
+            {
+                using (var forest = System.DirectoryServices.ActiveDirectory.Forest.GetForest(new System.DirectoryServices.ActiveDirectory.DirectoryContext(System.DirectoryServices.ActiveDirectory.DirectoryContextType.Forest, m_domainName)))
+                {
+                    return forest.GetAllTrustRelationships().Cast<System.DirectoryServices.ActiveDirectory.TrustRelationshipInformation>()
+                        .Select(trust => new ADForestTrustRelation { TargetName = trust.TargetName }).ToList();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Searches every domain of the forest.
+        /// </summary>
+        public IDirectoryObjectCollection Find(SearchFilter filter, bool loadAll, params AttributeType[] attributes)
+        {
+            return DirectoryServiceHelper.Find(this, filter, attributes);
+        }
+
+        public IDirectoryObjectCollection Find(SearchFilter filter, params AttributeType[] attributes)
+        {
+            return DirectoryServiceHelper.Find(this, filter, attributes);
+        }
+
+        public override string ToString()
+        {
+            return m_domainName;
         }
 
         public void Dispose()

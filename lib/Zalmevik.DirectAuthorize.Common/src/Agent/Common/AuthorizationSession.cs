@@ -1,4 +1,5 @@
 using System;
+using Zalmevik.Cfw.DirectoryServices;
 
 namespace Zalmevik.DirectAuthorize.Agent.Common
 {
@@ -8,5 +9,12 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     [Serializable]
     public class AuthorizationSession
     {
+        public int SessionId { get; set; }
+
+        public SamName SamName { get; set; }
+
+        public LogonType LogonType { get; set; }
+
+        public bool AlwaysAudit { get; set; }
     }
 }

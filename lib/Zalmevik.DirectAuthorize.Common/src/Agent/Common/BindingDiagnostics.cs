@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Principal;
 using Zalmevik.Cfw;
 using Zalmevik.Cfw.DirectoryServices;
 using Zalmevik.DirectAuthorize.Common;
@@ -7,11 +8,11 @@ using Zalmevik.DirectAuthorize.Common;
 namespace Zalmevik.DirectAuthorize.Agent.Common
 {
     /// <summary>
-    /// The directory servers the agent is bound to, as its diagnostics show them.
+    /// The directory forests and domains the agent is bound to.
     /// </summary>
     [Serializable]
     public class BindingDiagnostics
     {
-
+        public List<ForestDiagnostics> ForestDiagnostics { get; set; }
     }
 }

@@ -17,6 +17,6 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
 
         public string Description { get; set; }
 
-        public string Upn { get; set; }
+        public string GroupUpn { get; set; }
     }
 }

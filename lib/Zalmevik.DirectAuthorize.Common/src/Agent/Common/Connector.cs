@@ -25,9 +25,9 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
 
         public string IwaHostName { get; set; }
 
-        public int Port { get; set; }
+        public uint Port;
 
-        public int SecurePort { get; set; }
+        public uint SecurePort;
 
         public string Site { get; set; }
 

@@ -14,7 +14,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     {
         public bool Available { get; set; }
 
-        public DateTime LastUpdate { get; set; }
+        public DateTime? LastUpdate { get; set; }
 
         public Uri Tenant { get; set; }
 
@@ -22,9 +22,9 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
 
         public string IwaHostName { get; set; }
 
-        public int Port { get; set; }
+        public uint Port { get; set; }
 
-        public int SecurePort { get; set; }
+        public uint SecurePort { get; set; }
 
         public bool IsHttpsEnabled { get; set; }
 

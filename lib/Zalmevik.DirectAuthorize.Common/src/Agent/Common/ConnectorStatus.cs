@@ -17,7 +17,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
 
         public bool Available { get; set; }
 
-        public DateTime LastUpdate { get; set; }
+        public DateTime? LastUpdate { get; set; }
 
         public ConnectorStatus()
         {

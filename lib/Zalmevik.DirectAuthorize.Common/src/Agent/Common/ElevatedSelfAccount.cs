@@ -13,5 +13,10 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     public class ElevatedSelfAccount : ElevatedAccount
     {
         public List<SerializableSid> AdditionalGroupList { get; set; }
+
+        public IEnumerable<SerializableSid> AdditionalGroups
+        {
+            get { return AdditionalGroupList; }
+        }
     }
 }

@@ -33,5 +33,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
         public const string Connectors = "connectors.cache";
 
         public const string RecentLogons = "recentlogons.cache";
+
+        public const string OfflineProfiles = "offlineprofiles.cache";
     }
 }

@@ -11,7 +11,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     /// The offline multi-factor authentication profile of a user: the shared token and the last results.
     /// </summary>
     [Serializable]
-    public class OfflineProfile
+    public class OfflineProfile : Serializable
     {
         public SerializableSid Sid { get; set; }
 

@@ -1,6 +1,6 @@
 using System;
 
-namespace Zalmevik.Cfw.DirectoryServices
+namespace Zalmevik.Cfw
 {
     /// <summary>
     /// Thrown when the directory can't be reached.

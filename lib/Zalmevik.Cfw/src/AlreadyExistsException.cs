@@ -1,6 +1,6 @@
 using System;
 
-namespace Zalmevik.DirectAuthorize.Common
+namespace Zalmevik.Cfw
 {
     /// <summary>
     /// Thrown when an object to be created exists already.
