@@ -3,17 +3,17 @@ using System;
 namespace Zalmevik.Cfw.DirectoryServices
 {
     /// <summary>
-    /// A directory object by the DNS name of its domain and its object GUID, written
-    /// "domain/guid".
+    /// A directory object's GUID with the domain it lives in, written "domain/guid" (the domain
+    /// may be absent: "guid").
     /// </summary>
     [Serializable]
     public class AdGuid : IEquatable<AdGuid>
     {
         public AdGuid(string text)
         {
-            var index = text.LastIndexOf('/');
-            DomainName = index < 0 ? string.Empty : text.Substring(0, index);
-            Guid = new Guid(text.Substring(index + 1));
+            int slash = text.LastIndexOf('/');
+            DomainName = slash < 0 ? null : text.Substring(0, slash);
+            Guid = new Guid(text.Substring(slash + 1));
         }
 
         public AdGuid(string domainName, Guid guid)
@@ -43,7 +43,7 @@ namespace Zalmevik.Cfw.DirectoryServices
 
         public override string ToString()
         {
-            return DomainName + "/" + Guid;
+            return string.IsNullOrEmpty(DomainName) ? Guid.ToString() : DomainName + "/" + Guid;
         }
     }
 }

@@ -1,46 +1,45 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using Zalmevik.Cfw;
 
 namespace Zalmevik.DirectAudit.AuditTrail
 {
     /// <summary>
-    /// Writes audit trail events: each event goes to the Windows event log of its product (the
-    /// source), with its id, and a text of its category, time, host, user, SID, session and
-    /// parameters. CreateEvent returns 0, or 1 when the event could not be written.
+    /// Writes audit trail events of the products to the Windows Application event log, one
+    /// entry per event, with the product as the event source. CreateEvent returns 0 when the
+    /// event is written and the error code otherwise; Load tells whether the log can be reached.
     /// </summary>
     public static class AuditTrailEventsLibrary
     {
-        /// <summary>
-        /// Whether events can be written here (the event log can be read).
-        /// </summary>
+        private const string LogName = "Application";
+
         public static bool Load()
         {
             try
             {
-                return EventLog.Exists("Application");
+                return EventLog.Exists(LogName);
             }
             catch (Exception e)
             {
-                Log.Verbose("The audit trail is not available: {0}", e.Message);
+                Trace.WriteLine("Audit trail: the event log cannot be reached: " + e.Message);
                 return false;
             }
         }
 
-        public static int CreateEvent(string product, string category, int eventId, DateTime time, string host, string user, string sid, string sessionId, params object[] parameters)
+        public static int CreateEvent(string product, string category, int eventId, DateTime time, string hostName,
+            string userName, string userSid, string sessionId, params object[] arguments)
         {
-            var text = SafeFormat.Format("{0}: {1} (event {2}) at {3:u} on {4}, user {5} ({6}), session {7}: {8}", product, category, eventId, time, host, user, sid, sessionId,
-                string.Join("; ", (parameters ?? new object[0]).Select(p => p == null ? string.Empty : p.ToString())));
+            string message = string.Format("{0}\r\nCategory: {1}\r\nTime: {2:o}\r\nHost: {3}\r\nUser: {4} ({5})\r\nSession: {6}\r\n{7}",
+                product, category, time, hostName, userName, userSid, sessionId,
+                string.Join("\r\n", (arguments ?? new object[0]).Select(a => Convert.ToString(a))));
             try
             {
-                EventLog.WriteEntry(product, text, EventLogEntryType.Information, eventId);
+                EventLog.WriteEntry(product, message, EventLogEntryType.Information, eventId);
                 return 0;
             }
             catch (Exception e)
             {
-                Log.Verbose("Unable to write audit trail event {0}: {1}", text, e.Message);
-                return 1;
+                return e.HResult != 0 ? e.HResult : -1;
             }
         }
     }
