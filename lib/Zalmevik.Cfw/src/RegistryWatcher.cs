@@ -10,7 +10,7 @@ namespace Zalmevik.Cfw
     /// Raises Changed whenever a registry key (or a key below it) changes, on a thread of its own
     /// that waits in RegNotifyChangeKeyValue (advapi32).
     /// </summary>
-    public class RegistryWatcher
+    public class RegistryWatcher : IDisposable
     {
         [Flags]
         public enum RegChangeNotifyFilter
@@ -27,6 +27,10 @@ namespace Zalmevik.Cfw
         private readonly ManualResetEvent m_stop = new ManualResetEvent(false);
         private Thread m_thread;
 
+        public RegistryWatcher(RegistryHive hive, string keyName) : this(hive, keyName, RegChangeNotifyFilter.Key | RegChangeNotifyFilter.Value)
+        {
+        }
+
         public RegistryWatcher(RegistryHive hive, string keyName, RegChangeNotifyFilter filter)
         {
             m_hive = hive;
@@ -35,6 +39,11 @@ namespace Zalmevik.Cfw
         }
 
         public event EventHandler Changed;
+
+        public bool IsWatching
+        {
+            get { return m_thread != null; }
+        }
 
         public void Start()
         {
@@ -49,6 +58,12 @@ namespace Zalmevik.Cfw
             if (m_thread != null)
                 m_thread.Join();
             m_thread = null;
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            m_stop.Dispose();
         }
 
         private void Watch()

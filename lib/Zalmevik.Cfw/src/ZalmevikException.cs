@@ -14,5 +14,14 @@ namespace Zalmevik.Cfw
         public ZalmevikException(string message, Exception inner) : base(message, inner)
         {
         }
+
+        /// <summary>
+        /// An exception for the last Win32 error of the calling thread, after the failed call.
+        /// </summary>
+        public static ZalmevikException CreateWin32Exception(string message)
+        {
+            var error = new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+            return new ZalmevikException(message + ": " + error.Message, error);
+        }
     }
 }

@@ -64,6 +64,11 @@ namespace Zalmevik.Cfw.DirectoryServices
             return values.m_values.Select(v => v.ToString()).ToArray();
         }
 
+        public static explicit operator SecurityIdentifier[](ADValueCollection values)
+        {
+            return values.m_values.Select(v => v is byte[] ? new SecurityIdentifier((byte[])v, 0) : new SecurityIdentifier(v.ToString())).ToArray();
+        }
+
         /// <summary>
         /// The first value as a SID: binary, or in text form.
         /// </summary>

@@ -92,6 +92,22 @@ namespace Zalmevik.Cfw.DirectoryServices
         /// <summary>
         /// Whether the current user may write the attribute (allowedAttributesEffective).
         /// </summary>
+        /// <summary>
+        /// The domain the object lives in.
+        /// </summary>
+        public ActiveDirectory.ADDomain NamingContext
+        {
+            get { return new ActiveDirectory.ADDomain(DN.Domain); }
+        }
+
+        /// <summary>
+        /// A new binding of the object (the caller disposes it).
+        /// </summary>
+        public DirectoryEntry DirectoryEntry
+        {
+            get { return new DirectoryEntry(Path); }
+        }
+
         public bool CanWrite(AttributeType attribute)
         {
             using (var entry = new DirectoryEntry(Path))

@@ -136,6 +136,14 @@ namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
             }
         }
 
+        /// <summary>
+        /// Binds the object with the GUID and hands it to the action with the attributes given.
+        /// </summary>
+        public void UsingDirectoryObject(AdGuid guid, AttributeType[] attributes, Action<DirectoryObject> action)
+        {
+            UsingDirectoryObject(FindGuid(guid).DN, attributes, action);
+        }
+
         public BoundObject GetBoundObject(DistinguishedName dn)
         {
             return new BoundObject(new DirectoryEntry("LDAP://" + Name + "/" + dn));

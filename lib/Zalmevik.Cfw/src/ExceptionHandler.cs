@@ -1,8 +1,10 @@
 using System;
+using System.ComponentModel;
 using System.DirectoryServices;
 using System.Runtime.InteropServices;
+using Zalmevik.Cfw.DirectoryServices;
 
-namespace Zalmevik.Cfw.DirectoryServices
+namespace Zalmevik.Cfw
 {
     /// <summary>
     /// Tells the exceptions that mean the directory can't be reached from the others.
@@ -26,6 +28,18 @@ namespace Zalmevik.Cfw.DirectoryServices
                     return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// The exception for a Win32 error: NotEnoughMemoryException for ERROR_NOT_ENOUGH_MEMORY
+        /// and ERROR_OUTOFMEMORY, the error itself otherwise.
+        /// </summary>
+        public static Exception TranslateWin32Exception(Win32Exception exception)
+        {
+            const int ERROR_NOT_ENOUGH_MEMORY = 8, ERROR_OUTOFMEMORY = 14;
+            if (exception.NativeErrorCode == ERROR_NOT_ENOUGH_MEMORY || exception.NativeErrorCode == ERROR_OUTOFMEMORY)
+                return new NotEnoughMemoryException(exception.Message, exception);
+            return exception;
         }
 
         public static void ThrowIfDisconnectedException(Exception exception)
