@@ -26,6 +26,11 @@ namespace Zalmevik.Cfw.DirectoryServices
 
         public Guid Guid { get; private set; }
 
+        public static implicit operator AdGuid(string text)
+        {
+            return string.IsNullOrEmpty(text) ? null : new AdGuid(text);
+        }
+
         public bool Equals(AdGuid other)
         {
             return other != null && Guid == other.Guid && string.Equals(DomainName, other.DomainName, StringComparison.OrdinalIgnoreCase);

@@ -72,7 +72,7 @@ namespace Zalmevik.DirectAuthorize.Common
         /// </summary>
         public static bool IsPrivilegeDesktopSupported()
         {
-            return Environment.OSVersion.Platform == PlatformID.Win32NT;
+            return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6;
         }
 
         internal static SafeDesktopHandle Open(string name)

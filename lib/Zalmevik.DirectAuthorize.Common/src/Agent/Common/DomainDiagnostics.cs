@@ -1,14 +1,9 @@
 using System;
-using System.Collections.Generic;
-using System.Security.Principal;
-using Zalmevik.Cfw;
-using Zalmevik.Cfw.DirectoryServices;
-using Zalmevik.DirectAuthorize.Common;
 
 namespace Zalmevik.DirectAuthorize.Agent.Common
 {
     /// <summary>
-    /// A domain the agent is bound to.
+    /// A domain of a forest the agent binds to and whether it is connected.
     /// </summary>
     [Serializable]
     public class DomainDiagnostics

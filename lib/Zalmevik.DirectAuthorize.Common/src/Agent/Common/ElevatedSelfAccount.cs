@@ -14,9 +14,9 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     {
         public List<SerializableSid> AdditionalGroupList { get; set; }
 
-        public IEnumerable<SerializableSid> AdditionalGroups
+        public List<SerializableSid> AdditionalGroups
         {
-            get { return AdditionalGroupList; }
+            get { return AdditionalGroupList ?? new List<SerializableSid>(); }
         }
     }
 }

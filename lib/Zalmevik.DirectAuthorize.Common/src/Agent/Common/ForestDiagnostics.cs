@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Security.Principal;
-using Zalmevik.Cfw;
-using Zalmevik.Cfw.DirectoryServices;
-using Zalmevik.DirectAuthorize.Common;
 
 namespace Zalmevik.DirectAuthorize.Agent.Common
 {
     /// <summary>
-    /// A forest the agent is bound to, with its domains.
+    /// A forest the agent binds to and whether it is connected, as its diagnostics show it.
     /// </summary>
     [Serializable]
     public class ForestDiagnostics
