@@ -1,50 +1,57 @@
 using System;
-using System.Collections.Generic;
-using System.DirectoryServices;
 using System.Security.Principal;
 
 namespace Zalmevik.Cfw.DirectoryServices
 {
     /// <summary>
-    /// DOC
+    /// Looks up accounts by name (LookupAccountName, through NTAccount.Translate) and tells local
+    /// accounts from domain accounts.
     /// </summary>
     public static class Account
     {
         /// <summary>
-        /// The SID of the account named (NAME or DOMAIN\NAME), looked up on the server; null when
-        /// no account has that name.
+        /// The SID (string form) of the account name on the given system (null for this machine),
+        /// or an empty string when there is no such account.
         /// </summary>
-        public static string LookupAccountName(string server, string name)
+        public static string LookupAccountName(string systemName, string accountName)
         {
-            string account = new SamName(name).Name;
-            using (DirectoryEntry root = new DirectoryEntry(string.IsNullOrEmpty(server) ? "LDAP://RootDSE" : "LDAP://" + server + "/RootDSE"))
-            using (DirectoryEntry domain = new DirectoryEntry("LDAP://" + (string.IsNullOrEmpty(server) ? "" : server + "/") + root.Properties["defaultNamingContext"].Value))
-            using (DirectorySearcher searcher = new DirectorySearcher(domain, "(sAMAccountName=" + account.Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29") + ")", new[] { "objectSid" }))
+            try
             {
-                SearchResult result = searcher.FindOne();
-                return result == null ? null : new SecurityIdentifier((byte[])result.Properties["objectSid"][0], 0).ToString();
+                var account = string.IsNullOrEmpty(systemName) || accountName.Contains("\\") ? new NTAccount(accountName) : new NTAccount(systemName, accountName);
+                return ((SecurityIdentifier)account.Translate(typeof(SecurityIdentifier))).Value;
+            }
+            catch (IdentityNotMappedException)
+            {
+                return string.Empty;
             }
         }
 
         /// <summary>
-        /// Whether the SID is not a directory account: a well-known or built-in SID, or one the
-        /// directory does not hold.
+        /// True for the built-in accounts and groups and for the accounts of this machine's own
+        /// account domain.
         /// </summary>
         public static bool IsSidLocalAccount(SecurityIdentifier sid)
         {
-            if (sid.AccountDomainSid == null)
+            if (sid.Value.StartsWith("S-1-5-32-", StringComparison.OrdinalIgnoreCase))
                 return true;
+            var machineSid = LookupAccountName(null, Environment.MachineName);
+            return sid.AccountDomainSid != null && !string.IsNullOrEmpty(machineSid)
+                && sid.AccountDomainSid.Equals(new SecurityIdentifier(machineSid).AccountDomainSid ?? new SecurityIdentifier(machineSid));
+        }
+
+        /// <summary>
+        /// True when the local account name is a group of this machine.
+        /// </summary>
+        public static bool IsLocalGroup(string accountName)
+        {
             try
             {
-                using (DirectoryEntry entry = new DirectoryEntry("LDAP://<SID=" + sid.Value + ">"))
-                {
-                    entry.RefreshCache(new[] { "objectSid" });
-                    return false;
-                }
-            }
-            catch (System.Runtime.InteropServices.COMException)
-            {
+                NetManagement.GetLocalGroupMembers(null, accountName);
                 return true;
+            }
+            catch (ZalmevikException)
+            {
+                return false;
             }
         }
     }

@@ -18,6 +18,8 @@ namespace Zalmevik.Cfw.DirectoryServices
 
         public static readonly ClassType AzAdminManager = new ClassType("msDS-AzAdminManager");
 
+        public static readonly ClassType Scp = new ClassType("serviceConnectionPoint");
+
         private readonly string m_ldapName;
 
         public ClassType(string ldapName)

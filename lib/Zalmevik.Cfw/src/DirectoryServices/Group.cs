@@ -27,7 +27,7 @@ namespace Zalmevik.Cfw.DirectoryServices
         public static IEnumerable<DirectoryObject> GetMembers(DirectoryObject group, ClassType[] classTypes)
         {
             string classes = string.Join(string.Empty, Array.ConvertAll(classTypes, c => "(objectClass=" + c + ")"));
-            string domain = DistinguishedName.Get(group.DN).DomainName;
+            string domain = DistinguishedName.Get(group.DN).Domain;
             string root = group.Path.Substring(0, group.Path.IndexOf('/', "LDAP://".Length) + 1);
             using (DirectoryEntry domainEntry = new DirectoryEntry(root + string.Join(",", Array.ConvertAll(domain.Split('.'), l => "DC=" + l)),
                 group.DirectoryEntry != null ? group.DirectoryEntry.Username : null, null))

@@ -1,5 +1,4 @@
 using System;
-using System.DirectoryServices;
 using System.Security.Principal;
 
 namespace Zalmevik.Cfw.DirectoryServices
@@ -32,6 +31,40 @@ namespace Zalmevik.Cfw.DirectoryServices
 
         public string Name { get; private set; }
 
+        /// <summary>
+        /// The account name without its domain.
+        /// </summary>
+        public string User
+        {
+            get { return Name; }
+        }
+
+        /// <summary>
+        /// The user principal name of the account (its SID given for the lookup), or the implicit
+        /// name@domain when the directory has none.
+        /// </summary>
+        public string ToUpn(SecurityIdentifier sid)
+        {
+            return NameFormats.TranslateName(ToString(), NameFormats.ExtendedNameFormat.NT4, NameFormats.ExtendedNameFormat.UserPrincipal) ?? ToImplicitUpn(sid);
+        }
+
+        /// <summary>
+        /// name@domain.
+        /// </summary>
+        public string ToImplicitUpn(SecurityIdentifier sid)
+        {
+            return string.IsNullOrEmpty(Domain) ? Name : Name + "@" + Domain;
+        }
+
+        /// <summary>
+        /// DOMAIN\name as the SID resolves, or this name in UPN form when it does not.
+        /// </summary>
+        public string ToUpnSam(SecurityIdentifier sid)
+        {
+            var name = NameFormats.GetAccountName(sid);
+            return string.IsNullOrEmpty(name) ? ToImplicitUpn(sid) : name;
+        }
+
         public bool Equals(SamName other)
         {
             return other != null && string.Equals(ToString(), other.ToString(), StringComparison.OrdinalIgnoreCase);
@@ -45,31 +78,6 @@ namespace Zalmevik.Cfw.DirectoryServices
         public override int GetHashCode()
         {
             return ToString().ToUpperInvariant().GetHashCode();
-        }
-
-        /// <summary>
-        /// The userPrincipalName the directory holds for the account with the SID; empty when it
-        /// has none.
-        /// </summary>
-        public string ToUpn(SecurityIdentifier sid)
-        {
-            using (DirectoryEntry entry = new DirectoryEntry("LDAP://<SID=" + sid.Value + ">"))
-            {
-                entry.RefreshCache(new[] { "userPrincipalName" });
-                return entry.Properties["userPrincipalName"].Value as string ?? string.Empty;
-            }
-        }
-
-        /// <summary>
-        /// The implicit UPN of the account: its name at the DNS name of the domain that holds it.
-        /// </summary>
-        public string ToImplicitUpn(SecurityIdentifier sid)
-        {
-            using (DirectoryEntry entry = new DirectoryEntry("LDAP://<SID=" + sid.Value + ">"))
-            {
-                entry.RefreshCache(new[] { "distinguishedName" });
-                return Name + "@" + DistinguishedName.Get((string)entry.Properties["distinguishedName"].Value).DomainName;
-            }
         }
 
         public override string ToString()
