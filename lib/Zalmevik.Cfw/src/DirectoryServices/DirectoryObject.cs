@@ -42,49 +42,21 @@ namespace Zalmevik.Cfw.DirectoryServices
 
         public string Path { get; private set; }
         /// <summary>
-        /// An object read through a bound entry of a forest; the entry stays open until Dispose.
+        /// An object read through a bound entry of a forest.
         /// </summary>
-        internal DirectoryObject(DirectoryEntry entry, object directoryService) : this(entry.Path, entry.Properties)
+        internal DirectoryObject(DirectoryEntry entry, object directoryService) : this(entry)
         {
-            DirectoryEntry = entry;
             DirectoryService = directoryService;
         }
-
-        /// <summary>
-        /// The entry the object was read through; null for an object read from a search result.
-        /// </summary>
-        public DirectoryEntry DirectoryEntry { get; private set; }
 
         /// <summary>
         /// The forest the object was read from.
         /// </summary>
         public object DirectoryService { get; private set; }
 
-        /// <summary>
-        /// The most specific class of the object: the last value of objectClass.
-        /// </summary>
-        public ClassType ClassType
-        {
-            get
-            {
-                ICollection classes = m_values["objectClass"] as ICollection ?? m_values["objectclass"] as ICollection;
-                if (classes == null || classes.Count == 0)
-                    return null;
-                object[] items = new object[classes.Count];
-                classes.CopyTo(items, 0);
-                return new ClassType((string)items[items.Length - 1]);
-            }
-        }
-
         public bool IsExists
         {
-            get { return DirectoryEntry == null || DirectoryEntry.Properties.Count > 0; }
-        }
-
-        public void Dispose()
-        {
-            if (DirectoryEntry != null)
-                DirectoryEntry.Dispose();
+            get { return m_values.Count > 0; }
         }
 
         public DistinguishedName DN

@@ -15,7 +15,7 @@ namespace Zalmevik.Cfw.DirectoryServices
 
         public static bool HasMember(DirectoryObject group, DirectoryObject member)
         {
-            using (DirectorySearcher searcher = new DirectorySearcher(group.DirectoryEntry, "(member" + InChain + Escape(member.DN) + ")", new string[] { "distinguishedName" }, SearchScope.Base))
+            using (DirectorySearcher searcher = new DirectorySearcher(group.DirectoryEntry, "(member" + InChain + Escape(member.DN) + ")", new string[] { "distinguishedName" }, System.DirectoryServices.SearchScope.Base))
             {
                 return Find(() => searcher.FindOne() != null);
             }
@@ -31,7 +31,7 @@ namespace Zalmevik.Cfw.DirectoryServices
             string root = group.Path.Substring(0, group.Path.IndexOf('/', "LDAP://".Length) + 1);
             using (DirectoryEntry domainEntry = new DirectoryEntry(root + string.Join(",", Array.ConvertAll(domain.Split('.'), l => "DC=" + l)),
                 group.DirectoryEntry != null ? group.DirectoryEntry.Username : null, null))
-            using (DirectorySearcher searcher = new DirectorySearcher(domainEntry, "(&(memberOf" + InChain + Escape(group.DN) + ")(|" + classes + "))", new string[] { "distinguishedName", "objectClass" }, SearchScope.Subtree))
+            using (DirectorySearcher searcher = new DirectorySearcher(domainEntry, "(&(memberOf" + InChain + Escape(group.DN) + ")(|" + classes + "))", new string[] { "distinguishedName", "objectClass" }, System.DirectoryServices.SearchScope.Subtree))
             {
                 List<DirectoryObject> members = new List<DirectoryObject>();
                 Find(() =>

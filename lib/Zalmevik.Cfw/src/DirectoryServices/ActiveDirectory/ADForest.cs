@@ -45,7 +45,7 @@ namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
 
         public static ADForest CreateInstance()
         {
-            return CreateInstance(null);
+            return CreateInstance((string)null);
         }
 
         public static ADForest CreateInstance(string domainName)
@@ -129,7 +129,7 @@ namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
             {
                 string configuration = (string)rootDse.Properties["configurationNamingContext"].Value;
                 using (DirectoryEntry partitions = new DirectoryEntry("LDAP://" + m_domainName + "/CN=Partitions," + configuration, m_username, m_password))
-                using (DirectorySearcher searcher = new DirectorySearcher(partitions, "(&(objectClass=crossRef)(systemFlags:1.2.840.113556.1.4.803:=2))", new[] { "nCName", "dnsRoot" }, SearchScope.OneLevel))
+                using (DirectorySearcher searcher = new DirectorySearcher(partitions, "(&(objectClass=crossRef)(systemFlags:1.2.840.113556.1.4.803:=2))", new[] { "nCName", "dnsRoot" }, System.DirectoryServices.SearchScope.OneLevel))
                 using (SearchResultCollection results = searcher.FindAll())
                 {
                     foreach (SearchResult result in results)
