@@ -50,8 +50,6 @@ namespace Zalmevik.DirectAuthorize.Agent.Client
                 types.Add("Console");
             if ((logonType & LogonType.Remote) != LogonType.None)
                 types.Add("Remote");
-            if ((logonType & LogonType.Network) != LogonType.None)
-                types.Add("Network");
             return types.Count == 0 ? None : string.Join(", ", types);
         }
 
