@@ -148,6 +148,21 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Tests
             Assert.Matches(@"\[Session\]\.\[StartTime\]  >=  '\d{4}-\d\d-\d\dT", where);
         }
 
+        [Fact]
+        public void GroupedQueryReadsTheGroupColumnAndItsStatistics()
+        {
+            TargetType windows = AqlCommand.Parse("machine = \"web*\" group by user", 1, "S", 1, WindowsAndUnix).TargetTypes.First(t => t is WindowsAudit);
+            string select = windows.GetSqlStatement();
+            select = select.Substring(0, select.IndexOf("(SELECT COUNT", StringComparison.Ordinal));
+
+            Assert.Equal("SELECT DISTINCT   [Session].[UserName] ,", select.Trim());
+            string sql = windows.GetSqlStatement();
+            Assert.Contains(") AS  TotalSessions , (SELECT COUNT(DISTINCT  A.[MachineName]  )", sql);
+            Assert.Contains("A.[UserName]  =  [Session].[UserName]  )) AS  TotalLogonTime , CONVERT(TinyInt,1)  AS  [SessionType]", sql);
+            Assert.Contains("[Session].[MachineName]  LIKE  N'web%'", sql);
+            Assert.EndsWith("ORDER BY  [Session].[UserName]  DESC", sql.Trim());
+        }
+
         [Theory]
         [InlineData("user == \"bob\"")]
         [InlineData("time is before")]

@@ -89,7 +89,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query
                 target.SearchAuditStoreDatabaseType = (AuditStoreDatabaseType)auditStoreDatabaseType;
                 if (group != null)
                 {
-                    target.GroupFactories.Add(CreateGroupFactory(group));
+                    GroupFactory groupFactory = CreateGroupFactory(group);
+                    target.GroupFactories.Add(groupFactory);
+                    target.SelectedColumns = GetGroupColumns(groupFactory);
                 }
                 command.m_targetTypes.Add(target);
             }
@@ -138,6 +140,22 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query
                     return new GroupFactory(group, null);
             }
             throw Error(0, string.Format("invalid group '{0}'", group));
+        }
+
+        /// <summary>
+        /// A group reads its column, then the statistics in the order the target types append
+        /// them, then the session type they put back.
+        /// </summary>
+        private static Enum[] GetGroupColumns(GroupFactory group)
+        {
+            List<Enum> columns = new List<Enum> { group.GroupColumn ?? Session.AuditStoreId, GroupStatistic.TotalSessions };
+            if (group.Keyword != Groups.Keywords.Machine)
+            {
+                columns.Add(GroupStatistic.TotalMachines);
+            }
+            columns.Add(group.Keyword == Groups.Keywords.User ? GroupStatistic.TotalLogonTime : GroupStatistic.TotalUsers);
+            columns.Add(Session.SessionType);
+            return columns.ToArray();
         }
 
         private static AqlBadFormatException Error(int position, string text)

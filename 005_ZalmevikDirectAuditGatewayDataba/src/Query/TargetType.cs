@@ -162,9 +162,13 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query
             return filter == null ? "1=1" : filter.GetWhereClause();
         }
 
+        /// <summary>
+        /// Sorts on the sort column, or on the group column when grouped, since a grouped
+        /// statement selects no other.
+        /// </summary>
         protected string OrderByClause
         {
-            get { return SqlHelper.Build(SortColumn, IsAscending ? "ASC" : "DESC").Trim(); }
+            get { return SqlHelper.Build(GroupByColumn ?? SortColumn, IsAscending ? "ASC" : "DESC").Trim(); }
         }
 
         /// <summary>
