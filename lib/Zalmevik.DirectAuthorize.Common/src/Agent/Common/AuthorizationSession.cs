@@ -1,4 +1,5 @@
 using System;
+using Zalmevik.Cfw.DirectoryServices;
 using System.Collections.Generic;
 
 namespace Zalmevik.DirectAuthorize.Agent.Common
@@ -12,5 +13,11 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
         public int SessionId { get; set; }
 
         public List<AuthorizationDesktop> Desktops { get; set; }
+
+        public SamName SamName { get; set; }
+
+        public LogonType LogonType { get; set; }
+
+        public bool AlwaysAudit { get; set; }
     }
 }
