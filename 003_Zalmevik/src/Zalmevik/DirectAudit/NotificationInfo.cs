@@ -226,7 +226,7 @@ namespace Zalmevik.DirectAudit
             //
             // First load the urls
             //
-            List<string> urls = new System.Collections.Generic.List<string>((string[])installation.Properties[attenum.Url]);
+            List<string> urls = new System.Collections.Generic.List<string>((string[])installation.Properties[attenum.ServiceBindingInformation]);
 
             // Each stored string is decoded into a name/value pair, which GetUrlValue searches by
             // name.

@@ -26,7 +26,6 @@ namespace Zalmevik.Cfw.DirectoryServices
         public static readonly AttributeType TokenGroups = new AttributeType("tokenGroups", true);
         public static readonly AttributeType TokenGroupsNoGcAcceptable = new AttributeType("tokenGroupsNoGCAcceptable", true);
         public static readonly AttributeType UserPrincipalName = new AttributeType("userPrincipalName", false);
-        public static readonly AttributeType Url = new AttributeType("url", true);
 
         private AttributeType(string attributeName, bool isMultiValued)
         {

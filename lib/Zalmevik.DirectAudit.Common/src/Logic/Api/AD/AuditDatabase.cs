@@ -11,7 +11,7 @@ namespace Zalmevik.DirectAudit.Common.Logic.Api.AD
     {
         internal AuditDatabase(DirectoryObject scp)
         {
-            Guid = Provider.GetObjectGuid(scp);
+            Guid = scp.ObjectGuid;
             Name = Provider.GetKeyword(scp, "AuditDatabaseName") ?? scp.DN;
             ServerName = Provider.GetSetting(scp, "ServerName");
             DatabaseName = Provider.GetSetting(scp, "DatabaseName");

@@ -20,7 +20,7 @@ namespace Zalmevik.DirectAudit.Common.Logic.Api.AD
             Id = Guid.TryParse(Provider.GetKeyword(scp, Provider.InstallationIdKeyword), out id) ? id : Guid.Empty;
             Name = Provider.GetKeyword(scp, Provider.InstallationNameKeyword) ?? Id.ToString();
             Location = scp.DN;
-            ObjectGuid = Provider.GetObjectGuid(scp);
+            ObjectGuid = scp.ObjectGuid;
         }
 
         public Guid Id { get; private set; }

@@ -10,8 +10,8 @@ namespace Zalmevik.DirectAudit.Common.Logic.Api.AD
     /// <summary>
     /// Finds the audit installations, their audit databases and collectors, published in the
     /// directory as service connection points whose keywords name what they are
-    /// ("Version:Zalmevik.Vegas.Installation.1", "InstallationId:{id}", ...) and whose url
-    /// attribute holds their settings as crammed attributes.
+    /// ("Version:Zalmevik.Vegas.Installation.1", "InstallationId:{id}", ...) and whose
+    /// serviceBindingInformation holds their settings as crammed attributes.
     /// </summary>
     public class Provider : IDisposable
     {
@@ -22,7 +22,7 @@ namespace Zalmevik.DirectAudit.Common.Logic.Api.AD
         internal const string InstallationNameKeyword = "InstallationName";
         internal const string AuditDatabaseGuidKeyword = "AuditDatabaseGuid";
 
-        internal static readonly AttributeType[] ScpAttributes = { AttributeType.Keywords, AttributeType.Url, AttributeType.ObjectGuid };
+        internal static readonly AttributeType[] ScpAttributes = { AttributeType.Keywords, AttributeType.ServiceBindingInformation, AttributeType.ObjectGuid };
 
         private ADForest m_forest;
 
@@ -134,11 +134,11 @@ namespace Zalmevik.DirectAudit.Common.Logic.Api.AD
         }
 
         /// <summary>
-        /// The value of a crammed attribute in the object's url; null when it has none.
+        /// The value of a crammed attribute in the object's binding information; null when it has none.
         /// </summary>
         internal static string GetSetting(DirectoryObject scp, string name)
         {
-            foreach (CrammedAttribute attribute in CrammedAttribute.DecodeAttributes((string[])scp.Properties[AttributeType.Url]))
+            foreach (CrammedAttribute attribute in CrammedAttribute.DecodeAttributes((string[])scp.Properties[AttributeType.ServiceBindingInformation]))
             {
                 if (attribute.Name == name)
                 {
@@ -155,17 +155,6 @@ namespace Zalmevik.DirectAudit.Common.Logic.Api.AD
         {
             string value = GetSetting(scp, name);
             return string.IsNullOrEmpty(value) ? new string[0] : value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-        }
-
-        /// <summary>
-        /// objectGUID comes as its 16 bytes, or as text where the directory client gives strings.
-        /// </summary>
-        internal static Guid GetObjectGuid(DirectoryObject scp)
-        {
-            object value = scp.Properties[AttributeType.ObjectGuid];
-            byte[] bytes = value as byte[];
-            Guid guid;
-            return bytes != null ? new Guid(bytes) : Guid.TryParse(value as string, out guid) ? guid : Guid.Empty;
         }
 
         public void Dispose()
