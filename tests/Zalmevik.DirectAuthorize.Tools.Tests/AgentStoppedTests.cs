@@ -6,6 +6,7 @@ namespace Zalmevik.DirectAuthorize.Tools.Tests
     /// Job 1 with the agent stopped: no server on the pipe DirectAuthorizeUser, so each call of
     /// the Client fails and each program prints its own message.
     /// </summary>
+    [Collection("Agent pipe")]
     public class AgentStoppedTests
     {
         [Theory]

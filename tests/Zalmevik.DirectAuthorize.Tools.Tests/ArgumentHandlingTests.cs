@@ -42,6 +42,15 @@ namespace Zalmevik.DirectAuthorize.Tools.Tests
             Assert.Contains("Usage: dzjoin [/c <domain controller>] [/f] {/z <zonename> | /s | /v}", output);
         }
 
+        [Fact]
+        public void JoinVersionPrintsTheVersionOfTheAgentBesideIt()
+        {
+            string output;
+            string agent = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "dzagent.exe");
+            Assert.Equal(0, ToolRunner.Run("dzjoin.exe", out output, "/v"));
+            Assert.Equal(System.Diagnostics.FileVersionInfo.GetVersionInfo(agent).ProductVersion, output.Trim());
+        }
+
         [Theory]
         [InlineData("/x")]
         [InlineData("user1", "/v")]
