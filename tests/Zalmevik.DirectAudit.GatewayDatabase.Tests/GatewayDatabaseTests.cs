@@ -149,6 +149,16 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Tests
         }
 
         [Fact]
+        public void TargetKeysSplitTheStatementBetweenTargetTypes()
+        {
+            IList<TargetType> targets = AqlCommand.Parse("(wingui.user = \"a\" OR shellui.user = \"b\") AND NOT shellui.machine = \"m\"", 1, "S", 1, WindowsAndUnix).TargetTypes;
+
+            Assert.Equal("[Session].[UserName]  =  N'a'", targets.Single(t => t is WindowsAudit).WhereClause.Trim());
+            Assert.Equal("( [Session].[UserName]  =  N'b' ) AND (NOT ( [Session].[MachineName]  =  N'm' ))", targets.Single(t => t is UnixAudit).WhereClause.Trim());
+            Assert.Single(AqlCommand.Parse("shellui.user = \"b\" AND wingui.user = \"a\" OR shellui.machine = \"m\"", 1, "S", 1, WindowsAndUnix).TargetTypes);
+        }
+
+        [Fact]
         public void GroupedQueryReadsTheGroupColumnAndItsStatistics()
         {
             TargetType windows = AqlCommand.Parse("machine = \"web*\" group by user", 1, "S", 1, WindowsAndUnix).TargetTypes.First(t => t is WindowsAudit);

@@ -11,8 +11,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query
     /// A parsed AQL statement: predicates joined by AND, OR, NOT and parentheses, optionally
     /// followed by "group by" and a group keyword, for example
     /// <c>user = "bob" AND NOT (time is in_past 2 day OR state = "Completed")</c>.
-    /// A predicate written with a target key ("shellui.command") limits the statement to that
-    /// target type; otherwise every target type that knows all its keywords takes part.
+    /// A predicate written with a target key ("shellui.command") holds only for sessions of that
+    /// target type, and a keyword a target type lacks holds for none of its sessions; a target
+    /// type for which the whole statement can hold takes part.
     /// </summary>
     public class AqlCommand
     {
@@ -81,6 +82,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query
                 {
                     continue;
                 }
+                filter = filter == AllForTarget ? null : filter;
                 target.Filter = filter;
                 target.EventFilter = isAuditEvent ? filter : null;
                 target.AuditStoreId = auditStoreId;
@@ -122,9 +124,15 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query
         }
 
         /// <summary>
-        /// Stands for a part of the statement that names another target type.
+        /// Stands for a part of the statement that names another target type: no session of this
+        /// target type matches it.
         /// </summary>
         private static readonly Filter NotForTarget = new Filter(Filter.FilterOperator.Or);
+
+        /// <summary>
+        /// Stands for the negation of such a part: every session of this target type matches it.
+        /// </summary>
+        private static readonly Filter AllForTarget = new Filter(Filter.FilterOperator.And);
 
         private static GroupFactory CreateGroupFactory(string group)
         {
@@ -197,9 +205,17 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query
 
         private static Filter Combine(Filter.FilterOperator op, List<Filter> children)
         {
-            if (children.Contains(NotForTarget))
+            // A part that matches nothing decides an AND and drops out of an OR; a part that
+            // matches everything decides an OR and drops out of an AND.
+            Filter decisive = op == Filter.FilterOperator.And ? NotForTarget : AllForTarget;
+            if (children.Contains(decisive))
             {
-                return NotForTarget;
+                return decisive;
+            }
+            children.RemoveAll(child => child == NotForTarget || child == AllForTarget);
+            if (children.Count == 0)
+            {
+                return op == Filter.FilterOperator.And ? AllForTarget : NotForTarget;
             }
             return children.Count == 1 ? children[0] : new Filter(op, children.ToArray());
         }
@@ -210,7 +226,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query
             {
                 m_position++;
                 Filter inner = ParseNot(target, factories, isAuditEvent);
-                return inner == NotForTarget ? inner : new Filter(Filter.FilterOperator.Not, inner);
+                return inner == NotForTarget ? AllForTarget : inner == AllForTarget ? NotForTarget : new Filter(Filter.FilterOperator.Not, inner);
             }
             if (Peek() == "(")
             {
