@@ -171,10 +171,8 @@ namespace Zalmevik.DirectAuthorize.SysTray
                   Desktops.SwitchToDesktop(parent, desktopName);
 
                   Log.Information("DesktopSwitched");
-                  // Raises the event with no null check, so at least one subscriber must be
-                  // attached before a switch succeeds or this throws, and the catch below reports
-                  // it as a switch error.
-                  DesktopSwitched();
+                  // Each tray subscribes; with none attached the switch still counts as done.
+                  DesktopSwitched?.Invoke();
                }
                else
                {
