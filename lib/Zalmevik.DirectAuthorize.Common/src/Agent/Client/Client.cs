@@ -104,6 +104,109 @@ namespace Zalmevik.DirectAuthorize.Agent.Client
             };
         }
 
+        /// <summary>
+        /// The desktop roles and network roles the calling user may create a desktop with. No role
+        /// at all comes back as RoleNotFoundException with the agent's message.
+        /// </summary>
+        public static void GetDesktopRoles(out List<Role> desktopRoles, out List<Role> networkRoles, out bool isLocalUser)
+        {
+            var reply = Send<GetDesktopRolesReply>(new GetDesktopRolesRequest());
+            if (reply.RoleNotFoundMessage != null)
+                throw new RoleNotFoundException(reply.RoleNotFoundMessage);
+            desktopRoles = reply.DesktopRoles ?? new List<Role>();
+            networkRoles = reply.NetworkRoles ?? new List<Role>();
+            isLocalUser = reply.IsLocalUser;
+        }
+
+        /// <summary>
+        /// The roles the calling user may run an application with on a desktop of its session; no
+        /// role at all comes back as RoleNotFoundException with the agent's message.
+        /// </summary>
+        public static void GetRolesForApplication(string application, string arguments, string desktopName, out List<Role> applicationRoles, out List<Role> networkRoles, out bool isLocalUser)
+        {
+            var reply = Send<GetRolesForApplicationReply>(new GetRolesForApplicationRequest { Application = application, Arguments = arguments, DesktopName = desktopName });
+            if (reply.RoleNotFoundMessage != null)
+                throw new RoleNotFoundException(reply.RoleNotFoundMessage);
+            applicationRoles = reply.ApplicationRoles ?? new List<Role>();
+            networkRoles = reply.NetworkRoles ?? new List<Role>();
+            isLocalUser = reply.IsLocalUser;
+        }
+
+        /// <summary>
+        /// Has the agent run an application under a role on a desktop; returns its process id. A role
+        /// that requires re-authentication comes back as AuthenticationFailureException.
+        /// </summary>
+        public static int RunApplication(string application, string arguments, string desktopName, string startIn, RoleReference roleReference, List<RoleReference> networkRoleReferences, bool mapNetworkDrives, byte[] encryptedPassword, byte[] encryptedSessionKey, byte[] iv, string sessionId)
+        {
+            var reply = Send<RunApplicationReply>(new RunApplicationRequest
+            {
+                Application = application,
+                Arguments = arguments,
+                DesktopName = desktopName,
+                StartIn = startIn,
+                RoleReference = roleReference,
+                NetworkRoleReferences = networkRoleReferences ?? new List<RoleReference>(),
+                ParentProcessId = System.Diagnostics.Process.GetCurrentProcess().Id,
+                MapNetworkDrives = mapNetworkDrives,
+                EncryptedPassword = encryptedPassword,
+                EncryptedSessionKey = encryptedSessionKey,
+                IV = iv,
+                SessionId = sessionId
+            });
+            if (reply.RequireAuth != AuthenticationType.None)
+                throw new AuthenticationFailureException(reply.User, reply.RequireAuth, reply.LastErrorCode, reply.PublicKeyExponent, reply.PublicKeyModulus, reply.IV, reply.SessionId);
+            return reply.ProcessId;
+        }
+
+        /// <summary>
+        /// The privileged desktops of the calling user's session.
+        /// </summary>
+        public static void GetAllDesktops(out List<DesktopInfo> desktops)
+        {
+            desktops = Send<GetAllDesktopsReply>(new GetAllDesktopsRequest()).Desktops ?? new List<DesktopInfo>();
+        }
+
+        /// <summary>
+        /// Creates a desktop under a role. A role that requires re-authentication comes back as
+        /// AuthenticationFailureException.
+        /// </summary>
+        public static void SetDesktopInfo(string desktopName, RoleReference roleReference, List<RoleReference> networkRoleReferences, bool useRestrictedToken, byte[] encryptedPassword, byte[] encryptedSessionKey, byte[] iv, bool mapNetworkDrives, string sessionId)
+        {
+            var reply = Send<SetDesktopInfoReply>(new SetDesktopInfoRequest
+            {
+                DesktopName = desktopName,
+                RoleReference = roleReference,
+                NetworkRoleReferences = networkRoleReferences,
+                UseRestrictedToken = useRestrictedToken,
+                EncryptedPassword = encryptedPassword,
+                EncryptedSessionKey = encryptedSessionKey,
+                IV = iv,
+                MapNetworkDrives = mapNetworkDrives,
+                SessionId = sessionId
+            });
+            if (reply.RequireAuth != AuthenticationType.None)
+                throw new AuthenticationFailureException(reply.User, reply.RequireAuth, reply.LastErrorCode, reply.PublicKeyExponent, reply.PublicKeyModulus, reply.IV, reply.SessionId);
+        }
+
+        /// <summary>
+        /// Closes a desktop; false when programs on it keep it open and force is not set.
+        /// </summary>
+        public static bool ClearDesktopInfo(string desktopName, bool force)
+        {
+            return Send<ClearDesktopInfoReply>(new ClearDesktopInfoRequest { DesktopName = desktopName, Force = force }).Succeeded;
+        }
+
+        /// <summary>
+        /// Switches to a desktop. A desktop that requires re-authentication comes back as
+        /// AuthenticationFailureException.
+        /// </summary>
+        public static void SwitchToDesktop(string desktopName, byte[] encryptedPassword, byte[] encryptedSessionKey, byte[] iv, string sessionId)
+        {
+            var reply = Send<SwitchToDesktopReply>(new SwitchToDesktopRequest { DesktopName = desktopName, EncryptedPassword = encryptedPassword, EncryptedSessionKey = encryptedSessionKey, IV = iv, SessionId = sessionId });
+            if (reply.RequireAuth != AuthenticationType.None)
+                throw new AuthenticationFailureException(reply.User, reply.RequireAuth, reply.LastErrorCode, reply.PublicKeyExponent, reply.PublicKeyModulus, reply.IV, reply.SessionId);
+        }
+
         private static TReply Send<TReply>(AgentMessage request) where TReply : AgentMessage
         {
             AgentMessage reply;
