@@ -295,7 +295,7 @@ namespace Zalmevik.DirectAuthorize.SysTray
         {
             public HotKeyWindow()
             {
-                CreateParams cp = new CreateParams();
+                CreateParams cp = new CreateParams { Caption = string.Empty };
                 this.CreateHandle(cp);
             }
 
