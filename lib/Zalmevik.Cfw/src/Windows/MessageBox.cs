@@ -16,6 +16,22 @@ namespace Zalmevik.Cfw.Windows
             System.Windows.Forms.MessageBox.Show(text, Caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
+        public static void ShowWarning(string text)
+        {
+            Log.Warning("Warning dialog box: {0}", text);
+            System.Windows.Forms.MessageBox.Show(text, Caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+
+        public static DialogResult ShowQuestion(IWin32Window owner, string text)
+        {
+            return System.Windows.Forms.MessageBox.Show(owner, text, Caption, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+        }
+
+        public static DialogResult ShowWarningQuestion(string text)
+        {
+            return System.Windows.Forms.MessageBox.Show(text, Caption, MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
+        }
+
         /// <summary>
         /// Shown for exceptions no code caught: access errors get a plain advice, a thread abort
         /// nothing, every other error its message.
