@@ -24,6 +24,11 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
             get { return RoleReference.GetZoneName(ZoneDn); }
         }
 
+        public RoleReference ToRoleReference()
+        {
+            return new RoleReference { RoleName = Name, ZoneDn = ZoneDn };
+        }
+
         public override string ToString()
         {
             return SafeFormat.Format("{0}/{1}", Name, ZoneName);
