@@ -117,5 +117,13 @@ namespace Zalmevik.DirectAuthorize.SysTray.Tests
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\Policies\" + key, false);
             }
         }
+
+        [Fact]
+        public void NewDesktopNameIsFreeAndValid()
+        {
+            var existing = new System.Collections.Generic.List<string> { "Default", "Admins", "admins 2" };
+            Assert.Equal("Admins 3", Desktop.GenerateValidDesktopName(existing, "Admins"));
+            Assert.Equal("Web_Ops", Desktop.GenerateValidDesktopName(existing, "Web\\Ops"));
+        }
     }
 }
