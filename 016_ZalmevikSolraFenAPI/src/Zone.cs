@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using Zalmevik.SolraFen.Interface;
 using Zalmevik.SolraFen.Util;
 using Zalmevik.SolraFen.Util.AD;
-using Zalmevik.SolraFen.API.DALRIVIK50.EffectiveCache;
+using static Zalmevik.SolraFen.API.DALRIVIK50.EffectiveCache;
 using Zalmevik.SolraFen.API.EffectiveUsers;
 using System.Collections.Generic;
 
@@ -122,7 +122,7 @@ namespace Zalmevik.SolraFen.API
 		private string m_name;
 		private string m_id;
 		private Zalmevik.SolraFen.API.Azman.Store m_store;
-		private BindState m_bindState = BindState.UnBound;
+		private BindState m_bindState = BindState.None;
 
 
 		private DirectoryEntry m_computersContainer;

@@ -1,22 +1,22 @@
 using System;
-using System.Collections.Generic;
-using Zalmevik.Cfw;
 
 namespace Zalmevik.DirectAuthorize.Common
 {
     /// <summary>
-    /// An error of the authorization agent or its clients, with a message meant for the user.
+    /// An error of the authorization agent whose message is meant for the user.
     /// </summary>
     [Serializable]
-    public class DirectAuthorizeException : ZalmevikException
+    public class DirectAuthorizeException : Exception
     {
-        public DirectAuthorizeException(string message)
-            : base(message)
+        public DirectAuthorizeException()
         {
         }
 
-        public DirectAuthorizeException(string message, Exception inner)
-            : base(message, inner)
+        public DirectAuthorizeException(string message) : base(message)
+        {
+        }
+
+        public DirectAuthorizeException(string message, Exception innerException) : base(message, innerException)
         {
         }
     }

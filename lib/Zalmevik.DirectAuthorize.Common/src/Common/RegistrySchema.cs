@@ -1,13 +1,15 @@
-using System;
-using System.Collections.Generic;
-
 namespace Zalmevik.DirectAuthorize.Common
 {
     /// <summary>
-    /// The registry keys and value names of the authorization programs' settings.
+    /// The registry keys of the authorization agent and its tools.
     /// </summary>
     public static class RegistrySchema
     {
+        public static class Agent
+        {
+            public const string AGENT_REG_KEY = @"Software\Zalmevik\DirectAuthorize\Agent";
+        }
+
         /// <summary>
         /// The current user's desktop settings (HKEY_CURRENT_USER); a policy value of the same key
         /// under Software\Policies wins. The defaults let the create-desktop dialog ask.
