@@ -1,17 +1,16 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
+using System.Text;
 
 namespace Zalmevik.DirectAuthorize.Common
 {
     /// <summary>
-    /// The credentials a client gives for re-authentication: a user name and password. On the way
-    /// to the agent they are AES-encrypted with a new session key and the agent's IV, and the
-    /// session key is RSA-encrypted (OAEP) with the agent's public key; only the agent, holding
-    /// the private key, can read them.
+    /// The credentials a user gives for re-authentication. A client encrypts them for the agent:
+    /// user name and password with a fresh AES session key (under the IV the agent sent), and the
+    /// session key with the agent's RSA public key; the agent decrypts them with its private key.
     /// </summary>
     public class AuthenticationPackage : IDisposable
     {
@@ -25,25 +24,18 @@ namespace Zalmevik.DirectAuthorize.Common
 
         public SecureString Password { get; private set; }
 
-        public void Dispose()
-        {
-            if (Password != null)
-                Password.Dispose();
-        }
-
         public static byte[] EncryptAuthPackage(AuthenticationPackage package, byte[] iv, byte[] publicKeyExponent, byte[] publicKeyModulus, out byte[] encryptedSessionKey)
         {
             using (var aes = Aes.Create())
             using (var rsa = new RSACryptoServiceProvider())
             {
-                aes.GenerateKey();
-                aes.IV = iv;
                 rsa.ImportParameters(new RSAParameters { Exponent = publicKeyExponent, Modulus = publicKeyModulus });
+                aes.GenerateKey();
                 encryptedSessionKey = rsa.Encrypt(aes.Key, true);
-                byte[] plain = Serialize(package);
+                var plain = Encoding.UTF8.GetBytes(package.UserName + "\0" + ToString(package.Password));
                 try
                 {
-                    using (var encryptor = aes.CreateEncryptor())
+                    using (var encryptor = aes.CreateEncryptor(aes.Key, iv))
                         return encryptor.TransformFinalBlock(plain, 0, plain.Length);
                 }
                 finally
@@ -59,62 +51,39 @@ namespace Zalmevik.DirectAuthorize.Common
             using (var rsa = new RSACryptoServiceProvider())
             {
                 rsa.ImportParameters(privateKey);
-                aes.Key = rsa.Decrypt(encryptedSessionKey, true);
-                aes.IV = iv;
+                var sessionKey = rsa.Decrypt(encryptedSessionKey, true);
                 byte[] plain;
-                using (var decryptor = aes.CreateDecryptor())
+                using (var decryptor = aes.CreateDecryptor(sessionKey, iv))
                     plain = decryptor.TransformFinalBlock(encryptedPackage, 0, encryptedPackage.Length);
-                try
-                {
-                    return Deserialize(plain);
-                }
-                finally
-                {
-                    Array.Clear(plain, 0, plain.Length);
-                }
+                var text = Encoding.UTF8.GetString(plain);
+                Array.Clear(plain, 0, plain.Length);
+                var separator = text.IndexOf('\0');
+                var password = new SecureString();
+                foreach (var c in text.Substring(separator + 1))
+                    password.AppendChar(c);
+                password.MakeReadOnly();
+                return new AuthenticationPackage(text.Substring(0, separator), password);
             }
         }
 
-        // The user name, then the password's UTF-16 characters.
-        private static byte[] Serialize(AuthenticationPackage package)
+        private static string ToString(SecureString value)
         {
-            var password = new char[package.Password == null ? 0 : package.Password.Length];
-            IntPtr buffer = package.Password == null ? IntPtr.Zero : Marshal.SecureStringToBSTR(package.Password);
+            if (value == null) return string.Empty;
+            var pointer = Marshal.SecureStringToGlobalAllocUnicode(value);
             try
             {
-                if (buffer != IntPtr.Zero)
-                    Marshal.Copy(buffer, password, 0, password.Length);
-                using (var stream = new MemoryStream())
-                using (var writer = new BinaryWriter(stream))
-                {
-                    writer.Write(package.UserName ?? string.Empty);
-                    writer.Write(password.Length);
-                    writer.Write(password);
-                    writer.Flush();
-                    return stream.ToArray();
-                }
+                return Marshal.PtrToStringUni(pointer);
             }
             finally
             {
-                Array.Clear(password, 0, password.Length);
-                if (buffer != IntPtr.Zero)
-                    Marshal.ZeroFreeBSTR(buffer);
+                Marshal.ZeroFreeGlobalAllocUnicode(pointer);
             }
         }
 
-        private static AuthenticationPackage Deserialize(byte[] data)
+        public void Dispose()
         {
-            using (var reader = new BinaryReader(new MemoryStream(data)))
-            {
-                string userName = reader.ReadString();
-                char[] password = reader.ReadChars(reader.ReadInt32());
-                var secure = new SecureString();
-                foreach (char c in password)
-                    secure.AppendChar(c);
-                Array.Clear(password, 0, password.Length);
-                secure.MakeReadOnly();
-                return new AuthenticationPackage(userName, secure);
-            }
+            if (Password != null)
+                Password.Dispose();
         }
     }
 }

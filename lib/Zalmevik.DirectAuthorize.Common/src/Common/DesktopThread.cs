@@ -2,67 +2,57 @@ using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Zalmevik.Cfw;
 
 namespace Zalmevik.DirectAuthorize.Common
 {
     /// <summary>
-    /// A thread that runs its work on a named desktop of this session (windows it creates belong
-    /// to that desktop). A desktop that can't be opened ends the thread with a logged error.
+    /// A thread that runs a procedure on a given desktop (SetThreadDesktop), as window and input
+    /// functions act on the desktop of the calling thread.
     /// </summary>
     public class DesktopThread
     {
-        private const uint GENERIC_ALL = 0x10000000;
-
         private readonly string m_desktopName;
-        private readonly ParameterizedThreadStart m_start;
-        private readonly Thread m_thread;
+        private readonly Action<object> m_procedure;
+        private Thread m_thread;
 
-        public DesktopThread(string desktopName, ParameterizedThreadStart start)
+        public DesktopThread(string desktopName, Action<object> procedure)
         {
             m_desktopName = desktopName;
-            m_start = start;
-            m_thread = new Thread(Run) { IsBackground = true, Name = "Desktop " + desktopName };
-            m_thread.SetApartmentState(ApartmentState.STA);
+            m_procedure = procedure;
         }
 
         public void Start(object data)
         {
-            m_thread.Start(data);
+            m_thread = new Thread(() => Run(data)) { IsBackground = true, Name = "Desktop " + m_desktopName };
+            // Windows Forms run on it (the tray of a new desktop).
+            m_thread.SetApartmentState(ApartmentState.STA);
+            m_thread.Start();
+        }
+
+        public void StartAndWait(object data)
+        {
+            Start(data);
+            m_thread.Join();
         }
 
         private void Run(object data)
         {
             try
             {
-                IntPtr desktop = NativeMethods.OpenDesktop(m_desktopName, 0, false, GENERIC_ALL);
-                if (desktop == IntPtr.Zero || !NativeMethods.SetThreadDesktop(desktop))
-                    throw new Win32Exception(Marshal.GetLastWin32Error());
-                try
+                using (var desktop = Desktop.Open(m_desktopName))
                 {
-                    m_start(data);
-                }
-                finally
-                {
-                    NativeMethods.CloseDesktop(desktop);
+                    if (!SetThreadDesktop(desktop.DangerousGetHandle()))
+                        throw new Win32Exception(Marshal.GetLastWin32Error());
+                    m_procedure(data);
                 }
             }
             catch (Exception e)
             {
-                Log.Error("Thread on desktop {0} failed: {1}", m_desktopName, e);
+                Zalmevik.Cfw.Log.Error("Procedure on desktop {0} failed: {1}", m_desktopName, e);
             }
         }
 
-        private static class NativeMethods
-        {
-            [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-            internal static extern IntPtr OpenDesktop(string desktop, uint flags, bool inherit, uint desiredAccess);
-
-            [DllImport("user32.dll", SetLastError = true)]
-            internal static extern bool SetThreadDesktop(IntPtr desktop);
-
-            [DllImport("user32.dll", SetLastError = true)]
-            internal static extern bool CloseDesktop(IntPtr desktop);
-        }
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern bool SetThreadDesktop(IntPtr desktop);
     }
 }

@@ -12,11 +12,51 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     /// Joins this computer to a zone in Active Directory: finds the zone by its name (which must
     /// be unique) or its canonical name, takes the computer's service connection point (SCP) in the
     /// zone's Computers container, creating it unless it was precreated, and records the SCP and
-    /// the zone in the agent's settings, from which the agent connects to the zone.
+    /// the zone in the agent's settings, from which the agent connects to the zone. Also keeps
+    /// the computer object's service principal name of the agent (dzagent/host), by which other
+    /// computers know that it runs the agent.
     /// </summary>
     public class ChangeZone
     {
         private const string ComputersContainer = "Computers";
+
+        public const string AgentServiceClass = "dzagent";
+
+        public static void AddServicePrincipalName(string computerDn)
+        {
+            using (var computer = new DirectoryEntry("LDAP://" + computerDn))
+            {
+                var spn = AgentServiceClass + "/" + Environment.MachineName;
+                if (!computer.Properties["servicePrincipalName"].Contains(spn))
+                {
+                    computer.Properties["servicePrincipalName"].Add(spn);
+                    computer.CommitChanges();
+                }
+            }
+        }
+
+        public static void RemoveServicePrincipalName(string computerDn)
+        {
+            using (var computer = new DirectoryEntry("LDAP://" + computerDn))
+            {
+                var spn = AgentServiceClass + "/" + Environment.MachineName;
+                if (computer.Properties["servicePrincipalName"].Contains(spn))
+                {
+                    computer.Properties["servicePrincipalName"].Remove(spn);
+                    computer.CommitChanges();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Whether a computer of the forest carries the agent's service principal name for the
+        /// host (its DNS or NetBIOS name).
+        /// </summary>
+        public static bool HasServicePrincipalName(string host)
+        {
+            using (var searcher = new DirectorySearcher(SafeFormat.Format("(servicePrincipalName={0}/{1}*)", AgentServiceClass, host.Split('.')[0])))
+                return searcher.FindOne() != null;
+        }
 
         private string m_zoneDn;
 
@@ -49,8 +89,8 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
                 using (scp)
                 {
                     scp.RefreshCache(new[] { "objectGUID" });
-                    AgentSettings.ComputerScp = new AdGuid(GetDomainName(zone), Property(scp, "objectGUID"));
-                    AgentSettings.Zone = new AdGuid(GetDomainName(zone), Property(zone, "objectGUID")).ToString();
+                    AgentSettings.ComputerScp = new AdGuid(GetDomainName(zone) + "/" + Property(scp, "objectGUID")).ToString();
+                    AgentSettings.Zone = new AdGuid(GetDomainName(zone) + "/" + Property(zone, "objectGUID")).ToString();
                 }
             }
 
