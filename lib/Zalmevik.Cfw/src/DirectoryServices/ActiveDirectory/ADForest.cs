@@ -1,7 +1,7 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.DirectoryServices;
-using System.Linq;
 
 namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
 {
@@ -23,14 +23,14 @@ namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
         /// The forest of the named domain; null names the domain this machine is joined to.
         /// </summary>
         /// <summary>
+        /// DNS names of the domains left out of the forest's search roots.
+        /// </summary>
+        public static string[] IgnoredDomains { get; set; }
+
+        /// <summary>
         /// The page size of the searches Find runs.
         /// </summary>
         public static int LdapPageSize { get; set; } = 500;
-
-        /// <summary>
-        /// Domains (DNS names) that are never searched.
-        /// </summary>
-        public static string[] IgnoredDomains { get; set; } = new string[0];
 
         /// <summary>
         /// True when this computer is joined to a domain.
@@ -66,6 +66,8 @@ namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
                 {
                     foreach (SearchResult result in results)
                     {
+                        if (IgnoredDomains != null && IgnoredDomains.Contains((string)result.Properties["dnsRoot"][0], StringComparer.OrdinalIgnoreCase))
+                            continue;
                         roots.Add("LDAP://" + result.Properties["dnsRoot"][0] + "/" + result.Properties["nCName"][0]);
                     }
                 }
@@ -119,7 +121,7 @@ namespace Zalmevik.Cfw.DirectoryServices.ActiveDirectory
             {
                 return new ADDomainCollection(SearchRoots
                     .Select(root => new ADDomain(root.Substring("LDAP://".Length, root.IndexOf('/', "LDAP://".Length) - "LDAP://".Length)))
-                    .Where(domain => !IgnoredDomains.Contains(domain.Name, StringComparer.OrdinalIgnoreCase)));
+                    .Where(domain => IgnoredDomains == null || !IgnoredDomains.Contains(domain.Name, StringComparer.OrdinalIgnoreCase)));
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using Zalmevik.Cfw.DirectoryServices;
+using System.Collections.Generic;
 
 namespace Zalmevik.DirectAuthorize.Agent.Common
 {
@@ -10,6 +11,8 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     public class AuthorizationSession
     {
         public int SessionId { get; set; }
+
+        public List<AuthorizationDesktop> Desktops { get; set; }
 
         public SamName SamName { get; set; }
 

@@ -12,14 +12,10 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     /// Joins this computer to a zone in Active Directory: finds the zone by its name (which must
     /// be unique) or its canonical name, takes the computer's service connection point (SCP) in the
     /// zone's Computers container, creating it unless it was precreated, and records the SCP and
-    /// the zone in the agent's settings, from which the agent connects to the zone. Also keeps
-    /// the computer object's service principal name of the agent (dzagent/host), by which other
-    /// computers know that it runs the agent.
+    /// the zone in the agent's settings, from which the agent connects to the zone.
     /// </summary>
     public class ChangeZone
     {
-        private const string ComputersContainer = "Computers";
-
         public const string AgentServiceClass = "dzagent";
 
         public static void AddServicePrincipalName(string computerDn)
@@ -58,6 +54,8 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
                 return searcher.FindOne() != null;
         }
 
+        private const string ComputersContainer = "Computers";
+
         private string m_zoneDn;
 
         /// <summary>
@@ -77,7 +75,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
             {
                 m_zoneDn = Property(zone, "distinguishedName");
                 string name = Environment.MachineName;
-                DirectoryEntry scp = Search(computers, SafeFormat.Format("(&(objectClass=serviceConnectionPoint)(cn={0}))", Escape(name)), SearchScope.OneLevel).FirstOrDefault();
+                DirectoryEntry scp = Search(computers, SafeFormat.Format("(&(objectClass=serviceConnectionPoint)(cn={0}))", Escape(name)), System.DirectoryServices.SearchScope.OneLevel).FirstOrDefault();
                 if (scp == null)
                 {
                     scp = computers.Children.Add("CN=" + name, "serviceConnectionPoint");
@@ -111,11 +109,11 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
                 {
                     var domainSid = new System.Security.Principal.SecurityIdentifier((byte[])root.Properties["objectSid"].Value, 0);
                     string domainAdmins = SafeFormat.Format("{0}-512", domainSid);
-                    DirectoryEntry group = Search(root, SafeFormat.Format("(objectSid={0})", domainAdmins), SearchScope.Subtree).FirstOrDefault();
+                    DirectoryEntry group = Search(root, SafeFormat.Format("(objectSid={0})", domainAdmins), System.DirectoryServices.SearchScope.Subtree).FirstOrDefault();
                     if (group == null)
                         return false;
                     string filter = SafeFormat.Format("(&(objectClass=msDS-AzRole)(msDS-MembersForAzRole={0}))", Escape(Property(group, "distinguishedName")));
-                    return !Search(zone, filter, SearchScope.Subtree).Any();
+                    return !Search(zone, filter, System.DirectoryServices.SearchScope.Subtree).Any();
                 }
             }
             catch (Exception ex)
@@ -140,7 +138,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
             }
 
             var zones = Search(Bind(server, GetDefaultNamingContext(server)),
-                SafeFormat.Format("(&(objectClass=container)(cn={0})(description=*))", Escape(zoneName)), SearchScope.Subtree).ToList();
+                SafeFormat.Format("(&(objectClass=container)(cn={0})(description=*))", Escape(zoneName)), System.DirectoryServices.SearchScope.Subtree).ToList();
             if (zones.Count == 0)
                 throw new DirectAuthorizeException(SafeFormat.Format("Zone '{0}' is not found", zoneName));
             if (zones.Count > 1)
@@ -172,7 +170,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
             return new DirectoryEntry(string.IsNullOrEmpty(server) ? "LDAP://" + dn : SafeFormat.Format("LDAP://{0}/{1}", server, dn));
         }
 
-        private static System.Collections.Generic.IEnumerable<DirectoryEntry> Search(DirectoryEntry root, string filter, SearchScope scope)
+        private static System.Collections.Generic.IEnumerable<DirectoryEntry> Search(DirectoryEntry root, string filter, System.DirectoryServices.SearchScope scope)
         {
             using (var searcher = new DirectorySearcher(root, filter) { SearchScope = scope })
             using (SearchResultCollection results = searcher.FindAll())
