@@ -24,6 +24,8 @@ namespace Zalmevik.DirectAuthorize.Common
         public void Start(object data)
         {
             m_thread = new Thread(() => Run(data)) { IsBackground = true, Name = "Desktop " + m_desktopName };
+            // Windows Forms run on it (the tray of a new desktop).
+            m_thread.SetApartmentState(ApartmentState.STA);
             m_thread.Start();
         }
 
