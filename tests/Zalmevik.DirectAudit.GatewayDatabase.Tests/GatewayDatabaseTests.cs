@@ -122,7 +122,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Tests
         public void UnixQueryInAUnixStoreReadsTheUnixLayout()
         {
             AqlCommand command = AqlCommand.Parse(
-                "shellui.user = \"root\" AND (command *= \"sudo\" , \"passwd\" OR time is not before 2024-05-01 10:00:00) AND review != \"None\"",
+                "shellui.user = \"root\" AND (command *= \"sudo\" , \"passwd\" OR time is not before 2024-05-01 10:00:00) AND review!=\"None\"",
                 7, "Store", 3, Unix);
 
             TargetType unix = Assert.Single(command.TargetTypes);

@@ -17,7 +17,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query
     /// </summary>
     public class AqlCommand
     {
-        private static readonly Regex s_token = new Regex("\"\"[^\"]*\"\"|\"[^\"]*\"|\\(|\\)|!=|\\*=|=|,|[^\\s()\"=,]+");
+        private static readonly Regex s_token = new Regex("\"\"[^\"]*\"\"|\"[^\"]*\"|\\(|\\)|!=|\\*=|=|,|(?:[^\\s()\"=,!*]|[!*](?!=))+");
         private static readonly Regex s_keyword = new Regex("^" + AqlRules.KEYWORD + "$");
         private static readonly Regex s_groupBy = new Regex(@"\s+group\s+by\s+(?<group>\w+)\s*$", RegexOptions.IgnoreCase);
         private static readonly Type[] s_targetTypes = { typeof(WindowsAudit), typeof(UnixAudit) };
