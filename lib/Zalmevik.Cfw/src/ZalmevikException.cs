@@ -16,12 +16,12 @@ namespace Zalmevik.Cfw
         }
 
         /// <summary>
-        /// An exception for the last Win32 error of the calling thread, after the failed call.
+        /// The error of the Windows call just made (its last error), named after the call.
         /// </summary>
-        public static ZalmevikException CreateWin32Exception(string message)
+        public static System.ComponentModel.Win32Exception CreateWin32Exception(string call)
         {
-            var error = new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
-            return new ZalmevikException(message + ": " + error.Message, error);
+            int error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+            return new System.ComponentModel.Win32Exception(error, SafeFormat.Format("{0}: {1}", call, new System.ComponentModel.Win32Exception(error).Message));
         }
     }
 }
