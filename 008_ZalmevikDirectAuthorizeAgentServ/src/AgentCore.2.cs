@@ -55,7 +55,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             SecurityIdentifier userSid = request.UserSid.Value;
 
             bool isPermitted;
-            if (initializeSucceeded)
+            if (!initializeSucceeded)
             {
                 // Because we're unable to determine what the current state of the agent is, we fall
                 // back to rescue mode logic (accepting the login if a rescue user is logging in)

@@ -504,7 +504,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service {
 					EndTime = endTime,
 					RoleReference = roleReference,
 					RoleHandle = roleReference.ToString(),
-					CanonicalName = "N/A",
+					CanonicalName = SafeFormat.Format( "{0}/{1}/{2}", zone, memberUpn, roleReference ),
 					ZoneCanonicalName = zone
 				} );
 			} else if ( assignmentParentNode.LocalName == "computerRole" ) {
@@ -526,7 +526,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service {
 					EndTime = endTime,
 					RoleReference = roleReference,
 					RoleHandle = roleReference.ToString(),
-					CanonicalName = "N/A",
+					CanonicalName = SafeFormat.Format( "{0}/{1}/{2}/{3}", zone, computerRoleName, memberUpn, roleReference ),
 					ZoneCanonicalName = zone,
 					ComputerRoleName = computerGroup,
 					Description = computerRoleDescription
@@ -545,7 +545,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service {
 					EndTime = endTime,
 					RoleReference = roleReference,
 					RoleHandle = roleReference.ToString(),
-					CanonicalName = "N/A",
+					CanonicalName = SafeFormat.Format( "{0}/{1}/{2}/{3}", zone, dnsName, memberUpn, roleReference ),
 					ZoneCanonicalName = zone,
 					DnsName = dnsName
 				} );

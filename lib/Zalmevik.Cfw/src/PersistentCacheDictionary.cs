@@ -172,7 +172,11 @@ namespace Zalmevik.Cfw
             lock (m_mutex)
             {
                 m_entries[key] = new Entry { Value = value, Exception = exception, LastUpdated = DateTime.UtcNow, LastAccessed = DateTime.UtcNow };
-                m_file.Set(key, value, exception == null ? null : new Error(exception.Message, exception.ToString()));
+                // The file holds values and errors only: an entry of neither is kept in memory.
+                if (value == null && exception == null)
+                    m_file.Remove(key);
+                else
+                    m_file.Set(key, value, exception == null ? null : new Error(exception.Message, exception.ToString()));
             }
         }
 

@@ -44,8 +44,14 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
             Save(path, connectors);
         }
 
+        /// <summary>
+        /// The cache file's value; the default (null) when there is no such file, or when it is
+        /// empty (as Save writes null).
+        /// </summary>
         private static T Load<T>(string path)
         {
+            if (!File.Exists(path) || new FileInfo(path).Length == 0)
+                return default(T);
             using (var stream = File.OpenRead(path))
             {
                 return (T)new BinaryFormatter().Deserialize(stream);
@@ -56,7 +62,8 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
         {
             using (var stream = File.Create(path))
             {
-                new BinaryFormatter().Serialize(stream, value);
+                if (value != null)
+                    new BinaryFormatter().Serialize(stream, value);
             }
         }
     }
