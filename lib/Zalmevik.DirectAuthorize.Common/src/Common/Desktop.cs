@@ -54,6 +54,37 @@ namespace Zalmevik.DirectAuthorize.Common
             return GetName(desktop);
         }
 
+        public static bool IsDefaultDesktop(string desktopName)
+        {
+            return string.Equals(desktopName, DefaultDesktopName, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// The name of the desktop the calling thread runs on.
+        /// </summary>
+        public static string GetCurrentDesktopName()
+        {
+            return GetDesktopName(GetCurrentThreadId());
+        }
+
+        /// <summary>
+        /// A desktop name made from a role name: characters a desktop name can't hold become '_',
+        /// and a name already in use gets the first free number (" 2", " 3", ...).
+        /// </summary>
+        public static string GenerateValidDesktopName(List<string> existingNames, string roleName)
+        {
+            var name = new StringBuilder(string.IsNullOrEmpty(roleName) ? "Desktop" : roleName);
+            for (int i = 0; i < name.Length; ++i)
+            {
+                if (name[i] == '\\' || name[i] == '/' || name[i] == ',' || char.IsControl(name[i]))
+                    name[i] = '_';
+            }
+            var candidate = name.ToString();
+            for (int number = 2; existingNames.Exists(n => string.Equals(n, candidate, StringComparison.OrdinalIgnoreCase)); ++number)
+                candidate = name + " " + number;
+            return candidate;
+        }
+
         /// <summary>
         /// The name of the desktop that receives user input.
         /// </summary>
@@ -112,6 +143,9 @@ namespace Zalmevik.DirectAuthorize.Common
 
         [DllImport("user32.dll", SetLastError = true)]
         private static extern bool SwitchDesktop(SafeDesktopHandle desktop);
+
+        [DllImport("kernel32.dll")]
+        private static extern uint GetCurrentThreadId();
 
         [DllImport("user32.dll", SetLastError = true)]
         private static extern IntPtr GetThreadDesktop(uint threadId);
