@@ -3,12 +3,13 @@ using System;
 namespace Zalmevik.DirectAuthorize.Common
 {
     /// <summary>
-    /// An error of the authorization agent whose message is meant for the user.
+    /// An error of the authorization agent whose message is meant for the user; a framework error
+    /// (ZalmevikException) to the callers that catch those.
     /// </summary>
     [Serializable]
-    public class DirectAuthorizeException : Exception
+    public class DirectAuthorizeException : Zalmevik.Cfw.ZalmevikException
     {
-        public DirectAuthorizeException()
+        public DirectAuthorizeException() : base(null)
         {
         }
 

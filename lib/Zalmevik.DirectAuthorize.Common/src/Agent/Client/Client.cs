@@ -11,8 +11,8 @@ namespace Zalmevik.DirectAuthorize.Agent.Client
 {
     /// <summary>
     /// Calls the agent over its pipe: each call connects, sends the handshake byte and one
-    /// request, and reads one reply. An AgentErrorReply, or an agent that can't be reached, is
-    /// thrown as a ZalmevikException carrying its message.
+    /// request, and reads one reply. An AgentErrorReply is thrown as a DirectAuthorizeException, an
+    /// agent that can't be reached as a ZalmevikException, each carrying its message.
     /// </summary>
     public static class Client
     {
@@ -230,7 +230,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Client
 
             var error = reply as AgentErrorReply;
             if (error != null)
-                throw new ZalmevikException(error.ShortMessage ?? error.Detail);
+                throw new DirectAuthorizeException(error.ShortMessage ?? error.Detail);
             return (TReply)reply;
         }
     }
