@@ -24,7 +24,7 @@ namespace Zalmevik.DirectAuthorize.SysTray
             Application.SetCompatibleTextRenderingDefault(false);
 
             using (var context = new HotKeyContext())
-            using (var tray = new TrayForm(GetDesktopName()))
+            using (var tray = new TrayForm(Desktop.GetCurrentDesktopName()))
             {
                 Application.Run(context);
             }
@@ -43,19 +43,6 @@ namespace Zalmevik.DirectAuthorize.SysTray
         private static void RunTray(object data)
         {
             Application.Run(new TrayForm((string)data));
-        }
-
-        private static string GetDesktopName()
-        {
-            try
-            {
-                return Desktop.GetCurrentDesktopName();
-            }
-            catch (Exception e)
-            {
-                Log.Error("Failed to get the current desktop name: {0}", e.Message);
-                return Desktop.DefaultDesktopName;
-            }
         }
     }
 }

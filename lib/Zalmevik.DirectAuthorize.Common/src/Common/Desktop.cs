@@ -60,11 +60,12 @@ namespace Zalmevik.DirectAuthorize.Common
         }
 
         /// <summary>
-        /// The name of the desktop the calling thread runs on.
+        /// The name of the desktop the calling thread runs on; without the desktop functions (not
+        /// Windows) every thread is on the default desktop.
         /// </summary>
         public static string GetCurrentDesktopName()
         {
-            return GetDesktopName(GetCurrentThreadId());
+            return IsPrivilegeDesktopSupported() ? GetDesktopName(GetCurrentThreadId()) : DefaultDesktopName;
         }
 
         /// <summary>

@@ -48,17 +48,10 @@ namespace Zalmevik.DirectAuthorize.RunAsRole.Common
             List<Role> roles;
             List<Role> networkRoles;
             bool isLocalUser;
-            string desktopName = Desktop.DefaultDesktopName;
+            string desktopName;
             try
             {
                 desktopName = Desktop.GetCurrentDesktopName();
-            }
-            catch (Exception e)
-            {
-                Log.Error("Failed to get the current desktop name: {0}", e.Message);
-            }
-            try
-            {
                 Client.GetRolesForApplication(application, arguments, desktopName, out roles, out networkRoles, out isLocalUser);
             }
             catch (Exception e)
