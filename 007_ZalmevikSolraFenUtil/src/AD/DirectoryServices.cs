@@ -36,8 +36,8 @@ namespace Zalmevik.SolraFen.Util.AD
             string rest = path.Substring(start + 3);
             int slash = rest.IndexOf('/');
             string server = slash < 0 ? rest : rest.Substring(0, slash);
-            // A path such as LDAP://CN=x,DC=y has a DN where the server would be.
-            return server.IndexOf('=') >= 0 ? string.Empty : server;
+            // A path such as LDAP://CN=x,DC=y or LDAP://RootDSE names no server.
+            return server.IndexOf('=') >= 0 || string.Equals(server, "RootDSE", StringComparison.OrdinalIgnoreCase) ? string.Empty : server;
         }
 
         public static string GetServer(DirectoryEntry entry)
