@@ -160,6 +160,37 @@ namespace Zalmevik.DirectAudit.Agent.Tests
         }
 
         [Fact]
+        public void DiagnosticReportGoesToThePipeClient()
+        {
+            AgentSettings.Delete();
+            using (var client = new System.IO.Pipes.NamedPipeServerStream("DirectAuditAgentDiagnostics", System.IO.Pipes.PipeDirection.InOut))
+            {
+                var run = System.Threading.Tasks.Task.Run(() =>
+                {
+                    try
+                    {
+                        Programs.Call(Programs.Diagnostics, "Zalmevik.DirectAudit.Configuration.Program", "RunDiag", (object)new string[0]);
+                    }
+                    catch (Exception)
+                    {
+                        // The directory part needs a domain.
+                    }
+                });
+                client.WaitForConnection();
+                // Each line comes as one 4096-byte block, zero-filled after its text.
+                byte[] block = new byte[4096];
+                int read = 0;
+                while (read < block.Length)
+                {
+                    read += client.Read(block, read, block.Length - read);
+                }
+                Assert.Equal("Agent: Connection Status: Not Running\n", Encoding.UTF8.GetString(block).TrimEnd('\0'));
+                client.Dispose();
+                run.Wait();
+            }
+        }
+
+        [Fact]
         public void WdadAnswersAnUnknownRequestWithAnError()
         {
             Assert.IsType<WdadErrorReply>(new Wdad().ProcessMessage(new UpdateAuditStateReply()));
