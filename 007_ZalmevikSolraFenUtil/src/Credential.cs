@@ -80,6 +80,11 @@ namespace Zalmevik.SolraFen.Util
                 else if (writeLog)
                     Trace.Warning("Error in NetWkstaUserGetInfo: Receive empty buffer");
             }
+            catch (DllNotFoundException)
+            {
+                // Without the Windows network API (as under Mono) the names are left as passed in,
+                // as when the call fails, so logging goes on.
+            }
             finally
             {
                 //memory must always be freed [warning, freeing invalid pointer might cause exceptions]
