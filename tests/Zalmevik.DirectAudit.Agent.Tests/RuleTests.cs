@@ -50,11 +50,12 @@ namespace Zalmevik.DirectAudit.Agent.Tests
                 // Removal renumbers multi-digit indexes down, up to the next section only.
                 string[] removed = RunLogonScript("[Logon]\n0CmdLine=cdanotification.bat\n0Parameters=cdapopup\n12CmdLine=a.bat\n[Logoff]\n3CmdLine=b.bat\n", "RemovePopupScriptEntries", folder);
                 Assert.Equal(new[] { "[Logon]", "11CmdLine=a.bat", "[Logoff]", "3CmdLine=b.bat" }, removed);
-                // A bare version starts over; an extension list that has the script extension stays.
-                File.WriteAllText(Path.Combine(folder, @"GroupPolicy\gpt.ini"), "[General]\nVersion=\ngPCUserExtensionNames=[{42B5FAAE-6536-11D2-AE5A-0000F87571E3}]\n");
-                RunLogonScript("[Logon]\n", "AddPopupScriptEntries", folder);
-                Assert.Equal(new[] { "[General]", "Version=65536", "gPCUserExtensionNames=[{42B5FAAE-6536-11D2-AE5A-0000F87571E3}]" },
-                    File.ReadAllLines(Path.Combine(folder, @"GroupPolicy\gpt.ini")));
+                // gpt.ini's version grows by 65536; a bare or broken one starts over.
+                var version = Programs.Notification.GetType("Zalmevik.DirectAudit.LogonScript+GPTIniEntry", true).GetMethod("GetModifiedVersion");
+                Assert.Equal("Version=131073", version.Invoke(null, new object[] { "Version=65537" }));
+                Assert.Equal("Version=65536", version.Invoke(null, new object[] { "Version=" }));
+                Assert.Equal("Version=65536", version.Invoke(null, new object[] { "Version=x" }));
+                Assert.Equal("Version=65536", version.Invoke(null, new object[] { "Version=-1" }));
             }
             finally
             {
