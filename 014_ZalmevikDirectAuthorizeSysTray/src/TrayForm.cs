@@ -14,7 +14,8 @@ namespace Zalmevik.DirectAuthorize.SysTray
     /// <summary>
     /// The hidden window behind the tray icon of one desktop. Its menu creates, switches to and
     /// closes desktops and opens the options; on a privileged desktop it shows which desktop and
-    /// roles are active.
+    /// roles are active, and where the agent reaches none of its cloud connectors, the offline
+    /// multi-factor authentication notice.
     /// </summary>
     class TrayForm : Form
     {
@@ -47,7 +48,9 @@ namespace Zalmevik.DirectAuthorize.SysTray
             // The handle lets other threads' switch events reach this tray's thread.
             CreateHandle();
             if (!Desktop.IsDefaultDesktop(desktopName))
-                ShowNotification();
+                ShowNotification(ShowDesktopNotification);
+            if (IsMfaOffline())
+                ShowNotification(ShowOfflineNotification);
         }
 
         private void FillSwitchMenu()
@@ -75,20 +78,46 @@ namespace Zalmevik.DirectAuthorize.SysTray
                 BeginInvoke(new MethodInvoker(() =>
                 {
                     if (string.Equals(Desktop.GetActiveDesktopName(), m_desktopName, StringComparison.OrdinalIgnoreCase))
-                        ShowNotification();
+                        ShowNotification(ShowDesktopNotification);
                 }));
         }
 
-        private void ShowNotification()
+        /// <summary>
+        /// Multi-factor authentication is offline when the agent has cloud connectors and reaches
+        /// none of them.
+        /// </summary>
+        private static bool IsMfaOffline()
         {
             try
             {
-                ShowDesktopNotification();
+                string version, computer, domain, zone;
+                AgentState state;
+                DateTime time;
+                List<LogonInfoDiagnostics> logons;
+                List<SessionDiagnostics> sessions;
+                BindingDiagnostics bindings;
+                TimeSpan deviation;
+                MfaDiagnostics mfa;
+                Client.GetDiagnostics(out version, out computer, out domain, out zone, out state, out time, out logons, out sessions, out bindings, out deviation, out mfa);
+                return mfa != null && mfa.Connectors != null && mfa.Connectors.Count > 0 && mfa.Connectors.All(c => !c.Available);
+            }
+            catch (Exception e)
+            {
+                Log.Verbose("Unable to get the agent's connector status: {0}", e.Message);
+                return false;
+            }
+        }
+
+        private void ShowNotification(Action show)
+        {
+            try
+            {
+                show();
             }
             catch (Exception e)
             {
                 // WPF does not load where it is missing (Mono); the tray goes on without the notice.
-                Log.Error("Failed to show the desktop notification: {0}", e.Message);
+                Log.Error("Failed to show the notification: {0}", e.Message);
             }
         }
 
@@ -104,10 +133,32 @@ namespace Zalmevik.DirectAuthorize.SysTray
                 notification.LocalRole = info.RoleReference == null ? string.Empty : info.RoleReference.ToShortString();
                 notification.NetworkRole = info.NetworkRoleReferences == null ? string.Empty : string.Join(", ", info.NetworkRoleReferences.Select(r => r.ToShortString()));
             }
+            ShowPopup(notification);
+            notification.RaiseEvent(new System.Windows.RoutedEventArgs(WPFNotification.OpenEvent));
+        }
+
+        /// <summary>
+        /// The offline notice; its link opens the offline passcode wizard.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ShowOfflineNotification()
+        {
+            var notice = new OfflineNotification
+            {
+                Title = "Multi-factor authentication is offline",
+                Description = "The authentication service can't be reached from this computer.",
+                ExtraDescription = "Set up the offline passcode"
+            };
+            ShowPopup(notice);
+            notice.RaiseEvent(new System.Windows.RoutedEventArgs(OfflineNotification.OpenEvent));
+        }
+
+        private static void ShowPopup(System.Windows.UIElement child)
+        {
             var area = Screen.PrimaryScreen.WorkingArea;
             var popup = new System.Windows.Controls.Primitives.Popup
             {
-                Child = notification,
+                Child = child,
                 Placement = System.Windows.Controls.Primitives.PlacementMode.AbsolutePoint,
                 HorizontalOffset = area.Right - 280,
                 VerticalOffset = area.Bottom - 100,
@@ -116,7 +167,6 @@ namespace Zalmevik.DirectAuthorize.SysTray
                 StaysOpen = true
             };
             popup.IsOpen = true;
-            notification.RaiseEvent(new System.Windows.RoutedEventArgs(WPFNotification.OpenEvent));
         }
 
         protected override void SetVisibleCore(bool value)
