@@ -96,6 +96,30 @@ namespace Zalmevik.DirectAuthorize.Tools.Tests
             Assert.DoesNotContain("Role Definitions", output);
         }
 
+        [Fact]
+        public void DumpReadsACacheFileUpToARecordCutShort()
+        {
+            string path = Path.Combine(m_dir, FileNames.Sids);
+            using (var cache = new PersistentCacheDictionary<SamName>(path, FileMode.OpenOrCreate, AgentSettings.CacheKeyPrefixLength))
+                cache.SetValueIfUnlocked("S-1-5-21-100-200-300-1002", new SamName(@"EXAMPLE\bob"));
+            using (var file = new FileStream(path, FileMode.Open))
+                file.SetLength(file.Length - 5);
+
+            string output;
+            Assert.Equal(0, ToolRunner.Run("dzdump.exe", out output, "/d=" + m_dir, "/s"));
+            Assert.Contains(@"EXAMPLE\alice", output);
+            Assert.DoesNotContain("1002", output);
+            Assert.DoesNotContain("Problem", output);
+        }
+
+        [Fact]
+        public void DumpWrapsLongValuesAtTheGivenWidth()
+        {
+            string output;
+            Assert.Equal(0, ToolRunner.Run("dzdump.exe", out output, "/d=" + m_dir, "/z", "/w=40"));
+            Assert.Contains("      Zone DN     : CN=Zone1,CN=Zones,D\n                    C=example,DC=com", output);
+        }
+
         private void Write<T>(string file, string key, T value) where T : Serializable, new()
         {
             using (var cache = new PersistentCacheDictionary<T>(Path.Combine(m_dir, file), FileMode.Create, AgentSettings.CacheKeyPrefixLength))

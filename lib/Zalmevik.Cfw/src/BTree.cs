@@ -96,7 +96,13 @@ namespace Zalmevik.Cfw
                     byte kind = reader.ReadByte();
                     string key = reader.ReadString();
                     if (kind == SetRecord)
-                        m_index[key] = reader.ReadBytes(reader.ReadInt32());
+                    {
+                        int length = reader.ReadInt32();
+                        byte[] value = reader.ReadBytes(length);
+                        if (value.Length < length)
+                            break;
+                        m_index[key] = value;
+                    }
                     else
                         m_index.Remove(key);
                     records++;
