@@ -1,49 +1,72 @@
-using System;
 using Xunit;
 using Zalmevik.DirectAuthorize.Agent.Client;
 using Zalmevik.DirectAuthorize.Agent.Common;
-using Zalmevik.DirectAuthorize.Agent.Service;
+using Zalmevik.DirectAuthorize.Agent.Tests;
 
 namespace Zalmevik.DirectAuthorize.Tools.Tests
 {
     /// <summary>
-    /// The agent's objects, started in this process as its console start creates them (an
-    /// AgentCore on the directory role source), serving the pipe DirectAuthorizeUser.
+    /// The tests that use the machine's one pipe DirectAuthorizeUser run one at a time.
     /// </summary>
-    public sealed class RunningAgent : IDisposable
-    {
-        private readonly AgentCore m_agent = new AgentCore(new AdRoleSource());
-
-        public void Dispose()
-        {
-            m_agent.Dispose();
-        }
-    }
-
     [CollectionDefinition("Agent pipe", DisableParallelization = true)]
     public class AgentPipeCollection
     {
     }
 
     /// <summary>
-    /// Job 1: each tool, from its Main, asks the running agent and prints what it answers. This
-    /// computer is not joined to a zone, so the requests that need the agent's roles come back as
-    /// the agent's error reply, which each tool prints as its own message.
+    /// Job 1: each tool, from its Main, against the agent as the agent's own tests start it
+    /// (AgentFixture: an AgentCore on a role map, connected to its zone, serving the pipe
+    /// DirectAuthorizeUser in this process).
     /// </summary>
     [Collection("Agent pipe")]
-    public class AgentRunningTests : IClassFixture<RunningAgent>
+    public class AgentRunningTests : IClassFixture<AgentFixture>
     {
-        [Theory]
-        [InlineData("Zalmevik.DirectAuthorize.Diag.exe", 0, "")]
-        [InlineData("dzdump.exe", 0, "Unable to retrieve cache information from DirectAuthorize Agent: The DirectAuthorize agent is")]
-        [InlineData("dzinfo.exe", 1, "The DirectAuthorize agent is")]
-        [InlineData("Zalmevik.DirectAuthorize.Refresh.exe", 1, "Unable refresh the authorization cache: The DirectAuthorize agent is")]
-        public void ToolGetsTheAgentsAnswer(string exe, int exitCode, string message)
+        [Fact]
+        public void DiagPrintsTheAgentsDiagnostics()
         {
             string output;
-            Assert.Equal(exitCode, ToolRunner.Run(exe, out output));
-            Assert.DoesNotContain("Unable to communicate with the DirectAuthorize agent", output);
-            Assert.Contains(message, output);
+            Assert.Equal(0, ToolRunner.Run("Zalmevik.DirectAuthorize.Diag.exe", out output));
+            Assert.Contains("Agent State              : Connected", output);
+            Assert.Contains("Multi-factor Authentication:", output);
+        }
+
+        [Fact]
+        public void DumpPrintsEachSectionOfTheLiveCaches()
+        {
+            string output;
+            Assert.Equal(0, ToolRunner.Run("dzdump.exe", out output));
+            foreach (string heading in new[] { "SID's", "Names", "Assignee Distinguished Names", "Assignments in Zone Hierarchy", "SID Assignments", "Role Definitions", "Rights", "Access Token Information", "Zone Hierarchy", "Recent Logons" })
+                Assert.Contains("\n" + heading + "\n", "\n" + output);
+            Assert.Contains(@"S-1-5-18 (NT AUTHORITY\SYSTEM)", output);
+            Assert.DoesNotContain("Problem", output);
+        }
+
+        [Fact]
+        public void InfoPrintsTheRolesAndRightsOfANamedUser()
+        {
+            string output;
+            Assert.Equal(0, ToolRunner.Run("dzinfo.exe", out output, "/v", @"NT AUTHORITY\SYSTEM"));
+            Assert.Contains(@"Effective roles for NT AUTHORITY\SYSTEM:", output);
+            Assert.Contains("   Operators/zone1\n      Zone   : zone1\n      Status : Active", output);
+            Assert.Contains("      Rights:\n         desktop/zone1", output);
+            Assert.Contains("Auditing for ", output);
+        }
+
+        [Fact]
+        public void InfoOfTheCallerEndsWithTheAgentsError()
+        {
+            // The agent names the caller from the pipe's client token, which Mono can't give.
+            string output;
+            Assert.Equal(1, ToolRunner.Run("dzinfo.exe", out output));
+            Assert.DoesNotContain("Unable to communicate", output);
+        }
+
+        [Fact]
+        public void RefreshStartsARefresh()
+        {
+            string output;
+            Assert.Equal(0, ToolRunner.Run("Zalmevik.DirectAuthorize.Refresh.exe", out output));
+            Assert.Contains("Successfully initiated refresh of authorization cache", output);
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace Zalmevik.DirectAuthorize.Tools.Tests
     {
         public static int Run(string exe, out string output, params string[] args)
         {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + string.Join(" ", args))
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + string.Join(" ", Array.ConvertAll(args, arg => arg.Contains(" ") ? "\"" + arg + "\"" : arg)))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
