@@ -5,6 +5,7 @@ using System.DirectoryServices;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
+using Zalmevik.SolraFen.Interface;
 
 namespace Zalmevik.SolraFen.Util.AD
 {
@@ -49,7 +50,7 @@ namespace Zalmevik.SolraFen.Util.AD
         /// The DN part of an LDAP or GC path: "LDAP://dc1/CN=x,DC=y" and "LDAP://CN=x,DC=y" both give
         /// "CN=x,DC=y".
         /// </summary>
-        public static string GetDNFromLdapPath(string path)
+        public static string GetDNFromLdapPath(this string path)
         {
             if (string.IsNullOrEmpty(path))
             {
@@ -94,7 +95,7 @@ namespace Zalmevik.SolraFen.Util.AD
             return string.Join(".", labels.ToArray());
         }
 
-        public static string GetDomainNameFromLdapPath(string path)
+        public static string GetDomainNameFromLdapPath(this string path)
         {
             return GetDomainNameFromDN(GetDNFromLdapPath(path));
         }
@@ -487,13 +488,13 @@ namespace Zalmevik.SolraFen.Util.AD
         }
 
         /// <summary>
-        /// The multiple values of an attribute as strings.
+        /// The multiple values of an attribute, as the type they are stored in.
         /// </summary>
-        public static string[] GetAttributeMultiValues(this DirectoryEntry entry, string propertyName)
+        public static T[] GetAttributeMultiValues<T>(this DirectoryEntry entry, string propertyName)
         {
-            List<string> values = new List<string>();
+            List<T> values = new List<T>();
             foreach (object value in DirectoryEntryEx.GetProperties(entry, propertyName))
-                values.Add(Convert.ToString(value));
+                values.Add((T)value);
             return values.ToArray();
         }
 
@@ -553,6 +554,24 @@ namespace Zalmevik.SolraFen.Util.AD
             if (propertiesToLoad != null && propertiesToLoad.Length > 0)
                 DirectoryEntryEx.RefreshCache(entry, propertiesToLoad);
             return entry;
+        }
+
+        public static string GetLdapPathFromDN(Connection conn, string dn)
+        {
+            return GetLdapPathFromDN(conn.Server, dn);
+        }
+
+        /// <summary>
+        /// A child of an entry, bound with the entry's credentials: rdn is its first DN component.
+        /// </summary>
+        public static DirectoryEntry GetDirectoryEntry(DirectoryEntry parent, string rdn)
+        {
+            return parent.Children.Find(rdn);
+        }
+
+        public static DirectoryEntry GetDirectoryEntryNoBind(IADs adsObject)
+        {
+            return GetDirectoryEntryNoBind(adsObject.ADsPath);
         }
 
         public static DirectoryEntry GetRootDSE(string server, string username, string password)
@@ -712,6 +731,11 @@ namespace Zalmevik.SolraFen.Util.AD
         public static bool IsOnDifferentForest(DirectoryEntry first, DirectoryEntry second, Connection conn)
         {
             return IsOnDifferentForest(GetServer(first), conn, GetServer(second), conn);
+        }
+
+        public static bool IsOnDifferentForest(string firstServer, string secondServer, Connection conn)
+        {
+            return IsOnDifferentForest(firstServer, conn, secondServer, conn);
         }
 
         public static bool IsOnDifferentForest(string firstServer, Connection firstConn, string secondServer, Connection secondConn)

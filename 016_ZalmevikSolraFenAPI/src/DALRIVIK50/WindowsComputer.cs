@@ -11,6 +11,7 @@ using Zalmevik.SolraFen.API.Dz;
 using Zalmevik.SolraFen.API.EffectiveUsers;
 using Zalmevik.SolraFen.Interface;
 using DirectoryServices = Zalmevik.SolraFen.Util.AD.DirectoryServices;
+using static Zalmevik.SolraFen.API.DcAuditTrail;
 using System.Security.Principal;
 using Zalmevik.SolraFen.API.Import;
 
@@ -1590,7 +1591,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                 ra = (from IRoleAssignment i
                       in Dz.RoleAssignments.Create(scope.Store.GetAssignmentFilter()
                                                     .InScope(scope)
-                                                    .AssignedToRole(((Role)role).InternalRole)
+                                                    .AssignedToRole(((Dz.Role)role).InternalRole)
                                                     .AssignedToPrincipal(TrusteeType.AllUnixUser)
                                                 )
                       select i
@@ -1613,7 +1614,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                 ra = (from IRoleAssignment i
                       in Dz.RoleAssignments.Create(scope.Store.GetAssignmentFilter()
                                                     .InScope(scope)
-                                                    .AssignedToRole(((Role)role).InternalRole)
+                                                    .AssignedToRole(((Dz.Role)role).InternalRole)
                                                     .AssignedToPrincipal(TrusteeType.AllADUsers)
                                                 )
                       select i

@@ -41,6 +41,23 @@ namespace Zalmevik.Cfw.DirectoryServices
         }
 
         public string Path { get; private set; }
+        /// <summary>
+        /// An object read through a bound entry of a forest.
+        /// </summary>
+        internal DirectoryObject(DirectoryEntry entry, object directoryService) : this(entry)
+        {
+            DirectoryService = directoryService;
+        }
+
+        /// <summary>
+        /// The forest the object was read from.
+        /// </summary>
+        public object DirectoryService { get; private set; }
+
+        public bool IsExists
+        {
+            get { return m_values.Count > 0; }
+        }
 
         public DistinguishedName DN
         {
