@@ -16,6 +16,7 @@ using Zalmevik.SolraFen.Interface;
 using Zalmevik.SolraFen.API.DALRIVIK50;
 using static Zalmevik.SolraFen.API.Azman.Store;
 
+using SchemaGuids = Zalmevik.SolraFen.Util.AD.DirectoryServices.SchemaGuids;
 namespace Zalmevik.SolraFen.API
 {
 	/// <summary>

@@ -191,7 +191,7 @@ namespace Zalmevik.SolraFen.API
                 else if (!string.IsNullOrEmpty(m_zoneForest))
                 {
                     // If the forest has no credential of its own, the session default is used.
-                    Credential forestCredent = m_session.GetCredential(m_zoneForest);
+                    Util.ActiveDirectory.Credential forestCredent = m_session.GetCredential(m_zoneForest);
                     if(forestCredent == null)
                         forestCredent = m_session.DefaultCredential;
 
