@@ -43,6 +43,15 @@ namespace Zalmevik.DirectAuthorize.Tools.Tests
         }
 
         [Fact]
+        public void JoinReportsAFailedJoinWithTheZone()
+        {
+            // Job 4: the directory is the join's host; here no domain controller answers.
+            string output;
+            Assert.Equal(0, ToolRunner.Run("dzjoin.exe", out output, "/z", "zone1"));
+            Assert.StartsWith("Failed to join to the zone zone1.\nReason: ", output);
+        }
+
+        [Fact]
         public void JoinVersionPrintsTheVersionOfTheAgentBesideIt()
         {
             string output;
