@@ -481,7 +481,14 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             lock (m_sessions)
             {
                 sessions = m_sessions.Values.Where(s => s.Sid.Equals(user))
-                    .Select(s => new AuthorizationSession { SessionId = s.SessionId, SamName = s.SamName, LogonType = s.LogonType, AlwaysAudit = s.AlwaysAudit }).ToList();
+                    .Select(s => new AuthorizationSession
+                    {
+                        SessionId = s.SessionId,
+                        SamName = s.SamName,
+                        LogonType = s.LogonType,
+                        AlwaysAudit = s.AlwaysAudit,
+                        Desktops = s.Desktops.Select(d => new AuthorizationDesktop { DesktopName = d.Name, AuditNow = d.AuditNow }).ToList()
+                    }).ToList();
             }
         }
 
