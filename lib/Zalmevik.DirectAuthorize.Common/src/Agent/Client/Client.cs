@@ -5,6 +5,7 @@ using Zalmevik.Cfw;
 using Zalmevik.Cfw.Core;
 using Zalmevik.Cfw.DirectoryServices;
 using Zalmevik.DirectAuthorize.Agent.Common;
+using Zalmevik.DirectAuthorize.Agent.Common.RestPost;
 using Zalmevik.DirectAuthorize.Common;
 
 namespace Zalmevik.DirectAuthorize.Agent.Client
@@ -206,6 +207,23 @@ namespace Zalmevik.DirectAuthorize.Agent.Client
             var reply = Send<SwitchToDesktopReply>(new SwitchToDesktopRequest { DesktopName = desktopName, EncryptedPassword = encryptedPassword, EncryptedSessionKey = encryptedSessionKey, IV = iv, SessionId = sessionId });
             if (reply.RequireAuth != AuthenticationType.None)
                 throw new AuthenticationFailureException(reply.User, reply.RequireAuth, reply.LastErrorCode, reply.PublicKeyExponent, reply.PublicKeyModulus, reply.IV, reply.SessionId);
+        }
+
+        /// <summary>
+        /// Starts the multi-factor challenge of the agent's session: its first challenges, or the
+        /// call answer when no challenge is needed.
+        /// </summary>
+        public static StartAuthenticationReply StartAuthentication(string sessionId)
+        {
+            return Send<StartAuthenticationReply>(new StartAuthenticationRequest { SessionId = sessionId });
+        }
+
+        /// <summary>
+        /// Answers a challenge of the agent's multi-factor session.
+        /// </summary>
+        public static AdvanceAuthenticationReply AdvanceAuthentication(string sessionId, string mechanismName, AdvanceAuthentication answer)
+        {
+            return Send<AdvanceAuthenticationReply>(new AdvanceAuthenticationRequest { SessionId = sessionId, MechanismName = mechanismName, AdvanceAuthentication = answer });
         }
 
         private static TReply Send<TReply>(AgentMessage request) where TReply : AgentMessage
