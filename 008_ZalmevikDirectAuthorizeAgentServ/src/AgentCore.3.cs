@@ -451,7 +451,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                     var key = g_provider.ExportParameters(true);
                     MfaSession mfaSession = null;
                     // (x | flag) == x is true only when the flag is already set in x.
-                    if ((authenticationType | AuthenticationType.MultiFactorChallenge) == authenticationType)
+                    if ((authenticationType | AuthenticationType.Mfa) == authenticationType)
                     {
                         if (!string.IsNullOrEmpty(request.SessionId))
                         {
@@ -498,7 +498,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                         {
                             // The password is checked only when PasswordRequired is set. An
                             // MFA-only role decrypts the package but skips Authenticate.
-                            if ((authenticationType | AuthenticationType.PasswordRequired) == authenticationType && !Authenticate(clientContext, authPackage, user, out canRequestReauthn, out errorCode))
+                            if ((authenticationType | AuthenticationType.Password) == authenticationType && !Authenticate(clientContext, authPackage, user, out canRequestReauthn, out errorCode))
                             {
                                 var details = errorCode != 0 ? new Win32Exception(errorCode).Message : Properties.Resources.ErrorAuthenticationFailed;
                                 // update for separation of run as and reauthentication
@@ -515,7 +515,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                                 return new RunApplicationReply { User = samName, RequireAuth = authenticationType, LastErrorCode = errorCode, PublicKeyExponent = key.Exponent, PublicKeyModulus = key.Modulus, IV = DataProtector.GetInitialVector(), SessionId = request.SessionId };
                             }
 
-                            if ((authenticationType | AuthenticationType.MultiFactorChallenge) == authenticationType)
+                            if ((authenticationType | AuthenticationType.Mfa) == authenticationType)
                             {
                                 // The MFA session must belong to the calling process. A session
                                 // created by another process is rejected as expired.

@@ -396,9 +396,9 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                             // We had zone assignments before or were able to load them.
                             // Go to started state (if we weren't already there).
                             //
-                            if (CurrentState != AgentState.Running)
+                            if (CurrentState != AgentState.Connected)
                             {
-                                CurrentState = AgentState.Running;
+                                CurrentState = AgentState.Connected;
                                 CurrentStateDescription = string.Empty;
                                 StartBackgroundActivities();
                             }
@@ -553,7 +553,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             IRoleProvider roleProvider;
             lock (m_stateMutex)
             {
-                if (CurrentState != AgentState.Running)
+                if (CurrentState != AgentState.Connected)
                 {
                     Log.Verbose("Stopping cache refresh because we're not in running state");
                     // Don't schedule another run, obviously...
@@ -586,7 +586,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                     lock (m_stateMutex)
                     {
                         // Only reschedule if we are still in Running state.
-                        if (CurrentState == AgentState.Running)
+                        if (CurrentState == AgentState.Connected)
                             m_cacheRefreshTimer.Change(AgentSettings.CacheRefreshInterval, Utilities.TimeSpanInfinite);
                     }
                 }

@@ -51,11 +51,11 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
         private readonly object m_zoneMutex = new object();
 
         /// <summary>
-        /// The provider counts as connected only while the agent state is Centrified.
+        /// The provider counts as connected only while the agent state is Connected.
         /// </summary>
         private bool IsConnected
         {
-            get { return m_agentState.GetAgentState() == AgentState.Centrified; }
+            get { return m_agentState.GetAgentState() == AgentState.Connected; }
         }
 
         public MemoryRoleProvider(IAgentState agentState, IRoleSource roleSource)

@@ -1788,16 +1788,16 @@ namespace Zalmevik.DirectAuthorize.Dump
                     }
                 }
                 output.WriteValue(indent, padLength, CanonicalNameText, ConsoleWriter.NoneIfNullOrEmpty(right.CanonicalName), SplitCn);
-                // Admin, Authenticate and User each print as one line. Self prints two lines, User
-                // and then Authenticate; any other value prints nothing.
-                if (right.AuthRequired == AuthenticationType.Admin || right.AuthRequired == AuthenticationType.Authenticate || right.AuthRequired == AuthenticationType.User)
+                // Password and Mfa each print as one line. Both prints two lines, Password
+                // and then Mfa; any other value prints nothing.
+                if (right.AuthRequired == AuthenticationType.Mfa || right.AuthRequired == AuthenticationType.Password)
                 {
                     output.WriteValue(indent, padLength, PasswordRequiredText, ConsoleWriter.GetAuthType(right.AuthRequired));
                 }
-                else if (right.AuthRequired == AuthenticationType.Self)
+                else if (right.AuthRequired == AuthenticationType.Both)
                 {
-                    output.WriteValue(indent, padLength, PasswordRequiredText, ConsoleWriter.GetAuthType(AuthenticationType.User));
-                    output.WriteValue(indent, padLength, string.Empty, ConsoleWriter.GetAuthType(AuthenticationType.Authenticate));
+                    output.WriteValue(indent, padLength, PasswordRequiredText, ConsoleWriter.GetAuthType(AuthenticationType.Password));
+                    output.WriteValue(indent, padLength, string.Empty, ConsoleWriter.GetAuthType(AuthenticationType.Mfa));
                 }
 
                 // Application fields come after the common right fields, so the padding has to

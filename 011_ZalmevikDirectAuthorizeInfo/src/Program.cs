@@ -387,11 +387,11 @@ namespace Zalmevik.DirectAuthorize.Info
                     m_output.WriteArguments(4, maxLength, ArgumentsText, right.Arguments);
                     m_output.WriteValue(4, maxLength, MatchCaseText, ConsoleWriter.GetYesNo(right.MatchCase));
                 }
-                // None, Strong and Password print on a single line. Both prints two lines,
-                // Password and then Strong, and the second line has an empty label so that it sits
+                // None, Mfa and Password print on a single line. Both prints two lines,
+                // Password and then Mfa, and the second line has an empty label so that it sits
                 // under the first value. Any other value prints no authentication line.
                 if (right.AuthRequired == Agent.Common.AuthenticationType.None
-                    || right.AuthRequired == Agent.Common.AuthenticationType.Strong
+                    || right.AuthRequired == Agent.Common.AuthenticationType.Mfa
                     || right.AuthRequired == Agent.Common.AuthenticationType.Password)
                 {
                     m_output.WriteValue(4, maxLength, AuthenticationText, ConsoleWriter.GetAuthType(right.AuthRequired));
@@ -399,7 +399,7 @@ namespace Zalmevik.DirectAuthorize.Info
                 else if (right.AuthRequired == Agent.Common.AuthenticationType.Both)
                 {
                     m_output.WriteValue(4, maxLength, AuthenticationText, ConsoleWriter.GetAuthType(Agent.Common.AuthenticationType.Password));
-                    m_output.WriteValue(4, maxLength, string.Empty, ConsoleWriter.GetAuthType(Agent.Common.AuthenticationType.Strong));
+                    m_output.WriteValue(4, maxLength, string.Empty, ConsoleWriter.GetAuthType(Agent.Common.AuthenticationType.Mfa));
                 }
                 m_output.WriteLine();
             }

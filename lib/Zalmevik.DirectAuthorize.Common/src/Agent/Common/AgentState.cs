@@ -9,10 +9,8 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     public enum AgentState
     {
         Initializing,
-        Running,
         Provisioning,
         Connected,
-        Centrified = Connected,
         Disconnected,
         ZoneUnavailable,
         Rescue,
