@@ -52,11 +52,6 @@ namespace Zalmevik.DirectAudit.Configuration.Dialogs
             ShowSettings();
         }
 
-        internal string SettingsText
-        {
-            get { return m_settings.Text; }
-        }
-
         private void ShowSettings()
         {
             Guid installationId = AgentSettings.InstallationId;

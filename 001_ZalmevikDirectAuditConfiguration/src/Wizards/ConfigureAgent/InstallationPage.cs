@@ -59,18 +59,6 @@ namespace Zalmevik.DirectAudit.Configuration.Wizards.ConfigureAgent
             }
         }
 
-        public string InstallationText
-        {
-            get { return m_installation.Text; }
-            set { m_installation.Text = value; }
-        }
-
-        public string SpoolDirText
-        {
-            get { return m_spoolDir.Text; }
-            set { m_spoolDir.Text = value; }
-        }
-
         /// <summary>
         /// The chosen installation's id; Guid.Empty when the text names none.
         /// </summary>

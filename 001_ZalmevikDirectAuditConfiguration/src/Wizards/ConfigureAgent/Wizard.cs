@@ -18,11 +18,6 @@ namespace Zalmevik.DirectAudit.Configuration.Wizards.ConfigureAgent
             Cancel += (sender, e) => Close();
         }
 
-        internal InstallationPage InstallationPage
-        {
-            get { return m_installationPage; }
-        }
-
         private void OnFinish(object sender, WizardEventArgs e)
         {
             m_installationPage.Save();
