@@ -10,7 +10,7 @@ namespace Zalmevik.DirectAuthorize.Diag
     {
         static void Main(string[] args)
         {
-            Cfw.Log.LoggingLevel = Cfw.LoggingLevel.Verbose;
+            Cfw.Log.LoggingLevel = Cfw.LoggingLevel.LogAll;
             Cfw.DirectoryServices.ActiveDirectory.ADForest.IgnoredDomains = AgentSettings.IgnoredDomains;
             // Registered before any agent call so exceptions escaping on other threads still get
             // written to the console.

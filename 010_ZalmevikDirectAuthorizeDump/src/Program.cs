@@ -460,7 +460,7 @@ namespace Zalmevik.DirectAuthorize.Dump
         static int Main(string[] args)
         {
             // So that we can dump debug log files for problem diagnosis
-            Log.LoggingLevel = LoggingLevel.FULL;
+            Log.LoggingLevel = LoggingLevel.LogAll;
 
             // Report unhandled exceptions
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;

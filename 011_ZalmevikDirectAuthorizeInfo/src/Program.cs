@@ -307,10 +307,10 @@ namespace Zalmevik.DirectAuthorize.Info
                 // scopes add no lines beyond the Scope line.
                 switch (roleAssignment.ScopeType)
                 {
-                    case ScopeType.HostScope:
+                    case ScopeType.HostFqdn:
                         m_output.WriteValue(2, maxLength, ComputerText, ConsoleWriter.NoneIfNullOrEmpty(roleAssignment.Computer));
                         break;
-                    case ScopeType.HostRoleScope:
+                    case ScopeType.ComputerRole:
                         m_output.WriteValue(2, maxLength, ComputerRoleText, ConsoleWriter.NoneIfNullOrEmpty(roleAssignment.ComputerRole));
                         m_output.WriteValue(2, maxLength, RoleGroupText, ConsoleWriter.NoneIfNullOrEmpty(roleAssignment.RoleUpn));
                         break;
@@ -626,11 +626,11 @@ Examples:
         {
             switch (scopeType)
             {
-                case ScopeType.HostScope:
+                case ScopeType.HostFqdn:
                     return ComputerText;
-                case ScopeType.HostRoleScope:
+                case ScopeType.ComputerRole:
                     return "Computer role";
-                case ScopeType.ZoneScope:
+                case ScopeType.Zone:
                     return "Zone";
                 default:
                     return "Unknown";
@@ -662,7 +662,7 @@ Examples:
         {
             switch (accountType)
             {
-                case ElevatedAccountType.Self:
+                case ElevatedAccountType.SelfAccount:
                     var runAs = new StringBuilder("Self");
                     if (additionalGroups != null && additionalGroups.Length > 0)
                     {
@@ -679,7 +679,7 @@ Examples:
                         }
                     }
                     return runAs.ToString();
-                case ElevatedAccountType.Service:
+                case ElevatedAccountType.ServiceAccount:
                     return serviceAccount;
                 default:
                     return "unknown";
@@ -702,27 +702,27 @@ Examples:
         {
             switch (fileType)
             {
-                case FileType.Batch:
+                case FileType.Bat:
                     return "BAT";
-                case FileType.Command:
+                case FileType.Cmd:
                     return "CMD";
-                case FileType.DosApplication:
+                case FileType.Com:
                     return "COM";
-                case FileType.ControlPanel:
+                case FileType.Cpl:
                     return "CPL";
-                case FileType.Application:
+                case FileType.Exe:
                     return "EXE";
-                case FileType.MicrosoftManagementConsole:
+                case FileType.Msc:
                     return "MSC";
-                case FileType.Installer:
+                case FileType.Msi:
                     return "MSI";
-                case FileType.Patch:
+                case FileType.Msp:
                     return "MSP";
-                case FileType.PowerShell:
+                case FileType.Ps1:
                     return "PS1";
-                case FileType.Script:
+                case FileType.Vbs:
                     return "VBS";
-                case FileType.WindowsScript:
+                case FileType.Wsf:
                     return "WSF";
                 default:
                     return "Unknown";
@@ -738,21 +738,21 @@ Examples:
         {
             switch (matchType)
             {
-                case MatchType.Equals:
+                case MatchType.CaseInsensitiveEqual:
                     return SafeFormat.Format("equals '{0}'", value);
-                case MatchType.EqualsCase:
+                case MatchType.CaseSensitiveEqual:
                     return SafeFormat.Format("equals '{0}' (case-sensitive)", value);
-                case MatchType.Contains:
+                case MatchType.CaseInsensitiveWildcard:
                     return SafeFormat.Format("contains '{0}'", value);
-                case MatchType.ContainsCase:
+                case MatchType.CaseSensitiveWildcard:
                     return SafeFormat.Format("contains '{0}' (case-sensitive)", value);
-                case MatchType.EarlierOrEqual:
+                case MatchType.LessOrEqual:
                     return SafeFormat.Format("earlier than or equal to '{0}'", value);
-                case MatchType.LaterOrEqual:
+                case MatchType.GreaterOrEqual:
                     return SafeFormat.Format("later than or equal to '{0}'", value);
-                case MatchType.StartsWith:
+                case MatchType.BeginWithMatch:
                     return SafeFormat.Format("starts with '{0}'", value);
-                case MatchType.EndsWith:
+                case MatchType.EndWithMatch:
                     return SafeFormat.Format("ends with '{0}'", value);
                 default:
                     return value;
@@ -767,7 +767,7 @@ Examples:
         {
             switch (fileOwnerType)
             {
-                case FileOwnerType.Effective:
+                case FileOwnerType.SID:
                     return value;
                 case FileOwnerType.LocalGroup:
                     return SafeFormat.Format("{0} (local group)", value);

@@ -16,7 +16,5 @@ namespace Zalmevik.Cfw
         LogTrace = 16,
         LogVerbose = 32,
         LogAll = LogFatal | LogError | LogWarning | LogInfo | LogTrace | LogVerbose,
-        Verbose = LogAll,
-        FULL = LogAll,
     }
 }

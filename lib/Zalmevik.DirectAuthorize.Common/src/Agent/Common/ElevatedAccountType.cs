@@ -9,8 +9,6 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     public enum ElevatedAccountType
     {
         SelfAccount,
-        ServiceAccount,
-        Self = SelfAccount,
-        Service = ServiceAccount
+        ServiceAccount
     }
 }

@@ -11,7 +11,6 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
         Unknown,
         SID,
         LocalUser,
-        LocalGroup,
-        Effective = SID
+        LocalGroup
     }
 }

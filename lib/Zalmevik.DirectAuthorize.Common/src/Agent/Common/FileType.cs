@@ -19,17 +19,6 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
         Msp,
         Ps1,
         Vbs,
-        Wsf,
-        Application = Exe,
-        Batch = Bat,
-        Command = Cmd,
-        DosApplication = Com,
-        ControlPanel = Cpl,
-        MicrosoftManagementConsole = Msc,
-        Installer = Msi,
-        Patch = Msp,
-        PowerShell = Ps1,
-        Script = Vbs,
-        WindowsScript = Wsf
+        Wsf
     }
 }

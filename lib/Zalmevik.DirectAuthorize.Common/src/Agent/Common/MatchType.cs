@@ -16,14 +16,6 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
         BeginWithMatch,
         EndWithMatch,
         GreaterOrEqual,
-        LessOrEqual,
-        Equals = CaseInsensitiveEqual,
-        EqualsCase = CaseSensitiveEqual,
-        Contains = CaseInsensitiveWildcard,
-        ContainsCase = CaseSensitiveWildcard,
-        StartsWith = BeginWithMatch,
-        EndsWith = EndWithMatch,
-        EarlierOrEqual = LessOrEqual,
-        LaterOrEqual = GreaterOrEqual
+        LessOrEqual
     }
 }

@@ -10,9 +10,6 @@ namespace Zalmevik.DirectAuthorize.Agent.Common
     {
         Zone,
         ComputerRole,
-        HostFqdn,
-        ZoneScope = Zone,
-        HostScope = HostFqdn,
-        HostRoleScope = ComputerRole
+        HostFqdn
     }
 }
