@@ -2765,7 +2765,7 @@ namespace Zalmevik.SolraFen.API
 			{
 				AclUIAdapter.SetPermission(GetConnection(), zone.Path,
 					"S-1-5-11", AccessMask.Property_Read, AccessMode.Allow,
-                    SchemaGuids.USN_CHANGE, (InheritFlags.ContainerInherit | InheritFlags.InheritOnly) | InheritFlags.InheritOnly, Guid.Empty);
+                    SchemaGuids.USN_CHANGE, InheritFlags.ContainerInherit | InheritFlags.InheritOnly, Guid.Empty);
 			}
 			catch (ApplicationException ex)
 			{

@@ -15,6 +15,7 @@ namespace Zalmevik.SolraFen.Util.Tests
         public override ICollection<ITaskUI> GetDelegationTaskUIList() { return new List<ITaskUI>(); }
     }
 
+    [Collection("Registry")]
     public class DelegationPluginTests
     {
         [Fact]

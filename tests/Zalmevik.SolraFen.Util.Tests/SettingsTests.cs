@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using Xunit;
 using Win32Registry = Microsoft.Win32.Registry;
 
@@ -43,6 +44,8 @@ namespace Zalmevik.SolraFen.Util.Tests
                 key.SetValue("EnableGroupMembershipAssociation", 1, Microsoft.Win32.RegistryValueKind.DWord);
                 key.SetValue("InstallPath", install);
             }
+            // Paths keeps what it read first for the process (absent too): read it afresh.
+            ForgetInstallPath();
             try
             {
                 Assert.Equal(250, Registry.OpenZoneBatchSize);
@@ -58,11 +61,17 @@ namespace Zalmevik.SolraFen.Util.Tests
                     key.DeleteValue("EnableGroupMembershipAssociation");
                     key.DeleteValue("InstallPath");
                 }
+                ForgetInstallPath();
             }
 
             // The company folder comes from the branding resources.
             string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             Assert.Equal(Path.Combine(appData, "Zalmevik", "SolraFen"), Paths.AppDataPath);
+        }
+
+        static void ForgetInstallPath()
+        {
+            typeof(Paths).GetField("m_installPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
     }
 }
