@@ -1,3 +1,4 @@
+extern alias audit;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -107,7 +108,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Tests
 
             TargetType windows = Assert.Single(command.TargetTypes, t => t is WindowsAudit);
             string sql = windows.GetSqlStatement();
-            Assert.StartsWith("SELECT DISTINCT", sql.Trim());
+            Assert.Matches(@"^WITH\s+\[AgentConnectedStatus\]\s+AS \(.*?FROM\s+\[Agent\]\s+\)\s+SELECT DISTINCT ", sql.Trim());
             Assert.Contains("[Session].[SessionType]  = 1 AND", sql);
             Assert.Contains("( [Session].[UserName]  =  N'bob' ) OR ( [Session].[UserName]  =  N'o''neil' )", sql);
             Assert.Contains("[Session].[MachineName]  LIKE  N'web%'", sql);
@@ -163,7 +164,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Tests
         {
             TargetType windows = AqlCommand.Parse("machine = \"web*\" group by user", 1, "S", 1, WindowsAndUnix).TargetTypes.First(t => t is WindowsAudit);
             string select = windows.GetSqlStatement();
-            select = select.Substring(0, select.IndexOf("(SELECT COUNT", StringComparison.Ordinal));
+            select = select.Substring(0, select.IndexOf("(SELECT COUNT", StringComparison.Ordinal)).Substring(select.IndexOf("SELECT DISTINCT", StringComparison.Ordinal));
 
             Assert.Equal("SELECT DISTINCT   [Session].[UserName] ,", select.Trim());
             string sql = windows.GetSqlStatement();
@@ -171,6 +172,54 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Tests
             Assert.Contains("A.[UserName]  =  [Session].[UserName]  )) AS  TotalLogonTime , CONVERT(TinyInt,1)  AS  [SessionType]", sql);
             Assert.Contains("[Session].[MachineName]  LIKE  N'web%'", sql);
             Assert.EndsWith("ORDER BY  [Session].[UserName]  DESC", sql.Trim());
+        }
+
+        /// <summary>
+        /// Every [Table].[Column] that the Windows and Unix session statements of a combined audit
+        /// store name is a column of a table the audit store's setup script creates, or of a CTE
+        /// or derived table that the statement itself defines.
+        /// </summary>
+        [Fact]
+        public void SessionStatementsNameOnlyColumnsTheAuditStoreHas()
+        {
+            string ddl;
+            using (Stream stream = File.OpenRead(typeof(audit::Zalmevik.DirectAudit.AuditDatabase.SqlScripts).Assembly.Location))
+                ddl = audit::Zalmevik.DirectAudit.AuditDatabase.SqlScripts.GetSetupDatabaseScript("AuditDb", @"C:\Data", stream, null);
+            Dictionary<string, string> tables = Regex.Matches(ddl, @"CREATE TABLE (\w+)\r?\n(\(.*?\r?\n\))\r?\n", RegexOptions.Singleline).Cast<Match>()
+                .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
+            // The text between a parenthesis at "at" and its partner, read forward (step 1) or back (step -1).
+            Func<string, int, int, string> body = (s, at, step) =>
+            {
+                int depth = 0, i = at;
+                do { depth += s[i] == '(' ? step : s[i] == ')' ? -step : 0; i += step; } while (depth != 0);
+                return step > 0 ? s.Substring(at, i - at) : s.Substring(i + 1, at - i);
+            };
+
+            List<string> missing = new List<string>();
+            foreach (string aql in new[] {
+                "user = \"bob\" , \"o'brien\" AND machine = \"web*\"",
+                "time is between 2024-01-01 and 2024-01-31 AND NOT state = \"Completed\" AND review != \"None\"",
+                "text = \"report*\" OR comment = \"late\"",
+                "machine = \"web*\" group by user" })
+            {
+                foreach (TargetType target in AqlCommand.Parse(aql, 7, "Store", 3, WindowsAndUnix).TargetTypes)
+                {
+                    string sql = target.GetSqlStatement();
+                    Dictionary<string, string> names = new Dictionary<string, string>(tables);
+                    foreach (Match m in Regex.Matches(sql, @"WITH\s+\[(\w+)\]\s+AS\s*\(|\)\s*AS\s+\[(\w+)\]"))
+                    {
+                        string name = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
+                        string text = m.Groups[1].Success ? body(sql, m.Index + m.Length - 1, 1) : body(sql, m.Index, -1);
+                        names[name] = (names.TryGetValue(name, out string known) ? known : "") + text;
+                    }
+                    foreach (Match m in Regex.Matches(sql, @"\[(\w+)\]\.\[(\w+)\]"))
+                    {
+                        if (!names.TryGetValue(m.Groups[1].Value, out string columns) || !Regex.IsMatch(columns, @"(^\s*\[|\.\[|\bAS\s+\[?)" + m.Groups[2].Value + @"\b", RegexOptions.Multiline))
+                            missing.Add(target.Name + ": " + m.Value);
+                    }
+                }
+            }
+            Assert.Empty(missing.Distinct());
         }
 
         [Theory]

@@ -172,10 +172,23 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query
         }
 
         /// <summary>
-        /// The Session view carries AgentConnected itself, so no join is added to the parts.
+        /// The audit store's Session table has no AgentConnected column. The prefix works it out
+        /// from the Agent table as AgentConnectedStatus, as ActiveUnixSessionList does, and the
+        /// FROM part reads Session through a derived table of the same name that adds the column,
+        /// 0 for a session whose agent has no row, so [Session].[AgentConnected] resolves.
         /// </summary>
         protected void AddAgentConnectedQuery(ref string prefix, ref string fromClause, ref string whereClause)
         {
+            prefix = SqlHelper.Build("WITH", typeof(AgentConnectedStatus), "AS (",
+                "SELECT", SqlHelper.List(Agent.AgentSid,
+                    SqlHelper.Build("CASE WHEN DATEDIFF(SECOND,", Agent.LastUpdateTime, ", GETUTCDATE()) >", Agent.UpdateInterval, "+ 1", "THEN 0 ELSE 1 END AS", AgentConnectedStatus.AgentConnected.ToString())),
+                "FROM", typeof(Agent), ")");
+            string session = SqlHelper.Build(typeof(Session)).Trim();
+            int at = fromClause.IndexOf(session, StringComparison.Ordinal);
+            fromClause = fromClause.Substring(0, at) + SqlHelper.Build("(SELECT", session + ".*,",
+                "CAST(ISNULL(", AgentConnectedStatus.AgentConnected, ", 0) AS BIT) AS", "[" + Session.AgentConnected + "]",
+                "FROM", typeof(Session), "LEFT JOIN", typeof(AgentConnectedStatus), "ON", Session.AgentSid, "=", AgentConnectedStatus.AgentSid,
+                ") AS", typeof(Session)) + fromClause.Substring(at + session.Length);
         }
 
         /// <summary>
