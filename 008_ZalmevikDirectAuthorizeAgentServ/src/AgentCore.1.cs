@@ -551,16 +551,23 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
         }
 
         /// <summary>
-        /// Checks an offline passcode: the time-based one-time password (RFC 6238, 30 seconds, six
-        /// digits, HMAC-SHA1) of the user's shared token, for the current interval or the one
+        /// Checks an offline passcode against the shared token of the session's user.
+        /// </summary>
+        internal bool VerifyMfaOfflinePasscode(MfaSession session, string passcode)
+        {
+            return IsOfflinePasscode(GetOfflineProfile(session.User.Sid).SharedToken, passcode);
+        }
+
+        /// <summary>
+        /// Whether a passcode is the time-based one-time password (RFC 6238, 30 seconds, six
+        /// digits, HMAC-SHA1) of a base-64 shared token, for the current interval or the one
         /// before or after.
         /// </summary>
-        private bool VerifyMfaOfflinePasscode(MfaSession session, string passcode)
+        private static bool IsOfflinePasscode(string sharedToken, string passcode)
         {
-            var profile = GetOfflineProfile(session.User.Sid);
-            if (string.IsNullOrEmpty(profile.SharedToken) || string.IsNullOrEmpty(passcode))
+            if (string.IsNullOrEmpty(sharedToken) || string.IsNullOrEmpty(passcode))
                 return false;
-            var key = Convert.FromBase64String(profile.SharedToken);
+            var key = Convert.FromBase64String(sharedToken);
             var interval = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds / 30;
             using (var hmac = new HMACSHA1(key))
             {
@@ -806,6 +813,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                 if (request is GetAllDesktopsRequest) return GetAllDesktops(clientContext, (GetAllDesktopsRequest)request);
                 if (request is SetDesktopInfoRequest) return SetDesktopInfo(clientContext, (SetDesktopInfoRequest)request);
                 if (request is ClearDesktopInfoRequest) return ClearDesktopInfo(clientContext, (ClearDesktopInfoRequest)request);
+                if (request is SetOfflinePasscodeRequest) return SetOfflinePasscode(clientContext, (SetOfflinePasscodeRequest)request);
                 throw new Exception(SafeFormat.Format("Don't know about request type {0}", request.GetType()));
             }
             catch (Exception e)

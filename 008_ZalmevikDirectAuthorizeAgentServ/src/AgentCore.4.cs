@@ -199,6 +199,26 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             m_mfaOfflineProfiles.SetValueIfUnlocked(key, profile);
         }
 
+        /// <summary>
+        /// Sets up the offline passcode of the client's own user: the new shared token goes into
+        /// the user's offline profile once the passcode shows that the user's authenticator app
+        /// holds it. A wrong passcode leaves the profile as it was.
+        /// </summary>
+        private SetOfflinePasscodeReply SetOfflinePasscode(ClientContext clientContext, SetOfflinePasscodeRequest request)
+        {
+            if (!IsOfflinePasscode(request.SharedToken, request.Passcode))
+                return new SetOfflinePasscodeReply { Succeeded = false };
+            SaveOfflineSharedToken(GetActualUser(clientContext), request.SharedToken);
+            return new SetOfflinePasscodeReply { Succeeded = true };
+        }
+
+        internal void SaveOfflineSharedToken(SecurityIdentifier user, string sharedToken)
+        {
+            var profile = GetOfflineProfile(user);
+            profile.SharedToken = sharedToken;
+            SaveOfflineProfile(profile);
+        }
+
         private AgentMessage StartAuthentication(ClientContext clientContext, StartAuthenticationRequest request)
         {
             AgentMessage message = null;

@@ -226,6 +226,15 @@ namespace Zalmevik.DirectAuthorize.Agent.Client
             return Send<AdvanceAuthenticationReply>(new AdvanceAuthenticationRequest { SessionId = sessionId, MechanismName = mechanismName, AdvanceAuthentication = answer });
         }
 
+        /// <summary>
+        /// Has the agent save a new offline shared token (base-64) for the calling user; false when
+        /// the passcode is not the token's current one.
+        /// </summary>
+        public static bool SetOfflinePasscode(string sharedToken, string passcode)
+        {
+            return Send<SetOfflinePasscodeReply>(new SetOfflinePasscodeRequest { SharedToken = sharedToken, Passcode = passcode }).Succeeded;
+        }
+
         private static TReply Send<TReply>(AgentMessage request) where TReply : AgentMessage
         {
             AgentMessage reply;
