@@ -477,10 +477,21 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             RefreshConnectorsInternal();
         }
 
+        /// <summary>
+        /// Reload all local info now. RefreshCache runs this on the thread pool after it has
+        /// replied, so a failed load is logged and the agent keeps serving from its caches.
+        /// </summary>
         public void CheckForUpdates()
         {
-            ThrowIfDisposed();
-            RefreshLocalInfoInternal(TimeSpan.Zero);
+            try
+            {
+                ThrowIfDisposed();
+                RefreshLocalInfoInternal(TimeSpan.Zero);
+            }
+            catch (Exception e)
+            {
+                Log.Verbose("Problem refreshing local information: {0}", e);
+            }
         }
 
         /// <summary>

@@ -68,6 +68,16 @@ namespace Zalmevik.DirectAuthorize.Agent.Tests
         }
 
         [Fact]
+        public void ARefreshWhoseLoadFailsLeavesTheAgentServing()
+        {
+            // 015's refresh is answered first, then RefreshCache runs CheckForUpdates on the thread
+            // pool, where an exception would end the agent (not this test host, whose policy keeps
+            // it running). The load fails here: it reads the computer through ADSystemInfo (COM).
+            m_agent.Provider.CheckForUpdates();
+            Assert.True(AgentFixture.Reply<GetAgentStateReply>(Exchange(new GetAgentStateRequest())[0]).IsConnected);
+        }
+
+        [Fact]
         public void RequestsThatNeedTheClientsSessionGetAnErrorReply()
         {
             // 014's desktop requests need the client's Windows session and token, which Mono
