@@ -836,7 +836,8 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                 NamedPipeServerStream pipe;
                 try
                 {
-                    pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, PipeInstances, PipeTransmissionMode.Byte, PipeOptions.None);
+                    // Users' tools read and write the pipe; Local System has full control.
+                    pipe = PipeServer.CreateStream(PipeName, PipeInstances, CreatePipeSecurity(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null)));
                 }
                 catch (Exception e)
                 {

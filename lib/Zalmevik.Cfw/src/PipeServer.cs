@@ -28,18 +28,23 @@ namespace Zalmevik.Cfw
             }
         }
 
-        private NamedPipeServerStream CreateStream()
+        /// <summary>
+        /// One instance of the pipe, with the access rules where the platform takes them.
+        /// </summary>
+        public static NamedPipeServerStream CreateStream(string pipeName, int maxInstances, PipeSecurity security)
         {
             try
             {
-                return new NamedPipeServerStream(m_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                    PipeTransmissionMode.Byte, PipeOptions.None, 0, 0, m_security);
+                // Mono refuses the rules only after taking one of the pipe's instances, which it
+                // gives back at the next garbage collection: off Windows they are not offered.
+                return new NamedPipeServerStream(pipeName, PipeDirection.InOut, maxInstances,
+                    PipeTransmissionMode.Byte, PipeOptions.None, 0, 0, Environment.OSVersion.Platform == PlatformID.Win32NT ? security : null);
             }
             catch (PlatformNotSupportedException)
             {
-                // Pipe access rules exist on Windows only; elsewhere the pipe is served without them.
-                Log.Verbose("Pipe security is not supported here; pipe {0} is created without it", m_pipeName);
-                return new NamedPipeServerStream(m_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+                // A platform that refuses pipe access rules gets the pipe without them.
+                Log.Verbose("Pipe security is not supported here; pipe {0} is created without it", pipeName);
+                return new NamedPipeServerStream(pipeName, PipeDirection.InOut, maxInstances);
             }
         }
 
@@ -50,7 +55,7 @@ namespace Zalmevik.Cfw
                 NamedPipeServerStream stream = null;
                 try
                 {
-                    stream = CreateStream();
+                    stream = CreateStream(m_pipeName, NamedPipeServerStream.MaxAllowedServerInstances, m_security);
                     lock (m_streams)
                     {
                         m_streams.Add(stream);
