@@ -712,7 +712,16 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
         {
             if (string.IsNullOrEmpty(request.DesktopName))
                 throw new ArgumentException("The desktop name may not be null or empty", "request.DesktopName");
-            var user = GetActualUser(clientContext);
+            return SetDesktopInfo(clientContext, request, GetActualUser(clientContext));
+        }
+
+        /// <summary>
+        /// SetDesktopInfo for the user the client acts for. A multi-factor session is created on
+        /// the first round and its id sent back; the client answers its challenges through
+        /// StartAuthentication and AdvanceAuthentication, then sends its package with that id.
+        /// </summary>
+        internal AgentMessage SetDesktopInfo(ClientContext clientContext, SetDesktopInfoRequest request, SecurityIdentifier user)
+        {
             var session = GetSession(clientContext.SessionId);
             IRoleProvider roleProvider;
             try
@@ -725,22 +734,45 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                 throw;
             }
             var authRequired = roleProvider.IsAuthenticationRequiredForDesktop(request.RoleReference, request.NetworkRoleReferences);
-            if ((authRequired & AuthenticationType.Password) == AuthenticationType.Password)
+            if (authRequired != AuthenticationType.None)
             {
+                var samName = roleProvider.LookupAccountSid(user);
                 var key = g_provider.ExportParameters(true);
                 var lastError = 0;
+                MfaSession mfaSession = null;
+                if ((authRequired & AuthenticationType.Mfa) == AuthenticationType.Mfa)
+                {
+                    if (!string.IsNullOrEmpty(request.SessionId))
+                        m_mfaSession.TryGetValue(request.SessionId, out mfaSession);
+                    // A package comes with the session of its own process, else that session has expired.
+                    if (request.EncryptedPassword != null && (mfaSession == null || mfaSession.ProcessId != clientContext.ProcessId))
+                    {
+                        Log.Error("Invalid MFA session");
+                        ServerAudit.SendMfaChallengeFailure(m_roleProvider, clientContext.SessionId, user, string.Empty, Properties.Resources.MfaFailLocalSessionExpires);
+                        return new AgentErrorReply { ShortMessage = Properties.Resources.MfaFailLocalSessionExpires, Detail = Properties.Resources.MfaFailLocalSessionExpires };
+                    }
+                    if (mfaSession == null)
+                    {
+                        var id = request.SessionId;
+                        if (!TryCreateMfaSession(samName.ToUpn(user), user, clientContext.ProcessId, ref id, out mfaSession))
+                            throw new Exception("Failed to create MFA session.");
+                        request.SessionId = id;
+                        mfaSession.Service = new CloudHttpService(CloudHttpService.Type.dzdoexecute, roleProvider.GetConnectorStatus());
+                    }
+                }
                 var authenticated = false;
                 if (request.EncryptedPassword != null)
                 {
                     bool canRequestReauthn;
                     using (var package = AuthenticationPackage.DecryptAuthPackage(request.EncryptedPassword, request.IV, request.EncryptedSessionKey, key))
-                        authenticated = Authenticate(clientContext, package, user, out canRequestReauthn, out lastError);
+                        authenticated = ((authRequired & AuthenticationType.Password) != AuthenticationType.Password || Authenticate(clientContext, package, user, out canRequestReauthn, out lastError))
+                            && (mfaSession == null || mfaSession.Success);
                 }
                 if (!authenticated)
                 {
                     return new SetDesktopInfoReply
                     {
-                        User = GetActualSamName(clientContext),
+                        User = samName,
                         RequireAuth = authRequired,
                         LastErrorCode = lastError,
                         PublicKeyExponent = key.Exponent,
@@ -749,6 +781,9 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                         SessionId = request.SessionId
                     };
                 }
+                // A completed multi-factor session authorizes one desktop.
+                if (mfaSession != null && !TryRemoveMfaSession(request.SessionId))
+                    Log.Verbose("Failed to remove MFA session");
             }
             var desktop = session.CreateDesktop(request.DesktopName, user.Value, request.RoleReference, request.NetworkRoleReferences, session.AlwaysAudit, authRequired, request.UseRestrictedToken, request.MapNetworkDrives);
             ServerAudit.UpdateAuditState(CreateAuditState());

@@ -78,7 +78,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Tests
         {
             IEnumerable<RoleDefinition> desktopRoles, networkRoles;
             m_agent.Provider.GetDesktopRoles(AgentFixture.SystemSid, false, out desktopRoles, out networkRoles);
-            Assert.Equal(new[] { "Operators" }, desktopRoles.Select(r => r.RoleReference.RoleName));
+            Assert.Equal(new[] { "Operators", "Admins" }, desktopRoles.Select(r => r.RoleReference.RoleName));
         }
 
         [Fact]
