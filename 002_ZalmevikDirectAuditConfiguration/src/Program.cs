@@ -394,13 +394,23 @@ namespace Zalmevik.DirectAudit.Configuration
 
             public override void Write(string value)
             {
-                // allow enough for the header and data
-                byte[] data = new byte[4096];
-                // Every call sends the whole 4096-byte buffer. Bytes after the encoded text stay
-                // zero.
-                Encoding.UTF8.GetBytes(value, 0, value.Length, data, 0);
+                int start = 0;
+                do
+                {
+                    // allow enough for the header and data
+                    byte[] data = new byte[4096];
+                    // Text whose encoding fits one buffer goes in one piece; longer text is sent in
+                    // pieces whose encoding always fits one buffer, without splitting a surrogate pair.
+                    int count = Encoding.UTF8.GetByteCount(value) <= data.Length ? value.Length : Math.Min(value.Length - start, data.Length / 4);
+                    if (count > 1 && start + count < value.Length && Char.IsHighSurrogate(value[start + count - 1]))
+                        count--;
+                    // Every piece sends the whole 4096-byte buffer. Bytes after the encoded text stay
+                    // zero.
+                    Encoding.UTF8.GetBytes(value, start, count, data, 0);
 
-                this.m_client.WriteBytes(data);
+                    this.m_client.WriteBytes(data);
+                    start += count;
+                } while (start < value.Length);
             }
 
             public override void WriteLine(string value)
