@@ -93,11 +93,8 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
                     }
 
                     AuditParametersXMLInsert.Input auditParametersXMLInsertInput = new AuditParametersXMLInsert.Input(baseAuditTrailEventInsertUpdateOutput.ID, eventParameters);
-                    AuditParametersXMLInsert.ExecuteNonQuery(connection, auditParametersXMLInsertInput);
-                    // This takes its status from the delete step, not from the insert just above,
-                    // so an insert that returns a bad status does not stop the run here. Only a
-                    // SqlException from the insert does.
-                    status = auditParameterDeleteOutput.Status;
+                    AuditParametersXMLInsert.Output auditParametersXMLInsertOutput = AuditParametersXMLInsert.ExecuteNonQuery(connection, auditParametersXMLInsertInput);
+                    status = auditParametersXMLInsertOutput.Status;
 
                     if (status != status_Success)
                     {
