@@ -123,11 +123,11 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
                     }
                     
                     AuditParametersXMLInsert.Input auditParametersXMLInput = new AuditParametersXMLInsert.Input(baseAuditTrailEventOutput.ID,eventParameters);
-                    AuditParametersXMLInsert.ExecuteNonQuery(connection, auditParametersXMLInput);
+                    AuditParametersXMLInsert.Output auditParametersXMLOutput = AuditParametersXMLInsert.ExecuteNonQuery(connection, auditParametersXMLInput);
 
-                    // This reads the status from the delete step, not from the XML insert, so an
-                    // insert that returns a failure status is not caught here.
-                    status = auditParameterOutput.Status;
+                    // This reads the status from the XML insert, so an insert that returns a
+                    // failure status stops the remaining steps.
+                    status = auditParametersXMLOutput.Status;
                     if (status != status_Success)
                     {
                         return;
