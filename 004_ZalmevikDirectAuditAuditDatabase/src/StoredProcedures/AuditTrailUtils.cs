@@ -330,7 +330,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 
          }
          // this is equivalent to if we dont have (\\ or \,), which is the majority of cases
-         else if (parameter.IndexOf(ESCAPE_CHAR) <= 0)
+         else if (parameter.IndexOf(ESCAPE_CHAR) < 0)
          {
 
             parameters = parameter.Split(delimiter);
