@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using Microsoft.SqlServer.Server;
 using Zalmevik.DirectAudit.Common.SqlClr;
 using System.Security.Principal;
@@ -115,7 +116,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
             //Use OUTPUT to return @@RowCount. SELECT @@ROWCOUNT in ExecuteNonQuery() will not work
             string sql = string.Format(
 @"IF NOT EXISTS(SELECT  [Collector].[CollectorSid]  FROM  [Collector]  WHERE  [Collector].[CollectorSid]  =  @CollectorSid  )  BEGIN  INSERT INTO  [Collector]  (   [Collector].[CollectorSid] ,  [Collector].[CollectorName] ,  [Collector].[IPAddress] ,  [Collector].[PortNumber] ,  [Collector].[UpdateInterval] ,  [Collector].[StartupTime] ,  [Collector].[LastUpdateTime] ,  [Collector].[State] ,  [Collector].[StateDescription] ,  [Collector].[CollectorVersion] ,  [Collector].[AuditStoreDBVersion]   ) VALUES(   @CollectorSid ,  @CollectorName ,  @IPAddress ,  @PortNumber ,  @UpdateInterval ,  '{0}' ,  '{1}' ,  @State ,  @StateDescription ,  @CollectorVersion ,  @AuditStoreDBVersion   )  END ELSE  BEGIN  UPDATE  [Collector]  SET    [Collector].[CollectorName]  =  @CollectorName  ,   [Collector].[IPAddress]  =  @IPAddress  ,   [Collector].[PortNumber]  =  @PortNumber  ,   [Collector].[UpdateInterval]  =  @UpdateInterval  ,   [Collector].[LastUpdateTime]  =  '{1}'  ,   [Collector].[StartupTime]  =  '{0}'  ,   [Collector].[State]  =  @State  ,   [Collector].[StateDescription]  =  @StateDescription  ,   [Collector].[CollectorVersion]  =  @CollectorVersion  ,   [Collector].[AuditStoreDBVersion]  =  @AuditStoreDBVersion    WHERE  [Collector].[CollectorSid]  =  @CollectorSid  END  SET  @Count  =@@ROWCOUNT "
-                , startupTime.ToString("yyyy-MM-ddTHH:mm:ss"), now.ToString("yyyy-MM-ddTHH:mm:ss")
+                , startupTime.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture), now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)
                 );
 
             // Both timestamps are embedded as text in seconds precision with no zone suffix, so
