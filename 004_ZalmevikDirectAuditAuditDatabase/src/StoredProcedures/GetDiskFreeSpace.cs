@@ -39,9 +39,8 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
                     {
                         verReader.Read();
                         verString = verReader.GetString(0);
-                        // This is an ordinal string comparison, not a numeric one, so versions are
-                        // compared character by character.
-                        if ("10.50.2500.0".CompareTo(verString) > 0)
+                        // Versions are compared numerically, part by part.
+                        if (new Version("10.50.2500.0").CompareTo(new Version(verString)) > 0)
                         {
                             // Minus one tells the caller the free space could not be measured, as
                             // distinct from zero free bytes.
