@@ -26,7 +26,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
             // data.
             CheckVersion(clientVersion);
             
-            // A null ScreenWidth is returned as 25 and a null ScreenHeight as 80, so callers
+            // A null ScreenWidth is returned as 80 and a null ScreenHeight as 25, so callers
             // always get an int. Rows strictly after the given sequence come back in ascending
             // order, so passing 0 returns every later row.
             string commandText = string.Format(            
@@ -47,8 +47,8 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
                 " [RawData].[Sequence] > @Sequence" +
                 " ORDER BY" +
                 " [RawData].[Sequence] ASC ",
-                25,
-                80);
+                80,
+                25);
             
             using(SqlCommand command = CreateCommand(commandText))
             {
