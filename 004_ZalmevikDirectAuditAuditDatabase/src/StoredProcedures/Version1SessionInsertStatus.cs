@@ -40,7 +40,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 
         public struct Output
         {
-            [OutputMapping(Variables.Count, SqlDbType.Int)]
+            [OutputMapping((int)Variables.Count, SqlDbType.Int)]
             public int Count;
         }
 
