@@ -510,6 +510,10 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
 
                             Guid id = (Guid)reader[1];
 
+                            // Every session in the batch starts with a total of zero, so it is
+                            // updated even when no size table has rows for it.
+                            sessions[id] = 0;
+
                             // Every session type other than Unix is handled as Windows and summed
                             // from the Windows tables.
                             if (type == SessionType.Unix)
@@ -555,9 +559,8 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
                         ComputeTableSize(connection, sessions, string.Format("SELECT SessionId, SUM(Size) FROM WashEvent GROUP BY SessionId HAVING SessionId IN ({0})", sqlCommand));
                     }
 
-                    // Sessions only reach the dictionary when at least one table returned a row
-                    // for them. If none did, no UPDATE runs and every session in the batch stays
-                    // NULL.
+                    // Every session read in the batch has an entry in the dictionary, including
+                    // those for which no table returned a row.
                     if (sessions.Count > 0)
                     {
                         System.Text.StringBuilder updateScript = new System.Text.StringBuilder();
@@ -573,9 +576,8 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
                         }
 
                         sqlCommand = string.Join(",", allSessionsList.ToArray());
-                        // The CASE has no ELSE branch. A session that was read in the batch but
-                        // has no rows in any of the size tables gets no WHEN clause, so its size
-                        // is set to NULL. Because of that, the next call selects it again.
+                        // The CASE has no ELSE branch. Every session read in the batch has a
+                        // WHEN clause, so none of them is left with a NULL size.
                         innercommand = string.Format("UPDATE Session SET size = CASE {0} END WHERE SessionID IN ({1})", updateScript, sqlCommand);
 
                         using (SqlCommand innercommandObject = CreateCommand(connection, innercommand))
