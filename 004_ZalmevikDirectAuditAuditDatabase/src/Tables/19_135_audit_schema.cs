@@ -8,12 +8,12 @@ using System.Data;
 namespace Zalmevik.DirectAudit.AuditDatabase.Tables
 {
     /// <summary>
-    /// Constraint arguments are zero-based member positions: 0 is Id, and 1 and 4 make SessionId
-    /// and TimeStamp jointly unique, so reordering members would move the keys.
+    /// Constraint arguments are zero-based member positions: 0 is Id, and 1 and 2 make SessionId
+    /// and SequenceNumber jointly unique, so reordering members would move the keys.
     /// </summary>
     [Table("WashData")]
     [PrimaryConstraint(0)]
-    [UniqueConstraint(1, 4)]
+    [UniqueConstraint(1, 2)]
     public enum WashData
     {
         [Column(SqlDbType.BigInt, false, true)]
