@@ -1096,7 +1096,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
             }
             else if (pi.ParameterType == Type.GetType("System.Byte") || pi.ParameterType == Type.GetType("System.Byte&"))
             {
-                parameterType = SqlDbType.VarBinary;
+                parameterType = SqlDbType.TinyInt;
             }
             else if (pi.ParameterType == typeof(byte[]) || pi.ParameterType == typeof(SqlBinary) || pi.ParameterType == Type.GetType("System.Byte[]&"))
             {
