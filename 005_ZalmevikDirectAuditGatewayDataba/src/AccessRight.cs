@@ -1226,9 +1226,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
                     }
                 }
 
-                if (auditRight != AuditTrailRight.Delete && !isAuditEvent && databaseType == (int)AuditStoreDatabaseType.Unix)
+                if (auditRight != AuditTrailRight.Delete && !isAuditEvent && databaseType == (int)AuditStoreDatabaseType.WindowsAndUnix)
                 {
-                    // Reviewers listed in SessionReviewer keep access to a Unix session for any
+                    // Reviewers listed in SessionReviewer keep access to a mixed-database session for any
                     // right except Delete, even when no role grants anything and result stays
                     // "1=2". Any query that receives this clause must have SessionReviewer in its
                     // FROM list.

@@ -70,8 +70,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 				}
 			}
 
-			string winAuditFilter = accessRight.GetAuditTrailsWhereClause(auditDatabaseId, AuditTrailRight.Read, typeof(WindowsAudit), isJoinable: true);
-			string unixAuditFilter = accessRight.GetAuditTrailsWhereClause(auditDatabaseId, AuditTrailRight.Read, typeof(UnixAudit), isJoinable: true);
+			string winAuditFilter = accessRight.GetAuditTrailsWhereClause(auditDatabaseId, AuditTrailRight.Read, typeof(WindowsAudit), isJoinable: false);
+			string unixAuditFilter = accessRight.GetAuditTrailsWhereClause(auditDatabaseId, AuditTrailRight.Read, typeof(UnixAudit), isJoinable: false);
 			string zoneFilter = "(" + winAuditFilter + "OR" + unixAuditFilter + ")";
 			
 			string where = AuditEventGetEvent.BuildAuditTrailEventGroupSql(eventType);
