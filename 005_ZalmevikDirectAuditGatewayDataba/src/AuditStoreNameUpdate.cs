@@ -54,10 +54,10 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
         // the auditstore collection. With this manner, we can make database level comparation.
         // 
 
-        string oldNameDefinition = string.Format(CultureInfo.InvariantCulture, "'{0}=\"{1}\"'", "auditstore", escapedOldName);
-        // For the name Store1 this gives the literal 'auditstore="Store1"', outer quotes included.
+        string oldNameDefinition = string.Format(CultureInfo.InvariantCulture, "N'{0}=\"{1}\"'", "auditstore", escapedOldName);
+        // For the name Store1 this gives the literal N'auditstore="Store1"', prefix and outer quotes included.
         // A role matches only if its whole Definition equals this text.
-        string newNameDefinition = string.Format(CultureInfo.InvariantCulture, "'{0}=\"{1}\"'", "auditstore", escapedName);
+        string newNameDefinition = string.Format(CultureInfo.InvariantCulture, "N'{0}=\"{1}\"'", "auditstore", escapedName);
 
         //
         // Do the update in a transaction so that both updates on AuditRole and AuditStore must be committed or rollback altogether.
@@ -79,8 +79,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
               "UPDATE",
               typeof(AuditRole),
               "SET",
-              AuditRole.Name, "= REPLACE(", AuditRole.Name, ", ", string.Format("'{0}', '{1}'),", escapedOldName, escapedName),
-              AuditRole.Description, "= REPLACE(", AuditRole.Description, ", ", string.Format("'{0}', '{1}'),", escapedOldName, escapedName),
+              AuditRole.Name, "= REPLACE(", AuditRole.Name, ", ", string.Format("N'{0}', N'{1}'),", escapedOldName, escapedName),
+              AuditRole.Description, "= REPLACE(", AuditRole.Description, ", ", string.Format("N'{0}', N'{1}'),", escapedOldName, escapedName),
               AuditRole.Definition, EQUALS, newNameDefinition,
               "WHERE",
               AuditRole.IsPredefined, "= 1",
