@@ -181,8 +181,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
                 using (var command = CreateCommand(connection, sql))
                 {
                     // ExecuteScalar returns null when no store row matches. A NULL column comes
-                    // back as DBNull, and this cast would then throw rather than yield zero.
-                    int? activeDatabaseCount = (int?)command.ExecuteScalar();
+                    // back as DBNull, which this conversion also turns into null.
+                    int? activeDatabaseCount = command.ExecuteScalar() as int?;
                     // A missing store counts as 0, so an unknown id gives false rather than an
                     // error.
                     int count = activeDatabaseCount == null ? 0 : (int)activeDatabaseCount;
