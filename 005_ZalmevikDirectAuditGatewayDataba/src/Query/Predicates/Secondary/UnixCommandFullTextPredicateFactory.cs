@@ -86,10 +86,10 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.Predicates.Secondary
         /// <returns>The cloned object.</returns>
         public override object Clone()
         {
-            // Clone does not copy the column here; whether CloneBaseMembersTo does is not shown,
-            // so a clone may fall back to the default column.
+            // Clone copies the column here, so a clone keeps the column set through SetDbColumn.
             UnixCommandFullTextPredicateFactory clone = new UnixCommandFullTextPredicateFactory();
             CloneBaseMembersTo(clone);
+            clone.m_dbColumn = this.m_dbColumn;
             return clone;
         }
 
