@@ -585,14 +585,14 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.TargetTypes
             string currentStr = str;
             Enum sortColumn = this.GroupByColumn;
 
-            if (sortColumn != null && sortColumn.Equals(Zalmevik.DirectAudit.GatewayDatabase.Tables.USession.StartTime))
+            if (sortColumn != null && (sortColumn.Equals(Zalmevik.DirectAudit.GatewayDatabase.Tables.USession.StartTime) || sortColumn.Equals(Zalmevik.DirectAudit.GatewayDatabase.Tables.Session.StartTime)))
             {
                 // When grouping by start time, any ORDER BY that mentions the start column is
                 // replaced by a sort on the bracketed day alias. The direction comes from
                 // IsAscending, so any other sort terms in that clause are dropped.
-                if (str.IndexOf(SqlHelper.Build(Zalmevik.DirectAudit.GatewayDatabase.Tables.USession.StartTime), StringComparison.InvariantCultureIgnoreCase) > -1)
+                if (str.IndexOf(SqlHelper.Build(sortColumn), StringComparison.InvariantCultureIgnoreCase) > -1)
                 {
-                    currentStr = string.Format("[{0}] {1}", Zalmevik.DirectAudit.GatewayDatabase.Tables.USession.StartTime.ToString(), this.IsAscending ? "ASC" : "DESC");
+                    currentStr = string.Format("[{0}] {1}", sortColumn.ToString(), this.IsAscending ? "ASC" : "DESC");
                 }
             }
             return currentStr;
@@ -697,7 +697,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.TargetTypes
             }
             if (property.Equals(Account))
             {
-                string accountName = (string)value;
+                string accountName = value as string;
                 if (String.IsNullOrEmpty(accountName))
                 {
                     value = this.m_userNameSave;
