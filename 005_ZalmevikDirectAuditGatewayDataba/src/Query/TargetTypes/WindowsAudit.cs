@@ -343,7 +343,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.TargetTypes
 
             if (property.Equals(Account))
             {
-                string accountValue = (string)obj;
+                string accountValue = obj as string;
                 if (String.IsNullOrEmpty(accountValue))
                 {
                     obj = m_userNameSave;
