@@ -68,6 +68,10 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                     // A complete pair is reported to the caller as 1, not as the raw 2.
                     count = 1;
                 }
+                else
+                {
+                    count = 0;
+                }
             }
         }
         #endregion // StoredProcedure
