@@ -62,10 +62,10 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             string[] groups = null;
             if (!string.IsNullOrEmpty(eventGroups))
             {
-                groups = eventGroups.Split(';');
+                groups = eventGroups.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             }
 
-            if (groups != null)
+            if (groups != null && groups.Length > 0)
             {
                 StringBuilder sql = new StringBuilder();
 
@@ -135,9 +135,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 			string[] groups = null;
 			if (!string.IsNullOrEmpty(eventGroups))
 			{
-				groups = eventGroups.Split(';');
+				groups = eventGroups.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 			}
-			if (groups != null)
+			if (groups != null && groups.Length > 0)
 			{
 				StringBuilder sql = new StringBuilder();
 				sql.Append(" AND ");
@@ -472,7 +472,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                      ")",
                      "WHERE",
                      auditTrailWhere,
-                     (!string.IsNullOrEmpty(eventRoles) && !string.IsNullOrEmpty(eventParams)) ? SqlHelper.Build(" AND ", "(", AuditTrailEventParameterValues.ParameterPosition, "=", AuditParameter.Parameter, ")") : string.Empty,
+                     (!string.IsNullOrEmpty(eventRoles) || !string.IsNullOrEmpty(eventParams)) ? SqlHelper.Build(" AND ", "(", AuditTrailEventParameterValues.ParameterPosition, "=", AuditParameter.Parameter, ")") : string.Empty,
                      categoryEventIdSql,
                      userNameFilter,
                      machineFilter,
@@ -718,13 +718,13 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 {
                     command.CommandType = CommandType.StoredProcedure;
                     // Nulls become empty strings so the procedure's IsNullOrEmpty checks skip
-                    // those filters. EventType and EventRoles are passed as given.
+                    // those filters.
                     command.Parameters.AddWithValue("@username", input.UserName ?? string.Empty);
                     command.Parameters.AddWithValue("@machine", input.MachineName ?? string.Empty);
                     command.Parameters.AddWithValue("@datetime", input.Datetime ?? string.Empty);
-                    command.Parameters.AddWithValue("@eventType", input.EventType);
+                    command.Parameters.AddWithValue("@eventType", input.EventType ?? string.Empty);
                     command.Parameters.AddWithValue("@eventLevel", input.EventLevel);
-                    command.Parameters.AddWithValue("@eventRoles", input.EventRoles);
+                    command.Parameters.AddWithValue("@eventRoles", input.EventRoles ?? string.Empty);
                     command.Parameters.AddWithValue("@eventParams", input.EventParams ?? string.Empty);
                     command.Parameters.AddWithValue("@AuditStoreId", auditStoreId);
                     command.Parameters.AddWithValue("@auditDatabaseId", input.AuditDatabaseId);
