@@ -30,10 +30,10 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             string[] arrStrEventGps = null;
             if (!string.IsNullOrEmpty(eventGroups))
             {
-                arrStrEventGps = eventGroups.Split(';');
+                arrStrEventGps = eventGroups.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             }
 
-            if (arrStrEventGps != null)
+            if (arrStrEventGps != null && arrStrEventGps.Length > 0)
             {
                 StringBuilder sbAuditTrailStringValueCls = new StringBuilder();
                 string sql = SqlHelper.Build(new object[] { "AND " });
@@ -382,7 +382,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 ")",
                 "WHERE",
                 whereClause,                                                                // The access predicate
-                (!string.IsNullOrEmpty(eventRoles) && !string.IsNullOrEmpty(eventParams)) ?
+                (!string.IsNullOrEmpty(eventRoles) || !string.IsNullOrEmpty(eventParams)) ?
                         SqlHelper.Build(" AND ", "(",
                             AuditTrailEventParameterValues.ParameterPosition, "=",
                             AuditParameter.Parameter, ")") : string.Empty,
@@ -631,9 +631,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                     command.Parameters.AddWithValue("@username", input.UserName ?? string.Empty);
                     command.Parameters.AddWithValue("@machine", input.MachineName ?? string.Empty);
                     command.Parameters.AddWithValue("@datetime", input.Datetime ?? string.Empty);
-                    command.Parameters.AddWithValue("@eventType", input.EventType);
+                    command.Parameters.AddWithValue("@eventType", input.EventType ?? string.Empty);
                     command.Parameters.AddWithValue("@eventLevel", input.EventLevel);
-                    command.Parameters.AddWithValue("@eventRoles", input.EventRoles);
+                    command.Parameters.AddWithValue("@eventRoles", input.EventRoles ?? string.Empty);
                     command.Parameters.AddWithValue("@eventParams", input.EventParams ?? string.Empty);
                     command.Parameters.AddWithValue("@AuditStoreId", auditStoreId);
                     command.Parameters.AddWithValue("@auditDatabaseId", input.AuditDatabaseId);
