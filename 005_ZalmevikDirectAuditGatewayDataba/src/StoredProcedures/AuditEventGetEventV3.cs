@@ -34,10 +34,10 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             string[] eventGroupValues = null;
             if (!string.IsNullOrEmpty(eventGroups))
             {
-                eventGroupValues = eventGroups.Split(';');
+                eventGroupValues = eventGroups.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             }
 
-            if (eventGroupValues != null)
+            if (eventGroupValues != null && eventGroupValues.Length > 0)
             {
                 StringBuilder sb = new StringBuilder();
                 sb.Append(SqlHelper.Build("AND "));
@@ -379,7 +379,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 categoryFromClause,
                 "WHERE",
                 allAuditTrailsWhereString,
-                !string.IsNullOrEmpty(eventRoles) && !string.IsNullOrEmpty(eventParams) ? SqlHelper.Build(" AND ", "(", AuditTrailEventParameterValues.ParameterPosition, "=", AuditParameter.Parameter, ")") : string.Empty,
+                bHasRoleOrParameter ? SqlHelper.Build(" AND ", "(", AuditTrailEventParameterValues.ParameterPosition, "=", AuditParameter.Parameter, ")") : string.Empty,
                 categoryAndEventIdSql,
                 extraWhereClause,
                 extraWhereClauseMachine);
@@ -650,9 +650,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                     command.Parameters.AddWithValue("@username", input.UserName ?? String.Empty);
                     command.Parameters.AddWithValue("@machine", input.MachineName ?? String.Empty);
                     command.Parameters.AddWithValue("@datetime", input.Datetime ?? String.Empty);
-                    command.Parameters.AddWithValue("@eventType", input.EventType);
+                    command.Parameters.AddWithValue("@eventType", input.EventType ?? String.Empty);
                     command.Parameters.AddWithValue("@eventLevel", input.EventLevel);
-                    command.Parameters.AddWithValue("@eventRoles", input.EventRoles);
+                    command.Parameters.AddWithValue("@eventRoles", input.EventRoles ?? String.Empty);
                     command.Parameters.AddWithValue("@eventParams", input.EventParams ?? String.Empty);
                     command.Parameters.AddWithValue("@AuditStoreId", auditStoreId);
                     command.Parameters.AddWithValue("@auditDatabaseId", input.AuditDatabaseId);
