@@ -74,7 +74,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 
                     while (sqlDataReader.Read())
                     {
-                        sqlDataRecord.SetValue(0, sqlDataReader.GetString(0));
+                        sqlDataRecord.SetSqlString(0, sqlDataReader.GetSqlString(0));
                         sqlDataRecord.SetValue(1, sqlDataReader.GetInt32(1));
                         SqlContext.Pipe.SendResultsRow(sqlDataRecord);
                     }
