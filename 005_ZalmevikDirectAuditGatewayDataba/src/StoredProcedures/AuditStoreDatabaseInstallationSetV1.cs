@@ -20,9 +20,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 "FROM",
                 typeof(AuditStoreDatabase),
                 "WHERE",
-                AuditStoreDatabase.Server, "=", server,
+                AuditStoreDatabase.Server, "=", "@Server",
                 "AND",
-                AuditStoreDatabase.Database, "=", database
+                AuditStoreDatabase.Database, "=", "@Database"
                 );
 
             int res;
@@ -31,6 +31,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 sqlConnection.Open();
                 using (SqlCommand command = SqlHelper.CreateCommand(sqlConnection, getSecDataCmdText))
                 {
+                    command.Parameters.Add("@Server", SqlDbType.NVarChar).Value = (object)server ?? System.DBNull.Value;
+                    command.Parameters.Add("@Database", SqlDbType.NVarChar).Value = (object)database ?? System.DBNull.Value;
                     using (SqlDataReader reader = command.ExecuteReader(CommandBehavior.SingleRow))
                     {
                         reader.Read();
