@@ -74,7 +74,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 
                     while (sqlDataReader.Read())
                     {
-                        sqlDataRecord.SetValue(0, sqlDataReader.GetString(0) ?? String.Empty);
+                        sqlDataRecord.SetValue(0, sqlDataReader.IsDBNull(0) ? String.Empty : sqlDataReader.GetString(0));
                         sqlDataRecord.SetValue(1, sqlDataReader.GetInt32(1));
                         SqlContext.Pipe.SendResultsRow(sqlDataRecord);
                     }
