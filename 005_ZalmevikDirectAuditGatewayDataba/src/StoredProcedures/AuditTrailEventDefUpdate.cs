@@ -164,9 +164,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             [InputMapping(4)]
             public int EventID;
             /// <summary>
-            /// Both EventID and EventName carry input position 4, and no field uses position 5.
+            /// EventName carries input position 5, following EventID at position 4.
             /// </summary>
-            [InputMapping(4)]
+            [InputMapping(5)]
             public string EventName;
             [InputMapping(6)]
             public short Level;
