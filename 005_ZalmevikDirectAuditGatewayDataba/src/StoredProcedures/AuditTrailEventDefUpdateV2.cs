@@ -170,10 +170,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 	        public int EventID;
 	    
 	        /// <summary>
-	        /// This maps to Variables.EventID, the same entry as EventID above, not
-	        /// Variables.EventName.
+	        /// This maps to Variables.EventName.
 	        /// </summary>
-	        [InputMapping((int)Variables.EventID)]
+	        [InputMapping((int)Variables.EventName)]
 	        public string EventName;
 	    
 	        [InputMapping((int)Variables.Level)]
