@@ -68,7 +68,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 }
             }
 
-            string[] stringEventID = eventids.Split(',');
+            string[] stringEventID = (eventids ?? string.Empty).Split(',');
             int parsedEventID;
             var safeEventIds = string.Join(",", stringEventID.Where(id => int.TryParse(id, out parsedEventID)));
             var hasEventID2OR = stringEventID.Contains("2") || stringEventID.Contains("10");
@@ -88,7 +88,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 "ON", AuditTrailProduct.ProductID, "=", AuditTrailCategory.ProductID,
                 "WHERE", AuditTrailProduct.Name, "=", $"'{ZALMEVIK_SUITE_PRODUCTNAME}'",
                 "AND", AuditTrailCategory.Category, "=", $"'{DZWIN_CATEGORY}'",
-                "AND", BaseAuditTrailEvent.EventID, "in(", safeEventIds, ")",
+                "AND", BaseAuditTrailEvent.EventID, "in(", safeEventIds.Length == 0 ? "NULL" : safeEventIds, ")",
                 // To improve query performance, if exactSearch is true will use "=" instead of like only in search pop up dialog
                 string.IsNullOrEmpty(username) ? string.Empty :
                 exactSearch ? SqlHelper.Build("AND", AuditTrailEvent.Username, "=", "N'" + StringPredicate.EscapeNormalString(username) + "'") :
