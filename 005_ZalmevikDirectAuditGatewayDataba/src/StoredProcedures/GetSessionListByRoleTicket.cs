@@ -39,7 +39,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 return string.Empty;
             }
 
-            var values = elements.Split(elementDelimiter);
+            var values = elements.Split(elementDelimiter, StringSplitOptions.RemoveEmptyEntries);
 
             if (values != null)
             {
