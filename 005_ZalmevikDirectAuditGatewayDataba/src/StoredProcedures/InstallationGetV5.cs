@@ -29,97 +29,83 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 FROM  [SystemProperty] 
 WHERE  [SystemProperty].[Name]  =  'SystemName' 
  SET  @Count  = @@ROWCOUNT 
- SET  @Count  = @@ROWCOUNT 
 
 
    SELECT  @Version  =  CONVERT(NVarChar(64),  [SystemProperty].[Value]  ) 
 FROM  [SystemProperty] 
 WHERE  [SystemProperty].[Name]  =  'SystemVersion' 
- SET  @Count  = @@ROWCOUNT 
  SET  @Count  =  @Count  + @@ROWCOUNT 
 
 
    SELECT  @LastUpdateTime  =  CONVERT(DateTime,  [SystemProperty].[Value]  ) 
 FROM  [SystemProperty] 
 WHERE  [SystemProperty].[Name]  =  'LastUpdateTime' 
- SET  @Count  = @@ROWCOUNT 
  SET  @Count  =  @Count  + @@ROWCOUNT 
 
 
    SELECT  @ReportingDatabaseServer  =  CONVERT(NVarChar(255),  [SystemProperty].[Value]  ) 
 FROM  [SystemProperty] 
 WHERE  [SystemProperty].[Name]  =  'ReportingDatabaseServer' 
- SET  @Count  = @@ROWCOUNT 
  SET  @Count  =  @Count  + @@ROWCOUNT 
 
 
    SELECT  @ReportingDatabaseName  =  CONVERT(NVarChar(255),  [SystemProperty].[Value]  ) 
 FROM  [SystemProperty] 
 WHERE  [SystemProperty].[Name]  =  'ReportingDatabaseName' 
- SET  @Count  = @@ROWCOUNT 
  SET  @Count  =  @Count  + @@ROWCOUNT 
 
 
    SELECT  @ReportingEngine  =  CONVERT(NVarChar(255),  [SystemProperty].[Value]  ) 
 FROM  [SystemProperty] 
 WHERE  [SystemProperty].[Name]  =  'ReportingEngine' 
- SET  @Count  = @@ROWCOUNT 
  SET  @Count  =  @Count  + @@ROWCOUNT 
 
 
    SELECT  @PopupMessage  =  CONVERT(NVarChar(MAX),  [SystemProperty].[Hugevalue]  ) 
 FROM  [SystemProperty] 
 WHERE  [SystemProperty].[Name]  =  'PopupMessage' 
- SET  @Count  = @@ROWCOUNT 
  SET  @Count  =  @Count  + @@ROWCOUNT 
 
 
    SELECT  @PopupMessageFile  =  CONVERT(NVarChar(512),  [SystemProperty].[Value]  ) 
 FROM  [SystemProperty] 
 WHERE  [SystemProperty].[Name]  =  'PopupMessageFile' 
- SET  @Count  = @@ROWCOUNT 
  SET  @Count  =  @Count  + @@ROWCOUNT 
 
 
    SELECT  @PopupImageFile  =  CONVERT(NVarChar(512),  [SystemProperty].[Value]  ) 
 FROM  [SystemProperty] 
 WHERE  [SystemProperty].[Name]  =  'PopupImageFile' 
- SET  @Count  = @@ROWCOUNT 
  SET  @Count  =  @Count  + @@ROWCOUNT 
 
 
    SELECT  @PopupImage  =  CONVERT(NVarChar(MAX),  [SystemProperty].[Hugevalue]  ) 
 FROM  [SystemProperty] 
 WHERE  [SystemProperty].[Name]  =  'PopupImage' 
- SET  @Count  = @@ROWCOUNT 
  SET  @Count  =  @Count  + @@ROWCOUNT 
 
 
    SELECT  @PopupEnabled  =  CONVERT(Bit,  [SystemProperty].[Value]  ) 
 FROM  [SystemProperty] 
 WHERE  [SystemProperty].[Name]  =  'PopupEnabled' 
- SET  @Count  = @@ROWCOUNT 
  SET  @Count  =  @Count  + @@ROWCOUNT 
 
 
    SELECT  @DisableVideoAudit  =  CONVERT(Bit,  [SystemProperty].[Value]  ) 
 FROM  [SystemProperty] 
 WHERE  [SystemProperty].[Name]  =  'DisableVideoAudit' 
- SET  @Count  = @@ROWCOUNT 
  SET  @Count  =  @Count  + @@ROWCOUNT 
 
 
    SELECT  @DisableSelfReview  =  CONVERT(Bit,  [SystemProperty].[Value]  ) 
 FROM  [SystemProperty] 
 WHERE  [SystemProperty].[Name]  =  'DisableReviewingOwnSession' 
- SET  @Count  = @@ROWCOUNT 
  SET  @Count  =  @Count  + @@ROWCOUNT 
 
 
    SELECT  @DisableSelfDelete  =  CONVERT(Bit,  [SystemProperty].[Value]  ) 
 FROM  [SystemProperty] 
 WHERE  [SystemProperty].[Name]  =  'DisableDeletingOwnSession' 
- SET  @Count  = @@ROWCOUNT 
  SET  @Count  =  @Count  + @@ROWCOUNT ";
 
             // These parameters must stay in the same order as the Variables enum. Their types and
