@@ -143,11 +143,11 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 RaiseUnauthorizedException("You have no permission to execute InstallationSetV3 stored procedure.");
             }
 
-            // There are eleven property writes, each followed at once by adding @@ROWCOUNT to
+            // There are twelve property writes, each followed at once by adding @@ROWCOUNT to
             // Count. A statement placed between a write and its SET would replace @@ROWCOUNT.
             // LastUpdateTime takes GETDATE(), so it records the database server's clock at
             // execution rather than a caller value. PopupMessage and PopupImageFile use the
-            // overload taking SystemProperty.Hugevalue, unlike the other nine.
+            // overload taking SystemProperty.Hugevalue, unlike the other ten.
             string commandText = Build(
                 BuildSetSystemProperty(SystemPropertyItem.SystemId, InstallationSetV3.Variables.Id),
                 "SET", Variables.Count, "= @@ROWCOUNT",
@@ -190,10 +190,10 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 count = 0;
                 SqlHelper.GetValue(command, InstallationSetV3.Variables.Count, ref count);
 
-                // 11 is the number of writes in the batch, so it must change whenever a property
-                // is added or removed. A total of 11 is taken as every setting stored, and any
+                // 12 is the number of writes in the batch, so it must change whenever a property
+                // is added or removed. A total of 12 is taken as every setting stored, and any
                 // other total, including partial success, reports 0.
-                if (count == 11)
+                if (count == 12)
                 {
                     count = 1;
                 }
