@@ -590,10 +590,10 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 
                     if (!foundTypeColumn)
                     {
-                        // The target type key comes from the first SessionType column of Session
-                        // or USession. If neither is among the output columns, an exception is
+                        // The target type key comes from the first non-null SessionType column of
+                        // Session or USession. If neither has a value, an exception is
                         // thrown.
-                        if (pair.Key.Equals(Session.SessionType) || pair.Key.Equals(USession.SessionType))
+                        if (!(rawValue is DBNull) && (pair.Key.Equals(Session.SessionType) || pair.Key.Equals(USession.SessionType)))
                         {
                             output.m_typeKey = Convert.ToInt32(rawValue);
                             foundTypeColumn = true;
