@@ -32,6 +32,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
         // The select list and the session column depend on the store type. Any type other than the
         // two handled here throws rather than running a query against an unknown schema.
         object column = Command.SessionId;
+        object timeStampFilter = Command.TimeStamp;
         string sqlOfTimeStamp;
         if(dbType == AuditStoreDatabaseType.WindowsAndUnix)
         {
@@ -43,6 +44,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
           // A Unix-only store keys commands by UCommand.Session_Id and has no stored timestamp, so
           // one is computed from Command.Time and aliased to keep the result shape the same.
           column = UCommand.Session_Id;
+          timeStampFilter = StoredProcedure<UnixSessionGetEventsWithTimestamp, Input, UnixSessionGetEvents.Output, Variables>.DateTimeToBigInt(Command.Time);
           sqlOfTimeStamp = StoredProcedure<UnixSessionGetEventsWithTimestamp, Input, UnixSessionGetEvents.Output, Variables>.Build(StoredProcedure<UnixSessionGetEventsWithTimestamp, Input, UnixSessionGetEvents.Output, Variables>.DateTimeToBigInt(Command.Time), "AS [TimeStamp]");
         }
         else
@@ -56,7 +58,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
         string sql = StoredProcedure<UnixSessionGetEventsWithTimestamp, Input, UnixSessionGetEvents.Output, Variables>.Build(
           StoredProcedure<UnixSessionGetEventsWithTimestamp, Input, UnixSessionGetEvents.Output, Variables>.SELECT, StoredProcedure<UnixSessionGetEventsWithTimestamp, Input, UnixSessionGetEvents.Output, Variables>.List(Command.Command, Command.Sequence, Command.Time, Command.Id), ",", sqlOfTimeStamp,
           StoredProcedure<UnixSessionGetEventsWithTimestamp, Input, UnixSessionGetEvents.Output, Variables>.FROM, typeof(Command), "WITH (NOLOCK)", StoredProcedure<UnixSessionGetEventsWithTimestamp, Input, UnixSessionGetEvents.Output, Variables>.WHERE, column, "=", Variables.SessionId,
-          StoredProcedure<UnixSessionGetEventsWithTimestamp, Input, UnixSessionGetEvents.Output, Variables>.AND, Command.TimeStamp, ">", Variables.TimeStamp,
+          StoredProcedure<UnixSessionGetEventsWithTimestamp, Input, UnixSessionGetEvents.Output, Variables>.AND, timeStampFilter, ">", Variables.TimeStamp,
           StoredProcedure<UnixSessionGetEventsWithTimestamp, Input, UnixSessionGetEvents.Output, Variables>.ORDER_BY, Command.Sequence);
 
         using(SqlConnection connection = new SqlConnection(connectionString))
