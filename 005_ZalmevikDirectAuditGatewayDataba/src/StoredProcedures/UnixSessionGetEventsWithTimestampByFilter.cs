@@ -40,6 +40,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 // own session column and time expression.
                 Enum sessionIdColumn = GatewayDatabase.Tables.Command.SessionId;
                 string orderBy;
+                object timeExpression = GatewayDatabase.Tables.Command.TimeStamp;
                 if (dbType == AuditStoreDatabaseType.WindowsAndUnix)
                 {
                     sessionIdColumn = GatewayDatabase.Tables.Command.SessionId;
@@ -53,6 +54,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                     // the value is converted to a big integer and aliased as TimeStamp to give the
                     // caller the same column name as the combined store.
                     sessionIdColumn = GatewayDatabase.Tables.UCommand.Session_Id;
+                    timeExpression = DateTimeToBigInt(GatewayDatabase.Tables.Command.Time);
                     orderBy = Build(
                         DateTimeToBigInt(GatewayDatabase.Tables.Command.Time), 
                         "AS [TimeStamp]"
@@ -80,7 +82,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                         "FROM", typeof(GatewayDatabase.Tables.Command), "WITH (NOLOCK)",
                         "WHERE", sessionIdColumn, "=", Variables.SessionId,
                         "AND", GatewayDatabase.Tables.Command.Command, "like", "isnull(", Variables.Command, ",'%')",
-                        "AND", GatewayDatabase.Tables.Command.TimeStamp, ">", Variables.Timestamp,
+                        "AND", timeExpression, ">", Variables.Timestamp,
                         "ORDER BY", GatewayDatabase.Tables.Command.Sequence);
 
                 using (SqlConnection connection = new SqlConnection(strConnection))
