@@ -55,7 +55,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 // SUSER_SNAME returns NULL for an unknown SID, and that arrives here as a null
                 // username.
                 SqlContext.Pipe.ExecuteAndSend(command);
-                username = (string)command.Parameters["@username"].Value;
+                username = command.Parameters["@username"].Value as string;
                 SqlTrace.Trace(command.Connection, "User name of {0}: {1}", list, username);
             }
 
