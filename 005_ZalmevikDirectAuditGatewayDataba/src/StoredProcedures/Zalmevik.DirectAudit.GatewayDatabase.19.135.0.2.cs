@@ -281,6 +281,10 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                         {
                             continue;
                         }
+                        if (components.Length == 1)
+                        {
+                            components = new string[] { components[0], string.Empty };
+                        }
                         if (!String.IsNullOrEmpty(components[0]) && !components[0].Equals(auditServerSite, StringComparison.OrdinalIgnoreCase))
                         {
                             continue;
