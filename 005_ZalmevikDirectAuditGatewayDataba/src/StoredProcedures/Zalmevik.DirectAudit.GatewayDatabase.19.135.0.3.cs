@@ -140,7 +140,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                         command.Parameters.Add(new SqlParameter("@EventTime", eventTime));
                         command.Parameters.Add(new SqlParameter("@Machine", machine));
                         command.Parameters.Add(new SqlParameter("@Username", username));
-                        command.Parameters.Add(new SqlParameter("@UserSid", userSid));
+                        command.Parameters.Add(new SqlParameter("@UserSid", userSid == null ? DBNull.Value : (object)userSid));
                         command.Parameters.Add(new SqlParameter("@SessionID", sessionID));
                         command.Parameters.Add(new SqlParameter("@Product", product));
                         command.Parameters.Add(new SqlParameter("@Category", category));
