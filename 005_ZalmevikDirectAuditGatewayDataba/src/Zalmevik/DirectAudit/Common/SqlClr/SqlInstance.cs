@@ -98,7 +98,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
 
             SqlContext.Pipe.SendResultsStart(record);
 
-            foreach (var spn in m_requiredSPNs)
+            foreach (var spn in m_requiredSPNs ?? new List<string>())
             {
                 record.SetString(0, spn);
                 record.SetString(1, m_serviceAccountName);
