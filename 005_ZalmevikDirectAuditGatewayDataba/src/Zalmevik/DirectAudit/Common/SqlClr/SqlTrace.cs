@@ -262,6 +262,8 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
             // Files shouldn't be sorted by their modification time, which may be changed by script, for instance, copy, zip/unzip
             // Instead, files shoulb be sorted by filename since the trace file has a specific Rollover numerical suffix format
             var traceFiles = Directory.GetFiles(databaseFilePath, TraceFile.GetNamePattern(databaseName), SearchOption.TopDirectoryOnly);
+            traceFiles = Array.FindAll(traceFiles, f => Regex.IsMatch(Path.GetFileName(f),
+                "^" + Regex.Escape(TraceFile.TraceFilePrefix + databaseName) + @"[0-9]{17}(_[0-9]+)?\.trc$", RegexOptions.IgnoreCase));
             // Sorting by name keeps the rollover order even after copying or unzipping resets the
             // file times.
             Array.Sort(traceFiles, CompareTraceFileName);
@@ -502,7 +504,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
             {
                 get
                 {
-                    return string.Format("N'%{0}' + DB_NAME() + '%'",
+                    return string.Format("N'%{0}' + DB_NAME() + REPLICATE('[0-9]', 17) + '[._]%'",
                         TraceFilePrefix);
                 }
             }
