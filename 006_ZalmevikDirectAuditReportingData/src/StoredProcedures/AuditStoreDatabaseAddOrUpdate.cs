@@ -202,7 +202,7 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
                             AuditStoreDatabase.Guid, "=", Variables.Guid,
                     "END",
                 "SET", Variables.Count, "=@@ROWCOUNT",
-                "SET", Variables.Id, "=SCOPE_IDENTITY()");
+                "SELECT", Variables.Id, "=$IDENTITY FROM", typeof(AuditStoreDatabase), "WHERE", AuditStoreDatabase.Guid, "=", Variables.Guid);
 
             using (SqlCommand addOrUpdateDatabaseCommand = CreateCommand(addOrUpdateAuditDatabaseCommand))
             {
