@@ -404,7 +404,9 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
                 "WHERE", Tables.Session.SessionId, "=", Variables.SessionId,
                 "END",
                 "SET", Variables.Count, "=@@ROWCOUNT",
-                "SET", Variables.Id, "=SCOPE_IDENTITY()");
+                "SELECT", Variables.Id, "=$IDENTITY",
+                "FROM", typeof(Tables.Session),
+                "WHERE", Tables.Session.SessionId, "=", Variables.SessionId);
 
             // The batch checks for the session, then either inserts the full row or updates only
             // the user name, client name, state, end time, comment, URI and review status. Zone,
@@ -544,13 +546,12 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
                 ref count);
 
                 // When count is 0, for example because the update matched no row, id stays at -1.
-                // SCOPE_IDENTITY only yields a value when an insert happened in this batch's
-                // scope. On the update path it is NULL, so a positive count alone does not
-                // guarantee a new identity.
+                // Id is looked up from the session row by SessionId, so it holds the identity of
+                // the inserted or the existing session.
                 if (count > 0)
                 {
                     // Id is read only after a row was affected, so it reflects the identity
-                    // produced by this batch. In every other case the -1 default is what is
+                    // of the session row. In every other case the -1 default is what is
                     // returned.
                     SqlHelper.GetValue<int>(
                     command,
