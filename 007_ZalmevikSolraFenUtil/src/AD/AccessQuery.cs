@@ -145,7 +145,7 @@ namespace Zalmevik.SolraFen.Util.AD
                     Guid objectType = aq.ObjectTypes[i];
                     Guid inheritedObjectType = aq.InheritedObjectTypes[i];
                     QueryScope scope = aq.Scopes[i];
-                    new_aq.Add(new AccessQuery() { m_right = AccessRight.ExpandPropertySet(right, objectType, inheritedObjectType, scope) });
+                    new_aq.Add(new AccessQuery() { m_right = AccessRight.ExpandPropertySet(right, objectType, inheritedObjectType, scope), m_aces = this.m_aces, m_selfSid = this.m_selfSid });
                 }
             }
             if (new_aq.Count > 0)
