@@ -370,12 +370,12 @@ namespace Zalmevik.SolraFen.Util.AD
             if (m_server != null)
             {
                 // The cached global catalog is reused only when its server and credentials match
-                // this searcher's. The comparison is case-insensitive, which includes the
-                // password.
+                // this searcher's. Server and user name are compared case-insensitively, the
+                // password exactly.
                 if (m_gc != null &&
                     string.Equals(m_gc.Connection.Server, m_server, System.StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(m_gc.Connection.UserName, m_username, System.StringComparison.OrdinalIgnoreCase) &&
-                    string.Equals(m_gc.Connection.Password, m_password, System.StringComparison.OrdinalIgnoreCase))
+                    string.Equals(m_gc.Connection.Password, m_password, System.StringComparison.Ordinal))
                 {
                     searchRoot = DirectoryServices.GetGCDirectoryEntry(m_gc);
                 }
