@@ -185,9 +185,13 @@ namespace Zalmevik.SolraFen.Util.ActiveDirectory
             MatchDomainDc(domainDcIpNetbios, out connectedDomain, out connectedDc);
 
             username = NormalizeUserName(connectedDomain, username);
-            // Throws on any failure, including a wrong password.
-            TestCredential(connectedDomain, username, password);
-            Credential connectedCred = CacheCredential(connectedDomain, username, password);
+            Credential connectedCred;
+            lock (m_lock)
+            {
+                // Throws on any failure, including a wrong password.
+                TestCredential(connectedDomain, username, password);
+                connectedCred = CacheCredential(connectedDomain, username, password);
+            }
 
             if (connectedDc != null)
             {
@@ -491,11 +495,10 @@ namespace Zalmevik.SolraFen.Util.ActiveDirectory
                             if (trustAttrObj != null && trustAttrObj.Count > 0)
                             {
                                 var trustAttributes = (int)trustAttrObj[0];
-                                // The forest-transitive bit is tested before the ignore list is
-                                // checked, so an ignored trust is still queued for the
-                                // foreign-forest search, even though its own SID is dropped below.
+                                // A trust named in the ignore list is not queued for the
+                                // foreign-forest search, and its own SID is dropped below.
                                 var filterSids = (trustAttributes & 0x00000008/*TRUST_ATTRIBUTE_FOREST_TRANSITIVE*/) != 0;
-                                if (filterSids)
+                                if (filterSids && !ignoredTrusts.Contains(netbios))
                                 {
                                     m_pendingForestTrusts.Add(netbios);
                                 }
