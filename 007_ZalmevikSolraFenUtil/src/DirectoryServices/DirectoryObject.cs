@@ -466,11 +466,32 @@ public class DirectoryObject : IDisposable
         SchemaAttribute rdn = SchemaAttribute.HardcodedSchemaAttribute.Get(schemaClass.RdnAttribute);
 
         // Only the first RdnAttribute is used.
-        string childRdn = String.Format("{0}={1}", rdn.Name, name);
+        string childRdn = String.Format("{0}={1}", rdn.Name, EscapeRdnValue(name));
 
         DirectoryEntry child = this.InternalDirectoryEntry.Children.Add(childRdn, schemaClass.Name);
 
         return DirectoryObject.CreateInstance(this.m_ds, child);
+    }
+
+    private static string EscapeRdnValue(string value)
+    {
+        if (value == null)
+        {
+            return value;
+        }
+        System.Text.StringBuilder sb = new System.Text.StringBuilder(value.Length);
+        for (int i = 0; i < value.Length; i++)
+        {
+            char c = value[i];
+            if (",+\"\\<>;=".IndexOf(c) >= 0
+                || (i == 0 && (c == '#' || c == ' '))
+                || (i == value.Length - 1 && c == ' '))
+            {
+                sb.Append('\\');
+            }
+            sb.Append(c);
+        }
+        return sb.ToString();
     }
 
     /// <summary>
@@ -499,7 +520,7 @@ public class DirectoryObject : IDisposable
                         throw new ArgumentException();
                     }
                     // Only the first RdnAttribute is used.
-                    rdn = String.Format("{0}={1}", attribute.Name, rdn);
+                    rdn = String.Format("{0}={1}", attribute.Name, EscapeRdnValue(rdn));
                 }
                 else if (value is Array)
                 {
@@ -526,7 +547,10 @@ public class DirectoryObject : IDisposable
                 if (rdn != null)
                 {
                     this.InternalDirectoryEntry.Rename(rdn);
+                    m_path = this.InternalDirectoryEntry.Path;
+                    m_dn = null;
                 }
+                m_properties.DirtyValues.Clear();
             }
             catch (System.Runtime.InteropServices.COMException e)
             {
@@ -548,6 +572,7 @@ public class DirectoryObject : IDisposable
         // Because the underlying DirectoryEntry has been removed, we need to new one whenever
         // we need it.
         this.Dispose();
+        m_de = null;
     }
 
     public void DeleteTree()
@@ -557,6 +582,7 @@ public class DirectoryObject : IDisposable
         // Because the underlying DirectoryEntry has been removed, we need to new one whenever
         // we need it.
         this.Dispose();
+        m_de = null;
     }
 
     /// <summary>
