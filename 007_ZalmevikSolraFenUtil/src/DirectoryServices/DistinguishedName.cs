@@ -78,9 +78,9 @@ namespace Zalmevik.SolraFen.Util.DirectoryServices
             {
                 if (m_parentDN == null)
                 {
-                    // Splits only at the first comma and keeps the rest. Example: "CN=a,OU=b,DC=c"
+                    // Splits only at the first unescaped comma and keeps the rest. Example: "CN=a,OU=b,DC=c"
                     // gives "OU=b,DC=c". A value with no comma throws IndexOutOfRangeException.
-                    string parentDN = m_dn.Split(new char[] { ',' }, 2)[1];
+                    string parentDN = SplitAtFirstComma(m_dn)[1];
 
                     m_parentDN = CreateInstance(parentDN);
                 }
@@ -112,6 +112,24 @@ namespace Zalmevik.SolraFen.Util.DirectoryServices
             return m_dn.GetHashCode();
         }
         #endregion Overriden Functions
+
+
+        private static string[] SplitAtFirstComma(string dn)
+        {
+            for (int i = 0; i < dn.Length; i++)
+            {
+                if (dn[i] == '\\')
+                {
+                    i++;
+                }
+                else if (dn[i] == ',')
+                {
+                    return new string[] { dn.Substring(0, i), dn.Substring(i + 1) };
+                }
+            }
+
+            return new string[] { dn };
+        }
         #endregion Member Functions
 
 
