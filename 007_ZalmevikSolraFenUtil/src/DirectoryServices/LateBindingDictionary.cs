@@ -278,9 +278,11 @@ namespace Zalmevik.SolraFen.Util.DirectoryServices
 
             set
             {
-                // This writes through SetValue without touching m_cachedValues, so a key read
-                // earlier keeps returning its cached value.
+                // This writes through SetValue and drops any cached entry or cached miss for the
+                // key, so the next read asks the derived class again.
                 SetValue(key, value);
+                m_cachedValues.Remove(key);
+                m_cacheKeysWithNoValues.Remove(key);
             }
         }
 
