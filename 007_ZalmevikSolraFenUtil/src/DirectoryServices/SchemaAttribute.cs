@@ -290,6 +290,7 @@ namespace Zalmevik.SolraFen.Util.DirectoryServices
                         attribute.m_name = "trustPartner";
                         m_schemaNameTable.Add(attribute.m_name, attribute);
                         m_schemaTypeTable.Add(attribute.m_type, attribute);
+                        g_bound = true;
                     }
                 }
             }
@@ -307,7 +308,7 @@ namespace Zalmevik.SolraFen.Util.DirectoryServices
                 // dictionary.
                 get
                 {
-                    if (m_schemaNameTable == null)
+                    if (!g_bound)
                     {
                         Bind();
                     }
@@ -324,7 +325,7 @@ namespace Zalmevik.SolraFen.Util.DirectoryServices
             {
                 get
                 {
-                    if (m_schemaTypeTable == null)
+                    if (!g_bound)
                     {
                         Bind();
                     }
@@ -371,6 +372,7 @@ namespace Zalmevik.SolraFen.Util.DirectoryServices
             /// Guards table creation; this lock is separate from the one in HardcodedSchemaClass.
             /// </summary>
             private static object g_lockObject = new object();
+            private static volatile bool g_bound;
             private static Dictionary<string, HardcodedSchemaAttribute> m_schemaNameTable;
             private static Dictionary<AttributeType, HardcodedSchemaAttribute> m_schemaTypeTable;
         }
