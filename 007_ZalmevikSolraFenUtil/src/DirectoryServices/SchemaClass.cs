@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Threading;
 
 
 namespace Zalmevik.SolraFen.Util.DirectoryServices
@@ -187,8 +188,8 @@ namespace Zalmevik.SolraFen.Util.DirectoryServices
                 {
                     if (m_schemaTypeTable == null && m_schemaNameTable == null)
                     {
-                        m_schemaTypeTable = new Dictionary<ClassType, HardcodedSchemaClass>();
-                        m_schemaNameTable = new Dictionary<string, HardcodedSchemaClass>();
+                        Dictionary<ClassType, HardcodedSchemaClass> typeTable = new Dictionary<ClassType, HardcodedSchemaClass>();
+                        Dictionary<string, HardcodedSchemaClass> nameTable = new Dictionary<string, HardcodedSchemaClass>();
 
                         HardcodedSchemaClass schemaClass;
 
@@ -199,29 +200,29 @@ namespace Zalmevik.SolraFen.Util.DirectoryServices
                         schemaClass.m_rdnAttribute = SchemaAttribute.AttributeType.CommonName;
                         // Dictionary.Add throws ArgumentException on a repeated name or type, so
                         // both must be unique across entries.
-                        m_schemaNameTable.Add(schemaClass.m_name, schemaClass);
-                        m_schemaTypeTable.Add(schemaClass.m_type, schemaClass);
+                        nameTable.Add(schemaClass.m_name, schemaClass);
+                        typeTable.Add(schemaClass.m_type, schemaClass);
 
                         schemaClass = new HardcodedSchemaClass();
                         schemaClass.m_type = ClassType.SchemaClass;
                         schemaClass.m_name = "schemaClass";
                         schemaClass.m_rdnAttribute = SchemaAttribute.AttributeType.CommonName;
-                        m_schemaNameTable.Add(schemaClass.m_name, schemaClass);
-                        m_schemaTypeTable.Add(schemaClass.m_type, schemaClass);
+                        nameTable.Add(schemaClass.m_name, schemaClass);
+                        typeTable.Add(schemaClass.m_type, schemaClass);
 
                         schemaClass = new HardcodedSchemaClass();
                         schemaClass.m_type = ClassType.CrossRef;
                         schemaClass.m_name = "crossRef";
                         schemaClass.m_rdnAttribute = SchemaAttribute.AttributeType.CommonName;
-                        m_schemaNameTable.Add(schemaClass.m_name, schemaClass);
-                        m_schemaTypeTable.Add(schemaClass.m_type, schemaClass);
+                        nameTable.Add(schemaClass.m_name, schemaClass);
+                        typeTable.Add(schemaClass.m_type, schemaClass);
 
                         schemaClass = new HardcodedSchemaClass();
                         schemaClass.m_type = ClassType.TrustedDomain;
                         schemaClass.m_name = "trustedDomain";
                         schemaClass.m_rdnAttribute = SchemaAttribute.AttributeType.CommonName;
-                        m_schemaNameTable.Add(schemaClass.m_name, schemaClass);
-                        m_schemaTypeTable.Add(schemaClass.m_type, schemaClass);
+                        nameTable.Add(schemaClass.m_name, schemaClass);
+                        typeTable.Add(schemaClass.m_type, schemaClass);
 
                         schemaClass = new HardcodedSchemaClass();
                         schemaClass.m_type = ClassType.NtdsDsa;
@@ -229,8 +230,11 @@ namespace Zalmevik.SolraFen.Util.DirectoryServices
                         // exactly "ntdsdsa".
                         schemaClass.m_name = "ntdsdsa";
                         schemaClass.m_rdnAttribute = SchemaAttribute.AttributeType.CommonName;
-                        m_schemaNameTable.Add(schemaClass.m_name, schemaClass);
-                        m_schemaTypeTable.Add(schemaClass.m_type, schemaClass);
+                        nameTable.Add(schemaClass.m_name, schemaClass);
+                        typeTable.Add(schemaClass.m_type, schemaClass);
+
+                        Volatile.Write(ref m_schemaNameTable, nameTable);
+                        Volatile.Write(ref m_schemaTypeTable, typeTable);
                     }
                 }
             }
