@@ -75,10 +75,31 @@ namespace Zalmevik.SolraFen.Util.DirectoryServices
                         Resources.ERROR_NOT_IMPLEMENTED_EXCEPTION);
                 }
 
-                // The value goes into the filter unescaped, so characters such as parentheses or
-                // asterisks in it change the filter's meaning; for example, Equals on "cn" with
-                // "bob" yields "(cn=bob)".
-                m_filter = String.Format("({0}{1}{2})", name, opString, value);
+                // The value is escaped, so characters such as parentheses or asterisks in it are
+                // matched literally; for example, Equals on "cn" with "bob" yields "(cn=bob)".
+                m_filter = String.Format("({0}{1}{2})", name, opString, EscapeValue(value));
+            }
+
+            private static string EscapeValue(string value)
+            {
+                if (value == null)
+                {
+                    return null;
+                }
+                System.Text.StringBuilder sb = new System.Text.StringBuilder(value.Length);
+                foreach (char ch in value)
+                {
+                    switch (ch)
+                    {
+                        case '\\': sb.Append(@"\5c"); break;
+                        case '*': sb.Append(@"\2a"); break;
+                        case '(': sb.Append(@"\28"); break;
+                        case ')': sb.Append(@"\29"); break;
+                        case '\0': sb.Append(@"\00"); break;
+                        default: sb.Append(ch); break;
+                    }
+                }
+                return sb.ToString();
             }
 
             protected sealed override string Filter
