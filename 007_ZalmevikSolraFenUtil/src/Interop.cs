@@ -50,8 +50,8 @@ namespace Zalmevik.SolraFen.Util
 
         /// <summary>
         /// Each call defines a new dynamic assembly in the current AppDomain. Every argument is
-        /// pushed as a 32-bit constant while the call signature declares IntPtr, and the int result
-        /// comes back boxed.
+        /// pushed as a constant at the native pointer width to match the IntPtr call signature, and
+        /// the int result comes back boxed.
         /// </summary>
         public static object Invoke(IntPtr func, IntPtr[] param)
         {
@@ -66,9 +66,15 @@ namespace Zalmevik.SolraFen.Util
             ILGenerator il = tempFunction.GetILGenerator();
             foreach (IntPtr p in param)
             {
-                // ToInt32 throws OverflowException in a 64-bit process when the value does not fit
-                // in 32 bits.
-                il.Emit(OpCodes.Ldc_I4, p.ToInt32());
+                // Each argument is pushed at the native pointer width so no address is truncated.
+                if (IntPtr.Size == 4)
+                {
+                    il.Emit(OpCodes.Ldc_I4, p.ToInt32());
+                }
+                else
+                {
+                    il.Emit(OpCodes.Ldc_I8, p.ToInt64());
+                }
             }
 
             // The target address must be pushed at the native pointer width before calli, or the
