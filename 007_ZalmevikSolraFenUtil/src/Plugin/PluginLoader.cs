@@ -260,7 +260,8 @@ namespace Zalmevik.SolraFen.Util.Plugin
                     // LoadFile loads each path on its own, even when an assembly with the same
                     // identity is already loaded.
                     Assembly asm = Assembly.LoadFile(info.FullName);
-                    list.AddRange(GetPluginType(asm).ToArray());
+                    if (!m_loadedAssemblies.Contains(asm.FullName))
+                        list.AddRange(GetPluginType(asm).ToArray());
                 }
                 //Standard exceptions of Assembly.LoadFile
                 catch (ArgumentNullException e)
