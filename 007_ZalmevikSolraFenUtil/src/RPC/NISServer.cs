@@ -704,7 +704,7 @@ namespace Zalmevik.SolraFen.Util.RPC
 			if (ParseResponseDomainNonAck(response)) //if domain is bound, good
 			{
 				IPAddress host = portmap.Server.Address;
-				nisServer = GetNISServerByServer(host);
+				nisServer = GetNISServerByServer(host, protocol);
 			}
 			portmap.Disconnect();
 
