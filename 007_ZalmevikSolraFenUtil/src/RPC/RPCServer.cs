@@ -234,6 +234,7 @@ namespace Zalmevik.SolraFen.Util.RPC
 
 			if(IsDataReceived(timeout))
 			{
+				m_tcpSocket.ReceiveTimeout = Math.Max(timeout, RECEIVE_TIMEOUT);
 				while (!lastFragmentReceived)
 				{
 					m_tcpStream.Read(recordFragmentMarker, 0, 4);
@@ -246,6 +247,10 @@ namespace Zalmevik.SolraFen.Util.RPC
 					{
 						int bytesToRead = Math.Min(incomingPacketLength, tmpBuffer.Length);
 						int bytesRead = m_tcpStream.Read(tmpBuffer, 0, bytesToRead);
+						if (bytesRead == 0)
+						{
+							throw new ApplicationException("Connection closed before the full fragment was received.");
+						}
 						incomingPacketLength = incomingPacketLength - bytesRead;
 
 						// Report an error if the number of bytes read was bigger than expected
@@ -282,12 +287,12 @@ namespace Zalmevik.SolraFen.Util.RPC
 
 			if (IsDataReceived(timeout))
 			{
-				Byte[] buffer = new Byte[RECEIVE_BUFFER_SIZE];
-				int len = RECEIVE_BUFFER_SIZE;
+				Byte[] buffer = new Byte[ushort.MaxValue + 1];
+				int len = buffer.Length;
 				// The remote endpoint is an Out param
 				EndPoint castRemoteEndpoint = remoteEndpoint;
 
-				while (len == RECEIVE_BUFFER_SIZE)
+				while (len == buffer.Length)
 				{
 					len = m_udpSocket.ReceiveFrom(buffer, ref castRemoteEndpoint);
 					m_lastInteractedHost = (IPEndPoint)castRemoteEndpoint;
