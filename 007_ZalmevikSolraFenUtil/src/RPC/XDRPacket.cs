@@ -52,11 +52,11 @@ namespace Zalmevik.SolraFen.Util.RPC {
                     maxSize = Convert.ToInt32(readLength);
                 }
 
-                // The full buffer length is written even when Read returns fewer bytes, so a short
-                // read adds zero bytes and the loop then runs again.
+                // Only the bytes actually returned by Read are written, and the loop runs again
+                // after a short read.
                 byte[] buffer = new byte[maxSize];
                 maxSize = stream.Read(buffer, 0, maxSize);
-                m_bufferStream.Write(buffer, 0, buffer.Length);
+                m_bufferStream.Write(buffer, 0, maxSize);
                 readLength -= maxSize;
             }
             m_bufferStream.Seek(0, SeekOrigin.Begin);
