@@ -76,14 +76,14 @@ namespace Zalmevik.SolraFen.Util
         private const int DEFAULT_OPEN_ZONE_BATCH_SIZE = 10;
 
         /// <summary>
-        /// Declared with a uint hive and an int handle, so the opened key lives in a plain int that
-        /// only RegCloseKey releases; nothing else in this class owns or frees it.
+        /// Declared with a uint hive and a pointer-sized handle, so the opened key lives in a plain
+        /// IntPtr that only RegCloseKey releases; nothing else in this class owns or frees it.
         /// </summary>
         [DllImport("Advapi32.dll")]
-        private static extern uint RegOpenKeyEx(UIntPtr hKey, string lpSubKey, uint ulOptions, int samDesired, out int phkResult);
+        private static extern uint RegOpenKeyEx(UIntPtr hKey, string lpSubKey, uint ulOptions, int samDesired, out IntPtr phkResult);
 
         [DllImport("Advapi32.dll")]
-        private static extern uint RegCloseKey(int hKey);
+        private static extern uint RegCloseKey(IntPtr hKey);
 
         // The RegQueryValueEx function retrieves the type and data for a specified value name associated with an open registry key.
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
@@ -95,10 +95,19 @@ namespace Zalmevik.SolraFen.Util
             System.Text.StringBuilder lpData,
             ref uint lpcbData);
 
+        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern int RegQueryValueEx(
+            IntPtr hKey,
+            string lpValueName,
+            int lpReserved,
+            ref uint lpType,
+            System.Text.StringBuilder lpData,
+            ref uint lpcbData);
+
         // Wrapper function to get a registry key value
         private static string GetRegKey(UIntPtr inHive, string inKeyName, string inPropertyName)
         {
-            int hKey = 0;
+            IntPtr hKey = IntPtr.Zero;
             try
             {
                 // Always opens HKEY_LOCAL_MACHINE, whatever inHive holds. QueryValue combined with
@@ -131,7 +140,7 @@ namespace Zalmevik.SolraFen.Util
             {
                 // Zero means the open failed or never ran, so only a handle that was actually
                 // opened gets closed.
-                if (hKey != 0)
+                if (hKey != IntPtr.Zero)
                 {
                     RegCloseKey(hKey);
                 }
