@@ -228,6 +228,7 @@ namespace Zalmevik.SolraFen.Util.StorageCenter
                     name = GetValueFromDNComponent(myDirectoryObject.Name);
 
                     DataRow drow = cds.Tables[type].NewRow();
+                    int rowParentID = parentID;
 
                     if (type == "Zones")
                     {
@@ -241,9 +242,9 @@ namespace Zalmevik.SolraFen.Util.StorageCenter
                     string strDN = GetPropertyAttributeValue(myDirectoryObject.Properties, 
                                              "DistinguishedName");
                     drow["DistinguishedName"] = DirectoryServices.GetCanonicalNameFromDN(strDN);
-                    // A non-zone row records the parentID handed down from the nearest zone above
-                    // it. Otherwise it keeps the starting value of 1.
-                    drow["parentID"] = parentID;
+                    // Every row, a zone row too, records the parentID handed down from the nearest
+                    // zone above it; with no zone above, the starting value of 1.
+                    drow["parentID"] = rowParentID;
                     cds.Tables[type].Rows.Add(drow);
                 }
             }
