@@ -280,10 +280,8 @@ namespace Zalmevik.SolraFen.Util.StorageCenter
 
                 newSQLConnection.Open();
 
-                DataSet ds = new DataSet();
-                ds.Tables.Add(table);
-                da.Update(ds, table);
-                return 1;
+                int rows = da.Update(data);
+                return rows;
             }
         }
 
