@@ -507,7 +507,7 @@ namespace Zalmevik.SolraFen.Util.UI
 			// The panel holds at most one page, at index 0; comparing it with CurrentWizardPage
 			// means a plain Refresh re-runs only the button update and does not fire OnPageActive
 			// again.
-			if (pageVisible != CurrentWizardPage) {
+			if (pageVisible != CurrentWizardPage && CurrentWizardPage != null) {
 				CurrentWizardPage.Wizard = this;
 				m_pagePanel.SuspendLayout ();
 				CurrentWizardPage.Dock = DockStyle.Fill;
@@ -589,7 +589,7 @@ namespace Zalmevik.SolraFen.Util.UI
 		{
 			// The Next button doubles as Finish on a page without a NextPage, and as the
 			// AcceptButton it also receives Enter.
-			if (CurrentWizardPage.NextPage != null) {
+			if (CurrentWizardPage != null && CurrentWizardPage.NextPage != null) {
 				StepNext ();
 			} else {
 				FinishButtonHandler (sender, args);
@@ -606,6 +606,9 @@ namespace Zalmevik.SolraFen.Util.UI
 				// Setting DialogResult on a modal form closes it; None keeps the wizard open after
 				// a subscriber cancels.
 				DialogResult = DialogResult.Cancel;
+				if (!Modal) {
+					Close ();
+				}
 			} else {
 				DialogResult = DialogResult.None;
 			}
@@ -624,6 +627,9 @@ namespace Zalmevik.SolraFen.Util.UI
 				} else {
 					DialogResult = DialogResult.None;
 				}
+			}
+			if (!Modal && DialogResult == DialogResult.OK) {
+				Close ();
 			}
 		}
 		
