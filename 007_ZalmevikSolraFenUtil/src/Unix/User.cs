@@ -125,6 +125,9 @@ namespace Zalmevik.SolraFen.Util.Unix
 					case 0:
 						user.m_username = currentEntry;
 						break;
+					case 1:
+						user.m_password = currentEntry;
+						break;
 					case 2:
 						user.m_uid = GetNumber(currentEntry);
 						break;
