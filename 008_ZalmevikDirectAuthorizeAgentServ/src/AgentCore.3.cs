@@ -526,7 +526,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                                     return new AgentErrorReply { ShortMessage = Properties.Resources.MfaFailLocalSessionExpires, Detail = Properties.Resources.MfaFailLocalSessionExpires };
                                 }
 
-                                if (mfaSession == null || mfaSession.Success == false)
+                                if (mfaSession == null || mfaSession.Success != true)
                                 {
                                     if (mfaSession.Success == false)
                                     {
