@@ -709,6 +709,10 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                     if (!m_isDomainController && !ADForest.IsJoined())
                     {
                         Log.Verbose("This machine is not joined to Active Directory");
+                        lock (m_stateMutex)
+                        {
+                            m_bindingCheckTimer.Change(AgentSettings.BindingCheckInterval, Utilities.TimeSpanInfinite);
+                        }
                         return;
                     }
                 }
