@@ -509,7 +509,14 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                 // at once, so a refresh failure never reaches the caller.
                 ThreadPool.QueueUserWorkItem(state2 =>
                 {
-                    roleProvider.RefreshCloudInfo();
+                    try
+                    {
+                        roleProvider.RefreshCloudInfo();
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error("Failed to refresh zoneless cloud info: {0}", e);
+                    }
                 });
 
                 return new RefreshCacheReply();
