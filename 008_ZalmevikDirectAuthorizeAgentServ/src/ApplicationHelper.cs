@@ -1620,7 +1620,14 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
 
                     // Set is not in a finally block, so an exception in the delegate also leaves
                     // the caller waiting until the timeout.
-                    m_waitHandle.Set();
+                    try
+                    {
+                        m_waitHandle.Set();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // the caller stopped waiting and released the handle
+                    }
                 }
             }           
             
@@ -2714,7 +2721,10 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                             // Properties for the target inside the arguments are keyed by the
                             // whole argument string, not by the target path. The same launch line
                             // therefore finds its earlier entry again.
-                            possibleProperties.TryGetValue(arguments, out properties);
+                            if (arguments != null)
+                            {
+                                possibleProperties.TryGetValue(arguments, out properties);
+                            }
 
                             // get properties of the target file in the arguments
                             string path;
@@ -3387,7 +3397,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                 {
                     // fileVersion value is something like "3.0.6912.0 built by: WIN7SP1GDR"
                     // we need to parse the "3.0.6912.0" only
-                    return new Version(fileVersion).ToString();
+                    return new Version(ParseVersionString(fileVersion)).ToString();
                 }
                 catch (ArgumentException ex)
                 {
