@@ -503,7 +503,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
 				}
 
 				Log.Verbose("Start getting OTP...");
-				using (var client = new HttpClient(handler, true))
+				using (var client = new HttpClient(handler, this.CustomHandler == null))
 				{
 					var status = FindConnector(connectorStatus.Values);
 					while (status != null)
@@ -592,12 +592,12 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
 				cookieContainer = new CookieContainer();
 				cookieContainer.Add(user.Cookies);
 			}
+			cookieContainer = cookieContainer ?? new CookieContainer();
 			if (handler == null)
 			{
-				cookieContainer = cookieContainer ?? new CookieContainer();
 				handler = GetHttpHandler(cookieContainer, webproxy);
 			}
-			var client = new HttpClient(handler, true);
+			var client = new HttpClient(handler, this.CustomHandler == null);
 			try
 			{
 				// If we are using cached cookies, we don't have to call OTP to setup session
@@ -616,7 +616,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
 
 					var success = StartImpersonate(client, user);
 
-					// Disposing the client also disposes its handler (disposeHandler is true), but
+					// Disposing the client also disposes its handler unless it is the custom one, but
 					// cookieContainer is a separate object and keeps the cookies the tenant set.
 					client.Dispose();
 					client = null;
@@ -694,7 +694,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
 				cookieContainer = cookieContainer ?? new CookieContainer();
 				handler = GetHttpHandler(cookieContainer, webproxy);
 			}
-			using (var client = new HttpClient(handler, true))
+			using (var client = new HttpClient(handler, this.CustomHandler == null))
 			{
 				using (var otpResponseMessage =
 						client.GetAsync($"https://{Tenant}/security/sso?OneTimePass={otp}").GetAwaiter().GetResult())
