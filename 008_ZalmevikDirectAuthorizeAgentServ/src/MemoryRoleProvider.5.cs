@@ -612,9 +612,9 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             // Check single-assigned computer role role assignments - is this assignment for us?
             if (roleAssignment is ComputerRoleAssignment)
             {
-                // The match is exact and case-sensitive string equality of DNS names against the
+                // The match is case-insensitive string equality of DNS names against the
                 // local host name.
-                bool visible = ((ComputerRoleAssignment)roleAssignment).DnsName.Equals(m_localhost);
+                bool visible = ((ComputerRoleAssignment)roleAssignment).DnsName.Equals(m_localhost, StringComparison.OrdinalIgnoreCase);
                 if (visible)
                     Log.Verbose("Assignment is in scope because it is for our computer");
                 else
