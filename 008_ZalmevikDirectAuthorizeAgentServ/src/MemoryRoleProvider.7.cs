@@ -467,9 +467,9 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
               var sidString = Account.LookupAccountName(m_machineName, name);
               Log.Verbose("LookupAccount name done");
               if (!string.IsNullOrEmpty(sidString)) sid = new SerializableSid(sidString);
-              // The local result is cached even when no SID came back, so repeated offline lookups
+              // The local result is cached only when a SID came back, so repeated offline lookups
               // are served from the cache.
-              m_names[key] = sid;
+              if (sid != null) m_names[key] = sid;
             }
             catch (Exception e)
             {
