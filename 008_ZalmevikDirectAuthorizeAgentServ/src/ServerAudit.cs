@@ -655,13 +655,22 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
 
         private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(3);
 
+        private static string dnsHostName;
+
         /// <summary>
-        /// Resolved once, when the class is first touched. Dns.GetHostEntry(string.Empty) resolves
-        /// the local host, so a name-resolution failure here surfaces as a type-initializer
-        /// exception on the first audit call, not inside any per-event try block. Lower-cased so
-        /// every event carries the same host spelling.
+        /// Resolved on first successful use and then cached. Dns.GetHostEntry(string.Empty) resolves
+        /// the local host, so a name-resolution failure surfaces inside the per-event try block and
+        /// is retried on the next audit call. Lower-cased so every event carries the same host spelling.
         /// </summary>
-        private static readonly string DnsHostName = Dns.GetHostEntry(string.Empty).HostName.ToLower();
+        private static string DnsHostName
+        {
+            get
+            {
+                if (dnsHostName == null)
+                    dnsHostName = Dns.GetHostEntry(string.Empty).HostName.ToLower();
+                return dnsHostName;
+            }
+        }
 
         /// <summary>
         /// Sentinel for events that have no logon session.
