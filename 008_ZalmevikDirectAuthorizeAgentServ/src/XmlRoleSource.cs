@@ -491,9 +491,9 @@ namespace Zalmevik.DirectAuthorize.Agent.Service {
 			// The parent node of the assignment node will either be a zone node, or a computer role node
 			var assignmentParentNode = assignmentNode.ParentNode.ParentNode;
 			if ( assignmentParentNode.LocalName == "zone" ) {
-				// The zone name is taken unexpanded here, unlike GetZoneNode, which compares
+				// The zone name is expanded here, as GetZoneNode compares
 				// expanded names.
-				var zone = assignmentParentNode.SelectString( "name" );
+				var zone = Expand( assignmentParentNode.SelectString( "name" ) );
 				roleAssignments.Add( new ZoneRoleAssignment {
 					AssigneeHandle = memberUpn,
 					ZoneHandle = zone,
@@ -509,7 +509,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service {
 				} );
 			} else if ( assignmentParentNode.LocalName == "computerRole" ) {
 				// Grab a bunch of data about the computer role
-				var zone = assignmentParentNode.ParentNode.ParentNode.SelectString( "name" );
+				var zone = Expand( assignmentParentNode.ParentNode.ParentNode.SelectString( "name" ) );
 				var computerRoleName = assignmentParentNode.SelectString( "name" );
 				var computerRoleDescription = assignmentParentNode.SelectString( "description" );
 				var computerGroup = assignmentParentNode.SelectString( "groupName" );
@@ -528,12 +528,12 @@ namespace Zalmevik.DirectAuthorize.Agent.Service {
 					RoleHandle = roleReference.ToString(),
 					CanonicalName = SafeFormat.Format( "{0}/{1}/{2}/{3}", zone, computerRoleName, memberUpn, roleReference ),
 					ZoneCanonicalName = zone,
-					ComputerRoleName = computerGroup,
+					ComputerRoleName = computerRoleName,
 					Description = computerRoleDescription
 				} );
 			} else if ( assignmentParentNode.LocalName == "computer" ) {
 				// Grab a bunch of data about the computer
-				var zone = assignmentParentNode.ParentNode.ParentNode.SelectString( "name" );
+				var zone = Expand( assignmentParentNode.ParentNode.ParentNode.SelectString( "name" ) );
 				var dnsName = assignmentParentNode.SelectString( "name" );
 				roleAssignments.Add( new ComputerRoleAssignment {
 					AssigneeHandle = memberUpn,
