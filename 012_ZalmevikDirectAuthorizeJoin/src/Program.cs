@@ -19,6 +19,7 @@ namespace Zalmevik.DirectAuthorize.Join {
       private static bool g_self = false;
       private static string g_server = null;
       private static string g_zone = null;
+      private static bool g_failed = false;
       private const int SUCCESS = 0;
       private const int ERROR = 1;
 
@@ -69,9 +70,8 @@ namespace Zalmevik.DirectAuthorize.Join {
             JoinZone();
          }
 
-         // SUCCESS is returned even when the version lookup or the join failed; those paths only
-         // print and log an error.
-         return SUCCESS;
+         // ERROR is returned when the version lookup or the join reported an error.
+         return g_failed ? ERROR : SUCCESS;
       }
 
       private static void JoinZone() {
@@ -116,6 +116,8 @@ namespace Zalmevik.DirectAuthorize.Join {
                      Log.Warning("Unable to contact the DirectAuthorize agent.");
                   }
                }
+            } else {
+               Error("Failed to join to the zone.");
             }
          } catch (Exception ex) {
             Error("Failed to join to the zone {0}.\nReason: {1}", g_zone, ex.Message);
@@ -198,6 +200,7 @@ namespace Zalmevik.DirectAuthorize.Join {
       }
 
       private static void Error(string format, params object[] args) {
+         g_failed = true;
          Log.Error(format, args);
          Console.WriteLine(string.Format(format, args));
       }

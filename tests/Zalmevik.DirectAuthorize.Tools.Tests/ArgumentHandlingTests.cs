@@ -47,7 +47,7 @@ namespace Zalmevik.DirectAuthorize.Tools.Tests
         {
             // Job 4: the directory is the join's host; here no domain controller answers.
             string output;
-            Assert.Equal(0, ToolRunner.Run("dzjoin.exe", out output, "/z", "zone1"));
+            Assert.Equal(1, ToolRunner.Run("dzjoin.exe", out output, "/z", "zone1"));
             Assert.StartsWith("Failed to join to the zone zone1.\nReason: ", output);
         }
 
