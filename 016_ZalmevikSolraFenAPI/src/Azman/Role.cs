@@ -691,6 +691,7 @@ namespace Zalmevik.SolraFen.API.Azman
 		{
 			"msDS-AzTaskIsRoleDefinition",
 			"msDS-AzApplicationData",
+			"msDS-OperationsForAzTask",
 			"description",
 			"objectGUID",
 			"cn"
