@@ -205,12 +205,12 @@ namespace Zalmevik.SolraFen.API.Azman
             raOut.m_roleUpdated = false;
             raOut.m_roleOrphaned = false;
 
-            // Only User and Group keep the DN, and only LocalUser and LocalGroup get it as the
-            // local name; LocalWindowsUser and LocalWindowsGroup from the cache end with an empty
-            // local trustee, which Commit rejects if that field is left unchanged.
+            // Only User and Group keep the DN, and only the local trustee types get it as the
+            // local name.
             raOut.m_trusteeDn = (cache.TrusteeType == TrusteeType.User || cache.TrusteeType == TrusteeType.Group)
                 ? trusteeDn : string.Empty;
-            raOut.m_localTrustee = (cache.TrusteeType == TrusteeType.LocalUser || cache.TrusteeType == TrusteeType.LocalGroup) 
+            raOut.m_localTrustee = (cache.TrusteeType == TrusteeType.LocalUser || cache.TrusteeType == TrusteeType.LocalGroup
+                || cache.TrusteeType == TrusteeType.LocalWindowsUser || cache.TrusteeType == TrusteeType.LocalWindowsGroup) 
                 ? trusteeDn : string.Empty;
             raOut.m_isTrusteeOrphaned = false;
             raOut.m_trusteeUpdated = false;
@@ -301,7 +301,7 @@ namespace Zalmevik.SolraFen.API.Azman
                         {
                             this.TrusteeType = TrusteeType.Group;
                         }
-                        else if (DirectoryEntryEx.GetProperties(trusteeEntry, "objectClass").Value == null)
+                        else
                         {
                             this.TrusteeType = TrusteeType.Unknown;
                             throw new ApplicationException("Trustee is neither a user or a group");
