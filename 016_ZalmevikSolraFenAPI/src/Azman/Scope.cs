@@ -24,6 +24,7 @@ namespace Zalmevik.SolraFen.API.Azman
 
         private string m_name;
         private string m_displayName;
+        private bool m_displayNameSet; // DisplayName was set since the scope was opened
         private string m_desc;
         /// <summary>
         /// Keys are compared case-insensitively, so keys differing only by case count as one entry.
@@ -127,8 +128,8 @@ namespace Zalmevik.SolraFen.API.Azman
 
             Scope scope = null;
 
-            // Same checks as the SearchResult overload, but the description is not read here, so a
-            // scope opened this way has a null description until set.
+            // Same checks as the SearchResult overload; the description is optional, so a scope
+            // without it keeps a null description.
             if (scopeEntry.Properties.Contains(ATTRIBUTE_CN) &&
                 scopeEntry.Properties.Contains(ATTRIBUTE_NAME) &&
                 scopeEntry.Properties.Contains(ATTRIBUTE_GUID)
@@ -146,6 +147,10 @@ namespace Zalmevik.SolraFen.API.Azman
                 scope.m_scopeRef = guid.ToString() + "@" + domain;
                 scope.m_name = (string)scopeEntry.GetProperties(ATTRIBUTE_NAME).Value;
                 scope.m_displayName = (string)scopeEntry.GetProperties(ATTRIBUTE_DISPLAY_NAME).Value;
+                if (scopeEntry.Properties.Contains(ATTRIBUTE_DESCRIPTION))
+                {
+                    scope.m_desc = (string)scopeEntry.GetProperties(ATTRIBUTE_DESCRIPTION).Value;
+                }
 
                 if (scopeEntry.Properties.Contains(ATTRIBUTE_APPDATA))
                 {
@@ -284,6 +289,7 @@ namespace Zalmevik.SolraFen.API.Azman
                 }
 
                 m_displayName = value;
+                m_displayNameSet = true;
             }
         }
 
@@ -370,8 +376,12 @@ namespace Zalmevik.SolraFen.API.Azman
                 {
                     // Runs for both new and existing scopes; for a new one this rewrites the name
                     // and description already set before the first commit and adds the application
-                    // data.
+                    // data. The display name is written only once DisplayName has been set.
                     entry.GetProperties(ATTRIBUTE_NAME).Value = m_name;
+                    if (m_displayNameSet)
+                    {
+                        entry.GetProperties(ATTRIBUTE_DISPLAY_NAME).Value = m_displayName;
+                    }
                     if (!string.IsNullOrEmpty(m_desc))
                     {
                         entry.GetProperties(ATTRIBUTE_DESCRIPTION).Value = m_desc;
