@@ -577,11 +577,12 @@ namespace Zalmevik.SolraFen.API.Azman
             private DirectorySearcherEx GetSearcher()
             {
                 DirectorySearcherEx searcher;
-                // A key search needs m_cims, so a filter built from a store must have been given a
-                // connection some other way or this will fail.
+                // A key search uses m_cims, or the store's connection when the filter was built
+                // from a store.
                 if (m_idGuid != Guid.Empty && !string.IsNullOrEmpty(m_idDomain))
                 {
-                    searcher = new DirectorySearcherEx(m_idDomain, m_cims.UserName, m_cims.Password);
+                    Cims cims = m_cims != null ? m_cims : m_store.Cims;
+                    searcher = new DirectorySearcherEx(m_idDomain, cims.UserName, cims.Password);
                     searcher.SearchScope = SearchScope.Subtree;
                     searcher.SearchFilter = SearchFilter.EqualityMatch(AZAPP_ATTRIBUTE_GUID, m_idGuid.ToByteArray());
                     searcher.PropertiesToLoad.AddRange(Scope.REQUIRED_ATTRIBUTES);
@@ -1312,14 +1313,15 @@ namespace Zalmevik.SolraFen.API.Azman
             private bool IsAssigned(Cfw.ActiveDirectory.ADForest forest, Cfw.DirectoryObject targetObj, string targetFspDn, SearchResult result)
             {
                 bool isAssigned = false;
-                string memberDn = (string)DirectoryEntryEx.GetProperties(result, "msDS-MembersForAzRole")[0];
+                ResultPropertyValueCollection memberValues = DirectoryEntryEx.GetProperties(result, "msDS-MembersForAzRole");
+                string memberDn = memberValues != null && memberValues.Count > 0 ? (string)memberValues[0] : null;
                 // targetFspDn is set only when the target lives in another forest, where the
                 // assignment stores the FSP DN instead of the user DN.
                 if (m_targetDn.Equals(memberDn, StringComparison.OrdinalIgnoreCase) || targetFspDn != null && targetFspDn.Equals(memberDn, StringComparison.OrdinalIgnoreCase))
                 {
                     isAssigned = true;
                 }
-                else
+                else if (memberDn != null)
                 {
                     Dictionary<string, string> appData = new Dictionary<string, string>();
                     ResultPropertyValueCollection appDataValues = DirectoryEntryEx.GetProperties(result, AZSTORE_ATTRIBUTE_APPDATA);
