@@ -4,26 +4,41 @@ namespace Zalmevik.SolraFen.API
 {
 	public class CacheSession: IDisposable
 	{
+		// The cache and count of one thread. Each session keeps the one of the thread that made
+		// it, as the finalizer runs on another thread.
+		private class ThreadCache
+		{
+			internal Zalmevik.SolraFen.API.DALRIVIK50.EffectiveCache m_cache;
+			internal Int32 m_refCount;
+		}
+
 		[ThreadStatic]
-		private static Zalmevik.SolraFen.API.DALRIVIK50.EffectiveCache g_cache;
-		[ThreadStatic]
-		private static Int32 g_refCount;
+		private static ThreadCache g_threadCache;
+		private readonly ThreadCache m_threadCache;
 		private Boolean m_isDisposed;
 		
 			
 		internal static Zalmevik.SolraFen.API.DALRIVIK50.EffectiveCache Cache
 		{
-			get{ return g_cache;}
+			get{ return g_threadCache == null ? null : g_threadCache.m_cache;}
 		}
 
 		public CacheSession(Zalmevik.SolraFen.API.Cims cims)
 		{
-			if(g_cache == null)
+			if(g_threadCache == null)
 			{
-				g_cache = new Zalmevik.SolraFen.API.DALRIVIK50.EffectiveCache(cims);
-				g_refCount = 0;
+				g_threadCache = new ThreadCache();
 			}
-			g_refCount++;
+			m_threadCache = g_threadCache;
+			lock(m_threadCache)
+			{
+				if(m_threadCache.m_cache == null)
+				{
+					m_threadCache.m_cache = new Zalmevik.SolraFen.API.DALRIVIK50.EffectiveCache(cims);
+					m_threadCache.m_refCount = 0;
+				}
+				m_threadCache.m_refCount++;
+			}
 		}
 
 		public void Dispose()
@@ -37,13 +52,16 @@ namespace Zalmevik.SolraFen.API
 			// Guard so disposing twice never decrements the shared count twice.
 			if(!m_isDisposed)
 			{
-				g_refCount--;
-				// The last session on this thread drops the cache, so the next session builds a
-				// fresh one.
-				if(g_refCount <= 0)
+				lock(m_threadCache)
 				{
-					g_cache = null;
-					g_refCount = 0;
+					m_threadCache.m_refCount--;
+					// The last session of its thread drops the cache, so the next session builds
+					// a fresh one.
+					if(m_threadCache.m_refCount <= 0)
+					{
+						m_threadCache.m_cache = null;
+						m_threadCache.m_refCount = 0;
+					}
 				}
 				m_isDisposed = true;
 			}
