@@ -2321,6 +2321,7 @@ namespace Zalmevik.SolraFen.API
 				{
 					users.Add(oc);
 				}
+				domainCache.ClearProfiles();
 			}
 			return users;
 		}
@@ -2382,6 +2383,7 @@ namespace Zalmevik.SolraFen.API
 				{
 					group.Add(oc);
 				}
+				domainCache.ClearProfiles();
 			}
 			return group;
 		}
@@ -2904,9 +2906,8 @@ namespace Zalmevik.SolraFen.API
             }
 
             string dn = DirectoryServices.GetDNFromLdapPath(zone.ADsPath);
-            // Bound with null credentials, and the master Cims below reuses this instance's
-            // credentials.
-            DirectoryEntry masterZone = DirectoryServices.GetDirectoryEntry(DirectoryServices.GetLdapPathFromDN(zone.MasterDomainController, dn), null, null);
+            // Bound with this instance's credentials, and the master Cims below reuses them too.
+            DirectoryEntry masterZone = DirectoryServices.GetDirectoryEntry(DirectoryServices.GetLdapPathFromDN(zone.MasterDomainController, dn), UserName, Password);
             if (masterZone == null)
             {
                 throw new ApplicationException(string.Format("Failed to get zone {0} from master domain controller {1}.", zone.FullName, zone.MasterDomainController));
@@ -4027,8 +4028,9 @@ namespace Zalmevik.SolraFen.API
         public Group GetGroup(DirectoryEntry de)
         {
             // Perf: We need to make sure that we get the latest content of the group entry
-            DirectoryEntryEx.RefreshCache(GcToLdap(de), CimsDataObject.REQUIRED_ATTRIBUTES);
-            return new Group(this, de);
+            DirectoryEntry entry = GcToLdap(de);
+            DirectoryEntryEx.RefreshCache(entry, CimsDataObject.REQUIRED_ATTRIBUTES);
+            return new Group(this, entry);
         }
 
         /// <summary>
