@@ -528,9 +528,12 @@ namespace Zalmevik.SolraFen.API
                     }
 
                     // Found SPC(s)
-                    foreach (SearchResult result in searcher.FindAll())
+                    using (SearchResultCollection results = searcher.FindAll())
                     {
-                        yield return result;
+                        foreach (SearchResult result in results)
+                        {
+                            yield return result;
+                        }
                     }
                 }
                 finally
