@@ -514,11 +514,14 @@ namespace Zalmevik.SolraFen.API.DALRIVIK20.Import
                                 ));
                             bool conflict = false;
 
-                            foreach (SearchResult result in searcher.FindAll())
+                            using (SearchResultCollection results = searcher.FindAll())
                             {
-                                string dn = DirectoryServices.GetDNFromLdapPath(result.Path);
-                                conflict |= (dn != this.m_dn);
-                                if (conflict) { break; }
+                                foreach (SearchResult result in results)
+                                {
+                                    string dn = DirectoryServices.GetDNFromLdapPath(result.Path);
+                                    conflict |= (dn != this.m_dn);
+                                    if (conflict) { break; }
+                                }
                             }
 
                             if (conflict)
@@ -544,11 +547,14 @@ namespace Zalmevik.SolraFen.API.DALRIVIK20.Import
                                 ));
 
                             bool conflict = false;
-                            foreach (SearchResult result in searcher.FindAll())
+                            using (SearchResultCollection results = searcher.FindAll())
                             {
-                                string dn = DirectoryServices.GetDNFromLdapPath(result.Path);
-                                conflict |= (dn != this.m_dn);
-                                if (conflict) { break; }
+                                foreach (SearchResult result in results)
+                                {
+                                    string dn = DirectoryServices.GetDNFromLdapPath(result.Path);
+                                    conflict |= (dn != this.m_dn);
+                                    if (conflict) { break; }
+                                }
                             }
 
                             if (conflict)
@@ -575,11 +581,13 @@ namespace Zalmevik.SolraFen.API.DALRIVIK20.Import
             }
             catch (Exception e)
             {
-                // Termination exceptions propagate. Any other failure is logged, and the finally
-                // block still reports whatever status and messages were gathered before it.
+                // Termination exceptions propagate. Any other failure is logged and reported as a
+                // conflict, so the group is not marked ready to import.
                 WorkerThread.RethrowTerminationException(e);
 
                 Trace.Error("Failed checking status of a pending imported group", e);
+                ret = StatusType.Conflict;
+                description.Add("Failed to check the status of this group.");
                 return;
             }
             finally
