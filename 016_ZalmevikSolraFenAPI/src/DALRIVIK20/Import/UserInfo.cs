@@ -543,13 +543,15 @@ namespace Zalmevik.SolraFen.API.DALRIVIK20.Import
 						// match is on the exact "uid:<n>" string, for example "uid:1001".
 						searcher.SearchFilter = SearchFilter.And(UserInfoSchema.GetSearchFilter(), SearchFilter.EqualityMatch("keywords", string.Format("{0}:{1}", "uid", this.UserId)));
 						bool exists = false;
-						SearchResultCollection results = searcher.FindAll();
-						foreach (SearchResult result in results)
+						using (SearchResultCollection results = searcher.FindAll())
 						{
-							string dn = DirectoryServices.GetDNFromLdapPath(result.Path);
-							exists = exists || (dn != this.m_dn);
-							if (exists)
-								break;
+							foreach (SearchResult result in results)
+							{
+								string dn = DirectoryServices.GetDNFromLdapPath(result.Path);
+								exists = exists || (dn != this.m_dn);
+								if (exists)
+									break;
+							}
 						}
 						if (exists)
 						{
@@ -566,13 +568,15 @@ namespace Zalmevik.SolraFen.API.DALRIVIK20.Import
 						searcher.SearchScope = SearchScope.Subtree;
 						searcher.SearchFilter = SearchFilter.And(UserInfoSchema.GetSearchFilter(), SearchFilter.EqualityMatch("keywords", string.Format("{0}:{1}", "name", this.Name)));
 						bool exists = false;
-						SearchResultCollection results = searcher.FindAll();
-						foreach (SearchResult result in results)
+						using (SearchResultCollection results = searcher.FindAll())
 						{
-							string dn = DirectoryServices.GetDNFromLdapPath(result.Path);
-							exists = exists || (dn != this.m_dn);
-							if (exists)
-								break;
+							foreach (SearchResult result in results)
+							{
+								string dn = DirectoryServices.GetDNFromLdapPath(result.Path);
+								exists = exists || (dn != this.m_dn);
+								if (exists)
+									break;
+							}
 						}
 						if (exists)
 						{
@@ -585,9 +589,11 @@ namespace Zalmevik.SolraFen.API.DALRIVIK20.Import
 			catch(Exception ex)
 			{
 				// Termination exceptions from the worker thread are passed on; any other failure
-				// is logged, and the status is left as far as the checks had got.
+				// is logged and reported as a conflict, so the user is not marked ready to import.
 				WorkerThread.RethrowTerminationException(ex);
 				Trace.Error("Failed checking status of a pending imported user", ex);
+				newStatus = StatusType.Conflict;
+				messages.Add("Failed to check the status of this user.");
 			}
 			finally
 			{
