@@ -1096,7 +1096,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30
             }
             else
             {
-                ((User)m_group).BindDirectoryEntry(propertiesToLoad);
+                ((Zalmevik.SolraFen.API.Group)m_group).BindDirectoryEntry(propertiesToLoad);
             }
         }
         #endregion
