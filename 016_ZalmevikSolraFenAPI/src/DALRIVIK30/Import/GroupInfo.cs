@@ -616,6 +616,8 @@ namespace Zalmevik.SolraFen.API.DALRIVIK30.Import
             {
                 Zalmevik.SolraFen.Util.Threading.WorkerThread.RethrowTerminationException(e);
                 Trace.Error("Failed checking status of a pending imported group", e);
+                currentStatus = API.Import.StatusType.Conflict;
+                messages.Add(string.Format("Failed checking status: {0}", e.Message));
             }
             finally
             {
