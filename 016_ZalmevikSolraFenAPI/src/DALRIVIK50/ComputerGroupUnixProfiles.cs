@@ -272,7 +272,8 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                     m_collection.AddSource(groupFromComputer);
                     foreach (IHierarchicalGroup group in m_collection)
                     {
-                        if (group.GetComputer().ADsPath == computer.ADsPath)
+                        if (group.GetComputer().ADsPath == computer.ADsPath &&
+                            group.Name == unixName)
                         {
                             selectGroup = group;
                             break;
