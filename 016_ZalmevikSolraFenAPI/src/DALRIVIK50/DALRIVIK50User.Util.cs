@@ -71,8 +71,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
         }
 
         /// <summary>
-        /// IsTrusteeOrphaned is not copied here, so it stays false for assignments built through
-        /// this overload.
+        /// IsTrusteeOrphaned is copied from the assignment, as in the other overloads.
         /// </summary>
         internal static InhertiedUserRole CreateInstance(DALRIVIKAzman.MzRoleAssignment asg, string dn)
         {
@@ -83,6 +82,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                 m_isRoleOrphaned = asg.IsRoleOrphaned,
                 m_role = asg.Role,
                 m_userDn = dn,
+                m_isTrusteeOrphaned = asg.IsTrusteeOrphaned,
                 m_startTime = asg.StartTime,
                 m_endTime = asg.EndTime,
                 m_preferredServer = asg.PreferredServer
