@@ -504,9 +504,8 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
         internal static ISearchFilter GetSearchFilter(byte[] sidBytes, ZoneSchema schema)
         {
             string sidStr = string.Format("{0}:{1}", ATTRIBUTE_GROUP_OBJECT, DirectoryServices.GetStringSid(sidBytes));
-            // This is a substring match on the data attribute; the other filters need an exact
-            // value.
-            ISearchFilter filter = SearchFilter.Contains(ADOBJECT_ATTRIBUTE_DATA, sidStr);
+            // This is an exact match on the data attribute, like the other filters.
+            ISearchFilter filter = SearchFilter.EqualityMatch(ADOBJECT_ATTRIBUTE_DATA, sidStr);
             return SearchFilter.And(GetSearchFilter(schema), filter);
         }
 
@@ -1320,7 +1319,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             }
 
             // If mark delete is set in this state, only need to commit the delete
-            if (de != null && m_isMarkedDelete == true)
+            if (m_isMarkedDelete == true)
             {
                 try
                 {
