@@ -611,7 +611,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             // provisional and is replaced below.
             if (name.EndsWith(HierarchicalZoneComputer.COMPUTER_ZONE_SUFFIX, true, System.Globalization.CultureInfo.InstalledUICulture))
             {
-                name = name.Remove(name.LastIndexOf(HierarchicalZoneComputer.COMPUTER_ZONE_SUFFIX));
+                name = name.Remove(name.Length - HierarchicalZoneComputer.COMPUTER_ZONE_SUFFIX.Length);
             }
             obj.m_name = name;
             obj.m_zoneMode = ComputerZoneMode.Zoned;
@@ -699,7 +699,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             string name = DirectoryServices.GetNameFromCN(firstDn);
             if (name.EndsWith(HierarchicalZoneComputer.COMPUTER_ZONE_SUFFIX, true, System.Globalization.CultureInfo.InstalledUICulture))
             {
-                name = name.Remove(name.LastIndexOf(HierarchicalZoneComputer.COMPUTER_ZONE_SUFFIX));
+                name = name.Remove(name.Length - HierarchicalZoneComputer.COMPUTER_ZONE_SUFFIX.Length);
             }
             obj.m_name = name;
             obj.m_zoneMode = ComputerZoneMode.Zoned;
@@ -1255,8 +1255,8 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                     throw new ApplicationException(Resources.MoveComputerFailIncompatible);
                 }
                 // The move is skipped when the target has the same ID, compared ignoring case.
-                // m_zone must already be loaded here, since its ID is read directly.
-                if (!string.Equals(m_zone.ID, target.ID, StringComparison.InvariantCultureIgnoreCase))
+                // The current zone is read through the getter, which loads it if needed.
+                if (!string.Equals(this.Zone.ID, target.ID, StringComparison.InvariantCultureIgnoreCase))
                 {
                     try
                     {
@@ -1811,10 +1811,11 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             {
                 if (zone != null)
                 {
-                    // The zone data is replaced from the directory, but the NSS variable map is
-                    // not rebuilt here. m_nssVars keeps its previous contents.
+                    // The zone data is replaced from the directory, and the NSS variable map is
+                    // rebuilt from it.
                     m_dataZone = new CimsData(DirectoryEntryEx.GetProperties(zone, "description"));
                     m_zoneObjectPath = zone.Path;
+                    InitNssVariables();
                 }
             }
             Trace.Information("Refreshing computer '{0}' done", m_adObjectPath);
@@ -4536,7 +4537,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             if (!string.IsNullOrEmpty(((IHierarchicalZoneComputer)this).ComputerZoneADsPath))
             {
                 // ComputerName.domain.com:zone
-                dnsName = HierarchicalZoneComputer.GetDnsNameFromComputerZoneName(((IHierarchicalZoneComputer)this).ComputerZoneADsPath);
+                dnsName = HierarchicalZoneComputer.GetDnsNameFromComputerZoneName(DirectoryServices.GetNameFromCN(DirectoryServices.GetFirstDNAttribute(DirectoryServices.GetDNFromLdapPath(((IHierarchicalZoneComputer)this).ComputerZoneADsPath))));
             }
             else if (!String.IsNullOrEmpty(this.ProfileADsPath))
             {
