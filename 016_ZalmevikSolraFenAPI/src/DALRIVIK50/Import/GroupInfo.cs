@@ -551,6 +551,8 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50.Import
             {
                 WorkerThread.RethrowTerminationException(e);
                 Trace.Error("Failed checking status of a pending imported group", e);
+                theStatus = StatusType.Conflict;
+                statusList.Add("Failed checking status of the pending imported group.");
             }
             finally
             {
@@ -724,6 +726,8 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50.Import
             {
                 WorkerThread.RethrowTerminationException(e);
                 Trace.Error("Failed checking status of a pending imported group", e);
+                theStatus = StatusType.Conflict;
+                statusList.Add("Failed checking status of the pending imported group.");
             }
             finally
             {
