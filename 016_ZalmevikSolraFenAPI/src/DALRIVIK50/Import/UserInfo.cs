@@ -643,12 +643,13 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50.Import {
                 // swallowed so status is still produced in finally.
                 WorkerThread.RethrowTerminationException(e);
                 Zalmevik.SolraFen.Util.Trace.Error("Failed checking status of a pending imported user", e);
+                _statusDesc.Add("Failed checking status of the pending imported user.");
             }
             finally {
                 // Runs even after a caught failure, so a check that throws part way still reports
-                // the worst status reached so far; Unknown here means no check flagged anything
-                // and becomes Ready.
-                status = _status == StatusType.Unknown ? StatusType.Ready : _status;
+                // the worst status reached so far; Unknown with no description means no check
+                // flagged anything and becomes Ready.
+                status = _status == StatusType.Unknown && _statusDesc.Count == 0 ? StatusType.Ready : _status;
                 statusDesc = _statusDesc.Count == 0 ? "Ready to import." : string.Join("\n", _statusDesc.ToArray());
             }
         }
@@ -799,9 +800,10 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50.Import {
             catch (Exception e) {
                 WorkerThread.RethrowTerminationException(e);
                 Zalmevik.SolraFen.Util.Trace.Error("Failed checking status of a pending imported user", e);
+                _statusDesc.Add("Failed checking status of the pending imported user.");
             }
             finally {
-                status = _status == StatusType.Unknown ? StatusType.Ready : _status;
+                status = _status == StatusType.Unknown && _statusDesc.Count == 0 ? StatusType.Ready : _status;
                 statusDesc = _statusDesc.Count == 0 ? "Ready to import." : string.Join("\n", _statusDesc.ToArray());
             }
         }
