@@ -1170,7 +1170,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
         private void UpdateTimeStamp()
         {
             DirectoryEntry localGroups = (m_computer == null) ? m_zone.GetLocalGroupsContainer() : ((HierarchicalZoneComputer)m_computer).GetLocalGroupsContainer();
-            CimsData data = new CimsData(DirectoryEntryEx.GetProperties(localGroups, ATTRIBUTE_LAST_UPDATE_TIME));
+            CimsData data = new CimsData(DirectoryEntryEx.GetProperties(localGroups, CONTAINER_ATTRIBUTE_DATA));
             data[ATTRIBUTE_LAST_UPDATE_TIME].Value = DateTime.Now.ToFileTimeUtc().ToString();
             DirectoryEntryEx.GetProperties(localGroups, CONTAINER_ATTRIBUTE_DATA).Value = data.GetData();
             DirectoryEntryEx.CommitChanges(localGroups);
