@@ -1375,7 +1375,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             {
                 DirectoryEntry usersContainer = ((HierarchicalZoneComputer)this.InternalComputer).GetLocalUsersContainer();
 
-                CimsData data = new CimsData(DirectoryEntryEx.GetProperties(usersContainer, LocalUserUnixProfile.ATTRIBUTE_LAST_UPDATE_TIME));
+                CimsData data = new CimsData(DirectoryEntryEx.GetProperties(usersContainer, LocalUserUnixProfile.CONTAINER_ATTRIBUTE_DATA));
                 // ToFileTimeUtc gives the count of 100-nanosecond intervals in UTC since the
                 // FILETIME epoch. It is stored as a decimal string in the container's data so that
                 // clients can detect changes to local users.
@@ -1387,7 +1387,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             {
                 DirectoryEntry usersContainer = this.Zone.GetLocalUsersContainer();
 
-                CimsData data = new CimsData(DirectoryEntryEx.GetProperties(usersContainer, LocalUserUnixProfile.ATTRIBUTE_LAST_UPDATE_TIME));
+                CimsData data = new CimsData(DirectoryEntryEx.GetProperties(usersContainer, LocalUserUnixProfile.CONTAINER_ATTRIBUTE_DATA));
                 data[LocalUserUnixProfile.ATTRIBUTE_LAST_UPDATE_TIME].Value = DateTime.Now.ToFileTimeUtc().ToString();
                 DirectoryEntryEx.GetProperties(usersContainer, LocalUserUnixProfile.CONTAINER_ATTRIBUTE_DATA).Value = data.GetData();
                 DirectoryEntryEx.CommitChanges(usersContainer);
