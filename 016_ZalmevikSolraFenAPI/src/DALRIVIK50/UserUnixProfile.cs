@@ -2365,6 +2365,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
 
                     // With a cache, orphan status depends only on whether the cache knows the
                     // linked SID as missing.
+                    m_isOrphan = false;
                     if (!string.IsNullOrEmpty(parentLink))
                     {
                         m_isOrphan = cache.IsNotExist(parentLink);
