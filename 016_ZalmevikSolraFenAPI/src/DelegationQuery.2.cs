@@ -149,8 +149,8 @@ namespace Zalmevik.SolraFen.API
             AccessRight scpPosixUserGecos = AccessRight.WriteProperty("gecos", "posixAccount", QueryScope.OneLevel);
 
             // adSids is assigned only when the container query runs. scpSids is assigned only when
-            // that query fails and the class query runs. When the container query succeeds,
-            // scpSids keeps whatever value it held from an earlier step.
+            // that query fails and the class query runs. scpSids is cleared after each step, so
+            // when the container query succeeds it holds no class query result.
             bool isAllowed = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, adRight).IsAllowed(out adSids)
                 || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, scpAdRight).IsAllowed(out scpSids);
             // The SIDs from both sources for this right are combined and then folded into sids.
@@ -158,73 +158,83 @@ namespace Zalmevik.SolraFen.API
             // failed.
             adSids = UnionSource(isAllowed, adSids, scpSids);
             sids = IntersectSource(isAllowed, sids, adSids);
+            scpSids = null;
 
-            // Once isAllowed is false, neither query runs, so adSids and scpSids keep their values
-            // from the last evaluated step when passed to UnionSource.
+            // Once isAllowed is false, neither query runs, so adSids keeps its value from the last
+            // evaluated step and scpSids stays cleared when passed to UnionSource.
             isAllowed = isAllowed
                 && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, cpRdn).IsAllowed(out adSids)
                     || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, scpCpRdn).IsAllowed(out scpSids));
             adSids = UnionSource(isAllowed, adSids, scpSids);
             sids = IntersectSource(isAllowed, sids, adSids);
+            scpSids = null;
 
             isAllowed = isAllowed
                 && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, cpCn).IsAllowed(out adSids)
                     || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, scpCpCn).IsAllowed(out scpSids));
             adSids = UnionSource(isAllowed, adSids, scpSids);
             sids = IntersectSource(isAllowed, sids, adSids);
+            scpSids = null;
 
             isAllowed = isAllowed
                 && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, cpKeywords).IsAllowed(out adSids)
                     || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, scpCpKeywords).IsAllowed(out scpSids));
             adSids = UnionSource(isAllowed, adSids, scpSids);
             sids = IntersectSource(isAllowed, sids, adSids);
+            scpSids = null;
 
             // The same pattern repeats for each posixAccount attribute. The out arrays are reused
-            // from step to step rather than reset.
+            // from step to step, and scpSids is cleared after each step.
             isAllowed = isAllowed
                 && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, posixUserUid).IsAllowed(out adSids)
                     || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "PosixAccount", m_session, resourceDomain, scpPosixUserUid).IsAllowed(out scpSids));
             adSids = UnionSource(isAllowed, adSids, scpSids);
             sids = IntersectSource(isAllowed, sids, adSids);
+            scpSids = null;
 
             isAllowed = isAllowed
                 && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, posixUserUnixUid).IsAllowed(out adSids)
                     || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "PosixAccount", m_session, resourceDomain, scpPosixUserUnixUid).IsAllowed(out scpSids));
             adSids = UnionSource(isAllowed, adSids, scpSids);
             sids = IntersectSource(isAllowed, sids, adSids);
+            scpSids = null;
 
             isAllowed = isAllowed
                 && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, posixUserGid).IsAllowed(out adSids)
                     || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "PosixAccount", m_session, resourceDomain, scpPosixUserGid).IsAllowed(out scpSids));
             adSids = UnionSource(isAllowed, adSids, scpSids);
             sids = IntersectSource(isAllowed, sids, adSids);
+            scpSids = null;
 
             isAllowed = isAllowed
                 && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, posixUserLoginShell).IsAllowed(out adSids)
                     || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "PosixAccount", m_session, resourceDomain, scpPosixUserLoginShell).IsAllowed(out scpSids));
             adSids = UnionSource(isAllowed, adSids, scpSids);
             sids = IntersectSource(isAllowed, sids, adSids);
+            scpSids = null;
 
             isAllowed = isAllowed
                 && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, posixUserHomeDir).IsAllowed(out adSids)
                     || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "PosixAccount", m_session, resourceDomain, scpPosixUserHomeDir).IsAllowed(out scpSids));
             adSids = UnionSource(isAllowed, adSids, scpSids);
             sids = IntersectSource(isAllowed, sids, adSids);
+            scpSids = null;
 
             isAllowed = isAllowed
                 && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, posixUserGecos).IsAllowed(out adSids)
                     || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "PosixAccount", m_session, resourceDomain, scpPosixUserGecos).IsAllowed(out scpSids));
             adSids = UnionSource(isAllowed, adSids, scpSids);
             sids = IntersectSource(isAllowed, sids, adSids);
+            scpSids = null;
 
             if (isLocalUser)
             {
                 AccessRight cpDescrption = AccessRight.WriteProperty("description", QueryScope.OneLevel);
-                // These calls use IsAllowed() without out arguments, so adSids and scpSids still
-                // hold the values from the gecos step when they are combined below.
+                // These calls collect the description SIDs into adSids and scpSids, which are
+                // combined below.
                 isAllowed = isAllowed
-                    && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, cpDescrption).IsAllowed()
-                        || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, cpDescrption).IsAllowed());
+                    && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, cpDescrption).IsAllowed(out adSids)
+                        || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, cpDescrption).IsAllowed(out scpSids));
                 // Runs even when the description check is denied. isAllowed is passed through so
                 // the helpers see the final outcome.
                 adSids = UnionSource(isAllowed, adSids, scpSids);
