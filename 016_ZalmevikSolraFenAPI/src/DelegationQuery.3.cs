@@ -123,13 +123,14 @@ namespace Zalmevik.SolraFen.API
             var result = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, right1OnContainer).IsAllowed(out tempSidsOnContainer) ||
                          AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, right1OnDomain).IsAllowed(out tempSidsOnDomain);
             // When the container query allows the right, the || short-circuits and the domain
-            // query never runs. tempSidsOnDomain then keeps whatever the previous step left in it;
-            // at this first step that is still null.
+            // query never runs. tempSidsOnDomain is then null: it starts so and is cleared after
+            // each step.
             tempSidsOnContainer = UnionSource(result, tempSidsOnContainer, tempSidsOnDomain);
 
             // sids starts null, so this first step seeds the running set. Each later step combines
             // it with the SIDs that satisfied the next right.
             sids = IntersectSource(result, sids, tempSidsOnContainer);
+            tempSidsOnDomain = null;
             //Right2
             result = result && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, right2OnContainer).IsAllowed(out tempSidsOnContainer) ||
                        AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, right2OnDomain).IsAllowed(out tempSidsOnDomain));
@@ -139,48 +140,56 @@ namespace Zalmevik.SolraFen.API
             tempSidsOnContainer = UnionSource(result, tempSidsOnContainer, tempSidsOnDomain);
 
             sids = IntersectSource(result, sids, tempSidsOnContainer);
+            tempSidsOnDomain = null;
             //Right3
             result = result && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, right3OnContainer).IsAllowed(out tempSidsOnContainer) ||
                        AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, right3OnDomain).IsAllowed(out tempSidsOnDomain));
             tempSidsOnContainer = UnionSource(result, tempSidsOnContainer, tempSidsOnDomain);
 
             sids = IntersectSource(result, sids, tempSidsOnContainer);
+            tempSidsOnDomain = null;
             //Right4
             result = result && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, right4OnContainer).IsAllowed(out tempSidsOnContainer) ||
                        AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, right4OnDomain).IsAllowed(out tempSidsOnDomain));
             tempSidsOnContainer = UnionSource(result, tempSidsOnContainer, tempSidsOnDomain);
 
             sids = IntersectSource(result, sids, tempSidsOnContainer);
+            tempSidsOnDomain = null;
             //Right5
             result = result && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, right5OnContainer).IsAllowed(out tempSidsOnContainer) ||
                        AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, right5OnDomain).IsAllowed(out tempSidsOnDomain));
             tempSidsOnContainer = UnionSource(result, tempSidsOnContainer, tempSidsOnDomain);
 
             sids = IntersectSource(result, sids, tempSidsOnContainer);
+            tempSidsOnDomain = null;
             //Right6
             result = result && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, right6OnContainer).IsAllowed(out tempSidsOnContainer) ||
                        AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, right6OnDomain).IsAllowed(out tempSidsOnDomain));
             tempSidsOnContainer = UnionSource(result, tempSidsOnContainer, tempSidsOnDomain);
 
             sids = IntersectSource(result, sids, tempSidsOnContainer);
+            tempSidsOnDomain = null;
             //Right7
             result = result && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, right7OnContainer).IsAllowed(out tempSidsOnContainer) ||
                        AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, right7OnDomain).IsAllowed(out tempSidsOnDomain));
             tempSidsOnContainer = UnionSource(result, tempSidsOnContainer, tempSidsOnDomain);
 
             sids = IntersectSource(result, sids, tempSidsOnContainer);
+            tempSidsOnDomain = null;
             //Right8
             result = result && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, right8OnContainer).IsAllowed(out tempSidsOnContainer) ||
                        AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, right8OnDomain).IsAllowed(out tempSidsOnDomain));
             tempSidsOnContainer = UnionSource(result, tempSidsOnContainer, tempSidsOnDomain);
 
             sids = IntersectSource(result, sids, tempSidsOnContainer);
+            tempSidsOnDomain = null;
             //Right9
             result = result && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, right9OnContainer).IsAllowed(out tempSidsOnContainer) ||
                        AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, right9OnDomain).IsAllowed(out tempSidsOnDomain));
             tempSidsOnContainer = UnionSource(result, tempSidsOnContainer, tempSidsOnDomain);
 
             sids = IntersectSource(result, sids, tempSidsOnContainer);
+            tempSidsOnDomain = null;
             //Right10
             result = result && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, right10OnContainer).IsAllowed(out tempSidsOnContainer) ||
                        AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, right10OnDomain).IsAllowed(out tempSidsOnDomain));
@@ -195,11 +204,12 @@ namespace Zalmevik.SolraFen.API
                 AccessRight rightOnContainer = AccessRight.WriteProperty("description", QueryScope.Base);
                 AccessRight rightOnDomain = AccessRight.WriteProperty("description", QueryScope.Base);
 
-                // These calls use the overload of IsAllowed without an out argument.
-                // tempSidsOnContainer and tempSidsOnDomain therefore still hold the values from
-                // the Right10 step when they are combined below.
-                result = result && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, rightOnContainer).IsAllowed() ||
-                           AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, rightOnDomain).IsAllowed());
+                // Both temp arrays are cleared first, so a query that does not run contributes no
+                // SIDs when they are combined below.
+                tempSidsOnContainer = null;
+                tempSidsOnDomain = null;
+                result = result && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, rightOnContainer).IsAllowed(out tempSidsOnContainer) ||
+                           AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, rightOnDomain).IsAllowed(out tempSidsOnDomain));
                 tempSidsOnContainer = UnionSource(result, tempSidsOnContainer, tempSidsOnDomain);
 
                 sids = IntersectSource(result, sids, tempSidsOnContainer);
