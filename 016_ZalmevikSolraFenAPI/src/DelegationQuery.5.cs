@@ -118,6 +118,7 @@ namespace Zalmevik.SolraFen.API
             // sids starts as null and is folded with each step's sources. The array reported at
             // the end reflects every right checked, not only the last one.
             sids = IntersectSource(isReadAllowed, sids, sidsFromCnt);
+            sidsFromDC = null;
             // isReadAllowed is carried forward with &&, so once any right fails, no later query
             // runs and the method returns false. Each step still passes the flag to the source
             // helpers, so they can tell whether the step was granted.
@@ -125,15 +126,18 @@ namespace Zalmevik.SolraFen.API
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new[] { writeRdnCtrl }).IsAllowed(out sidsFromDC));
             sidsFromCnt = UnionSource(isReadAllowed, sidsFromCnt, sidsFromDC);
             sids = IntersectSource(isReadAllowed, sids, sidsFromCnt);
+            sidsFromDC = null;
 
             isReadAllowed = isReadAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, computersEntry, new[] { writeCn }).IsAllowed(out sidsFromCnt) ||
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new[] { writeCnCtrl }).IsAllowed(out sidsFromDC));
             sidsFromCnt = UnionSource(isReadAllowed, sidsFromCnt, sidsFromDC);
             sids = IntersectSource(isReadAllowed, sids, sidsFromCnt);
+            sidsFromDC = null;
             isReadAllowed = isReadAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, computersEntry, new[] { keywords }).IsAllowed(out sidsFromCnt) ||
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new[] { keywordsCtrl }).IsAllowed(out sidsFromDC));
             sidsFromCnt = UnionSource(isReadAllowed, sidsFromCnt, sidsFromDC);
             sids = IntersectSource(isReadAllowed, sids, sidsFromCnt);
+            sidsFromDC = null;
             isReadAllowed = isReadAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, computersEntry, new[] { displayName }).IsAllowed(out sidsFromCnt) ||
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new[] { displayNameCtrl }).IsAllowed(out sidsFromDC));
             sidsFromCnt = UnionSource(isReadAllowed, sidsFromCnt, sidsFromDC);
@@ -229,6 +233,7 @@ namespace Zalmevik.SolraFen.API
             // domain sources for one right, then fold that into the running sids.
             sidsFromCnt = UnionSource(isReadAllowed, sidsFromCnt, sidsFromDC);
             sids = IntersectSource(isReadAllowed, sids, sidsFromCnt);
+            sidsFromDC = null;
 
             // && short-circuits here. After the first denied right, the remaining
             // BuildEffectiveQuery calls are skipped, and sidsFromCnt keeps the value from the last
@@ -237,11 +242,13 @@ namespace Zalmevik.SolraFen.API
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "ms-DS-Az-Scope", m_session, resourceDomain, new[] { writeMsDsAppDataCtrl }).IsAllowed(out sidsFromDC));
             sidsFromCnt = UnionSource(isReadAllowed, sidsFromCnt, sidsFromDC);
             sids = IntersectSource(isReadAllowed, sids, sidsFromCnt);
+            sidsFromDC = null;
 
             isReadAllowed = isReadAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, dzScopeEntry, new[] { writeMsDsScopeName }).IsAllowed(out sidsFromCnt) ||
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "ms-DS-Az-Scope", m_session, resourceDomain, new[] { writeMsDsScopeNameCtrl }).IsAllowed(out sidsFromDC));
             sidsFromCnt = UnionSource(isReadAllowed, sidsFromCnt, sidsFromDC);
             sids = IntersectSource(isReadAllowed, sids, sidsFromCnt);
+            sidsFromDC = null;
 
             isReadAllowed = isReadAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, dzScopeEntry, new[] { writeDescription }).IsAllowed(out sidsFromCnt) ||
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "ms-DS-Az-Scope", m_session, resourceDomain, new[] { writeDescriptionCtrl }).IsAllowed(out sidsFromDC));
@@ -342,6 +349,7 @@ namespace Zalmevik.SolraFen.API
             // ObjectOnly and SubtreeOnly rights.
             sidsFromCnt = UnionSource(isReadAllowed, sidsFromCnt, sidsFromDC);
             sids = IntersectSource(isReadAllowed, sids, sidsFromCnt);
+            sidsFromDC = null;
             isReadAllowed = isReadAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, new[] { deleteChild }).IsAllowed(out sidsFromCnt) ||
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new[] { deleteChild }).IsAllowed(out sidsFromDC));
             sidsFromCnt = UnionSource(isReadAllowed, sidsFromCnt, sidsFromDC);
@@ -352,11 +360,11 @@ namespace Zalmevik.SolraFen.API
             if (isLocalUser)
             {
                 AccessRight editDescription = AccessRight.WriteProperty("description", (QueryScope.OneLevel | QueryScope.Subtree));
-                // This step calls IsAllowed() without an out argument, so sidsFromCnt and
-                // sidsFromDC still hold the values from the delete-child step when they are folded
-                // below.
-                isReadAllowed = isReadAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, new[] { editDescription }).IsAllowed() ||
-                    AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new[] { editDescription }).IsAllowed());
+                // This step collects sidsFromCnt and sidsFromDC through out arguments, as the
+                // earlier steps do, before they are folded below.
+                sidsFromDC = null;
+                isReadAllowed = isReadAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, new[] { editDescription }).IsAllowed(out sidsFromCnt) ||
+                    AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new[] { editDescription }).IsAllowed(out sidsFromDC));
                 sidsFromCnt = UnionSource(isReadAllowed, sidsFromCnt, sidsFromDC);
                 sids = IntersectSource(isReadAllowed, sids, sidsFromCnt);
 
