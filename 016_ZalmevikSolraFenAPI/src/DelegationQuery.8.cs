@@ -57,11 +57,12 @@ namespace Zalmevik.SolraFen.API
             }).IsAllowed(out resourceSids));
             // A right counts when granted on the container or on the ms-DS-Az-Task class in the
             // resource domain, so the groups from both sources are merged before narrowing. If the
-            // container query succeeds, the class query is skipped and resourceSids keeps the
-            // value from an earlier step.
+            // container query succeeds, the class query is skipped and resourceSids stays null for
+            // that step.
             configSids = UnionSource(canManage, configSids, resourceSids);
             sids = IntersectSource(canManage, sids, configSids);
 
+            resourceSids = null;
             canManage = canManage && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, taskContainerEntry, new AccessRight[]
             {
                 right3
@@ -72,6 +73,7 @@ namespace Zalmevik.SolraFen.API
             configSids = UnionSource(canManage, configSids, resourceSids);
             sids = IntersectSource(canManage, sids, configSids);
 
+            resourceSids = null;
             canManage = canManage && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, taskContainerEntry, new AccessRight[]
             {
                 right4
@@ -82,6 +84,7 @@ namespace Zalmevik.SolraFen.API
             configSids = UnionSource(canManage, configSids, resourceSids);
             sids = IntersectSource(canManage, sids, configSids);
 
+            resourceSids = null;
             canManage = canManage && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, taskContainerEntry, new AccessRight[]
             {
                 right5
@@ -92,6 +95,7 @@ namespace Zalmevik.SolraFen.API
             configSids = UnionSource(canManage, configSids, resourceSids);
             sids = IntersectSource(canManage, sids, configSids);
 
+            resourceSids = null;
             canManage = canManage && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, taskContainerEntry, new AccessRight[]
             {
                 right6
@@ -219,6 +223,7 @@ namespace Zalmevik.SolraFen.API
             configSids = UnionSource(canManage, configSids, resourceSids);
             sids = IntersectSource(canManage, sids, configSids);
 
+            resourceSids = null;
             canManage = canManage && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, opContainerEntry, new AccessRight[]
             {
                 right3
@@ -229,6 +234,7 @@ namespace Zalmevik.SolraFen.API
             configSids = UnionSource(canManage, configSids, resourceSids);
             sids = IntersectSource(canManage, sids, configSids);
 
+            resourceSids = null;
             canManage = canManage && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, opContainerEntry, new AccessRight[]
             {
                 right4
@@ -239,6 +245,7 @@ namespace Zalmevik.SolraFen.API
             configSids = UnionSource(canManage, configSids, resourceSids);
             sids = IntersectSource(canManage, sids, configSids);
 
+            resourceSids = null;
             canManage = canManage && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, opContainerEntry, new AccessRight[]
             {
                 right5
@@ -249,6 +256,7 @@ namespace Zalmevik.SolraFen.API
             configSids = UnionSource(canManage, configSids, resourceSids);
             sids = IntersectSource(canManage, sids, configSids);
 
+            resourceSids = null;
             canManage = canManage && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, opContainerEntry, new AccessRight[]
             {
                 right6
