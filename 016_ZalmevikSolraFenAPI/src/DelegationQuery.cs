@@ -431,26 +431,29 @@ namespace Zalmevik.SolraFen.API
                 = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, new AccessRight[] { readNotMine }).IsAllowed(out usersSids)
                   || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new AccessRight[] { readSelf }).IsAllowed(out resourceSids);
             // When the container query succeeds, the resource query is skipped and resourceSids
-            // keeps its value from an earlier step, so the union can carry SIDs from a previous
-            // right into this one.
+            // keeps its value, which is cleared after each step, so the union carries no SIDs
+            // from a previous right into this one.
             usersSids = UnionSource(isBasicRightsOk, usersSids, resourceSids);
             // sids starts as null, so the first intersection decides the starting set of granting
             // identities, and each later step narrows it to identities shared with this right.
             sids = IntersectSource(isBasicRightsOk, sids, usersSids);
 
-            // Once isBasicRightsOk is false, neither query runs and usersSids and resourceSids
-            // keep the values from the previous step.
+            // Once isBasicRightsOk is false, neither query runs and usersSids keeps the value
+            // from the previous step.
+            resourceSids = null;
             isBasicRightsOk = isBasicRightsOk
                      && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, new AccessRight[] { writeNotMineRdn }).IsAllowed(out usersSids)
                          || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new AccessRight[] { writeSelfRdn }).IsAllowed(out resourceSids));
             usersSids = UnionSource(isBasicRightsOk, usersSids, resourceSids);
             sids = IntersectSource(isBasicRightsOk, sids, usersSids);
+            resourceSids = null;
 
             isBasicRightsOk = isBasicRightsOk
                     && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, new AccessRight[] { writeNotMineCn }).IsAllowed(out usersSids)
                         || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new AccessRight[] { writeSelfCn }).IsAllowed(out resourceSids));
             usersSids = UnionSource(isBasicRightsOk, usersSids, resourceSids);
             sids = IntersectSource(isBasicRightsOk, sids, usersSids);
+            resourceSids = null;
 
             isBasicRightsOk = isBasicRightsOk
                    && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, new AccessRight[] { writeNotMinekeyword }).IsAllowed(out usersSids)
@@ -461,11 +464,11 @@ namespace Zalmevik.SolraFen.API
             // if isLocalUser is true, should check if the user is allowed to write to description for itself.
             if (isLocalUser)
             {
-                // These queries call IsAllowed without an out argument, so usersSids and
-                // resourceSids are not refreshed and the union below reuses the sets from the
-                // keywords step.
-                isBasicRightsOk = isBasicRightsOk && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, new AccessRight[] { AccessRight.WriteProperty("description", QueryScope.Base) }).IsAllowed()
-                                                              || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new AccessRight[] { AccessRight.WriteProperty("description", QueryScope.Base) }).IsAllowed());
+                // These queries collect the description SIDs into usersSids and resourceSids,
+                // which are combined below.
+                resourceSids = null;
+                isBasicRightsOk = isBasicRightsOk && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, usersEntry, new AccessRight[] { AccessRight.WriteProperty("description", QueryScope.Base) }).IsAllowed(out usersSids)
+                                                              || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, new AccessRight[] { AccessRight.WriteProperty("description", QueryScope.Base) }).IsAllowed(out resourceSids));
                 usersSids = UnionSource(isBasicRightsOk, usersSids, resourceSids);
                 sids = IntersectSource(isBasicRightsOk, sids, usersSids);
             }
