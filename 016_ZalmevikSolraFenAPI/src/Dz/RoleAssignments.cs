@@ -583,6 +583,7 @@ namespace Zalmevik.SolraFen.API.Dz
             {
                 Scope scope = RoleAssignments.GetComputerRoleScope(mz);
                 AssignmentFilter filter = store.GetAssignmentFilter().InScope(scope);
+                asgns = Create(filter);
             }
 
             return asgns;
