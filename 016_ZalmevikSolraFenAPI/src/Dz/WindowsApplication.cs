@@ -851,9 +851,9 @@ namespace Zalmevik.SolraFen.API.Dz
                 Description = description;
             }
 
-            // A filter that is empty after resolving is treated as a legacy document. This works
-            // because applicationFilter stays null unless a filter element exists.
-            if (applicationFilter == null)
+            // A filter that is empty after resolving is treated as a legacy document, whether or
+            // not a filter element exists.
+            if (string.IsNullOrEmpty(applicationFilter))
             {
                 bool legacyMatchCase = matchCase != null && matchCase.Value;
                 SetLegacyValues(command, args, path, legacyMatchCase);
