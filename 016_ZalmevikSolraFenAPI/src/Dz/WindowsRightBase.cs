@@ -235,8 +235,8 @@ namespace Zalmevik.SolraFen.API.Dz
                     {
                         m_sids.Add(new SecurityIdentifier(gSid));
                     }
-                    // Loaded groups set the type to Self rather than Group.
-                    m_runasType = WindowsRunAsType.Self;
+                    // Loaded groups set the type to Group.
+                    m_runasType = WindowsRunAsType.Group;
                 }
                 else
                 {
