@@ -31,7 +31,7 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
             // back to the starting zone stops here and does not loop.
             seenIds.Add(string.Format("{0}@{1}", zone.Id, DirectoryServices.GetDomainNameFromDN(zone.Dn)));
             // The walk climbs one parent at a time and ends at a zone with no ParentId, at a
-            // ParentId that matches the starting zone's key, or when a parent cannot be found.
+            // ParentId that matches the key of a zone already visited, or when a parent cannot be found.
             while (node != null && !string.IsNullOrEmpty(node.Zone.ParentId) && !seenIds.Contains(node.Zone.ParentId))
             {
                 string errorMessage;
@@ -56,6 +56,7 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
                     node.Parent = newParent;
                     newParent.ChildZones.Add(node);
                     node = newParent;
+                    seenIds.Add(string.Format("{0}@{1}", newParent.Zone.Id, DirectoryServices.GetDomainNameFromDN(newParent.Zone.Dn)));
                 }
                 else
                 {
@@ -811,6 +812,15 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
                     // with the current node as its top.
                     if (parent != null)
                     {
+                        ZoneTreeNode cachedParent;
+                        if (effUserSearcher.InternalCache.Zones.TryGetValue(parent.Id, out cachedParent)
+                                && cachedParent != null)
+                        {
+                            node.Parent = cachedParent;
+                            cachedParent.ChildZones.Add(node);
+                            break;
+                        }
+
                         var newParent = new ZoneTreeNode(effUserSearcher, parent, ZoneTreeNodeType.UserAncestor);
 
                         node.Parent = newParent;
@@ -818,6 +828,7 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
 
                         effUserSearcher.InternalCache.Zones.Add(newParent);
                         node = newParent;
+                        seenIds.Add(string.Format("{0}@{1}", newParent.Zone.Id, DirectoryServices.GetDomainNameFromDN(newParent.Zone.Dn)));
                     }
                     else
                     {
@@ -836,7 +847,7 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
         {
             var zonesToDelete = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var compsToDelete = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var pendingComps = new Dictionary<System.Security.Principal.SecurityIdentifier, ManagedComputerInfo>();
+            var pendingComps = new Dictionary<System.Security.Principal.SecurityIdentifier, List<ManagedComputerInfo>>();
             var sidResolve = new SidsResolve(effUserSearcher.Session, ComputerInfo.RequiredAttributes);
             foreach (var item in effUserSearcher.InternalCache.ManagedComputers.GetComputersGroupByZone())
             {
@@ -870,10 +881,16 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
                         // again.
                         if (!effUserSearcher.InternalCache.AdComputers.TryGetValue(comp.ComputerSid, out compObj))
                         {
-                            sidResolve.AddSid(comp.ComputerSid);
-                            // Dictionary.Add throws when the same SID is queued twice, so each
-                            // pending computer must carry a distinct SID.
-                            pendingComps.Add(comp.ComputerSid, comp);
+                            // Computers that share a SID are grouped, so the SID is queued once.
+                            List<ManagedComputerInfo> pendingList;
+                            if (!pendingComps.TryGetValue(comp.ComputerSid, out pendingList))
+                            {
+                                sidResolve.AddSid(comp.ComputerSid);
+                                pendingList = new List<ManagedComputerInfo>();
+                                pendingComps.Add(comp.ComputerSid, pendingList);
+                            }
+
+                            pendingList.Add(comp);
                         }
                     }
                 }
@@ -891,7 +908,10 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
                         // An unresolved or unreadable SID is cached as empty so later lookups skip
                         // it, and its computer is dropped.
                         effUserSearcher.InternalCache.AdComputers.AddEmpty(res.Sid);
-                        compsToDelete.Add(pendingComps[res.Sid].ContainerDn);
+                        foreach (var pendingComp in pendingComps[res.Sid])
+                        {
+                            compsToDelete.Add(pendingComp.ContainerDn);
+                        }
                         continue;
                     }
 
@@ -899,7 +919,10 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
                     if (compObj == null)
                     {
                         effUserSearcher.InternalCache.AdComputers.AddEmpty(res.Sid);
-                        compsToDelete.Add(pendingComps[res.Sid].ContainerDn);
+                        foreach (var pendingComp in pendingComps[res.Sid])
+                        {
+                            compsToDelete.Add(pendingComp.ContainerDn);
+                        }
                         continue;
                     }
 
