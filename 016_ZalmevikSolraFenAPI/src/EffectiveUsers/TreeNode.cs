@@ -360,8 +360,14 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
 			// inheritance.
 			foreach (var item in EffectiveLocalGroupProfiles.Where(p =>
 				!p.Value.IsComplete ||
-				p.Value.ProfileState != null && p.Value.ProfileState == GroupProfileState.Remove).Select(p => p.Key).ToList())
-				EffectiveLocalGroupProfiles.Remove(item);
+				p.Value.ProfileState != null && p.Value.ProfileState == GroupProfileState.Remove).ToList())
+			{
+				EffectiveLocalGroupProfiles.Remove(item.Key);
+				if (item.Value.Gid != null &&
+					EffectiveLocalGroupProfilesByGid.TryGetValue(item.Value.Gid.Value, out var byGid) &&
+					ReferenceEquals(byGid, item.Value))
+					EffectiveLocalGroupProfilesByGid.Remove(item.Value.Gid.Value);
+			}
 		}
 
 		public virtual void Clear()
