@@ -352,19 +352,27 @@ namespace Zalmevik.SolraFen.API
       }
 
       /// <summary>
-      /// m_permission is not restored here, so on a deserialized instance the permission-based
-      /// properties and ToString throw NullReferenceException.
+      /// m_permission is not restored here; the sid and the permission values written by
+      /// GetObjectData are read back into fields used by the permission-based properties.
       /// </summary>
-      protected DelegationException(SerializationInfo info, StreamingContext context) : base(info, context) { }
+      protected DelegationException(SerializationInfo info, StreamingContext context) : base(info, context)
+      {
+         m_sid = info.GetString("m_sid");
+         m_accessMask = (AccessMask)info.GetValue("AccessMask", typeof(AccessMask));
+         m_accessMode = (AccessMode)info.GetValue("AccessMode", typeof(AccessMode));
+         m_inheritFlags = (InheritFlags)info.GetValue("InheritFlag", typeof(InheritFlags));
+         m_objectTypeGuid = (Guid)info.GetValue("ObjectTypeGuid", typeof(Guid));
+         m_inheritObjectTypeGuid = (Guid)info.GetValue("InheritObjectTypeGuid", typeof(Guid));
+      }
 
       /// <summary>
       /// Permission's access mask which associated with the exception
       /// </summary>
       public AccessMask AccessMask
       {
-         // The permission properties below read through m_permission, so each one requires the
-         // permission passed to the constructor to be non-null.
-         get { return m_permission.AccessMask; }
+         // The permission properties below read through m_permission, or through the restored
+         // values when the instance was deserialized.
+         get { return m_permission != null ? m_permission.AccessMask : m_accessMask; }
       }
 
       /// <summary>
@@ -372,7 +380,7 @@ namespace Zalmevik.SolraFen.API
       /// </summary>
       public AccessMode AccessMode
       {
-         get { return m_permission.AccessMode; }
+         get { return m_permission != null ? m_permission.AccessMode : m_accessMode; }
       }
 
       /// <summary>
@@ -380,7 +388,7 @@ namespace Zalmevik.SolraFen.API
       /// </summary>
       public InheritFlags InheritFlag
       {
-         get { return m_permission.InheritFlags; }
+         get { return m_permission != null ? m_permission.InheritFlags : m_inheritFlags; }
       }
 
       /// <summary>
@@ -388,7 +396,7 @@ namespace Zalmevik.SolraFen.API
       /// </summary>
       public Guid ObjectTypeGuid
       {
-         get { return m_permission.ObjectTypeGuid; }
+         get { return m_permission != null ? m_permission.ObjectTypeGuid : m_objectTypeGuid; }
       }
 
       /// <summary>
@@ -396,7 +404,7 @@ namespace Zalmevik.SolraFen.API
       /// </summary>
       public Guid InheritObjectTypeGuid
       {
-         get { return m_permission.InheritObjectTypeGuid; }
+         get { return m_permission != null ? m_permission.InheritObjectTypeGuid : m_inheritObjectTypeGuid; }
       }
 
       /// <summary>
@@ -448,5 +456,10 @@ namespace Zalmevik.SolraFen.API
 
       private string m_sid;
       private IPermission m_permission;
+      private AccessMask m_accessMask;
+      private AccessMode m_accessMode;
+      private InheritFlags m_inheritFlags;
+      private Guid m_objectTypeGuid;
+      private Guid m_inheritObjectTypeGuid;
    }
 }
