@@ -118,7 +118,7 @@ namespace Zalmevik.SolraFen.API
             // The SearchResult is from GC searching and only the partial attributes are cached on it
             // Getting SfuVersion may need to query the whole DirectoryEntry
             if (m_version == SfuVersion.Unknown)
-                m_de = result.GetDirectoryEntry();
+                m_de = InternalDirectoryEntry;
 
             values = result.GetProperties(ATTRIBUTE_DOMAIN);
             m_nisDomain = (values != null && values.Count > 0) ? values[0] as string : null;
@@ -321,7 +321,7 @@ namespace Zalmevik.SolraFen.API
                 SearchResult result = ds.FindOne();
                 if (result != null)
                 {
-                    sfuProfile = new GroupSfuProfile(zone.Cims, result.GetDirectoryEntry());
+                    sfuProfile = new GroupSfuProfile(zone.Cims, DirectoryServices.GetDirectoryEntry(zone.Cims.GcToLdap(result.Path), zone.Cims.UserName, zone.Cims.Password));
                 }
             }
             return sfuProfile;
