@@ -537,11 +537,13 @@ namespace Zalmevik.SolraFen.API.Import
             {
                 WorkerThread.RethrowTerminationException(ex);
                 Trace.Error("Failed checking status of a pending imported group", ex);
+                statusType = StatusType.Conflict;
+                statusInfo.Add(String.Format("Failed checking status of the group: {0}", ex.Message));
             }
             finally
             {
                 // Unknown means no check raised anything, so it becomes Ready; a caught exception
-                // also ends here and reports whatever status was reached before it.
+                // is reported as a Conflict with its message.
                 status = (StatusType.Unknown == statusType) ? StatusType.Ready : statusType;
                 statusDesc = (0 == statusInfo.Count) ? "Ready to import."
                              : String.Join("\n", statusInfo.ToArray());
