@@ -635,6 +635,8 @@ namespace Zalmevik.SolraFen.API.Import
             {
                 WorkerThread.RethrowTerminationException(e);
                 Trace.Error("Failed checking status of a pending imported user", e);
+                newStatus = StatusType.Conflict;
+                messages.Add("Failed checking status: " + e.Message);
             }
             finally
             {
