@@ -28,14 +28,14 @@ namespace Zalmevik.SolraFen.API
             if(isSfu)
             {
                 profile.m_managedBy = DirectoryServices.GetDNFromLdapPath(result.Path);
-                profile.m_dn = result.Path;
+                profile.m_dn = DirectoryServices.GetDNFromLdapPath(result.Path);
             }
             else
             {
                 ResultPropertyValueCollection managedBy = DirectoryEntryEx.GetProperties(result, "managedBy");
                 CimsData data = new CimsData((ICollection)DirectoryEntryEx.GetProperties(result, "keywords"));
                 profile.m_parentLink = data["parentLink"].Value as string;
-                profile.m_dn = result.Path;
+                profile.m_dn = DirectoryServices.GetDNFromLdapPath(result.Path);
                 // managedBy is optional, so ManagedBy stays null when the attribute is absent or
                 // empty.
                 if(managedBy != null && managedBy.Count > 0)
