@@ -393,7 +393,7 @@ namespace Zalmevik.SolraFen.API
                                 if (operationStore != null)
                                 {
                                     Azman.Operation op = Azman.Operation.Open(operationStore, result);
-                                    if (op != null)
+                                    if (op != null && MatchesPamSshType(op))
                                     {
                                         yield return GetRight(op);
                                     }
@@ -535,6 +535,22 @@ namespace Zalmevik.SolraFen.API
             }
 
             return this;
+        }
+
+        /// <summary>
+        /// Returns false when a PAM/SSH-range operation is of a kind not selected by the type filter.
+        /// </summary>
+        private bool MatchesPamSshType(Azman.Operation operation)
+        {
+            int operationId = operation.OperationId;
+            if ((operationId < MIN_PAM_SSH_OPERATION_ID) || (operationId > MAX_PAM_SSH_OPERATION_ID))
+            {
+                return true;
+            }
+            string value = string.Empty;
+            operation.ApplicationData.TryGetValue(APPDATA_NAME, out value);
+            bool isSsh = !string.IsNullOrEmpty(value) && value.StartsWith("dzssh-", StringComparison.OrdinalIgnoreCase);
+            return isSsh ? (m_type & RightTypes.SSH) == RightTypes.SSH : (m_type & RightTypes.PAM) == RightTypes.PAM;
         }
 
         /// <summary>
