@@ -164,7 +164,7 @@ namespace Zalmevik.SolraFen.API.Searcher
             // enumeration searches again.
             if (m_zone != null)
             {
-                return GetEffectiveGroupUnixProfiles(new Dictionary<string, IHierarchicalGroup>(), new HashSet<string>());
+                return GetEffectiveGroupUnixProfiles(null, null);
             }
             else if (m_hComputer != null)
             {
@@ -213,6 +213,7 @@ namespace Zalmevik.SolraFen.API.Searcher
             while (hzone != null && !hasVisited.Contains(hzone.ID))
             {
                 DirectorySearcherEx searcher = null;
+                SearchResultCollection results = null;
 
                 try
                 {
@@ -243,7 +244,8 @@ namespace Zalmevik.SolraFen.API.Searcher
 
                         searcher.SearchFilter = searchFilter;
 
-                        foreach (SearchResult result in searcher.FindAll())
+                        results = searcher.FindAll();
+                        foreach (SearchResult result in results)
                         {
                             SfuGroupUnixProfile profile = new SfuGroupUnixProfile(hzone.Cims, result);
 
@@ -316,7 +318,8 @@ namespace Zalmevik.SolraFen.API.Searcher
                             searcher.SearchScope = SearchScope.OneLevel;
                             searcher.SearchFilter = filter;
 
-                            foreach (SearchResult result in searcher.FindAll())
+                            results = searcher.FindAll();
+                            foreach (SearchResult result in results)
                             {
                                 GroupUnixProfile profile = new GroupUnixProfile(hzone.Cims, hzone, null, result);
                                 CimsData data = new CimsData(result.Properties["keywords"]);
@@ -370,6 +373,12 @@ namespace Zalmevik.SolraFen.API.Searcher
                 }
                 finally
                 {
+                    if (results != null)
+                    {
+                        results.Dispose();
+                        results = null;
+                    }
+
                     if (searcher != null)
                     {
                         searcher.Dispose();
