@@ -156,7 +156,7 @@ namespace Zalmevik.SolraFen.API.Searcher
             // computer path is used only when no zone was given.
             if (m_zone != null)
             {
-                return GetEffectiveUserUnixProfiles(new Dictionary<string, IHierarchicalUser>(), new HashSet<string>());
+                return GetEffectiveUserUnixProfiles(null, null);
             }
 
             if (m_hComputer != null)
@@ -186,7 +186,7 @@ namespace Zalmevik.SolraFen.API.Searcher
         /// <returns></returns>
         private IEnumerable<IHierarchicalUser> GetEffectiveUserUnixProfiles(Dictionary<string, IHierarchicalUser> profiles, HashSet<string> hasChecked)
         {
-            // The callers always pass collections. These fallbacks only guard against null.
+            // The zone path passes null, so each enumeration starts with fresh collections.
             if (profiles == null)
             {
                 profiles = new Dictionary<string, IHierarchicalUser>();
@@ -207,6 +207,7 @@ namespace Zalmevik.SolraFen.API.Searcher
             while (hzone != null && !hasVisited.Contains(hzone.ID))
             {
                 DirectorySearcherEx searcher = null;
+                SearchResultCollection results = null;
                 try
                 {
                     if (hzone.IsSFU)
@@ -238,7 +239,8 @@ namespace Zalmevik.SolraFen.API.Searcher
 
                         searcher.SearchFilter = searchFilter;
 
-                        foreach (SearchResult result in searcher.FindAll())
+                        results = searcher.FindAll();
+                        foreach (SearchResult result in results)
                         {
                             SfuUserUnixProfile profile = new SfuUserUnixProfile(hzone.Cims, result);
 
@@ -307,7 +309,8 @@ namespace Zalmevik.SolraFen.API.Searcher
                             searcher.SearchScope = SearchScope.OneLevel;
                             searcher.SearchFilter = searchFilter;
 
-                            foreach (SearchResult result in searcher.FindAll())
+                            results = searcher.FindAll();
+                            foreach (SearchResult result in results)
                             {
                                 UserUnixProfile profile = new UserUnixProfile(hzone.Cims, (Zone)hzone, null, result);
 
@@ -382,6 +385,12 @@ namespace Zalmevik.SolraFen.API.Searcher
                 }
                 finally
                 {
+                    if (results != null)
+                    {
+                        results.Dispose();
+                        results = null;
+                    }
+
                     if (searcher != null)
                     {
                         searcher.Dispose();
