@@ -275,15 +275,15 @@ namespace Zalmevik.SolraFen.API.Searcher
             {
                 required_attributes.Add(attr);
             }
-            foreach (String attr in Zalmevik.SolraFen.API.DALRIVIK30.UserUnixProfile.REQUIRED_ATTRIBUTES)
+            foreach (String attr in Zalmevik.SolraFen.API.DALRIVIK30.GroupUnixProfile.REQUIRED_ATTRIBUTES)
             {
                 required_attributes.Add(attr);
             }
-            foreach (String attr in Zalmevik.SolraFen.API.DALRIVIK50.UserUnixProfile.REQUIRED_ATTRIBUTES)
+            foreach (String attr in Zalmevik.SolraFen.API.DALRIVIK50.GroupUnixProfile.REQUIRED_ATTRIBUTES)
             {
                 required_attributes.Add(attr);
             }
-            foreach (String attr in User.RequiredAttributes)
+            foreach (String attr in Group.RequiredAttributes)
             {
                 required_attributes.Add(attr);
             }
