@@ -201,7 +201,7 @@ namespace Zalmevik.SolraFen.API.Searcher
             else
             {
                 // check computer zone container
-                if (m_hComputer != null && m_hComputer.GetLocalUsersContainer() == null)
+                if (m_hComputer != null && m_container == null)
                     yield break;
                 // first search assiged zone or domain zone
                 if (!String.IsNullOrEmpty(m_zoneDomain))
