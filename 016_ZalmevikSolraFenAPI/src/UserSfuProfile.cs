@@ -168,7 +168,7 @@ namespace Zalmevik.SolraFen.API
             m_version = GetSfuVersion(result);
             if( m_version == SfuVersion.Unknown )
             {
-                m_de = result.GetDirectoryEntry();
+                m_de = this.InternalDirectoryEntry;
             }
 
             col = DirectoryEntryEx.GetProperties(result, ATTRIBUTE_DOMAIN);
