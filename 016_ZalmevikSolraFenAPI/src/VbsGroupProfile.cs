@@ -297,7 +297,7 @@ namespace Zalmevik.SolraFen.API
         /// </summary>
         public bool IsEffectiveNameDefined
         {
-            get { return !m_ishierarchical || ((IHierarchicalGroup)Profile).IsEffectiveGidDefined; }
+            get { return !m_ishierarchical || ((IHierarchicalGroup)Profile).IsEffectiveNameDefined; }
         }
 
         public bool IsEffectiveGidDefined
