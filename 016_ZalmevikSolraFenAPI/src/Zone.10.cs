@@ -277,7 +277,7 @@ namespace Zalmevik.SolraFen.API
                     if (m_itr == null)
                     {
                         SearchResultCollection rc = SearchDc();
-                        m_itr = (rc != null) ? rc.GetEnumerator() : null;
+                        m_itr = (rc != null) ? rc.GetEnumerator() : new object[0].GetEnumerator();
                     }
 
                     // Search and lookup failures on one result are logged and skipped, so the loop
