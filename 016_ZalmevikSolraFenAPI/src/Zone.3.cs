@@ -66,7 +66,7 @@ namespace Zalmevik.SolraFen.API
 			// covers every requested SID.
 			Func<string, ISearchFilter> GetFilter = (sid) =>
 			{
-				return SearchFilter.Contains("objectSid", sid);
+				return SearchFilter.EqualityMatch("objectSid", sid);
 			};
 
 			// An empty array is not rejected; it builds an OR with no clauses.
