@@ -529,40 +529,16 @@ namespace Zalmevik.SolraFen.API
         #region IsChild status
 
         /// <summary>
-        /// Determine whether the zone is a child zone
-        ///
-        /// If its parentLink is empty, the zones whose description refers to
-        /// the current zone as parent are searched
+        /// Determine whether the zone is a child zone, that is, whether it has a parent link.
+        /// Zones whose description refers to this zone as parent are its children, so they do
+        /// not make it a child.
         /// </summary>
         public bool IsChild
         {
             get
             {
                 AssertNGZone("IsChild");
-                bool isChildZone = String.IsNullOrEmpty(Data[ATTRIBUTE_PARENT_LINK].Value as string);
-                if (isChildZone)
-                {
-                    string parentLink = Zone.GetParentLinkFromDirectoryEntry(this.GetDirectoryEntry());
-                    string parentLinkInDescription = String.Format(CultureInfo.InvariantCulture, "{0}:{1}", ATTRIBUTE_PARENT_LINK, parentLink);
-
-                    using (DirectorySearcherEx zoneSearcher = new DirectorySearcherEx(m_cims.Server, m_cims.UserName, m_cims.Password))
-                    {
-                        // The description search targets zones of the two version strings below
-                        // only.
-                        zoneSearcher.Target = DirectorySearcherEx.TargetType.DC; // no need to search GC
-                        zoneSearcher.SearchScope = SearchScope.Subtree;
-                        zoneSearcher.SearchFilter = SearchFilter.And(
-                            SearchFilter.Or(
-                                SearchFilter.EqualityMatch(ADOBJECT_ATTRIBUTE_SCHEMA_VERSION, DALRIVIK50_RFC2307_VERSION_STRING),
-                                SearchFilter.EqualityMatch(ADOBJECT_ATTRIBUTE_SCHEMA_VERSION, DALRIVIK50_VERSION_STRING)
-                                ),
-                            SearchFilter.EqualityMatch("description", parentLinkInDescription)
-                            );
-                        isChildZone = (zoneSearcher.FindOne() != null);
-                    }
-                }
-
-                return !isChildZone;
+                return !String.IsNullOrEmpty(Data[ATTRIBUTE_PARENT_LINK].Value as string);
             }
         }
 
