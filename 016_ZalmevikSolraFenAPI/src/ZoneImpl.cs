@@ -68,6 +68,8 @@ namespace Zalmevik.SolraFen.API
          {
             //Add computer to zone.
             computer = AddComputerToZone(compEntry, force, supportRodc);
+            if (computer == null)
+               throw new ApplicationException("The computer has joined to zone already.");
             cnEntry = computer.GetDirectoryEntry();
 
             //Retrieve computer profile entry
