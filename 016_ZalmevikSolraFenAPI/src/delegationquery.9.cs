@@ -65,6 +65,7 @@ namespace Zalmevik.SolraFen.API
             // what sids holds when the method returns.
             sids = IntersectSource(addRight, sids, sids_1);
 
+            sids_2 = null;
             // check nismap rdn read right
             // check NisMap Class-Store Child rdn read right
             addRight = addRight &&
@@ -76,6 +77,7 @@ namespace Zalmevik.SolraFen.API
             sids_1 = UnionSource(addRight, sids_1, sids_2);
             sids = IntersectSource(addRight, sids, sids_1);
 
+            sids_2 = null;
             // check nismap rdn write right
             // check NisMap Class-Store Child rdn write right
             addRight = addRight &&
@@ -87,6 +89,7 @@ namespace Zalmevik.SolraFen.API
             sids_1 = UnionSource(addRight, sids_1, sids_2);
             sids = IntersectSource(addRight, sids, sids_1);
 
+            sids_2 = null;
             // check nismap cn read right
             // check NisMap Class-Store Child cn read right
             addRight = addRight &&
@@ -98,6 +101,7 @@ namespace Zalmevik.SolraFen.API
             sids_1 = UnionSource(addRight, sids_1, sids_2);
             sids = IntersectSource(addRight, sids, sids_1);
 
+            sids_2 = null;
             // check nismap cn write right
             // check NisMap Class-Store Child cn write right
             addRight = addRight &&
@@ -205,11 +209,12 @@ namespace Zalmevik.SolraFen.API
                         new AccessRight[] { generalReadRight1 }).IsAllowed(out sids_1) ||
                     AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Class-Store", m_session, resourceDomain,
                         new AccessRight[] { generalReadRight2 }).IsAllowed(out sids_2);
-            // As with the add check, || can leave sids_2 unchanged from an earlier step when the
-            // object query succeeds.
+            // As with the add check, || can leave sids_2 unassigned when the object query
+            // succeeds, so it is reset before each later step.
             sids_1 = UnionSource(modifyRight, sids_1, sids_2);
             sids = IntersectSource(modifyRight, sids, sids_1);
 
+            sids_2 = null;
             // check Container description write right and class store description write right
             modifyRight = modifyRight && 
                 (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, nismapsEntry,
@@ -219,6 +224,7 @@ namespace Zalmevik.SolraFen.API
             sids_1 = UnionSource(modifyRight, sids_1, sids_2);
             sids = IntersectSource(modifyRight, sids, sids_1);
             
+            sids_2 = null;
             // check Container adminDescription write right and class store adminDescription write right
             modifyRight = modifyRight &&
                 (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, nismapsEntry,
@@ -228,6 +234,7 @@ namespace Zalmevik.SolraFen.API
             sids_1 = UnionSource(modifyRight, sids_1, sids_2);
             sids = IntersectSource(modifyRight, sids, sids_1);
             
+            sids_2 = null;
             // check Container wWWHomePage write right and class store wWWHomePage write right
             modifyRight = modifyRight &&
                 (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, nismapsEntry,
@@ -371,11 +378,12 @@ namespace Zalmevik.SolraFen.API
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "ms-DS-Az-Scope", m_session, resourceDomain,
                     new AccessRight[] { roleGeneralReadRightBase }).IsAllowed(out sids_2));
             // When the object query succeeds, || skips the class query. sids_2 is then still null
-            // at this first step, but may be stale at later steps.
+            // at this first step, and it is reset before each later step.
             sids_1 = UnionSource(modifyRight, sids_1, sids_2);
             sids = IntersectSource(modifyRight, sids, sids_1);
 
 
+            sids_2 = null;
             // check Role application data write right
             modifyRight = modifyRight &&
                 (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, dzAppEntry, new AccessRight[] { roleAppDataWriteRightBase }).IsAllowed(out sids_1)||
@@ -384,6 +392,7 @@ namespace Zalmevik.SolraFen.API
             sids_1 = UnionSource(modifyRight, sids_1, sids_2);
             sids = IntersectSource(modifyRight, sids, sids_1);
 
+            sids_2 = null;
             // check Role name write right and role name write right
             modifyRight = modifyRight &&
                 (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, dzAppEntry, new AccessRight[] { roleNameWriteRightBase }).IsAllowed(out sids_1) ||
@@ -392,6 +401,7 @@ namespace Zalmevik.SolraFen.API
             sids_1 = UnionSource(modifyRight, sids_1, sids_2);
             sids = IntersectSource(modifyRight, sids, sids_1);
 
+            sids_2 = null;
             //check DZScope description write right
             modifyRight = modifyRight &&
                 (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, dzAppEntry, new AccessRight[] { roleDescriptionWriteRightBase }).IsAllowed(out sids_1) ||
