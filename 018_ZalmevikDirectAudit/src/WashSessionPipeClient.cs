@@ -256,9 +256,9 @@ namespace Zalmevik.DirectAudit
 
         private void CreateClient()
         {
-            // "." means the local machine. The Impersonation level lets the helper act under this
-            // service's identity while serving requests.
-            m_namedPipeClientStream = new NamedPipeClientStream(".", m_pipeName, PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.Impersonation);
+            // "." means the local machine. The Identification level lets the helper identify this
+            // service but not act under its identity.
+            m_namedPipeClientStream = new NamedPipeClientStream(".", m_pipeName, PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.Identification);
         }
 
         private void WriteData(byte[] data)
