@@ -113,6 +113,7 @@ namespace Zalmevik.DirectAudit
 		{
 			this.CanHandleSessionChangeEvent = true;
 			this.CanStop = false;
+			this.CanShutdown = true;
 			this.ServiceName = "wdad";
 		}
 	}
