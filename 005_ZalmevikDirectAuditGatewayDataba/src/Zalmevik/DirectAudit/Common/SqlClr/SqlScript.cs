@@ -1114,7 +1114,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
             }
             else if (pi.ParameterType == Type.GetType("System.Byte") || pi.ParameterType == Type.GetType("System.Byte&"))
             {
-                t = SqlDbType.VarBinary;
+                t = SqlDbType.TinyInt;
             }
             else if (pi.ParameterType == typeof(byte[]) || pi.ParameterType == typeof(SqlBinary) || pi.ParameterType == Type.GetType("System.Byte[]&"))
             {
