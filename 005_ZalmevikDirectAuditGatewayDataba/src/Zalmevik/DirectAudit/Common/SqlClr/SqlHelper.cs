@@ -184,7 +184,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
                     // Fractional seconds are dropped and no culture or time zone is applied: a
                     // value of 3:04:05.678 PM on the 9th of March becomes 'yyyy-03-09T15:04:05'
                     // with the year filled in.
-                    builder.Append(" '" + ((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss") + "' ");
+                    builder.Append(" '" + ((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) + "' ");
                 }
                 else
                 {
