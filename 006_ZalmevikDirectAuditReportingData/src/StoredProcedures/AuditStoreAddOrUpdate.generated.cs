@@ -9,8 +9,8 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
 		/// <summary>
 		/// The record is keyed by guid, and the guid is never updated once the row exists. Name,
 		/// the two trusted flags and auditServerDatabaseId are overwritten on every call for an
-		/// existing guid. After an insert, id returns the new identity value. For any other outcome
-		/// it stays -1.
+		/// existing guid. After an insert or an update, id returns the identity value of the row. For
+		/// any other outcome it stays -1.
 		/// </summary>
 		[Common.SqlClr.StoredProcedure(ExecuteAs = System.Security.Principal.WellKnownSidType.LocalSystemSid, ExecuteBy="reportingengine")]
 		public static void StoredProcedure(System.String clientVersion, System.Guid guid, System.String name, System.Boolean trustedAgentEnabled, System.Boolean trustedCollectorEnabled, System.Int32 auditServerDatabaseId, out System.Int32 id, out System.Int32 count)
@@ -25,9 +25,8 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
 			count = new System.Int32();
 
 			// The order of the trailing SETs matters. @@ROWCOUNT is captured first, because SET
-			// itself resets @@ROWCOUNT. SCOPE_IDENTITY() is read second and still reflects the
-			// last identity insert in this scope. For example, on an insert the outputs are
-			// Count=1 and Id=the new key.
+			// itself resets @@ROWCOUNT. Id is read second, from the row with the guid. For example,
+			// on an insert the outputs are Count=1 and Id=the new key.
 			string sql = Build
 			(
 				"IF NOT EXISTS(SELECT", ReportingDatabase.Tables.AuditStore.Guid, "FROM", typeof(ReportingDatabase.Tables.AuditStore), "WHERE", ReportingDatabase.Tables.AuditStore.Guid, "=", Variables.Guid, ")", "BEGIN",
@@ -60,7 +59,9 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
 					"WHERE", ReportingDatabase.Tables.AuditStore.Guid, "=", Variables.Guid, 
 				"END",
 				"SET", Variables.Count, "=@@ROWCOUNT",
-				"SET", Variables.Id, "=SCOPE_IDENTITY()"
+				"SELECT", Variables.Id, "=$IDENTITY",
+				"FROM", typeof(ReportingDatabase.Tables.AuditStore),
+				"WHERE", ReportingDatabase.Tables.AuditStore.Guid, "=", Variables.Guid
 			);
 
 			// Create command
@@ -99,9 +100,8 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
 				// Get the identity if target is inserted
 				if (count > 0)
 				{
-					// Count is 1 on an update as well as on an insert. In the update case,
-					// SCOPE_IDENTITY() has no insert in this batch to report and returns NULL.
-					// Whether id then keeps -1 depends on how GetValue handles NULL.
+					// Count is 1 on an update as well as on an insert; in both cases Id holds the
+					// identity of the row with the guid.
 					Common.SqlClr.SqlHelper.GetValue(command, Variables.Id, ref id);
 
 				}
