@@ -50,6 +50,12 @@ namespace Zalmevik.DirectAudit.Databases.Tests
         }
 
         [Fact]
+        public void MultiValueStringStartingWithAnEscapedDelimiterSplitsOnTheOthers()
+        {
+            Assert.Equal(new[] { ",a", "b" }, AuditTrailUtils.splitStringValues(@"\,a,b", ','));
+        }
+
+        [Fact]
         public void BigIntToDateTimeReadsTicks()
         {
             DateTime time = new DateTime(2020, 1, 2, 3, 4, 5);
