@@ -147,6 +147,14 @@ namespace Zalmevik.DirectAudit.Databases.Tests
         }
 
         [Fact]
+        public void AuditStoreScriptKeysWindowsDataBySequenceAndDeclaresByteParametersAsTinyInt()
+        {
+            string audit = AuditSetup();
+            Assert.Matches(@"CONSTRAINT \[UK_WashData\] UNIQUE NONCLUSTERED\s*\(\s*\[SessionId\],\s*\[SequenceNumber\]\s*\)", audit);
+            Assert.Matches(@"CREATE PROCEDURE \[dbo\]\.CollectorUpdateV2_1\r?\n(.*\r?\n)*?    @state TinyInt,", audit);
+        }
+
+        [Fact]
         public void ProcedureDdlDeclaresParametersDefaultsOutputsAndFunctionReturns()
         {
             string audit = AuditSetup();
