@@ -192,6 +192,34 @@ namespace Zalmevik.DirectAudit.Agent.Tests
         }
 
         [Fact]
+        public void DiagnosticWriterSendsALineLongerThanABlockInSeveralBlocks()
+        {
+            string line = new string('a', 5000);
+            using (var client = new System.IO.Pipes.NamedPipeServerStream("DirectAuditAgentDiagnostics", System.IO.Pipes.PipeDirection.InOut))
+            {
+                var run = System.Threading.Tasks.Task.Run(() =>
+                {
+                    var writer = (TextWriter)Activator.CreateInstance(Programs.Diagnostics.GetType("Zalmevik.DirectAudit.Configuration.Program+DiagnosticWriter", true));
+                    writer.WriteLine(line);
+                });
+                client.WaitForConnection();
+                run.Wait();
+                var text = new StringBuilder();
+                byte[] block = new byte[4096];
+                while (text.Length < line.Length + 1)
+                {
+                    int read = 0;
+                    while (read < block.Length)
+                    {
+                        read += client.Read(block, read, block.Length - read);
+                    }
+                    text.Append(Encoding.UTF8.GetString(block).TrimEnd('\0'));
+                }
+                Assert.Equal(line + "\n", text.ToString());
+            }
+        }
+
+        [Fact]
         public void WdadAnswersAnUnknownRequestWithAnError()
         {
             Assert.IsType<WdadErrorReply>(new Wdad().ProcessMessage(new UpdateAuditStateReply()));
