@@ -551,8 +551,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.Predicates
         private Enum m_subQueryExternalKeyDbColumn = Session.SessionId;
 
         /// <summary>
-        /// This starts false, so a new instance, including one made by Clone, always builds the sub
-        /// query.
+        /// This starts false, so a new instance always builds the sub query; Clone copies it.
         /// </summary>
         private bool m_disableSubQuery = false;
 
@@ -584,6 +583,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.Predicates
         {
             UnixCommentPredicateFactory ret = new UnixCommentPredicateFactory();
             CloneBaseMembersTo(ret);
+            ret.m_dbColumn = m_dbColumn;
+            ret.m_disableSubQuery = m_disableSubQuery;
             return ret;
         }
 
@@ -841,11 +842,12 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.Predicates
         {
             UnixSessionIdPredicateFactory ret = new UnixSessionIdPredicateFactory();
             CloneBaseMembersTo(ret);
+            ret.m_dbColumn = m_dbColumn;
             return ret;
         }
 
         /// <summary>
-        /// Clone does not copy this override. The copy filters on Session.SessionId again.
+        /// Clone copies this override, so the copy filters on the same column.
         /// </summary>
         public void SetDbColumn(Enum dbColumn)
         {
