@@ -309,6 +309,13 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Tests
         }
 
         [Fact]
+        public void EventGroupListsWithEmptyEntriesGiveBalancedSql()
+        {
+            Assert.Equal(" AND (( [BaseAuditEventGroup].[EventGroup] = N'a' ) OR( [BaseAuditEventGroup].[EventGroup] = N'b' ) )", AuditEventGetEvent.BuildAuditTrailEventGroupSql(";a;b;"));
+            Assert.Equal(string.Empty, AuditEventGetEvent.BuildAuditTrailEventGroupSql(";"));
+        }
+
+        [Fact]
         public void VersionCheckRejectsNewerClientsOnly()
         {
             StoredProcedureHelper.CheckVersion("19.135.0.0");
