@@ -316,6 +316,16 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Tests
         }
 
         [Fact]
+        public void EventDefinitionUpdateInputsMapEveryVariableOnce()
+        {
+            Func<Type, object, int> count = (procedure, input) => ((System.Data.SqlClient.SqlParameter[])procedure.BaseType.BaseType
+                .GetMethod("Parameters", BindingFlags.NonPublic | BindingFlags.Static, null, new[] { input.GetType() }, null).Invoke(null, new[] { input })).Length;
+
+            Assert.Equal(11, count(typeof(AuditTrailEventDefUpdate), new AuditTrailEventDefUpdate.Input()));
+            Assert.Equal(14, count(typeof(AuditTrailEventDefUpdateV2), new AuditTrailEventDefUpdateV2.Input()));
+        }
+
+        [Fact]
         public void VersionCheckRejectsNewerClientsOnly()
         {
             StoredProcedureHelper.CheckVersion("19.135.0.0");
