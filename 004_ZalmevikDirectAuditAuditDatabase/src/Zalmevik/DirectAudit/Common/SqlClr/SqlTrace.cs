@@ -51,7 +51,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
             {
                 get
                 {
-                    return string.Format("N'%{0}' + DB_NAME() + '%'", TraceFilePrefix);
+                    return string.Format("N'%{0}' + DB_NAME() + REPLICATE('[0-9]', 17) + '[._]%'", TraceFilePrefix);
                 }
             }
 
@@ -138,6 +138,8 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
 
             // Get the trace file list
             string[] traceFileList = Directory.GetFiles(databaseFilePath, TraceFile.GetNamePattern(databaseName));
+            traceFileList = Array.FindAll(traceFileList, f => Regex.IsMatch(Path.GetFileName(f),
+                "^" + Regex.Escape(TraceFile.TraceFilePrefix + databaseName) + @"[0-9]{17}(_[0-9]+)?\.trc$", RegexOptions.IgnoreCase));
             // Sorts by trace group, then by rollover order within a group, rather than in plain
             // directory order.
             Array.Sort(traceFileList, CompareTraceFileName);
