@@ -135,7 +135,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
         static string SanitizeIdList( string ids )
         {
             if( string.IsNullOrEmpty( ids ) )
-                return ids;
+                return "NULL";
 
             string[] parts = ids.Split( ',' );
             for( int i = 0; i < parts.Length; i++ )

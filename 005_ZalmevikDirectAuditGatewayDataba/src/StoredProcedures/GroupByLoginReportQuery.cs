@@ -186,7 +186,7 @@ public class GroupByLoginReportQuery
     private static String FormatEventIdList(String eventIds)
     {
         if (String.IsNullOrEmpty(eventIds))
-            return eventIds;
+            return "NULL";
 
         String[] parts = eventIds.Split(',');
         List<String> values = new List<String>(parts.Length);

@@ -247,7 +247,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
         {
             if (string.IsNullOrEmpty(ids))
             {
-                return ids;
+                return "NULL";
             }
 
             List<string> valid = new List<string>();
@@ -259,7 +259,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                     valid.Add(value.ToString(CultureInfo.InvariantCulture));
                 }
             }
-            return string.Join(",", valid);
+            return valid.Count > 0 ? string.Join(",", valid) : "NULL";
         }
         #endregion
 
