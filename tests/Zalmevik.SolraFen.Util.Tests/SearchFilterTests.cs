@@ -22,6 +22,13 @@ namespace Zalmevik.SolraFen.Util.Tests
         }
 
         [Fact]
+        public void SchemaFilterMatchesParenthesesAndAsterisksLiterally()
+        {
+            Assert.Equal(@"(cn=Sales \28EMEA\29 \2a)", Util.DirectoryServices.SearchFilter.EqualityMatch(
+                Util.DirectoryServices.SchemaAttribute.AttributeType.CommonName, "Sales (EMEA) *").ToString());
+        }
+
+        [Fact]
         public void SchemaTablesResolveNamesToSchemaGuids()
         {
             Assert.Equal(new Guid("bf967aba-0de6-11d0-a285-00aa003049e2"), ClassName.SchemaIdGuid(ClassName.USER));
