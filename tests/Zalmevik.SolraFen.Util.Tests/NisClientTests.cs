@@ -69,6 +69,33 @@ namespace Zalmevik.SolraFen.Util.Tests
         }
 
         [Fact]
+        public void PasswdEntryKeepsItsPasswordField()
+        {
+            User user = User.CreateInstanceFromString("carol:x:2003:3002:Carol Cooper,R2,555,556:/home/carol:/bin/ksh");
+            Assert.Equal("x", user.Password);
+            Assert.Equal("carol:x:2003:3002:Carol Cooper,R2,555,556:/home/carol:/bin/ksh", user.GetRawString());
+        }
+
+        /// <summary>
+        /// Hands out at most three bytes a read, as a network stream may.
+        /// </summary>
+        class TrickleStream : System.IO.MemoryStream
+        {
+            public TrickleStream(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 3));
+            }
+        }
+
+        [Fact]
+        public void PacketCopiesAStreamThatReadsShort()
+        {
+            byte[] data = { 0, 0, 0, 1, 0, 0, 0, 2, 9 };
+            Assert.Equal(data, (byte[])new XDRPacket(new TrickleStream(data)));
+        }
+
+        [Fact]
         public void ErrorsOfTheServerReachTheCaller()
         {
             NISServer nis = Connect();
