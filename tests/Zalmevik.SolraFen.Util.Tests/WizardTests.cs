@@ -18,6 +18,7 @@ namespace Zalmevik.SolraFen.Util.Tests
             public TestWizard() : base("Set up a zone") { }
             public void Forward() { StepNext(); }
             public void Backward() { StepBack(); }
+            public void Done() { FinishButtonHandler(this, System.EventArgs.Empty); }
         }
 
         [Fact]
@@ -52,6 +53,26 @@ namespace Zalmevik.SolraFen.Util.Tests
                 Assert.Same(first, wizard.CurrentWizardPage);
                 Assert.Equal(new[] { "first", "last", "first" }, active);
                 wizard.Close();
+            }
+        }
+
+        [Fact]
+        public void ModelessWizardPassesAHiddenLastPageAndClosesOnFinish()
+        {
+            WizardSummaryPage first = new WizardSummaryPage("Zone: Sales");
+            first.NextPage = new WizardSummaryPage("Not needed") { Visible = false };
+
+            using (TestWizard wizard = new TestWizard())
+            {
+                wizard.FirstWizardPage = first;
+                wizard.ShowWizard(false);
+                Application.DoEvents();
+                wizard.Forward();   // no visible page follows
+                Assert.Null(wizard.CurrentWizardPage);
+                wizard.Done();
+                Application.DoEvents();
+                Assert.Equal(DialogResult.OK, wizard.DialogResult);
+                Assert.False(wizard.Visible);
             }
         }
 
