@@ -262,7 +262,7 @@ namespace Zalmevik.SolraFen.API
             if (isSfu)
             {
                 profile.m_managedBy = DirectoryServices.GetDNFromLdapPath(result.Path);
-                profile.m_dn = result.Path;
+                profile.m_dn = DirectoryServices.GetDNFromLdapPath(result.Path);
             }
             else
             {
@@ -271,7 +271,7 @@ namespace Zalmevik.SolraFen.API
                 // profile without that key gives null.
                 CimsData cims = new CimsData(DirectoryEntryEx.GetProperties(result, "keywords"));                
                 profile.m_parentLink = cims["parentLink"].Value as string;
-                profile.m_dn = result.Path;
+                profile.m_dn = DirectoryServices.GetDNFromLdapPath(result.Path);
                 // managedBy is optional; when it is absent, ManagedBy stays null.
                 if(managedby != null && managedby.Count > 0)
                 {
