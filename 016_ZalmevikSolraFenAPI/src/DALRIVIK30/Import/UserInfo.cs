@@ -595,10 +595,12 @@ cn.UserName, cn.Password);
             catch (Exception e) // defensive code for unexpected exception
             {
                 // Termination exceptions are rethrown so a stopping worker thread is not
-                // swallowed. Any other failure is only traced, and the status gathered so far is
-                // still reported by the finally block.
+                // swallowed. Any other failure is traced and reported as a conflict by the
+                // finally block.
                 WorkerThread.RethrowTerminationException(e);
                 Util.Trace.Error("Failed checking status of a pending imported user", e);
+                statusId = Zalmevik.SolraFen.API.Import.StatusType.Conflict;
+                statusDescList.Add(string.Format("Failed checking status: {0}", e.Message));
                 return;
             }
             finally
