@@ -30,21 +30,24 @@ namespace Zalmevik.SolraFen.API {
             var accessRightZalmevikGroupWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.OneLevel);
             // The || short-circuits. The schema-class query runs only when the groupsEntry query
             // denies, so only one of the two out arrays is written by this step. The other keeps
-            // its earlier value.
+            // its earlier value, which is cleared after each step.
             var yes = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed(out sidsServiceConnectionPointApp);
             // The yes flag is passed in so the helpers can tell a granted step from a denied one.
             // The same union-then-intersect pair follows every check, so sids tracks the
             // identities across all steps checked so far.
             sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
             sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            sidsServiceConnectionPointApp = null;
             // The && short-circuits. Once any earlier step has denied, none of the later queries
             // run, and the out arrays from the last executed step stay in place.
             yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteRdn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteRdn).IsAllowed(out sidsServiceConnectionPointApp));
             sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
             sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            sidsServiceConnectionPointApp = null;
             yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteCn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteCn).IsAllowed(out sidsServiceConnectionPointApp));
             sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
             sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            sidsServiceConnectionPointApp = null;
             yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteKeywords).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteKeywords).IsAllowed(out sidsServiceConnectionPointApp));
             sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
             sids = IntersectSource(yes, sids, sidsGroupsContainer);
@@ -52,10 +55,10 @@ namespace Zalmevik.SolraFen.API {
             // scope on both the container and the schema class.
             if (isLocalGroup)
             {
-                // This check calls IsAllowed() without an out argument, so neither SID array is
-                // written here. The following Union and Intersect calls work on the arrays left by
-                // the keywords step.
-                yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed() || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed());
+                // This check collects the description SIDs into both arrays, which the following
+                // Union and Intersect calls combine.
+                sidsServiceConnectionPointApp = null;
+                yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsServiceConnectionPointApp));
                 sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
                 sids = IntersectSource(yes, sids, sidsGroupsContainer);
             }
@@ -137,19 +140,23 @@ namespace Zalmevik.SolraFen.API {
             var accessRightZalmevikGroupWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.OneLevel);
             var accessRightZalmevikGroupWriteGidNumber = AccessRight.WriteProperty("gidNumber", "posixGroup", QueryScope.OneLevel);
             // Only the source that actually ran writes its out array. When the container grants
-            // the right, the schema-class array keeps its previous value.
+            // the right, the schema-class array keeps its previous value, cleared after each step.
             var yes = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed(out sidsServiceConnectionPointApp);
             sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
             sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            sidsServiceConnectionPointApp = null;
             yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteRdn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteRdn).IsAllowed(out sidsServiceConnectionPointApp));
             sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
             sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            sidsServiceConnectionPointApp = null;
             yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteCn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteCn).IsAllowed(out sidsServiceConnectionPointApp));
             sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
             sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            sidsServiceConnectionPointApp = null;
             yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteKeywords).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteKeywords).IsAllowed(out sidsServiceConnectionPointApp));
             sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
             sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            sidsServiceConnectionPointApp = null;
             // The gidNumber fallback targets the PosixGroup schema class. The earlier steps in
             // this method fall back to Service-Connection-Point.
             yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteGidNumber).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "PosixGroup", m_session, resourceDomain, accessRightZalmevikGroupWriteGidNumber).IsAllowed(out sidsServiceConnectionPointApp));
@@ -157,9 +164,9 @@ namespace Zalmevik.SolraFen.API {
             sids = IntersectSource(yes, sids, sidsGroupsContainer);
             if (isLocalGroup)
             {
-                // Neither array is refreshed by this description step, because IsAllowed() is
-                // called without an out argument.
-                yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed() || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed());
+                // This description step collects its SIDs into both arrays.
+                sidsServiceConnectionPointApp = null;
+                yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsServiceConnectionPointApp));
                 sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
                 sids = IntersectSource(yes, sids, sidsGroupsContainer);
             }
@@ -236,15 +243,19 @@ namespace Zalmevik.SolraFen.API {
             var yes = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed(out sidsServiceConnectionPointApp);
             sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
             sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            sidsServiceConnectionPointApp = null;
             yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteRdn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteRdn).IsAllowed(out sidsServiceConnectionPointApp));
             sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
             sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            sidsServiceConnectionPointApp = null;
             yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteCn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteCn).IsAllowed(out sidsServiceConnectionPointApp));
             sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
             sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            sidsServiceConnectionPointApp = null;
             yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteKeywords).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteKeywords).IsAllowed(out sidsServiceConnectionPointApp));
             sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
             sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            sidsServiceConnectionPointApp = null;
             // gidNumber is checked last, so when it is denied, sids still reflects the state from
             // the keywords step, as passed through the helpers with yes false.
             yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteGidNumber).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteGidNumber).IsAllowed(out sidsServiceConnectionPointApp));
@@ -252,9 +263,10 @@ namespace Zalmevik.SolraFen.API {
             sids = IntersectSource(yes, sids, sidsGroupsContainer);
             if (isLocalGroup)
             {
-                // This description step runs only for local groups. It does not write either SID
-                // array.
-                yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed() || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed());
+                // This description step runs only for local groups. It collects its SIDs into
+                // both arrays.
+                sidsServiceConnectionPointApp = null;
+                yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsServiceConnectionPointApp));
                 sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
                 sids = IntersectSource(yes, sids, sidsGroupsContainer);
             }
