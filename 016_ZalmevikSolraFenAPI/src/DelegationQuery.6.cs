@@ -143,6 +143,7 @@ namespace Zalmevik.SolraFen.API
             // getPropertyResult is passed along so the fold can tell a granted step from a denied
             // one; the sids returned depend on that flag as well as on the arrays.
             sids = IntersectSource(getPropertyResult, sids, sidsForGetProperty);
+            sidsForGetPropertyObj = null;
 
             // check if trustee has required right
             bool getPropertyObjResult = getPropertyResult &&
@@ -174,24 +175,25 @@ namespace Zalmevik.SolraFen.API
             // in RemoveGroupRight.
             if (isLocalGroup)
             {
-                // These two queries use IsAllowed() with no out argument, so they add no new
-                // identities; the fold below reuses the arrays left by the delete step.
+                // These two queries collect the description identities into the same arrays,
+                // which the fold below combines.
+                sidsForGetPropertyObj = null;
                 writeDescPropResult = getPropertyObjResult &&
                          (AuthzManager.BuildEffectiveQuery(
                               m_accessCheckCache,
                               trustee,
                               groupsEntry,
-                              new[] { writeDescPropertyRight }).IsAllowed() ||
+                              new[] { writeDescPropertyRight }).IsAllowed(out sidsForGetProperty) ||
                           AuthzManager.BuildEffectiveQuery(
                               m_accessCheckCache,
                               trustee,
                               "Service-Connection-Point",
                               m_session,
                               resourceDomain,
-                              new[] { writeDescPropertyRight }).IsAllowed());
+                              new[] { writeDescPropertyRight }).IsAllowed(out sidsForGetPropertyObj));
 
                 // The fold still runs with the new result flag, so a denied description write is
-                // reflected in the call even though the arrays are unchanged.
+                // reflected in the call.
                 sidsForGetProperty = UnionSource(writeDescPropResult, sidsForGetProperty, sidsForGetPropertyObj);
                 sids = IntersectSource(writeDescPropResult, sids, sidsForGetProperty);
             }
@@ -326,6 +328,7 @@ namespace Zalmevik.SolraFen.API
             sidsForRemoveChild = UnionSource(getPropertyResult, sidsForRemoveChild, sidsForRemoveObject);
             // The first fold starts from the null sids set above.
             sids = IntersectSource(getPropertyResult, sids, sidsForRemoveChild);
+            sidsForRemoveObject = null;
 
             // When the read step fails, && skips both delete queries and the out variables keep
             // their read-step values.
