@@ -56,6 +56,7 @@ namespace Zalmevik.SolraFen.API
             // The SID list from this step is merged into sids. The final list therefore reflects
             // every step, not only the last one.
             sids = IntersectSource(isHaveReadRight, sids, sidsContainer);
+            sidsResourceDomain = null;
 
 
             // Check write other attributes right
@@ -70,6 +71,7 @@ namespace Zalmevik.SolraFen.API
             // the values from the previous step. IntersectSource and UnionSource receive false in
             // that case. They are always called after each step, whether or not it passed.
             sids = IntersectSource(isHaveReadRight, sids, sidsContainer);
+            sidsResourceDomain = null;
 
             // Check write other attributes right
             isHaveReadRight = isHaveReadRight && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, scpContainerEntry,
@@ -82,6 +84,7 @@ namespace Zalmevik.SolraFen.API
             // Same pattern for cn: the entry check first, then the class fallback, whose SIDs are
             // unioned before they are intersected into sids.
             sids = IntersectSource(isHaveReadRight, sids, sidsContainer);
+            sidsResourceDomain = null;
 
             // Check write other attributes right
             isHaveReadRight = isHaveReadRight && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, scpContainerEntry,
@@ -92,6 +95,7 @@ namespace Zalmevik.SolraFen.API
             // Union the ACE SID list from the DN and GUID AccessRights
             sidsContainer = UnionSource(isHaveReadRight, sidsContainer, sidsResourceDomain);
             sids = IntersectSource(isHaveReadRight, sids, sidsContainer);
+            sidsResourceDomain = null;
 
             // Check write other attributes right
             isHaveReadRight = isHaveReadRight && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, scpContainerEntry,
@@ -102,6 +106,7 @@ namespace Zalmevik.SolraFen.API
             // Union the ACE SID list from the DN and GUID AccessRights
             sidsContainer = UnionSource(isHaveReadRight, sidsContainer, sidsResourceDomain);
             sids = IntersectSource(isHaveReadRight, sids, sidsContainer);
+            sidsResourceDomain = null;
 
             // Check write other attributes right
             isHaveReadRight = isHaveReadRight && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, scpContainerEntry,
@@ -308,6 +313,7 @@ namespace Zalmevik.SolraFen.API
             // When b is false, the helpers receive false and whatever the out variables last held.
             sidsContainer = UnionSource(b, sidsContainer, sidsResourceDomain);
             sids = IntersectSource(b, sids, sidsContainer);
+            sidsResourceDomain = null;
 
             b = b && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, roleContainerEntry,
                 new AccessRight[] { dnDeleteChildRight }).IsAllowed(out sidsContainer)
