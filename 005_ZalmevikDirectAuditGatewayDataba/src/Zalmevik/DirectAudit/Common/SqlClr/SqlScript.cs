@@ -1013,7 +1013,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
             sql.AppendLine("[" + assemblyName + "]");
             sql.Append("DROP FILE '");
             sql.Append(assemblyName);
-            sql.AppendLine("' END TRY BEGIN CATCH END CATCH");
+            sql.AppendLine(".pdb' END TRY BEGIN CATCH END CATCH");
 
             sql.Append("ALTER ASSEMBLY ");
             sql.AppendLine("[" + assemblyName + "]");
@@ -1114,7 +1114,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
             }
             else if (pi.ParameterType == Type.GetType("System.Byte") || pi.ParameterType == Type.GetType("System.Byte&"))
             {
-                t = SqlDbType.VarBinary;
+                t = SqlDbType.TinyInt;
             }
             else if (pi.ParameterType == typeof(byte[]) || pi.ParameterType == typeof(SqlBinary) || pi.ParameterType == Type.GetType("System.Byte[]&"))
             {
