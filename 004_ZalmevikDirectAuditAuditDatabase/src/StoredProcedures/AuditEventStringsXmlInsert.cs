@@ -119,19 +119,19 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
                         "SET", "@Count", "=@@ROWCOUNT"
                         );
 
-                    using (SqlCommand SqlCommond = CreateCommand(sqlScript))
+                    using (SqlCommand sqlCommand = CreateCommand(sqlScript))
                     {
-                        SqlCommond.Parameters.Add(new SqlParameter("@ID", eventStringID));
-                        SqlCommond.Parameters.Add(new SqlParameter("@LocaleID", localeID));
-                        SqlCommond.Parameters.Add(new SqlParameter("@FormatString", formatString));
+                        sqlCommand.Parameters.Add(new SqlParameter("@ID", eventStringID));
+                        sqlCommand.Parameters.Add(new SqlParameter("@LocaleID", localeID));
+                        sqlCommand.Parameters.Add(new SqlParameter("@FormatString", formatString));
                         // description always starts as "" and is only replaced with InnerText, so
                         // in practice it is never null here and an empty string is stored.
-                        SqlCommond.Parameters.Add(new SqlParameter("@ShortDescription", description != null ? description : (object)DBNull.Value));
-                        SqlCommond.Parameters.Add(new SqlParameter("@Count", SqlDbType.Int) { Direction = ParameterDirection.Output });
+                        sqlCommand.Parameters.Add(new SqlParameter("@ShortDescription", description != null ? description : (object)DBNull.Value));
+                        sqlCommand.Parameters.Add(new SqlParameter("@Count", SqlDbType.Int) { Direction = ParameterDirection.Output });
                         // ExecuteAndSend sends any result of the batch to the caller's pipe and
                         // then fills the output parameters.
-                        SqlContext.Pipe.ExecuteAndSend(SqlCommond);
-                        count = (Int32)SqlCommond.Parameters["@Count"].Value;
+                        SqlContext.Pipe.ExecuteAndSend(sqlCommand);
+                        count = (Int32)sqlCommand.Parameters["@Count"].Value;
 
                         // A batch that ran without error but inserted no row is reported as -6,
                         // not as a SQL error.
