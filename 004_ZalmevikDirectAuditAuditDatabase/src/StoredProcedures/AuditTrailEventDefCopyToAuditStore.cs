@@ -347,7 +347,7 @@ namespace Zalmevik.DirectAudit.AuditDatabase.StoredProcedures
                 }
             }
 
-            status = 0;
+            status = status_Success;
             return status;
         }
         #endregion
