@@ -223,15 +223,15 @@ namespace Zalmevik.DirectAudit.Configuration
 
             if (customerObject != null)
             {
-                string templateId = string.Empty;
+                string installationSource = string.Empty;
                 // The secured (policy) setting takes precedence over a locally configured id when
                 // both are present.
                 if (!String.IsNullOrEmpty(securedInstallation))
-                    templateId = Resources.DIAGNOSE_INSTALLATION_GP;
+                    installationSource = Resources.DIAGNOSE_INSTALLATION_GP;
                 else if (installationId != Guid.Empty)
-                    templateId = Resources.DIAGNOSE_INSTALLATION_LOCALLY_CONFIGURED;
+                    installationSource = Resources.DIAGNOSE_INSTALLATION_LOCALLY_CONFIGURED;
                 LogMsgAndWrite(textWriter, string.Format(CultureInfo.CurrentCulture, Resources.DIAGNOSE_MACHINE_INSTALLATION,
-                    string.Format(CultureInfo.CurrentCulture, "{0} {1}", customerObject.Name, templateId)));
+                    string.Format(CultureInfo.CurrentCulture, "{0} {1}", customerObject.Name, installationSource)));
 
                 // Collectors are contacted only when the directory publication matches the
                 // configured id. Otherwise only the publication problem is reported.
