@@ -27,7 +27,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             name = string.Empty;
             query = string.Empty;
             template = string.Empty;
-            type = (Byte)0;
+            type = 0;
             createdBy = string.Empty;
             createdOn = default(DateTime);
             enabled = true;

@@ -62,7 +62,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                     using (SqlCommand command = CreateCommand(conn, "CollectorGet", true))
                     {
                         //set the collector's SID to be read.
-                        command.Parameters.Add(new SqlParameter("@CollectorSid", (object)collectorSid));
+                        command.Parameters.Add(new SqlParameter("@CollectorSid", collectorSid));
 
                         SqlParameter parameter = new SqlParameter("@CollectorName", SqlDbType.NVarChar, 255);
                         parameter.Direction = ParameterDirection.Output;

@@ -44,7 +44,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                    conn.Open();
                    using (SqlCommand command = CreateCommand(conn, "CollectorRemove", true))
                    {
-                       command.Parameters.Add(new SqlParameter("@CollectorSid", (object)collectorSid));
+                       command.Parameters.Add(new SqlParameter("@CollectorSid", collectorSid));
                        SqlParameter parameter = new SqlParameter("@Count", SqlDbType.Int);
                        parameter.Direction = ParameterDirection.Output;
                        command.Parameters.Add(parameter);

@@ -50,7 +50,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 						command.Parameters.Add(new SqlParameter("@Login", login));
 
                         command.Parameters.Add(new SqlParameter("@Password", 
-                            (object)password));
+                            password));
 
                         command.ExecuteNonQuery();
 					}

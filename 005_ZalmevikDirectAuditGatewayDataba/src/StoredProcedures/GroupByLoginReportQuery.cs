@@ -226,7 +226,7 @@ public class GroupByLoginReportQuery
                 {
                     metaData.Add(new SqlMetaData(SqlHelper.Build(column).Trim(), attr.Type, (Byte)attr.MaxLength.Value, 0));
                 } else {
-                    metaData.Add(!attr.MaxLength.HasValue ? new SqlMetaData(SqlHelper.Build(column).Trim(), attr.Type) : new SqlMetaData(SqlHelper.Build(column).Trim(), attr.Type, (Int64)attr.MaxLength.Value));
+                    metaData.Add(!attr.MaxLength.HasValue ? new SqlMetaData(SqlHelper.Build(column).Trim(), attr.Type) : new SqlMetaData(SqlHelper.Build(column).Trim(), attr.Type, attr.MaxLength.Value));
                 }
             }
         }

@@ -724,7 +724,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.TargetTypes
                 // the enum's underlying integer type.
                 value = Convert.ChangeType(
                         value == DBNull.Value ?
-                            (object)SessionStatus.None : value,
+                            SessionStatus.None : value,
                         Enum.GetUnderlyingType(typeof(SessionStatus)));
             }
             else if (property.Equals(EndTime))

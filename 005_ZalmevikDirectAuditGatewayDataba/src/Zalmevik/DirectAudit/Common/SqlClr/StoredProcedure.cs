@@ -42,7 +42,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
 
                 // A Variables member may be mapped by only one field across both the Input and
                 // Output structs.
-                if (map.ContainsKey((int)attribute.Variable))
+                if (map.ContainsKey(attribute.Variable))
                     throw new Exception(string.Format("Variable '{0}' is already mapped by another field", (TVariables)(object)attribute.Variable));
 
                 object value = typeof(TInput).InvokeMember(info.Name,
@@ -51,10 +51,10 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
 
                 // The parameter name comes from the enum member's name, for example "@" plus the
                 // member name; CreateCommand later renames it to the method's parameter name.
-                map[(int)attribute.Variable] = new SqlParameter("@" + (TVariables)(object)attribute.Variable, value);
+                map[attribute.Variable] = new SqlParameter("@" + (TVariables)(object)attribute.Variable, value);
                 if (value == null)
                 {
-                    SetSqlDbTypeForNullValue(map[(int)attribute.Variable], info.FieldType);
+                    SetSqlDbTypeForNullValue(map[attribute.Variable], info.FieldType);
                 }
             }
 
@@ -64,7 +64,7 @@ namespace Zalmevik.DirectAudit.Common.SqlClr
                 OutputMappingAttribute attribute = Attribute.GetCustomAttribute(info, typeof(OutputMappingAttribute)) as OutputMappingAttribute;
                 if (attribute != null)
                 {
-                    if (map.ContainsKey((int)attribute.Variable))
+                    if (map.ContainsKey(attribute.Variable))
                         throw new Exception(string.Format("Variable '{0}' is already mapped by another field", (TVariables)(object)attribute.Variable));
 
                     SqlParameter parameter = new SqlParameter("@" + (TVariables)(object)attribute.Variable, attribute.DbType, attribute.Size);
