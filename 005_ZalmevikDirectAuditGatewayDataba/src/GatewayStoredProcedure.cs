@@ -182,13 +182,12 @@ namespace Zalmevik.DirectAudit.GatewayDatabase
                 {
                     // ExecuteScalar returns null when no store row matches. A NULL column comes
                     // back as DBNull, which this conversion also turns into null.
-                    int? activeDatabaseCount = command.ExecuteScalar() as int?;
+                    int? activeDatabaseId = command.ExecuteScalar() as int?;
                     // A missing store counts as 0, so an unknown id gives false rather than an
                     // error.
-                    int count = activeDatabaseCount == null ? 0 : (int)activeDatabaseCount;
-                    // The active database id is treated as a count. Any id above zero means an
-                    // active database is set.
-                    ret = ( count > 0 );
+                    int id = activeDatabaseId == null ? 0 : (int)activeDatabaseId;
+                    // Any active database id above zero means an active database is set.
+                    ret = ( id > 0 );
 
                     SqlTrace.Trace(connection, "HasActiveAuditStoreDatabase result: {0}", ret);
                 }
