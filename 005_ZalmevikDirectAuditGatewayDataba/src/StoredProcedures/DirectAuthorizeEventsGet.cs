@@ -41,7 +41,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                                            int auditDatabaseId,
                                            bool exactSearch)
         {
-            var cs = new AccessRight("context connection=true");
+            var accessRight = new AccessRight("context connection=true");
 
             var columns = GetColumns();
 
@@ -120,7 +120,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             var record = CreateDataRecord();
             try
             {
-                conn = new SqlConnection(cs.GetAuditStoreDatabaseConnectionStringById(auditDatabaseId));
+                conn = new SqlConnection(accessRight.GetAuditStoreDatabaseConnectionStringById(auditDatabaseId));
                 conn.Open();
                 SqlTrace.Trace(conn, "sql {0} ", query);
                 SqlContext.Pipe.SendResultsStart(record);
