@@ -262,9 +262,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 
             //In order to preserve the security privilege, we just return the records overlayed with 
             //audit trails whose AccessFlags has BIT_READ of current logon user.
-            string windowserWhere = accessRight.GetAuditTrailsWhereClause(auditDatabaseId, AuditTrailRight.Read, typeof(WindowsAudit), true);
+            string windowsWhere = accessRight.GetAuditTrailsWhereClause(auditDatabaseId, AuditTrailRight.Read, typeof(WindowsAudit), true);
             string unixWhere = accessRight.GetAuditTrailsWhereClause(auditDatabaseId, AuditTrailRight.Read, typeof(UnixAudit), true);
-            string auditTrailWhere = "(" + windowserWhere + "OR" + unixWhere + ")";
+            string auditTrailWhere = "(" + windowsWhere + "OR" + unixWhere + ")";
 
             // This column order must stay the same as in CreateDataRecord and
             // GetOrdinalToColumnMap, because rows are copied to the pipe and read by the client
@@ -481,7 +481,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                  );
 
             //Construct complete sql text and run it
-            string sql = SqlHelper.Build("ORDER BY", AuditTrailEvent.EventTime, "DESC");
+            string orderBySql = SqlHelper.Build("ORDER BY", AuditTrailEvent.EventTime, "DESC");
 
             // Each parameter filter (roles first, then each "(name=value)") is appended to its own
             // full copy of the core query, and the copies are INTERSECTed. The result keeps only
@@ -509,7 +509,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             {
                 filterSQlBuilder.Append(rawSQL);
             }
-            filterSQlBuilder.Append(sql);
+            filterSQlBuilder.Append(orderBySql);
             string FilterSql = filterSQlBuilder.ToString();
 
             // isSending records that an exception is being rethrown after results may have
