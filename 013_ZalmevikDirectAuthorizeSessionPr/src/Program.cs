@@ -28,9 +28,9 @@ namespace Zalmevik.DirectAuthorize.Session.Process
 
             // Watches value changes under the agent key so the logging level can change without a
             // restart.
-            RegistryWatcher reviseTraceLevel = new RegistryWatcher(RegistryHive.LocalMachine, RegistrySchema.Agent.AGENT_REG_KEY, RegistryWatcher.RegChangeNotifyFilter.Value);
-            reviseTraceLevel.Changed += RegistryWatcherChanged;
-            reviseTraceLevel.Start();
+            RegistryWatcher agentKeyWatcher = new RegistryWatcher(RegistryHive.LocalMachine, RegistrySchema.Agent.AGENT_REG_KEY, RegistryWatcher.RegChangeNotifyFilter.Value);
+            agentKeyWatcher.Changed += RegistryWatcherChanged;
+            agentKeyWatcher.Start();
 
             // Configure the event logger
             Zalmevik.Cfw.Event.EventSource = "dzsession";
@@ -42,15 +42,15 @@ namespace Zalmevik.DirectAuthorize.Session.Process
             {
                 foreach (String arg in args)
                     Log.Verbose("Arg = '{0}'", arg);
-                // Exactly two arguments are required; only the second is read, as the mail slot
+                // Exactly two arguments are required; only the second is read, as the pipe
                 // name. Any other count logs an error and exits before connecting.
                 if (args.Length != 2)
                 {
                     Log.Error("Arguments are not as expected");
                     return;
                 }
-                String mailSlotName = args[1];
-                using (SessionServer sessionServer = new SessionServer(mailSlotName))
+                String pipeName = args[1];
+                using (SessionServer sessionServer = new SessionServer(pipeName))
                 {
                     sessionServer.Connect();
                     Log.Verbose("Connected to dzagent");
@@ -62,7 +62,7 @@ namespace Zalmevik.DirectAuthorize.Session.Process
                 // Clear event handler
                 UnsubscribeSessionEndedEvent();
 
-                reviseTraceLevel.Dispose();
+                agentKeyWatcher.Dispose();
             }
         }
 
