@@ -750,10 +750,8 @@ namespace Zalmevik.DirectAuthorize.Session.Process
             List<Process> processes = new List<Process>();
             List<Process> explorerProcesses = new List<Process>();
 
-            foreach (Process theProcess in Process.GetProcesses())
+            foreach (Process process in Process.GetProcesses())
             {
-                Process process = theProcess;
-
                 try
                 {
                     // This service, the requesting client and processes of other sessions are
@@ -811,9 +809,8 @@ namespace Zalmevik.DirectAuthorize.Session.Process
             bool succeeded = true;
 
             // Close processes attached to this desktop
-            foreach (Process theProcess in processes)
+            foreach (Process process in processes)
             {
-                Process process = theProcess;
                 try
                 {
                     Log.Verbose("Close process '{0}' (PID: {1})", process.ProcessName, process.Id);
@@ -886,9 +883,8 @@ namespace Zalmevik.DirectAuthorize.Session.Process
             if (succeeded)
             {
                 // Kill all explorer processes if all other processes closed successfully
-                foreach (Process theProcess in explorerProcesses)
+                foreach (Process process in explorerProcesses)
                 {
-                    Process process = theProcess;
                     KillProcess(process);
                 }
             }
