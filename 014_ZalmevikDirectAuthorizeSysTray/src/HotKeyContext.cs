@@ -71,14 +71,14 @@ namespace Zalmevik.DirectAuthorize.SysTray
 
         public HotKeyContext()
         {
-            m_windows = new HotKeyWindow();
+            m_window = new HotKeyWindow();
 
             // The handle is published to a static so the static ConfigureHotKeys can reach this
             // instance's window.
-            Handle = m_windows.Handle;
+            Handle = m_window.Handle;
 
-            m_windows.HotKeyPressed += HotKeyPressed;
-            m_windows.HotKeyRegister += HotKeyRegister;
+            m_window.HotKeyPressed += HotKeyPressed;
+            m_window.HotKeyRegister += HotKeyRegister;
 
             Keys hotKey;
             int count;
@@ -170,7 +170,7 @@ namespace Zalmevik.DirectAuthorize.SysTray
                 for (id = startId; id < startId + count; ++id, ++virtualKey)
                 {
                     Log.Verbose("Register hotkey id:{0}, modifiers:{1}, virtual key:{2}.", id, modifiers, virtualKey);
-                    if (!NativeMethods.RegisterHotKey(m_windows.Handle, id, modifiers, virtualKey))
+                    if (!NativeMethods.RegisterHotKey(m_window.Handle, id, modifiers, virtualKey))
                     {
                         throw ZalmevikException.CreateWin32Exception("RegisterHotKey");
                     }
@@ -190,7 +190,7 @@ namespace Zalmevik.DirectAuthorize.SysTray
             for (int i = startId; i < startId + count; ++i)
             {
                 Log.Verbose("Unregister hotkey id:{0}.", i);
-                if (!NativeMethods.UnregisterHotKey(m_windows.Handle, i))
+                if (!NativeMethods.UnregisterHotKey(m_window.Handle, i))
                 {
                     Log.Error("Failed to unregister hotkey id:{0}, error:{1}", i, Marshal.GetLastWin32Error());
                 }
@@ -239,7 +239,7 @@ namespace Zalmevik.DirectAuthorize.SysTray
                 // empty.
                 UnregisterHotKeys(m_startId, m_count);
 
-                m_windows.DestroyHandle();
+                m_window.DestroyHandle();
             }
 
             base.Dispose(disposing);
@@ -371,7 +371,7 @@ namespace Zalmevik.DirectAuthorize.SysTray
                 }
             }
         }
-        private HotKeyWindow m_windows;
+        private HotKeyWindow m_window;
         private int m_startId;
         private int m_count;
     }
