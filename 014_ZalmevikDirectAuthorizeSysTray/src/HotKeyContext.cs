@@ -23,8 +23,7 @@ namespace Zalmevik.DirectAuthorize.SysTray
             // The request is marshalled to the hotkey window's thread via SendMessage because
             // RegisterHotKey binds to the thread that owns the window; the reply carries a Win32
             // error code, 0 meaning success.
-            IntPtr r = NativeMethods.SendMessage(Handle, NativeMethods.WM_USER_REGISTER_HOTKEY, new IntPtr((int)hotKey), new IntPtr(count));
-            int err = r.ToInt32();
+            int err = NativeMethods.SendMessage(Handle, NativeMethods.WM_USER_REGISTER_HOTKEY, new IntPtr((int)hotKey), new IntPtr(count)).ToInt32();
             if (err != SUCCEED)
             {
                 Exception inner = new Win32Exception(err);
@@ -121,7 +120,7 @@ namespace Zalmevik.DirectAuthorize.SysTray
 
             if ((keys & Keys.Alt) == Keys.Alt)
             {
-                startId += MODIFIER_ID_UNIT;
+                startId += ALT_MODIFIER_ID;
                 modifiers += (int)NativeMethods.Modifiers.MOD_ALT;
             }
             if ((keys & Keys.Control) == Keys.Control)
@@ -355,12 +354,10 @@ namespace Zalmevik.DirectAuthorize.SysTray
         {
             get
             {
-                IntPtr retVal;
                 lock (g_handleLock)
                 {
-                   retVal = g_handle;
+                   return g_handle;
                 }
-                return retVal;
             }
 
             set
