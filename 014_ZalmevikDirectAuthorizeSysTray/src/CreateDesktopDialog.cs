@@ -235,19 +235,18 @@ namespace Zalmevik.DirectAuthorize.SysTray
                         RoleReference roleRef = role.ToRoleReference();
                         foreach (var netRoleName in netRoles)
                         {   
-                            netRole = netRoleName;
-                            if (netRole.Equals(roleRef.ToString(), StringComparison.OrdinalIgnoreCase) ||
-                                netRole.Equals(roleRef.ToShortString(), StringComparison.OrdinalIgnoreCase))
+                            if (netRoleName.Equals(roleRef.ToString(), StringComparison.OrdinalIgnoreCase) ||
+                                netRoleName.Equals(roleRef.ToShortString(), StringComparison.OrdinalIgnoreCase))
                             {
                                 // A configured name that matches two network roles is ambiguous,
                                 // and it aborts simplify the same way as a duplicate local role.
-                                if (networks.ContainsKey(netRole))
+                                if (networks.ContainsKey(netRoleName))
                                 {
                                     Log.Verbose("Simplify dekstop: Duplicated network role name has found.");
                                     m_simplify = false;
                                     return;
                                 }
-                                networks[netRole] = roleRef;
+                                networks[netRoleName] = roleRef;
                             }
                         }
                     }
