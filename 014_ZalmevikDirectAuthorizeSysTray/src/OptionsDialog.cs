@@ -141,13 +141,13 @@ namespace Zalmevik.DirectAuthorize.SysTray
             {
                 EnableHotkey = true;
 
-                var specifier = keys & Keys.Modifiers;
+                var modifiers = keys & Keys.Modifiers;
                 var key = keys & Keys.KeyCode;
 
                 // A stored combination not offered in the list leaves the first item selected.
                 foreach (ModifiersItem item in m_modifiers.Items)
                 {
-                    if (item.Keys == specifier)
+                    if (item.Keys == modifiers)
                     {
                         m_modifiers.SelectedItem = item;
                         break;
