@@ -938,7 +938,7 @@ namespace Zalmevik.DirectAuthorize.Dump
                 try
                 {
                     // Write the header
-                    int padLength = ConsoleWriter.GetMaxLength(new string[] { ZoneHandleText, SidIsGroupText, SidIsLocalText, StartTimeText, EndTimeText, "Role", CanonicalNameText, ZoneCanonicalNameText });
+                    int padLength = ConsoleWriter.GetMaxLength(new string[] { ZoneHandleText, SidIsGroupText, SidIsLocalText, StartTimeText, EndTimeText, RoleHandleText, CanonicalNameText, ZoneCanonicalNameText });
 
                     // Sort and output the entries
                     if (localAssignmentCacheEntries != null)
@@ -989,7 +989,7 @@ namespace Zalmevik.DirectAuthorize.Dump
                 try
                 {
                     // Write the header
-                    int padLength = ConsoleWriter.GetMaxLength(new string[] { HasValueText, AgeText, WriteLockedText, ShortMessageText, DetailText, ZoneHandleText, SidIsGroupText, SidIsLocalText, StartTimeText, EndTimeText, "Role", CanonicalNameText, ZoneCanonicalNameText });
+                    int padLength = ConsoleWriter.GetMaxLength(new string[] { HasValueText, AgeText, WriteLockedText, ShortMessageText, DetailText, ZoneHandleText, SidIsGroupText, SidIsLocalText, StartTimeText, EndTimeText, RoleHandleText, CanonicalNameText, ZoneCanonicalNameText });
 
                     // Sort and output the entries
                     Sort(assignmentCacheEntries);
@@ -1319,7 +1319,7 @@ namespace Zalmevik.DirectAuthorize.Dump
                 {
                     string localAssignmentsPath = Path.Combine(cacheDirectory, FileNames.LocalRoleAssignments);
 
-                    int padLength = ConsoleWriter.GetMaxLength(new string[] { ZoneHandleText, SidIsGroupText, SidIsLocalText, StartTimeText, EndTimeText, "Role", CanonicalNameText, ZoneCanonicalNameText });
+                    int padLength = ConsoleWriter.GetMaxLength(new string[] { ZoneHandleText, SidIsGroupText, SidIsLocalText, StartTimeText, EndTimeText, RoleHandleText, CanonicalNameText, ZoneCanonicalNameText });
 
                     // Sort and output the entries
                     IEnumerable<RoleAssignmentList> localAssignments = CacheUtilities.LoadLocalRoleAssignments(localAssignmentsPath);
@@ -1357,7 +1357,7 @@ namespace Zalmevik.DirectAuthorize.Dump
                     SerializedBTree<RoleAssignmentList> assignmentCache = new SerializedBTree<RoleAssignmentList>(
                         new BTree(Path.Combine(cacheDirectory, FileNames.RoleAssignments), FileMode.Open, AgentSettings.CacheKeyPrefixLength));
 
-                    int padLength = ConsoleWriter.GetMaxLength(new string[] { HasValueText, AgeText, WriteLockedText, ShortMessageText, DetailText, ZoneHandleText, SidIsGroupText, SidIsLocalText, StartTimeText, EndTimeText, "Role", CanonicalNameText, ZoneCanonicalNameText });
+                    int padLength = ConsoleWriter.GetMaxLength(new string[] { HasValueText, AgeText, WriteLockedText, ShortMessageText, DetailText, ZoneHandleText, SidIsGroupText, SidIsLocalText, StartTimeText, EndTimeText, RoleHandleText, CanonicalNameText, ZoneCanonicalNameText });
 
                     foreach (string key in assignmentCache.Keys)
                     {
@@ -1679,7 +1679,7 @@ namespace Zalmevik.DirectAuthorize.Dump
                 output.WriteValue(indent + 1, padLength, SidIsLocalText, ConsoleWriter.GetYesNo(roleAssignment.SidIsLocal));
                 output.WriteValue(indent + 1, padLength, StartTimeText, !roleAssignment.StartTime.HasValue ? ImmediateText : roleAssignment.StartTime.Value.ToLocalTime().ToString());
                 output.WriteValue(indent + 1, padLength, EndTimeText, !roleAssignment.EndTime.HasValue ? NeverText : roleAssignment.EndTime.Value.ToLocalTime().ToString());
-                output.WriteValue(indent + 1, padLength, "Role", ConsoleWriter.NoneIfNullOrEmpty(roleAssignment.RoleHandle), SplitDn);
+                output.WriteValue(indent + 1, padLength, RoleHandleText, ConsoleWriter.NoneIfNullOrEmpty(roleAssignment.RoleHandle), SplitDn);
                 output.WriteValue(indent + 1, padLength, CanonicalNameText, ConsoleWriter.NoneIfNullOrEmpty(roleAssignment.CanonicalName), SplitCn);
                 output.WriteValue(indent + 1, padLength, ZoneCanonicalNameText, ConsoleWriter.NoneIfNullOrEmpty(roleAssignment.ZoneCanonicalName), SplitCn);
 
@@ -1734,7 +1734,7 @@ namespace Zalmevik.DirectAuthorize.Dump
                 RoleDefinition roleDefinition = value as RoleDefinition;
 
                 // Role information
-                output.WriteValue(indent, padLength, "Role", roleDefinition.RoleReference);
+                output.WriteValue(indent, padLength, RoleReferenceText, roleDefinition.RoleReference);
                 output.WriteValue(indent, padLength, DescriptionText, ConsoleWriter.NoneIfNullOrEmpty(roleDefinition.Description));
                 output.WriteAvailableHours(indent, padLength, AvailableTimesText, roleDefinition.AvailableTimes);
                 output.WriteValue(indent, padLength, PermittedLogonText, ConsoleWriter.GetLogonType(roleDefinition.PermittedLogonTypes));
