@@ -631,7 +631,7 @@ Examples:
                 case ScopeType.ComputerRole:
                     return "Computer role";
                 case ScopeType.Zone:
-                    return "Zone";
+                    return ZoneText;
                 default:
                     return "Unknown";
             }
