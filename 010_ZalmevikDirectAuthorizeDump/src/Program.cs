@@ -1965,12 +1965,12 @@ namespace Zalmevik.DirectAuthorize.Dump
             {
                 samName = new SamName(None);
             }
-            else if (sid.ToString().Equals("S-1-5-37-38", StringComparison.OrdinalIgnoreCase))
+            else if (sid.ToString().Equals(SidUtilities.AllAdUsersSid.Value, StringComparison.OrdinalIgnoreCase))
             {
                 // All AD accounts SID
                 samName = new SamName(AllAdAccountsText);
             }
-            else if (sid.ToString().Equals("S-1-5-37-37", StringComparison.OrdinalIgnoreCase))
+            else if (sid.ToString().Equals(SidUtilities.AllWindowsUsersSid.Value, StringComparison.OrdinalIgnoreCase))
             {
                 // All local windows users SID
                 samName = new SamName(AllLocalUsersText);
