@@ -52,7 +52,7 @@ namespace Zalmevik.SolraFen.Util.RPC
 				m_tcpSocket = null;
 
 				// A secure port can only be connected to with a port number between 1024 and 1 inclusive
-                // See bug #10344, we need try to bind every single secure port in the range
+                // We need to try to bind every single secure port in the range
 				Random portGenerator = new Random();
                 int tryCount = 0;
 				do
