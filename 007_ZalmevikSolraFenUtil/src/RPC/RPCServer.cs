@@ -208,7 +208,7 @@ namespace Zalmevik.SolraFen.Util.RPC
 			}
 			else if (m_protocol == ProtocolType.Udp)
 			{
-				buffer = RecieveUDP(timeout);
+				buffer = ReceiveUDP(timeout);
 			}
 			else
 			{
@@ -278,7 +278,7 @@ namespace Zalmevik.SolraFen.Util.RPC
 			return memoryStream;
 		}
 
-		private MemoryStream RecieveUDP(int timeout)
+		private MemoryStream ReceiveUDP(int timeout)
 		{
 			MemoryStream memoryStream = null;
     
