@@ -164,7 +164,7 @@ namespace Zalmevik.SolraFen.Util.AD
             }
             return this;
         }
-        private static Native.GENERIC_MAPPING GernericRights
+        private static Native.GENERIC_MAPPING GenericRights
         {
             get
             {
@@ -492,7 +492,7 @@ namespace Zalmevik.SolraFen.Util.AD
                 }
             }
 
-            Native.GENERIC_MAPPING genericRight = GernericRights;
+            Native.GENERIC_MAPPING genericRight = GenericRights;
             bool bRtn = false;
             foreach (Ace ace in aces)
             {
