@@ -298,7 +298,7 @@ namespace Zalmevik.SolraFen.Util.Plugin
         /// <returns></returns>
         private List<Type> GetClassesByInterface(Assembly asm, Type interfaceType)
         {
-            List<Type> nismap_class_tasks = new List<Type>();
+            List<Type> classes = new List<Type>();
             try
             {
                 // GetTypes fails as a whole if any type cannot load, so one bad type drops every
@@ -311,7 +311,7 @@ namespace Zalmevik.SolraFen.Util.Plugin
                         && (item.IsPublic)
                         && (item.GetInterface(interfaceType.Name) != null))
                     {
-                        nismap_class_tasks.Add(item);
+                        classes.Add(item);
                     }
                 }
             }                
@@ -320,18 +320,18 @@ namespace Zalmevik.SolraFen.Util.Plugin
             {
                 Trace.Error(String.Format("Failed to load type from assembly {0}", asm.FullName), e);
                 // Cleared so a partly read assembly gives no plugins.
-                nismap_class_tasks.Clear();
+                classes.Clear();
             }
             catch (ReflectionTypeLoadException e)
             {
-                nismap_class_tasks.Clear();
+                classes.Clear();
                 Trace.Error(String.Format("Plugin Loader failed to load type from assembly {0}", asm.FullName), e);
                 foreach (Exception loaderException in e.LoaderExceptions)
                 {
                     Trace.Error("Plugin Loader: LoaderException", loaderException);
                 }
             }
-            return nismap_class_tasks;
+            return classes;
         }
 
         #endregion
