@@ -121,38 +121,38 @@ namespace Zalmevik.SolraFen.Util.AD
             {
                 throw new ArgumentException("AccessRight cannot be null.");
             }
-            AccessRight aq;
+            AccessRight combinedRight;
             // Several rights are merged into one AccessRight whose parallel arrays (Rights,
             // ObjectTypes, InheritedObjectTypes, Scopes) share the same index per entry.
             if (rights.Length > 1)
             {
-                aq = AccessRight.And(rights);
+                combinedRight = AccessRight.And(rights);
             }
             else
             {
-                aq = rights[0];
+                combinedRight = rights[0];
             }
-            m_right = aq;
-            List<AccessQuery> new_aq = new List<AccessQuery>();
-            for (int i = 0; i < aq.Rights.Length; i++)
+            m_right = combinedRight;
+            List<AccessQuery> expandedQueries = new List<AccessQuery>();
+            for (int i = 0; i < combinedRight.Rights.Length; i++)
             {
                 // A right on a property set can also be satisfied by ACEs that grant the same
                 // right on each member property, so an alternative query is built from the
                 // expanded rights.
-                if (IsGuidAPropertySet(aq.ObjectTypes[i]))
+                if (IsGuidAPropertySet(combinedRight.ObjectTypes[i]))
                 {
-                    ActiveDirectoryRights right = aq.Rights[i];
-                    Guid objectType = aq.ObjectTypes[i];
-                    Guid inheritedObjectType = aq.InheritedObjectTypes[i];
-                    QueryScope scope = aq.Scopes[i];
-                    new_aq.Add(new AccessQuery() { m_right = AccessRight.ExpandPropertySet(right, objectType, inheritedObjectType, scope), m_aces = this.m_aces, m_selfSid = this.m_selfSid });
+                    ActiveDirectoryRights right = combinedRight.Rights[i];
+                    Guid objectType = combinedRight.ObjectTypes[i];
+                    Guid inheritedObjectType = combinedRight.InheritedObjectTypes[i];
+                    QueryScope scope = combinedRight.Scopes[i];
+                    expandedQueries.Add(new AccessQuery() { m_right = AccessRight.ExpandPropertySet(right, objectType, inheritedObjectType, scope), m_aces = this.m_aces, m_selfSid = this.m_selfSid });
                 }
             }
-            if (new_aq.Count > 0)
+            if (expandedQueries.Count > 0)
             {
                 List<AccessQuery> queries = new List<AccessQuery>();
                 queries.Add(this);
-                queries.AddRange(new_aq.ToArray());
+                queries.AddRange(expandedQueries.ToArray());
                 // The result is an OR of this query and its expansions. For example, one
                 // property-set right gives Or(this, expansion), and either can grant access.
                 AccessQuery compoundQuery = Or(queries.ToArray());
