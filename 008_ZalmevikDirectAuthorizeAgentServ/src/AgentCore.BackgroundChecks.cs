@@ -460,11 +460,11 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                     Type adsType = Type.GetTypeFromCLSID(Zalmevik.Cfw.DirectoryServices.ADSystemInfo.Clsid);
                     IADsADSystemInfo adsInfo = (IADsADSystemInfo)Activator.CreateInstance(adsType);
                     m_machineSamName = NameFormats.TranslateName(adsInfo.ComputerName, NameFormats.ExtendedNameFormat.Distinguished, NameFormats.ExtendedNameFormat.NT4);
-                    // For example, "DOMAIN\HOST$" gives "DOMAIN\HOST" in m_machineSamName2. A name
+                    // For example, "DOMAIN\HOST$" gives "DOMAIN\HOST" in m_machineSamNameWithoutDollar. A name
                     // without a trailing '$' leaves that field unchanged.
                     if (m_machineSamName.Last() == '$')
                     {
-                        m_machineSamName2 = m_machineSamName.Substring(0, m_machineSamName.Length - 1);
+                        m_machineSamNameWithoutDollar = m_machineSamName.Substring(0, m_machineSamName.Length - 1);
                     }
                     BindingCache.UsingDomain(m_domain,
                         domain =>

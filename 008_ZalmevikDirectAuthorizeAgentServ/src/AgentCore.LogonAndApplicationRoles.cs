@@ -425,11 +425,11 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             //
             // First just try adding the exact match 
             //
-            Role role0 = roleList.FirstOrDefault(r => r.Name.Equals(targetReference.RoleName, StringComparison.OrdinalIgnoreCase) &&
+            Role exactMatch = roleList.FirstOrDefault(r => r.Name.Equals(targetReference.RoleName, StringComparison.OrdinalIgnoreCase) &&
                                                                       r.ZoneDn.Equals(targetReference.ZoneDn, StringComparison.OrdinalIgnoreCase));
-            if( role0 != null)
+            if( exactMatch != null)
             {
-                rval.Add(new RoleReference { RoleName = role0.Name, ZoneDn = role0.ZoneDn});
+                rval.Add(new RoleReference { RoleName = exactMatch.Name, ZoneDn = exactMatch.ZoneDn});
             }
             else
             {

@@ -50,7 +50,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
         private readonly string m_version = typeof(AgentCore).Assembly.GetName().Version.ToString();
         private readonly string m_suiteVersion = FileVersionInfo.GetVersionInfo(typeof(AgentCore).Assembly.Location).ProductVersion;
         private string m_machineSamName;
-        private string m_machineSamName2;
+        private string m_machineSamNameWithoutDollar;
         private string m_machineUpn;
         private bool m_isJoined;
         private bool m_isDomainController;

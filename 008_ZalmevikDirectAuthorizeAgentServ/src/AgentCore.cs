@@ -507,7 +507,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                 Log.Verbose("Refreshing zoneless local info");
                 // In zoneless mode the cloud refresh runs on the thread pool and the reply returns
                 // at once, so a refresh failure never reaches the caller.
-                ThreadPool.QueueUserWorkItem(state2 =>
+                ThreadPool.QueueUserWorkItem(_ =>
                 {
                     try
                     {
@@ -538,7 +538,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                 if (lockTaken) Monitor.Exit(obj);
             }
 
-            ThreadPool.QueueUserWorkItem(state0 =>
+            ThreadPool.QueueUserWorkItem(_ =>
                 {
                     // CheckForUpdates runs in the background; the caller gets a reply before the
                     // refresh finishes.

@@ -413,17 +413,17 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             /// <returns></returns>
             public List<string> GetExePaths()
             {
-                var pathes = new List<string>();
+                var paths = new List<string>();
                 // A single FilePath may hold several ";"-separated directories, or the SYSTEMPATH
                 // macro. Each one yields a full executable path.
                 var filePaths = PathUtilities.ExpandPath(FilePath);
 
                 foreach (var filePath in filePaths)
                 {
-                    pathes.Add(Path.Combine(filePath, FileName));
+                    paths.Add(Path.Combine(filePath, FileName));
                 }
 
-                return pathes;
+                return paths;
             }
 
             /// <summary>

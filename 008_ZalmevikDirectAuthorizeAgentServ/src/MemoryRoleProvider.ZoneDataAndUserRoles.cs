@@ -259,12 +259,12 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                 // The tenant, not the full hierarchy, decides whether connectors are replaced; a
                 // hierarchy change within the same tenant keeps the current connectors and
                 // hierarchy.
-                var currentTanant = GetZoneTenant(m_zoneHierarchy);
+                var currentTenant = GetZoneTenant(m_zoneHierarchy);
                 var hierarchyTenant = GetZoneTenant(zoneHierarchy);
                 // Comparison is by reference through ==; two separately built Uri objects for the
                 // same tenant would count as different only if Uri equality were not used, since
                 // Uri overloads == to compare values.
-                if (currentTanant == hierarchyTenant)
+                if (currentTenant == hierarchyTenant)
                 {
                     Log.Verbose("Zone tenant has not changed");
                     // Replace the zone connectors if it hadn't been loaded (e.g. zone hierarchy is null).
@@ -282,7 +282,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                 }
 
                 Log.Verbose("Zone tenant has changed from {0} to {1}",
-                    currentTanant == null ? "<none>" : $"{currentTanant.Scheme}{Uri.SchemeDelimiter}{currentTanant.Host}:{currentTanant.Port}/",
+                    currentTenant == null ? "<none>" : $"{currentTenant.Scheme}{Uri.SchemeDelimiter}{currentTenant.Host}:{currentTenant.Port}/",
                     hierarchyTenant == null ? "<none>" : $"{hierarchyTenant.Scheme}{Uri.SchemeDelimiter}{hierarchyTenant.Host}:{hierarchyTenant.Port}/");
 
                 // Update the connectors file
