@@ -233,12 +233,11 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
         {
             ThrowIfDisposed();
             var lockTaken = false;
-            object obj = null;
             try
             {
                 // The timer is changed under the state mutex so the forced check cannot interleave
                 // with a state transition.
-                Monitor.Enter(obj = this.m_stateMutex, ref lockTaken);
+                Monitor.Enter(this.m_stateMutex, ref lockTaken);
                 Log.Verbose("Forcing check of zone configuration");
                 // A due time of 0 fires the reconnect callback immediately, and a period of 0
                 // keeps it from repeating.
@@ -246,7 +245,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             }
             finally
             {
-                if (lockTaken) Monitor.Exit(obj);
+                if (lockTaken) Monitor.Exit(this.m_stateMutex);
             }
         }
 
@@ -348,17 +347,16 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
         {
             IRoleProvider provider;
             var lockTaken = false;
-            object obj = null;
             try
             {
                 // Only the provider reference is read under the mutex. The slower connector
                 // queries run after it is released.
-                Monitor.Enter(obj = this.m_stateMutex, ref lockTaken);
+                Monitor.Enter(this.m_stateMutex, ref lockTaken);
                 provider = this.m_roleProvider;
             }
             finally
             {
-                if (lockTaken) Monitor.Exit(obj);
+                if (lockTaken) Monitor.Exit(this.m_stateMutex);
             }
 
             var mfaDiag = new MfaDiagnostics();
@@ -485,20 +483,19 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
         RefreshCacheReply RefreshCache(ClientContext clientContext, RefreshCacheRequest request)
         {
             var lockTaken = false;
-            object obj = null;
             AgentState state;
             IRoleProvider roleProvider;
             try
             {
                 // The state and provider are read together under one lock so that the zoneless
                 // check below sees a matching pair.
-                Monitor.Enter(obj = this.m_stateMutex, ref lockTaken);
+                Monitor.Enter(this.m_stateMutex, ref lockTaken);
                 state = this.m_currentState;
                 roleProvider = this.m_roleProvider;
             }
             finally
             {
-                if (lockTaken) Monitor.Exit(obj);
+                if (lockTaken) Monitor.Exit(this.m_stateMutex);
             }
 
             // When zone-less mode is enabled, just try refreshing local cached info
@@ -527,7 +524,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             {
                 // The lock is taken again because the state may have changed since the first read.
                 // Refreshing is allowed only while connected.
-                Monitor.Enter(obj = this.m_stateMutex, ref lockTaken);
+                Monitor.Enter(this.m_stateMutex, ref lockTaken);
                 // Get the role provider
                 roleProvider = this.GetRoleProvider();
                 if (this.m_currentState != AgentState.Connected)
@@ -535,7 +532,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             }
             finally
             {
-                if (lockTaken) Monitor.Exit(obj);
+                if (lockTaken) Monitor.Exit(this.m_stateMutex);
             }
 
             ThreadPool.QueueUserWorkItem(_ =>
@@ -556,18 +553,17 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
         {
             // When zone-less mode is enabled, refresh cloud info
             var lockTaken = false;
-            object obj = null;
             AgentState state;
             IRoleProvider roleProvider;
             try
             {
-                Monitor.Enter(obj = this.m_stateMutex, ref lockTaken);
+                Monitor.Enter(this.m_stateMutex, ref lockTaken);
                 state = this.m_currentState;
                 roleProvider = this.m_roleProvider;
             }
             finally
             {
-                if (lockTaken) Monitor.Exit(obj);
+                if (lockTaken) Monitor.Exit(this.m_stateMutex);
             }
 
             if (state == AgentState.ZoneUnavailable)
@@ -582,7 +578,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             lockTaken = false;
             try
             {
-                Monitor.Enter(obj = this.m_stateMutex, ref lockTaken);
+                Monitor.Enter(this.m_stateMutex, ref lockTaken);
                 // Get the role provider
                 roleProvider = this.GetRoleProvider();
                 if (this.m_currentState != AgentState.Connected)
@@ -599,7 +595,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             }
             finally
             {
-                if (lockTaken) Monitor.Exit(obj);
+                if (lockTaken) Monitor.Exit(this.m_stateMutex);
             }
 
             var reply = new FlushCacheReply();
@@ -612,10 +608,9 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
         GetAgentStateReply GetAgentState(ClientContext clientContext, GetAgentStateRequest getAgentStateRequest)
         {
             var lockTaken = false;
-            object obj = null;
             try
             {
-                Monitor.Enter(obj = this.m_stateMutex, ref lockTaken);
+                Monitor.Enter(this.m_stateMutex, ref lockTaken);
                 // Joined means any state other than ZoneUnavailable, so Initializing also counts
                 // as joined.
                 var isJoined = CurrentState != AgentState.ZoneUnavailable;
@@ -629,7 +624,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             }
             finally
             {
-                if (lockTaken) Monitor.Exit(obj);
+                if (lockTaken) Monitor.Exit(this.m_stateMutex);
             }
         }
 

@@ -612,9 +612,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                     {
                         foreach (string rightHandle in updatedRoleDefinitionValue.RightHandles)
                         {
-                            var rightHandle2 = rightHandle;
-
-                            updatedRights.Add(rightHandle2);
+                            updatedRights.Add(rightHandle);
                         }
                     }
                 }

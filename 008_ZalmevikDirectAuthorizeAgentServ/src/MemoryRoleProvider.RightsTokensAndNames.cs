@@ -126,13 +126,12 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
         {
           // Every key that was fetched gets the same exception cached. Later calls within
           // maximumAge then see a negative result instead of hitting the role source again.
-          var results2 = new List<Result<string, Right>>();
+          var failures = new List<Result<string, Right>>();
           foreach (var key in missingKeys)
           {
-            var right = key;
-            results2.Add(new Result<string, Right> { Key = right, Exception = e });
+            failures.Add(new Result<string, Right> { Key = key, Exception = e });
           }
-          m_rights.SetValues(results2);
+          m_rights.SetValues(failures);
           throw;
         }
       }
