@@ -1482,7 +1482,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                             case ComputerRoleScope:
                             {
                                 var computerRoleName = AuthorizationStore.GetSingleValue(context, AttributeType.MSDSAzScopeName);
-                                var groupUpn = AuthorizationStore.GetKeywordValue2(context, AttributeType.MSDSApplicationData, GroupKeyword);
+                                var groupUpn = AuthorizationStore.GetKeywordLineValue(context, AttributeType.MSDSApplicationData, GroupKeyword);
                                 var scopeDescription = AuthorizationStore.GetSingleValue(context, AttributeType.Description);
                                 roleAssignment = new ComputerRoleRoleAssignment()
                                 {
@@ -1995,7 +1995,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             {
                 case ComputerRoleScope:
                     computerRoleName = AuthorizationStore.GetSingleValue(scope, AttributeType.MSDSAzScopeName);
-                    upn = AuthorizationStore.GetKeywordValue2(scope, AttributeType.MSDSApplicationData, GroupKeyword);
+                    upn = AuthorizationStore.GetKeywordLineValue(scope, AttributeType.MSDSApplicationData, GroupKeyword);
                     description = AuthorizationStore.GetSingleValue(scope, AttributeType.Description);
                     break;
                 case ComputerScope:
@@ -2029,7 +2029,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
 
             string description = AuthorizationStore.GetSingleValue(role, AttributeType.Description);
 
-            string sysRightsString = AuthorizationStore.GetKeywordValue2(role, AttributeType.MSDSApplicationData, SysRightsKeyword);
+            string sysRightsString = AuthorizationStore.GetKeywordLineValue(role, AttributeType.MSDSApplicationData, SysRightsKeyword);
             // An empty or missing value means no rights. A non-numeric value throws from
             // Int32.Parse and fails the whole role definition.
             var sysRightsValue = string.IsNullOrEmpty(sysRightsString) ? 0 : Int32.Parse(sysRightsString);
@@ -2049,7 +2049,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
 
             // A badly formatted timebox is logged and ignored, leaving AvailableTimes null, which
             // is the same as having no timebox at all.
-            string timebox = AuthorizationStore.GetKeywordValue2(role, AttributeType.MSDSApplicationData, TimeboxKeyword);
+            string timebox = AuthorizationStore.GetKeywordLineValue(role, AttributeType.MSDSApplicationData, TimeboxKeyword);
             if (!string.IsNullOrEmpty(timebox))
             {
                 try
@@ -2104,16 +2104,16 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             string canonicalName = GetCanonicalName(rightObject.DN);
             string description = AuthorizationStore.GetSingleValue(rightObject, AttributeType.Description);
 
-            string priorityString = AuthorizationStore.GetKeywordValue2(rightObject, AttributeType.MSDSApplicationData, PriorityKeyword);
+            string priorityString = AuthorizationStore.GetKeywordLineValue(rightObject, AttributeType.MSDSApplicationData, PriorityKeyword);
             // The priority defaults to 0 when absent. A non-numeric value throws, unlike flags,
             // which fall back to 0.
             int priority = string.IsNullOrEmpty(priorityString) ? 0 : Int32.Parse(priorityString);
 
             // Load runas and general group into accounts
-            var runAsString = AuthorizationStore.GetKeywordValue2(rightObject, AttributeType.MSDSApplicationData, RunAsKeyword);
-            var generalGroupsString = AuthorizationStore.GetKeywordValue2(rightObject, AttributeType.MSDSApplicationData, GroupKeyword);
+            var runAsString = AuthorizationStore.GetKeywordLineValue(rightObject, AttributeType.MSDSApplicationData, RunAsKeyword);
+            var generalGroupsString = AuthorizationStore.GetKeywordLineValue(rightObject, AttributeType.MSDSApplicationData, GroupKeyword);
 
-            var flagString = AuthorizationStore.GetKeywordValue2(rightObject, AttributeType.MSDSApplicationData, FlagsKeyword);
+            var flagString = AuthorizationStore.GetKeywordLineValue(rightObject, AttributeType.MSDSApplicationData, FlagsKeyword);
             int flags;
             // TryParse leaves flags at 0 on failure. The ternary keeps that 0 explicit.
             flags = Int32.TryParse(flagString, out flags) ? flags : 0;
@@ -2192,15 +2192,15 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
 
                 case ApplicationRightType:
                     {
-                        var application = AuthorizationStore.GetKeywordValue2(rightObject, AttributeType.MSDSApplicationData, ApplicationPatternKeyword);
-                        var path = AuthorizationStore.GetKeywordValue2(rightObject, AttributeType.MSDSApplicationData, PathKeyword);
-                        var arguments = AuthorizationStore.GetKeywordValue2(rightObject, AttributeType.MSDSApplicationData, ArgumentsKeyword);
+                        var application = AuthorizationStore.GetKeywordLineValue(rightObject, AttributeType.MSDSApplicationData, ApplicationPatternKeyword);
+                        var path = AuthorizationStore.GetKeywordLineValue(rightObject, AttributeType.MSDSApplicationData, PathKeyword);
+                        var arguments = AuthorizationStore.GetKeywordLineValue(rightObject, AttributeType.MSDSApplicationData, ArgumentsKeyword);
 
-                        var matchCaseString = AuthorizationStore.GetKeywordValue2(rightObject, AttributeType.MSDSApplicationData, MatchCaseKeyword);
+                        var matchCaseString = AuthorizationStore.GetKeywordLineValue(rightObject, AttributeType.MSDSApplicationData, MatchCaseKeyword);
                         var matchCase = String.Equals(matchCaseString, "true", StringComparison.OrdinalIgnoreCase);
 
-                        var filterString = AuthorizationStore.GetKeywordValue2(rightObject, AttributeType.MSDSApplicationData, ApplicationFilterKeyword);
-                        var sourceString = AuthorizationStore.GetKeywordValue2(rightObject, AttributeType.MSDSApplicationData, ApplicationSourceKeyword);
+                        var filterString = AuthorizationStore.GetKeywordLineValue(rightObject, AttributeType.MSDSApplicationData, ApplicationFilterKeyword);
+                        var sourceString = AuthorizationStore.GetKeywordLineValue(rightObject, AttributeType.MSDSApplicationData, ApplicationSourceKeyword);
                         // For legacy data: if an application filter is present, transform filter and source
                         if(filterString != null)
                         {

@@ -24,7 +24,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
         /// </summary>
         public static void UpdateAuditState(List<SessionAuditInfo> auditState)
         {
-            if (IsjoinedZone() && IsAuditingAvailable())
+            if (IsJoinedZone() && IsAuditingAvailable())
             {
                 // The list is captured by reference, so changes the caller makes after this
                 // returns can be visible to the queued work.
@@ -53,7 +53,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
         /// </summary>
         public static void DesktopSwitch(int sessionId, string desktopName, Guid desktopGuid)
         {
-            if (IsjoinedZone() && IsAuditingAvailable())
+            if (IsJoinedZone() && IsAuditingAvailable())
             {
                 ThreadPool.QueueUserWorkItem(state =>
                     {
@@ -110,7 +110,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
             return available;
         }
 
-        private static bool IsjoinedZone()
+        private static bool IsJoinedZone()
         {
             // Zone membership is judged only by having a non-empty current zone canonical name.
             return !string.IsNullOrEmpty(AgentSettings.CurrentZoneCanonicalName);

@@ -27,7 +27,7 @@ namespace Zalmevik.Cfw.DirectoryServices
         /// <summary>
         /// The value of the first "keyword=value" line of the attribute; null when there is none.
         /// </summary>
-        public static string GetKeywordValue2(DirectoryObject obj, AttributeType attribute, string keyword)
+        public static string GetKeywordLineValue(DirectoryObject obj, AttributeType attribute, string keyword)
         {
             var lines = obj.Properties[attribute].Cast<object>().SelectMany(v => v.ToString().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
             return Find(lines, keyword, '=');
@@ -38,7 +38,7 @@ namespace Zalmevik.Cfw.DirectoryServices
         /// </summary>
         public static DateTime? GetDateTime(DirectoryObject obj, AttributeType attribute, string keyword)
         {
-            var value = GetKeywordValue2(obj, attribute, keyword);
+            var value = GetKeywordLineValue(obj, attribute, keyword);
             if (string.IsNullOrEmpty(value)) return null;
             return DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
         }
