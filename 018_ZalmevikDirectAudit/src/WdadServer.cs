@@ -29,7 +29,7 @@ namespace Zalmevik.DirectAudit
 	{
 		private Cfw.PipeServer m_pipeServer;
 		private readonly byte[] m_agentProcessIdBytes;
-		private Wdad m_Wdad;
+		private Wdad m_wdad;
 
 		class IdentityReader
 		{
@@ -46,7 +46,7 @@ namespace Zalmevik.DirectAudit
 
 		public WdadServer(Wdad wdad)
 		{
-			m_Wdad = wdad;
+			m_wdad = wdad;
 			// The process id is stored as the raw bytes BitConverter gives, in machine byte order:
 			// 4 bytes for an Int32.
 			m_agentProcessIdBytes = BitConverter.GetBytes(Process.GetCurrentProcess().Id);
@@ -121,7 +121,7 @@ namespace Zalmevik.DirectAudit
 
 			   // Each reply is written before the next request is read, so one connection never
 			   // has two requests in progress.
-			   WdadMessage reply = m_Wdad.ProcessMessage(messageReceived);
+			   WdadMessage reply = m_wdad.ProcessMessage(messageReceived);
 			   WriteData(namedPipeServerStream, reply.ToByteArray());
 
 					Log.Verbose("Processing the request completed");
@@ -129,7 +129,7 @@ namespace Zalmevik.DirectAudit
 
 				// All exceptions end only this connection; they are logged and never rethrown into
 				// the pipe server.
-				if (m_Wdad.CurrentState == AgentState.Stopped)
+				if (m_wdad.CurrentState == AgentState.Stopped)
 				{
 					// We are in the process of exiting agent. We don't care about the exception now.
 					return;
@@ -137,7 +137,7 @@ namespace Zalmevik.DirectAudit
 			}
 			catch (ThreadAbortException abortException)
 			{
-				if (m_Wdad.CurrentState == AgentState.Stopped)
+				if (m_wdad.CurrentState == AgentState.Stopped)
 				{
 					// We are in the process of exiting agent. We don't care about the exception now.
 					Log.Verbose("Got unexpected exception on connection: {0}", abortException);
