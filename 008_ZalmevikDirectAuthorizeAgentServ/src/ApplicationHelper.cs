@@ -3254,7 +3254,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                 }
 
                 // append to the builer
-                builder.Append((char)c);
+                builder.Append(c);
             }
 
             firstArg = builder.ToString();
