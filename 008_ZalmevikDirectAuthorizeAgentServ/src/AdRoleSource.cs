@@ -511,11 +511,11 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                                             // The third argument is sidIsLocal. allAD is recorded
                                             // as a non-local group, while allWindows and the local
                                             // prefixes are recorded as local.
-                                            AddRoleAssignment(new SecurityIdentifier("S-1-5-37-38"), true, false, item, (ADDomain)zone.NamingContext, roleAssignments);
+                                            AddRoleAssignment(new SecurityIdentifier("S-1-5-37-38"), true, false, item, zone.NamingContext, roleAssignments);
                                         }
                                         else if (assigneeName == AllWindowsKeyword)
                                         {
-                                            AddRoleAssignment(new SecurityIdentifier("S-1-5-37-37"), true, true, item, (ADDomain)zone.NamingContext, roleAssignments);
+                                            AddRoleAssignment(new SecurityIdentifier("S-1-5-37-37"), true, true, item, zone.NamingContext, roleAssignments);
                                         }
                                         else if (!string.IsNullOrEmpty(assigneeName) &&
                                                  (assigneeName.StartsWith(LocalUserPrefix) || assigneeName.StartsWith(LocalGroupPrefix)))
@@ -536,7 +536,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                                             // roleAssignments, with no assignee handle. The loop
                                             // at the end of the method only converts the directory
                                             // assignments in assignmentList.
-                                            AddRoleAssignment(new SecurityIdentifier(localSid), assigneeName.StartsWith(LocalGroupPrefix), true, item, (ADDomain)zone.NamingContext, roleAssignments);
+                                            AddRoleAssignment(new SecurityIdentifier(localSid), assigneeName.StartsWith(LocalGroupPrefix), true, item, zone.NamingContext, roleAssignments);
                                         }
                                         else
                                         {

@@ -145,7 +145,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
 				try
 				{
 					// Returns a copy so callers cannot change the stored session and tenant ids.
-					return (AdvanceAuthentication)m_post.Clone();
+					return m_post.Clone();
 				}
 				finally
 				{

@@ -623,8 +623,8 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                 }
             }
 
-            IEnumerable<Result<string, Right>> updatedRights2 = GetRights((IEnumerable<string>)updatedRights, maximumAge, false, false);
-            foreach (var updatedRightResult in updatedRights2)
+            IEnumerable<Result<string, Right>> updatedRightResults = GetRights(updatedRights, maximumAge, false, false);
+            foreach (var updatedRightResult in updatedRightResults)
             {
                 var updatedRightKey = updatedRightResult.Key;
                 var updatedRightValue = updatedRightResult.Value;

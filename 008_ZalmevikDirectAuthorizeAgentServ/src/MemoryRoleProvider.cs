@@ -198,7 +198,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
 
             return m_connectorsStatus == null ? new List<ConnectorStatus>()
                 : m_connectorsStatus
-                    .Select(e => (ConnectorStatus)e.Value.Clone())
+                    .Select(e => e.Value.Clone())
                     .ToList();
         }
 
@@ -217,7 +217,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
                 {
                     if (m_connectorsStatus.ContainsKey(connectorStatus.Connector.Guid))
                     {
-                        m_connectorsStatus[connectorStatus.Connector.Guid] = (ConnectorStatus)connectorStatus.Clone();
+                        m_connectorsStatus[connectorStatus.Connector.Guid] = connectorStatus.Clone();
                     }
                 }
             }
