@@ -102,7 +102,7 @@ namespace Zalmevik.DirectAuthorize.Join {
                if (changeZone.OldZoneGuid == null) {
                   // This host is not yet joined to a zone, try connecting the agent
                   // and notify it about joining to a new zone
-                  if (!WindowsApi.NamedPipeDoesNotExist("DirectAuthorizeUser", AgentSettings.ConnectAgentTimeout)) {
+                  if (!WindowsApi.NamedPipeDoesNotExist(Client.PipeName, AgentSettings.ConnectAgentTimeout)) {
                      msg = Client.NotifyChangeZone(ZoneChangeType.Joined);
                      if (!string.IsNullOrEmpty(msg)) {
                         if (!g_force) {
