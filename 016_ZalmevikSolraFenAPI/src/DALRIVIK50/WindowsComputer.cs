@@ -75,9 +75,8 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             {
                 throw new ArgumentNullException("cims", "Cims object cannot be null");
             }
-            // Bug 43817 - To support domain trust scenario, the path passed into this
-            //             constructor can actually be in GC format ie:  GC://<server>..  We 
-            //             need to make it LDAP.
+            // To support domain trust scenario, the path passed into this constructor can
+            // actually be in GC format ie:  GC://<server>..  We need to make it LDAP.
             path = cims.GcToLdap(path);
             String dn = DirectoryServices.GetDNFromLdapPath(path);
             m_cims = cims;
@@ -1043,7 +1042,6 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
         {
             get
             {
-                // Bug157010
                 return false;
             }
         }
@@ -1052,7 +1050,6 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
         {
             get
             {
-                // Bug157010
                 return null;
             }
         }

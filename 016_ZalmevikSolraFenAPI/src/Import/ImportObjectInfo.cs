@@ -497,7 +497,6 @@ namespace Zalmevik.SolraFen.API.Import
                 // of having its members updated.
                 if (m_zone != null && m_zone.IsSFU && Members.Count == 0)
                 {
-                    // Fix for Win7#126119 and SFM Defect 1947.
                     // For SFU, delete the generated unix group if it does not have any candidate member
                     Delete();
                 }

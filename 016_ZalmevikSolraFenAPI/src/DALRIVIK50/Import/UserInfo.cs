@@ -514,7 +514,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50.Import {
                     }
                     catch (ApplicationException e) {
                         Zalmevik.SolraFen.Util.Trace.Warning("Duplicated user name found", e);
-                        bAlreadyExist = true; // Consider exist if multiple users using same login name. (BUG #30775)
+                        bAlreadyExist = true; // Consider exist if multiple users using same login name.
                     }
                     
                     if (bAlreadyExist) {
@@ -532,7 +532,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50.Import {
                     }
                     catch (ApplicationException e) {
                         Zalmevik.SolraFen.Util.Trace.Warning("Duplicated uid found", e);
-                        bAlreadyExist = true; // Consider exist if multiple users using same uid. (BUG #30775)
+                        bAlreadyExist = true; // Consider exist if multiple users using same uid.
                     }
                     
                     if (bAlreadyExist) {
@@ -679,7 +679,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50.Import {
                     }
                     catch (ApplicationException e) {
                         Zalmevik.SolraFen.Util.Trace.Warning("Duplicated user name found", e);
-                        bAlreadyExist = true; // Consider exist if multiple users using same login name. (BUG #30775)
+                        bAlreadyExist = true; // Consider exist if multiple users using same login name.
                     }
 
                     if (bAlreadyExist) {
@@ -697,7 +697,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50.Import {
                     }
                     catch (ApplicationException e) {
                         Zalmevik.SolraFen.Util.Trace.Warning("Duplicated uid found", e);
-                        bAlreadyExist = true; // Consider exist if multiple users using same uid. (BUG #30775)
+                        bAlreadyExist = true; // Consider exist if multiple users using same uid.
                     }
 
                     if (bAlreadyExist) {
@@ -881,7 +881,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50.Import {
                     _data.Remove("candidateId");
                 }
 
-                // PendingXmlFile should not be saved with this field. After the file is removed, candidate should be the only way to found the user. (BUG #30642)
+                // PendingXmlFile should not be saved with this field. After the file is removed, candidate should be the only way to found the user.
                 if (m_pendingXmlFilePath == null || m_pendingXmlFilePath.Length == 0) {
                     _data["candidate"].Value = m_candidateDN;
                 }
@@ -956,7 +956,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50.Import {
             // parentLink ties the new profile to its AD user.
             _data["parentLink"].Value = CimsDataObject.GetDirectoryObjectIdentifier(userDe);
 
-            // Set Foreign and UPN (BUG #33078)
+            // Set Foreign and UPN
             string deServer = DirectoryServices.GetServer(de); // Pending
             string userServer = DirectoryServices.GetServer(userDe); // User
             Connection deConn = m_cims.GetConnection(deServer);
