@@ -26,11 +26,11 @@ namespace Zalmevik.SolraFen.API.Azman
 				{
 					// Key has the form "<objectGUID>@<domain>", so the part before '@' is the
 					// GUID. An unsaved role has no key and yields Guid.Empty.
-					string[] array = this.m_roleRef.Split(new char[]
+					string[] refParts = this.m_roleRef.Split(new char[]
 					{
 						'@'
 					});
-					result = new Guid(array[0]);
+					result = new Guid(refParts[0]);
 				}
 				return result;
 			}
@@ -365,7 +365,7 @@ namespace Zalmevik.SolraFen.API.Azman
 						// The set is keyed by operation DN, ignoring case, so an operation already
 						// linked is never added twice. Removals run last, and a DN that is absent
 						// is ignored.
-						Dictionary<string, object> dictionary = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+						Dictionary<string, object> operationDns = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 						if (!this.IsNewObject)
 						{
 							IEnumerable<string> attributeMultiValues = DirectoryServices.GetAttributeMultiValues<string>(directoryEntry, "msDS-OperationsForAzTask");
@@ -373,7 +373,7 @@ namespace Zalmevik.SolraFen.API.Azman
 							{
 								foreach (string key in attributeMultiValues)
 								{
-									dictionary.Add(key, null);
+									operationDns.Add(key, null);
 								}
 							}
 						}
@@ -384,26 +384,26 @@ namespace Zalmevik.SolraFen.API.Azman
 							{
 								throw new ObjectNotFoundException<Operation>(operation);
 							}
-							string dnfromLdapPath = DirectoryServices.GetDNFromLdapPath(operationEntry.Path);
-							if (!dictionary.ContainsKey(dnfromLdapPath))
+							string operationDn = DirectoryServices.GetDNFromLdapPath(operationEntry.Path);
+							if (!operationDns.ContainsKey(operationDn))
 							{
-								dictionary.Add(dnfromLdapPath, null);
+								operationDns.Add(operationDn, null);
 							}
 						}
-						foreach (Operation operation2 in this.m_opsToRemove)
+						foreach (Operation operation in this.m_opsToRemove)
 						{
-							SearchResult operationEntry2 = operation2.GetOperationEntry();
-							if (operationEntry2 == null)
+							SearchResult operationEntry = operation.GetOperationEntry();
+							if (operationEntry == null)
 							{
-								throw new ObjectNotFoundException<Operation>(operation2);
+								throw new ObjectNotFoundException<Operation>(operation);
 							}
-							string dnfromLdapPath2 = DirectoryServices.GetDNFromLdapPath(operationEntry2.Path);
-							dictionary.Remove(dnfromLdapPath2);
+							string operationDn = DirectoryServices.GetDNFromLdapPath(operationEntry.Path);
+							operationDns.Remove(operationDn);
 						}
 						PropertyValueCollection properties = DirectoryEntryEx.GetProperties(directoryEntry, "msDS-OperationsForAzTask");
 						// An empty resulting set removes the attribute instead of writing an empty
 						// array.
-						if (dictionary.Count == 0)
+						if (operationDns.Count == 0)
 						{
 							if (properties.Value != null)
 							{
@@ -412,23 +412,23 @@ namespace Zalmevik.SolraFen.API.Azman
 						}
 						else
 						{
-							string[] array = new string[dictionary.Count];
-							dictionary.Keys.CopyTo(array, 0);
-							properties.Value = array;
+							string[] operationDnValues = new string[operationDns.Count];
+							operationDns.Keys.CopyTo(operationDnValues, 0);
+							properties.Value = operationDnValues;
 						}
 					}
 					DirectoryEntryEx.CommitChanges(directoryEntry);
 					// The audit trail logs the name without the "role-" prefix; for example
 					// "role-Admins" is logged as "Admins". The prefix match ignores case.
-					string text = this.m_name;
-					if (text.StartsWith("role-", StringComparison.CurrentCultureIgnoreCase))
+					string auditName = this.m_name;
+					if (auditName.StartsWith("role-", StringComparison.CurrentCultureIgnoreCase))
 					{
-						text = text.Substring("role-".Length);
+						auditName = auditName.Substring("role-".Length);
 					}
-					new DcAuditTrail.RoleOperation().Success(this.RoleOperationType, this.m_store.Zone.FullName, text);
+					new DcAuditTrail.RoleOperation().Success(this.RoleOperationType, this.m_store.Zone.FullName, auditName);
 					// Must run before the pending lists are cleared, because it reports the
 					// operations held in them.
-					this.RightSuccessReportToEventsViewer(text);
+					this.RightSuccessReportToEventsViewer(auditName);
 					// Pending state is reset only on success. After a failure the same changes
 					// remain queued, so Commit can be called again.
 					this.m_opsToAdd.Clear();
@@ -448,13 +448,13 @@ namespace Zalmevik.SolraFen.API.Azman
 				{
 					// A failure is audited for the role and for each pending right, and then
 					// rethrown unchanged.
-					string text2 = this.m_name;
-					if (text2.StartsWith("role-", StringComparison.CurrentCultureIgnoreCase))
+					string auditName = this.m_name;
+					if (auditName.StartsWith("role-", StringComparison.CurrentCultureIgnoreCase))
 					{
-						text2 = text2.Substring("role-".Length);
+						auditName = auditName.Substring("role-".Length);
 					}
-					new DcAuditTrail.RoleOperation().Failure(this.RoleOperationType, this.m_store.Zone.FullName, text2, ex.Message);
-					this.RightFailedReportToEventsViewer(text2, ex.Message);
+					new DcAuditTrail.RoleOperation().Failure(this.RoleOperationType, this.m_store.Zone.FullName, auditName, ex.Message);
+					this.RightFailedReportToEventsViewer(auditName, ex.Message);
 					throw;
 				}
 				finally
@@ -485,22 +485,22 @@ namespace Zalmevik.SolraFen.API.Azman
 					{
 						DirectoryEntryEx.Remove(directoryEntry);
 					}
-					string text = this.m_name;
-					if (text.StartsWith("role-", StringComparison.CurrentCultureIgnoreCase))
+					string auditName = this.m_name;
+					if (auditName.StartsWith("role-", StringComparison.CurrentCultureIgnoreCase))
 					{
-						text = text.Substring("role-".Length);
+						auditName = auditName.Substring("role-".Length);
 					}
-					new DcAuditTrail.RoleOperation().Success(DcAuditTrail.OpType.Delete, this.m_store.Zone.FullName, text);
+					new DcAuditTrail.RoleOperation().Success(DcAuditTrail.OpType.Delete, this.m_store.Zone.FullName, auditName);
 					this.m_store.UpdateTimeStamp(Store.TimeStampType.Role);
 				}
 				catch (Exception ex)
 				{
-					string text2 = this.m_name;
-					if (text2.StartsWith("role-", StringComparison.CurrentCultureIgnoreCase))
+					string auditName = this.m_name;
+					if (auditName.StartsWith("role-", StringComparison.CurrentCultureIgnoreCase))
 					{
-						text2 = text2.Substring("role-".Length);
+						auditName = auditName.Substring("role-".Length);
 					}
-					new DcAuditTrail.RoleOperation().Failure(DcAuditTrail.OpType.Delete, this.m_store.Zone.FullName, text2, ex.Message);
+					new DcAuditTrail.RoleOperation().Failure(DcAuditTrail.OpType.Delete, this.m_store.Zone.FullName, auditName, ex.Message);
 					throw;
 				}
 			}
@@ -537,27 +537,27 @@ namespace Zalmevik.SolraFen.API.Azman
 					new DcAuditTrail.RoleOperation().RightSuccess(DcAuditTrail.OpType.Create, roleName, this.m_store.Zone.Name, operation.Name.Substring("winapp-".Length), operation.Store.Zone.Name);
 				}
 			}
-			foreach (Operation operation2 in this.m_opsToRemove)
+			foreach (Operation operation in this.m_opsToRemove)
 			{
-				if (operation2.Name.StartsWith("pam-", StringComparison.CurrentCultureIgnoreCase))
+				if (operation.Name.StartsWith("pam-", StringComparison.CurrentCultureIgnoreCase))
 				{
-					new DcAuditTrail.RoleOperation().RightSuccess(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation2.Name.Substring("pam-".Length), operation2.Store.Zone.Name);
+					new DcAuditTrail.RoleOperation().RightSuccess(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation.Name.Substring("pam-".Length), operation.Store.Zone.Name);
 				}
-				else if (operation2.Name.StartsWith("pc-", StringComparison.CurrentCultureIgnoreCase))
+				else if (operation.Name.StartsWith("pc-", StringComparison.CurrentCultureIgnoreCase))
 				{
-					new DcAuditTrail.RoleOperation().RightSuccess(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation2.Name.Substring("pc-".Length), operation2.Store.Zone.Name);
+					new DcAuditTrail.RoleOperation().RightSuccess(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation.Name.Substring("pc-".Length), operation.Store.Zone.Name);
 				}
-				else if (operation2.Name.StartsWith("desktop-", StringComparison.CurrentCultureIgnoreCase))
+				else if (operation.Name.StartsWith("desktop-", StringComparison.CurrentCultureIgnoreCase))
 				{
-					new DcAuditTrail.RoleOperation().RightSuccess(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation2.Name.Substring("desktop-".Length), operation2.Store.Zone.Name);
+					new DcAuditTrail.RoleOperation().RightSuccess(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation.Name.Substring("desktop-".Length), operation.Store.Zone.Name);
 				}
-				else if (operation2.Name.StartsWith("net-", StringComparison.CurrentCultureIgnoreCase))
+				else if (operation.Name.StartsWith("net-", StringComparison.CurrentCultureIgnoreCase))
 				{
-					new DcAuditTrail.RoleOperation().RightSuccess(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation2.Name.Substring("net-".Length), operation2.Store.Zone.Name);
+					new DcAuditTrail.RoleOperation().RightSuccess(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation.Name.Substring("net-".Length), operation.Store.Zone.Name);
 				}
-				else if (operation2.Name.StartsWith("winapp-", StringComparison.CurrentCultureIgnoreCase))
+				else if (operation.Name.StartsWith("winapp-", StringComparison.CurrentCultureIgnoreCase))
 				{
-					new DcAuditTrail.RoleOperation().RightSuccess(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation2.Name.Substring("winapp-".Length), operation2.Store.Zone.Name);
+					new DcAuditTrail.RoleOperation().RightSuccess(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation.Name.Substring("winapp-".Length), operation.Store.Zone.Name);
 				}
 			}
 		}
@@ -591,27 +591,27 @@ namespace Zalmevik.SolraFen.API.Azman
 					new DcAuditTrail.RoleOperation().RightFailure(DcAuditTrail.OpType.Create, roleName, this.m_store.Zone.Name, operation.Name.Substring("winapp-".Length), operation.Store.Zone.Name, warningMsg);
 				}
 			}
-			foreach (Operation operation2 in this.m_opsToRemove)
+			foreach (Operation operation in this.m_opsToRemove)
 			{
-				if (operation2.Name.StartsWith("pam-", StringComparison.CurrentCultureIgnoreCase))
+				if (operation.Name.StartsWith("pam-", StringComparison.CurrentCultureIgnoreCase))
 				{
-					new DcAuditTrail.RoleOperation().RightFailure(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation2.Name.Substring("pam-".Length), operation2.Store.Zone.Name, warningMsg);
+					new DcAuditTrail.RoleOperation().RightFailure(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation.Name.Substring("pam-".Length), operation.Store.Zone.Name, warningMsg);
 				}
-				else if (operation2.Name.StartsWith("pc-", StringComparison.CurrentCultureIgnoreCase))
+				else if (operation.Name.StartsWith("pc-", StringComparison.CurrentCultureIgnoreCase))
 				{
-					new DcAuditTrail.RoleOperation().RightFailure(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation2.Name.Substring("pc-".Length), operation2.Store.Zone.Name, warningMsg);
+					new DcAuditTrail.RoleOperation().RightFailure(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation.Name.Substring("pc-".Length), operation.Store.Zone.Name, warningMsg);
 				}
-				else if (operation2.Name.StartsWith("desktop-", StringComparison.CurrentCultureIgnoreCase))
+				else if (operation.Name.StartsWith("desktop-", StringComparison.CurrentCultureIgnoreCase))
 				{
-					new DcAuditTrail.RoleOperation().RightFailure(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation2.Name.Substring("desktop-".Length), operation2.Store.Zone.Name, warningMsg);
+					new DcAuditTrail.RoleOperation().RightFailure(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation.Name.Substring("desktop-".Length), operation.Store.Zone.Name, warningMsg);
 				}
-				else if (operation2.Name.StartsWith("net-", StringComparison.CurrentCultureIgnoreCase))
+				else if (operation.Name.StartsWith("net-", StringComparison.CurrentCultureIgnoreCase))
 				{
-					new DcAuditTrail.RoleOperation().RightFailure(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation2.Name.Substring("net-".Length), operation2.Store.Zone.Name, warningMsg);
+					new DcAuditTrail.RoleOperation().RightFailure(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation.Name.Substring("net-".Length), operation.Store.Zone.Name, warningMsg);
 				}
-				else if (operation2.Name.StartsWith("winapp-", StringComparison.CurrentCultureIgnoreCase))
+				else if (operation.Name.StartsWith("winapp-", StringComparison.CurrentCultureIgnoreCase))
 				{
-					new DcAuditTrail.RoleOperation().RightFailure(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation2.Name.Substring("winapp-".Length), operation2.Store.Zone.Name, warningMsg);
+					new DcAuditTrail.RoleOperation().RightFailure(DcAuditTrail.OpType.Delete, roleName, this.m_store.Zone.Name, operation.Name.Substring("winapp-".Length), operation.Store.Zone.Name, warningMsg);
 				}
 			}
 		}
@@ -625,18 +625,17 @@ namespace Zalmevik.SolraFen.API.Azman
 			SearchResult result = null;
 			if (this.m_roleRef != null)
 			{
-				string[] array = this.m_roleRef.Split(new char[]
+				string[] refParts = this.m_roleRef.Split(new char[]
 				{
 					'@'
 				});
-				Guid value = new Guid(array[0]);
-				string text = array[1];
-				using (DirectorySearcherEx directorySearcherEx = new DirectorySearcherEx(this.m_store.Cims.Server, this.m_store.Cims.UserName, this.m_store.Cims.Password))
+				Guid guid = new Guid(refParts[0]);
+				using (DirectorySearcherEx searcher = new DirectorySearcherEx(this.m_store.Cims.Server, this.m_store.Cims.UserName, this.m_store.Cims.Password))
 				{
-					directorySearcherEx.Target = DirectorySearcherEx.TargetType.GC;
-					directorySearcherEx.SearchFilter = SearchFilter.EqualityMatch("objectGUID", value.ToByteArray());
-					((DirectorySearcher)directorySearcherEx).PropertiesToLoad.AddRange(Role.REQUIRED_ATTRIBUTES);
-					result = directorySearcherEx.FindOne();
+					searcher.Target = DirectorySearcherEx.TargetType.GC;
+					searcher.SearchFilter = SearchFilter.EqualityMatch("objectGUID", guid.ToByteArray());
+					searcher.PropertiesToLoad.AddRange(Role.REQUIRED_ATTRIBUTES);
+					result = searcher.FindOne();
 				}
 			}
 			return result;
