@@ -219,18 +219,18 @@ namespace Zalmevik.SolraFen.API.Azman
             {
                 using (directoryEntry)
                 {
-                    bool flag1;
+                    bool keepsName;
                     if (!this.m_isNewObject)
                     {
                         // The comparison is ordinal, so a change only in case still renames the
                         // object.
-                        flag1 = this.m_name.Equals(this.m_oldname, StringComparison.Ordinal);
+                        keepsName = this.m_name.Equals(this.m_oldname, StringComparison.Ordinal);
                     }
                     else
                     {
-                        flag1 = true;
+                        keepsName = true;
                     }
-                    if (!flag1)
+                    if (!keepsName)
                     {
                         directoryEntry.Rename(DirectoryServices.GetCNFromName(this.m_name));
                     }
@@ -322,13 +322,13 @@ namespace Zalmevik.SolraFen.API.Azman
         /// </summary>
         public override bool Equals(object obj)
         {
-            bool flag = false;
+            bool isEqual = false;
             if (obj is Operation)
             {
                 Operation operation = (Operation) obj;
-                flag = !string.IsNullOrEmpty(this.m_opRef) && (!string.IsNullOrEmpty(operation.m_opRef) && this.m_opRef.Equals(operation.m_opRef, StringComparison.OrdinalIgnoreCase));
+                isEqual = !string.IsNullOrEmpty(this.m_opRef) && (!string.IsNullOrEmpty(operation.m_opRef) && this.m_opRef.Equals(operation.m_opRef, StringComparison.OrdinalIgnoreCase));
             }
-            return flag;
+            return isEqual;
         }
 
         /// <summary>
