@@ -176,10 +176,10 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                 string profileServer = m_cims.GetDcOnDomain(adDn);
 
                 m_dataObject = null;
-                bool differentForest = false;
+                bool sameForest = false;
                 try
                 {
-                    differentForest = !DirectoryServices.IsOnDifferentForest(m_cims.Server, profileServer, m_cims.GetConnection());
+                    sameForest = !DirectoryServices.IsOnDifferentForest(m_cims.Server, profileServer, m_cims.GetConnection());
                 }
                 catch (ApplicationException e)
                 {
@@ -192,7 +192,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
                 // computer's own domain and matched through managedBy. Exactly one hit is
                 // accepted. More than one means the computer is joined to several zones and is an
                 // error.
-                if (differentForest)
+                if (sameForest)
                 {
                     DirectorySearcherEx searcher = new DirectorySearcherEx(profileServer, m_cims.UserName, m_cims.Password);
                     searcher.PropertiesToLoad.AddRange(CimsDataObject.REQUIRED_ATTRIBUTES);
