@@ -303,9 +303,8 @@ namespace Zalmevik.SolraFen.API.Azman
         internal SearchResult GetOperationEntry()
         {
             SearchResult result = null;
-            string[] strArray = this.m_opRef.Split(new char[] { '@' });
-            Guid guid = new Guid(strArray[0]);
-            string str = strArray[1];
+            string[] refParts = this.m_opRef.Split(new char[] { '@' });
+            Guid guid = new Guid(refParts[0]);
             using (DirectorySearcherEx searcher = new DirectorySearcherEx(this.m_store.Cims.Server, this.m_store.Cims.UserName, this.m_store.Cims.Password))
             {
                 searcher.Target = DirectorySearcherEx.TargetType.GC;
@@ -371,13 +370,13 @@ namespace Zalmevik.SolraFen.API.Azman
         {
             get
             {
-                Guid empty = Guid.Empty;
+                Guid result = Guid.Empty;
                 if (!string.IsNullOrEmpty(this.m_opRef))
                 {
-                    string[] strArray = this.m_opRef.Split(new char[] { '@' });
-                    empty = new Guid(strArray[0]);
+                    string[] refParts = this.m_opRef.Split(new char[] { '@' });
+                    result = new Guid(refParts[0]);
                 }
-                return empty;
+                return result;
             }
         }
 
