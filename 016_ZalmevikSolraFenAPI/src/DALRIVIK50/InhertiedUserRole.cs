@@ -19,7 +19,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
         private IRole m_role;
         private string m_userDn;
         private bool m_isTrusteeOrphaned;
-        private bool m_isLoacl;
+        private bool m_isLocal;
         private string m_localID;
         private TrusteeType m_trusteeType;
         private Guid m_guid;
