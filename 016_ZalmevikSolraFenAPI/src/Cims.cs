@@ -3020,7 +3020,6 @@ namespace Zalmevik.SolraFen.API
 
                 string dnsHostName = DirectoryEntryEx.GetProperties(computerEntry, DNS_HOST_NAME).Value as string;
 
-                //era #18768
                 if (string.IsNullOrEmpty(dnsHostName))
                 {
                     string domain = DirectoryServices.GetDomainNameFromDN(computerName);
@@ -3175,7 +3174,6 @@ namespace Zalmevik.SolraFen.API
                 string dnsHostName = DirectoryEntryEx.GetProperties(computerEntry, DNS_HOST_NAME).Value as string;
                 string cmobjectName = dnsHostName + ":zone";
 
-                //era #18768
                 if (string.IsNullOrEmpty(dnsHostName))
                 {
                     string domain = DirectoryServices.GetDomainNameFromDN(computerName);
@@ -3887,7 +3885,7 @@ namespace Zalmevik.SolraFen.API
 					Trace.Verbose("Computer scp found: {0}", DirectoryServices.GetDNFromLdapPath(result.Path));
 					IComputer comp = null;
 
-					// #42392 Load computer for hierarchical zone computes first
+					// Load computer for hierarchical zone computes first
 					bool isHierarchical = false;
 					ResultPropertyValueCollection containerIdentifierProperties = DirectoryEntryEx.GetProperties(result, ZONE_CONTAINER_IDENTIFIER_ATTRIBUTE);
 					if (containerIdentifierProperties != null && containerIdentifierProperties.Count > 0)
@@ -4709,7 +4707,6 @@ namespace Zalmevik.SolraFen.API
 
                 string dnsHostName = DirectoryEntryEx.GetProperties(computerEntry, DNS_HOST_NAME).Value as string;
 
-                //era #18768
                 if (string.IsNullOrEmpty(dnsHostName))
                 {
                     string domain = DirectoryServices.GetDomainNameFromDN(computerName);
