@@ -18,8 +18,8 @@ namespace Zalmevik.SolraFen.API
         {
             // set default value
             sids = null;
-            SecurityIdentifier[] sids_1 = null;
-            SecurityIdentifier[] sids_2 = null;
+            SecurityIdentifier[] entrySids = null;
+            SecurityIdentifier[] classSids = null;
 
             // Rights ending in 1, or with no number, are checked on nismapsEntry itself with
             // Object scope. The Children-scoped rights further down are checked against the
@@ -42,76 +42,76 @@ namespace Zalmevik.SolraFen.API
 
             // check nismap CreateChild right
             bool addRight = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, nismapsEntry,
-                new AccessRight[] { createChildRight }).IsAllowed(out sids_1);
+                new AccessRight[] { createChildRight }).IsAllowed(out entrySids);
             // addRight is passed along with the SIDs so the helper can tell a granted step from a
             // denied one. A false result here carries into every later step, because each one
             // opens with addRight &&.
-            sids = IntersectSource(addRight, sids, sids_1);
+            sids = IntersectSource(addRight, sids, entrySids);
             
             // check nismap GenericRead right
             // check NisMap Class-Store GenericRead right
             addRight = addRight &&
                 (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, nismapsEntry,
-                    new AccessRight[] { nismapContainerGenericReadRight1 }).IsAllowed(out sids_1)||
+                    new AccessRight[] { nismapContainerGenericReadRight1 }).IsAllowed(out entrySids)||
                  AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Class-Store", m_session, resourceDomain,
-                    new AccessRight[] { classStoreGenericReadRight }).IsAllowed(out sids_2)
+                    new AccessRight[] { classStoreGenericReadRight }).IsAllowed(out classSids)
                 );
             // Because || stops early, the Class-Store query only runs when the object query is
-            // denied. When the object grants the right, sids_2 is not reassigned and still holds
+            // denied. When the object grants the right, classSids is not reassigned and still holds
             // whatever it had before. When addRight was already false, neither query runs and
-            // sids_1 keeps the previous step's array.
-            sids_1 = UnionSource(addRight, sids_1, sids_2);
+            // entrySids keeps the previous step's array.
+            entrySids = UnionSource(addRight, entrySids, classSids);
             // Each step adds its granting SIDs to the running result. The last step to run decides
             // what sids holds when the method returns.
-            sids = IntersectSource(addRight, sids, sids_1);
+            sids = IntersectSource(addRight, sids, entrySids);
 
-            sids_2 = null;
+            classSids = null;
             // check nismap rdn read right
             // check NisMap Class-Store Child rdn read right
             addRight = addRight &&
                 (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, nismapsEntry,
-                    new AccessRight[] { readNisMapRdnRight1 }).IsAllowed(out sids_1)||
+                    new AccessRight[] { readNisMapRdnRight1 }).IsAllowed(out entrySids)||
                  AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Class-Store", m_session, resourceDomain,
-                    new AccessRight[] { readNisMapRdnRight2 }).IsAllowed(out sids_2)
+                    new AccessRight[] { readNisMapRdnRight2 }).IsAllowed(out classSids)
                 );
-            sids_1 = UnionSource(addRight, sids_1, sids_2);
-            sids = IntersectSource(addRight, sids, sids_1);
+            entrySids = UnionSource(addRight, entrySids, classSids);
+            sids = IntersectSource(addRight, sids, entrySids);
 
-            sids_2 = null;
+            classSids = null;
             // check nismap rdn write right
             // check NisMap Class-Store Child rdn write right
             addRight = addRight &&
                 (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, nismapsEntry,
-                    new AccessRight[] { writeNisMapRdnRight }).IsAllowed(out sids_1)||
+                    new AccessRight[] { writeNisMapRdnRight }).IsAllowed(out entrySids)||
                  AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Class-Store", m_session, resourceDomain,
-                    new AccessRight[] { writeNisMapRdnRight2 }).IsAllowed(out sids_2)
+                    new AccessRight[] { writeNisMapRdnRight2 }).IsAllowed(out classSids)
                 );
-            sids_1 = UnionSource(addRight, sids_1, sids_2);
-            sids = IntersectSource(addRight, sids, sids_1);
+            entrySids = UnionSource(addRight, entrySids, classSids);
+            sids = IntersectSource(addRight, sids, entrySids);
 
-            sids_2 = null;
+            classSids = null;
             // check nismap cn read right
             // check NisMap Class-Store Child cn read right
             addRight = addRight &&
                 (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, nismapsEntry,
-                    new AccessRight[] { readNisMapCnRight }).IsAllowed(out sids_1)||
+                    new AccessRight[] { readNisMapCnRight }).IsAllowed(out entrySids)||
                  AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Class-Store", m_session, resourceDomain,
-                    new AccessRight[] { readNisMapCnRight2 }).IsAllowed(out sids_2)
+                    new AccessRight[] { readNisMapCnRight2 }).IsAllowed(out classSids)
                 );
-            sids_1 = UnionSource(addRight, sids_1, sids_2);
-            sids = IntersectSource(addRight, sids, sids_1);
+            entrySids = UnionSource(addRight, entrySids, classSids);
+            sids = IntersectSource(addRight, sids, entrySids);
 
-            sids_2 = null;
+            classSids = null;
             // check nismap cn write right
             // check NisMap Class-Store Child cn write right
             addRight = addRight &&
                 (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, nismapsEntry,
-                    new AccessRight[] { writeNisMapCnRight }).IsAllowed(out sids_1)||
+                    new AccessRight[] { writeNisMapCnRight }).IsAllowed(out entrySids)||
                  AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Class-Store", m_session, resourceDomain,
-                    new AccessRight[] { writeNisMapCnRight2 }).IsAllowed(out sids_2)
+                    new AccessRight[] { writeNisMapCnRight2 }).IsAllowed(out classSids)
                 );
-            sids_1 = UnionSource(addRight, sids_1, sids_2);
-            sids = IntersectSource(addRight, sids, sids_1);
+            entrySids = UnionSource(addRight, entrySids, classSids);
+            sids = IntersectSource(addRight, sids, entrySids);
 
 
             return addRight;
@@ -190,8 +190,8 @@ namespace Zalmevik.SolraFen.API
         {
             // set default value
             sids = null;
-            SecurityIdentifier[] sids_1 = null;
-            SecurityIdentifier[] sids_2 = null;
+            SecurityIdentifier[] entrySids = null;
+            SecurityIdentifier[] classSids = null;
 
             // modify name by access rights
             AccessRight generalReadRight1 = AccessRight.GenericRead(QueryScope.Base);
@@ -206,43 +206,43 @@ namespace Zalmevik.SolraFen.API
 
             // check Container generic read right and class store generic read right
             bool modifyRight = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, nismapsEntry,
-                        new AccessRight[] { generalReadRight1 }).IsAllowed(out sids_1) ||
+                        new AccessRight[] { generalReadRight1 }).IsAllowed(out entrySids) ||
                     AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Class-Store", m_session, resourceDomain,
-                        new AccessRight[] { generalReadRight2 }).IsAllowed(out sids_2);
-            // As with the add check, || can leave sids_2 unassigned when the object query
+                        new AccessRight[] { generalReadRight2 }).IsAllowed(out classSids);
+            // As with the add check, || can leave classSids unassigned when the object query
             // succeeds, so it is reset before each later step.
-            sids_1 = UnionSource(modifyRight, sids_1, sids_2);
-            sids = IntersectSource(modifyRight, sids, sids_1);
+            entrySids = UnionSource(modifyRight, entrySids, classSids);
+            sids = IntersectSource(modifyRight, sids, entrySids);
 
-            sids_2 = null;
+            classSids = null;
             // check Container description write right and class store description write right
             modifyRight = modifyRight && 
                 (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, nismapsEntry,
-                        new AccessRight[] { writeDescriptionRight1 }).IsAllowed(out sids_1) ||
+                        new AccessRight[] { writeDescriptionRight1 }).IsAllowed(out entrySids) ||
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Class-Store", m_session, resourceDomain,
-                    new AccessRight[] { writeDescriptionRight2 }).IsAllowed(out sids_2));
-            sids_1 = UnionSource(modifyRight, sids_1, sids_2);
-            sids = IntersectSource(modifyRight, sids, sids_1);
+                    new AccessRight[] { writeDescriptionRight2 }).IsAllowed(out classSids));
+            entrySids = UnionSource(modifyRight, entrySids, classSids);
+            sids = IntersectSource(modifyRight, sids, entrySids);
             
-            sids_2 = null;
+            classSids = null;
             // check Container adminDescription write right and class store adminDescription write right
             modifyRight = modifyRight &&
                 (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, nismapsEntry,
-                        new AccessRight[] { writeAdminDescriptionRight1 }).IsAllowed(out sids_1) ||
+                        new AccessRight[] { writeAdminDescriptionRight1 }).IsAllowed(out entrySids) ||
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Class-Store", m_session, resourceDomain,
-                    new AccessRight[] { writeAdminDescriptionRight2 }).IsAllowed(out sids_2));
-            sids_1 = UnionSource(modifyRight, sids_1, sids_2);
-            sids = IntersectSource(modifyRight, sids, sids_1);
+                    new AccessRight[] { writeAdminDescriptionRight2 }).IsAllowed(out classSids));
+            entrySids = UnionSource(modifyRight, entrySids, classSids);
+            sids = IntersectSource(modifyRight, sids, entrySids);
             
-            sids_2 = null;
+            classSids = null;
             // check Container wWWHomePage write right and class store wWWHomePage write right
             modifyRight = modifyRight &&
                 (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, nismapsEntry,
-                        new AccessRight[] { writeWebsiteRight1 }).IsAllowed(out sids_1) ||
+                        new AccessRight[] { writeWebsiteRight1 }).IsAllowed(out entrySids) ||
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Class-Store", m_session, resourceDomain,
-                    new AccessRight[] { writeWebsiteRight2 }).IsAllowed(out sids_2));
-            sids_1 = UnionSource(modifyRight, sids_1, sids_2);
-            sids = IntersectSource(modifyRight, sids, sids_1);
+                    new AccessRight[] { writeWebsiteRight2 }).IsAllowed(out classSids));
+            entrySids = UnionSource(modifyRight, entrySids, classSids);
+            sids = IntersectSource(modifyRight, sids, entrySids);
 
             return modifyRight;        
         }
@@ -359,8 +359,8 @@ namespace Zalmevik.SolraFen.API
         {
             // set default value
             sids = null;
-            SecurityIdentifier[] sids_1 = null;
-            SecurityIdentifier[] sids_2 = null;
+            SecurityIdentifier[] entrySids = null;
+            SecurityIdentifier[] classSids = null;
 
             // modify role globally right
             AccessRight roleGeneralReadRightBase = AccessRight.GenericRead(QueryScope.OneLevel);
@@ -374,41 +374,41 @@ namespace Zalmevik.SolraFen.API
 
             // check Role general read right and role generic read right
             bool modifyRight =
-                (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, dzAppEntry, new AccessRight[] { roleGeneralReadRightBase }).IsAllowed(out sids_1)||
+                (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, dzAppEntry, new AccessRight[] { roleGeneralReadRightBase }).IsAllowed(out entrySids)||
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "ms-DS-Az-Scope", m_session, resourceDomain,
-                    new AccessRight[] { roleGeneralReadRightBase }).IsAllowed(out sids_2));
-            // When the object query succeeds, || skips the class query. sids_2 is then still null
+                    new AccessRight[] { roleGeneralReadRightBase }).IsAllowed(out classSids));
+            // When the object query succeeds, || skips the class query. classSids is then still null
             // at this first step, and it is reset before each later step.
-            sids_1 = UnionSource(modifyRight, sids_1, sids_2);
-            sids = IntersectSource(modifyRight, sids, sids_1);
+            entrySids = UnionSource(modifyRight, entrySids, classSids);
+            sids = IntersectSource(modifyRight, sids, entrySids);
 
 
-            sids_2 = null;
+            classSids = null;
             // check Role application data write right
             modifyRight = modifyRight &&
-                (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, dzAppEntry, new AccessRight[] { roleAppDataWriteRightBase }).IsAllowed(out sids_1)||
+                (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, dzAppEntry, new AccessRight[] { roleAppDataWriteRightBase }).IsAllowed(out entrySids)||
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "ms-DS-Az-Scope", m_session, resourceDomain,
-                    new AccessRight[] { classStoreRoleAppDataWriteRight }).IsAllowed(out sids_2));
-            sids_1 = UnionSource(modifyRight, sids_1, sids_2);
-            sids = IntersectSource(modifyRight, sids, sids_1);
+                    new AccessRight[] { classStoreRoleAppDataWriteRight }).IsAllowed(out classSids));
+            entrySids = UnionSource(modifyRight, entrySids, classSids);
+            sids = IntersectSource(modifyRight, sids, entrySids);
 
-            sids_2 = null;
+            classSids = null;
             // check Role name write right and role name write right
             modifyRight = modifyRight &&
-                (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, dzAppEntry, new AccessRight[] { roleNameWriteRightBase }).IsAllowed(out sids_1) ||
+                (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, dzAppEntry, new AccessRight[] { roleNameWriteRightBase }).IsAllowed(out entrySids) ||
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "ms-DS-Az-Scope", m_session, resourceDomain,
-                    new AccessRight[] { classStoreRoleNameWriteRight }).IsAllowed(out sids_2));
-            sids_1 = UnionSource(modifyRight, sids_1, sids_2);
-            sids = IntersectSource(modifyRight, sids, sids_1);
+                    new AccessRight[] { classStoreRoleNameWriteRight }).IsAllowed(out classSids));
+            entrySids = UnionSource(modifyRight, entrySids, classSids);
+            sids = IntersectSource(modifyRight, sids, entrySids);
 
-            sids_2 = null;
+            classSids = null;
             //check DZScope description write right
             modifyRight = modifyRight &&
-                (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, dzAppEntry, new AccessRight[] { roleDescriptionWriteRightBase }).IsAllowed(out sids_1) ||
+                (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, dzAppEntry, new AccessRight[] { roleDescriptionWriteRightBase }).IsAllowed(out entrySids) ||
                 AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "ms-DS-Az-Scope", m_session, resourceDomain,
-                    new AccessRight[] { classStoreRoleDescriptionWriteRight }).IsAllowed(out sids_2));
-            sids_1 = UnionSource(modifyRight, sids_1, sids_2);
-            sids = IntersectSource(modifyRight, sids, sids_1);
+                    new AccessRight[] { classStoreRoleDescriptionWriteRight }).IsAllowed(out classSids));
+            entrySids = UnionSource(modifyRight, entrySids, classSids);
+            sids = IntersectSource(modifyRight, sids, entrySids);
 
             return modifyRight;
         }
