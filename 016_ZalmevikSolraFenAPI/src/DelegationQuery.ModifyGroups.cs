@@ -31,26 +31,26 @@ namespace Zalmevik.SolraFen.API {
             // The || short-circuits. The schema-class query runs only when the groupsEntry query
             // denies, so only one of the two out arrays is written by this step. The other keeps
             // its earlier value, which is cleared after each step.
-            var yes = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed(out sidsServiceConnectionPointApp);
-            // The yes flag is passed in so the helpers can tell a granted step from a denied one.
+            var isAllowed = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed(out sidsServiceConnectionPointApp);
+            // The isAllowed flag is passed in so the helpers can tell a granted step from a denied one.
             // The same union-then-intersect pair follows every check, so sids tracks the
             // identities across all steps checked so far.
-            sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-            sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+            sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             sidsServiceConnectionPointApp = null;
             // The && short-circuits. Once any earlier step has denied, none of the later queries
             // run, and the out arrays from the last executed step stay in place.
-            yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteRdn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteRdn).IsAllowed(out sidsServiceConnectionPointApp));
-            sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-            sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            isAllowed = isAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteRdn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteRdn).IsAllowed(out sidsServiceConnectionPointApp));
+            sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+            sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             sidsServiceConnectionPointApp = null;
-            yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteCn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteCn).IsAllowed(out sidsServiceConnectionPointApp));
-            sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-            sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            isAllowed = isAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteCn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteCn).IsAllowed(out sidsServiceConnectionPointApp));
+            sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+            sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             sidsServiceConnectionPointApp = null;
-            yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteKeywords).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteKeywords).IsAllowed(out sidsServiceConnectionPointApp));
-            sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-            sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            isAllowed = isAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteKeywords).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteKeywords).IsAllowed(out sidsServiceConnectionPointApp));
+            sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+            sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             // The description right is required only for local groups. It is checked at child
             // scope on both the container and the schema class.
             if (isLocalGroup)
@@ -58,13 +58,13 @@ namespace Zalmevik.SolraFen.API {
                 // This check collects the description SIDs into both arrays, which the following
                 // Union and Intersect calls combine.
                 sidsServiceConnectionPointApp = null;
-                yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsServiceConnectionPointApp));
-                sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-                sids = IntersectSource(yes, sids, sidsGroupsContainer);
+                isAllowed = isAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsServiceConnectionPointApp));
+                sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+                sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             }
             // The result is true only when every step allowed through at least one of its two
             // sources.
-            return yes;
+            return isAllowed;
         }
 
         /// <summary>
@@ -102,20 +102,20 @@ namespace Zalmevik.SolraFen.API {
             var accessRightZalmevikGroupWriteGidNumber = AccessRight.WriteProperty("gidNumber", "posixGroup", QueryScope.OneLevel);
             // Each right is granted either on groupsEntry itself (This scope) or through the
             // schema class in resourceDomain (Child scope). Either source is enough for a step.
-            var yes = AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed();
-            yes = yes && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteRdn).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteRdn).IsAllowed());
-            yes = yes && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteCn).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteCn).IsAllowed());
-            yes = yes && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteKeywords).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteKeywords).IsAllowed());
+            var isAllowed = AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed();
+            isAllowed = isAllowed && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteRdn).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteRdn).IsAllowed());
+            isAllowed = isAllowed && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteCn).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteCn).IsAllowed());
+            isAllowed = isAllowed && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteKeywords).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteKeywords).IsAllowed());
             // The fallback for gidNumber queries the PosixGroup schema class, not
             // Service-Connection-Point. This matches the posixGroup class used in the rights
             // above.
-            yes = yes && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteGidNumber).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "PosixGroup", m_session, resourceDomain, accessRightZalmevikGroupWriteGidNumber).IsAllowed());
+            isAllowed = isAllowed && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteGidNumber).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "PosixGroup", m_session, resourceDomain, accessRightZalmevikGroupWriteGidNumber).IsAllowed());
             // Local groups additionally need write access to description on child objects.
             if (isLocalGroup)
             {
-                yes = yes && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed());
+                isAllowed = isAllowed && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed());
             }
-            return yes;
+            return isAllowed;
         }
 
         /// <summary>
@@ -141,36 +141,36 @@ namespace Zalmevik.SolraFen.API {
             var accessRightZalmevikGroupWriteGidNumber = AccessRight.WriteProperty("gidNumber", "posixGroup", QueryScope.OneLevel);
             // Only the source that actually ran writes its out array. When the container grants
             // the right, the schema-class array keeps its previous value, cleared after each step.
-            var yes = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed(out sidsServiceConnectionPointApp);
-            sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-            sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            var isAllowed = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed(out sidsServiceConnectionPointApp);
+            sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+            sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             sidsServiceConnectionPointApp = null;
-            yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteRdn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteRdn).IsAllowed(out sidsServiceConnectionPointApp));
-            sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-            sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            isAllowed = isAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteRdn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteRdn).IsAllowed(out sidsServiceConnectionPointApp));
+            sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+            sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             sidsServiceConnectionPointApp = null;
-            yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteCn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteCn).IsAllowed(out sidsServiceConnectionPointApp));
-            sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-            sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            isAllowed = isAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteCn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteCn).IsAllowed(out sidsServiceConnectionPointApp));
+            sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+            sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             sidsServiceConnectionPointApp = null;
-            yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteKeywords).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteKeywords).IsAllowed(out sidsServiceConnectionPointApp));
-            sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-            sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            isAllowed = isAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteKeywords).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteKeywords).IsAllowed(out sidsServiceConnectionPointApp));
+            sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+            sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             sidsServiceConnectionPointApp = null;
             // The gidNumber fallback targets the PosixGroup schema class. The earlier steps in
             // this method fall back to Service-Connection-Point.
-            yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteGidNumber).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "PosixGroup", m_session, resourceDomain, accessRightZalmevikGroupWriteGidNumber).IsAllowed(out sidsServiceConnectionPointApp));
-            sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-            sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            isAllowed = isAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteGidNumber).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "PosixGroup", m_session, resourceDomain, accessRightZalmevikGroupWriteGidNumber).IsAllowed(out sidsServiceConnectionPointApp));
+            sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+            sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             if (isLocalGroup)
             {
                 // This description step collects its SIDs into both arrays.
                 sidsServiceConnectionPointApp = null;
-                yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsServiceConnectionPointApp));
-                sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-                sids = IntersectSource(yes, sids, sidsGroupsContainer);
+                isAllowed = isAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsServiceConnectionPointApp));
+                sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+                sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             }
-            return yes;
+            return isAllowed;
         }
 
         /// <summary>
@@ -204,18 +204,18 @@ namespace Zalmevik.SolraFen.API {
             // The same ordered chain applies here: the container read comes first, then rdn, cn,
             // keywords and gidNumber. Each step has an OR fallback to the schema class, and once a
             // step fails, no later queries run.
-            var yes = AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed();
-            yes = yes && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteRdn).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteRdn).IsAllowed());
-            yes = yes && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteCn).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteCn).IsAllowed());
-            yes = yes && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteKeywords).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteKeywords).IsAllowed());
+            var isAllowed = AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed();
+            isAllowed = isAllowed && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteRdn).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteRdn).IsAllowed());
+            isAllowed = isAllowed && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteCn).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteCn).IsAllowed());
+            isAllowed = isAllowed && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteKeywords).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteKeywords).IsAllowed());
             // The fallback stays on Service-Connection-Point, consistent with gidNumber being
             // checked as a serviceConnectionPoint attribute here.
-            yes = yes && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteGidNumber).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteGidNumber).IsAllowed());
+            isAllowed = isAllowed && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteGidNumber).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteGidNumber).IsAllowed());
             if (isLocalGroup)
             {
-                yes = yes && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed());
+                isAllowed = isAllowed && (AuthzManager.BuildQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed() || AuthzManager.BuildQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed());
             }
-            return yes;
+            return isAllowed;
         }
 
         /// <summary>
@@ -238,39 +238,39 @@ namespace Zalmevik.SolraFen.API {
             var accessRightZalmevikGroupWriteCn = AccessRight.WriteProperty("cn", "serviceConnectionPoint", QueryScope.OneLevel);
             var accessRightZalmevikGroupWriteKeywords = AccessRight.WriteProperty("keywords", "serviceConnectionPoint", QueryScope.OneLevel);
             var accessRightZalmevikGroupWriteGidNumber = AccessRight.WriteProperty("gidNumber", "serviceConnectionPoint", QueryScope.OneLevel);
-            // The first step must run before any && step. It seeds yes and the first SID arrays
+            // The first step must run before any && step. It seeds isAllowed and the first SID arrays
             // that the later Union and Intersect calls build on.
-            var yes = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed(out sidsServiceConnectionPointApp);
-            sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-            sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            var isAllowed = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightGroupsContainerRead).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightAppContainerRead).IsAllowed(out sidsServiceConnectionPointApp);
+            sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+            sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             sidsServiceConnectionPointApp = null;
-            yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteRdn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteRdn).IsAllowed(out sidsServiceConnectionPointApp));
-            sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-            sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            isAllowed = isAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteRdn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteRdn).IsAllowed(out sidsServiceConnectionPointApp));
+            sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+            sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             sidsServiceConnectionPointApp = null;
-            yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteCn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteCn).IsAllowed(out sidsServiceConnectionPointApp));
-            sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-            sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            isAllowed = isAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteCn).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteCn).IsAllowed(out sidsServiceConnectionPointApp));
+            sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+            sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             sidsServiceConnectionPointApp = null;
-            yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteKeywords).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteKeywords).IsAllowed(out sidsServiceConnectionPointApp));
-            sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-            sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            isAllowed = isAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteKeywords).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteKeywords).IsAllowed(out sidsServiceConnectionPointApp));
+            sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+            sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             sidsServiceConnectionPointApp = null;
             // gidNumber is checked last, so when it is denied, sids still reflects the state from
-            // the keywords step, as passed through the helpers with yes false.
-            yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteGidNumber).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteGidNumber).IsAllowed(out sidsServiceConnectionPointApp));
-            sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-            sids = IntersectSource(yes, sids, sidsGroupsContainer);
+            // the keywords step, as passed through the helpers with isAllowed false.
+            isAllowed = isAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, accessRightServiceConnectionPointAppWriteGidNumber).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, accessRightZalmevikGroupWriteGidNumber).IsAllowed(out sidsServiceConnectionPointApp));
+            sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+            sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             if (isLocalGroup)
             {
                 // This description step runs only for local groups. It collects its SIDs into
                 // both arrays.
                 sidsServiceConnectionPointApp = null;
-                yes = yes && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsServiceConnectionPointApp));
-                sidsGroupsContainer = UnionSource(yes, sidsGroupsContainer, sidsServiceConnectionPointApp);
-                sids = IntersectSource(yes, sids, sidsGroupsContainer);
+                isAllowed = isAllowed && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, groupsEntry, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsGroupsContainer) || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, "Service-Connection-Point", m_session, resourceDomain, AccessRight.WriteProperty("description", QueryScope.OneLevel)).IsAllowed(out sidsServiceConnectionPointApp));
+                sidsGroupsContainer = UnionSource(isAllowed, sidsGroupsContainer, sidsServiceConnectionPointApp);
+                sids = IntersectSource(isAllowed, sids, sidsGroupsContainer);
             }
-            return yes;
+            return isAllowed;
         }
     }
 }
