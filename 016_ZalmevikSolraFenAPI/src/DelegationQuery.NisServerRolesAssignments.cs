@@ -297,34 +297,34 @@ namespace Zalmevik.SolraFen.API
             AccessRight guidGenericReadRight = AccessRight.GenericRead((QueryScope.OneLevel | QueryScope.Subtree));
             AccessRight guidDeleteChildRight = AccessRight.DeleteChild("msDS-AzRole", (QueryScope.OneLevel | QueryScope.Subtree));
 
-            bool b = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, roleContainerEntry,
+            bool canManage = AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, roleContainerEntry,
                 new AccessRight[] { right })
                 .IsAllowed(out sidsContainer);
 
             // The first step has no class-based alternative, so only sidsContainer is merged into
             // sids here.
-            sids = IntersectSource(b, sids, sidsContainer);
+            sids = IntersectSource(canManage, sids, sidsContainer);
 
-            b = b && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, roleContainerEntry,
+            canManage = canManage && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, roleContainerEntry,
                 new AccessRight[] { dnGenericReadRight }).IsAllowed(out sidsContainer)
                     || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee,
                         "ms-DS-Az-Role", m_session, resourceDomain, new AccessRight[] { guidGenericReadRight }).IsAllowed(out sidsResourceDomain));
 
-            // When b is false, the helpers receive false and whatever the out variables last held.
-            sidsContainer = UnionSource(b, sidsContainer, sidsResourceDomain);
-            sids = IntersectSource(b, sids, sidsContainer);
+            // When canManage is false, the helpers receive false and whatever the out variables last held.
+            sidsContainer = UnionSource(canManage, sidsContainer, sidsResourceDomain);
+            sids = IntersectSource(canManage, sids, sidsContainer);
             sidsResourceDomain = null;
 
-            b = b && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, roleContainerEntry,
+            canManage = canManage && (AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee, roleContainerEntry,
                 new AccessRight[] { dnDeleteChildRight }).IsAllowed(out sidsContainer)
                     || AuthzManager.BuildEffectiveQuery(m_accessCheckCache, trustee,
                         "ms-DS-Az-Role", m_session, resourceDomain, new AccessRight[] { guidDeleteChildRight }).IsAllowed(out sidsResourceDomain));
 
-            sidsContainer = UnionSource(b, sidsContainer, sidsResourceDomain);
-            sids = IntersectSource(b, sids, sidsContainer);
+            sidsContainer = UnionSource(canManage, sidsContainer, sidsResourceDomain);
+            sids = IntersectSource(canManage, sids, sidsContainer);
 
             // True only if all three steps passed.
-            return b;
+            return canManage;
         }
         #endregion
 
