@@ -386,7 +386,7 @@ namespace Zalmevik.SolraFen.API
             profile.HomeDirectory = homeDir;
             profile.PrimaryGroup = primaryGroup;
 
-            // commit right now otherwise will lose whole unix profile BZ#29382
+            // commit right now otherwise will lose whole unix profile
             this.InternalUnixProfiles.Add(profile);
 
             return profile;

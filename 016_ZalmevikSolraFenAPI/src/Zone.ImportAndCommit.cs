@@ -575,7 +575,6 @@ namespace Zalmevik.SolraFen.API
                 }
 
                 DirectoryEntry de = DirectoryServices.GetDirectoryEntry(adsPath, m_cims.UserName, m_cims.Password, rt.ToArray());
-                // Bug 6458
                 if (de != null && object.Equals(DirectoryEntryEx.GetProperties(de, "msSFU30NisDomain").Value, NISDomain))
                 {
                     if (IsHierarchical)
@@ -628,7 +627,6 @@ namespace Zalmevik.SolraFen.API
                 }
 
                 DirectoryEntry de = DirectoryServices.GetDirectoryEntry(adsPath, m_cims.UserName, m_cims.Password, rt.ToArray());
-                // Bug 6458
                 if (de != null && object.Equals(DirectoryEntryEx.GetProperties(de, "msSFU30NisDomain").Value, NISDomain))
                 {
                     if (IsHierarchical)

@@ -231,7 +231,7 @@ namespace Zalmevik.SolraFen.API
             {
                 auditStore = GetDzStore(false);
             }
-            catch (ApplicationException) // Add for bug 17997
+            catch (ApplicationException)
             {
                 //Allow the operations that access a zone that has never had access control applied
             }
@@ -269,7 +269,7 @@ namespace Zalmevik.SolraFen.API
                 {
                     authorization = GetDzStore(false);
                 }
-                catch (ApplicationException) // Add for bug 17997
+                catch (ApplicationException)
                 {
                     //Allow the operations that access a zone that has never had access control applied
                 }
@@ -323,7 +323,7 @@ namespace Zalmevik.SolraFen.API
                 {
                     authorization = GetDzStore(false);
                 }
-                catch (ApplicationException) // Add for bug 17997
+                catch (ApplicationException)
                 {
                     //Allow the operations that access a zone that has never had access control applied
                 }
@@ -382,7 +382,7 @@ namespace Zalmevik.SolraFen.API
             {
                 authorization = GetDzStore(false);
             }
-            catch (ApplicationException) // Add for bug 17997
+            catch (ApplicationException)
             {
                 //Allow the operations that access a zone that has never had access control applied
             }
@@ -418,7 +418,7 @@ namespace Zalmevik.SolraFen.API
                 {
                     authorization = GetDzStore(false);
                 }
-                catch (ApplicationException) // Add for bug 17997
+                catch (ApplicationException)
                 {
                     //Allow the operations that access a zone that has never had access control applied
                 }
@@ -472,7 +472,7 @@ namespace Zalmevik.SolraFen.API
             {
                 authorization = GetDzStore(false);
             }
-            catch (ApplicationException) // Add for bug 17997
+            catch (ApplicationException)
             {
                 //Allow the operations that access a zone that has never had access control applied
             }
@@ -508,7 +508,7 @@ namespace Zalmevik.SolraFen.API
                 {
                     authorization = GetDzStore(false);
                 }
-                catch (ApplicationException) // Add for bug 17997
+                catch (ApplicationException)
                 {
                     //Allow the operations that access a zone that has never had access control applied
                 }
@@ -735,7 +735,7 @@ namespace Zalmevik.SolraFen.API
             {
                 authorization = GetDzStore(false);
             }
-            catch (ApplicationException) // Add for bug 17997
+            catch (ApplicationException)
             {
                 //Allow the operations that access a zone that has never had access control applied
             }
@@ -771,7 +771,7 @@ namespace Zalmevik.SolraFen.API
                 {
                     authorization = GetDzStore(false);
                 }
-                catch (ApplicationException) // Add for bug 17997
+                catch (ApplicationException)
                 {
                     //Allow the operations that access a zone that has never had access control applied
                 }
@@ -826,7 +826,7 @@ namespace Zalmevik.SolraFen.API
                 {
                     authorization = GetDzStore(false);
                 }
-                catch (ApplicationException) // Add for bug 17997
+                catch (ApplicationException)
                 {
                     //Allow the operations that access a zone that has never had access control applied
                 }
@@ -881,7 +881,7 @@ namespace Zalmevik.SolraFen.API
                     {
                         authorization = z.GetDzStore(false);
                     }
-                    catch (ApplicationException) // Add for bug 17997
+                    catch (ApplicationException)
                     {
                         //Allow the operations that access a zone that has never had access control applied
                     }
@@ -922,7 +922,7 @@ namespace Zalmevik.SolraFen.API
                     {
                         authorization = z.GetDzStore(false);
                     }
-                    catch (ApplicationException) // Add for bug 17997
+                    catch (ApplicationException)
                     {
                         //Allow the operations that access a zone that has never had access control applied
                     }
@@ -963,7 +963,7 @@ namespace Zalmevik.SolraFen.API
                     {
                         authorization = z.GetDzStore(false);
                     }
-                    catch (ApplicationException) // Add for bug 17997
+                    catch (ApplicationException)
                     {
                         //Allow the operations that access a zone that has never had access control applied
                     }
@@ -1004,7 +1004,7 @@ namespace Zalmevik.SolraFen.API
                 {
                     authorization = z.GetDzStore(false);
                 }
-                catch (ApplicationException) // Add for bug 17997
+                catch (ApplicationException)
                 {
                     //Allow the operations that access a zone that has never had access control applied
                 }
@@ -1036,7 +1036,7 @@ namespace Zalmevik.SolraFen.API
             {
                 authorization = GetDzStore(false);
             }
-            catch (ApplicationException) // Add for bug 17997
+            catch (ApplicationException)
             {
                 //Allow the operations that access a zone that has never had access control applied
             }
@@ -1065,7 +1065,7 @@ namespace Zalmevik.SolraFen.API
             {
                 authorization = GetDzStore(false);
             }
-            catch (ApplicationException) // Add for bug 17997
+            catch (ApplicationException)
             {
                 //Allow the operations that access a zone that has never had access control applied
             }

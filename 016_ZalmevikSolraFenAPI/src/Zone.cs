@@ -700,7 +700,7 @@ namespace Zalmevik.SolraFen.API
 		private DirectoryEntry CreateGroup(string name, int groupType)
 		{
 			DirectoryEntry group = null;
-			// Bug 70791 - limit to create object under system container
+			// limit to create object under system container
 			if (IsZoneUnderSystemContainer())
 			{
 				Zalmevik.SolraFen.Util.Trace.Error("Cannot create group under zone '{0}', since it is under wellknown System container", FullName);
@@ -736,7 +736,7 @@ namespace Zalmevik.SolraFen.API
 		}
 	
 		/// <summary>
-		/// Bug 70791 - limit to create object under system container
+		/// limit to create object under system container
 		/// check whether create a object (not zone) under zone in system container
 		/// The create operation will be prohibited under system container protection by AD
 		/// </summary>
