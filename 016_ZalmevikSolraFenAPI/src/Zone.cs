@@ -96,7 +96,7 @@ namespace Zalmevik.SolraFen.API
 		private const string GROUP_TYPE = "groupType";
 		internal const string SFU = " [SFU]";
 
-		// PR 122121 : AD Account size limit is 64 characters
+		// AD Account size limit is 64 characters
 		private const int LIMIT_ZONE_SIZE = 64;
 
 		// PRC_UPI: fieldname for dynamic schema attributes.
