@@ -78,7 +78,7 @@ namespace Zalmevik.SolraFen.API
         /// the performance.
         /// </summary>
         string m_id;
-        string m_samAccoountName;
+        string m_samAccountName;
         string m_upn;
         string m_displayName;
         string m_description;
@@ -174,7 +174,7 @@ namespace Zalmevik.SolraFen.API
             attributes = DirectoryEntryEx.GetProperties(result, ATTRIBUTE_SAMACCOUNTNAME);
             if (attributes != null && attributes.Count > 0)
             {
-                m_samAccoountName = attributes[0] as string;
+                m_samAccountName = attributes[0] as string;
             }
 
             attributes = DirectoryEntryEx.GetProperties(result, ATTRIBUTE_UPN);
@@ -232,7 +232,7 @@ namespace Zalmevik.SolraFen.API
             // The description is not copied from this cache, and the preloaded flag is set.
             // Description therefore always returns null for users built this way.
             m_id = cache.Guid.ToString();
-            m_samAccoountName = cache.SamAccountName;
+            m_samAccountName = cache.SamAccountName;
             m_upn = cache.UserPrincipalName;
             m_displayName = cache.DisplayName;
             m_userAccountControl = cache.UserAccountControl;
@@ -267,7 +267,7 @@ namespace Zalmevik.SolraFen.API
 
             if (cache.SamAccountName != null)
             {
-                m_samAccoountName = cache.SamAccountName;
+                m_samAccountName = cache.SamAccountName;
             }
 
             if (cache.DisplayName != null)
@@ -538,7 +538,7 @@ namespace Zalmevik.SolraFen.API
             Trace.Information("Refreshing for user '{0}'...", m_adObjectPath);
             
             // The directory entry's cache is reloaded with the required attributes. Values already
-            // cached in fields such as m_samAccoountName or m_userAccountControl are not cleared
+            // cached in fields such as m_samAccountName or m_userAccountControl are not cleared
             // here.
             DirectoryEntryEx.RefreshCache(this.GetDirectoryEntry(), RequiredAttributes);
 
@@ -601,13 +601,13 @@ namespace Zalmevik.SolraFen.API
             {
                 // The lazy fetch runs only when nothing was preloaded. An empty attribute leaves
                 // the field null, so each later read queries the directory again.
-                if (!m_adPropertiesPreloaded && m_samAccoountName == null)
+                if (!m_adPropertiesPreloaded && m_samAccountName == null)
                 {
                     DirectoryEntry de = this.GetDirectoryEntry();
-                    m_samAccoountName = DirectoryEntryEx.GetProperties(de, ATTRIBUTE_SAMACCOUNTNAME).Value as string;
+                    m_samAccountName = DirectoryEntryEx.GetProperties(de, ATTRIBUTE_SAMACCOUNTNAME).Value as string;
                 }
 
-                return m_samAccoountName;
+                return m_samAccountName;
             }
         }
 
