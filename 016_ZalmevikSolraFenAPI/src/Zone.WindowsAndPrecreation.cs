@@ -851,7 +851,7 @@ namespace Zalmevik.SolraFen.API
 
         /// <summary>
         /// Creates a new computer object under containerEntry and then runs the same attribute,
-        /// enable, reset and delegate sequence. A null return from CreateComptuer yields a null
+        /// enable, reset and delegate sequence. A null return from CreateComputer yields a null
         /// result rather than an exception.
         /// </summary>
         public IComputer PrecreateComputerEx(DirectoryEntry containerEntry, 
@@ -890,11 +890,11 @@ namespace Zalmevik.SolraFen.API
 
             try
             {
-                // The container is passed to CreateComptuer by its distinguished name, not by its
+                // The container is passed to CreateComputer by its distinguished name, not by its
                 // ADsPath.
                 string containerPath = containerEntry.GetProperties("distinguishedName").Value.ToString();
                 // Create the new computer
-                computerEntry = CreateComptuer(dnsName, cn, containerPath, spnList);
+                computerEntry = CreateComputer(dnsName, cn, containerPath, spnList);
                 if (computerEntry != null)
                 {
                     SetComputerAttribute(computerEntry, licenseType);

@@ -22,7 +22,7 @@ namespace Zalmevik.SolraFen.API
    /// </summary>
    public partial class Zone : IZoneImportXml
    {
-      private DirectoryEntry CreateComptuer(string dnsName, string computerName, string containerDn, List<string> servicePrincipalNames)
+      private DirectoryEntry CreateComputer(string dnsName, string computerName, string containerDn, List<string> servicePrincipalNames)
       {
          DirectoryEntry entry = null;
          var conn = Cims.GetConnection();
