@@ -276,7 +276,7 @@ namespace Zalmevik.SolraFen.API
                 throw new InvalidOperationException("Invalid zone type.");
 
             // Create "local listed"
-            IRole listedRole = ((IHierarchicalZone)this).CreateRole("local listed");
+            IRole listedRole = CreateRole("local listed");
             listedRole.Description = "Predefined system role for visible local users.";
             // The role grants no system rights. It only makes the assigned local users visible.
             listedRole.SystemRights = SystemRight.None;
