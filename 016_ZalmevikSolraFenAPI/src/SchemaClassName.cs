@@ -1,8 +1,8 @@
 namespace Zalmevik.SolraFen.API
 {
     /// <summary>
-    /// LDAP display names of directory schema classes, used as objectClass values in searches and
-    /// creation.
+    /// Common names of directory schema classes, as the class objects are named in the schema
+    /// container.
     /// </summary>
     public class SchemaClassName
     {
