@@ -584,8 +584,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
         {
             // The error enum is narrowed to a byte and used as the RAISERROR state argument, with
             // severity fixed at 16.
-            int num = (byte)error;
-            String n = num.ToString();
+            int state = (byte)error;
+            String n = state.ToString();
             // Single quotes are doubled so the message stays one string literal.
             String m = String.Format("'{0}'", msg.Replace("'", "''"));
             string cmdText = SqlHelper.Build("RAISERROR (", m, ",16,", n, ")");

@@ -66,8 +66,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 AccessRight accessRight = new AccessRight();
                 // The rights check uses the store id, while the connection below uses the store's
                 // database id; these are two separate lookups.
-                bool result1 = accessRight.CanManageAuditStore(activeStoreDbId);
-                if (result1 == false)
+                bool canManage = accessRight.CanManageAuditStore(activeStoreDbId);
+                if (canManage == false)
                 {
                     status = status_NoPermission;
                     return;

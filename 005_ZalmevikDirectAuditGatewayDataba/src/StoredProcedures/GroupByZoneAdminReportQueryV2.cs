@@ -167,9 +167,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
 		/// <param name="msg">The MSG.</param>
 		static void RaiseError(ErrorState error, string msg)
 		{
-			string num = ((byte)error).ToString();
+			string state = ((byte)error).ToString();
 			string str = string.Format("'{0}'", msg.Replace("'", "''"));
-			string sql = SqlHelper.Build("RAISERROR (", str, ",16,", num, ")");
+			string sql = SqlHelper.Build("RAISERROR (", str, ",16,", state, ")");
 
 			using (SqlCommand cmd = SqlHelper.CreateCommand(sql))
 			{
