@@ -412,9 +412,9 @@ namespace Zalmevik.SolraFen.Util
             {
                 // PROCESSOR_ARCHITEW6432 is set for a 32-bit process on 64-bit Windows, so
                 // checking both variables detects 64-bit Windows from either process type.
-                string str = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
-                string str2 = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432");
-                if (string.Compare(str, "amd64", true) == 0 || string.Compare(str2, "amd64", true) == 0)
+                string architecture = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
+                string wow64Architecture = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432");
+                if (string.Compare(architecture, "amd64", true) == 0 || string.Compare(wow64Architecture, "amd64", true) == 0)
                 {
                     result = true;
                 }
