@@ -34,27 +34,27 @@ namespace Zalmevik.SolraFen.API
 			Func<SearchResult, string> GetParentLink = (result) =>
 			{
 				var keywords = result.Properties["keywords"];
-				var dictionary = new Dictionary<string, List<string>>();
+				var keywordValues = new Dictionary<string, List<string>>();
 				foreach (var item in keywords)
 				{
 					var keyword = item as string;
 					if (keyword != null)
 					{
-						var array = keyword.Split(new char[] { ':' }, 2);
-						var key = array.Length > 0 ? array[0] : string.Empty;
-						var val = array.Length > 1 ? array[1] : string.Empty;
+						var parts = keyword.Split(new char[] { ':' }, 2);
+						var key = parts.Length > 0 ? parts[0] : string.Empty;
+						var val = parts.Length > 1 ? parts[1] : string.Empty;
 
-						if (!dictionary.ContainsKey(key))
+						if (!keywordValues.ContainsKey(key))
 						{
-							dictionary.Add(key, new List<string>());
+							keywordValues.Add(key, new List<string>());
 						}
-						dictionary[key].Add(val);
+						keywordValues[key].Add(val);
 					}
 				}
 
 				string parentLinkDalrivik = null;
 				List<string> parentLinkDalrivikString;
-				dictionary.TryGetValue(ATTRIBUTE_PARENT_LINK, out parentLinkDalrivikString);
+				keywordValues.TryGetValue(ATTRIBUTE_PARENT_LINK, out parentLinkDalrivikString);
 				if (parentLinkDalrivikString != null)
 				{
 					parentLinkDalrivik = parentLinkDalrivikString.FirstOrDefault();
