@@ -570,7 +570,7 @@ namespace Zalmevik.SolraFen.API
 		/// First, check whether the store has been created.
 		/// If yes, return the store.
 		/// Otherwise, try to open it.
-		/// PR121931: if store does not exist and isCreateNew is true, Create the store.
+		/// If store does not exist and isCreateNew is true, Create the store.
 		/// </summary>
 		/// <returns></returns>
 		internal Zalmevik.SolraFen.API.Azman.Store GetDzStore(bool isCreateNew)
@@ -604,7 +604,7 @@ namespace Zalmevik.SolraFen.API
 					throw new ApplicationException("Failed to load DirectAuthorize store.", ex);
 				}
 			}
-			// PR121931: if store does not exist and isCreateNew is true, Create the store.
+			// If store does not exist and isCreateNew is true, Create the store.
 			if ( (m_store == null)  & isCreateNew )
 			{
 				CreateDzStore();
