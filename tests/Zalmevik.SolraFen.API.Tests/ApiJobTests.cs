@@ -4,6 +4,9 @@ using Xunit;
 using Zalmevik.SolraFen.API;
 using Zalmevik.SolraFen.API.Dz;
 
+// Mono 6.8 can crash when test classes load assemblies side by side, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Zalmevik.SolraFen.API.Tests
 {
     public class LicenseKeyTests
