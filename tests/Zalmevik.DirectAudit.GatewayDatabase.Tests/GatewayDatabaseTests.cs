@@ -250,6 +250,14 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Tests
         }
 
         [Fact]
+        public void BetweenEndingOnTheLastPlainDateReadsAsEndOfTime()
+        {
+            string end = AqlCommand.Parse("time is between 2024-01-01 and 9999-12-31 23:59:59.9999999", 1, "S", 1, WindowsAndUnix).TargetTypes[0].WhereClause;
+            Assert.Contains("[Session].[EndTime]  is  null", end);
+            Assert.Equal(end, AqlCommand.Parse("time is between 2024-01-01 and 9999-12-31", 1, "S", 1, WindowsAndUnix).TargetTypes[0].WhereClause);
+        }
+
+        [Fact]
         public void EventQueryReadsTheAuditEventColumns()
         {
             TargetType windows = AqlCommand.Parse("user = \"bob\"", 1, "S", 1, WindowsAndUnix, true).TargetTypes.First(t => t is WindowsAudit);

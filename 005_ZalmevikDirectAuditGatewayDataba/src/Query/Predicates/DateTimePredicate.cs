@@ -291,11 +291,11 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.Query.Predicates
                             }
                         }
                         // A date-only end bound covers the whole day. For example, 2020-05-01
-                        // becomes 2020-05-01 23:59:59.
+                        // becomes 2020-05-01 23:59:59, and 9999-12-31 the end of time as above.
                         if (dateTime2.TimeOfDay == TimeSpan.Zero && 
                             captures[1].Value.IndexOf(':') == -1)
                         {
-                            dateTime2 = dateTime2.AddDays(1).AddSeconds(-1);
+                            dateTime2 = dateTime2.Add(new TimeSpan(23, 59, 59));
                         }
                         Init(OperationType.Between, dateTime1, dateTime2);
                     }
