@@ -65,14 +65,14 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             }
 
             // @@ROWCOUNT is reset by every statement, so each SET must come directly after the
-            // property write it counts. Count ends as the sum over the three writes, so two
-            // changed options and one unchanged give 2.
+            // property write it counts. Count ends as the sum of the rows the three writes touch,
+            // one per written option.
             var sql = Build(
-                BuildSetSystemProperty(SystemPropertyItem.DisableVideoAudit, Variables.DisableVideoAudit, Variables.Count),
+                BuildSetSystemProperty(SystemPropertyItem.DisableVideoAudit, Variables.DisableVideoAudit, null),
+                "SET", Variables.Count, "= @@ROWCOUNT",
+                BuildSetSystemProperty(SystemPropertyItem.DisableReviewingOwnSession, Variables.DisableSelfReview, null),
                 "SET", Variables.Count, "=", Variables.Count, "+ @@ROWCOUNT",
-                BuildSetSystemProperty(SystemPropertyItem.DisableReviewingOwnSession, Variables.DisableSelfReview, Variables.Count),
-                "SET", Variables.Count, "=", Variables.Count, "+ @@ROWCOUNT",
-                BuildSetSystemProperty(SystemPropertyItem.DisableDeletingOwnSession, Variables.DisableSelfDelete, Variables.Count),
+                BuildSetSystemProperty(SystemPropertyItem.DisableDeletingOwnSession, Variables.DisableSelfDelete, null),
                 "SET", Variables.Count, "=", Variables.Count, "+ @@ROWCOUNT"
                 );
             
