@@ -32,10 +32,9 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 RaiseUnauthorizedException("You have no permission to execute InstallationAuditOptionUpdate stored procedure.");
             }
 
-            // Count is handed to the setter and then has @@ROWCOUNT added again after it, so the
-            // final value depends on what the generated statement leaves in Count.
+            // Count takes @@ROWCOUNT straight after the write, so it is 1 once the option is written.
             var sql = Build(
-                BuildSetSystemProperty(Tables.SystemPropertyItem.DisableVideoAudit, Variables.DisableVideoAudit, Variables.Count), "SET", Variables.Count, "=", Variables.Count, "+ @@ROWCOUNT"
+                BuildSetSystemProperty(Tables.SystemPropertyItem.DisableVideoAudit, Variables.DisableVideoAudit, null), "SET", Variables.Count, "= @@ROWCOUNT"
                 );
             using (var command = CreateCommand(sql))
             {
