@@ -106,7 +106,8 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
             // The version check runs before any input is parsed or any database is touched.
             CheckVersion(clientVersion);
 
-            string sessionIdList = sessionIds;
+            // An empty list gives IN (NULL), which matches no session.
+            string sessionIdList = "NULL";
 
             if (!string.IsNullOrEmpty(sessionIds))
             {
@@ -155,7 +156,7 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
                 }
 
                 // Gives e.g. "N'<guid1>',N'<guid2>'" for the IN (...) lists below.
-                sessionIdList = string.Join(",", validSessionIds);
+                sessionIdList = validSessionIds.Count > 0 ? string.Join(",", validSessionIds) : "NULL";
             }
 
             string whereSql = BuildAuditTrailEventParameterValueSql(roles);
