@@ -42,6 +42,11 @@ namespace Zalmevik.DirectAudit.GatewayDatabase.StoredProcedures
         public static void StoredProcedure(string clientVersion, int auditDatabaseId, Guid sessionId)
         {
             CheckVersion(clientVersion);
+
+            if (!CanReadAuditTrail(sessionId, auditDatabaseId))
+            {
+                RaiseUnauthorizedException("You have no permission to read the review list of this session");
+            }
             
             try
             {
