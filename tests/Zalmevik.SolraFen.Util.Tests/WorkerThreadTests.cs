@@ -45,5 +45,28 @@ namespace Zalmevik.SolraFen.Util.Tests
             worker.Dispose();
             Assert.True(worker.Disposed.Value);
         }
+
+        class InputWorker : WorkerThread
+        {
+            public readonly WorkerThreadDataWithProgress Progress = new WorkerThreadDataWithProgress(3);
+            public override string Name { get { return "inputs"; } }
+            public override void Run()
+            {
+                for (int i = 0; i < Progress.ProgressMax; i++)
+                {
+                    Progress.CompleteOneInput();
+                }
+            }
+        }
+
+        [Fact]
+        public void ProgressCountsTheCompletedInputs()
+        {
+            InputWorker worker = new InputWorker();
+            worker.Start();
+            Assert.True(SpinWait.SpinUntil(worker.IsTerminated, 5000));
+            Assert.Equal(3, worker.Progress.ProgressVal);
+            Assert.InRange(worker.Progress.ProgressVal, worker.Progress.ProgressMin, worker.Progress.ProgressMax);
+        }
     }
 }

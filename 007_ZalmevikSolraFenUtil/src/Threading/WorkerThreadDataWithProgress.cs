@@ -11,14 +11,14 @@ namespace Zalmevik.SolraFen.Util.Threading
         private int m_progressVal;
 
         /// <summary>
-        /// The value starts at 1, equal to the minimum, not 0. For example, with progressMax 10,
-        /// after 10 calls to CompleteOneInput ProgressVal reads 11.
+        /// The value starts at 0, equal to the minimum. For example, with progressMax 10, after 10
+        /// calls to CompleteOneInput ProgressVal reads 10.
         /// </summary>
         public WorkerThreadDataWithProgress(int progressMax)
         {
             // The minimum is written only here, which is why ProgressMin reads it without a lock.
-            m_progressMin = 1;
-            m_progressVal = 1;
+            m_progressMin = 0;
+            m_progressVal = 0;
             m_progressMax = progressMax;
         }
 
@@ -28,7 +28,7 @@ namespace Zalmevik.SolraFen.Util.Threading
         public int ProgressMax { get { using (ReadLock) { return m_progressMax; } } }
 
         /// <summary>
-        ///  Minimal value (always 1).
+        ///  Minimal value (always 0).
         /// </summary>
         public int ProgressMin { get { return m_progressMin; } }
 
