@@ -264,9 +264,13 @@ namespace Zalmevik.SolraFen.Util.UI
                 // PSH.PROPSHEETPAGE is not set.
                 psh.pspUnion.phpage = hpage;
 
-                // The return value and m_dlgres are not set on this path, so DialogResult stays at
-                // its default after a native sheet.
-                PropertyPages.PropertySheet(ref psh);
+                // A modal sheet returns 1 or more when changes were saved, 0 when none were and -1
+                // on failure, which leaves DialogResult at None; a modeless one returns its handle.
+                int result = PropertyPages.PropertySheet(ref psh);
+                if (m_modal)
+                {
+                    m_dlgres = result > 0 ? DialogResult.OK : (result == 0 ? DialogResult.Cancel : DialogResult.None);
+                }
             }
             finally
             {
@@ -290,7 +294,7 @@ namespace Zalmevik.SolraFen.Util.UI
 
             if (m_modal)
             {
-                // DialogResult is filled only for modal WinForm sheets.
+                // DialogResult is filled only for modal sheets.
                 m_dlgres = sheet.ShowDialog(m_owner);
             }
             else
