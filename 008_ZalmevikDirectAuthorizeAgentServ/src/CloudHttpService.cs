@@ -791,6 +791,11 @@ namespace Zalmevik.DirectAuthorize.Agent.Service
 
 		private bool StartImpersonate(HttpClient client, ICisUser user)
 		{
+			// No user (StartChallenge's default) leaves no one to impersonate: the session goes on
+			// as the identity that signed it in.
+			if (user == null)
+				return true;
+
 			StartImpersonate startImpersonatePost = new StartImpersonate
 			{
 				UserName = user.Upn

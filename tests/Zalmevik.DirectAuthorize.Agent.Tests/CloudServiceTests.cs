@@ -102,5 +102,16 @@ namespace Zalmevik.DirectAuthorize.Agent.Tests
             var reply = service.AdvanceAuthentication("SMS", new AdvanceAuthentication { MechanismId = "m-1", Action = "Answer", Answer = "wrong" });
             Assert.Equal("StartNextChallenge", Assert.IsType<AuthenticationResponse>(reply).Result.Summary);
         }
+
+        [Fact]
+        public void WithoutAUserTheSessionSignedInByThePasscodeGoesOn()
+        {
+            // No user to impersonate: the session the connector's passcode signed in goes on to ask
+            // for the challenge, on a client of its own, which finds no host outside the test's tenant.
+            var tenant = new Tenant();
+            var error = Record.Exception(() => Service(tenant).StartChallenge());
+            Assert.IsType<HttpRequestException>(error);
+            Assert.Contains(tenant.Requests, r => r.StartsWith("tenant.example.test/security/sso?OneTimePass=otp-1"));
+        }
     }
 }
