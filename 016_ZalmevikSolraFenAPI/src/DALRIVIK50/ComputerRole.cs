@@ -290,9 +290,8 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             set
             {
                 // A change in letter case alone does not mark the role dirty, because the compare
-                // ignores case. It also resets m_dirty to false when the value matches, which can
-                // cancel an earlier change to the description or group.
-                m_dirty = 0 != String.Compare(m_name, value, true);
+                // ignores case. An earlier change to the description or group stays marked.
+                m_dirty |= 0 != String.Compare(m_name, value, true);
                 m_name = value;
             }
         }
