@@ -171,6 +171,7 @@ namespace Zalmevik.SolraFen.API.Dz
                 :base(cache)
             {
                 m_mz = computer;
+                m_machineDn = DirectoryServices.GetDNFromLdapPath(computer.ADsPath);
             }
         }
 
