@@ -2336,8 +2336,8 @@ namespace Zalmevik.SolraFen.API
 					if (v.Value != null)
 					{
 						Group g = new Group(this, v.Value);
-						// Only DALRIVIK20 and DALRIVIK30 group profiles receive the loaded group. Other
-						// profile types are added back unchanged.
+						// The DALRIVIK20, DALRIVIK30 and DALRIVIK50 group profiles receive the loaded
+						// group. Other profile types are added back unchanged.
 						if (v.Key is Zalmevik.SolraFen.API.DALRIVIK20.GroupUnixProfile)
 						{
 							(v.Key as Zalmevik.SolraFen.API.DALRIVIK20.GroupUnixProfile).AssignGroup(g);
@@ -2345,6 +2345,10 @@ namespace Zalmevik.SolraFen.API
 						else if (v.Key is Zalmevik.SolraFen.API.DALRIVIK30.GroupUnixProfile)
 						{
 							(v.Key as Zalmevik.SolraFen.API.DALRIVIK30.GroupUnixProfile).AssignGroup(g);
+						}
+						else if (v.Key is Zalmevik.SolraFen.API.DALRIVIK50.GroupUnixProfile)
+						{
+							(v.Key as Zalmevik.SolraFen.API.DALRIVIK50.GroupUnixProfile).AssignGroup(g);
 						}
 					}
 					group.Add(v.Key);
