@@ -72,7 +72,7 @@ namespace Zalmevik.DirectAuthorize.Agent.Tests
         {
             // 015's refresh is answered first, then RefreshCache runs CheckForUpdates on the thread
             // pool, where an exception would end the agent (not this test host, whose policy keeps
-            // it running). The load fails here: it reads the computer through ADSystemInfo (COM).
+            // it running). The load fails here: no directory answers.
             m_agent.Provider.CheckForUpdates();
             Assert.True(AgentFixture.Reply<GetAgentStateReply>(Exchange(new GetAgentStateRequest())[0]).IsConnected);
         }
