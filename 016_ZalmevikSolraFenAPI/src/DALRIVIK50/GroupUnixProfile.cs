@@ -1757,10 +1757,7 @@ namespace Zalmevik.SolraFen.API.DALRIVIK50
             }
             else
             {
-                // An existing m_group is cast to User, so this branch needs m_group to be a User
-                // instance.
-                User userObj = (User)m_group;
-                userObj.BindDirectoryEntry(propertiesToLoad);
+                ((Zalmevik.SolraFen.API.Group)m_group).BindDirectoryEntry(propertiesToLoad);
             }
         }
 
