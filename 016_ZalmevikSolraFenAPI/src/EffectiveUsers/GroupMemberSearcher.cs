@@ -407,13 +407,13 @@ namespace Zalmevik.SolraFen.API.EffectiveUsers
 			}
 
 			HashSet<SecurityIdentifier> memberSids;
-			if (!m_members.TryGetValueByNameAtDomain(nameAtDomain, out memberSids))
+			if (!m_members.TryGetValueByDn(tmpGroupInfo.Dn, out memberSids))
 			{
 				foreach (T principal in GetMembersByNameAtDomain(nameAtDomain, computerDomain))
 				{
 					;/* Just wanted to have a state where the members are cached */
 				}
-                m_members.TryGetValueByNameAtDomain(nameAtDomain, out memberSids);
+                m_members.TryGetValueByDn(tmpGroupInfo.Dn, out memberSids);
 			}
 
 			return memberSids != null && memberSids.Contains(member.Sid);
