@@ -12,6 +12,7 @@ using Xunit;
 using Zalmevik.DirectAudit.AuditDatabase;
 using Zalmevik.DirectAudit.AuditDatabase.StoredProcedures;
 using AuditStoreScopeSet = reporting::Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures.AuditStoreScopeSet;
+using BulkInsert = reporting::Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures.BulkInsert;
 
 namespace Zalmevik.DirectAudit.Databases.Tests
 {
@@ -21,6 +22,13 @@ namespace Zalmevik.DirectAudit.Databases.Tests
     /// </summary>
     public class ProcedureCodeTests
     {
+        /// <summary>
+        /// A bcp format file for a table of two character columns, as bcp writes it: terminators escaped.
+        /// </summary>
+        const string BcpFormat = "14.0\r\n2\r\n"
+            + "1       SQLCHAR   0   12    \"\\t\"       1   Id     \"\"\r\n"
+            + "2       SQLCHAR   0   100   \"\\r\\n\"    2   Name   SQL_Latin1_General_CP1_CI_AS\r\n";
+
         /// <summary>
         /// Calls a protected static member the procedures inherit from their base classes.
         /// </summary>
@@ -110,6 +118,29 @@ namespace Zalmevik.DirectAudit.Databases.Tests
             stream = new MemoryStream();
             formatter.Serialize(stream, new Hashtable());
             Assert.Throws<SerializationException>(() => Inherited(typeof(AuditStoreScopeSet), "DeserializeBuffer", stream.ToArray(), null));
+        }
+
+        [Fact]
+        public void BulkInsertDeletesItsTemporaryFilesWhenTheInsertFails()
+        {
+            // The procedure writes its data and format files to the application data folder, which Mono takes from XDG_CONFIG_HOME.
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+            try
+            {
+                var stream = new MemoryStream();
+                new BinaryFormatter().Serialize(stream, new[] { new object[] { 1, "alice" } });
+                // Here granting the reporting engine access to the files fails (Mono), as the insert would outside SQL Server.
+                Assert.ThrowsAny<Exception>(() => BulkInsert.StoredProcedure(null, "dbo.Session", BcpFormat, stream.ToArray(), @"DOMAIN\ENGINE$"));
+                Assert.Empty(Directory.GetFiles(folder));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+                Directory.Delete(folder, true);
+            }
         }
     }
 }

@@ -188,37 +188,42 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
 
             var separator = DetectSeparator(format);
 
-            File.WriteAllText(path: formatPath, contents: format);
-
-            using (var streamWriter = new StreamWriter(path: dataPath, append: false))
+            try
             {
-                foreach (var node in objects)
+                File.WriteAllText(path: formatPath, contents: format);
+
+                using (var streamWriter = new StreamWriter(path: dataPath, append: false))
                 {
-                    streamWriter.WriteLine(PrepareObjectForBulkInsert(node: node, separator: separator));
+                    foreach (var node in objects)
+                    {
+                        streamWriter.WriteLine(PrepareObjectForBulkInsert(node: node, separator: separator));
+                    }
+                }
+
+                // Grant reportingengine access to temporary files
+                var security = File.GetAccessControl(dataPath);
+                security.AddAccessRule(new FileSystemAccessRule(reportingEngine, FileSystemRights.Read, AccessControlType.Allow));
+                File.SetAccessControl(dataPath, security);
+
+                security = File.GetAccessControl(formatPath);
+                security.AddAccessRule(new FileSystemAccessRule(reportingEngine, FileSystemRights.Read, AccessControlType.Allow));
+                File.SetAccessControl(formatPath, security);
+
+                var insertCommand = Build("BULK",
+                    "INSERT", QuoteTableName(table),
+                        "FROM", "'" + dataPath + "'",
+                            "WITH(CHECK_CONSTRAINTS, FORMATFILE =", "'" + formatPath + "'", ")");
+
+                using (var command = CreateCommand(insertCommand))
+                {
+                    SqlContext.Pipe.ExecuteAndSend(command);
                 }
             }
-
-            // Grant reportingengine access to temporary files
-            var security = File.GetAccessControl(dataPath);
-            security.AddAccessRule(new FileSystemAccessRule(reportingEngine, FileSystemRights.Read, AccessControlType.Allow));
-            File.SetAccessControl(dataPath, security);
-
-            security = File.GetAccessControl(formatPath);
-            security.AddAccessRule(new FileSystemAccessRule(reportingEngine, FileSystemRights.Read, AccessControlType.Allow));
-            File.SetAccessControl(formatPath, security);
-
-            var insertCommand = Build("BULK",
-                "INSERT", QuoteTableName(table),
-                    "FROM", "'" + dataPath + "'",
-                        "WITH(CHECK_CONSTRAINTS, FORMATFILE =", "'" + formatPath + "'", ")");
-
-            using (var command = CreateCommand(insertCommand))
+            finally
             {
-                SqlContext.Pipe.ExecuteAndSend(command);
+                File.Delete(dataPath);
+                File.Delete(formatPath);
             }
-
-            File.Delete(dataPath);
-            File.Delete(formatPath);
         }
     }
 }
