@@ -142,5 +142,12 @@ namespace Zalmevik.DirectAudit.Databases.Tests
                 Directory.Delete(folder, true);
             }
         }
+
+        [Fact]
+        public void BulkInsertReadsTheFormatFilesEscapedTerminatorAsBcpDoes()
+        {
+            // The data file's fields must be split by the tab itself, which the format file writes as \t.
+            Assert.Equal("\t", Inherited(typeof(BulkInsert), "DetectSeparator", BcpFormat));
+        }
     }
 }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
+using System.Text.RegularExpressions;
 using Zalmevik.DirectAudit.Common.SqlClr;
 using Microsoft.SqlServer.Server;
 
@@ -132,7 +133,9 @@ namespace Zalmevik.DirectAudit.ReportingDatabase.StoredProcedures
                     {
                         var separator = components[4];
 
-                        return separator.Substring(1, separator.Length - 2);
+                        // bcp writes a tab, new line, carriage return, null or backslash in a terminator as \t, \n, \r, \0 or \\
+                        return Regex.Replace(separator.Substring(1, separator.Length - 2), @"\\[tnr0\\]",
+                            match => "\t\n\r\0\\".Substring("tnr0\\".IndexOf(match.Value[1]), 1));
                     }
                 }
             }
