@@ -76,6 +76,14 @@ namespace Zalmevik.SolraFen.Util.Tests
             Assert.Equal("carol:x:2003:3002:Carol Cooper,R2,555,556:/home/carol:/bin/ksh", user.GetRawString());
         }
 
+        [Fact]
+        public void GroupEntryKeepsItsPasswordField()
+        {
+            Group group = new Group("engineers:x:3001:alice,bob");
+            Assert.Equal("engineers:x:3001:alice,bob", group.GetRawString());
+            Assert.Equal("engineers:x:3001:alice,bob", ((Group)group.Clone()).GetRawString());
+        }
+
         /// <summary>
         /// Hands out at most three bytes a read, as a network stream may.
         /// </summary>

@@ -94,6 +94,7 @@ namespace Zalmevik.SolraFen.Util.Unix
 					String.Format("Incorrect group entry: {0}", entry));
 			}
 			m_groupName = tokens[0];
+			m_password = tokens[1];
 			// Unlike User, a non-numeric or overflowing GID throws here instead of defaulting.
 			m_gid = Int64.Parse(tokens[2]);
 			// An empty member field leaves the list empty rather than adding one empty name.
@@ -107,9 +108,7 @@ namespace Zalmevik.SolraFen.Util.Unix
 		{
 			string[] tokens = new string[4];
 			tokens[0] = m_groupName;
-			// The second field is always written empty, so "wheel:x:10:root,adm" is written back
-			// as "wheel::10:root,adm".
-			tokens[1] = String.Empty;
+			tokens[1] = m_password;
 			tokens[2] = m_gid.ToString();
 
 			StringBuilder memberUsers = new StringBuilder();
@@ -144,6 +143,7 @@ namespace Zalmevik.SolraFen.Util.Unix
 		#region Variables
 
 		private string m_groupName;
+		private string m_password;
 		private long m_gid = 0;
 		private ArrayList m_memberUserName;
 
@@ -158,6 +158,7 @@ namespace Zalmevik.SolraFen.Util.Unix
 			return new Group {
 				m_gid = this.m_gid,
 				m_groupName = this.m_groupName,
+				m_password = this.m_password,
 				m_memberUserName = this.m_memberUserName == null ? null : (ArrayList)this.m_memberUserName.Clone()
 			};
 		}
