@@ -138,14 +138,24 @@ namespace Zalmevik.SolraFen.Util.AD
             {
                 // A right on a property set can also be satisfied by ACEs that grant the same
                 // right on each member property, so an alternative query is built from the
-                // expanded rights.
+                // expanded rights together with the other entries, which it still requires. A set
+                // with no members leaves the alternative empty, which grants nothing once ACEs are
+                // loaded.
                 if (IsGuidAPropertySet(combinedRight.ObjectTypes[i]))
                 {
                     ActiveDirectoryRights right = combinedRight.Rights[i];
                     Guid objectType = combinedRight.ObjectTypes[i];
                     Guid inheritedObjectType = combinedRight.InheritedObjectTypes[i];
                     QueryScope scope = combinedRight.Scopes[i];
-                    expandedQueries.Add(new AccessQuery() { m_right = AccessRight.ExpandPropertySet(right, objectType, inheritedObjectType, scope), m_aces = this.m_aces, m_selfSid = this.m_selfSid });
+                    AccessRight alternative = AccessRight.ExpandPropertySet(right, objectType, inheritedObjectType, scope);
+                    for (int j = 0; j < combinedRight.Rights.Length && alternative.Rights.Length > 0; j++)
+                    {
+                        if (j != i)
+                        {
+                            alternative = AccessRight.And(alternative, AccessRight.Get(combinedRight.Rights[j], combinedRight.ObjectTypes[j], combinedRight.InheritedObjectTypes[j], combinedRight.Scopes[j]));
+                        }
+                    }
+                    expandedQueries.Add(new AccessQuery() { m_right = alternative, m_aces = this.m_aces, m_selfSid = this.m_selfSid });
                 }
             }
             if (expandedQueries.Count > 0)
