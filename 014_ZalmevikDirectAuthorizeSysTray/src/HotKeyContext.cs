@@ -141,8 +141,6 @@ namespace Zalmevik.DirectAuthorize.SysTray
             // and the old block is unregistered, which is how hotkeys get turned off.
             startId += virtualKeyCode;
 
-            // An unchanged start id skips work even if count differs, so the stored count and
-            // m_count may diverge.
             if (startId != m_startId)
             {
                 // New keys are registered before the old ones are released, so a failure keeps the
@@ -151,6 +149,21 @@ namespace Zalmevik.DirectAuthorize.SysTray
                 UnregisterHotKeys(m_startId, m_count);
 
                 m_startId = startId;
+                m_count = count;
+            }
+            else if (count != m_count && hotKey != Keys.None)
+            {
+                // The same hotkey with another count: only the ids past the smaller count are
+                // registered or released, as the others are held already.
+                if (count > m_count)
+                {
+                    RegisterHotKeys(startId + m_count, count - m_count, modifiers, virtualKeyCode + m_count);
+                }
+                else
+                {
+                    UnregisterHotKeys(startId + count, m_count - count);
+                }
+
                 m_count = count;
             }
             else
